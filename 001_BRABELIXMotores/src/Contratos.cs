@@ -1,0 +1,33 @@
+namespace BRABELIX.Motores;
+
+public enum SituacaoDaConferencia
+{
+    /// <summary>
+    /// Numbering starts at 1, so the default value 0 matches no situation.
+    /// </summary>
+    Confere = 1,
+    Diverge,
+    RetencaoAntesDeTrintaDias,
+    RetencaoSemRendimento,
+    SemRetencao,
+    AportesEmOutrasDatas,
+}
+
+public sealed record EventoDaRendaFixa(string Tipo, DateOnly Data, decimal Valor);
+
+public sealed record RetencaoConferida(DateOnly Data, int Dias, decimal Aliquota, decimal Base, decimal PelaTabela);
+
+public sealed record ConferenciaDaRendaFixa(
+    SituacaoDaConferencia Situacao,
+    int DiasAteHoje,
+    decimal AliquotaHoje,
+    IReadOnlyList<RetencaoConferida> Retencoes,
+    decimal PelaTabela,
+    decimal Informado,
+    decimal Tolerancia)
+{
+    /// <summary>
+    /// Positive when more was informed than the table yields.
+    /// </summary>
+    public decimal Diferenca => Informado - PelaTabela;
+}

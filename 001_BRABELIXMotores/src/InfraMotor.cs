@@ -1,0 +1,19 @@
+using BRABELIX.Contracts;
+
+namespace BRABELIX.Motores;
+
+/// <summary>
+/// INFRA — Infrações. Motor sem I/O: Entrada → Saída.
+/// </summary>
+public sealed class InfraMotor : IMotorInfra
+{
+    /// <summary>
+    /// Always returns true and applicable; only the intent flag depends on the schema version.
+    /// </summary>
+    public ResultadoInfra Apurar(CenarioInfra c)
+    {
+        bool temDolo = c.VersaoSchema == M14VersaoSchema.BaseDolo2025;
+        bool aplicavel = true;
+        return new ResultadoInfra(true, aplicavel, temDolo);
+    }
+}

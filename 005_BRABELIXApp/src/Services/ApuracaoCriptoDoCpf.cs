@@ -1,0 +1,14 @@
+using BRABELIX.Data;
+using BRABELIX.Data.Models;
+
+namespace BRABELIX.App.Services;
+
+/// <summary>
+/// A null PessoaId marks a result with no registered owner; SemDono reports it.
+/// </summary>
+public sealed record ApuracaoCriptoDoCpf(
+    long? PessoaId, string Nome, string CpfTxt, ApuracaoCripto Apuracao)
+{
+    /// <summary>F7-Onda 2D: indicador de pessoa sem dono de cadastro.</summary>
+    public bool SemDono => PessoaId is null;
+}

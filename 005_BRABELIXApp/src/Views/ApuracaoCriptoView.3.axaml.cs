@@ -1,0 +1,62 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Media;
+
+namespace BRABELIX.App.Views
+{
+    /// <summary>Apuração de IR em criptomoedas por consulta (CPF).</summary>
+    public partial class ApuracaoCriptoView : UserControl
+    {
+        /// <summary>
+        /// Builds the result panel with no DataContext of its own, so every binding here resolves
+        /// against whatever DataContext it inherits from its host. Children are added in display
+        /// order: name, limit, summary, caveat.
+        /// </summary>
+        private static Control BuildPosicaoCriptoPorCpf()
+        {
+            var painel = new StackPanel
+            {
+                Spacing = 2,
+                Margin = new Thickness(0, 6, 0, 0),
+            };
+            // The panel's accessible name follows the same NomeFinal value shown in the first
+            // line.
+            painel.Bind(AutomationProperties.NameProperty, new Binding("NomeFinal"));
+
+            var nome = new TextBlock();
+            painel.Children.Add(nome);
+            nome.Bind(TextBlock.TextProperty, new Binding("NomeFinal"));
+            nome.FontWeight = FontWeight.SemiBold;
+            // Automation IDs are fixed strings that lookups by ID depend on, so renaming them
+            // breaks those lookups.
+            AutomationProperties.SetAutomationId(nome, "cripto-por-cpf-nome");
+
+            var limite = new TextBlock();
+            painel.Children.Add(limite);
+            limite.Bind(TextBlock.TextProperty, new Binding("LimiteDeclaradoTexto"));
+            limite.Classes.Add("footnote");
+            limite.TextWrapping = TextWrapping.Wrap;
+            AutomationProperties.SetAutomationId(limite, "cripto-por-cpf-limite");
+
+            var resumo = new TextBlock();
+            painel.Children.Add(resumo);
+            resumo.Bind(TextBlock.TextProperty, new Binding("ResumoTexto"));
+            resumo.TextWrapping = TextWrapping.Wrap;
+            AutomationProperties.SetAutomationId(resumo, "cripto-por-cpf-resumo");
+
+            var ressalva = new TextBlock();
+            painel.Children.Add(ressalva);
+            ressalva.Bind(TextBlock.TextProperty, new Binding("MensagemRessalva"));
+            // The caveat line's visibility comes only from TemRessalva, not from whether
+            // MensagemRessalva is empty. The two must be kept consistent.
+            ressalva.Bind(Visual.IsVisibleProperty, new Binding("TemRessalva"));
+            ressalva.Classes.Add("footnote");
+            ressalva.TextWrapping = TextWrapping.Wrap;
+            AutomationProperties.SetAutomationId(ressalva, "cripto-por-cpf-ressalva");
+
+            return painel;
+        }
+    }
+}

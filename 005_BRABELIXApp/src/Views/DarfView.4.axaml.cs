@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace BRABELIX.App.Views;
+
+public partial class DarfView : UserControl
+{
+}

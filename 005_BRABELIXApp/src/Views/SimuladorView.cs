@@ -1,0 +1,18 @@
+using System.CodeDom.Compiler;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using BRABELIX.App.Controls;
+
+namespace BRABELIX.App.Views;
+
+public partial class SimuladorView : UserControl
+{
+    /// <summary>
+    /// Layout, bindings and labels all live in SimuladorView.axaml; this only loads it.
+    /// </summary>
+    public SimuladorView()
+    {
+        // Must run before any control lookup, or named parts stay null.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,87 @@
+namespace BRABELIX.Import.B3;
+
+/// <summary>O que cada movimentação vira no BRABELIX.</summary>
+public enum DestinoB3
+{
+    /// <summary>Compra.</summary>
+    Compra,
+    /// <summary>Venda.</summary>
+    Venda,
+    /// <summary>
+    /// Dividend.
+    /// </summary>
+    Dividendo,
+    /// <summary>JCP — o que a B3 entrega é o <i>bruto</i>; corta-se o IRRF a 15%.</summary>
+    Jcp,
+    /// <summary>Rendimento de FII.</summary>
+    Rendimento,
+    /// <summary>
+    /// Não é ativo do BRABELIX — direito de subscrição, fração, bonificação, desdobramento, ou uma
+    /// opção (<c>Opção de Compra/Venda</c>), cuja venda e cujo exercício vêm na nota da corretora.
+    /// </summary>
+    Ignorado
+}
+
+/// <summary>
+/// Uma movimentação da B3, com o destino decidido.
+/// </summary>
+public sealed record LinhaB3(
+    string DataIso,
+    string EntradaSaida,
+    string Movimentacao,
+    string Produto,
+    string Ticker,
+    string Instituicao,
+    decimal? Quantidade,
+    decimal? PrecoUnitario,
+    decimal? Valor,
+    DestinoB3 Destino,
+    string Motivo,
+    string IdExterno,
+    int Ordem)
+{
+    /// <summary>
+    /// Costs attached to the operation, when known.
+    /// </summary>
+    public decimal? Custos { get; init; }
+
+    /// <summary>
+    /// True when the movement carries no cash.
+    /// </summary>
+    public bool SemDinheiro { get; init; }
+
+    public string TipoDaAplicacao { get; init; } = "";
+
+    public bool EhPrevidencia { get; init; }
+
+    /// <summary>
+    /// Income tax withheld; zero when none.
+    /// </summary>
+    public decimal IrRetido { get; init; }
+
+    public string FimDoAluguel { get; init; } = "";
+
+    public decimal Corretagem { get; init; }
+
+    /// <summary>
+    /// Gross value before withholding, when known.
+    /// </summary>
+    public decimal? ValorBruto { get; init; }
+
+    public string NotaDoAluguel { get; init; } = "";
+
+    public string LiquidacaoDoAluguel { get; init; } = "";
+
+    public string PlanoDaPrevidencia { get; init; } = "";
+
+    public string RegimeDaPrevidencia { get; init; } = "";
+
+    public string CpfDoParticipante { get; init; } = "";
+
+    public decimal? SaldoInicialDoPlano { get; init; }
+
+    /// <summary>
+    /// Start of the period, as text; empty when not set.
+    /// </summary>
+    public string InicioDoPeriodo { get; init; } = "";
+}
