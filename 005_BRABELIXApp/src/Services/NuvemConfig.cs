@@ -48,7 +48,12 @@ public sealed record NuvemConfig(
     bool PerguntasDispensadas = false,
     string? SequenciaPedidaEm = null,
     // Hash do termo que o degustador aceitou.
-    string? TermoAceitoHash = null);
+    string? TermoAceitoHash = null,
+    // Os períodos em que o serviço de licenças esteve fora do ar para este equipamento.
+    List<PeriodoForaDoAr>? ServicoFora = null);
+
+/// <summary>Um período com o serviço de licenças fora do ar: de quando, até quando (aberto: <c>null</c>).</summary>
+public sealed record PeriodoForaDoAr(string De, string? Ate);
 
 /// <summary>Uma manifestação pendente, pendurada na própria configuração.</summary>
 public sealed record RelatoPendente(

@@ -95,10 +95,10 @@ public static class RegistroTelas
             new("tela.pessoas", "Pessoas", "Cadastros",
                 c => new PessoasViewModel(Conexao(c), HojeIso()) { Navegar = NavegarDe(c) }
                     .AbrirSobre(c.Selecionado),
-                etiqueta: "Pessoas"),
+                Entidade: "Pessoas"),
             new("tela.instituicoes", "Instituições", "Cadastros",
                 c => new InstituicoesViewModel(Conexao(c)),
-                etiqueta: "Instituições"),
+                Entidade: "Instituições"),
 
             new("tela.extrato", "Extrato da conta", "Lançamentos",
                 c => IncluirSePedido(new ExtratoViewModel(Conexao(c),
@@ -178,7 +178,7 @@ public static class RegistroTelas
                 c => new OperacoesViewModel(Conexao(c), HojeIso(),
                         c.Selecionado is { Tipo: "ativo" } sel ? sel.Id : null)
                 { Navegar = NavegarDe(c) },
-                etiqueta: "Investimentos", aceitaSelecao: "ativo"),
+                Entidade: "Investimentos", UsaSelecao: "ativo"),
             new("tela.apuracao-rv", "Apuração de renda variável", "Investimentos",
                 c => new ApuracaoRvViewModel(Conexao(c), HojeIso())
                     { Navegar = NavegarDe(c) }.AbrirSobre(c.Selecionado)),
@@ -252,11 +252,11 @@ public static class RegistroTelas
                 c => TelaDoMes(c, "resumo")),
             new("tela.metas", "Metas", "Relatórios",
                 c => new MetasViewModel(Conexao(c), HojeIso()),
-                etiqueta: "Metas"),
+                Entidade: "Metas"),
             new("tela.inflacao", "Sua inflação", "Relatórios",
                 c => new InflacaoPessoalViewModel(Conexao(c), HojeIso(),
                     new AtualizadorDeSerieService(Conexao(c), FonteDeSerie())),
-                etiqueta: "Sua inflação"),
+                Entidade: "Sua inflação"),
             new("tela.dashboards", "Gráficos do Início", "Exibir",
                 c =>
                 {
@@ -269,10 +269,10 @@ public static class RegistroTelas
             new("tela.projecao", "Projeções", "Planejamento",
                 c => new ProjecaoViewModel(Conexao(c), HojeIso(),
                     c.Sp.GetService<PreferenciasService>()),
-                etiqueta: "Projeções"),
+                Entidade: "Projeções"),
             new("tela.kakeibo", "Kakeibo", "Planejamento",
                 c => TelaDoMes(c, "kakeibo"),
-                etiqueta: "Kakeibo"),
+                Entidade: "Kakeibo"),
 
             new("tela.relatorios", "Relatórios gerenciais", "Relatórios",
                 c => new RelatoriosViewModel(Conexao(c), HojeIso(),
@@ -280,7 +280,7 @@ public static class RegistroTelas
                         c.Sp.GetService<TrabalhoEmCurso>())
                         { FabricaDaInflacao = () => TelaDaInflacao(c),
                           Navegar = NavegarDe(c) },
-                etiqueta: "Relatórios"),
+                Entidade: "Relatórios"),
             new("tela.relatorios.fluxo", "Fluxo de caixa: realizado e a vencer", "Relatórios",
                 c => new RelatoriosViewModel(Conexao(c), HojeIso(),
                         () => c.Sp.GetRequiredService<SessaoBanco>().AbrirConexaoParalela(),
@@ -298,7 +298,7 @@ public static class RegistroTelas
                         { ConferirAoAbrir = true }
                     : new ReconciliacaoViewModel(Conexao(c), HojeIso())
                         { Navegar = NavegarDe(c) },
-                etiqueta: "Reconciliação", aceitaSelecao: "conta"),
+                Entidade: "Reconciliação", UsaSelecao: "conta"),
             new("tela.implantacao", "Conferir a implantação", "Lançamentos",
                 c => new ImplantacaoViewModel(Conexao(c), HojeIso())),
             new("tela.bens-lista", "Bens", "Investimentos",
@@ -318,7 +318,7 @@ public static class RegistroTelas
                     { AbrirBem = (bemId, rotulo) => c.Sp.GetService<Navegador>()
                         ?.Abrir("tela.bens", new ItemSelecionado("bem", bemId, rotulo)) }
                     .Sobre(c.Selecionado),
-                etiqueta: "Financiamentos e dívidas", aceitaSelecao: "contrato"),
+                Entidade: "Financiamentos e dívidas", UsaSelecao: "contrato"),
             new("tela.emprestimos-concedidos", "Empréstimos concedidos", "Investimentos",
                 c => new EmprestimosConcedidosViewModel(Conexao(c), HojeIso())),
             new("tela.cripto-lista", "Criptos", "Investimentos",
@@ -344,11 +344,11 @@ public static class RegistroTelas
                     { Abas = AbasDaRendaFixa(c, "tela.previdencia") }),
             new("tela.aplicacoes", "Aplicações (renda fixa e fundos)", "Investimentos",
                 c => TelaDasAplicacoes(c),
-                etiqueta: "Investimentos"),
+                Entidade: "Investimentos"),
             new("tela.come-cotas", "Come-cotas", "Investimentos",
                 c => new ComeCotasViewModel(Conexao(c), FonteDeCotasDeFundo(),
                         AgoraIso(), HojeIso()) { Abas = AbasDaRendaFixa(c, "tela.come-cotas") },
-                etiqueta: "Investimentos"),
+                Entidade: "Investimentos"),
 
             new("banco.novo", "Nova base de dados…", "Arquivo",
                 c => PortaDeEntrada(c, IntencaoDeEntrada.Criar),
@@ -533,7 +533,7 @@ public static class RegistroTelas
             new("tela.carteira", "Carteira consolidada", "Investimentos",
                 c => new CarteiraViewModel(Conexao(c), FonteDeCotacoes(), HojeIso(), HojeIso())
                     { Renovador = c.Sp.GetService<RenovadorDeLicenca>(), FonteB3 = FonteDeCotacoesB3(), FonteDosFechamentos = FonteDeCotacoesB3(), FonteEua = FonteDeCotacoesEua(), PedidoEua = PedidoDeCotacao() },
-                etiqueta: "Investimentos"),
+                Entidade: "Investimentos"),
 
             // Importação da nota de corretagem.
             new("tela.import-nota", "Importar nota de corretagem", "Lançamentos",
