@@ -1,4 +1,3 @@
-using BRABELIX.App.Estado;
 using Velopack;
 using Velopack.Locators;
 

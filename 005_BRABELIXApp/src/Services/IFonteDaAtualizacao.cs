@@ -1,4 +1,3 @@
-using BRABELIX.App.Estado;
 
 namespace BRABELIX.App.Services;
 
