@@ -1,7 +1,5 @@
 using Dapper;
-using BRABELIX.Data.Conselheiro;
 using BRABELIX.Data.Services;
-using BRABELIX.Motores.Conselheiro;
 using Microsoft.Data.Sqlite;
 
 namespace BRABELIX.App.Services;

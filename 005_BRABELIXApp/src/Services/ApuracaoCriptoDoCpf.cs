@@ -1,5 +1,4 @@
 using BRABELIX.Data;
-using BRABELIX.Data.Models;
 
 namespace BRABELIX.App.Services;
 

@@ -1,5 +1,3 @@
-using BRABELIX.Data.Repositorios;
-using BRABELIX.Motores.RendaVariavel;
 
 namespace BRABELIX.App.Services;
 

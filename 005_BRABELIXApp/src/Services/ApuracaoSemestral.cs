@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BRABELIX.App.Domain;
 
 namespace BRABELIX.App.Services;
 

@@ -1,4 +1,3 @@
-using BRABELIX.App.Modelos;
 using BRABELIX.Motores;
 
 namespace BRABELIX.App.Services;

@@ -10,7 +10,6 @@ using BRABELIX.Data.Domain;
 using BRABELIX.Data.Infra;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
-using BRABELIX.Import.Of;
 using BRABELIX.Import.Ofx;
 using BRABELIX.Vocabulario;
 using Microsoft.Data.Sqlite;

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using BRABELIX.Data.Backup;
 using BRABELIX.Data.Provider;
 
 namespace BRABELIX.App.Services;

@@ -2,21 +2,15 @@ using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using Dapper;
-using BRABELIX.App.Updates;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Infra;
-using BRABELIX.Data.Mapping;
-using BRABELIX.Data.Migrations;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
 using BRABELIX.Import;
 using BRABELIX.Motores;
-using BRABELIX.Motores.Carne;
 using BRABELIX.Vocabulario;
 using Microsoft.Data.Sqlite;
 using Velopack;
-using BRABELIX.Contracts.IrpfContracts;
-using BRABELIX.Contracts.IrpfContracts.Ctrf;
 
 namespace BRABELIX.App.Services;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Dapper;
 using BRABELIX.Data.Domain;
-using BRABELIX.Data.Domain.FichasDoEspelho;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
 using Microsoft.Data.Sqlite;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Dapper;
 using BRABELIX.Data.Infra;
-using BRABELIX.Data.Infra.Sql;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
 using Microsoft.Data.Sqlite;

@@ -3,7 +3,7 @@ using System.Text;
 using BRABELIX.App.ViewModels;
 using BRABELIX.Data;
 using BRABELIX.Data.Services;
-using Plural = BRABELIX.Data.Plural;
+using Plural = BRABELIX.App.Services.Plural;
 
 namespace BRABELIX.App.Services;
 

@@ -1,5 +1,4 @@
 using BRABELIX.Data;
-using BRABELIX.Import.Cvm;
 using BRABELIX.Vocabulario;
 
 namespace BRABELIX.App.Services;

@@ -3,8 +3,6 @@ using System.Net.Http.Json;
 using Avalonia.Controls;
 using BRABELIX.Contracts;
 using BRABELIX.Import;
-using BRABELIX.Licensing.Os;
-using BRABELIX.Operations;
 using Velopack;
 
 namespace BRABELIX.App.Services;

@@ -1,9 +1,5 @@
 using System.Text.Json;
 
-using BRABELIX.Contracts.Dtos;
-using BRABELIX.Contracts.Models;
-using BRABELIX.Data.Entities;
-using BRABELIX.Data.Repositorios;
 
 namespace BRABELIX.App.Services;
 

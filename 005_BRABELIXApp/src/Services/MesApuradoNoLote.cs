@@ -1,6 +1,4 @@
-using BRABELIX.App.Localizacao;
 using BRABELIX.App.ViewModels;
-using BRABELIX.Contracts.Ofx;
 using BRABELIX.Import;
 using BRABELIX.Import.Nota;
 

@@ -1,9 +1,4 @@
 using BRABELIX.Data;
-using BRABELIX.Data.Repos;
-using BRABELIX.Motores.Carteira;
-using BRABELIX.Motores.Conformidade;
-using BRABELIX.Motores.Fatos;
-using BRABELIX.Motores.Valores;
 using System.Data;
 using System.Globalization;
 using System.Linq;

@@ -1,6 +1,4 @@
 using System;
-using BRABELIX.Backup;
-using BRABELIX.Data.Dev;
 using BRABELIX.Data.Infra;
 using BRABELIX.Data.Repositories;
 using BRABELIX.App.ViewModels;

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using BRABELIX.HelpKit;
 
 namespace BRABELIX.App.Services;
 
