@@ -63,8 +63,8 @@ public sealed class ApuracaoDividendoPjService
             .GroupBy(x => new { Id = (long)x.Id, Nome = (string)x.Nome, PessoaId = (long?)x.PessoaId, Pessoa = (string?)x.Pessoa })
             .Where(g => declaranteId == null || g.Key.PessoaId == null || g.Key.PessoaId == declaranteId)
             .Select(g => new { g.Key.Id, g.Key.Nome, g.Key.PessoaId, g.Key.Pessoa,
-                Valor = g.Sum(x => Dinheiro(x.Valor)),          // comp(4): soma o mês
-                Irrf = g.Sum(x => Dinheiro(x.Irrf)),
+                Valor = g.Sum(x => Dinheiro((object?)x.Valor)),          // comp(4): soma o mês
+                Irrf = g.Sum(x => Dinheiro((object?)x.Irrf)),
                 Estoque = g.Max(x => Convert.ToInt32(x.Estoque ?? 0)) })   // 1 = Ramo 10 (estoque pré-2026)
             .OrderBy(x => x.Nome).ThenBy(x => x.PessoaId == null ? 1 : 0).ThenBy(x => x.Pessoa)
             .ToList();

@@ -24,8 +24,10 @@ public sealed record DesenhoDoGrafico(double Largura, double Altura, IReadOnlyLi
 }
 
 /// <summary>
-/// Valor may be null to leave a gap in the series.
+/// Um ponto de uma série (o gasto mensal, o saldo do dia). Valor may be null to leave a gap in the
+/// series. (The same record stood twice, here and in Indicadores.cs; this copy, with the default, stays.)
 /// </summary>
+/// <param name="Parcial">O mês corrente, ainda aberto.</param>
 public sealed record PontoDaSerie(string Rotulo, decimal? Valor, bool Parcial = false);
 
 public sealed record ParDaSerie(string Rotulo, decimal? Receita, decimal? Despesa, decimal? ForaQueSaiu,

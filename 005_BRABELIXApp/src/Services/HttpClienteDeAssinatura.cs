@@ -15,17 +15,17 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
         => PedirLinkAsync(email, 0, ct);
 
     // Passo 1: passa o e-mail por códigos (servidor carimba "código confere" no formulário de assinatura).
-    public Task<(bool Ok, string? Razao, string? Mensagem)> PedirCodigoDoEmailAsync(string email, string prova, CancellationToken ct = default)
+    public Task<(bool ok, string? porta, string? mensagem)> PedirCodigoDoEmailAsync(string email, string prova, CancellationToken ct = default)
         => PostSimples("/v1/assinatura/email/pedir", new Dictionary<string, object?> { ["email"] = email, ["prova"] = prova }, ct);
 
-    public Task<(bool Ok, string? Razao, string? Mensagem)> ConfirmarCodigoDoEmailAsync(string email, string codigo, string prova, CancellationToken ct = default)
+    public Task<(bool verificado, string? porta, string? mensagem)> ConfirmarCodigoDoEmailAsync(string email, string codigo, string prova, CancellationToken ct = default)
         => PostSimples("/v1/assinatura/email/confirmar", new Dictionary<string, object?> { ["email"] = email, ["codigo"] = codigo, ["prova"] = prova }, ct);
 
     // Troca de e-mail já verificado: pede jwt + e-mail novo, recebe código verificado no e-mail NOVO, confirma e recebe jwt NOVO (retorna ⇒ re-assina).
-    public Task<(bool Ok, string? Razao, string? Mensagem)> PedirCodigoDaTrocaDeEmailAsync(string jwt, string emailNovo, string prova, CancellationToken ct = default)
+    public Task<(bool ok, string? porta, string? mensagem)> PedirCodigoDaTrocaDeEmailAsync(string jwt, string emailNovo, string prova, CancellationToken ct = default)
         => PostSimples("/v1/licenca/trocar-email/pedir", new Dictionary<string, object?> { ["jwt"] = jwt, ["email_novo"] = emailNovo, ["prova"] = prova }, ct);
 
-    public async Task<(bool Ok, string? Razao, string? Mensagem, string? Jwt)> ConfirmarTrocaDeEmailAsync(string jwt, string emailNovo, string codigo, string prova, CancellationToken ct = default)
+    public async Task<(bool ok, string? porta, string? mensagem, string? jwt)> ConfirmarTrocaDeEmailAsync(string jwt, string emailNovo, string codigo, string prova, CancellationToken ct = default)
     {
         var (ok, razao, mensagem, campos) = await PostComCampos("/v1/licenca/trocar-email/confirmar", new Dictionary<string, object?> { ["jwt"] = jwt, ["email_novo"] = emailNovo, ["codigo"] = codigo, ["prova"] = prova }, ct, "jwt");
         // A 200 without a string "jwt" field still returns Ok true with a null Jwt, so callers
@@ -72,7 +72,7 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
 
     // O preço que nos cobram e o próximo, com a data em que o próximo passa a valer.
     // Mudo/com falha ⇒ (null, null, null): o app segura o preço antigo e volta a calar.
-    public async Task<(decimal? PrecoMensal, decimal? PrecoNovo, string? NovoDe)> PrecoAsync(CancellationToken ct = default)
+    public async Task<(decimal? preco, decimal? setup, string? moeda)> PrecoAsync(CancellationToken ct = default)
     {
         try
         {
@@ -94,7 +94,7 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
 
     // O programa de indicação (§HH.17): a licença se apresenta com o jwt dela (fluxo da GIST008).
     // Mudo/recusado ⇒ (false, null, razão): a tela diz "servidor mudo"/"licença não reconhecida" e segura o botão.
-    public async Task<(bool Ok, string? Codigo, string? Razao)> MeuCodigoDeIndicacaoAsync(string jwt, CancellationToken ct = default)
+    public async Task<(bool ok, string? codigo, string? raza)> MeuCodigoDeIndicacaoAsync(string jwt, CancellationToken ct = default)
     {
         try
         {
@@ -114,7 +114,7 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
     }
 
     // Pré-visualização do convite: o código é válido? Mudo/recusado ⇒ false + razão (a tela segura o botão da assinatura).
-    public async Task<(bool Ok, string Razao)> ValidarCodigoDeIndicacaoAsync(string codigo, CancellationToken ct = default)
+    public async Task<(bool valido, string raza)> ValidarCodigoDeIndicacaoAsync(string codigo, CancellationToken ct = default)
     {
         try
         {
@@ -164,10 +164,10 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
     }
 
     // "Comprei mas a ativação não entrou" — a venda sabe das compras dela; o app não acusa ninguém de onde a ausência veio.
-    public Task<(bool Tem, string? Licenca, string? Mensagem)> VerificarCompraAsync(string email, CancellationToken ct = default)
+    public Task<(bool conectou, string? jwt, string? porta)> VerificarCompraAsync(string email, CancellationToken ct = default)
         => VerificarCompraAsync(email, null, ct);
 
-    public async Task<(bool Tem, string? Licenca, string? Mensagem)> VerificarCompraAsync(string email, string? prova, CancellationToken ct = default)
+    public async Task<(bool conectou, string? jwt, string? porta)> VerificarCompraAsync(string email, string? prova, CancellationToken ct = default)
     {
         try
         {
@@ -275,7 +275,7 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
 
     // Arrependimento da assinatura Mercado Pago (GFP216). O app manda a licença; o servidor resolve o dono e chama a API Mercado Pago.
     // Retorna sucesso e a mensagem do servidor.
-    public async Task<(bool Ok, string? Mensagem)> PedirDevolucaoAsync(string jwtDaLicenca, CancellationToken ct = default)
+    public async Task<(bool funcionou, string? mensagem)> PedirDevolucaoAsync(string jwtDaLicenca, CancellationToken ct = default)
     {
         try
         {
@@ -304,7 +304,7 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
     }
 
     // O Termo de Uso e Direitos: o texto vigente com a impressão dele (GFP218). Nunca derruba o app: na falha, (false,null,null,null).
-    public async Task<(bool Tem, string? Versao, string? Hash, string? Desde)> TermoProximoAsync(CancellationToken ct = default)
+    public async Task<(bool ok, string? mensagem, string? versao, string? hash)> TermoProximoAsync(CancellationToken ct = default)
     {
         try
         {
@@ -315,13 +315,13 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
             // Anything other than a JSON true for "tem", including a missing field, means there is
             // no new term to show.
             if (!raiz.TryGetProperty("tem", out var tem) || tem.ValueKind != JsonValueKind.True) return (false, null, null, null);
-            return (true, Str(raiz, "versao"), Str(raiz, "hash"), Str(raiz, "vigente_desde"));
+            return (true, Str(raiz, "vigente_desde") is { } desde ? "vigente desde " + desde : null, Str(raiz, "versao"), Str(raiz, "hash"));
         }
         catch { return (false, null, null, null); }
     }
 
     // Confirmação eletrônica: manda a versão e a impressão do termo aceito. Falha na rede: (false, motivo).
-    public async Task<(bool Ok, string? Mensagem)> AceitarTermoAsync(string jwtDaLicenca, string versao, string hash, CancellationToken ct = default)
+    public async Task<(bool ok, string? detalhe)> AceitarTermoAsync(string jwtDaLicenca, string versao, string hash, CancellationToken ct = default)
     {
         try
         {
@@ -343,7 +343,7 @@ public sealed class HttpClienteDeAssinatura : IClienteDeAssinatura
     }
 
     // Cancela a continuação da cobrança (GFP218 item c). A licença permanece ativa até o fim do período já pago — o cancelamento nunca desativa antes disso.
-    public async Task<(bool Ok, string? Mensagem)> CancelarCobrancaAsync(string jwtDaLicenca, CancellationToken ct = default)
+    public async Task<(bool funcionou, string? mensagem)> CancelarCobrancaAsync(string jwtDaLicenca, CancellationToken ct = default)
     {
         try
         {

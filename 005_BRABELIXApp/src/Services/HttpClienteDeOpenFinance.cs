@@ -219,7 +219,7 @@ public sealed class HttpClienteDeOpenFinance : IClienteDeOpenFinance
         return r;
     }
 
-    public async Task<(bool ok, int naAvaliacao, int cabem)> HerdaveisAsync(
+    public async Task<(bool Disponivel, int Retidas, int Transferiveis)> HerdaveisAsync(
         string jwt, string installId, CancellationToken ct = default)
     {
         // Without a license the server is never called, and the result looks the same as a

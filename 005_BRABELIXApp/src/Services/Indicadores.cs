@@ -8,13 +8,6 @@ using BRABELIX.Vocabulario;
 namespace BRABELIX.App.Services;
 
 /// <summary>
-/// Um ponto do gasto mensal: a despesa da competência.
-/// </summary>
-/// <param name="Parcial">O mês corrente, ainda aberto.</param>
-/// <param name="Valor">A despesa do mês; <c>null</c> quando o mês não tem lançamento (ou só tem abertura).</param>
-public sealed record PontoDaSerie(string Rotulo, decimal? Valor, bool Parcial);
-
-/// <summary>
 /// A tendência do gasto: a série mensal, o último mês fechado e a média dos meses fechados anteriores,
 /// com a conclusão escrita por extenso (<c>Frase</c>) e o desdobramento mês a mês (<c>PorMes</c>).
 /// </summary>

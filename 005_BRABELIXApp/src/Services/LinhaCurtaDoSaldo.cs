@@ -120,7 +120,7 @@ public static class LinhaCurtaDoSaldo
             vazio[conta] = Enumerable.Range(0, dias + 1)
                 .Select(i => new PontoDaSerie(
                     inicio.AddDays(i).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                    valores[i], Extrapolado: false))
+                    valores[i], Parcial: false))
                 .ToList();
         }
 

@@ -7,6 +7,7 @@ using BRABELIX.Vocabulario;
 using Microsoft.Data.Sqlite;
 using System.Globalization;
 using System.Text.Json;
+using AplicacaoExterior = BRABELIX.Data.Domain.AplicacaoExterior;
 
 namespace BRABELIX.App.Services;
 
