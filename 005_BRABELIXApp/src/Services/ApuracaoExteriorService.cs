@@ -55,7 +55,7 @@ public sealed class ApuracaoExteriorService
             var cenD = new CenarioExterior(M05Estrutura.TPrimeiraOuUnicaPF,
                 M05CustodiaConta.Brasil, M05Evento.Nenhum, M05PaisTratado.SemTratado,
                 M05ImpostoEstrangeiro.Nao, 0m, $"exterior-{ano}-declaracao", itensD,
-                perdaAnterior: perdaAnterior);
+                PerdaAcumuladaAnterior: perdaAnterior);
             // When any declared result exists for the year, the ledger events are ignored entirely
             // for the tax: each declared row becomes one item with rate 1 and a year-end date, and
             // only the count of replaced events is reported so the screen can say what was set
@@ -74,7 +74,7 @@ public sealed class ApuracaoExteriorService
         var custodia = CustodiaDosItens(ids, naoRemuneradas);
         var cenario = new CenarioExterior(M05Estrutura.TPrimeiraOuUnicaPF, custodia,
             M05Evento.Nenhum, M05PaisTratado.SemTratado, M05ImpostoEstrangeiro.Nao, 0m,
-            $"exterior-{ano}", itens, perdaAnterior: perdaAnterior);
+            $"exterior-{ano}", itens, PerdaAcumuladaAnterior: perdaAnterior);
         // Doc 04, M08 §5.3 (decidido): o ano que um rendimento entrava numa conta que a
         // fazenda tinha sinalizado como não remunerada vira AVISO, não movimento silencioso.
         return new ApuracaoExteriorAno(ano, perdaAnterior, _motor.Apurar(cenario),

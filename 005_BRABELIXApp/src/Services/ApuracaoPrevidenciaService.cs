@@ -74,11 +74,11 @@ public sealed class ApuracaoPrevidenciaService
 
     /// <summary>Os planos de previdência, ativos ou não.</summary>
     public IReadOnlyList<AplicacaoFinanceira> Planos() =>
-        _aplicacoes.PorClasse("previdencia", somenteAtivas: false);
+        _aplicacoes.PorClasse("previdencia", soAtivas: false);
 
     /// <summary>Planos de previdência ativos, com plano (PGBL ou VGBL) informado e sem regime tributário escolhido.</summary>
     public IReadOnlyList<AplicacaoFinanceira> PlanosSemRegime() =>
-        _aplicacoes.PorClasse("previdencia", somenteAtivas: true)
+        _aplicacoes.PorClasse("previdencia", soAtivas: true)
             .Where(p => p.Plano is not null && p.RegimeTributario is null).ToList();
 
     /// <summary>Todos os resgates de previdência do ano, com a apuração feita.</summary>
