@@ -1,3 +1,4 @@
+using BRABELIX.App.ViewModels;
 using System.Globalization;
 using System.Text.Json;
 using Dapper;
