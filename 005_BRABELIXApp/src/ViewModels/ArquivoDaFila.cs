@@ -12,12 +12,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.Data;
-using BRABELIX.Data.Grupo;
-using BRABELIX.Import.Imagens;
 using BRABELIX.Import.Planilha;
-using BRABELIX.Motores.Hora;
-using BRABELIX.Motores.Hora.Tempos;
-using BRABELIX.App.Models;
 using BRABELIX.App.Services;
 
 namespace BRABELIX.App.ViewModels

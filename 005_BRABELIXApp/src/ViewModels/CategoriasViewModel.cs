@@ -13,6 +13,7 @@ using BRABELIX.Data.Infra;
 using BRABELIX.Data.Repositories;
 using BRABELIX.App.Services;
 using BRABELIX.Vocabulario;
+using Plural = BRABELIX.App.Services.Plural;
 
 /// <summary>
 /// Um nó da ÁRVORE de categorias (§13.8): o raiz (nível 1) fica na

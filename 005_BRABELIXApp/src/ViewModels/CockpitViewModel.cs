@@ -9,7 +9,6 @@ using Avalonia;
 using Avalonia.Platform;
 using CommunityToolkit.Mvvm.Input;
 using Dapper;
-using BRABELIX.App.Infra;
 using BRABELIX.App.Services;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Infra;

@@ -1,6 +1,5 @@
 using BRABELIX.App.Services;
 using BRABELIX.Data.Domain;
-using BRABELIX.Data.Repo;
 
 namespace BRABELIX.App.ViewModels;
 

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.Services;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Repositories;
-using BRABELIX.Motores.Conferencia;
 using BRABELIX.Vocabulario;
 
 namespace BRABELIX.App.ViewModels;

@@ -3,6 +3,7 @@ namespace BRABELIX.App.ViewModels;
 using System.Text;
 using BRABELIX.App.Services;
 using BRABELIX.Vocabulario;
+using Plural = BRABELIX.App.Services.Plural;
 
 /// <summary>
 /// Um dia da grade.

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.Services;
 using BRABELIX.Data.Domain;
-using BRABELIX.Data.Match;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
 using BRABELIX.Vocabulario;

@@ -1,15 +1,11 @@
 using Avalonia.Platform.Storage;
 using Dapper;
 using BRABELIX.App.Services;
-using BRABELIX.Data.Config;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Infra;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
-using BRABELIX.Data.Util;
 using BRABELIX.Import.Ofx;
-using BRABELIX.Import.Ofx2;
-using BRABELIX.Import.Parsing;
 using BRABELIX.Import.Pipeline;
 using BRABELIX.Vocabulario;
 

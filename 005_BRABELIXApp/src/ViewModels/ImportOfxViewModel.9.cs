@@ -6,10 +6,7 @@ using System.Linq;
 using CommunityToolkit.Mvvm.Input;
 using Dapper;
 using BRABELIX.App.Services;
-using BRABELIX.Data.Import;
-using BRABELIX.Data.Schema;
 using BRABELIX.Import.Pipeline;
-using BRABELIX.Import.Utilitarios;
 using BRABELIX.Vocabulario;
 using Microsoft.Data.Sqlite;
 

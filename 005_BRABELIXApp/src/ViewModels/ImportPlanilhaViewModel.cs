@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.Services;
 using BRABELIX.Data.Domain;
-using BRABELIX.Data.Import;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Import;
 using BRABELIX.Import.Pipeline;

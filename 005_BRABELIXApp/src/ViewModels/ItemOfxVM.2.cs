@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.Services;
-using BRABELIX.App.Services.DividendoDoExterior;
+using static BRABELIX.App.Services.DividendoDoExterior;
 using static BRABELIX.App.ViewModels.DividendoPjViewModel;
 
 namespace BRABELIX.App.ViewModels;

@@ -1,5 +1,4 @@
 using BRABELIX.Contracts;
-using BRABELIX.Contracts.Telas.Extrato;
 
 namespace BRABELIX.App.ViewModels;
 

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.Data;
-using BRABELIX.Data.Repositorios;
 using BRABELIX.Data.Services;
 using BRABELIX.Motores;
 using BRABELIX.App.Views;

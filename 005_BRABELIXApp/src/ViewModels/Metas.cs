@@ -6,8 +6,6 @@ using BRABELIX.App.Services;
 using BRABELIX.Data;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Services;
-using BRABELIX.Data.Storage;
-using BRABELIX.Motores.Projecao;
 using BRABELIX.Vocabulario;
 using Avalonia.Controls;
 using BRABELIX.App.Views;

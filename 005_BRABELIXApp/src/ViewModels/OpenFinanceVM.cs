@@ -1,7 +1,7 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BRABELIX.App.Services;
-using BRABELIX.App.Services.CarteiraDoOpenFinance;
+using static BRABELIX.App.Services.CarteiraDoOpenFinance;
 using BRABELIX.Data.Domain;
 using BRABELIX.Vocabulario;
 

@@ -3,10 +3,7 @@ using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.Services;
-using BRABELIX.Data.Compras;
 using BRABELIX.Data.Domain;
-using BRABELIX.Motores.Compromissos;
-using BRABELIX.Motores.ContasPagar;
 using Dapper;
 
 namespace BRABELIX.App.ViewModels;

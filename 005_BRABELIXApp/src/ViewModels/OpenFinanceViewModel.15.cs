@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using BRABELIX.App.Models;
 using BRABELIX.App.Services;
 using Microsoft.Data.Sqlite;
 using System;

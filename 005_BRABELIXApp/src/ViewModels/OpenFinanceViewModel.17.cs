@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Dapper;
 using BRABELIX.App.Services;
 using BRABELIX.Data;
-using BRABELIX.Data.Repositorios;
 using BRABELIX.Import.Ofx;
 
 namespace BRABELIX.App.ViewModels;

@@ -2,8 +2,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.Services;
-using BRABELIX.Data.Entidades;
-using BRABELIX.Data.Repositorios;
 using Dapper;
 using Microsoft.Data.Sqlite;
 
