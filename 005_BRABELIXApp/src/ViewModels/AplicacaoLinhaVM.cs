@@ -64,7 +64,7 @@ public sealed class AplicacaoLinhaVM : ObservableObject
             if (Conferencia is not { } c) return "";
             switch (c.Situacao)
             {
-                case Motores.SituacaoDaConferencia.ConfereTabela:
+                case Motores.SituacaoDaConferencia.SemRetencao:
                     {
                         return $"Pela {"tabela regressiva (Lei 11.033/2004, art. 1º)"}: {c.DiasAteHoje} dias desde a aplicação — num resgate hoje, " +
                             $"{fam(c.AliquotaHoje)} sobre o rendimento" +
@@ -75,15 +75,15 @@ public sealed class AplicacaoLinhaVM : ObservableObject
                             + ". Nenhum IR retido lançado para conferir.";
                     }
 
-                case Motores.SituacaoDaConferencia.AportesDiferentes:
+                case Motores.SituacaoDaConferencia.AportesEmOutrasDatas:
                     return "Conferência pela tabela regressiva (Lei 11.033/2004, art. 1º)" +
                         " não feita: há aportes em datas diferentes da aplicação, e o prazo conta de cada aporte. O informe da instituição vence.";
 
-                case Motores.SituacaoDaConferencia.IofDoResgate:
+                case Motores.SituacaoDaConferencia.RetencaoAntesDeTrintaDias:
                     return "Conferência pela tabela regressiva (Lei 11.033/2004, art. 1º)" +
                         " não feita: há IR retido antes de 30 dias da aplicação — nesse prazo há IOF, que reduz a base do imposto. O informe da instituição vence.";
 
-                case Motores.SituacaoDaConferencia.SemRendimento:
+                case Motores.SituacaoDaConferencia.RetencaoSemRendimento:
                     return "Conferência pela tabela regressiva (Lei 11.033/2004, art. 1º)" +
                         " não feita: há IR retido lançado sem rendimento lançado até a data. Lance o rendimento para conferir.";
             }

@@ -131,7 +131,7 @@ public sealed class ApuracaoCriptoViewModel : ViewModelBase
     private Darf? DarfDoRecorte()
     {
         var a = Atual;
-        return a is null ? null : _gerador.DoRecorte(M13Codigo.CriptoLucroLiquido, a.Ano, a.Mes, _pessoaDoMes);
+        return a is null ? null : _gerador.DoRecorte(M13Codigo.cripto_4600, a.Ano, a.Mes, _pessoaDoMes);
     }
 
     public string ApagarGravada()
@@ -149,7 +149,7 @@ public sealed class ApuracaoCriptoViewModel : ViewModelBase
         foreach (var linha in emMaos) _apuracoes.Excluir(linha.Id);
         // The slip is removed only after the recorded rows are deleted, and the message returned
         // by Apagar is appended to the confirmation text.
-        return $"Apuração de cripto {a.Mes:D2}/{a.Ano} apagada — dá para gravar de novo com o número de agora." + _gerador.Apagar(M13Codigo.CriptoLucroLiquido, a.Ano, a.Mes, _pessoaDoMes);
+        return $"Apuração de cripto {a.Mes:D2}/{a.Ano} apagada — dá para gravar de novo com o número de agora." + _gerador.Apagar(M13Codigo.cripto_4600, a.Ano, a.Mes, _pessoaDoMes);
     }
 
     private RelayCommand? _cmdApagarGravadaCommand;
@@ -204,7 +204,7 @@ public sealed class ApuracaoCriptoViewModel : ViewModelBase
         }
         // The tax amount is passed twice, once as the amount and once as a second argument of
         // Gerar; both come from ImpostoDarf4600 of the same calculation.
-        return _gerador.Gerar(M13Codigo.CriptoLucroLiquido, a.Ano, a.Mes, a.ImpostoDarf4600, _pessoaDoMes, a.ImpostoDarf4600);
+        return _gerador.Gerar(M13Codigo.cripto_4600, a.Ano, a.Mes, a.ImpostoDarf4600, _pessoaDoMes, a.ImpostoDarf4600);
     }
     public ApuracaoCriptoViewModel(SqliteConnection conn, string? hojeIso = null)
     {
@@ -278,7 +278,7 @@ public sealed class ApuracaoCriptoViewModel : ViewModelBase
         {
             foreach (var bloco in _svc.ApurarMesPorCpf(ano, mes))
                 PorCpf.Add(new BlocoCriptoDoCpf(bloco,
-                    bloco.SemDono ? null : _gerador.DoRecorte(M13Codigo.CriptoLucroLiquido, ano, mes, bloco.PessoaId)));
+                    bloco.SemDono ? null : _gerador.DoRecorte(M13Codigo.cripto_4600, ano, mes, bloco.PessoaId)));
             Atual = null;
         }
         else

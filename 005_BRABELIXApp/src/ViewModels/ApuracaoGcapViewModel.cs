@@ -67,7 +67,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
             System.Decimal? reinvestido = null;
             // Only the reinvestment exemption (Remida) needs a value. It must be typed, readable
             // and non-negative, or the calculation is refused with the reason shown.
-            if (Isencao == M03Isencao.Remida)
+            if (Isencao == M03Isencao.reinvest_180d)
             {
                 var lido = DinheiroDigitado.Ler(ValorReinvestidoTxt ?? "", permiteVazio: false);
                 if (string.IsNullOrWhiteSpace(ValorReinvestidoTxt) || !lido.EhOk || lido.Valor < 0)
@@ -147,9 +147,9 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     }
 
     /// <summary>Há um valor a preencher quando a isenção é a do reinvestimento.</summary>
-    public bool PedeReinvestido => Isencao == M03Isencao.Remida;
+    public bool PedeReinvestido => Isencao == M03Isencao.reinvest_180d;
 
-    private M03TipoBem TipoDoSelecionado => Selecionado is null ? M03TipoBem.Imovel : PerguntasDaIsencaoGcap.TipoDoBem(Selecionado.B);
+    private M03TipoBem TipoDoSelecionado => Selecionado is null ? M03TipoBem.imovel : PerguntasDaIsencaoGcap.TipoDoBem(Selecionado.B);
 
     /// <summary>Há um bem escolhido para perguntar sobre a isenção (bem 88-C): com a lista vazia, as três perguntas e os cartões somem — o painel vazio ao lado já diz «nenhuma venda».</summary>
     public bool TemBemEscolhido => Selecionado is not null;
@@ -276,7 +276,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     {
         // The reinvested value is kept only for a Remida calculation. AvisoIsencao reads it, so
         // another exemption never shows a stale partial-reinvestment warning.
-        _reinvestidoApurado = isencao == M03Isencao.Remida ? valorReinvestido : null;
+        _reinvestidoApurado = isencao == M03Isencao.reinvest_180d ? valorReinvestido : null;
         Atual = _svc.Apurar(bemId, isencao, valorReinvestido);
         // A null result with MotivoApurar empty means the asset has no sale, or market-value
         // donation, with an exit date and value. When the command has already set a reason, that
@@ -535,7 +535,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         // There is one DARF per asset, found by taxpayer and asset in the exit month. Two sales in
         // one month never share a slip.
         var (ano, mes, _) = CompetenciaDaVenda();
-        return _gerador.DoRecorte(M13Codigo.Darf, ano, mes, PessoaDaVenda(venda.Bem), venda.Bem.Id);
+        return _gerador.DoRecorte(M13Codigo.gcap_4600, ano, mes, PessoaDaVenda(venda.Bem), venda.Bem.Id);
     }
 
     /// <summary>A apuração GRAVADA deste bem — o elo era o MÊS da venda, e duas vendas no
@@ -629,7 +629,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
             // A gravada legada nasceu sem contribuinte (o bem perdeu o titular na
             // migração): «Regravar» é o caminho de volta sem reabrir o cenário.
             _apuracoes.DefinirPessoa(g.Id, donoAgora);
-            atribuicao = _gerador.PassarAoDono(M13Codigo.Darf, ano, mes, donoAgora, venda.Bem.Id);
+            atribuicao = _gerador.PassarAoDono(M13Codigo.gcap_4600, ano, mes, donoAgora, venda.Bem.Id);
             g = _apuracoes.Obter(g.Id) ?? g;
             var donoNome = _conn.ExecuteScalar<string>("SELECT nome FROM pessoa WHERE id=@id", new { id = donoAgora }) ?? "o dono do bem";
             atribuicao = " A apuração estava sem contribuinte e passou a ser de " + donoNome + "." + atribuicao;
@@ -639,7 +639,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         var imposto_antes = RetratoLido(g.ComputadoJson) is { } a ? a.imposto : (decimal?)null;
         // O recálculo congela o MESMO destino (bem + valores das respostas de hoje).
         _apuracoes.Recompute(g.Id, ApuracaoGcapService.ComputadoJson(venda, RespostasDaApurada()));
-        var darf = _gerador.Sincronizar(M13Codigo.Darf, ano, mes, venda.Imposto, g.PessoaId, venda.Bem.Id, imposto_antes);
+        var darf = _gerador.Sincronizar(M13Codigo.gcap_4600, ano, mes, venda.Imposto, g.PessoaId, venda.Bem.Id, imposto_antes);
         return $"Apuração de «{venda.Bem.Descricao}» ({mes:D2}/{ano}) REGRAVADA: imposto de {imposto_antes?.ToString("N2", Br) ?? "—"} para " +
                $"{venda.Imposto.ToString("N2", Br)}." + atribuicao + darf;
     }
@@ -671,7 +671,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         foreach (var g in gravadas) _apuracoes.Excluir(g.Id);
         // O DARF do mês é tratado pelo GeradorDeDarf, que devolve o que fez.
         return $"Apuração de «{venda.Bem.Descricao}» ({mes:D2}/{ano}) apagada — dá para gravar de novo com o número de agora." +
-               _gerador.Apagar(M13Codigo.Darf, ano, mes, donoCompetencia, venda.Bem.Id);
+               _gerador.Apagar(M13Codigo.gcap_4600, ano, mes, donoCompetencia, venda.Bem.Id);
     }
 
     public CommunityToolkit.Mvvm.Input.RelayCommand ApagarGravadaCommand => _cmdApagarGravadaCommand ??= new(() =>
@@ -709,7 +709,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     /// o que o cálculo decidiu — senão o retrato mentiria.</summary>
     private RespostasIsencaoGcap RespostasDaApurada()
     {
-        var calculadaPelaCartela = Atual?.Cenario.Isencao ?? M03Isencao.NaoAplica;
+        var calculadaPelaCartela = Atual?.Cenario.Isencao ?? M03Isencao.nenhuma;
         // When the answers were changed after calculating, the saved answers are rebuilt from the
         // exemption the calculation actually used, so the stored answers and the stored numbers
         // match.
@@ -725,7 +725,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         var venda = Atual ?? throw new InvalidOperationException("Nada apurado — escolha o bem e apure.");
         var (ano, mes, _) = CompetenciaDaVenda();
         // Base e imposto = os do cálculo; o contribuinte é o da venda.
-        return _gerador.Gerar(M13Codigo.Darf, ano, mes, venda.Imposto, PessoaDaVenda(venda.Bem), venda.Imposto, 0m,
+        return _gerador.Gerar(M13Codigo.gcap_4600, ano, mes, venda.Imposto, PessoaDaVenda(venda.Bem), venda.Imposto, 0m,
             venda.Bem.Id); // o DARF de um clique amarra no bem; erro #65 (mem. nº 6.32.7)
     }
 }

@@ -272,7 +272,7 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
                 // mostrados à parte, cada um com o seu DARF.
                 foreach (var cpf in _svc.ApurarMesPorCpf(ano, mes))
                     PorCpf.Add(new BlocoRvDoCpf(cpf, cpf.SemDono ? null
-                        : _gerador.DoRecorte(M13Codigo.NaoResidente, ano, mes, cpf.PessoaId)));
+                        : _gerador.DoRecorte(M13Codigo.rv_6015, ano, mes, cpf.PessoaId)));
                 // Keeps the month shown per CPF so a later refusal checks that month and not the
                 // edited fields.
                 _mesPorCpf = (ano, mes);
@@ -734,7 +734,7 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
     public bool TemResultado => Atual is { SemOperacoes: false };
 
     /// <summary>O DARF já preparado para o mês e a pessoa da apuração da tela.</summary>
-    private Darf? DarfDoMes => Atual is { } a ? _gerador.DoRecorte(M13Codigo.NaoResidente, a.Ano, a.Mes, a.PessoaId) : null;
+    private Darf? DarfDoMes => Atual is { } a ? _gerador.DoRecorte(M13Codigo.rv_6015, a.Ano, a.Mes, a.PessoaId) : null;
 
     public string VencimentoTxt => Atual is { } a && a.DarfDevido > 0 && !FichaDeApuracao.AbaixoDoMinimo(a.DarfDevido)
         ? (DarfDoMes is { Status: "pago" or "pago_parcial" } darf ? FichaDeApuracao.PagoEm(darf, a.DarfDevido)
@@ -987,7 +987,7 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
     }
 
     private string SincronizarDarf(ApuracaoMes m, decimal? devidoAnterior)
-        => _gerador.Sincronizar(M13Codigo.NaoResidente, m.Ano, m.Mes, m.DarfDevido, m.PessoaId, null, devidoAnterior);
+        => _gerador.Sincronizar(M13Codigo.rv_6015, m.Ano, m.Mes, m.DarfDevido, m.PessoaId, null, devidoAnterior);
 
     private static decimal? DevidoDe(string computadoJson)
     {
@@ -1042,7 +1042,7 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
 
         foreach (var apuracao in doMes)
             repositorio.Excluir(apuracao.Id);
-        var sobreODarf = _gerador.Apagar(M13Codigo.NaoResidente, m.Ano, m.Mes, m.PessoaId, null);
+        var sobreODarf = _gerador.Apagar(M13Codigo.rv_6015, m.Ano, m.Mes, m.PessoaId, null);
         // Later stored months of the same person are listed, because the loss and IRRF chain
         // through them.
         var seguintes = daPessoa.Where(a => a.CompetenciaMes > m.Mes)
@@ -1100,7 +1100,7 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
                 new { mes = $"{a.Ano:D4}-{a.Mes:D2}" }) > 1)
             throw new InvalidOperationException($"Em {a.Mes:D2}/{a.Ano} houve vendas de mais de uma pessoa, e o DARF é por CPF. " +
                 "Escolha a pessoa no campo acima, apure de novo e prepare o DARF de cada uma.");
-        return _gerador.Gerar(M13Codigo.NaoResidente, a.Ano, a.Mes, a.DarfDevido, a.PessoaId, a.Imposto, a.IrrfRetido, null);
+        return _gerador.Gerar(M13Codigo.rv_6015, a.Ano, a.Mes, a.DarfDevido, a.PessoaId, a.Imposto, a.IrrfRetido, null);
     }
 
     private string FraseDoDarf(Darf d)
@@ -1244,7 +1244,7 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
             () => { Gravar(); return ResultadoGravar ?? ""; },
             GerarDarf,
             FraseDoDarf,
-            () => m is null ? null : _gerador.DoRecorte(M13Codigo.NaoResidente, m.Ano, m.Mes, m.PessoaId));
+            () => m is null ? null : _gerador.DoRecorte(M13Codigo.rv_6015, m.Ano, m.Mes, m.PessoaId));
         ResultadoGravar = desfecho.Texto;
         OnPropertyChanged(nameof(ResultadoGravar));
         DarfParaPagar = desfecho.Darf;

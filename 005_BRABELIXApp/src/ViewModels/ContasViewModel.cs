@@ -1123,6 +1123,7 @@ public sealed partial class ContasViewModel : ViewModelBase, IOfereceSelecao
         _filtroGrupo = (dono, nome, g is null ? new HashSet<long>() : g.Contas.Select(c => c.Id).ToHashSet(), g?.TotalFmt ?? "R$ 0,00");
         Recarregar();
     }
+    public bool TemFiltro => _filtroGrupo is not null;
     public string FiltroGrupoTxt => _filtroGrupo is { } f
         ? $"Grupo {f.Nome} — {(f.Dono is { } d ? (Pessoas.FirstOrDefault(p => p.Id == d)?.Nome ?? $"pessoa {d}") : "não vinculadas")}: {Plural.De(Contas.Count, "conta", "contas")} · total {f.Total}"
         : "";

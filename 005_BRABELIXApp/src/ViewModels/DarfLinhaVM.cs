@@ -143,9 +143,9 @@ public sealed partial record DarfLinhaVM(Darf D)
     public string ClassificacaoTxt => SomadoEmOutro ? "somado"
         : Resultado.Classificacao switch
         {
-            M13Classificacao.Quitado => "quitado",
-            M13Classificacao.Complementar => "a complementar",
-            M13Classificacao.Restituir => "a restituir",
+            M13Classificacao.quitado => "quitado",
+            M13Classificacao.a_complementar => "a complementar",
+            M13Classificacao.a_restituir => "a restituir",
             _ => "não pago",
         };
     public string DiferencaFmt => SomadoEmOutro ? "—" : Resultado.Diferenca.ToString("N2", Br);
@@ -276,7 +276,7 @@ public sealed partial record DarfLinhaVM(Darf D)
 
     /// <summary>Há campos do SICALC e a guia não está quitada nem a restituir.</summary>
     public bool TemSicalc => SicalcCampos.Count > 0
-        && Resultado.Classificacao is not (M13Classificacao.Quitado or M13Classificacao.Restituir);
+        && Resultado.Classificacao is not (M13Classificacao.quitado or M13Classificacao.a_restituir);
 
     public string MoraTxt
     {

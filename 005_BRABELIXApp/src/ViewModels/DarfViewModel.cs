@@ -117,11 +117,11 @@ public sealed class DarfViewModel : ViewModelBase
         decimal devido = (DevidoAtual(d) ?? d.Valor) + (d.Acumulado ?? 0m);
         // Zero paid is "not paid" (None), checked before the comparisons so an unpaid DARF is
         // never reported as PagoMenor.
-        var status = pago == 0m ? M13CalculadoVsPago.None : pago < devido ? M13CalculadoVsPago.PagoMenor
-                   : pago > devido ? M13CalculadoVsPago.PagoMaior : M13CalculadoVsPago.Igual;
+        var status = pago == 0m ? M13CalculadoVsPago.nao_pago : pago < devido ? M13CalculadoVsPago.pago_menor
+                   : pago > devido ? M13CalculadoVsPago.pago_maior : M13CalculadoVsPago.igual;
         // Vencimento and _hoje are both yyyy-MM-dd, so ordinal text order is date order; a DARF
         // due today is not yet overdue, only one due strictly before today is.
-        var comp = string.CompareOrdinal(d.Vencimento, _hoje) < 0 ? M13Competencia.Abaixo : M13Competencia.Igual;
+        var comp = string.CompareOrdinal(d.Vencimento, _hoje) < 0 ? M13Competencia.atrasada : M13Competencia.corrente;
         var cenario = new CenarioDarf(status, comp, GeradorDeDarf.MotorDe(d), devido, pago, $"darf-{d.Id}");
         return _motor.Apurar(cenario);
     }
@@ -143,7 +143,7 @@ public sealed class DarfViewModel : ViewModelBase
 
     /// <summary>Já houve pagamento e ele ficou abaixo do devido: a linha pede o que falta, não repete o que foi pago.</summary>
     private static bool AComplementar(Darf d, ResultadoDarf r)
-        => d.ValorPago is { } pago && pago > 0m && r.Classificacao == M13Classificacao.Abaixo;
+        => d.ValorPago is { } pago && pago > 0m && r.Classificacao == M13Classificacao.a_complementar;
 
     public bool Vazio => Darfs.Count == 0;
 
@@ -382,7 +382,7 @@ public sealed class DarfViewModel : ViewModelBase
             }
             // The last argument tells the service whether this payment complements an earlier one
             // that fell short.
-            var r = new BRABELIX.Data.Services.PagamentoDeDarfService(_conn).Registrar(linha.Id, valor.Valor, multa, juros, iso, c.Id, linha.Resultado.Classificacao == M13Classificacao.Abaixo);
+            var r = new BRABELIX.Data.Services.PagamentoDeDarfService(_conn).Registrar(linha.Id, valor.Valor, multa, juros, iso, c.Id, linha.Resultado.Classificacao == M13Classificacao.a_complementar);
             // The list is reloaded before the message is built, but the message uses the values
             // from this command, not from the new lines.
             Recarregar();

@@ -585,7 +585,7 @@ public sealed class ExteriorViewModel : ViewModelBase
         if (!ContaRemunerada)
         {
             if (rendimentoMoedaOrigem == 0m)
-                custodia = M05CustodiaConta.NaoRemunerada;
+                custodia = M05CustodiaConta.nao_remunerada;
             else
                 AvisoNaoRemunerada = ApuracaoExteriorService.AvisoDeContradicao(
                     new[] { Aplicacoes[AplicacaoEscolhida].Nome }, "digitado neste evento");

@@ -63,7 +63,7 @@ public sealed partial class ItemOfxVM : ObservableObject
 
     public bool EhImportavel => _item.Status == StatusItem.Importavel;
     public bool EhDuplicata => _item.Status == StatusItem.Duplicata;
-    public bool EhPseudo => _item.Status == StatusItem.Pseudo;
+    public bool EhPseudo => _item.Status == StatusItem.PseudoSaldo;
 
     /// <summary>Bolinha «entra» / «fora».</summary>
     public string StatusIcone => EhImportavel ? "entra" : "fora";
@@ -109,6 +109,9 @@ public sealed partial class ItemOfxVM : ObservableObject
     /// O lançamento do outro lado, se o motor achou par desta transação. Nulo: a linha se importa sozinha.
     /// </summary>
     public long? ParCandidatoId { get; private set; }
+
+    /// <summary>O motor achou o lançamento do outro lado desta transação.</summary>
+    public bool EhCandidatoTransferencia => ParCandidatoId is not null;
 
     /// <summary>O que a lista diz do lançamento contrário. Nulo enquanto não há candidato.</summary>
     public string? RotuloTransferencia { get; private set; }

@@ -8,6 +8,7 @@ using BRABELIX.App.Services;
 using BRABELIX.Data.Domain;
 using Microsoft.Data.Sqlite;
 using BRABELIX.Import.Ofx;
+using BRABELIX.Motores.Monitoramento;
 
 namespace BRABELIX.App.ViewModels;
 
