@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -14,10 +15,9 @@ namespace BRABELIX.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
+    /// <summary>A barra da atualização baixada em segundo plano (chamado pelo construtor).</summary>
+    private void LigarBarraAtualizacao()
     {
-        InitializeComponent();
-
         // The update event may fire from a background thread, so the visibility change is posted
         // to the UI thread; setting it directly would touch the control off-thread.
         AtualizacaoFundo.AtualizacaoPronta += () =>
@@ -25,6 +25,8 @@ public partial class MainWindow : Window
         // Covers an update that finished before this window subscribed; without this check the bar
         // would stay hidden until the next event.
         BarraAtualizacao.IsVisible = AtualizacaoFundo.PendenteReinicio;
+        // The sidebar rows are built by CriarItemDaArvore, one per menu entry.
+        Arvore.ItemTemplate = new FuncTreeDataTemplate<ItemDoMenu>((_, _) => CriarItemDaArvore(), i => i.Itens);
     }
 
     protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)

@@ -17,6 +17,7 @@ public partial class MainWindow : Window
     {
 
         InitializeComponent();
+        LigarBarraAtualizacao();
 
         // Ajuda: acompanha o foco para saber em que campo o usuário está,
         // inclusive quando o evento já foi tratado por outro controle.

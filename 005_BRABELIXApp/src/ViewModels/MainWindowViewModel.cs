@@ -1,0 +1,136 @@
+using System.Windows.Input;
+using CommunityToolkit.Mvvm.Input;
+using BRABELIX.App.Services;
+
+namespace BRABELIX.App.ViewModels;
+
+/// <summary>
+/// Um item do menu superior e da navegação lateral: um grupo de <see cref="RegistroTelas.Destinos"/>
+/// (com os seus itens) ou um destino (com a sua rota em <see cref="Chave"/>).
+/// </summary>
+public sealed class ItemDoMenu
+{
+    /// <summary>O rótulo sem a tecla de acesso (a lateral).</summary>
+    public required string Rotulo { get; init; }
+    /// <summary>O rótulo com o «_» antes da tecla de acesso (o menu superior).</summary>
+    public required string Cabecalho { get; init; }
+    /// <summary>A rota do destino; nula num grupo.</summary>
+    public string? Chave { get; init; }
+    public IReadOnlyList<ItemDoMenu> Itens { get; init; } = Array.Empty<ItemDoMenu>();
+    public ICommand? Comando { get; init; }
+
+    public bool EhSecao => Chave is null;
+    public bool Habilitado => true;
+    public string? Dica => null;
+    public string NomeAcessivel => EhSecao ? "Grupo " + Rotulo : Rotulo;
+
+    // What the sidebar row also reads (MainWindow.CriarItemDaArvore); a menu entry has none of them.
+    public bool EhPessoa => false;
+    public bool EhFaixa => false;
+    public bool EhInstituicao => false;
+    public bool MostrarTraco => false;
+    public bool TemIcone => false;
+    public bool LigadaAoOpenFinance => false;
+    public bool TemValor => false;
+    public bool TemNotaValor => false;
+    public bool EhParcial => false;
+}
+
+/// <summary>
+/// A casca da janela principal: a tela aberta pelo <see cref="Navegador"/>, o menu dos destinos
+/// em grupos, a ajuda de campo, a largura da lateral e o último aviso do <see cref="CanalAvisos"/>.
+/// </summary>
+public sealed class MainWindowViewModel : ViewModelBase
+{
+    /// <summary>A ordem dos menus; um grupo que não estiver aqui vem depois, na ordem do registro.</summary>
+    private static readonly string[] OrdemDosGrupos =
+    {
+        "Arquivo", "Editar", "Exibir", "Lançamentos", "Cadastros", "Investimentos", "Patrimônio",
+        "IRPF", "Planejamento", "Relatórios", "Agenda", "Ferramentas", "Ajuda",
+    };
+
+    /// <summary>A lateral nunca fica mais estreita que isto nem passa de 40% da janela.</summary>
+    private const double LateralMinima = 180, LateralPadrao = 260, FracaoMaxima = 0.4;
+
+    private readonly Navegador _nav;
+    private readonly CanalAvisos _avisos;
+    private readonly PreferenciasService _prefs;
+
+    public MainWindowViewModel(Navegador nav, CanalAvisos avisos, PreferenciasService prefs,
+        PrimeirosPassosViewModel primeirosPassos)
+    {
+        _nav = nav;
+        _avisos = avisos;
+        _prefs = prefs;
+        Atendimento = primeirosPassos;
+        AbrirNoCommand = new RelayCommand<string?>(rota => { if (rota is not null) NavegarPara(rota); });
+        Menu = MontarMenu(AbrirNoCommand);
+        _nav.TelaMudou += () =>
+        {
+            OnPropertyChanged(nameof(TelaAtiva));
+            if (_nav.RotaAtiva is { } rota) Ajuda.NavegouPara(rota);
+        };
+        _avisos.Mudou += () => OnPropertyChanged(nameof(Aviso));
+        if (_nav.RotaAtiva is { } aberta) Ajuda.NavegouPara(aberta);
+    }
+
+    /// <summary>A tela aberta, mostrada no hospedeiro da janela.</summary>
+    public ViewModelBase? TelaAtiva => _nav.TelaAtiva;
+
+    /// <summary>O painel de ajuda à direita (F1).</summary>
+    public AjudaViewModel Ajuda { get; } = new();
+
+    /// <summary>As boas-vindas dos primeiros passos, no centro da janela enquanto não são dispensadas.</summary>
+    public PrimeirosPassosViewModel Atendimento { get; }
+
+    /// <summary>Os menus do topo, um por grupo, com os destinos do grupo.</summary>
+    public IReadOnlyList<ItemDoMenu> Menu { get; }
+
+    /// <summary>Abre a rota passada como parâmetro (menu, lateral).</summary>
+    public RelayCommand<string?> AbrirNoCommand { get; }
+
+    /// <summary>O último aviso do canal, no rodapé.</summary>
+    public string Aviso => _avisos.Ultimo?.Texto ?? "";
+
+    /// <summary>
+    /// Abre a rota pelo navegador. Devolve <c>null</c> quando abriu; senão, o aviso que diz por quê.
+    /// </summary>
+    public string? NavegarPara(string rota)
+        => _nav.AbrirRota(rota) ? null : _avisos.Ultimo?.Texto ?? "Não abriu.";
+
+    /// <summary>A largura da lateral para a janela desta largura: a gravada ou a padrão, dentro dos limites.</summary>
+    public double LarguraDaLateralPara(double larguraDaJanela)
+    {
+        var maxima = Math.Max(LateralMinima, larguraDaJanela * FracaoMaxima);
+        return Math.Clamp(_prefs.Atual.LarguraDaLateral ?? LateralPadrao, LateralMinima, maxima);
+    }
+
+    /// <summary>Grava a largura que a pessoa deu à lateral arrastando o puxador.</summary>
+    public void GravarLarguraDaLateral(double largura)
+    {
+        if (largura > 0) _prefs.Mutar(p => p.LarguraDaLateral = largura);
+    }
+
+    private static IReadOnlyList<ItemDoMenu> MontarMenu(ICommand abrir)
+    {
+        var grupos = RegistroTelas.Destinos
+            .GroupBy(d => d.Grupo)
+            .OrderBy(g => Array.IndexOf(OrdemDosGrupos, g.Key) is var i and >= 0 ? i : OrdemDosGrupos.Length)
+            .ToList();
+        var titulos = LetrasDeAcesso.ComAcesso(grupos.Select(g => g.Key).ToList());
+        return grupos.Select((g, i) =>
+        {
+            var destinos = g.ToList();
+            var rotulos = LetrasDeAcesso.ComAcesso(destinos.Select(d => d.Rotulo).ToList());
+            return new ItemDoMenu
+            {
+                Rotulo = g.Key,
+                Cabecalho = titulos[i],
+                Itens = destinos.Select((d, j) => new ItemDoMenu
+                {
+                    Rotulo = d.Rotulo, Cabecalho = rotulos[j], Chave = d.Rota, Comando = abrir,
+                }).ToList(),
+            };
+        }).ToList();
+    }
+}
