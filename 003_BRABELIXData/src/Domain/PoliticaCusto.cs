@@ -1,5 +1,11 @@
 namespace BRABELIX.Data.Domain;
 
+/// <summary>
+/// Política de custo por bem (M013): custo TOTAL pago ou CONSERVADOR (só a parte financiada).
+/// Gravada na coluna bem.politica_custo como "total" / "conservador".
+/// </summary>
+public enum PoliticaCusto { Conservador, TotalPago }
+
 /// <summary>Extensões da enum PoliticaCusto: ToDb/Parse.</summary>
 public static class PoliticaCustoX
 {

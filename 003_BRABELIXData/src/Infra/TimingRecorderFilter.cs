@@ -4,6 +4,12 @@ namespace BRABELIX.Data.Infra;
 
 public readonly record struct TimedOperation(string Operation, TimeSpan Elapsed, string Faixa);
 
+/// <summary>Destino das medições de tempo: recebe cada operação medida.</summary>
+public interface ITimingSink
+{
+    void Record(TimedOperation op);
+}
+
 public sealed class TimingRecorder : ITimingSink
 {
     /// <summary>

@@ -29,6 +29,19 @@ public sealed class RekeyFailedException : DataException
 {
     public bool OriginalRestored { get; }
     public string Passo { get; }
+    /// <summary>Sonda de diagnóstico da troca (checkpoints, tamanho do WAL); sem senha nem caminho.</summary>
+    public string Sonda { get; }
+    public RekeyFailedException(bool originalRestored, Exception inner, string passo, string sonda)
+        : base("Rekey",
+            originalRestored
+                ? "A troca de senha falhou; a base foi devolvida como estava, com a senha antiga."
+                : "A troca de senha falhou e a cópia de segurança (.rekey-bak) não pôde ser devolvida.",
+            inner)
+    {
+        OriginalRestored = originalRestored;
+        Passo = passo;
+        Sonda = sonda;
+    }
 }
 
 public sealed class DowngradeBlockedException : DataException

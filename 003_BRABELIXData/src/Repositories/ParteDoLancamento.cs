@@ -55,7 +55,7 @@ public sealed record ContaDasPartes(decimal Total, decimal Distribuido)
         var distribuido = 0m;
         foreach (var d in digitados)
         {
-            var lido = DinheiroDigitado.Ler(d, comDescartaveis: true);
+            var lido = DinheiroDigitado.Ler(d, permiteNegativo: true);
             // Entries that fail to read count as zero. Signs are dropped.
             if (lido.EhOk) distribuido += Math.Abs(lido.Valor);
         }

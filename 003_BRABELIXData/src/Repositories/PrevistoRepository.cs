@@ -14,6 +14,9 @@ namespace BRABELIX.Data.Repositories;
 public sealed record Previsto(long Id, string Tipo, long? ContaId, long? CategoriaId, string Data, decimal Valor,
     string? Descricao, string? Grupo, long? BaixadoLancamentoId, string CriadoEm, long? ParcelaId = null)
 {
+    /// <summary>Já baixado: tem o lançamento que o realizou.</summary>
+    public bool Baixado => BaixadoLancamentoId is not null;
+
     /// <summary>
     /// The new item starts open, with no settling lancamento; Inserir assigns Id and CriadoEm.
     /// </summary>

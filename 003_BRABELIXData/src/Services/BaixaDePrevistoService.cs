@@ -170,10 +170,7 @@ public sealed partial class BaixaDePrevistoService
                     data: previsto.Data,
                     valor: valor,
                     categoriaId: previsto.CategoriaId,
-                    descricao: previsto.Descricao,
-                    itemId: null,
-                    importHash: null,
-                    transferenciaId: null), tx);
+                    descricao: previsto.Descricao), tx);
 
                 _prev.Baixar(previstoId, l.Id, tx);
                 tx.Commit();

@@ -1,4 +1,3 @@
-using BRABELIX.Data.Entities;
 using BRABELIX.Data.Repositories;
 
 namespace BRABELIX.Data.Services;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
-using BRABELIX.Contratos;
-using BRABELIX.Core;
 
 namespace BRABELIX.Data.Services;
 

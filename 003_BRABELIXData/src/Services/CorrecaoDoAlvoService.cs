@@ -1,3 +1,4 @@
+using Dapper;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Infra;
 using Microsoft.Data.Sqlite;

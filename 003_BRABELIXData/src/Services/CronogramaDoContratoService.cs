@@ -89,7 +89,7 @@ public sealed class CronogramaDoContratoService
             var f = new ContratoFinanciamentoRepository(_conn).Inserir(ContratoFinanciamento.Novo(
                 descricao, "outro", valorFinanciado, parcelasTotal, dataContratoIso, bemId,
                 taxaMensalPercentTexto, bemId.HasValue && garantiaDoProprioBem, pessoaId,
-                tipoCredorEditado: tipoCredor));
+                tipoCredor: tipoCredor));
             var parcelas = new ParcelaRepository(_conn);
             var previstos = new PrevistoRepository(_conn);
             for (var k = 1; k <= parcelasTotal; k++)
@@ -106,7 +106,7 @@ public sealed class CronogramaDoContratoService
                 previstos.Inserir(Previsto.Novo(
                     tipo: "pagar", contaId: contaPagadoraId, data: venc, valor: -valores[k - 1],
                     descricao: $"{descricao} — parcela {k}/{parcelasTotal}" + (k == parcelasTotal && balao is > 0 ? " com o balão" : ""),
-                    origem: $"fin-{f.Id}", parcelaId: p.Id));
+                    grupo: $"fin-{f.Id}", parcelaId: p.Id));
             }
             return f;
         });

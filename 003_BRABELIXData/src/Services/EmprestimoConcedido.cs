@@ -1,5 +1,4 @@
 using BRABELIX.Data;
-using BRABELIX.Data.Models;
 using BRABELIX.Data.Repositories;
 
 namespace BRABELIX.Data.Services;

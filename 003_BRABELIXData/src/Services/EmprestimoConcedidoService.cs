@@ -484,7 +484,7 @@ public sealed class EmprestimoConcedidoService
     {
         // Os empréstimos que entram no patrimônio como aplicação.
         var naApl = new AplicacaoExteriorRepository(_conn).AtivosDoPatrimonio().Values
-            .Where(v => v.Modo == "emprestimo_concedido").Select(v => v.Id).ToHashSet();
+            .Where(v => v.AtivoTipo == "emprestimo_concedido").Select(v => v.AtivoId).ToHashSet();
         var linhas = new List<(EmprestimoConcedido, decimal, bool)>();
         foreach (var e in Ativos())
         {

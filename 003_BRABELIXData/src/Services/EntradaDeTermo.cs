@@ -17,4 +17,4 @@ public sealed record EntradaDeTermo(
     bool Conjugada);
 
 /// <summary>O termo registrado, se foi gravado, e a frase que o acompanha.</summary>
-public sealed record RegistroDeTermo(bool Gravou, string Frase, TermoContrato Termo);
+public sealed record RegistroDeTermo(bool Gravou, string Frase, TermoContrato? Termo = null);

@@ -212,11 +212,11 @@ SELECT c.ativo_ref AS Moeda, c.valor AS Valor, c.fonte AS Fonte
             // native balance.
             var fora = saldos.Where(s => ate == null ? s.Conta.Encerrada : !s.Conta.ExistiaEm(ate)).ToList();
             return new DeclaracaoDoConsolidado(
-                ContasConsideradas: saldos.Count,
-                OcultasPeloUsuario: saldos.Count(s => s.Conta.Oculta),
-                ForaDoDia: fora.Count,
-                ValorDoDia: fora.Sum(s => s.SaldoBrl ?? 0m),
-                Valores: fora.Where(s => (s.SaldoBrl ?? s.Saldo) != 0m)
+                Contas: saldos.Count,
+                Ocultas: saldos.Count(s => s.Conta.Oculta),
+                Encerradas: fora.Count,
+                SaldoDasEncerradas: fora.Sum(s => s.SaldoBrl ?? 0m),
+                EncerradasComSaldo: fora.Where(s => (s.SaldoBrl ?? s.Saldo) != 0m)
                              .Select(s => (s.Conta.Nome, s.SaldoBrl ?? s.Saldo)).ToList(),
                 SemCotacao: saldos.Where(s => s.SemCotacao)
                                   .Select(s => (s.Conta.Nome, s.Saldo, s.Conta.Moeda)).ToList());

@@ -4,7 +4,6 @@ using BRABELIX.Data.Domain;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Vocabulario;
 using System.Linq;
-using BRABELIX.Motores.Indices;
 using Microsoft.Data.Sqlite;
 
 namespace BRABELIX.Data.Services;
@@ -132,13 +131,12 @@ public sealed class FinanciamentoService
                 var parcelaEntrada = _parcelas.Inserir(
                     Parcela.Nova(contrato.Id, 0, dataEntrada, entrada.Value), tx);
                 _previstos.Inserir(Previsto.Novo(
-                    direcao: "pagar",
-                    contaBancariaId: contaPagadoraId,
+                    tipo: "pagar",
+                    contaId: contaPagadoraId,
                     data: dataEntrada,
                     valor: -entrada.Value,
-                    identificador: $"{descricao} — entrada",
-                    baixadoLancamentoId: null,
-                    fonteReconciliacao: identificador,
+                    descricao: $"{descricao} — entrada",
+                    grupo: identificador,
                     parcelaId: parcelaEntrada.Id), tx);
             }
 
@@ -151,13 +149,12 @@ public sealed class FinanciamentoService
                 var parcela = _parcelas.Inserir(
                     Parcela.Nova(contrato.Id, c.Numero, vencimento, valorParcela), tx);
                 _previstos.Inserir(Previsto.Novo(
-                    direcao: "pagar",
-                    contaBancariaId: contaPagadoraId,
+                    tipo: "pagar",
+                    contaId: contaPagadoraId,
                     data: vencimento,
                     valor: -valorParcela,
-                    identificador: $"{descricao} — parcela {c.Numero}/{parcelasTotal}",
-                    baixadoLancamentoId: null,
-                    fonteReconciliacao: identificador,
+                    descricao: $"{descricao} — parcela {c.Numero}/{parcelasTotal}",
+                    grupo: identificador,
                     parcelaId: parcela.Id), tx);
             }
 
@@ -203,13 +200,12 @@ public sealed class FinanciamentoService
             var parcela = _parcelas.Inserir(
                 Parcela.Nova(contratoId, proximo, vencimentoIso, valor), tx);
             _previstos.Inserir(Previsto.Novo(
-                direcao: "pagar",
-                contaBancariaId: contaPagadoraId,
+                tipo: "pagar",
+                contaId: contaPagadoraId,
                 data: vencimentoIso,
                 valor: -valor,
-                identificador: $"{contrato.Descricao} — {rotulo ?? "parcela extra"} ({proximo})",
-                baixadoLancamentoId: null,
-                fonteReconciliacao: $"fin-{contratoId}",
+                descricao: $"{contrato.Descricao} — {rotulo ?? "parcela extra"} ({proximo})",
+                grupo: $"fin-{contratoId}",
                 parcelaId: parcela.Id), tx);
             tx.Commit();
             return parcela;

@@ -124,6 +124,9 @@ public sealed record SecaoDoPapel(string Nome, IReadOnlyList<LinhaDoPapel> Linha
 /// <summary>Um ponto de um gráfico do papel: o rótulo do eixo, o valor da série 1 e, opcionalmente, o valor da série 2.</summary>
 public sealed record PontoDoGrafico(string Rotulo, decimal? Valor, decimal? Valor2 = null);
 
+/// <summary>Como o gráfico do papel se desenha: linha da primeira série, ou barras das duas séries lado a lado.</summary>
+public enum TipoDeGrafico { Linha, Barras }
+
 /// <summary>
 /// Um gráfico do papel: título, tipo, pontos, os nomes das séries (opcionais) e uma nota (opcional).
 /// </summary>

@@ -72,10 +72,10 @@ public sealed class FuturosService
             VolumeComum: comum.Sum(r => r.Volume),
             ResultadoDayTrade: dt.Sum(r => r.Resultado),
             VolumeDayTrade: dt.Sum(r => r.Volume),
-            RetidoComum: retidos.Sum(r => r.Comum),
-            RetidoDayTrade: retidos.Sum(r => r.DayTrade),
-            PorLinha: linhas,
-            PorLinhaAgrupado: porLinha,
+            IrrfComum: retidos.Sum(r => r.Comum),
+            IrrfDayTrade: retidos.Sum(r => r.DayTrade),
+            Linhas: linhas,
+            PorLinhaDoPrograma: porLinha,
             Avisos: h.Avisos,
             Frases: linhas.Select(l => l.Frase + ".").ToList());
     }

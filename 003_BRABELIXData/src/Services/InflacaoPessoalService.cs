@@ -20,6 +20,9 @@ public sealed partial record MedidasDaInflacao(
     int MesesDeHistorico, int MesesFaltando, string Motivo,
     DescarteDaCesta? Descarte = null)
 {
+    /// <summary>Há o número da Inflação Pessoal (a cesta foi medida).</summary>
+    public bool TemInflacaoPessoal => InflacaoPessoal is not null;
+
     /// <summary>
     /// Provisória enquanto há Inflação Pessoal, mas ainda com menos de
     /// 12 meses de histórico.

@@ -308,3 +308,6 @@ public sealed class ListaCurtaDeCategorias
         return null; // chegou ao topo sem achar grupo à mostra
     }
 }
+
+/// <summary>A lista de categorias hoje: curta ou completa, quantas à vista e quantas escondidas.</summary>
+public sealed record SituacaoDasCategorias(bool ListaCurta, int AVista, int Escondidas);

@@ -131,11 +131,11 @@ public sealed class OrcamentoPeloHistorico
             for (var k = 0; k < meses; k++) if (porMes[k] > 0m) { hOMes[k] = true; }
 
             gastosPorCategoria.Add(new GastoDaCategoriaNaBase(
-                Id: categoriaId,
+                CategoriaId: categoriaId,
                 Categoria: cat.Nome,
                 PorMes: porMes,
-                OrcadoNaPartida: orcadoNaPartida.TryGetValue(categoriaId, out var o) ? o : null,
-                QuemAbsorve: Absorvedor(categoriaId)));
+                JaOrcado: orcadoNaPartida.TryGetValue(categoriaId, out var o) ? o : null,
+                CobertaPor: Absorvedor(categoriaId)));
         }
 
         /// A lista sai do que gasta mais, pela média; no empate, pelo nome.
@@ -146,13 +146,13 @@ public sealed class OrcamentoPeloHistorico
 
         return new BaseDoOrcamento(
             Meses: meses,
-            Inicio: inicio_.ToString("yyyy-MM"),
+            Desde: inicio_.ToString("yyyy-MM"),
             Ate: inicio_.AddMonths(meses - 1).ToString("yyyy-MM"),
-            NaoCheio: hOMes.Count(x => x), /// De todos os meses, quantos trouxeram gasto.
-            DinheiroFora: dinheiroFora, /// O que saiu sem categoria.
-            Semcat: sem, /// Quantos lançamentos de saída ficaram sem categoria.
-            FundoTotal: fundoTotal,
-            Linhas: linhas);
+            MesesComGasto: hOMes.Count(x => x), /// De todos os meses, quantos trouxeram gasto.
+            SemCategoria: dinheiroFora, /// O que saiu sem categoria.
+            LancamentosSemCategoria: sem, /// Quantos lançamentos de saída ficaram sem categoria.
+            Arquivadas: fundoTotal,
+            Categorias: linhas);
 
         /// A primeira categoria acima desta, subindo pelos pais, que tem teto no mês pedido:
         /// ela absorve o gasto. O conjunto das já visitadas impede que um ciclo na árvore

@@ -1,4 +1,4 @@
-using CasamentoDeCompromisso;
+using static BRABELIX.Data.Services.CasamentoDeCompromisso;
 using BRABELIX.Data.Repositories;
 
 namespace BRABELIX.Data.Services;

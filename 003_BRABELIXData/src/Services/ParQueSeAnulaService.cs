@@ -24,6 +24,10 @@ public sealed partial class ParQueSeAnulaService
 
     public ParQueSeAnulaService(SqliteConnection conn) => _conn = conn;
 
+    /// <summary>A base já tem a coluna do par (M200); sem ela, nada se liga nem se sugere.</summary>
+    private bool Disponivel => _conn.ExecuteScalar<long>(
+        "SELECT count(*) FROM pragma_table_info('lancamento') WHERE name='anulado_com_id'") > 0;
+
     // --- leitura da descrição -------------------------------------------------------------------
 
     /// <summary>A descrição em maiúsculas, sem acentos e sem pontuação, com um espaço entre as palavras.</summary>

@@ -179,3 +179,6 @@ public sealed class ParcelamentoDeCartaoService
         catch { t.Rollback(); throw; }
     }
 }
+
+/// <summary>A compra parcelada gravada (a mãe) e os lançamentos das parcelas (as filhas), na ordem das faturas.</summary>
+public sealed record CompraFeita(CompraParcelada Mae, IReadOnlyList<Lancamento> Filhas);

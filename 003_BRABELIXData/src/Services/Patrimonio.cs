@@ -19,13 +19,13 @@ public sealed record Patrimonio(IReadOnlyList<ParcelaPatrimonio> Parcelas)
     public const string NaturezaDosCreditos = "Créditos a receber";
 
     /// <summary>Parcela separada das pessoas jurídicas, fora do total.</summary>
-    public ParcelaPatrimonio PjSeparada { get; init; }
+    public ParcelaPatrimonio PjSeparada { get; set; }
 
     /// <summary>O que cada pessoa jurídica pesou no total, por identificador.</summary>
-    public IReadOnlyDictionary<long, PjDaPessoa> PjPorPessoa { get; init; } = new Dictionary<long, PjDaPessoa>();
+    public IReadOnlyDictionary<long, PjDaPessoa> PjPorPessoa { get; set; } = new Dictionary<long, PjDaPessoa>();
 
     /// <summary>Investimentos quebrados por classe.</summary>
-    public IReadOnlyList<InvestimentoPorClasse> InvestimentosPorClasse { get; init; } = Array.Empty<InvestimentoPorClasse>();
+    public IReadOnlyList<InvestimentoPorClasse> InvestimentosPorClasse { get; set; } = Array.Empty<InvestimentoPorClasse>();
 
     /// <summary>
     /// These labels name the classes used in InvestimentosPorClasse.

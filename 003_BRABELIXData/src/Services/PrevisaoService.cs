@@ -189,7 +189,7 @@ public sealed class PrevisaoService
     public decimal FolgaDeHoje(string hojeIso, long? contaId = null)
     {
         var ids = RealizadoDaInstituicao.Linhas(_conn, hojeIso)
-            .Select(l => l.LancId)
+            .Select(l => l.IdLancamento)
             .ToHashSet();
         // When no ids are found it returns zero without loading the converted lancamentos.
         return ids.Count == 0
@@ -258,7 +258,7 @@ public sealed class PrevisaoService
             (contaId is null ? "" : " AND l.conta_id = @contaId") +
             " ORDER BY l.id",
             new { dataIso, contaId })
-            .Select(l => new LancamentoDoDia(l.Id, l.Descricao, l.Total, l.Conta, l.Moeda, l.CompraId))
+            .Select(l => new LancamentoDoDia(l.Id, l.Descricao, decimal.Parse(l.Total, System.Globalization.CultureInfo.InvariantCulture), l.Conta, l.Moeda, l.CompraId is not null))
             .ToList();
 
     /// <summary>Previstos ainda a baixar que ficaram para trás. No consolidado

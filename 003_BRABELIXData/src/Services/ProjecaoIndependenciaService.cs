@@ -69,7 +69,7 @@ public sealed class ProjecaoIndependenciaService
     {
         var patrimonio = new PatrimonioService(_conn, _timing) { HojeDoRetrato = hojeIso }
             .Consolidar(hojeIso, hojeIso);
-        var metas = _metas.MetasNaProjecao().Metas.Sum(m => _metas.Progresso(m.Id, hojeIso));
+        var metas = _metas.MetasNaProjecao().Fora.Sum(m => _metas.Progresso(m.Id, hojeIso));
         var naoRendem = new PatrimonioService(_conn, _timing).BensQueNaoRendem(hojeIso).Sum(b => b.Valor);
         return patrimonio.Liquido - metas - naoRendem;
     }
@@ -126,7 +126,7 @@ public sealed class ProjecaoIndependenciaService
                     "está avaliado — o que falta não vira zero, mas também não entra.");
             // This must match the deduction in PontoDePartida. Both compute the starting point
             // independently.
-            var deduzirMetas = _metas.MetasNaProjecao().Metas.Sum(m => _metas.Progresso(m.Id, hojeIso));
+            var deduzirMetas = _metas.MetasNaProjecao().Fora.Sum(m => _metas.Progresso(m.Id, hojeIso));
             var partida = patrimonio.Liquido - deduzirMetas;
             var naoRendem = new PatrimonioService(_conn, _timing).BensQueNaoRendem(hojeIso);
             if (naoRendem.Count > 0)

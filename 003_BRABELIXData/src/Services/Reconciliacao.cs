@@ -116,7 +116,7 @@ public sealed class ReconciliacaoService
     {
         // A null hojeIso never equals the date, so the slack stays empty.
         var folga = ateIso == hojeIso
-            ? RealizadoDaInstituicao.Linhas(_conn, ateIso).Where(l => l.ContaId == contaId).Select(l => l.Id).ToList()
+            ? RealizadoDaInstituicao.Linhas(_conn, ateIso).Where(l => l.ContaId == contaId).Select(l => l.IdLancamento).ToList()
             : new List<long>();
         var soma = new Repositories.LancamentoRepository(_conn).SaldoConciliado(contaId, ateIso);
         if (folga.Count > 0)   // a folga só existe quando a data é hoje

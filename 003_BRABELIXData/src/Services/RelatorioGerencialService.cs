@@ -493,7 +493,7 @@ public sealed class RelatorioGerencialService
                 var id = categoriaId ?? 0;
                 var grupo = categoriaId is { } idDaDespesa ? b.Grupo(idDaDespesa) : "Sem categoria";
                 if (!porGrupoDoGasto.TryGetValue(grupo, out var categorias)) porGrupoDoGasto[grupo] = categorias = new();
-                var atual = categorias.TryGetValue(id, out var existente) ? existente : (nomeCategoria ?? "Sem categoria", 0m, 0);
+                (string nome, decimal valor, int qtd) atual = categorias.TryGetValue(id, out var existente) ? existente : (nomeCategoria ?? "Sem categoria", 0m, 0);
                 categorias[id] = (atual.nome, atual.valor + -valor, atual.qtd + 1);
             }
             else if (naturezaCategoria == null) entrouSemNatureza += valor;

@@ -1,6 +1,3 @@
-using BRABELIX.Data.Analise;
-using BRABELIX.Motores.Algoritmos;
-using BRABELIX.Motores.Modelos;
 
 namespace BRABELIX.Data.Services;
 

@@ -504,9 +504,3 @@ public sealed class SaldoEmContaService
         return r;
     }
 }
-
-/// <summary>O saldo projetado, a última data que entrou nele e quantos itens já venceram.</summary>
-public readonly record struct ProjetadoEmConta(decimal Total, string? AteIso, int QuantosVencidos);
-
-/// <summary>O que vale para um dia. Sem nada, o aviso não aparece para ele.</summary>
-public readonly record struct LancadosDoDia(int Quantos, decimal Total);

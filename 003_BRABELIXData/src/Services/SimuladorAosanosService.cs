@@ -1,5 +1,3 @@
-using BRABELIX.Motores.Simulacao;
-using BRABELIX.Vocabulario.Projecao;
 
 namespace BRABELIX.Data.Services;
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Dapper;
-using BRABELIX.Motores.LancamentoRegras;
 using Microsoft.Data.Sqlite;
 using BRABELIX.Data.Domain;
 

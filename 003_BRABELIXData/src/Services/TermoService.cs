@@ -49,7 +49,7 @@ public sealed class TermoService
                         // The position is taken without the contract's own settlement operation,
                         // so the average price is the one before that operation. An empty or
                         // insufficient position yields null instead of an exception.
-                        var pm = posicao.Posicao(t.AtivoId, t.DataLiquidacao, pessoaId, excluirOperacaoId: (t.DataLiquidacao, op));
+                        var pm = posicao.Posicao(t.AtivoId, t.DataLiquidacao, pessoaId, antesDe: (t.DataLiquidacao, op));
                         return pm.Quantidade > 0 ? pm.PrecoMedio : (decimal?)null;
                     }
                     catch (PosicaoInsuficienteException)

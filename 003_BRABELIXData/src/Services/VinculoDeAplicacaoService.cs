@@ -112,7 +112,7 @@ public sealed class VinculoDeAplicacaoService
     {
         // With no transaction, each statement commits on its own. If a later line fails, the lines
         // already linked stay linked.
-        var repo = new EventoAplicacaoRepository(_conn, tx: null);
+        var repo = new EventoAplicacaoRepository(_conn);
         var n = 0;
         foreach (var id in ids)
         {

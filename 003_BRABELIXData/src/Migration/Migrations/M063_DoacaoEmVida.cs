@@ -40,7 +40,7 @@ public sealed class M063_DoacaoEmVida : IMigration
         ReconstrutorDeTabela.Reconstruir(
             conn,
             tabela: "bem",
-            novoDdl: $"""
+            ddlDaNova: $"""
 
                 CREATE TABLE bem_nova (
                     {definicoes},
@@ -48,8 +48,8 @@ public sealed class M063_DoacaoEmVida : IMigration
                     CHECK (situacao IN ('ativo','vendido','baixado','doado'))
                 );
                 """,
-            nova: "bem_nova",
-            colunas: colunas);
+            nomeProvisorio: "bem_nova",
+            colunasPreservadas: colunas);
         using var cmd = conn.CreateCommand();
         // Examples: a doacao with both bem_id and lancamento_id NULL is refused. 'dependente' with
         // no donatario_pessoa_id is refused. 'fora' with neither donatario column set is accepted.

@@ -48,15 +48,14 @@ public sealed class M134_OrigemDirpf : IMigration
         ReconstrutorDeTabela.Reconstruir(
             conn,
             tabela: "origem_import",
-            esquemaNovo: $"""
+            ddlDaNova: $"""
                 CREATE TABLE origem_import_nova (
                     {definicoes},
                     CHECK (tipo IN ({lista}))
                 );
                 """,
-            nomeTemporaria: "origem_import_nova",
-            colunas: existentes,
-            executar: null);
+            nomeProvisorio: "origem_import_nova",
+            colunasPreservadas: existentes);
     }
 
     /// <summary>

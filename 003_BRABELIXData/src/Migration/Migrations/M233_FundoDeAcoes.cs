@@ -1,3 +1,5 @@
+using Dapper;
+
 namespace BRABELIX.Data.Migration.Migrations;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using Dapper;
+
 namespace BRABELIX.Data.Migration.Migrations;
 
 // Ver Parcela.AnexoId. Sem esta coluna a comparação é desligada e o motor assevera
