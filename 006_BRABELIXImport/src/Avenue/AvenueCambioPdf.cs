@@ -8,7 +8,7 @@ namespace BRABELIX.Import.Avenue;
 public static class AvenueCambioPdf
 {
     public static bool EhRecibo(IReadOnlyList<LinhaDeTexto> linhas) =>
-        linhas.Any(l => l.Colunas.Any(c => c.texto.Trim() == "Recibo de Câmbio"))
+        linhas.Any(l => l.Colunas.Any(c => c.Texto.Trim() == "Recibo de Câmbio"))
         && linhas.Any(l => l.Contem("Tipo de Contrato"))
         && linhas.Any(l => l.Contem("Taxa Cambial"));
 
@@ -23,9 +23,9 @@ public static class AvenueCambioPdf
         foreach (var l in linhas)
         {
             var i = IndiceDe(l, "Recibo de Câmbio");
-            if (i >= 0 && i + 1 < l.Colunas.Count && Regex.IsMatch(l.Colunas[i + 1].texto.Trim(), @"^\d+$"))
+            if (i >= 0 && i + 1 < l.Colunas.Count && Regex.IsMatch(l.Colunas[i + 1].Texto.Trim(), @"^\d+$"))
             {
-                numero = l.Colunas[i + 1].texto.Trim();
+                numero = l.Colunas[i + 1].Texto.Trim();
                 break;
             }
         }
@@ -65,7 +65,7 @@ public static class AvenueCambioPdf
     private static int IndiceDe(LinhaDeTexto l, string rotulo)
     {
         for (var i = 0; i < l.Colunas.Count; i++)
-            if (l.Colunas[i].texto.Trim() == rotulo) return i;
+            if (l.Colunas[i].Texto.Trim() == rotulo) return i;
         return -1;
     }
 
@@ -78,7 +78,7 @@ public static class AvenueCambioPdf
             if (col < 0) continue;
             // Only the label's own x is compared, so a value is found when its left edge lies
             // within 12 units of the label's, and only on the same page within 30 units below.
-            var x = linhas[i].Colunas[col].x;
+            var x = linhas[i].Colunas[col].X;
             // as linhas descem; o valor está nas primeiras abaixo do rótulo, alinhado pela coluna
             for (var j = i + 1; j < linhas.Count && linhas[j].Pagina == linhas[i].Pagina
                                                   && linhas[i].Y - linhas[j].Y <= 30; j++)

@@ -174,7 +174,7 @@ public static class AvenueNotaPdf
         var seq = 0;
         foreach (var o in todas.Where(o => !anuladas.Contains(o)))
         {
-            var moeda = o.EhCompra ? TipoAvenue.CompraUsd : TipoAvenue.VendaUsd;
+            var moeda = o.EhCompra ? TipoAvenue.Compra : TipoAvenue.Venda;
             var acao = $"{(o.EhCompra ? "Compra" : "Venda")} de {o.Quantidade.ToString("0.########", Br)} {o.Ticker} a $ {o.PrecoUsd.ToString("N2", Br)} cada";
             // The principal's sign is flipped so it reads as cash: a positive principal on a buy
             // becomes an outflow. The running seq gives each line a stable position before the

@@ -199,7 +199,7 @@ public static class AvenuePdf
                  desc.StartsWith("Estorno", StringComparison.OrdinalIgnoreCase)
                     ? $"Estorno de imposto sobre dividendo de {ticker}"
                     : $"Dividendos de {ticker}"),
-            "FEE" => (TipoAvenue.Taxa, ticker, intl, ticker is null ? desc : "Cobrança de taxa de corretagem de " + ticker),
+            "FEE" => (TipoAvenue.Corretagem, ticker, intl, ticker is null ? desc : "Cobrança de taxa de corretagem de " + ticker),
             "JOURNAL" when desc.Contains("Câmbio", StringComparison.OrdinalIgnoreCase) ||
                            desc.Contains("Cambio", StringComparison.OrdinalIgnoreCase) =>
                 sub.Contains("EUA-BR", StringComparison.OrdinalIgnoreCase) ||

@@ -19,9 +19,9 @@ public sealed record ReciboCambioAvenue(
         Vet is > 0m ? Math.Abs(Math.Round(ValorUsd * Vet.Value - ValorBrl, 2, MidpointRounding.AwayFromZero)) : 0m;
 
     /// <summary>
-    /// Passes VemDoRecibo so the exchange record is marked as coming from the receipt rather than a
-    /// statement.
+    /// Passes TaxasEstimadas, since the receipt's fees are estimated from the VET rather than read
+    /// from a statement.
     /// </summary>
     public CambioAvenue ParaCambio() =>
-        new(DataIso, CompraDeDolar, ValorBrl, ValorUsd, TaxasEstimadasBrl, TaxaCambial, Arquivo, VemDoRecibo: true);
+        new(DataIso, CompraDeDolar, ValorBrl, ValorUsd, TaxasEstimadasBrl, TaxaCambial, Arquivo, TaxasEstimadas: true);
 }

@@ -298,7 +298,7 @@ public sealed class B3ImportService
             // O schema ainda não tem a tabela: a linha não é duplicata e entra normalmente.
             return null;
         }
-        if (l.Destino is DestinoB3.AporteAplicacao or DestinoB3.ResgateAplicacao or DestinoB3.IrRetidoAplicacao)
+        if (l.Destino is DestinoB3.AporteAplicacao or DestinoB3.ResgateAplicacao or DestinoB3.IrAplicacao)
         {
             var n = _conn.ExecuteScalar<long>(
                 "SELECT COUNT(*) FROM evento_aplicacao e JOIN aplicacao_financeira a ON a.id = e.aplicacao_id WHERE a.nome=@n AND e.data=@d AND e.tipo=@t AND ABS(CAST(e.valor AS REAL)-@v) < 0.005",

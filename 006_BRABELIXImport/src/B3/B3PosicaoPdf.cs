@@ -180,7 +180,7 @@ public static partial class B3PosicaoPdf
             {
                 // sem ticker: a linha fica registrada, com o vencimento quando houver
                 l.Add(new LinhaB3(p.DataIso, "", it.Secao,
-                    it.Produto, it.Produto, inst, it.Quantidade, it.Preco, it.Valor, DestinoB3.Ignorada,
+                    it.Produto, it.Produto, inst, it.Quantidade, it.Preco, it.Valor, DestinoB3.Ignorado,
                     "renda fixa lida e não usada: a conferência compara só ações e fundos imobiliários; a posição da renda fixa você confere em Investimentos › Aplicações (renda fixa e fundos)" +
                     (it.VencimentoIso is { } v ? $" (vence em {v[8..10]}/{v[5..7]}/{v[..4]})" : ""),
                     $"b3pos:{p.DataIso}:{it.Produto}:{inst}:{it.VencimentoIso}:{it.Quantidade.ToString(CultureInfo.InvariantCulture)}", n++));

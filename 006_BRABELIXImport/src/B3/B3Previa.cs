@@ -26,7 +26,7 @@ public sealed class B3Previa
     public int Operacoes => Itens.Count(i => i.Incluir && i.Linha.Destino is DestinoB3.Compra or DestinoB3.Venda);
 
     /// <summary>Os proventos que viram caixa.</summary>
-    public int Proventos => Itens.Count(i => i.Incluir && i.Linha.Destino is DestinoB3.Dividendo or DestinoB3.Jcp or DestinoB3.Gratificacao);
+    public int Proventos => Itens.Count(i => i.Incluir && i.Linha.Destino is DestinoB3.Dividendo or DestinoB3.Jcp or DestinoB3.Rendimento);
 
     /// <summary>
     /// Reasons with the most ignored lines come first.
@@ -39,18 +39,18 @@ public sealed class B3Previa
     public IReadOnlyList<string> Tickers => Itens.Where(i => i.Incluir).Select(i => i.Linha.Ticker).Distinct().OrderBy(t => t).ToList();
 
     /// <summary>As criptomoedas que as importáveis citam.</summary>
-    public int Cripto => Itens.Count(i => i.Incluir && i.Linha.Destino is DestinoB3.CompraCripto or DestinoB3.VendaCripto);
+    public int Cripto => Itens.Count(i => i.Incluir && i.Linha.Destino is DestinoB3.CriptoCompra or DestinoB3.CriptoVenda);
 
-    /// <summary>As aplicações que as importáveis citam — fechamentos, rendimentos e posições.</summary>
+    /// <summary>As aplicações que as importáveis citam — aportes, resgates e posições.</summary>
     public int Aplicacoes => Itens.Count(i => i.Incluir && i.Linha.Destino is
-        DestinoB3.FechamentoAplicacao or DestinoB3.RendimentoAplicacao or DestinoB3.PosicaoAplicacao);
+        DestinoB3.AporteAplicacao or DestinoB3.ResgateAplicacao or DestinoB3.PosicaoAplicacao);
 
     /// <summary>As posições de aplicação a gravar.</summary>
     public int Posicoes => Itens.Count(i => i.Incluir && i.Linha.Destino == DestinoB3.PosicaoAplicacao);
 
-    public int Alugueis => Itens.Count(i => i.Incluir && i.Linha.Destino is DestinoB3.AluguelCredito or DestinoB3.AluguelDebito);
+    public int Alugueis => Itens.Count(i => i.Incluir && i.Linha.Destino is DestinoB3.AluguelDoador or DestinoB3.AluguelTomador);
 
-    public bool TemCripto => Itens.Any(i => i.Linha.Destino is DestinoB3.CompraCripto or DestinoB3.VendaCripto);
+    public bool TemCripto => Itens.Any(i => i.Linha.Destino is DestinoB3.CriptoCompra or DestinoB3.CriptoVenda);
 
     /// <summary>A conta de custódia das criptomoedas.</summary>
     public string? CustodiaCripto { get; set; }
@@ -64,7 +64,7 @@ public sealed class B3Previa
     public string? CpfDaPosicao { get; set; }
 
     /// <summary>As compras/vendas que ficaram de fora porque o catálogo não dá a classe delas.</summary>
-    public int SemClasseConhecida => Itens.Count(i => !i.Incluir && i.Status == StatusB3.Indefinido
+    public int SemClasseConhecida => Itens.Count(i => !i.Incluir && i.Status == StatusB3.Importavel
         && i.Motivo.StartsWith("o BRABELIX não tem a classe", StringComparison.Ordinal));
 
     /// <summary>

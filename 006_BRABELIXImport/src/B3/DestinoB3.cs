@@ -14,13 +14,17 @@ public enum DestinoB3
     /// <summary>Dividendo em dinheiro, sem JCP.</summary>
     Dividendo,
 
-    /// <summary>Juros sobre capital próprio.</summary>
+    /// <summary>Juros sobre capital próprio — o que a B3 entrega é o <i>bruto</i>; corta-se o IRRF a 15%.</summary>
     Jcp,
 
     /// <summary>Rendimento.</summary>
     Rendimento,
 
-    /// <summary>Ignorado na importação.</summary>
+    /// <summary>
+    /// Ignorado na importação: não é ativo do BRABELIX — direito de subscrição, fração, bonificação,
+    /// desdobramento, ou uma opção (<c>Opção de Compra/Venda</c>), cuja venda e cujo exercício vêm na
+    /// nota da corretora.
+    /// </summary>
     Ignorado,
 
     /// <summary>Compra de criptomoeda.</summary>

@@ -1,27 +1,5 @@
 namespace BRABELIX.Import.B3;
 
-/// <summary>O que cada movimentação vira no BRABELIX.</summary>
-public enum DestinoB3
-{
-    /// <summary>Compra.</summary>
-    Compra,
-    /// <summary>Venda.</summary>
-    Venda,
-    /// <summary>
-    /// Dividend.
-    /// </summary>
-    Dividendo,
-    /// <summary>JCP — o que a B3 entrega é o <i>bruto</i>; corta-se o IRRF a 15%.</summary>
-    Jcp,
-    /// <summary>Rendimento de FII.</summary>
-    Rendimento,
-    /// <summary>
-    /// Não é ativo do BRABELIX — direito de subscrição, fração, bonificação, desdobramento, ou uma
-    /// opção (<c>Opção de Compra/Venda</c>), cuja venda e cujo exercício vêm na nota da corretora.
-    /// </summary>
-    Ignorado
-}
-
 /// <summary>
 /// Uma movimentação da B3, com o destino decidido.
 /// </summary>

@@ -129,15 +129,15 @@ public static class BtgCripto
             var valor = bruto ?? liquido;
 
             saida.Add(new LinhaB3(data,
-                tipo: destino == DestinoB3.CriptoCompra ? "Credito" : "Debito",
-                produto: aba,
-                codigo: ativo, simbolo: simbolo, instituicao: "BTG Pactual",
-                quantidade: qtd, preco: preco, valor: valor,
-                destino: destino,
-                motivo: "",
-                id: dedup.Id(data, desc, simbolo, qtd.Value.ToString(CultureInfo.InvariantCulture),
+                EntradaSaida: destino == DestinoB3.CriptoCompra ? "Credito" : "Debito",
+                Movimentacao: aba,
+                Produto: ativo, Ticker: simbolo, Instituicao: "BTG Pactual",
+                Quantidade: qtd, PrecoUnitario: preco, Valor: valor,
+                Destino: destino,
+                Motivo: "",
+                IdExterno: dedup.Id(data, desc, simbolo, qtd.Value.ToString(CultureInfo.InvariantCulture),
                     preco.Value.ToString(CultureInfo.InvariantCulture)),
-                linha: r) { Custos = 0m });
+                Ordem: r) { Custos = 0m });
         }
 
         // A sheet whose only rows are ignored or skipped still produces lines, so this error fires

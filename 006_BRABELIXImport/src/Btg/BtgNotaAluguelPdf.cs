@@ -119,7 +119,7 @@ public static class BtgNotaAluguelPdf
                 + (fim is null ? " · o contrato segue (a nota não liquidou tudo): a devolução fica em branco" : "");
             extrato.Add(new LinhaB3(c.Abertura, doador ? "Credito" : "Debito", doador ? "Aluguel de ações · doador" : "Aluguel de ações · tomador",
                 c.Ticker, c.Ticker, "BTG Pactual", c.Quantidade, null, doador ? c.Remuneracao : Math.Abs(c.Remuneracao),
-                doador ? DestinoB3.EventoFinanceiro : DestinoB3.TarifaCorretora, detalhe,
+                doador ? DestinoB3.AluguelDoador : DestinoB3.AluguelTomador, detalhe,
                 ExtratoDeArquivo.Hash("btgbtc", c.Contrato, c.Nota, c.Lado), ordem--)
             {
                 IrRetido = doador ? c.Irrf : 0m,

@@ -211,7 +211,7 @@ public static class BtgPrevidenciaPdf
                 // The index is taken before Add, so it points at the withdrawal row being added.
                 resgates.Add(saida.Count);
                 saida.Add(new LinhaB3(iso, "Credito", "Previdência · " + id, Cbs(), Cbs(), "BTG Pactual",
-                    cotasLinha is { } cta ? Math.Abs(cta) : null, cotasSaldo, Math.Abs(amt), DestinoB3.RetornoDeCapital,
+                    cotasLinha is { } cta ? Math.Abs(cta) : null, cotasSaldo, Math.Abs(amt), DestinoB3.ResgateAplicacao,
                     "", ids.Id(iso, a, Cbs(), Math.Abs(amt).ToString(Inv), "resgate"), ordem--)
                 { TipoDaAplicacao = "previdencia", EhPrevidencia = true });
                 continue;

@@ -157,7 +157,7 @@ public static class LeitorDec
         var tipoTI = Texto(h, 22, 32);
         var cabecalho = new DecCabecalho(
         Exercicio: exercicio, AnoCalendario: ano,
-        CpfDoTitular: tipoTI.All(char.IsDigit) && tipoTI.Length == 11 ? tipoTI : "");
+        Cpf: tipoTI.All(char.IsDigit) && tipoTI.Length == 11 ? tipoTI : "");
 
         DecDeclarante? declarante = null;
         var dependentes = new List<DecDependente>();
@@ -194,21 +194,21 @@ public static class LeitorDec
 
                 case "16": // identificação do declarante
                 declarante = new DecDeclarante(
-                    Nome: Texto(l, 3, 13),
-                    Cargo: Texto(l, 14, 73),
-                    DataNascimento: DataIso(Campo(l, 361, 368)),
-                    NumeroNotaFiscalMedicos: TextoOuNulo(l, 337, 347),
+                    Cpf: Texto(l, 3, 13),
+                    Nome: Texto(l, 14, 73),
+                    NascimentoIso: DataIso(Campo(l, 361, 368)),
+                    CpfConjuge: TextoOuNulo(l, 337, 347),
                     Completa: Campo(l, 388, 388) == "S");
                 break;
 
                 case "25":
                 int.TryParse(Campo(l, 14, 18), NumberStyles.None, CultureInfo.InvariantCulture, out var codDep);
                 dependentes.Add(new DecDependente(
-                    Codigo: codDep,
-                    TipoDocumento: Texto(l, 19, 20),
+                    Chave: codDep,
+                    Relacao: Texto(l, 19, 20),
                     Nome: Texto(l, 21, 80),
-                    DataNascimento: DataIso(Campo(l, 81, 88)),
-                    Documento: TextoOuNulo(l, 89, 99)));
+                    NascimentoIso: DataIso(Campo(l, 81, 88)),
+                    Cpf: TextoOuNulo(l, 89, 99)));
                 break;
 
                 case "27":

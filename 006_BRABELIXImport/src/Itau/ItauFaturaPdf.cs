@@ -133,8 +133,8 @@ public static class ItauFaturaPdf
             if (naFatura) break;
             // In the monthly layout only columns left of 360 pt are kept. Anything to their right
             // never counts as a purchase cell.
-            var c = (mensal ? l.Colunas.Where(x => x.Esquerda < 360d) : l.Colunas)
-                .Select(x => (x.Esquerda, x.Texto.Trim())).ToList();
+            var c = (mensal ? l.Colunas.Where(x => x.X < 360d) : l.Colunas)
+                .Select(x => (x.X, x.Texto.Trim())).ToList();
             if (c.Count == 0) continue;
             string primeira = c[0].Item2;
             if (primeira.StartsWith("Compras parceladas - próximas", StringComparison.OrdinalIgnoreCase)

@@ -226,7 +226,7 @@ public static class ItauPosicaoPdf
                     ? "Fundo · posição informada (saldo líquido)"
                     : "Fundo · posição informada (saldo bruto)",
                 fundo, fundo, "Itaú", cotas, cota,
-                dosDois ? liquido : bruto, DestinoB3.RendimentoExtraIndevido,
+                dosDois ? liquido : bruto, DestinoB3.PosicaoAplicacao,
                 dosDois
                     ? NotaDosDoisSaldos(bruto, liquido!.Value)
                     : liquido is { } soLiquido ? $"saldo líquido {ValorDoPdf.Br(soLiquido)}" : "",

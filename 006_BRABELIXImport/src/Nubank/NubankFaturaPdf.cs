@@ -25,16 +25,16 @@ public static class NubankFaturaPdf
 
     /// <summary>As colunas da fatura do Nubank: a faixa da emissão e as do resumo e das transações.</summary>
     public static bool EhFatura(IReadOnlyList<LinhaDeTexto> linhas) =>
-        linhas.Any(l => l.Colunas.Any(c => RxEmissao.IsMatch(c.T.Trim())))
-        && linhas.Any(l => l.Colunas.Any(c => c.T.Trim() == "RESUMO DA FATURA ATUAL"))
-        && linhas.Any(l => l.Colunas.Any(c => c.T.Trim() == "TRANSAÇÕES"));
+        linhas.Any(l => l.Colunas.Any(c => RxEmissao.IsMatch(c.Texto.Trim())))
+        && linhas.Any(l => l.Colunas.Any(c => c.Texto.Trim() == "RESUMO DA FATURA ATUAL"))
+        && linhas.Any(l => l.Colunas.Any(c => c.Texto.Trim() == "TRANSAÇÕES"));
 
     /// <summary>O total do resumo da fatura: o rótulo e o valor na coluna seguinte.</summary>
     private static decimal? DoResumo(IReadOnlyList<LinhaDeTexto> linhas, Func<string, bool> rotulo)
     {
         foreach (var linha in linhas)
         {
-            var colunas = linha.Colunas.Select(c => c.T.Trim()).ToList();
+            var colunas = linha.Colunas.Select(c => c.Texto.Trim()).ToList();
             // Only the first column that matches the label is used. If the column after it doesn't
             // read as a value, the search moves on to the next line. The first readable pair wins.
             int i = colunas.FindIndex(c => rotulo(c));
@@ -71,7 +71,7 @@ public static class NubankFaturaPdf
     {
         // A emissão ancora as datas dos lançamentos; a data de lançamento dos itens é 15 dias antes dela.
         var advertencias = new List<string>();
-        string emissao = linhas.SelectMany(l => l.Colunas).Select(c => c.T.Trim()).Select(t => RxEmissao.Match(t))
+        string emissao = linhas.SelectMany(l => l.Colunas).Select(c => c.Texto.Trim()).Select(t => RxEmissao.Match(t))
             .Where(m => m.Success).Select(DataDe).FirstOrDefault(d => d != null)!;
         // Without the emission year no «dd MMM» date can be anchored. The document is returned
         // with no transactions and an empty summary.
@@ -93,7 +93,7 @@ public static class NubankFaturaPdf
         decimal pagamento = 0m;
         foreach (var linha in linhas)
         {
-            var cs = linha.Colunas.Select(c => c.T.Trim()).Where(t => t.Length > 0).ToList();
+            var cs = linha.Colunas.Select(c => c.Texto.Trim()).Where(t => t.Length > 0).ToList();
             if (cs.Count == 0) continue;
             if (cs[0] == "TRANSAÇÕES") { promete = true; continue; }
             // Lines are ignored until the «TRANSAÇÕES» heading first appears. After that the flag
@@ -127,11 +127,11 @@ public static class NubankFaturaPdf
         }
 
         // O quadro do resumo: de «RESUMO DA FATURA ATUAL» até «PRÓXIMAS FATURAS».
-        int inicioResumo = linhas.ToList().FindIndex(l => l.Colunas.Any(c => c.T.Trim() == "RESUMO DA FATURA ATUAL"));
+        int inicioResumo = linhas.ToList().FindIndex(l => l.Colunas.Any(c => c.Texto.Trim() == "RESUMO DA FATURA ATUAL"));
         // If «RESUMO DA FATURA ATUAL» is not found, the index is −1 and Math.Max makes the scan
         // start at the first line. The scan stops at «PRÓXIMAS FATURAS» so later tables cannot
         // supply the same labels.
-        var quadroResumo = linhas.Skip(Math.Max(inicioResumo, 0)).TakeWhile(l => !l.Colunas.Any(c => c.T.Trim() == "PRÓXIMAS FATURAS")).ToList();
+        var quadroResumo = linhas.Skip(Math.Max(inicioResumo, 0)).TakeWhile(l => !l.Colunas.Any(c => c.Texto.Trim() == "PRÓXIMAS FATURAS")).ToList();
 
         decimal? anterior = DoResumo(quadroResumo, t => t == "Fatura anterior"),
                  pagamentoFatura = DoResumo(quadroResumo, t => t == "Pagamento recebido"),

@@ -1,5 +1,3 @@
-using BRABELIX.Data.Queries;
-
 namespace BRABELIX.Import.Planilha;
 
 /// <summary>
