@@ -14,8 +14,8 @@ public sealed class CadeiaPatrimonialMotor : IMotorCadeiaPatrimonial
         // Any value other than One or Five, including ones not named in the enum, yields 15 years.
         int anosHistorico = c.AnosHistorico switch
         {
-            M12AnosHistorico.Um => 1,
-            M12AnosHistorico.Cinco => 5,
+            M12AnosHistorico.um => 1,
+            M12AnosHistorico.cinco => 5,
             _ => 15
         };
         return new ResultadoCadeiaPatrimonial(valorBruto, baseVault, anosHistorico);

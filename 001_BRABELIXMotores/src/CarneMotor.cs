@@ -25,12 +25,12 @@ public sealed class CarneMotor : IMotorCarne
         // more.
         var aPagar = Math.Max(0m, imposto - reducao);
 
-        // AliquotaEfetiva is always returned as zero.
+        // Credito is always returned as zero.
         return new ResultadoCarne(
-            BaseCalculo: baseCalc,
-            AliquotaEfetiva: 0m,
+            BaseLiquida: baseCalc,
+            Credito: 0m,
             Imposto: aPagar,
             Reducao: reducao,
-            ImpostoBruto: imposto);
+            ImpostoTabela: imposto);
     }
 }

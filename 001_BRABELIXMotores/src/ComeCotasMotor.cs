@@ -12,12 +12,12 @@ public sealed class ComeCotasMotor : IMotorComeCotas
     {
         // Long-term funds use 15%; any other term class falls to the 20% rate, both for the
         // periodic charge.
-        decimal aliquota = c.ClassePrazo == M04ClassePrazo.LongoPrazo ? 0.15m : 0.20m;
+        decimal aliquota = c.ClassePrazo == M04ClassePrazo.LP ? 0.15m : 0.20m;
         var yield = c.RendimentoSemestre;
-        // Fixed-income ETFs owe no periodic charge, so the debit is zero for them whatever the
+        // Investment entities owe no periodic charge, so the debit is zero for them whatever the
         // yield.
-        bool incide = c.TipoFundo != M04TipoFundo.EtfRendaFixa;
-        if (c.Evento == M04Evento.Periodica)
+        bool incide = c.TipoFundo != M04TipoFundo.entidade_investimento;
+        if (c.Evento == M04Evento.come_cotas_mai_nov)
         {
             // Rounded to cents, half away from zero: a yield of 1000.05 at 15% gives 150.0075,
             // which becomes 150.01.
@@ -36,7 +36,7 @@ public sealed class ComeCotasMotor : IMotorComeCotas
 
         // Short-term funds use 22.5% up to 180 days and 20% after; long-term funds take the
         // regressive table.
-        decimal aliqResgate = c.ClassePrazo == M04ClassePrazo.LongoPrazo
+        decimal aliqResgate = c.ClassePrazo == M04ClassePrazo.LP
             ? TabelaRegressivaRf.Aliquota(dias)
             : dias <= 180 ? 0.225m : 0.20m;
         // Ausência do crédito não é zero creditado presumido.

@@ -56,7 +56,7 @@ public static class ConferenciaRendaFixa
         return new ConferenciaDaRendaFixa(
             Math.Abs(informado - pelaTabela) <= tolerancia
                 ? SituacaoDaConferencia.Confere
-                : SituacaoDaConferencia.Diverge,
+                : SituacaoDaConferencia.Difere,
             diasHoje, aliquotaHoje, calculo, pelaTabela, informado, tolerancia);
 
         // Early exits keep the days, today's rate and the informed total, but carry no lines and

@@ -1,17 +1,6 @@
 namespace BRABELIX.Motores;
 
-public enum SituacaoDaConferencia
-{
-    /// <summary>
-    /// Numbering starts at 1, so the default value 0 matches no situation.
-    /// </summary>
-    Confere = 1,
-    Diverge,
-    RetencaoAntesDeTrintaDias,
-    RetencaoSemRendimento,
-    SemRetencao,
-    AportesEmOutrasDatas,
-}
+// SituacaoDaConferencia stands in SituacaoDaConferencia.cs (SemRetencao first, the default).
 
 public sealed record EventoDaRendaFixa(string Tipo, DateOnly Data, decimal Valor);
 

@@ -12,7 +12,7 @@ public sealed class CriptoMotor : IMotorCripto
     public ResultadoCripto Apurar(CenarioCripto c)
     {
         // Transfers, staking and airdrops owe nothing here and return the volume untouched.
-        if (c.Operacao is M07Operacao.Transferencia or M07Operacao.Staking or M07Operacao.Airdrop)
+        if (c.Operacao is M07Operacao.transferencia or M07Operacao.staking or M07Operacao.airdrop)
             return new ResultadoCripto(0m, 0m, false, false, c.VolumeAlienacoesMes);
 
         var volume = c.VolumeAlienacoesMes;
@@ -20,13 +20,13 @@ public sealed class CriptoMotor : IMotorCripto
         var lucroLiquido = Math.Max(0m, volume - c.CustoMedio);
 
         // Só a venda entra na soma do volume do mês.
-        decimal volumeMes = c.Operacao == M07Operacao.Venda ? volume : 0m;
+        decimal volumeMes = c.Operacao == M07Operacao.venda ? volume : 0m;
 
-        if (c.Custodia == M07Custodia.Interna)
+        if (c.Custodia == M07Custodia.nacional)
         {
             // Alienações do mês dentro do limite: isento.
             if (volume <= IsencaoNacionalMes)
-                return new ResultadoCripto(lucroLiquido, 0m, IsencaoAplicada: true, AvisoApp4Relevante: false, VolumeAlienacoesMes: volumeMes);
+                return new ResultadoCripto(lucroLiquido, 0m, Isento: true, GeraDarf4600: false, CustoBaseNovoLote: volumeMes);
 
             decimal imposto = TabelaGcap.Imposto(lucroLiquido);
 

@@ -90,11 +90,11 @@ public sealed class DaaMotor : IMotorDaa
         // exist.
         var cenarioIrpfm = new CenarioIrpfm(
             rendaAmpla,
-            excluido > 0 ? M01RendimentoExcluido.ProventoIsento : M01RendimentoExcluido.Nao,
+            excluido > 0 ? M01RendimentoExcluido.FII_incentivado : M01RendimentoExcluido.nenhum,
             excluido,
-            M01Pgbl.Nao,
-            c.Dividendos <= 0 ? M01Dividendo.Nao : c.IrrfDividendos > 0 ? M01Dividendo.ComRetencao : M01Dividendo.SemRetencao,
-            M01Exterior.Nao,
+            M01Pgbl.nao,
+            c.Dividendos <= 0 ? M01Dividendo.nao : c.IrrfDividendos > 0 ? M01Dividendo.acima_50k_por_PJ : M01Dividendo.ate_50k_por_PJ,
+            M01Exterior.nao,
             false,
             "daa:" + c.Caso,
             baseIrpfm + c.IrExclusivoFonte + c.IrDefinitivo,

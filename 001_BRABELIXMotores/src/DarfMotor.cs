@@ -17,12 +17,12 @@ public sealed class DarfMotor : IMotorDarf
         decimal resultado = c.ValorCalculado - c.ValorPago; // >0 falta, <0 pago a maior
         // A zero payment takes priority over the other cases, even when the calculated value is
         // also zero.
-        M13Classificacao cls = c.ValorPago == 0 ? M13Classificacao.EmissaoComMulta : // Não pago → emissão com multa
-                              c.ValorPago < c.ValorCalculado ? M13Classificacao.Complementacao :
-                              c.ValorPago > c.ValorCalculado ? M13Classificacao.Retificacao : M13Classificacao.Ok;
-        // The flag is set only for May and only when something is still owed.
-        bool codigoRetif = c.Competencia == M13Competencia.Maio
-                           && (cls == M13Classificacao.Complementacao || cls == M13Classificacao.EmissaoComMulta);
+        M13Classificacao cls = c.ValorPago == 0 ? M13Classificacao.nao_pago : // Não pago → emissão com multa
+                              c.ValorPago < c.ValorCalculado ? M13Classificacao.a_complementar :
+                              c.ValorPago > c.ValorCalculado ? M13Classificacao.a_restituir : M13Classificacao.quitado;
+        // The flag is set only for a late competence and only when something is still owed.
+        bool codigoRetif = c.Competencia == M13Competencia.atrasada
+                           && (cls == M13Classificacao.a_complementar || cls == M13Classificacao.nao_pago);
         return new ResultadoDarf(cls, resultado, codigoRetif);
     }
 }

@@ -22,7 +22,7 @@ public sealed class DividendoPJMotor : IMotorDividendoPJ
         decimal isentoLucroRedirecionado = 0m;
         bool excedeu = false;
         if (c.EstoquePre2026) return new ResultadoDividendoPJ(0m, 0m, false);
-        bool redirecionado = c.Origem is M09Origem.LucroPpc or M09Origem.ReceitaPresumido;
+        bool redirecionado = c.Origem is M09Origem.dividendo_propria or M09Origem.PJ_presumido;
         // Só incide quando o valor mensal por PJ passa do limite.
         if (redirecionado)
         {
@@ -34,7 +34,7 @@ public sealed class DividendoPJMotor : IMotorDividendoPJ
                 excedeu = true;
             }
         }
-        else if (c.DistribuicaoVsPresumido == M09DistribuicaoVsPresumido.ExcedenteDaBaseConhecida)
+        else if (c.DistribuicaoVsPresumido == M09DistribuicaoVsPresumido.acima_presumido)
             isentoEstoque = c.ValorMensalPorPj;
         return new ResultadoDividendoPJ(isentoLucroRedirecionado, isentoEstoque, excedeu);
     }

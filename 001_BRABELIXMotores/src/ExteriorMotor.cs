@@ -12,8 +12,8 @@ public sealed class ExteriorMotor : IMotorExterior
     /// </summary>
     public ResultadoExterior Apurar(CenarioExterior c)
     {
-        // Custódia em instituição financeira: nada a apurar aqui.
-        if (c.CustodiaConta == M05CustodiaConta.InstituicaoFinanceira)
+        // Conta não remunerada: nada a apurar aqui.
+        if (c.CustodiaConta == M05CustodiaConta.nao_remunerada)
         {
             // All six figures are zero, including the loss carried forward, so a carried loss is
             // not passed on through this path.
@@ -46,8 +46,8 @@ public sealed class ExteriorMotor : IMotorExterior
         // otherwise 300 before the 15% cap cuts it to 150.
         decimal tetoDeducao = c.ImpostoEstrangeiro switch
         {
-            M05ImpostoEstrangeiro.Domiciliar => 0m,
-            M05ImpostoEstrangeiro.AliquotaEspecificaInferior => ganhoBrl * 0.10m,
+            M05ImpostoEstrangeiro.zero => 0m,
+            M05ImpostoEstrangeiro.ate_15pct => ganhoBrl * 0.10m,
             _ => ganhoBrl * 0.30m
         };
 

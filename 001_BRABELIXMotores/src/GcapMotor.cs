@@ -31,7 +31,7 @@ public sealed class GcapMotor : IMotorGcap
         // Partial reinvestment reaches the reducers only when the sale is positive and the amount
         // reinvested is below it; full reinvestment or any other exemption returns as fully
         // exempt.
-        if (c.Isencao == M03Isencao.ReinvestimentoProporcional
+        if (c.Isencao == M03Isencao.reinvest_180d
             && c.ValorVenda is { } vv && vv > 0m && c.ValorReinvestido is { } reinv && reinv < vv)
         {
             // Isenção proporcional pela parcela NÃO reinvestida. Reinvestido ≥ venda = isenção TOTAL.
@@ -40,11 +40,11 @@ public sealed class GcapMotor : IMotorGcap
             // gain.
             fatorProp = 1m - reinv / vv;
         }
-        else if (c.Isencao != M03Isencao.Nenhuma)
+        else if (c.Isencao != M03Isencao.nenhuma)
             return new ResultadoGcap(ganho, ganho, 0m, 0m, true);
 
-        // The reducers apply only to the asset type Outros.
-        if (c.TipoBem == M03TipoBem.Outros)
+        // The reducers (Lei 7.713/1988, art. 18; Lei 11.196/2005, art. 40) apply only to real estate.
+        if (c.TipoBem == M03TipoBem.imovel)
         {
             if (c.DataAquisicao <= new DateOnly(1988, 12, 31))
             {   // Aquisição até 1988: o percentual de redução cai 5 pontos por ano a partir de 1969.

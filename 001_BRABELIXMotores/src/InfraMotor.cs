@@ -12,7 +12,7 @@ public sealed class InfraMotor : IMotorInfra
     /// </summary>
     public ResultadoInfra Apurar(CenarioInfra c)
     {
-        bool temDolo = c.VersaoSchema == M14VersaoSchema.BaseDolo2025;
+        bool temDolo = c.VersaoSchema == M14VersaoSchema.futura_downgrade;
         bool aplicavel = true;
         return new ResultadoInfra(true, aplicavel, temDolo);
     }

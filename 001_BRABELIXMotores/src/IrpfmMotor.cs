@@ -34,7 +34,7 @@ public sealed class IrpfmMotor : IMotorIrpfm
         if (rba <= LimiteGatilho)
         {
             // Não se aplica o IRPFM: o IRRF sobre dividendos volta inteiro ao ajuste.
-            decimal dividendoSE = c.Dividendo != M01Dividendo.Nao ? (c.IrrfDividendo ?? 0m) : 0m;
+            decimal dividendoSE = c.Dividendo != M01Dividendo.nao ? (c.IrrfDividendo ?? 0m) : 0m;
             return new ResultadoIrpfm(0m, 0m, 0m, false, dividendoSE, -dividendoSE);
         }
 
@@ -50,7 +50,7 @@ public sealed class IrpfmMotor : IMotorIrpfm
         // ---- Etapa 4: impostos a compensar ----
         decimal irrfPago = c.ImpostoJaPago;
         decimal dividendo;
-        if (c.Dividendo != M01Dividendo.Nao)
+        if (c.Dividendo != M01Dividendo.nao)
         {
             // Dividend withholding is required whenever dividends are flagged, even if the amount
             // is zero.

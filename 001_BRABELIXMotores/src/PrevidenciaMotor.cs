@@ -9,11 +9,11 @@ public sealed class PrevidenciaMotor : IMotorPrevidencia
         decimal aliquotaPonderada;
         decimal ir;
 
-        if (c.Evento is M06Evento.ResgateTotalRobo or M06Evento.ResgateParcialRobo)
+        if (c.Evento is M06Evento.resgate)
         {
             // A PGBL redemption is taxed in full; the other plans are taxed only on the excess
             // over contributions, never below zero.
-            baseResgate = c.TipoPlano == M06TipoPlano.Pgbl
+            baseResgate = c.TipoPlano == M06TipoPlano.PGBL
                 ? c.ValorResgate
                 // Demais planos: benefício = valor do resgate menos os aportes.
                 : Math.Max(0m, c.ValorResgate - c.SomaAportes);
@@ -23,7 +23,7 @@ public sealed class PrevidenciaMotor : IMotorPrevidencia
             baseResgate = 0m;
         }
 
-        if (c.Regime == M06Regime.Regressivo)
+        if (c.Regime == M06Regime.regressivo)
         {
             // Com as fatias de aporte informadas, cada fatia é tributada pelo degrau do seu prazo.
             if (c.Fatias is { Count: > 0 } fatias
@@ -62,7 +62,7 @@ public sealed class PrevidenciaMotor : IMotorPrevidencia
             ir = baseResgate * aliquotaPonderada;
         }
 
-        var flagRob = c.Evento == M06Evento.Robo;
+        var flagRob = c.Evento == M06Evento.portabilidade;
         return new ResultadoPrevidencia(baseResgate, aliquotaPonderada, ir, flagRob);
     }
 

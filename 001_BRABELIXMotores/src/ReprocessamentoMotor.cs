@@ -6,17 +6,17 @@ public sealed class ReprocessamentoMotor : IMotorReprocessamento
     public ResultadoReprocessamento Apurar(CenarioReprocessamento c)
     {
         // The flag is set only when all three conditions hold together.
-        bool girou = c.FonteEditada == M11FonteEditada.Editado
-            && c.TipoEdicao == M11TipoEdicao.Conciliacao
-            && c.LoteConsumido == M11LoteConsumido.Lote1;
+        bool girou = c.FonteEditada == M11FonteEditada.lote
+            && c.TipoEdicao == M11TipoEdicao.editar_valor
+            && c.LoteConsumido == M11LoteConsumido.sim;
         // Any other combination reports a fixed difference.
         decimal diferenca = girou ? 0m : 10000m;
         decimal rsc = 8000m;
         // Any other flip status maps to 0.
         int flip = c.FlipStatus switch
         {
-            M11FlipStatus.FlipGerado => 1,
-            M11FlipStatus.FlipCancelado => -1,
+            M11FlipStatus.isento_para_devido => 1,
+            M11FlipStatus.devido_para_isento => -1,
             _ => 0
         };
         return new ResultadoReprocessamento(diferenca, rsc, flip, girou);

@@ -9,10 +9,10 @@ namespace BRABELIX.Motores;
 public sealed class RvMotor : IMotorRV
 {
     /// <summary>
-    /// Every modality other than Normal is charged 20%.
+    /// Every modality other than swing is charged 20%.
     /// </summary>
     public static decimal AliquotaDe(M02Modalidade modalidade) =>
-        modalidade == M02Modalidade.Normal ? 0.15m : 0.20m;
+        modalidade == M02Modalidade.swing ? 0.15m : 0.20m;
 
     public ResultadoRV Apurar(CenarioRV c)
     {
@@ -20,8 +20,8 @@ public sealed class RvMotor : IMotorRV
 
         // Isenção: APENAS Mercado Normal E STOCK + até R$ 20.000,00 de vendas
         // NO MÊS. Day trade nunca é isento.
-        bool isento = c.Modalidade == M02Modalidade.Normal
-            && c.AtivoTipo == M02AtivoTipo.Stock
+        bool isento = c.Modalidade == M02Modalidade.swing
+            && c.AtivoTipo == M02AtivoTipo.acao
             && c.VolumeVendasSwingMes <= 20_000m;
         decimal irrfDedutivel = c.IrrfRetido + c.IrrfAcumulado;
         if (isento)
@@ -34,7 +34,7 @@ public sealed class RvMotor : IMotorRV
         }
 
         // Prejuízo acumulado só reduz a base quando a flag de compensação é Sim.
-        decimal compensacao = c.PrejuizoAcumulado == M02PrejuizoAcumulado.Sim
+        decimal compensacao = c.PrejuizoAcumulado == M02PrejuizoAcumulado.mesma_modalidade
             ? Math.Abs(c.ValorPrejuizoAcumulado)
             : 0m;
 

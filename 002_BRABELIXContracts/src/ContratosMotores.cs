@@ -1,10 +1,6 @@
 namespace BRABELIX.Contracts
 {
-    /// <summary>
-    /// Member names are matched as written, including case and underscores, so renaming one changes
-    /// its ToString and Enum.Parse text wherever those are used.
-    /// </summary>
-    public enum M01Setor { geral_34, financeiras_40, bancos_45 }
+    // M01Setor stands in DadosPJ.cs (the members RedutorMotor uses).
     /// <summary>
     /// The first member of most enums is the neutral choice (nenhum, nao, nenhuma), so a
     /// default-initialised field reads as no exclusion or no event.
@@ -43,7 +39,7 @@ namespace BRABELIX.Contracts
     public enum M06PgblDeducao { nao_aplicavel, dentro_12pct, acima_12pct }
     public enum M06Evento { aporte, resgate, morte, portabilidade, mudanca_regime }
     public enum M07TipoAtivo { bitcoin, altcoin, stablecoin, NFT }
-    public enum M07Operacao { venda, permuta, staking, mineracao, airdrop }
+    public enum M07Operacao { venda, permuta, staking, mineracao, airdrop, transferencia }
     public enum M07Custodia { nacional, exterior }
     public enum M08Fonte { aluguel, trabalho_exterior, servico_PF }
     public enum M08NumImoveis { um, multiplos, nao_aplicavel }

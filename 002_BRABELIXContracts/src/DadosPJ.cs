@@ -11,7 +11,9 @@ public enum M01Setor
     /// <summary>Serviços</summary>
     Servicos,
     /// <summary>Comércio E Serviços</summary>
-    ComercioServicos
+    ComercioServicos,
+    /// <summary>Indústria</summary>
+    Industria
 }
 
 public sealed record DadosPJ(
