@@ -8,4 +8,7 @@ public sealed record ResultadoMora(int Dias, decimal MultaPct, decimal Multa, de
     /// Selic data still reports a fine.
     /// </summary>
     public bool TemMora => Dias > 0 && (Multa > 0m || MultaPct > 0m);
+
+    /// <summary>Os juros saíram: nenhuma Selic do período faltou.</summary>
+    public bool JurosEstimados => Juros is not null;
 }
