@@ -16,7 +16,7 @@ public static class DataDoDominio
     /// null volta null.
     /// </summary>
     [return: NotNullIfNotNull(nameof(iso))]
-    public static string? ParaTela(string? iso)
+    public static string? ParaTela(this string? iso)
     {
         if (iso is null) return null;
         // Only the first ten characters are read, so a stored "yyyy-MM-ddTHH:mm" shows its day.
