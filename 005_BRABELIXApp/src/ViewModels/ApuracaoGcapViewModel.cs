@@ -69,7 +69,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
             // and non-negative, or the calculation is refused with the reason shown.
             if (Isencao == M03Isencao.reinvest_180d)
             {
-                var lido = DinheiroDigitado.Ler(ValorReinvestidoTxt ?? "", permiteVazio: false);
+                var lido = DinheiroDigitado.Ler(ValorReinvestidoTxt ?? "");
                 if (string.IsNullOrWhiteSpace(ValorReinvestidoTxt) || !lido.EhOk || lido.Valor < 0)
                 {
                     MotivoApurar = "Informe quanto do valor da venda foi reinvestido na compra do outro imóvel residencial (em até 180 dias): a isenção vale só sobre a parte reinvestida (Lei 11.196/2005, art. 39; IN SRF 599/2005).";

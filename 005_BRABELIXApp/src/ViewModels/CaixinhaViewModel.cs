@@ -55,6 +55,8 @@ public sealed partial class CaixinhaViewModel : ViewModelBase
     private SaldoEItensDaCaixinha Svc => new(_conn, _hoje);
     /// <summary>null quando fechada (ou quando se está montando uma nova).</summary>
     public long? Id { get => _id; private set { if (SetProperty(ref _id, value)) { OnPropertyChanged(nameof(Aberta)); OnPropertyChanged(nameof(Visivel)); OnPropertyChanged(nameof(RotuloDoGravar)); } } }
+    /// <summary>Uma caixinha já gravada está aberta para editar.</summary>
+    public bool Aberta => Id is not null;
     public string RotuloDoGravar => Aberta ? "Gravar o nome e a conta" : "Criar a caixinha";
     /// <summary>Começa a montar uma caixinha do zero.</summary>
     public bool Criando { get => _criando; private set { if (SetProperty(ref _criando, value)) OnPropertyChanged(nameof(Visivel)); } }
@@ -243,7 +245,7 @@ public sealed partial class CaixinhaViewModel : ViewModelBase
     public RelayCommand InformarSaldoCommand => _cmdInformar ??= new RelayCommand(() => Gesto(() =>
     {
         if (Id is not { } grupoId) return "Abra a caixinha antes.";
-        var valor = BRABELIX.Data.Domain.DinheiroDigitado.Ler(ValorDoSaldo, vazioValeZero: false);
+        var valor = BRABELIX.Data.Domain.DinheiroDigitado.Ler(ValorDoSaldo);
         // The blank check is separate from parsing, so an empty field gets the prompt and not a
         // parse error. The parser's own message wins when it gives one.
         if (string.IsNullOrWhiteSpace(ValorDoSaldo) || !valor.EhOk) return valor.Mensagem ?? "Informe o saldo da caixinha (ex.: 10.000,00).";
@@ -259,13 +261,13 @@ public sealed partial class CaixinhaViewModel : ViewModelBase
     public RelayCommand AdicionarItemCommand => _cmdAdicionar ??= new RelayCommand(() => Gesto(() =>
     {
         if (Id is not { } grupoId) return "Abra a caixinha antes.";
-        var aplicado = BRABELIX.Data.Domain.DinheiroDigitado.Ler(NovoAplicado, vazioValeZero: false);
+        var aplicado = BRABELIX.Data.Domain.DinheiroDigitado.Ler(NovoAplicado);
         if (string.IsNullOrWhiteSpace(NovoAplicado) || !aplicado.EhOk) return aplicado.Mensagem ?? "Informe o valor aplicado (ex.: 500,00).";
         // The current balance of the item is optional and goes on as null when left blank.
         decimal? saldo = null;
         if (!string.IsNullOrWhiteSpace(NovoSaldoAtual))
         {
-            var l = BRABELIX.Data.Domain.DinheiroDigitado.Ler(NovoSaldoAtual, vazioValeZero: false);
+            var l = BRABELIX.Data.Domain.DinheiroDigitado.Ler(NovoSaldoAtual);
             if (!l.EhOk) return l.Mensagem ?? $"Saldo de hoje ilegível: «{NovoSaldoAtual}».";
             saldo = l.Valor;
         }
@@ -280,7 +282,7 @@ public sealed partial class CaixinhaViewModel : ViewModelBase
         // The rate parser reports its own error text, which is returned as is.
         if (!AplicacoesViewModel.LerTaxa(NovaTaxa, out var taxa, out var erroTaxa)) return erroTaxa!;
         var msg = Svc.AdicionarItem(grupoId, new NovoItemDaCaixinha(NovoTipo, NovoEmissor, inicioIso, vencimentoIso,
-            NovoIndexador, taxa, aplicado.Valor, saldo)).msg;
+            NovoIndexador, taxa, aplicado.Valor, saldo)).Aviso;
         // Only the amounts are cleared. Type, issuer, dates, index and rate are kept for entering
         // the next similar item.
         NovoAplicado = ""; NovoSaldoAtual = "";
@@ -298,7 +300,7 @@ public sealed partial class CaixinhaViewModel : ViewModelBase
     /// <summary>Grava o saldo de hoje digitado na linha do item.</summary>
     internal void AtualizarSaldoDoItem(ItemDaCaixinhaVM item) => Gesto(() =>
     {
-        var l = BRABELIX.Data.Domain.DinheiroDigitado.Ler(item.NovoSaldo, vazioValeZero: false);
+        var l = BRABELIX.Data.Domain.DinheiroDigitado.Ler(item.NovoSaldo);
         if (string.IsNullOrWhiteSpace(item.NovoSaldo) || !l.EhOk)
             return l.Mensagem ?? "Informe o saldo de hoje do item.";
         // The item's balance is always dated today, the date fixed when this view model was built.

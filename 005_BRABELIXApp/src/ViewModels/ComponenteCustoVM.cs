@@ -52,6 +52,8 @@ public sealed partial record ComponenteCustoVM(BemComponente C, PoliticaCusto Po
 
     public long? ParcelaId { get; init; }
     public bool TemComprovante { get; init; }
+    /// <summary>O item veio de uma parcela paga: pede o comprovante do pagamento.</summary>
+    public bool PedeComprovante => ParcelaId is not null;
     public bool PodeAnexarComprovante => PedeComprovante && !TemComprovante;
     public string ComprovanteFmt => PedeComprovante ? (TemComprovante ? "comprovante anexado" : "sem comprovante") : "";
 }

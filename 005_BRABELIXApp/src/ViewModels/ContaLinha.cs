@@ -177,9 +177,9 @@ public sealed partial record ContaLinha(
         {
             // A past life whose start and end are equal covers no period and is left out.
             var linhas = Conta.VidasAnteriores
-                .Where(v => v.Desde != v.Ate)
-                .Select(v => "arquivada de " + DataDoDominio.ParaTela(v.Desde)
-                             + " a " + DataDoDominio.ParaTela(v.Ate)).ToList();
+                .Where(v => v.Inicio != v.Fim)
+                .Select(v => "arquivada de " + DataDoDominio.ParaTela(v.Inicio)
+                             + " a " + DataDoDominio.ParaTela(v.Fim)).ToList();
             if (!Ativa)
             {
                 string? e = Conta.EncerradaEm;
@@ -201,6 +201,8 @@ public sealed partial record ContaLinha(
 
     /// Quanto ainda pode ser gasto da conta, com o limite, na moeda da conta; vazio quando não
     /// há o que mostrar.
+    public bool TemDisponivel => Conta.Limite is not null;
+
     public string DisponivelFmt => TemDisponivel
         ? "disponível " + DinheiroDaConta.NaMoeda(Saldo + Conta.Limite!.Value, Conta.Moeda)
         : "";

@@ -188,6 +188,7 @@ public sealed partial class CriptoListaViewModel : ViewModelBase, BRABELIX.App.S
 
     /// <summary>O id da operação que o botão «Registrar» está corrigindo; <c>null</c> = lançamento novo.</summary>
     public long? EditandoOperacaoId { get; private set; }
+    public bool EditandoOperacao => EditandoOperacaoId is not null;
 
     /// <summary>O rótulo do botão do lançamento: cadastrar ou gravar a edição.</summary>
     public string RotuloRegistrar => EditandoOperacao ? "Gravar a edição" : "Registrar a operação";
@@ -624,7 +625,7 @@ public sealed partial class CriptoListaViewModel : ViewModelBase, BRABELIX.App.S
             decimal custos = 0m;
             if (!string.IsNullOrWhiteSpace(NovosCustos))
             {
-                var r = DinheiroDigitado.Ler(NovosCustos, permitirNegativo: false);
+                var r = DinheiroDigitado.Ler(NovosCustos);
                 if (!r.EhOk) { DizerRegistro(r.Mensagem ?? $"Custos inválidos: «{NovosCustos}». Deixe em branco se não houve."); return; }
                 custos = r.Valor;
             }

@@ -196,6 +196,9 @@ public sealed partial record DarfLinhaVM(Darf D)
     /// <summary>O formulário de pagamento aparece enquanto não há pagamento ou ainda falta complementar.</summary>
     public bool MostrarFormularioDePagamento => PodeBaixar && (!TemPagamento || FaltaAComplementar);
 
+    /// <summary>O DARF já tem um pagamento registrado.</summary>
+    public bool TemPagamento => D.ValorPago is not null;
+
     /// <summary>Tem principal faltando depois de um pagamento.</summary>
     public bool FaltaAComplementar => FaltaDoPrincipal is > 0;
 

@@ -55,6 +55,8 @@ public sealed partial class ItemARevisarVM : ObservableObject
 
     public BRABELIX.Data.Repositories.LinhaARevisar Linha { get; }
     public long Id => Linha.Id;
+    /// <summary>A linha é uma ponta de transferência entre as suas contas.</summary>
+    public bool EhTransferencia => Linha.TransferenciaId is not null;
     public System.Collections.Generic.IReadOnlyList<CategoriaARevisar> Categorias { get; }
 
     /// <summary>

@@ -182,7 +182,7 @@ public sealed class ExteriorViewModel : ViewModelBase
     public string? ConversaoDoImposto { get; private set; }
     public RelayCommand ApurarCommand => _cmdApurarCommand ??= new RelayCommand(() =>
     {
-        var lido = DinheiroDigitado.Ler(RendimentoMoedaOrigem, exigirSinal: false);
+        var lido = DinheiroDigitado.Ler(RendimentoMoedaOrigem);
         if (!lido.EhOk)
         {
             Bloqueado = true;
@@ -1045,7 +1045,7 @@ public sealed class ExteriorViewModel : ViewModelBase
 
         // Dinheiro em campo de tela: mesmo critério da tela normal
         // (DinheiroDigitado.Ler).
-        var lidoEvento = DinheiroDigitado.Ler(ValorEvento, exigirSinal: true);
+        var lidoEvento = DinheiroDigitado.Ler(ValorEvento, permiteNegativo: true);
         // A signed value is required and zero is refused. For income, negative means a loss.
         if (!lidoEvento.EhOk || lidoEvento.Valor == 0m)
         {

@@ -36,6 +36,7 @@ public sealed partial record LinhaExtratoVM(Lancamento Lancamento, decimal Saldo
     private static readonly System.Globalization.CultureInfo Br = new("pt-BR");
 
     public long Id => Lancamento.Id;
+    public bool EhTransferencia => Lancamento.TransferenciaId is not null;
     /// <summary>
     /// If the date doesn't parse, the raw text is shown so the row never goes blank.
     /// </summary>

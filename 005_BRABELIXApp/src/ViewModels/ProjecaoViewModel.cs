@@ -472,14 +472,14 @@ public sealed class ProjecaoViewModel : ViewModelBase
             // Typing the history value back therefore returns the premise to "from your history"
             // instead of keeping it marked as user-entered.
             var seed = _doDado;
-            var aporteLido = DinheiroDigitado.Ler(Aporte, permitirVazioComoZero: true);
+            var aporteLido = DinheiroDigitado.Ler(string.IsNullOrWhiteSpace(Aporte) ? "0" : Aporte);
             if (!aporteLido.EhOk) { Resultado = aporteLido.Mensagem; return; }
             // Only a value different from the history one is marked as the user's. Equal values
             // keep the history label in SeloAporte.
             if (aporteLido.Valor != _doDado.AporteMensal.Valor)
                 seed = seed with { AporteMensal = _doDado.AporteMensal.ComoDoUsuario(aporteLido.Valor) };
 
-            var despesaLida = DinheiroDigitado.Ler(Despesa, permitirVazioComoZero: true);
+            var despesaLida = DinheiroDigitado.Ler(string.IsNullOrWhiteSpace(Despesa) ? "0" : Despesa);
             if (!despesaLida.EhOk) { Resultado = despesaLida.Mensagem; return; }
             if (despesaLida.Valor < 0m && despesaLida.Valor != _doDado.DespesaAnual.Valor)
             { Resultado = "A despesa anual tem de ser um valor positivo (ex.: 60.000,00)."; return; }

@@ -496,7 +496,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
             decimal? saldo = null;
             if (!string.IsNullOrWhiteSpace(SaldoExtrato))
             {
-                var lido = DinheiroDigitado.Ler(SaldoExtrato, aceitaNegativo: true);
+                var lido = DinheiroDigitado.Ler(SaldoExtrato, permiteNegativo: true);
                 if (!lido.EhOk) { Resultado = lido.Mensagem; return; }
                 saldo = lido.Valor;
             }

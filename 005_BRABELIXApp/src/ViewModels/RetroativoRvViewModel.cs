@@ -304,7 +304,7 @@ public sealed class RetroativoRvViewModel : ViewModelBase
             diaDoPagamento = DateOnly.ParseExact(iv, "yyyy-MM-dd", Inv);
             // aceitaZero is false, and the check below also refuses values ≤ 0, so the principal
             // is always positive.
-            principalLido = DinheiroDigitado.Ler(r.Valor, aceitaZero: false);
+            principalLido = DinheiroDigitado.Ler(r.Valor);
             if (!principalLido.EhOk || principalLido.Valor <= 0)
             {
                 erro = $"{competencia}: " + (principalLido.Mensagem
@@ -366,7 +366,7 @@ public sealed class RetroativoRvViewModel : ViewModelBase
                 // A blank field returns null with no refusal. That keeps "not informed" apart from
                 // 0,00.
                 if (string.IsNullOrWhiteSpace(texto)) return null;      // vazio: sem valor
-                var lido = DinheiroDigitado.Ler(texto, aceitaZero: false);
+                var lido = DinheiroDigitado.Ler(texto);
                 // The parse already refuses zero, but the check only rejects negatives.
                 if (!lido.EhOk || lido.Valor < 0)
                 {
