@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.Services;
 
@@ -38,17 +39,10 @@ public sealed class ItemDoMenu
 
 /// <summary>
 /// A casca da janela principal: a tela aberta pelo <see cref="Navegador"/>, o menu dos destinos
-/// em grupos, a ajuda de campo, a largura da lateral e o último aviso do <see cref="CanalAvisos"/>.
+/// em grupos (<see cref="MenuPrincipal"/>), a ajuda de campo, a largura da lateral e o último aviso do <see cref="CanalAvisos"/>.
 /// </summary>
 public sealed class MainWindowViewModel : ViewModelBase
 {
-    /// <summary>A ordem dos menus; um grupo que não estiver aqui vem depois, na ordem do registro.</summary>
-    private static readonly string[] OrdemDosGrupos =
-    {
-        "Arquivo", "Editar", "Exibir", "Lançamentos", "Cadastros", "Investimentos", "Patrimônio",
-        "IRPF", "Planejamento", "Relatórios", "Agenda", "Ferramentas", "Ajuda",
-    };
-
     /// <summary>A lateral nunca fica mais estreita que isto nem passa de 40% da janela.</summary>
     private const double LateralMinima = 180, LateralPadrao = 260, FracaoMaxima = 0.4;
 
@@ -70,7 +64,8 @@ public sealed class MainWindowViewModel : ViewModelBase
             OnPropertyChanged(nameof(TelaAtiva));
             if (_nav.RotaAtiva is { } rota) Ajuda.NavegouPara(rota);
         };
-        _avisos.Mudou += () => OnPropertyChanged(nameof(Aviso));
+        // A notice may come from a background task; the footer is updated on the UI thread.
+        _avisos.Mudou += () => Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(Aviso)));
         if (_nav.RotaAtiva is { } aberta) Ajuda.NavegouPara(aberta);
     }
 
@@ -113,20 +108,16 @@ public sealed class MainWindowViewModel : ViewModelBase
 
     private static IReadOnlyList<ItemDoMenu> MontarMenu(ICommand abrir)
     {
-        var grupos = RegistroTelas.Destinos
-            .GroupBy(d => d.Grupo)
-            .OrderBy(g => Array.IndexOf(OrdemDosGrupos, g.Key) is var i and >= 0 ? i : OrdemDosGrupos.Length)
-            .ToList();
-        var titulos = LetrasDeAcesso.ComAcesso(grupos.Select(g => g.Key).ToList());
-        return grupos.Select((g, i) =>
+        var dominios = MenuPrincipal.Dominios;
+        var titulos = LetrasDeAcesso.ComAcesso(dominios.Select(d => d.Titulo).ToList());
+        return dominios.Select((dominio, i) =>
         {
-            var destinos = g.ToList();
-            var rotulos = LetrasDeAcesso.ComAcesso(destinos.Select(d => d.Rotulo).ToList());
+            var rotulos = LetrasDeAcesso.ComAcesso(dominio.Destinos.Select(d => d.Rotulo).ToList());
             return new ItemDoMenu
             {
-                Rotulo = g.Key,
+                Rotulo = dominio.Titulo,
                 Cabecalho = titulos[i],
-                Itens = destinos.Select((d, j) => new ItemDoMenu
+                Itens = dominio.Destinos.Select((d, j) => new ItemDoMenu
                 {
                     Rotulo = d.Rotulo, Cabecalho = rotulos[j], Chave = d.Rota, Comando = abrir,
                 }).ToList(),

@@ -13,11 +13,6 @@ namespace BRABELIX.App.Views
 {
     public partial class ContasView : UserControl
     {
-        public ContasView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Row template shared by every account item. The second argument (true) enables Avalonia's
         /// recycling, so a built row can be reused for another item. Nothing here may capture
@@ -27,7 +22,7 @@ namespace BRABELIX.App.Views
             new FuncDataTemplate<object>((_, _) => MontarLinhaDaConta(), true);
 
         /// <summary>
-        /// Row controls have the account item as DataContext, but the commands and the Livre flag
+        /// Row controls have the account item as DataContext, but the commands and the PodeEscrever flag
         /// belong to the screen. This binding climbs to the nearest ItemsControl and reads its
         /// DataContext. If the template is hosted anywhere other than inside an ItemsControl, these
         /// bindings resolve to nothing and the buttons have no command.
@@ -50,7 +45,7 @@ namespace BRABELIX.App.Views
 
         /// <summary>
         /// Every row carries a group header above the account. The header is shown only when the
-        /// item's AbreGrupo is true. This lets a flat list look grouped by institution without
+        /// item's TemTituloDoGrupo is true. This lets a flat list look grouped by institution without
         /// nested ItemsControls.
         /// </summary>
         private static Control MontarLinhaDaConta()
@@ -69,9 +64,9 @@ namespace BRABELIX.App.Views
                 Padding = new Thickness(10, 8, 10, 8),
                 Margin = new Thickness(0, 10, 0, 4)
             };
-            // Only the first account of each group should have AbreGrupo set; otherwise the header
+            // Only the first account of each group should have TemTituloDoGrupo set; otherwise the header
             // repeats on every row.
-            faixa.Bind(Visual.IsVisibleProperty, new Binding("AbreGrupo"));
+            faixa.Bind(Visual.IsVisibleProperty, new Binding("TemTituloDoGrupo"));
             // Resource bindings follow theme changes at runtime, which a one-time lookup would
             // not.
             faixa.Bind(Border.BackgroundProperty, faixa.GetResourceObservable("FaixaBrush"));
@@ -112,15 +107,15 @@ namespace BRABELIX.App.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             DockPanel.SetDock(botaoOpenFinance, Dock.Right);
-            botaoOpenFinance.Bind(ContentControl.ContentProperty, new Binding("Grupo.RotuloOpenFinance"));
+            botaoOpenFinance.Bind(ContentControl.ContentProperty, new Binding("Grupo.RotuloDoBotao"));
             botaoOpenFinance.Classes.Add("secondary");
-            botaoOpenFinance.Bind(Visual.IsVisibleProperty, new Binding("Grupo.MostraOpenFinance"));
-            botaoOpenFinance.Bind(Button.CommandProperty, DaTela("LigarGrupoAoOpenFinanceCommand"));
+            botaoOpenFinance.Bind(Visual.IsVisibleProperty, new Binding("Grupo.PodeLigar"));
+            botaoOpenFinance.Bind(Button.CommandProperty, DaTela("AbrirInstituicaoNoOfCommand"));
             // Unlike the row buttons, this command receives the group, not the account, so it acts
             // on the whole institution.
             botaoOpenFinance.Bind(Button.CommandParameterProperty, new Binding("Grupo"));
             AutomationProperties.SetAutomationId(botaoOpenFinance, "contas-grupo-of");
-            botaoOpenFinance.Bind(AutomationProperties.NameProperty, new Binding("Grupo.DescricaoOpenFinance"));
+            botaoOpenFinance.Bind(AutomationProperties.NameProperty, new Binding("Grupo.NomeAcessivelDoBotao"));
             dock.Children.Add(botaoOpenFinance);
 
             var pilula = new Border
@@ -151,7 +146,7 @@ namespace BRABELIX.App.Views
             var textos = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
 
             var titulo = new TextBlock();
-            titulo.Bind(TextBlock.TextProperty, new Binding("NomeDoGrupo"));
+            titulo.Bind(TextBlock.TextProperty, new Binding("TituloDoGrupo"));
             titulo.Classes.Add("h3");
             AutomationProperties.SetAutomationId(titulo, "contas-grupo-titulo");
             textos.Children.Add(titulo);
@@ -167,8 +162,8 @@ namespace BRABELIX.App.Views
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 640
             };
-            avisoPluggy.Bind(TextBlock.TextProperty, new Binding("Grupo.AvisoPluggy"));
-            avisoPluggy.Bind(Visual.IsVisibleProperty, new Binding("Grupo.TemAvisoPluggy"));
+            avisoPluggy.Bind(TextBlock.TextProperty, new Binding("Grupo.AvisoDaPluggy"));
+            avisoPluggy.Bind(Visual.IsVisibleProperty, new Binding("Grupo.TemAvisoDaPluggy"));
             avisoPluggy.Classes.Add("footnote");
             avisoPluggy.Bind(TextBlock.ForegroundProperty, avisoPluggy.GetResourceObservable("WarningDeepBrush"));
             AutomationProperties.SetAutomationId(avisoPluggy, "contas-grupo-pluggy");
@@ -198,7 +193,7 @@ namespace BRABELIX.App.Views
             grade.Children.Add(MontarSaldo());
             grade.Children.Add(MontarGestos());
             // The confirmation and the refusal share row 1. If both were visible at once they
-            // would overlap, so PerguntandoExclusao and MostraRecusa are expected to be mutually
+            // would overlap, so TemPergunta and TemRecusa are expected to be mutually
             // exclusive.
             grade.Children.Add(MontarPerguntaDeExclusao());
             grade.Children.Add(MontarRecusaDeExclusao());
@@ -231,7 +226,7 @@ namespace BRABELIX.App.Views
             var icone = new TextBlock { Margin = new Thickness(0, 0, 8, 0) };
             DockPanel.SetDock(icone, Dock.Left);
             icone.Bind(TextBlock.TextProperty, new Binding("Icone"));
-            icone.Bind(Visual.IsVisibleProperty, new Binding("TemIcone"));
+            icone.Bind(Visual.IsVisibleProperty, new Binding("SemMarca"));
             nomeDock.Children.Add(icone);
 
             var nome = new TextBlock
@@ -252,16 +247,16 @@ namespace BRABELIX.App.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 TextWrapping = TextWrapping.Wrap
             };
-            deQuem.Bind(TextBlock.TextProperty, new Binding("DeQuem"));
+            deQuem.Bind(TextBlock.TextProperty, new Binding("DeQuemTxt"));
             deQuem.Classes.Add("footnote");
             AutomationProperties.SetAutomationId(deQuem, "conta-de-quem");
             painel.Children.Add(deQuem);
 
             var diasDoCartao = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-            diasDoCartao.Bind(TextBlock.TextProperty, new Binding("DiasDoCartao"));
+            diasDoCartao.Bind(TextBlock.TextProperty, new Binding("DiasDoCartaoFmt"));
             diasDoCartao.Classes.Add("footnote");
-            diasDoCartao.Bind(Visual.IsVisibleProperty, new Binding("EhCartao"));
-            diasDoCartao.Bind(ToolTip.TipProperty, new Binding("DicaDoCartao"));
+            diasDoCartao.Bind(Visual.IsVisibleProperty, new Binding("TemResumoDoCartao"));
+            diasDoCartao.Bind(ToolTip.TipProperty, new Binding("ResumoDoCartaoFmt"));
             AutomationProperties.SetAutomationId(diasDoCartao, "conta-cartao-dias");
             painel.Children.Add(diasDoCartao);
 
@@ -277,19 +272,19 @@ namespace BRABELIX.App.Views
 
             var ligar = new Button { Content = "Ligar ao Open Finance" };
             ligar.Classes.Add("link");
-            ligar.Bind(Visual.IsVisibleProperty, new Binding("PodeLigarOpenFinance"));
-            LigarComando(ligar, "LigarContaAoOpenFinanceCommand");
+            ligar.Bind(Visual.IsVisibleProperty, new Binding("PodeLigarAoOf"));
+            LigarComando(ligar, "LigarAoOfCommand");
             AutomationProperties.SetAutomationId(ligar, "conta-ligar-of");
             AutomationProperties.SetName(ligar, "Ligar esta conta a uma conta do Open Finance");
             painel.Children.Add(ligar);
 
             var desligar = new Button { Content = "Desligar do Open Finance" };
             desligar.Classes.Add("link");
-            desligar.Bind(Visual.IsVisibleProperty, new Binding("PodeDesligarOpenFinance"));
-            // Changing the link is blocked while the screen is not Livre. This keeps a second
+            desligar.Bind(Visual.IsVisibleProperty, new Binding("PodeDesligarDoOf"));
+            // Changing the link is blocked while the screen cannot write (PodeEscrever). This keeps a second
             // operation from starting during one already running. Ligar has no such guard.
-            desligar.Bind(InputElement.IsEnabledProperty, DaTela("Livre"));
-            LigarComando(desligar, "DesligarContaDoOpenFinanceCommand");
+            desligar.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
+            LigarComando(desligar, "DesligarDoOfCommand");
             AutomationProperties.SetAutomationId(desligar, "conta-desligar-of");
             AutomationProperties.SetName(desligar, "Esta conta deixa de receber o Open Finance; o que já veio fica");
             painel.Children.Add(desligar);
@@ -313,8 +308,8 @@ namespace BRABELIX.App.Views
                 Height = 28,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            grafico.Bind(GraficoPequeno.DesenhoProperty, new Binding("Desenho"));
-            grafico.Bind(ToolTip.TipProperty, new Binding("DicaDoGrafico"));
+            grafico.Bind(GraficoPequeno.DesenhoProperty, new Binding("LinhaCurta"));
+            grafico.Bind(ToolTip.TipProperty, new Binding("VozDaLinhaCurta"));
             AutomationProperties.SetAutomationId(grafico, "conta-linha-curta");
             painel.Children.Add(grafico);
 
@@ -326,8 +321,8 @@ namespace BRABELIX.App.Views
                 TextAlignment = TextAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            saldo.Bind(TextBlock.TextProperty, new Binding("SaldoTexto"));
-            saldo.BindClass("neg", new Binding("SaldoNegativo"), null);
+            saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFmt"));
+            saldo.BindClass("neg", new Binding("Negativo"), null);
             painel.Children.Add(saldo);
 
             var limite = new ProgressBar
@@ -343,15 +338,15 @@ namespace BRABELIX.App.Views
             // The bar runs from 0 to 100, so UsoDoLimite is read as a percentage. For example, a
             // limit of 1,000 with 250 used is 25. Values outside the range are clamped by the
             // ProgressBar.
-            limite.Bind(ProgressBar.ValueProperty, new Binding("UsoDoLimite"));
-            limite.Bind(Visual.IsVisibleProperty, new Binding("TemLimite"));
-            limite.Bind(ToolTip.TipProperty, new Binding("DicaDoCartao"));
+            limite.Bind(ProgressBar.ValueProperty, new Binding("PercentualDoCartao"));
+            limite.Bind(Visual.IsVisibleProperty, new Binding("TemResumoDoCartao"));
+            limite.Bind(ToolTip.TipProperty, new Binding("ResumoDoCartaoFmt"));
             AutomationProperties.SetAutomationId(limite, "conta-cartao-limite");
-            limite.Bind(AutomationProperties.NameProperty, new Binding("DicaDoCartao"));
+            limite.Bind(AutomationProperties.NameProperty, new Binding("ResumoDoCartaoFmt"));
             painel.Children.Add(limite);
 
             var disponivel = new TextBlock();
-            disponivel.Bind(TextBlock.TextProperty, new Binding("DisponivelTexto"));
+            disponivel.Bind(TextBlock.TextProperty, new Binding("DisponivelFmt"));
             disponivel.Classes.Add("footnote");
             disponivel.Bind(Visual.IsVisibleProperty, new Binding("TemDisponivel"));
             AutomationProperties.SetAutomationId(disponivel, "conta-disponivel");
@@ -371,7 +366,7 @@ namespace BRABELIX.App.Views
             painel.Classes.Add("gestos");
 
             var editar = new Button { Content = "Editar" };
-            LigarComando(editar, "EditarCommand");
+            LigarComando(editar, "AlterarCommand");
             AutomationProperties.SetAutomationId(editar, "conta-alterar");
             AutomationProperties.SetName(editar, "Editar esta conta");
             ToolTip.SetTip(editar, "Editar esta conta");
@@ -381,8 +376,8 @@ namespace BRABELIX.App.Views
             arquivar.Classes.Add("muted");
             // Archive and Reactivate bind to EstaAtiva and its negation, so exactly one of them is
             // shown at any time.
-            arquivar.Bind(Visual.IsVisibleProperty, new Binding("EstaAtiva"));
-            arquivar.Bind(InputElement.IsEnabledProperty, DaTela("Livre"));
+            arquivar.Bind(Visual.IsVisibleProperty, new Binding("Ativa"));
+            arquivar.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
             LigarComando(arquivar, "ArquivarCommand");
             AutomationProperties.SetAutomationId(arquivar, "conta-arquivar");
             AutomationProperties.SetName(arquivar, "Arquivar (some das escolhas; o passado fica de pé)");
@@ -391,8 +386,8 @@ namespace BRABELIX.App.Views
 
             var reativar = new Button { Content = "Reativar" };
             reativar.Classes.Add("muted");
-            reativar.Bind(Visual.IsVisibleProperty, new Binding("!EstaAtiva"));
-            reativar.Bind(InputElement.IsEnabledProperty, DaTela("Livre"));
+            reativar.Bind(Visual.IsVisibleProperty, new Binding("!Ativa"));
+            reativar.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
             LigarComando(reativar, "ReativarCommand");
             AutomationProperties.SetAutomationId(reativar, "conta-reativar");
             AutomationProperties.SetName(reativar, "Reativar a conta arquivada");
@@ -400,10 +395,10 @@ namespace BRABELIX.App.Views
             painel.Children.Add(reativar);
 
             var ocultar = new Button();
-            ocultar.Bind(ContentControl.ContentProperty, new Binding("TextoOcultar"));
+            ocultar.Bind(ContentControl.ContentProperty, new Binding("RotuloOcultar"));
             ocultar.Classes.Add("muted");
-            ocultar.Bind(InputElement.IsEnabledProperty, DaTela("Livre"));
-            LigarComando(ocultar, "AlternarOcultaCommand");
+            ocultar.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
+            LigarComando(ocultar, "OcultarCommand");
             AutomationProperties.SetAutomationId(ocultar, "conta-ocultar");
             AutomationProperties.SetName(ocultar, "Ocultar ou mostrar a conta na lateral (continua somada)");
             painel.Children.Add(ocultar);
@@ -414,10 +409,10 @@ namespace BRABELIX.App.Views
             // account cannot be deleted, and the tooltip explains that deletion needs an account
             // without entries.
             excluir.Bind(InputElement.IsEnabledProperty, new Binding("PodeExcluir"));
-            excluir.Bind(Visual.IsVisibleProperty, new Binding("MostraExcluir"));
+            excluir.Bind(Visual.IsVisibleProperty, new Binding("SemPergunta"));
             // This only opens the inline question. The actual deletion happens in
             // ConfirmarExclusaoCommand.
-            LigarComando(excluir, "PedirExclusaoCommand");
+            LigarComando(excluir, "ExcluirCommand");
             AutomationProperties.SetAutomationId(excluir, "conta-excluir");
             AutomationProperties.SetName(excluir, "Excluir esta conta");
             ToolTip.SetTip(excluir, "Excluir esta conta (só se ela não tiver lançamento)");
@@ -428,7 +423,7 @@ namespace BRABELIX.App.Views
 
         /// <summary>
         /// First step of deletion. It asks for confirmation inside the row itself instead of
-        /// opening a dialog. Cancel stays enabled even when the screen is not Livre, so the
+        /// opening a dialog. Cancel stays enabled even when the screen cannot write, so the
         /// question can always be closed.
         /// </summary>
         private static Control MontarPerguntaDeExclusao()
@@ -440,10 +435,10 @@ namespace BRABELIX.App.Views
             };
             Grid.SetRow(painel, 1);
             Grid.SetColumnSpan(painel, 3);
-            painel.Bind(Visual.IsVisibleProperty, new Binding("PerguntandoExclusao"));
+            painel.Bind(Visual.IsVisibleProperty, new Binding("TemPergunta"));
 
             var pergunta = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            pergunta.Bind(TextBlock.TextProperty, new Binding("PerguntaDeExclusao"));
+            pergunta.Bind(TextBlock.TextProperty, new Binding("Pergunta"));
             AutomationProperties.SetAutomationId(pergunta, "conta-excluir-pergunta");
             painel.Children.Add(pergunta);
 
@@ -455,15 +450,15 @@ namespace BRABELIX.App.Views
 
             var sim = new Button { Content = "Sim, excluir a conta" };
             sim.Classes.Add("danger");
-            sim.Bind(InputElement.IsEnabledProperty, DaTela("Livre"));
-            LigarComando(sim, "ConfirmarExclusaoCommand");
+            sim.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
+            LigarComando(sim, "ConfirmarExcluirCommand");
             AutomationProperties.SetAutomationId(sim, "conta-excluir-sim");
             AutomationProperties.SetName(sim, "Confirmar: excluir esta conta");
             botoes.Children.Add(sim);
 
             var cancelar = new Button { Content = "Cancelar" };
             cancelar.Classes.Add("secondary");
-            LigarComando(cancelar, "CancelarExclusaoCommand");
+            LigarComando(cancelar, "CancelarExcluirCommand");
             AutomationProperties.SetAutomationId(cancelar, "conta-excluir-cancelar");
             AutomationProperties.SetName(cancelar, "Cancelar sem excluir");
             botoes.Children.Add(cancelar);
@@ -475,7 +470,7 @@ namespace BRABELIX.App.Views
         /// <summary>
         /// Shown when simple deletion is refused. It offers to delete along with what remains, or
         /// to close the notice. Choosing "delete along" first swaps the options for a second
-        /// confirmation driven by PerguntandoExclusaoJunto. The two stacks bind to opposite values
+        /// confirmation driven by TemPerguntaJunto. The two stacks bind to opposite values
         /// of that flag, so only one of them is visible.
         /// </summary>
         private static Control MontarRecusaDeExclusao()
@@ -487,10 +482,10 @@ namespace BRABELIX.App.Views
             };
             Grid.SetRow(painel, 1);
             Grid.SetColumnSpan(painel, 3);
-            painel.Bind(Visual.IsVisibleProperty, new Binding("MostraRecusa"));
+            painel.Bind(Visual.IsVisibleProperty, new Binding("TemRecusa"));
 
             var recusa = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            recusa.Bind(TextBlock.TextProperty, new Binding("TextoDaRecusa"));
+            recusa.Bind(TextBlock.TextProperty, new Binding("Recusa"));
             AutomationProperties.SetAutomationId(recusa, "conta-excluir-recusa");
             AutomationProperties.SetLiveSetting(recusa, AutomationLiveSetting.Polite);
             painel.Children.Add(recusa);
@@ -500,13 +495,13 @@ namespace BRABELIX.App.Views
                 Orientation = Orientation.Horizontal,
                 Spacing = 8
             };
-            opcoes.Bind(Visual.IsVisibleProperty, new Binding("!PerguntandoExclusaoJunto"));
+            opcoes.Bind(Visual.IsVisibleProperty, new Binding("!TemPerguntaJunto"));
 
             var excluirJunto = new Button { Content = "Excluir junto" };
             excluirJunto.Classes.Add("secondary");
-            excluirJunto.Bind(Visual.IsVisibleProperty, new Binding("PodeExcluirJunto"));
-            excluirJunto.Bind(InputElement.IsEnabledProperty, DaTela("Livre"));
-            LigarComando(excluirJunto, "PedirExclusaoJuntoCommand");
+            excluirJunto.Bind(Visual.IsVisibleProperty, new Binding("OfereceExcluirJunto"));
+            excluirJunto.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
+            LigarComando(excluirJunto, "ExcluirJuntoCommand");
             ToolTip.SetTip(excluirJunto, "Excluir a conta com os lançamentos e a agenda que faltam; antes, a linha pergunta");
             AutomationProperties.SetAutomationId(excluirJunto, "conta-excluir-junto");
             AutomationProperties.SetName(excluirJunto, "Excluir a conta junto com o que falta");
@@ -516,7 +511,7 @@ namespace BRABELIX.App.Views
             fechar.Classes.Add("secondary");
             // Closing the notice reuses the cancel command, so it must also clear the refusal
             // state, not just the question.
-            LigarComando(fechar, "CancelarExclusaoCommand");
+            LigarComando(fechar, "CancelarExcluirCommand");
             AutomationProperties.SetAutomationId(fechar, "conta-excluir-recusa-fechar");
             AutomationProperties.SetName(fechar, "Fechar o aviso sem excluir");
             opcoes.Children.Add(fechar);
@@ -524,14 +519,14 @@ namespace BRABELIX.App.Views
             painel.Children.Add(opcoes);
 
             var confirmacao = new StackPanel { Spacing = 4 };
-            confirmacao.Bind(Visual.IsVisibleProperty, new Binding("PerguntandoExclusaoJunto"));
+            confirmacao.Bind(Visual.IsVisibleProperty, new Binding("TemPerguntaJunto"));
 
             var perguntaJunto = new TextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
                 FontWeight = FontWeight.SemiBold
             };
-            perguntaJunto.Bind(TextBlock.TextProperty, new Binding("PerguntaDeExclusaoJunto"));
+            perguntaJunto.Bind(TextBlock.TextProperty, new Binding("PerguntaJunto"));
             AutomationProperties.SetAutomationId(perguntaJunto, "conta-excluir-junto-pergunta");
             confirmacao.Children.Add(perguntaJunto);
 
@@ -544,17 +539,17 @@ namespace BRABELIX.App.Views
             // The label comes from the item, so the final confirmation can state exactly what will
             // be deleted.
             var simJunto = new Button();
-            simJunto.Bind(ContentControl.ContentProperty, new Binding("TextoConfirmarJunto"));
+            simJunto.Bind(ContentControl.ContentProperty, new Binding("RotuloSimJunto"));
             simJunto.Classes.Add("danger");
-            simJunto.Bind(InputElement.IsEnabledProperty, DaTela("Livre"));
-            LigarComando(simJunto, "ConfirmarExclusaoJuntoCommand");
+            simJunto.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
+            LigarComando(simJunto, "ConfirmarExcluirJuntoCommand");
             AutomationProperties.SetAutomationId(simJunto, "conta-excluir-junto-sim");
             AutomationProperties.SetName(simJunto, "Confirmar: excluir a conta e o que falta, de vez");
             botoes.Children.Add(simJunto);
 
             var cancelarJunto = new Button { Content = "Cancelar" };
             cancelarJunto.Classes.Add("secondary");
-            LigarComando(cancelarJunto, "CancelarExclusaoCommand");
+            LigarComando(cancelarJunto, "CancelarExcluirCommand");
             AutomationProperties.SetAutomationId(cancelarJunto, "conta-excluir-junto-cancelar");
             AutomationProperties.SetName(cancelarJunto, "Cancelar sem excluir");
             botoes.Children.Add(cancelarJunto);

@@ -14,7 +14,8 @@ public partial class ContasView : UserControl
 
     public ContasView()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
+        Lista.ItemTemplate = ModeloDaConta;
 
         DataContextChanged += (_, _) => Ligar(DataContext as ContasViewModel);
         // Detaching unsubscribes, so the view model stops calling into a view that has left the
