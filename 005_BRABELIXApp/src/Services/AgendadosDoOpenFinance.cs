@@ -11,6 +11,7 @@ using System.Globalization;
 using System.Linq;
 using Dapper;
 using BRABELIX.Data.Domain;
+using BRABELIX.Motores.Monitoramento;
 using Microsoft.Data.Sqlite;
 
 namespace BRABELIX.App.Services;

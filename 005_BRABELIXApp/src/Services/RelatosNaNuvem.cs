@@ -113,7 +113,7 @@ public sealed class HttpCrashPing : ICrashPing
     {
         using var resp = _http.Send(new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/v1/crash/ping")
         {
-            Content = JsonContent.Create(new { assinatura }),
+            Content = JsonContent.Create(new { assinatura_id = assinatura }),
         });
         resp.EnsureSuccessStatusCode();
     }

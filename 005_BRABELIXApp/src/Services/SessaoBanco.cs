@@ -109,6 +109,10 @@ public sealed class SessaoBanco
     public void RemoverSenha(string senhaAtual) => TrocarProtecao(
         caminho => _protecao.Remover(caminho, senhaAtual), null);
 
+    /// <summary>Troca a senha da base aberta (a atual provada pelo rekey) e a reabre com a nova.</summary>
+    public void TrocarSenha(string senhaAtual, string senhaNova) => TrocarProtecao(
+        caminho => new RekeyService(_provider).Rekey(caminho, senhaAtual, senhaNova), senhaNova);
+
     private void TrocarProtecao(Action<string> trocar, string? senhaNova)
     {
         var caminho = CaminhoAtual ?? throw new InvalidOperationException("Nenhuma base aberta.");
