@@ -112,7 +112,7 @@ public sealed partial class EspelhoDirpfService
         }
         catch (ArgumentException) { /* aplicação sem apuração neste ano */ }
         var pais = comLocalizacao
-            ? BRABELIX.Vocabulario.DividendoDoExterior.PaisParaTela(
+            ? DividendoDoExterior.PaisParaTela(
                 _conn.ExecuteScalar<string?>("SELECT pais FROM aplicacao_exterior WHERE id=@appId",
                                              new { appId = appId.Value }))
             : null;
