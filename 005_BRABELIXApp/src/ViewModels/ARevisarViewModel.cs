@@ -1106,8 +1106,4 @@ public sealed class ARevisarViewModel : ViewModelBase
         });
 }
 
-/// <summary>
-/// Conta do BRABELIX para a caixa oferecer como o outro lado de uma transferência entre as minhas
-/// contas: o rótulo pronto para a usuária escolher, e o tipo e a moeda para a frase e o filtro.
-/// </summary>
-public sealed record OpcaoDeOutraConta(long Id, string Rotulo, string Tipo, string? Moeda);
+// OpcaoDeOutraConta, declared here a second time, stands once in OpcaoDeOutraConta.cs (with its ToString).

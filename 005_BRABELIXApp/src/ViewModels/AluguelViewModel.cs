@@ -235,11 +235,11 @@ public sealed class AluguelViewModel : ViewModelBase
             var registro = _svc.RegistrarContrato(new EntradaDeAluguel(
                 Ticker: TickerTexto,
                 ContaId: ContaEscolhida?.Id,
-                Papel: LadoEscolhido.Codigo,
+                Lado: LadoEscolhido.Codigo,
                 Quantidade: quantidade.Valor,
-                Inicio: inicio,
-                Fim: fim,
-                TaxaPaga: taxa.valor,
+                InicioIso: inicio,
+                FimIso: fim,
+                Taxa: taxa.valor,
                 RemuneracaoBruta: bruta.valor,
                 IrFonte: irFonte.valor,
                 Custos: custos.valor));
@@ -618,11 +618,11 @@ public sealed class AluguelViewModel : ViewModelBase
             var registro = _svc.RegistrarOperacao(new EntradaDoTomador(
                 AluguelId: ContratoDoTomador?.Id,
                 Tipo: TipoDoTomador.Codigo,
-                Data: data,
+                DataIso: data,
                 Quantidade: quantidade.Valor,
                 Preco: preco.Valor,
                 Custos: custos.valor,
-                IrrfPago: irrf.valor));
+                Irrf: irrf.valor));
 
             ResultadoDaOperacao = registro.Frase;
             if (!registro.Gravou) return;

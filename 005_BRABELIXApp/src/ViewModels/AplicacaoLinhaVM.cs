@@ -20,23 +20,23 @@ public sealed class AplicacaoLinhaVM : ObservableObject
     /// These defaults are the texts shown when the row is built without a linked account or fund
     /// box.
     /// </summary>
-    public string ContaTxt { get; init; } = "de ninguém — vincule a uma conta";
+    public string ContaTxt { get; set; } = "de ninguém — vincule a uma conta";
 
-    public string InstituicaoTxt { get; init; } = "";
+    public string InstituicaoTxt { get; set; } = "";
 
-    public string TaxaTxt { get; init; } = "";
+    public string TaxaTxt { get; set; } = "";
 
     /// <summary>
     /// With nothing set, the row starts as NaoInformada, so EhOutraLiquidez is true.
     /// </summary>
-    public BRABELIX.App.Services.SituacaoDeResgate Liquidez { get; init; } =
+    public BRABELIX.App.Services.SituacaoDeResgate Liquidez { get; set; } =
         new(BRABELIX.App.Services.Liquidez.NaoInformada, "não informada");
 
-    public string ImpostoDoResgateTxt { get; init; } = "";
+    public string ImpostoDoResgateTxt { get; set; } = "";
 
-    public string Instituicao { get; init; } = "sem conta";
+    public string Instituicao { get; set; } = "sem conta";
 
-    public string Caixinha { get; init; } = "fora de caixinha";
+    public string Caixinha { get; set; } = "fora de caixinha";
 
     public AplicacaoLinhaVM(AplicacaoFinanceira a, decimal saldo, decimal rendimento, decimal irRetido, PosicaoEmCotas? posicao = null, AcumuladoDaTaxa? indexado = null, PosicaoEmUnidades? tesouro = null, ConferenciaDaRendaFixa? conferencia = null)
     {
@@ -194,8 +194,8 @@ public sealed class AplicacaoLinhaVM : ObservableObject
     public string IrRetidoLinhaFmt => IrRetido == 0m ? "" : "IR retido " + IrRetido.ToString("N2", Br);
 
     // estimativas: o que a instituição reteria num resgate hoje
-    public decimal? IrPrevisto { get; init; }
-    public decimal? Resgatavel { get; init; }
+    public decimal? IrPrevisto { get; set; }
+    public decimal? Resgatavel { get; set; }
 
     public bool TemImpostoDoResgate => ImpostoDoResgateTxt.Length > 0;
 
@@ -263,7 +263,7 @@ public sealed class AplicacaoLinhaVM : ObservableObject
 
     public string DataAplicacao => A.DataAplicacao;
 
-    public bool DataAConfirmar { get; init; }
+    public bool DataAConfirmar { get; set; }
     public string DataAConfirmarTxt => DataAConfirmar
         ? Services.DataDaAplicacaoDaDeclaracao.Frase(A) : "";
     private string? _dataConfirmada;
@@ -288,7 +288,7 @@ public sealed class AplicacaoLinhaVM : ObservableObject
 
     public string? Produto { get; init; }
 
-    public string? SugestaoIncentivada { get; init; }
+    public string? SugestaoIncentivada { get; set; }
 
     public string TratamentoFmt
     {

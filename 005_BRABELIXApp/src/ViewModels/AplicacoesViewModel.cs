@@ -276,10 +276,10 @@ public sealed class AplicacoesViewModel : ViewModelBase
         if (caixinhas.Sugerida(id) is { } s)
         {
             // A date that cannot be parsed is shown as stored.
-            var d = System.DateTime.TryParseExact(s.Data, "yyyy-MM-dd",
+            var d = System.DateTime.TryParseExact(s.DataAplicacao, "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var dd)
-                ? dd.ToString("dd/MM/yyyy", Br) : s.Data;
+                ? dd.ToString("dd/MM/yyyy", Br) : s.DataAplicacao;
             NomeDaCaixinha = s.Nome;
             SugestaoDaCaixinha =
                 $"Sugerida: «{s.Nome}», a caixinha da aplicação de {d} nesta mesma conta. "

@@ -166,7 +166,7 @@ public sealed class ApuracaoCriptoViewModel : ViewModelBase
         ExigirEscrita();
         if (EhPorCpf)
             throw new InvalidOperationException(
-                _svc.RecusaDoConsolidado(Ano, Mes) ?? "A apuração de cripto é por CPF: escolha a pessoa.");
+                _svc.RecusaDoConsolidado(Ano, Mes, null) ?? "A apuração de cripto é por CPF: escolha a pessoa.");
         var a = Atual ?? throw new InvalidOperationException("Nada apurado — escolha o mês e apure.");
         var recusa = _svc.RecusaDoConsolidado(a.Ano, a.Mes, _pessoaDoMes);
         if (recusa is not null) throw new InvalidOperationException(recusa);
@@ -185,7 +185,7 @@ public sealed class ApuracaoCriptoViewModel : ViewModelBase
         ExigirEscrita();
         if (EhPorCpf)
             throw new InvalidOperationException(
-                _svc.RecusaDoConsolidado(Ano, Mes) ?? "A apuração de cripto é por CPF: escolha a pessoa.");
+                _svc.RecusaDoConsolidado(Ano, Mes, null) ?? "A apuração de cripto é por CPF: escolha a pessoa.");
         var a = Atual ?? throw new InvalidOperationException("Nada apurado — escolha o mês e apure.");
         var recusa = _svc.RecusaDoConsolidado(a.Ano, a.Mes, _pessoaDoMes);
         if (recusa is not null) throw new InvalidOperationException(recusa);

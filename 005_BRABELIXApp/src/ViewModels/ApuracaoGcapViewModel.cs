@@ -403,7 +403,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         : Selecionado.Rotulo;
 
     public string PoliticaTxt => Atual is null ? "" :
-        (Atual.RegraDoFinanciado == BemComponenteRepository.RegraDoFinanciado.AvaliacaoIndependente
+        (Atual.RegraDoFinanciado == BemComponenteRepository.RegraDoFinanciado.SemGarantia
             ? "custo pelo valor de aquisição (IN SRF 84/2001, art. 5º): o bem foi comprado com um financiamento que não o tem em garantia, e as parcelas pagas não somam ao custo; ITBI ou escritura e benfeitorias entram"
             : Atual.RegraDoFinanciado.HasValue
             ? "custo pelo que foi pago até a venda, com o bem em garantia do financiamento (IN SRF 84/2001, art. 17): o custo de aquisição, a entrada e as parcelas pagas, com juros, seguro e tarifas, mais ITBI ou escritura e benfeitorias; a multa por atraso não entra"
@@ -701,7 +701,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         // A new calculation is stamped with the asset's current owner, not PessoaDaVenda, since no
         // saved calculation of this asset exists in this month.
         return _apuracoes.Criar("gcap", ano, mes, ApuracaoGcapService.ComputadoJson(venda, RespostasDaApurada()),
-            bemId: venda.Bem.Id, pessoaId: venda.Bem.PessoaId); // o DESTINO do bem (M21-B); erro #66
+            declaracaoId: null, bemId: venda.Bem.Id, pessoaId: venda.Bem.PessoaId); // o DESTINO do bem (M21-B); erro #66
     }
 
     /// <summary>As respostas que o cálculo usou. A cartela manda; se as respostas

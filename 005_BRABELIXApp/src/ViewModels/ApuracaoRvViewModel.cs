@@ -58,6 +58,49 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
     private bool _memoriaAberta;
     private bool _maisAcoesAbertas;
 
+    public ApuracaoRvViewModel(SqliteConnection conn, string? hojeIso = null)
+    {
+        _conn = conn;
+        _hojeIso = hojeIso ?? DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        _svc = new BRABELIX.App.Services.ApuracaoRvService(conn);
+        _darf = new DarfRepository(conn);
+        _gerador = new GeradorDeDarf(_darf);
+        _declaracoes = new DeclaracaoRepository(conn);
+        _pessoas = new PessoaRepository(conn);
+        Pessoas = _pessoas.Listar();
+        RotulosDePessoa = new[] { "Consolidado (todos os contribuintes)" }.Concat(Pessoas.Select(p => p.Nome)).ToList();
+
+        // The assessment is per CPF: when the operations belong to a single person, the screen
+        // opens on that person.
+        var donos = conn.Query<long?>(
+            "SELECT DISTINCT c.pessoa_id FROM operacao o JOIN conta c ON c.id=o.conta_id").ToList();
+        if (donos.Count == 1 && donos[0] is { } dono
+            && Pessoas.Select((p, i) => (p, i)).FirstOrDefault(x => x.p.Id == dono) is { p: not null } doDono)
+        {
+            _pessoaEscolhida = doDono.i + 1;
+            SugestaoDePessoa = $"Aberta em {doDono.p.Nome}: todas as operações são dele(a). A apuração é por CPF — mude se precisar.";
+            _carimboDaPessoa = "aberta em " + doDono.p.Nome;
+        }
+
+        // The month of today, or the month before when today's month has no operation yet.
+        var hoje = HojeDaTela.De(_hojeIso);
+        var abertura = hoje;
+        var anterior = hoje.AddMonths(-1);
+        bool TemOperacao(DateTime m) => conn.ExecuteScalar<long>(
+            "SELECT count(*) FROM operacao WHERE substr(data,1,7)=@mes",
+            new { mes = m.ToString("yyyy-MM", CultureInfo.InvariantCulture) }) > 0;
+        if (!TemOperacao(hoje) && TemOperacao(anterior))
+        {
+            abertura = anterior;
+            AberturaNoAnterior = CarimboDaAberturaNoAnterior(anterior, hoje);
+            _carimboDoMes = AberturaNoAnterior;
+        }
+        _ano = abertura.Year;
+        _mes = abertura.Month;
+        PreencherDaUltimaGravada();
+        RecalcularPendentes();
+    }
+
     // ----- origem dos saldos preenchidos da última apuração gravada -----
 
     public string OrigemDosSaldos { get => field; private set { if (SetProperty(ref field, value)) OnPropertyChanged(nameof(TemOrigemDosSaldos)); } } = "";

@@ -32,16 +32,16 @@ public sealed class DashboardsViewModel : ViewModelBase
 
         // The cockpit lists at most ten items; every child gets the same optional reference date
         // so all panels describe the same day.
-        Cockpit    = new CockpitViewModel(conn, take: 10, hojeIso: hojeIso);
+        Cockpit    = new CockpitViewModel(conn, ultimosN: 10, hojeIso: hojeIso);
         Relatorios = new RelatoriosViewModel(conn, hojeIso);
 
         // Projeção de cinco anos, com as preferências do usuário.
         Projecao = new ProjecaoViewModel(conn, hojeIso, prefs);
 
         // Um donut para despesas e outro para receitas.
-        Despesas = new DonutDoPeriodoVM(conn, hojeIso, despesa: true);
+        Despesas = new DonutDoPeriodoVM(conn, hojeIso, despesas: true);
         // Both donuts share one connection and date and differ only in the despesa flag.
-        Receitas = new DonutDoPeriodoVM(conn, hojeIso, despesa: false);
+        Receitas = new DonutDoPeriodoVM(conn, hojeIso, despesas: false);
     }
 
     /// <summary>Donut do período, DESPESAS.</summary>

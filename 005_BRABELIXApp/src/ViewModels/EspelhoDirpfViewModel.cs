@@ -393,7 +393,7 @@ public sealed class EspelhoDirpfViewModel : ViewModelBase
         Fichas.Clear();
 
         // O nome de cada pessoa do cadastro, pelo Id.
-        var pessoas = new PessoaRepository(_conn, timer: null).Listar()
+        var pessoas = new PessoaRepository(_conn, timing: null).Listar()
             .ToDictionary(p => p.Id, p => p.Nome);
 
         // Only "Ficha Renda Variável" gets a program-style grid and only "Ficha 3" gets the assets
@@ -705,7 +705,7 @@ public sealed class EspelhoDirpfViewModel : ViewModelBase
         ExigirEscrita();
         // Uma apuração por pessoa.
         var porPessoa = _rvPendentes.GroupBy(m => m.PessoaId).ToList();
-        var nomes = new BRABELIX.Data.Repositories.PessoaRepository(_conn, timer: null).Listar()
+        var nomes = new BRABELIX.Data.Repositories.PessoaRepository(_conn, timing: null).Listar()
             .ToDictionary(p => p.Id, p => p.Nome);
 
         var relatos = new List<string>();

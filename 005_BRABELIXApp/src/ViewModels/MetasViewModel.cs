@@ -24,6 +24,18 @@ public sealed class MetasViewModel : ViewModelBase
     private readonly string _hojeIso;
     private static readonly CultureInfo Br = new("pt-BR");
 
+    public MetasViewModel(SqliteConnection conn, string hojeIso)
+    {
+        _conn = conn;
+        _hojeIso = hojeIso;
+        _svc = new MetaService(conn);
+        _correcao = new CorrecaoDoAlvoService(conn);
+        _metas = new MetaRepository(conn);
+        _aplic = new AplicacaoFinanceiraRepository(conn);
+        _aporte = new AporteDaMeta(conn, hojeIso);
+        Recarregar();
+    }
+
     /// <summary>
     /// This keeps only the text before " (Parameter", which ArgumentException appends after the
     /// message, so the user sees the message alone.
