@@ -10,13 +10,8 @@ namespace BRABELIX.App.Views;
 
 public partial class ARevisarView : UserControl
 {
-    public ARevisarView()
-    {
-        InitializeComponent();
-    }
-
     // Linha de um aviso a tratar: marcação, tipo, texto, quando e as ações.
-    internal static FuncDataTemplate<object> ModeloLinhaATratar { get; } =
+    public static FuncDataTemplate<object> ModeloLinhaATratar { get; } =
         new((_, _) => CriarLinhaATratar());
 
     /// <summary>
@@ -53,7 +48,7 @@ public partial class ARevisarView : UserControl
         linha.Children.Add(marcado);
 
         var tipo = new TextBlock();
-        tipo.Bind(TextBlock.TextProperty, new Binding("Tipo"));
+        tipo.Bind(TextBlock.TextProperty, new Binding("TipoRotulo"));
         tipo.Classes.Add("footnote");
         AutomationProperties.SetAutomationId(tipo, "a-tratar-item-tipo");
         var selo = new Border
@@ -82,7 +77,7 @@ public partial class ARevisarView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(quando, 3);
-        quando.Bind(TextBlock.TextProperty, new Binding("Quando"));
+        quando.Bind(TextBlock.TextProperty, new Binding("QuandoFmt"));
         quando.Classes.Add("footnote");
         AutomationProperties.SetAutomationId(quando, "a-tratar-item-quando");
         linha.Children.Add(quando);
@@ -96,8 +91,8 @@ public partial class ARevisarView : UserControl
         abrir.Classes.Add("link");
         // Hidden rather than disabled when the notice has no related screen, so the Auto column
         // collapses.
-        abrir.Bind(Visual.IsVisibleProperty, new Binding("TemTela"));
-        abrir.Bind(Button.CommandProperty, DoViewModel("AbrirTelaCommand"));
+        abrir.Bind(Visual.IsVisibleProperty, new Binding("TemRota"));
+        abrir.Bind(Button.CommandProperty, DoViewModel("VerCommand"));
         // An empty binding passes the row's own item as the parameter, so the command knows which
         // notice to open.
         abrir.Bind(Button.CommandParameterProperty, new Binding());
@@ -116,7 +111,7 @@ public partial class ARevisarView : UserControl
         desunir.Bind(Visual.IsVisibleProperty, new Binding("EhTransferencia"));
         // Enabled state comes from the view model, not the item, so every unpair link is disabled
         // together while a busy state is set.
-        desunir.Bind(InputElement.IsEnabledProperty, DoViewModel("NaoOcupado"));
+        desunir.Bind(InputElement.IsEnabledProperty, DoViewModel("PodeEscrever"));
         desunir.Bind(Button.CommandProperty, DoViewModel("DesunirCommand"));
         // The row's item is the parameter, telling the command which paired transfer to undo.
         desunir.Bind(Button.CommandParameterProperty, new Binding());

@@ -12,7 +12,7 @@ public partial class ARevisarView : UserControl
 {
     public ARevisarView()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
         AddHandler(KeyDownEvent, AoTeclarNaLinha, RoutingStrategies.Tunnel);
         AddHandler(TextInputEvent, (object? _, TextInputEventArgs e) =>
         {

@@ -11,11 +11,6 @@ namespace BRABELIX.App.Views;
 
 public partial class AgendaView : UserControl
 {
-    public AgendaView()
-    {
-        InitializeComponent();
-    }
-
     // A pergunta conversacional: as linhas candidatas do extrato ou um pedido de decisão.
     private static Control CriarCartaoDaPergunta()
     {

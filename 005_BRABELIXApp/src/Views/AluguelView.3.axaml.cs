@@ -15,26 +15,10 @@ public partial class AluguelView : UserControl
 {
     public AluguelView()
     {
-        // These setup calls run before InitializeComponent, so they are in place before any XAML
-        // is loaded.
-        AvaliaMenu.Garantir();
-        AtalhosTeclado.Garantir();
+        // The view is built in code (AluguelView.2's InitializeComponent); another screen's set-up
+        // calls and attach hook (AvaliaMenu, AtalhosTeclado, Tema, TelaExpediente) stood here and
+        // stand nowhere in this program.
         InitializeComponent();
-        Tema.Aplicar(this);
-    }
-
-    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs args)
-    {
-        base.OnAttachedToVisualTree(args);
-
-        // MarcarInicio runs only when the root is a Window whose DataContext is a JanelaViewModel.
-        if (args.Root is Window janela && janela.DataContext is JanelaViewModel jan)
-            TelaExpediente.MarcarInicio(jan.Atual);
-
-        // When the view attaches and the list has entries, the first of Cabecas is passed to
-        // Picar.
-        if (DataContext is AluguelViewModel vm && vm.Cabecas.Count > 0)
-            Picar(vm.Cabecas.First());
     }
 
     /// <summary>

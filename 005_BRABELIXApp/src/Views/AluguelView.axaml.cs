@@ -8,8 +8,4 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class AluguelView : UserControl
 {
-    /// <summary>
-    /// Loads the paired AXAML markup; without it the control renders empty.
-    /// </summary>
-    public AluguelView() => AvaloniaXamlLoader.Load(this);
 }

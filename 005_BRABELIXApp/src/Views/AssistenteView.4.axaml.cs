@@ -26,11 +26,6 @@ public partial class AssistenteView : UserControl
     public static readonly FuncTemplate<Panel?> PainelDasEntradas =
         new FuncTemplate<Panel?>(() => new WrapPanel());
 
-    public AssistenteView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one entry's controls in code for ModeloDaEntrada, so every binding path resolves
     /// against the item the template is applied to, not against this view.
@@ -68,7 +63,7 @@ public partial class AssistenteView : UserControl
         campoConta.Children.Add(nome);
 
         var deQuem = new TextBlock();
-        deQuem.Bind(TextBlock.TextProperty, new Binding("DeQuem"));
+        deQuem.Bind(TextBlock.TextProperty, new Binding("DeQuemTxt"));
         deQuem.Classes.Add("footnote");
         AutomationProperties.SetAutomationId(deQuem, "assist-entrada-de-quem");
         campoConta.Children.Add(deQuem);
@@ -87,14 +82,14 @@ public partial class AssistenteView : UserControl
             MinWidth = 220,
             PlaceholderText = "escolha uma forma",
         };
-        forma.Bind(ItemsControl.ItemsSourceProperty, new Binding("Formas"));
+        forma.Bind(ItemsControl.ItemsSourceProperty, new Binding("RotulosDeForma"));
         // The selection is tied by position, so FormaIndice must index into the list in Formas;
         // changing either alone selects a different form.
-        forma.Bind(ComboBox.SelectedIndexProperty, new Binding("FormaIndice"));
+        forma.Bind(ComboBox.SelectedIndexProperty, new Binding("FormaEscolhida"));
         AutomationProperties.SetAutomationId(forma, "assist-entrada-forma");
         // The accessible name comes from the item, so the combo's spoken name can change with the
         // item instead of repeating the fixed visible label.
-        forma.Bind(AutomationProperties.NameProperty, new Binding("FormaNomeAcessivel"));
+        forma.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
         campoForma.Children.Add(forma);
 
         // Data inicial
@@ -102,7 +97,7 @@ public partial class AssistenteView : UserControl
         campoDesde.Classes.Add("campo");
         // The whole date field, label included, shows only while PedeDesde is true, so the label
         // never appears without its box.
-        campoDesde.Bind(Visual.IsVisibleProperty, new Binding("PedeDesde"));
+        campoDesde.Bind(Visual.IsVisibleProperty, new Binding("EhOpenFinance"));
         linha.Children.Add(campoDesde);
 
         var rotuloDesde = new TextBlock { Text = "Trazer desde" };
@@ -110,7 +105,7 @@ public partial class AssistenteView : UserControl
         campoDesde.Children.Add(rotuloDesde);
 
         var desde = new TextBox();
-        desde.Bind(TextBox.TextProperty, new Binding("Desde"));
+        desde.Bind(TextBox.TextProperty, new Binding("TrazerDesde"));
         desde.Watermark = "dd/mm/aaaa";
         desde.Width = 120;
         // The date mask is attached only to this box; the binding still carries Desde as plain

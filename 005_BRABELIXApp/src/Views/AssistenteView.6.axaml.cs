@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -16,6 +17,10 @@ public partial class AssistenteView : UserControl
     /// <summary>
     /// Linha de uma proposta: marcação, título, detalhe, opções de repetição e valor à direita.
     /// </summary>
+    /// <summary>Modelo de cada proposta (as saídas e as receitas que se repetem).</summary>
+    public static readonly FuncDataTemplate<object> ModeloDaProposta =
+        new FuncDataTemplate<object>((_, _) => CriarLinhaProposta());
+
     internal static Control CriarLinhaProposta()
     {
         // Column 1 takes whatever width is left, so the texts wrap there while the check box and
@@ -29,11 +34,11 @@ public partial class AssistenteView : UserControl
         // All bindings here set no source and resolve against the DataContext the row inherits, so
         // the item must expose these property names.
         var marcar = new CheckBox();
-        marcar.Bind(ToggleButton.IsCheckedProperty, new Binding("Selecionada"));
+        marcar.Bind(ToggleButton.IsCheckedProperty, new Binding("Marcado"));
         marcar.VerticalAlignment = VerticalAlignment.Center;
         // The check box has no visible text of its own, so it takes the title as its accessible
         // name.
-        marcar.Bind(AutomationProperties.NameProperty, new Binding("Titulo"));
+        marcar.Bind(AutomationProperties.NameProperty, new Binding("Descricao"));
         linha.Children.Add(marcar);
 
         var textos = new StackPanel
@@ -45,7 +50,7 @@ public partial class AssistenteView : UserControl
         linha.Children.Add(textos);
 
         var titulo = new TextBlock();
-        titulo.Bind(TextBlock.TextProperty, new Binding("Titulo"));
+        titulo.Bind(TextBlock.TextProperty, new Binding("Descricao"));
         titulo.FontSize = 14;
         titulo.FontWeight = FontWeight.SemiBold;
         titulo.TextWrapping = TextWrapping.Wrap;
@@ -78,7 +83,7 @@ public partial class AssistenteView : UserControl
         // because they share this WrapPanel as parent. Moving one into another container breaks
         // that.
         var porMeses = new RadioButton { Content = "por" };
-        porMeses.Bind(ToggleButton.IsCheckedProperty, new Binding("RepetirPorMeses"));
+        porMeses.Bind(ToggleButton.IsCheckedProperty, new Binding("PorMeses"));
         porMeses.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetAutomationId(porMeses, "assist-rec-por-meses");
         AutomationProperties.SetName(porMeses, "Repetir por um número de meses");
@@ -87,7 +92,7 @@ public partial class AssistenteView : UserControl
         // The month count is bound as text, so turning input that is not a number into a count is
         // left to the binding and the bound property.
         var meses = new TextBox();
-        meses.Bind(TextBox.TextProperty, new Binding("Meses"));
+        meses.Bind(TextBox.TextProperty, new Binding("MesesTxt"));
         meses.Width = 56;
         meses.VerticalAlignment = VerticalAlignment.Center;
         meses.Margin = new Thickness(4, 0, 4, 0);
@@ -103,7 +108,7 @@ public partial class AssistenteView : UserControl
         });
 
         var ateDezembro = new RadioButton { Content = "até dezembro" };
-        ateDezembro.Bind(ToggleButton.IsCheckedProperty, new Binding("RepetirAteDezembro"));
+        ateDezembro.Bind(ToggleButton.IsCheckedProperty, new Binding("AteDezembro"));
         ateDezembro.VerticalAlignment = VerticalAlignment.Center;
         ateDezembro.Margin = new Thickness(0, 0, 10, 0);
         AutomationProperties.SetAutomationId(ateDezembro, "assist-rec-ate-dezembro");
@@ -111,7 +116,7 @@ public partial class AssistenteView : UserControl
         repetir.Children.Add(ateDezembro);
 
         var semFim = new RadioButton { Content = "sem fim" };
-        semFim.Bind(ToggleButton.IsCheckedProperty, new Binding("RepetirSemFim"));
+        semFim.Bind(ToggleButton.IsCheckedProperty, new Binding("SemFim"));
         semFim.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetAutomationId(semFim, "assist-rec-sem-fim");
         AutomationProperties.SetName(semFim, "Repetir sem fim");
@@ -121,7 +126,7 @@ public partial class AssistenteView : UserControl
         // column.
         var valor = new TextBlock();
         Grid.SetColumn(valor, 2);
-        valor.Bind(TextBlock.TextProperty, new Binding("ValorTexto"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         valor.FontSize = 14;
         valor.VerticalAlignment = VerticalAlignment.Center;
         linha.Children.Add(valor);

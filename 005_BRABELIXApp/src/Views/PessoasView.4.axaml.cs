@@ -24,11 +24,6 @@ public partial class PessoasView : UserControl
     public static IDataTemplate LinhaPessoaTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => CriarLinhaPessoa());
 
-    public PessoasView()
-    {
-        InitializeComponent();
-    }
-
     private static Control CriarLinhaPessoa()
     {
         var linha = new StackPanel { Spacing = 2 };
