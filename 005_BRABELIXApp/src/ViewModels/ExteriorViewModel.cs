@@ -182,7 +182,7 @@ public sealed class ExteriorViewModel : ViewModelBase
     public string? ConversaoDoImposto { get; private set; }
     public RelayCommand ApurarCommand => _cmdApurarCommand ??= new RelayCommand(() =>
     {
-        var lido = DinheiroDigitado.Ler(RendimentoMoedaOrigem, exigirSinal: false);
+        var lido = DinheiroDigitado.Ler(RendimentoMoedaOrigem);
         if (!lido.EhOk)
         {
             Bloqueado = true;
@@ -585,7 +585,7 @@ public sealed class ExteriorViewModel : ViewModelBase
         if (!ContaRemunerada)
         {
             if (rendimentoMoedaOrigem == 0m)
-                custodia = M05CustodiaConta.NaoRemunerada;
+                custodia = M05CustodiaConta.nao_remunerada;
             else
                 AvisoNaoRemunerada = ApuracaoExteriorService.AvisoDeContradicao(
                     new[] { Aplicacoes[AplicacaoEscolhida].Nome }, "digitado neste evento");
@@ -1045,7 +1045,7 @@ public sealed class ExteriorViewModel : ViewModelBase
 
         // Dinheiro em campo de tela: mesmo critério da tela normal
         // (DinheiroDigitado.Ler).
-        var lidoEvento = DinheiroDigitado.Ler(ValorEvento, exigirSinal: true);
+        var lidoEvento = DinheiroDigitado.Ler(ValorEvento, permiteNegativo: true);
         // A signed value is required and zero is refused. For income, negative means a loss.
         if (!lidoEvento.EhOk || lidoEvento.Valor == 0m)
         {
