@@ -221,6 +221,26 @@ public sealed class SqlCipherProvider
     // Fecha sem emitir evento de medição.
     public static void CloseUntimed(SqliteConnection conn) => CloseCore(conn);
 
+    /// <summary>
+    /// Se o arquivo da base está cifrado: <c>false</c> quando começa pelo cabeçalho do SQLite sem
+    /// senha («SQLite format 3\0») ou está vazio, <c>true</c> quando não, e <c>null</c> quando não
+    /// dá para dizer (arquivo ausente, ilegível ou menor que o cabeçalho).
+    /// </summary>
+    public static bool? EstaProtegido(string caminho)
+    {
+        try
+        {
+            using var fs = File.Open(caminho, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var cabecalho = new byte[16];
+            var n = fs.Read(cabecalho, 0, cabecalho.Length);
+            if (n == 0) return false;
+            if (n < cabecalho.Length) return null;
+            return !cabecalho.AsSpan().SequenceEqual("SQLite format 3\0"u8);
+        }
+        catch (IOException) { return null; }
+        catch (UnauthorizedAccessException) { return null; }
+    }
+
     // Falha de CHAVE, não de arquivo: SQLITE_NOTADB (código 26), "file is not a
     // database" — e SQLCipher reporta a mesma coisa para arquivo plaintext.
     private static bool IsEncryptionFailure(SqliteException ex) =>

@@ -125,6 +125,7 @@ public sealed class ProtegerBancoService
     /// junto o <c>user_version</c>. Chave vazia cria um destino sem senha.</summary>
     private static void Exportar(SqliteConnection origem, string tmpTarget, string chaveDestino, int userVersion)
     {
+        SqlCipherExport.Registrar(origem);
         using var cmd = origem.CreateCommand();
         // Quotes are doubled so a path or key with an apostrophe stays inside the literal: d'a
         // becomes 'd''a'.
