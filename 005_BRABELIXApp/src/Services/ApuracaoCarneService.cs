@@ -164,10 +164,10 @@ public sealed class ApuracaoCarneService
         // The base is clamped at zero, so reductions larger than income give a zero base instead
         // of a negative one.
         var cenario = new CenarioCarne(
-            M08Fonte.Nenhuma,
-            M08NumImoveis.Dois,
+            M08Fonte.aluguel,
+            M08NumImoveis.multiplos,
             abatimentos > 0,
-            M08PaisTratado.Dois,
+            M08PaisTratado.nao_aplicavel,
             Math.Max(0m, rendimentos - abatimentos),
             TotalPessoais(ano, mes, pessoais),
             $"carne-{prefixo}",

@@ -160,8 +160,8 @@ public sealed class ApuracaoCriptoService
             // summed gain, so the exemption limit and the tax are judged for the whole national
             // total, not per custody. The cost passed is volSoma - ganhoSoma, so the engine sees
             // exactly the sum of the clamped per-custody gains.
-            somado = _motor.Apurar(new CenarioCripto(M07Custodia.Nacional, M07Operacao.Alienacao,
-                volSoma, M07TipoAtivo.DeOutraNatureza,
+            somado = _motor.Apurar(new CenarioCripto(M07Custodia.nacional, M07Operacao.venda,
+                volSoma, M07TipoAtivo.altcoin,
                 false, volSoma - ganhoSoma, "cripto-" + prefixo + "-nacional-somado"));
 
             // Rateio do imposto único entre as custódias nacionais, proporcional ao ganho, a 2 casas;
@@ -186,8 +186,8 @@ public sealed class ApuracaoCriptoService
         foreach (var (custodia, (volume, custo, custos, qtd)) in acum
         .OrderBy(k => k.Key is { Length: 0 } ? 1 : 0).ThenBy(k => k.Key))
         {
-            var cen = new CenarioCripto(custodia == "exterior" ? M07Custodia.Exterior : M07Custodia.Nacional,
-                M07Operacao.Alienacao, volume, M07TipoAtivo.DeOutraNatureza,
+            var cen = new CenarioCripto(custodia == "exterior" ? M07Custodia.exterior : M07Custodia.nacional,
+                M07Operacao.venda, volume, M07TipoAtivo.altcoin,
                 false, custo + custos, "cripto-" + prefixo + "-" + (custodia == "" ? "sem-custodia" : custodia));
             var res = _motor.Apurar(cen);
             // Com mais de uma custódia nacional, o imposto de cada uma é a sua parcela do imposto único.

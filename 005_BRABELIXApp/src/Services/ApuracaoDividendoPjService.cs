@@ -81,15 +81,15 @@ public sealed class ApuracaoDividendoPjService
             // and person sum as Ramo 10.
             var estoquePre2026 = l.Estoque == 1;
             var irrfNaFonte = Math.Round(l.Irrf, 2);           // DI005: abate o IRRF do DAN
-            var origem = M09Origem.DistribuicaoPosLc224;
+            var origem = M09Origem.dividendo_propria;
             // numPj counts grouped rows with the same PessoaId, so a beneficiary paid by two or
             // more companies in the month gets ComMaisDeUmaPeriodicidadeMensal. Rows without a
             // person all share null and are counted together.
-            var numPj = linhas.Count(o => o.PessoaId == l.PessoaId) > 1 ? M09NumPj.ComMaisDeUmaPeriodicidadeMensal : M09NumPj.UmaPeriodicidadeMensal;
+            var numPj = linhas.Count(o => o.PessoaId == l.PessoaId) > 1 ? M09NumPj.multiplas : M09NumPj.uma;
             // The comparison against the presumed profit is always passed as
             // DistribuicaoMenorIgualPresumido, and origem is always DistribuicaoPosLc224, whatever
             // the row holds.
-            var cenario = new CenarioDividendoPJ(origem, bruto, numPj, M09DistribuicaoVsPresumido.DistribuicaoMenorIgualPresumido,
+            var cenario = new CenarioDividendoPJ(origem, bruto, numPj, M09DistribuicaoVsPresumido.ate_presumido,
                 $"dividendo-{ano:D4}-{mes:D2}-pj{l.Id}" + (l.PessoaId is not null ? $"-p{l.PessoaId}" : ""),
                 EstoquePre2026: estoquePre2026);
             // Antes de 2026 não há apuração M09 (a regra não existia): a distribuição do mês é

@@ -52,9 +52,9 @@ public sealed class ApuracaoExteriorService
             // e o rendimento corrente vem dos próprios lançamentos do ano.
             var itensD = resultados.Select(d => new AplicacaoExterior(
                 d.rendimento, 1, $"{ano:D4}-12-31", d.imposto, false)).ToList();
-            var cenD = new CenarioExterior(M05Estrutura.TPrimeiraOuUnicaPF,
-                M05CustodiaConta.Brasil, M05Evento.Nenhum, M05PaisTratado.SemTratado,
-                M05ImpostoEstrangeiro.Nao, 0m, $"exterior-{ano}-declaracao", itensD,
+            var cenD = new CenarioExterior(M05Estrutura.aplicacao_direta,
+                M05CustodiaConta.remunerada, M05Evento.realizacao, M05PaisTratado.sem_tratado,
+                M05ImpostoEstrangeiro.zero, 0m, $"exterior-{ano}-declaracao", itensD,
                 PerdaAcumuladaAnterior: perdaAnterior);
             // When any declared result exists for the year, the ledger events are ignored entirely
             // for the tax: each declared row becomes one item with rate 1 and a year-end date, and
@@ -72,8 +72,8 @@ public sealed class ApuracaoExteriorService
                 new ResultadoExterior(0m, 0m, 0m, 0m, 0m, perdaAnterior), semDono, null, 0, 0);
         var naoRemuneradas = new AplicacaoExteriorRepository(_conn).NaoRemuneradas();
         var custodia = CustodiaDosItens(ids, naoRemuneradas);
-        var cenario = new CenarioExterior(M05Estrutura.TPrimeiraOuUnicaPF, custodia,
-            M05Evento.Nenhum, M05PaisTratado.SemTratado, M05ImpostoEstrangeiro.Nao, 0m,
+        var cenario = new CenarioExterior(M05Estrutura.aplicacao_direta, custodia,
+            M05Evento.realizacao, M05PaisTratado.sem_tratado, M05ImpostoEstrangeiro.zero, 0m,
             $"exterior-{ano}", itens, PerdaAcumuladaAnterior: perdaAnterior);
         // Doc 04, M08 §5.3 (decidido): o ano que um rendimento entrava numa conta que a
         // fazenda tinha sinalizado como não remunerada vira AVISO, não movimento silencioso.
@@ -329,8 +329,8 @@ public sealed class ApuracaoExteriorService
     /// </summary>
     private static M05CustodiaConta CustodiaDosItens(IReadOnlyList<long> idsDosItens, IReadOnlyDictionary<long, string> naoRemuneradas)
         => idsDosItens.Count == 0 && naoRemuneradas.Count > 0
-            ? M05CustodiaConta.Mista
-            : M05CustodiaConta.Brasil;
+            ? M05CustodiaConta.nao_remunerada
+            : M05CustodiaConta.remunerada;
 
     /// <summary>DARF de 14754 paga no ano apurado das pessoas escolhidas (vazio ou com nulo:
     /// todas), somando principal, multa e juros. O ano do pagamento sai da data do pagamento

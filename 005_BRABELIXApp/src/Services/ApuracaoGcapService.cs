@@ -107,7 +107,7 @@ public sealed class ApuracaoGcapService
     public SugestaoIsencaoGcap SugestaoUnicoImovel(Bem bem)
     {
         // At least the full yyyy-MM-dd is needed, because the date is parsed and compared by day.
-        if (PerguntasDaIsencaoGcap.TipoDoBem(bem) != M03TipoBem.Imovel || bem.DataSaida is not { Length: >= 10 }) return null;
+        if (PerguntasDaIsencaoGcap.TipoDoBem(bem) != M03TipoBem.imovel || bem.DataSaida is not { Length: >= 10 }) return null;
         const decimal limite = 440000m;
         var saida = DateOnly.Parse(bem.DataSaida[..10], CultureInfo.InvariantCulture);
         // For example, a sale on 2024-03-15 gives a window start of 2019-03-15.
@@ -236,7 +236,7 @@ public sealed class ApuracaoGcapService
 
     /// <summary>A apuração do ganho de um bem vendido, a partir dos fatos do
     /// cadastro — o custo declarável, a venda e a isenção escolhida.</summary>
-    public ApuracaoGcapBem? Apurar(long bemId, M03Isencao isencao = M03Isencao.Nenhuma,
+    public ApuracaoGcapBem? Apurar(long bemId, M03Isencao isencao = M03Isencao.nenhuma,
                                    decimal? valorReinvestido = null)
     {
         var b = _bens.Obter(bemId);
@@ -256,11 +256,11 @@ public sealed class ApuracaoGcapService
         var ganho = valorVenda - custo;
         var cenario = new CenarioGcap(
             PerguntasDaIsencaoGcap.TipoDoBem(b), DateOnly.Parse(b.DataAquisicao), ganho,
-            isencao, M03Pagamento.NaVista, M03Origem.Venda,
+            isencao, M03Pagamento.a_vista, M03Origem.compra,
             DateOnly.Parse(b.DataSaida),
             $"gcap-bem-{bemId}",
             valorVenda,
-            isencao == M03Isencao.Reinvestimento ? valorReinvestido : null);
+            isencao == M03Isencao.reinvest_180d ? valorReinvestido : null);
         return new ApuracaoGcapBem(b, valorVenda, custo, ganho, politica,
                           cenario, _motor.Apurar(cenario), regra);
     }

@@ -120,7 +120,7 @@ public sealed record ApuracaoMes(
     /// caller in PrejuizoEntrandoSwing is used instead.
     /// </summary>
     public decimal PrejuizoAcumuladoEntrando =>
-        Baldes.FirstOrDefault(b => b.Cenario.Modalidade == M02Modalidade.SwingTrade)?.Cenario.ValorPrejuizoAcumulado
+        Baldes.FirstOrDefault(b => b.Cenario.Modalidade == M02Modalidade.swing)?.Cenario.ValorPrejuizoAcumulado
         ?? PrejuizoEntrandoSwing;
 
     /// <summary>
@@ -147,7 +147,7 @@ public sealed record ApuracaoMes(
     /// seguinte: o que entrou mais a variação de cada balde de swing.
     /// </summary>
     public decimal PrejuizoAcumuladoFinal =>
-        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.SwingTrade).ToList() is { Count: > 0 } swing
+        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.swing).ToList() is { Count: > 0 } swing
             ? PrejuizoAcumuladoEntrando + swing.Sum(b => b.Resultado.PrejuizoAcumuladoFinal - b.Cenario.ValorPrejuizoAcumulado)
             : PrejuizoAcumuladoEntrando;
 
@@ -165,8 +165,8 @@ public sealed record ApuracaoMes(
     /// antes do DARF, e o DARF sai uma vez.
     /// </summary>
     public BRABELIX.Motores.IrrfDoMes IrrfDoMes => RvMotor.AbaterIrrfDoMes(
-        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.SwingTrade).Sum(b => b.Resultado.Imposto),
-        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.DayTrade).Sum(b => b.Resultado.Imposto),
+        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.swing).Sum(b => b.Resultado.Imposto),
+        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.day_trade).Sum(b => b.Resultado.Imposto),
         IrrfRetidoDayTrade,
         IrrfEntrandoDayTrade,
         IrrfRetidoComum,
@@ -174,35 +174,35 @@ public sealed record ApuracaoMes(
 
     /// <summary>IRRF retido no day trade / comum, cada um no seu bolso (FC-05).</summary>
     public decimal IrrfRetidoDayTrade =>
-        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.DayTrade).Sum(b => b.Cenario.IrrfRetido);
+        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.day_trade).Sum(b => b.Cenario.IrrfRetido);
     /// <summary>
     /// Only swing-trade buckets count as ordinary operations here; FII withholding is kept apart in
     /// IrrfRetidoFii.
     /// </summary>
     public decimal IrrfRetidoComum =>
-        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.SwingTrade).Sum(b => b.Cenario.IrrfRetido);
+        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.swing).Sum(b => b.Cenario.IrrfRetido);
 
     /// <summary>IRRF retido no mês pelo fundo imobiliário — à parte de todo o resto (FC-09).</summary>
     public decimal IrrfRetidoFii =>
-        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.FundosImobiliarios).Sum(b => b.Cenario.IrrfRetido);
+        Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.FII).Sum(b => b.Cenario.IrrfRetido);
 
     /// <summary>Saldo do retido da Lei 11.033 em operação comum ao fim do mês.</summary>
     public decimal IrrfAComensarSwing => IrrfDoMes.SaldoLei11033;
 
     /// <summary>Saldo de IRRF do fundo imobiliário ao fim do mês.</summary>
-    public decimal IrrfAComensarFii => SaldoDe(M02Modalidade.FundosImobiliarios, IrrfEntrandoFii);
+    public decimal IrrfAComensarFii => SaldoDe(M02Modalidade.FII, IrrfEntrandoFii);
 
     /// <summary>Saldo de IRRF day trade (1%) ao fim do mês.</summary>
     public decimal IrrfAComensarDayTrade => IrrfDoMes.SaldoDayTrade;
 
     /// <summary>Imposto devido no mês pelo fundo imobiliário, à parte do platô.</summary>
     public decimal ImpostoFii => Baldes
-        .Where(b => b.Cenario.Modalidade == M02Modalidade.FundosImobiliarios)
+        .Where(b => b.Cenario.Modalidade == M02Modalidade.FII)
         .Sum(b => b.Resultado.Imposto);
 
     /// <summary>O imposto de FII a PAGAR — o que o IRRF do fundo não abateu. Entra no DARF do mês.</summary>
     public decimal ImpostoAPagarFii => Baldes
-        .Where(b => b.Cenario.Modalidade == M02Modalidade.FundosImobiliarios)
+        .Where(b => b.Cenario.Modalidade == M02Modalidade.FII)
         .Sum(b => b.Resultado.ImpostoAPagar);
 
     /// <summary>Quanto do IRRF day trade sobra em 31/12 e não tem próximo mês de day trade para onde ir.</summary>

@@ -134,15 +134,15 @@ public sealed class ApuracaoPrevidenciaService
         var fatiasEmMeses = fatias.Select(f => new FatiaDeAporte(MesesEntre(f.DataAporte, resgate.Data), f.Valor)).ToList();
         var c = new CenarioPrevidencia(
             p.Plano == "pgbl" ? M06TipoPlano.PGBL : M06TipoPlano.VGBL,
-            p.RegimeTributario == "regressivo" ? M06Regime.Regressivo : M06Regime.Progressivo,
-            M06Evento.Resgate,
+            p.RegimeTributario == "regressivo" ? M06Regime.regressivo : M06Regime.progressivo,
+            M06Evento.resgate,
             Faixa(anos),
-            M06PgblDeducao.Branco,                  // o lançamento ainda não guarda o %
-            PremioBruto: resgate.Valor,
-            AporteProporcional: parcela?.AporteProporcional ?? aportes,   // sem parcela do ledger, os aportes somados
-            Id: $"resgate-{p.Id}-{resgate.Data}",
+            M06PgblDeducao.nao_aplicavel,                  // o lançamento ainda não guarda o %
+            ValorResgate: resgate.Valor,
+            SomaAportes: parcela?.AporteProporcional ?? aportes,   // sem parcela do ledger, os aportes somados
+            Caso: $"resgate-{p.Id}-{resgate.Data}",
             // O relógio começa na contratação do plano.
-            Meses: meses,
+            MesesAcumulacao: meses,
             Fatias: fatiasEmMeses.Count > 0 ? fatiasEmMeses : null);
         return new ResgateApurado(p, resgate.Data, resgate.Valor, aportes,
             _motor.Apurar(c), anos, saldo,
@@ -181,11 +181,11 @@ public sealed class ApuracaoPrevidenciaService
             // slices and months are shared.
             CenarioPrevidencia cenar(M06Regime regime) => new(
                 p.Plano == "pgbl" ? M06TipoPlano.PGBL : M06TipoPlano.VGBL, regime,
-                M06Evento.Resgate, Faixa(anos), M06PgblDeducao.Branco,
+                M06Evento.resgate, Faixa(anos), M06PgblDeducao.nao_aplicavel,
                 saldo, parcela.AporteProporcional, $"hipotese-{p.Id}-{data}",
                 MesesEntre(p.DataAplicacao, data), Fatias: fatEmMeses);
-            var prog = _motor.Apurar(cenar(M06Regime.Progressivo));
-            var reg = _motor.Apurar(cenar(M06Regime.Regressivo));
+            var prog = _motor.Apurar(cenar(M06Regime.progressivo));
+            var reg = _motor.Apurar(cenar(M06Regime.regressivo));
             // Base comes from the regressive result. Both runs use the same inputs.
             saida.Add(new HipoteseSemRegime(p, data, saldo, parcela.AporteProporcional, reg.Base, prog, reg, parcela.Fatias, fatiasEmMeses));
         }
@@ -226,7 +226,7 @@ public sealed class ApuracaoPrevidenciaService
 
     /// <summary>Faixa de tempo de acumulação: menos de 2 anos, de 2 a 10 anos, acima de 10 anos.</summary>
     public static M06TempoAcumulacao Faixa(int anos) =>
-        anos >= 2 && anos <= 10 ? M06TempoAcumulacao.Entre2E10
-      : anos < 2               ? M06TempoAcumulacao.Ate2
-      :                          M06TempoAcumulacao.Acima10;
+        anos >= 2 && anos <= 10 ? M06TempoAcumulacao.entre_2_10a
+      : anos < 2               ? M06TempoAcumulacao.menos_2a
+      :                          M06TempoAcumulacao.mais_10a;
 }

@@ -73,8 +73,8 @@ public sealed record LeituraDaa(
         Ano, V("rend_trib"), V("inss"), (int)V("dependentes"), V("pgbl"), V("saude"),
         V("instrucao"), V("irrf"), V("carne_pago"), V("doacao_eca"),
         V("renda_ampla"), V("excluido"), V("ir_exclusivo"), V("ir_definitivo"),
-        V("dividendos"), V("irrf_dividendos"), Fonte: $"daa-{Ano}",
-        TetoInstrucaoPorBeneficiario: Itens.Single(i => i.Campo == "instrucao").Ajuste is null
+        V("dividendos"), V("irrf_dividendos"), Caso: $"daa-{Ano}",
+        InstrucaoDedutivelPorBeneficiario: Itens.Single(i => i.Campo == "instrucao").Ajuste is null
             ? InstrucaoDedutivelPorBeneficiario
             : null);
 }

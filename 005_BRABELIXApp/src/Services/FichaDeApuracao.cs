@@ -77,7 +77,7 @@ public static class FichaDeApuracao
 
     /// <summary>O balde é de ações em operação comum?</summary>
     public static bool EhAcaoEmOperacaoComum(BaldeRv b)
-        => b.Cenario.Modalidade == BRABELIX.Contracts.M02Modalidade.SwingComum && b.Cenario.AtivoTipo == BRABELIX.Contracts.M02AtivoTipo.AcaoOpção;
+        => b.Cenario.Modalidade == BRABELIX.Contracts.M02Modalidade.swing && b.Cenario.AtivoTipo == BRABELIX.Contracts.M02AtivoTipo.acao;
 
     /// <summary>O rótulo da caixa da apuração: «operação comum» e «day trade».</summary>
     public static string RotuloDaCaixa(string rotulo) => rotulo switch

@@ -29,12 +29,12 @@ public static class PerguntasDaIsencaoGcap
         "As vendas de bens da mesma natureza no mês somam até R$ 35 mil?";
 
     public static M03TipoBem TipoDoBem(Bem bem) =>
-        bem.GrupoDirpf == "imovel" ? M03TipoBem.Imovel : M03TipoBem.DireitoOuOutro;
+        bem.GrupoDirpf == "imovel" ? M03TipoBem.imovel : M03TipoBem.movel;
 
     // A pergunta do unico imovel so aparece na venda de imovel.
     public static bool MostraUnicoImovel(M03TipoBem tipo, RespostasIsencaoGcap r,
         bool encerra = SimNaIsencaoTotalEncerraAsPerguntas) =>
-        tipo == M03TipoBem.Imovel;
+        tipo == M03TipoBem.imovel;
 
     public static bool MostraPequenoValor(
         M03TipoBem tipo, RespostasIsencaoGcap r,
@@ -42,7 +42,7 @@ public static class PerguntasDaIsencaoGcap
     {
         // With the single-property yes closing the questions, a property sale skips the
         // small-value question; a null answer still shows it.
-        if (encerra && tipo == M03TipoBem.Imovel)
+        if (encerra && tipo == M03TipoBem.imovel)
             return r.UnicoImovel != true;
         return true;
     }
@@ -53,7 +53,7 @@ public static class PerguntasDaIsencaoGcap
     {
         // Only when both earlier answers are explicitly false does reinvestment appear; null on
         // either keeps it hidden.
-        if (tipo == M03TipoBem.Imovel)
+        if (tipo == M03TipoBem.imovel)
             return encerra
                 ? r.UnicoImovel == false && r.PequenoValor == false
                 : true;
@@ -65,10 +65,10 @@ public static class PerguntasDaIsencaoGcap
     /// and small-value is reported as ImovelUnico.
     /// </summary>
     public static M03Isencao Isencao(RespostasIsencaoGcap r) =>
-        r.UnicoImovel == true ? M03Isencao.ImovelUnico
-        : r.PequenoValor == true ? M03Isencao.PequenoValor
-        : r.Reinvestiu == true ? M03Isencao.Reinvestimento
-        : M03Isencao.Nenhum;
+        r.UnicoImovel == true ? M03Isencao.imovel_unico_440k
+        : r.PequenoValor == true ? M03Isencao.pequeno_35k
+        : r.Reinvestiu == true ? M03Isencao.reinvest_180d
+        : M03Isencao.nenhuma;
 
     /// <summary>
     /// Inverse of Isencao: questions before the chosen tier are false and later ones stay
@@ -76,9 +76,9 @@ public static class PerguntasDaIsencaoGcap
     /// </summary>
     public static RespostasIsencaoGcap RespostasDe(M03Isencao i) => i switch
     {
-        M03Isencao.ImovelUnico => new(true, null, null),
-        M03Isencao.PequenoValor => new(false, true, null),
-        M03Isencao.Reinvestimento => new(false, false, true),
+        M03Isencao.imovel_unico_440k => new(true, null, null),
+        M03Isencao.pequeno_35k => new(false, true, null),
+        M03Isencao.reinvest_180d => new(false, false, true),
         _ => new(false, false, false),
     };
 

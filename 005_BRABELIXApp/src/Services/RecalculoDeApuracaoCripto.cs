@@ -51,7 +51,7 @@ public sealed class RecalculoDeApuracaoCripto
             _apuracoes.Recompute(r.Id, ApuracaoCriptoService.ComputadoJson(mes));
             // Sincronizar gets the old domestic tax rounded to cents as irrfImpostoDevido, or null
             // when the saved row has no value.
-            var codDarfRecalc = _gerador.Sincronizar(M13Codigo.ImpostoPagameuB3FuturosCripto,
+            var codDarfRecalc = _gerador.Sincronizar(M13Codigo.cripto_4600,
                 (int)r.Ano, (int)r.Mes.Value, mes.ImpostoDarf4600, r.Pessoa,
                 irrfImpostoDevido: irrfImpostoDevido is double dd ? Math.Round((decimal)dd, 2) : null);
             recalculadas.Add($"{r.Mes:D2}/{r.Ano}" + (mes.SemAlienacao ? " (ficou sem alienação — retrato zerado)" : "") + codDarfRecalc);

@@ -116,7 +116,7 @@ public sealed class RecalculoDeApuracaoRv
             var buracos = soOQueMudou ? (IReadOnlyList<string>)[] : BuracosDaSerie(comps, pessoaId);
             var nota = soOQueMudou || buracos.Count == 0 ? "" :
                 (buracos.Count == 1 ? " " + buracos[0] + " tem venda e não está gravado: o prejuízo e o IRRF dele entraram pelo cálculo das operações; grave-o em "
-                : " " + EmDose(buracos) + " têm venda e não estão gravados: o prejuízo e o IRRF deles entraram pelo cálculo das operações; grave-os em ") + GeradorDeDarf.PortaDoTributo(M13Codigo.ImpostoPagameuB3Bmf) + ", «Gravar apuração», para a apuração ficar guardada.";
+                : " " + EmDose(buracos) + " têm venda e não estão gravados: o prejuízo e o IRRF deles entraram pelo cálculo das operações; grave-os em ") + GeradorDeDarf.PortaDoTributo(M13Codigo.rv_6015) + ", «Gravar apuração», para a apuração ficar guardada.";
             daDosGravados |= nota.Length > 0;
             var quem = pessoaId is { } pid
                 ? _conn.ExecuteScalar<string>("SELECT nome FROM pessoa WHERE id=@id", new { id = pid }) ?? $"pessoa #{pid}"
@@ -244,7 +244,7 @@ public sealed class RecalculoDeApuracaoRv
         // with no person.
         var darf = _darf.Listar().FirstOrDefault(d => d.Codigo == "6015" && d.Competencia == comp && d.PessoaId == pessoaId);
         if (darf is null)
-            return _gerador.VozSemDarf(M13Codigo.ImpostoPagameuB3Bmf, ano, mes, devidoNovo, pessoaId, devidoAnterior);
+            return _gerador.VozSemDarf(M13Codigo.rv_6015, ano, mes, devidoNovo, pessoaId, devidoAnterior);
         // The comparison is exact, with no rounding; an equal value leaves the DARF untouched and
         // says nothing.
         if (darf.Valor == devidoNovo) return "";
