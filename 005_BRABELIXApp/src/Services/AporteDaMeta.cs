@@ -311,7 +311,7 @@ public sealed class AporteDaMeta(SqliteConnection conn, string hojeIso)
         {
             var grupo = new RecorrenciaService(_conn).CriarSerie(
                 "mensal", contaOrigem.Id, inicio, -valor, meses,
-                descricao, categoria, hoje: _hoje);
+                descricao, categoria, hojeIso: _hoje);
             // The stored value is "metaId|tipo|alvoId" with invariant digits, the exact format Ler
             // parses back.
             _prefs.Definir(Prefixo + grupo,

@@ -335,7 +335,7 @@ public static class ArvoreDoPatrimonio
             "SELECT id, descricao, pessoa_id, grupo_dirpf FROM bem WHERE situacao='ativo' ORDER BY descricao")
             .Select(b =>
             {
-                var historico = repoComp.CustoDeclaravel(b.Id, dataIso, repoBem.ObterPolitica(b.Id)).Custo;
+                var historico = repoComp.CustoDeclaravel(b.Id, dataIso, repoBem.ObterPolitica(b.Id)).Total;
                 return new BemNaArvore(b.Id, b.Descricao, b.PessoaId, historico,
                     nomesCurtos.TryGetValue(b.Id, out var curto) ? curto : null, b.Grupo);
             })
@@ -507,16 +507,16 @@ public static class ArvoreDoPatrimonio
             }
             return new ContaNaArvore(c.Id, c.Nome, c.Tipo, c.PessoaId,
                 c.Moeda, saldo, saldoBrl,
-                oculta: c.Oculta == 1,
-                encerrada: !Conta.ExistiaEm(c.Ativa == 1, c.ArquivadaEm, c.EncerradaEm, dataIso,
+                Oculta: c.Oculta == 1,
+                Encerrada: !Conta.ExistiaEm(c.Ativa == 1, c.ArquivadaEm, c.EncerradaEm, dataIso,
                     vidas.GetValueOrDefault(c.Id)),
-                instituicao: c.Instituicao,
-                ligadaAoOf: ligadasAoOf.Contains(c.Id),
-                semCotacao: semCotacaoNaConta.GetValueOrDefault(c.Id),
-                encerraNaData: LinhaEncerrada(c),
-                ativosBrl: (c.Moeda == "BRL" && detalhadas.Contains(c.Id))
+                Instituicao: c.Instituicao,
+                LigadaAoOf: ligadasAoOf.Contains(c.Id),
+                AtivosSemCotacao: semCotacaoNaConta.GetValueOrDefault(c.Id),
+                PelaTrocaDeTitular: LinhaEncerrada(c),
+                Posicoes: (c.Moeda == "BRL" && detalhadas.Contains(c.Id))
                     ? detalhadas[c.Id].OrderBy(p => p.Ticker, StringComparer.Ordinal).ToList() : null,
-                soPagamentos: cartoesSoComPagamentos.Contains(c.Id));
+                SoPagamentosDeFatura: cartoesSoComPagamentos.Contains(c.Id));
         }).ToList();
 
         // O dependente entra na árvore do titular vigente na data.
@@ -573,7 +573,7 @@ public static class ArvoreDoPatrimonio
                 minhas.Count(c => !mostrarOcultas && c.Oculta),
                 encerradasEscondidas.Count(c => NoDonoAtual(c.PessoaId) == chave && !LinhaEncerrada(c)),
                 encerradasEscondidas.Count(c => NoDonoAtual(c.PessoaId) == chave && LinhaEncerrada(c)),
-                Papeis: papeis,
+                PapeisDoExterior: papeis,
                 Creditos: creditos);
         }).ToList();
         // People come first, then companies, then the unlinked group, each part ordered by label.

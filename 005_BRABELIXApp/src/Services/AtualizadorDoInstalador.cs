@@ -102,7 +102,7 @@ public sealed class AtualizadorDoInstalador : IFonteDaAtualizacao
         // and thrown.
         if (ConferirAssinatura() is ResultadoDaConferencia { Aprovada: false } nao)
         {
-            try { RegistroDeFalhas.Anotar($"a atualização para a versão {_pendente.TargetFullRelease.Version} foi recusada: {nao.Motivo}"); }
+            try { RegistroDeFalhas.Anotar($"a atualização para a versão {_pendente.TargetFullRelease.Version} foi recusada: {nao.Motivo}", "atualização"); }
             catch { /* o aviso nunca atrapalha a recusa */ }
             throw new PacoteRecusadoException(nao.Motivo);
         }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using BRABELIX.Data.Backup;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Infra;
 using BRABELIX.Data.Provider;

@@ -62,9 +62,9 @@ public sealed class CaixinhasDaConta
             var chave = Chave(idDaConta, cx.Id);
 
             long appId;
-            if (vinculos.Obter(chave) is { } v && vinculos.AlvoExiste(v.Tipo, v.AlvoId))
+            if (vinculos.Obter(chave) is { } v && vinculos.AlvoExiste(v.tipo, v.alvoId))
             {
-                appId = v.AlvoId;
+                appId = v.alvoId;
                 var valorAtual = decimal.Parse(_conn.ExecuteScalar<string>(
                     "SELECT valor_aplicado FROM aplicacao_financeira WHERE id=@app", new { app = appId })!,
                     System.Globalization.CultureInfo.InvariantCulture);
@@ -82,10 +82,10 @@ public sealed class CaixinhasDaConta
                 var cdi = cx.PercentualDoCdi is > 0 ? (cx.PercentualDoCdi.Value <= 5 ? cx.PercentualDoCdi.Value * 100 : cx.PercentualDoCdi.Value) : (decimal?)null;
                 string? posCdi = cdi is null ? null : cdi.Value.ToString("0.####", Br);
                 appId = new AplicacaoFinanceiraRepository(_conn).Inserir(AplicacaoFinanceira.Nova(
-                    classe: "rf", categoria: "outro", nome: nome,
+                    classe: "rf", tipo: "outro", nome: nome,
                     valorAplicado: cx.Valor, dataAplicacao: _hojeIso,
-                    benchmark: posCdi is null ? null : "pos_cdi", percentualBenchmark: posCdi,
-                    contaCorretoraId: contaDeAplic)).Id;
+                    indexador: posCdi is null ? null : "pos_cdi", taxaContratada: posCdi,
+                    contaId: contaDeAplic)).Id;
                 PosicaoInformada.Registrar(_conn, appId, cx.Valor, _hojeIso);
                 vinculos.Definir(chave, "aplicacao", appId);
                 avisos.Add($"«{nome}» registrada com {cx.Valor.ToString("N2", Br)}, o que a instituição informa");
@@ -155,31 +155,31 @@ public sealed class CaixinhasDaConta
         var vinculos = new OfVinculoRepository(_conn);
         var chave = "of-auto:" + idDaConta;
         if (saldoDaInstituicao is { } saldo && valor > 0
-            && vinculos.Obter(chave) is { } plantada && vinculos.AlvoExiste(plantada.Tipo, plantada.AlvoId)
+            && vinculos.Obter(chave) is { } plantada && vinculos.AlvoExiste(plantada.tipo, plantada.alvoId)
             && TemPontoDePartida(contaId))
         {
             // The cap is applied only when the automatic investment is kept separate or already
             // holds a position. TemPontoDePartida above makes sure there is a base to compare
             // against.
-            if (AplicacaoSeparada(contaId, idDaConta) || PosicaoGuardada(plantada.AlvoId) > 0)
+            if (AplicacaoSeparada(contaId, idDaConta) || PosicaoGuardada(plantada.alvoId) > 0)
                 valor = PosicaoSemDobra(valor, saldo, SaldoAteHoje(contaId), AplicacaoSeparada(contaId, idDaConta));
         }
         string? trocada = null;
-        if (vinculos.Obter(chave) is { } criada && vinculos.AlvoExiste(criada.Tipo, criada.AlvoId)
-            && !DaDeclaracao(criada.AlvoId))
+        if (vinculos.Obter(chave) is { } criada && vinculos.AlvoExiste(criada.tipo, criada.alvoId)
+            && !DaDeclaracao(criada.alvoId))
         {
             var porNome = PeloNome(contaId);
             // The swap happens only when the created investment is the one found by name, exactly
             // one tax-return investment fits, and the created one has no events and no other link.
             // Deleting it then loses nothing.
-            if (porNome == criada.AlvoId && AplicacaoDaDeclaracaoDaConta(contaId) is { } daDec && _conn.ExecuteScalar<long>(
-                    "SELECT count(*) FROM evento_aplicacao WHERE aplicacao_id=@a", new { a = criada.AlvoId }) == 0
+            if (porNome == criada.alvoId && AplicacaoDaDeclaracaoDaConta(contaId) is { } daDec && _conn.ExecuteScalar<long>(
+                    "SELECT count(*) FROM evento_aplicacao WHERE aplicacao_id=@a", new { a = criada.alvoId }) == 0
                 && _conn.ExecuteScalar<long>(
                     "SELECT count(*) FROM of_vinculo WHERE tipo='aplicacao' AND alvo_id=@a AND id_externo<>@chave",
-                    new { a = criada.AlvoId, chave }) == 0)
+                    new { a = criada.alvoId, chave }) == 0)
             {
                 var nomeTroca = _conn.ExecuteScalar<string?>(
-                    "SELECT nome FROM aplicacao_financeira WHERE id=@a", new { a = criada.AlvoId });
+                    "SELECT nome FROM aplicacao_financeira WHERE id=@a", new { a = criada.alvoId });
                 // If the transaction fails, the SqliteException is swallowed. trocada stays null
                 // and the created investment and its link remain.
                 try
@@ -188,7 +188,7 @@ public sealed class CaixinhasDaConta
                     {
                         // O vínculo passa à aplicação da declaração, e a que o Open Finance criou sai.
                         vinculos.Definir(chave, "aplicacao", daDec.Id);
-                        _conn.Execute("DELETE FROM aplicacao_financeira WHERE id=@a", new { a = criada.AlvoId });
+                        _conn.Execute("DELETE FROM aplicacao_financeira WHERE id=@a", new { a = criada.alvoId });
                         return 0;
                     });
                     trocada = $"«{nomeTroca}», que o Open Finance tinha criado, era «{daDec.Nome}» da declaração: ficou uma só";
@@ -200,8 +200,8 @@ public sealed class CaixinhasDaConta
         }
 
         long appId;
-        if (vinculos.Obter(chave) is { } v && vinculos.AlvoExiste(v.Tipo, v.AlvoId))
-            appId = v.AlvoId;
+        if (vinculos.Obter(chave) is { } v && vinculos.AlvoExiste(v.tipo, v.alvoId))
+            appId = v.alvoId;
         else
         {
             var (nomeDaConta, pessoa) = _conn.QuerySingle<(string Nome, long? Pessoa)>(
@@ -228,10 +228,10 @@ public sealed class CaixinhasDaConta
                 return null;
             else
                 appId = new AplicacaoFinanceiraRepository(_conn).Inserir(AplicacaoFinanceira.Nova(
-                    classe: "rf", categoria: "outro",
+                    classe: "rf", tipo: "outro",
                     nome: "Aplicação automática · " + nomeDaConta.Trim(),
-                    valorAplicado: valor, dataAplicacao: _hojeIso, benchmark: "pos_cdi",
-                    contaCorretoraId: ContaDeAplicacoes(contaId))).Id;
+                    valorAplicado: valor, dataAplicacao: _hojeIso, indexador: "pos_cdi",
+                    contaId: ContaDeAplicacoes(contaId))).Id;
 
             vinculos.Definir(chave, "aplicacao", appId);
         }
@@ -307,11 +307,11 @@ public sealed class CaixinhasDaConta
     {
         if (valor <= 0) return null;
         var vinculos = new OfVinculoRepository(_conn);
-        if (vinculos.Obter("of-auto:" + idDaConta) is not { } v || !vinculos.AlvoExiste(v.Tipo, v.AlvoId)) return null;
+        if (vinculos.Obter("of-auto:" + idDaConta) is not { } v || !vinculos.AlvoExiste(v.tipo, v.alvoId)) return null;
         var atual = _conn.QuerySingle<(string Valor, string Nome)>(
-            "SELECT valor_aplicado AS Valor, nome AS Nome FROM aplicacao_financeira WHERE id=@id", new { id = v.AlvoId });
+            "SELECT valor_aplicado AS Valor, nome AS Nome FROM aplicacao_financeira WHERE id=@id", new { id = v.alvoId });
         var separada = AplicacaoSeparada(contaId, idDaConta);
-        var ligadas = separada ? LigarLinhasDaAplicacaoAutomatica(contaId, v.AlvoId) : 0;
+        var ligadas = separada ? LigarLinhasDaAplicacaoAutomatica(contaId, v.alvoId) : 0;
         var ligacao = ligadas > 0
             ? Plural.De(ligadas, "linha ligada", "linhas ligadas") + " a «" + atual.Nome + "» (aporte e resgate, fora das despesas e das receitas)"
             : null;
@@ -398,8 +398,8 @@ public sealed class CaixinhasDaConta
             // "of:" takes 3 characters, so a bar after position 3 leaves a non-empty part before
             // it. The part after the bar is the Open Finance account id.
             var barra = chaveDeOrigem.IndexOf('|');
-            if (barra > 3 && vinculos.Obter("of-auto:" + chaveDeOrigem.Substring(barra + 1)) is { } v && vinculos.AlvoExiste(v.Tipo, v.AlvoId))
-                return v.AlvoId;
+            if (barra > 3 && vinculos.Obter("of-auto:" + chaveDeOrigem.Substring(barra + 1)) is { } v && vinculos.AlvoExiste(v.tipo, v.alvoId))
+                return v.alvoId;
         }
         return PeloNome(contaId);
     }
@@ -439,9 +439,9 @@ public sealed class CaixinhasDaConta
                 // With no investment and only zero positions, nothing is created.
                 if (posicoes.All(p => p.Valor == 0)) return 0;
                 app = new AplicacaoFinanceiraRepository(_conn).Inserir(AplicacaoFinanceira.Nova(
-                    classe: "rf", categoria: "outro", nome: nome,
-                    valorAplicado: posicoes[0].Valor, dataAplicacao: posicoes[0].Iso, benchmark: "pos_cdi",
-                    contaCorretoraId: ContaDeAplicacoes(contaId))).Id;
+                    classe: "rf", tipo: "outro", nome: nome,
+                    valorAplicado: posicoes[0].Valor, dataAplicacao: posicoes[0].Iso, indexador: "pos_cdi",
+                    contaId: ContaDeAplicacoes(contaId))).Id;
                 nasceu = true;
             }
             foreach (var posicao in posicoes)
@@ -553,8 +553,8 @@ public sealed class CaixinhasDaConta
     {
         var vinculos = new OfVinculoRepository(_conn);
         var chave = "of-auto:" + idDaConta;
-        if (vinculos.Obter(chave) is not { } v || !vinculos.AlvoExiste(v.Tipo, v.AlvoId) || v.Tipo != "aplicacao") return null;
-        var app = v.AlvoId;
+        if (vinculos.Obter(chave) is not { } v || !vinculos.AlvoExiste(v.tipo, v.alvoId) || v.tipo != "aplicacao") return null;
+        var app = v.alvoId;
         var aplicacao = _conn.QuerySingle<(string Nome, long Ativa)>(
             "SELECT nome AS Nome, ativa AS Ativa FROM aplicacao_financeira WHERE id=@app", new { app });
         // Only a still-active investment that this code created gets undone. It must not come from

@@ -221,12 +221,12 @@ public sealed partial class CarteiraDoOpenFinance
         var jaVinculado = _vinculos.Obter("of-inv:" + id);
         // A link counts only if its target still exists. A link to a deleted record is treated as
         // no link.
-        if (jaVinculado is { } v && _vinculos.AlvoExiste(v.Tipo, v.Id))
+        if (jaVinculado is { } v && _vinculos.AlvoExiste(v.tipo, v.alvoId))
         {
             // A link to an Open Finance investment may still be matched, as long as that
             // investment has no summed position and no savings box. Any other link blocks
             // matching.
-            if (!(v.Tipo == "aplicacao" && DoOpenFinance(v.Id) && !PosicaoPelaSoma(v.Id) && CaixinhaDaAplicacao(v.Id) is null))
+            if (!(v.tipo == "aplicacao" && DoOpenFinance(v.alvoId) && !PosicaoPelaSoma(v.alvoId) && CaixinhaDaAplicacao(v.alvoId) is null))
                 return nenhuma;
             return CandidatasDaDeclaracao(inv, conector, pessoa);
         }
@@ -276,7 +276,7 @@ public sealed partial class CarteiraDoOpenFinance
             // na venda, o segundo custo entra como imposto da operação
             var imposto = tipoOp == "venda" ? emolumentos : 0m;
             var op = _operacoes.Inserir(BRABELIX.Data.Domain.Operacao.Nova(ativo.Id, tipoOp, l.Data, quantidade, preco,
-                corretagem, contaDaPosicao, origem.Id, imposto: imposto));
+                corretagem, contaDaPosicao, origem.Id, irrf: imposto));
             // The movement id links to the operation, which is what makes the import undoable.
             _vinculos.Definir("of-mov:" + l.Id, "operacao", op.Id);
             // Garantir may reuse a cash line already in the statement instead of creating one.

@@ -110,7 +110,7 @@ public sealed partial class CarteiraDoOpenFinance
         return tirados;
     }
 
-    public (long Id, string Competencia)? ContratoQueJaExiste(JsonElement loan, long? pessoaId)
+    public (long id, string descricao)? ContratoQueJaExiste(JsonElement loan, long? pessoaId)
     {
         // Revolving credit and loans with no contracted amount, or a zero or negative one, never
         // match a registered contract.
@@ -125,7 +125,7 @@ public sealed partial class CarteiraDoOpenFinance
         int? parcelasTotal = null;
         // If the installments can't be read, the total stays null. No contract's count can equal
         // null, so only a nearby start date can make a contract match.
-        try { parcelasTotal = ParcelasMensais(loan, total).Total; }
+        try { parcelasTotal = ParcelasMensais(loan, total).Parcelas; }
         catch (InvalidOperationException) { }
         var inicios = new List<DateTime>();
         // Each known start is a candidate. A contract matches if any candidate falls within 45
@@ -466,7 +466,7 @@ public sealed partial class CarteiraDoOpenFinance
                         ? p
                         : default;
         // An unreadable installment plan is reported as "has a rate", so the loan is not flagged.
-        try { return TaxaDoContrato(loan, contratado, ParcelasMensais(loan, plano).Total) is null; }
+        try { return TaxaDoContrato(loan, contratado, ParcelasMensais(loan, plano).Parcelas) is null; }
         catch (InvalidOperationException) { return false; }
     }
 }

@@ -34,10 +34,10 @@ public sealed partial class CarteiraDoOpenFinance
         var vinculo = _vinculos.Obter("of-inv:" + id);
         // Only a link whose target is an application counts; a contract link with the same id is
         // ignored.
-        if (vinculo is null || vinculo.Value.alvo != "aplicacao") return false;
+        if (vinculo is null || vinculo.Value.tipo != "aplicacao") return false;
         return Dapper.SqlMapper.ExecuteScalar<long>(_conn,
             "SELECT count(*) FROM aplicacao_financeira WHERE id=@id AND conta_id IS NULL",
-            new { id = vinculo.Value.id }) > 0;
+            new { id = vinculo.Value.alvoId }) > 0;
     }
 
     /// <summary>Adota a aplicação, do VÍNCULO — não do texto.</summary>
@@ -48,10 +48,10 @@ public sealed partial class CarteiraDoOpenFinance
         var id = S(inv, "id");
         if (id is null || id.Length == 0) return false;
         var vinculo = _vinculos.Obter("of-inv:" + id);
-        if (vinculo is null || vinculo.Value.alvo != "aplicacao") return false;
+        if (vinculo is null || vinculo.Value.tipo != "aplicacao") return false;
         // The UPDATE keeps conta_id IS NULL, so an application that already has an account is
         // never overwritten.
-        return AdotarContaSeOrfa(vinculo.Value.id, contaId);
+        return AdotarContaSeOrfa(vinculo.Value.alvoId, contaId);
     }
 
     /// <summary>Tipo de crédito rotativo (cheque especial, adiantamento): o uso VIRA menos na conta ligada e os
@@ -92,16 +92,16 @@ public sealed partial class CarteiraDoOpenFinance
         if (podeGravar) AdotarEmprestimoCadastradoPeloExtrato(loan);
 
         var vinculo = _vinculos.Obter("of-loan:" + contratoId);
-        if (vinculo is not null && _vinculos.AlvoExiste(vinculo.Value.alvo, vinculo.Value.id))
+        if (vinculo is not null && _vinculos.AlvoExiste(vinculo.Value.tipo, vinculo.Value.alvoId))
         {
-            var contrato = _contratos.Obter(vinculo.Value.id);
+            var contrato = _contratos.Obter(vinculo.Value.alvoId);
             // A instituição informa saldo zero e o contrato ainda deve pelas parcelas, sem saldo informado válido:
             // o BRABELIX aceita o zero, no dia da quitação.
             if (podeGravar && info is 0m && !FinanciamentoService.SaldoInformadoVale(contrato)
                 && new FinanciamentoService(_conn).SaldoDevedorRestante(contrato) != 0m)
             {
                 new FinanciamentoService(_conn).AceitarSaldoInformado(contrato.Id, 0m, DiaDaQuitacao(loan));
-                contrato = _contratos.Obter(vinculo.Value.id);
+                contrato = _contratos.Obter(vinculo.Value.alvoId);
             }
             var restante = new FinanciamentoService(_conn).SaldoDevedorRestante(contrato); // já quitado pela instituição, sai 0
             var fonte = FinanciamentoService.SaldoInformadoVale(contrato)
@@ -121,7 +121,7 @@ public sealed partial class CarteiraDoOpenFinance
             status += diverge
                 ? " · difere — «Aceitar o saldo informado» põe no BRABELIX o número da instituição; ou baixe as pagas em Investimentos › Financiamento (SAC/PRICE)"
                 : " · confere";
-            return new ConferenciaDeEmprestimo(status, false, vinculo.Value.id, diverge);
+            return new ConferenciaDeEmprestimo(status, false, vinculo.Value.alvoId, diverge);
         }
         // An existing contract found this way is only reported; the link is made by
         // CriarFinanciamento.
@@ -129,7 +129,7 @@ public sealed partial class CarteiraDoOpenFinance
             return new ConferenciaDeEmprestimo($"ainda não ligado · o BRABELIX já tem «{jaTem.descricao}», com o mesmo valor contratado ({Fmt(N(loan, "contractAmount") ?? 0)}): " +
                 "«Criar financiamento» liga este contrato da instituição a ele, sem criar outro", true, null, false);
         if (SemTaxa(loan))
-            return new ConferenciaDeEmprestimo("ainda não ligado · " + VozTaxaNaoInformada, true, null, false, TaxaEmFalta: true);
+            return new ConferenciaDeEmprestimo("ainda não ligado · " + VozTaxaNaoInformada, true, null, false, PedeTaxa: true);
         return new ConferenciaDeEmprestimo("ainda não ligado — «Criar financiamento» cadastra o contrato com as parcelas (as já pagas segundo a instituição entram pagas)", true, null, false);
     }
 
@@ -141,11 +141,11 @@ public sealed partial class CarteiraDoOpenFinance
         // matched.
         var loanId = S(loan, "id") ?? throw new InvalidOperationException("O empréstimo veio sem id.");
         var v = _vinculos.Obter("of-loan:" + loanId);
-        if (v is null || !_vinculos.AlvoExiste(v.Value.alvo, v.Value.id))
+        if (v is null || !_vinculos.AlvoExiste(v.Value.tipo, v.Value.alvoId))
             throw new InvalidOperationException("Este empréstimo ainda não está no BRABELIX — use «Criar financiamento» antes.");
         if (SaldoDevedorDe(loan) is not { } info)
             throw new InvalidOperationException("A instituição não informou o saldo devedor deste contrato.");
-        var contrato = _contratos.Obter(v.Value.id);
+        var contrato = _contratos.Obter(v.Value.alvoId);
         var dia = DiaDoSaldo(loan);
         var antes = new FinanciamentoService(_conn).AceitarSaldoInformado(contrato.Id, info, dia);
         return $"Saldo devedor de «{contrato.Descricao}»: o BRABELIX passa a usar {Fmt(info)}, informado pela instituição em {DataDoDominio.ParaTela(dia)} " +
@@ -263,7 +263,7 @@ public sealed partial class CarteiraDoOpenFinance
             throw new InvalidOperationException("Cheque especial e adiantamento são limite rotativo: não há contrato com parcelas a criar — o uso já está no saldo da conta.");
         // Já ligado a um contrato que ainda existe: nada a criar.
         var jaTemVinculo = _vinculos.Obter("of-loan:" + loanId);
-        if (jaTemVinculo is not null && _vinculos.AlvoExiste(jaTemVinculo.Value.alvo, jaTemVinculo.Value.id))
+        if (jaTemVinculo is not null && _vinculos.AlvoExiste(jaTemVinculo.Value.tipo, jaTemVinculo.Value.alvoId))
             return "Este financiamento já está no BRABELIX.";
         // O crédito de empréstimo do EXTRATO já tinha cadastrado o contrato: o da instituição LIGA a quem ele é,
         // NÃO cria um de novo.
@@ -315,7 +315,7 @@ public sealed partial class CarteiraDoOpenFinance
 
         var criado = new FinanciamentoService(_conn).CriarComCronograma(descricao, sistema, amount, n,
             taxaInformada.Value.ToString("0.####", CultureInfo.InvariantCulture), inicio, contaPagadoraId,
-            null, null, null, codigo: null, pessoaId: pessoaId);
+            null, null, null, pessoaId: pessoaId);
         var pv = _parcelas.DoContrato(criado.Id);
         // Saldo INFORMADO zero quita o contrato: todas as parcelas saem pagas.
         var quitadoEmInfo = SaldoDevedorDe(loan) is { } qi && qi == 0m;
@@ -367,11 +367,11 @@ public sealed partial class CarteiraDoOpenFinance
         var id = S(loan, "id");
         if (id is null || id.Length == 0) return false;
         var vinculo = _vinculos.Obter("of-loan:" + id);
-        if (vinculo is null || vinculo.Value.alvo != "contrato") return false;
+        if (vinculo is null || vinculo.Value.tipo != "contrato") return false;
         // Só quando o contrato estiver SEM pessoa (NULL): nunca troca a que já está.
         return Dapper.SqlMapper.Execute(_conn,
             "UPDATE contrato_financiamento SET pessoa_id=@p WHERE id=@id AND pessoa_id IS NULL",
-            new { p = pessoaId, id = vinculo.Value.id }) > 0;
+            new { p = pessoaId, id = vinculo.Value.alvoId }) > 0;
     }
 
     public static string RotuloDoContrato(JsonElement loan)

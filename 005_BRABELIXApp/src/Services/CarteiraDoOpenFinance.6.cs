@@ -97,7 +97,7 @@ public sealed partial class CarteiraDoOpenFinance
     /// <param name="PodeRegistrar">A linha traz o suficiente para virar lançamento.</param>
     /// <param name="PodeAtualizar">Já existe em carteira: dá para alinhar data e valor pela instituição.</param>
     /// <param name="AlvoId">A aplicação da carteira que seria atualizada.</param>
-    public sealed record Conferencia(string Situacao, bool PodeRegistrar, bool PodeAtualizar, long? AlvoId, bool PedeMovimentos = false, long? CandidataDec = null);
+    public sealed record Conferencia(string Situacao, bool PodeRegistrar = false, bool PodeAtualizar = false, long? AlvoId = null, bool PedeMovimentos = false, long? CandidataDec = null);
 
     /// <summary>Uma aplicação de carteira disponível, para o usuário escolher e para sugerir sozinha.</summary>
     public sealed record AplicacaoQueCombina(long Id, string Nome, string Moeda, bool Parecida, bool MesmaMoeda, string DeQuem);

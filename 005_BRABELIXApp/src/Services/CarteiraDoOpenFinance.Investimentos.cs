@@ -147,13 +147,13 @@ public sealed partial class CarteiraDoOpenFinance
     /// <summary>A aplicação da declaração que casa com este título do Open Finance — mesma classe, mesma instituição,
     /// mesma pessoa, ainda sem vínculo automático ou de resgate — com o valor aplicado dela; <c>null</c> quando não
     /// há exatamente uma, quando o título é de renda variável ou previdência, ou quando a instituição tem caixinhas.</summary>
-    public (long Id, string Nome, decimal Soma)? CandidataDaDeclaracao(JsonElement inv, string? conector, long? pessoa)
+    public (long grupoId, string nome, decimal principal)? CandidataDaDeclaracao(JsonElement inv, string? conector, long? pessoa)
     {
         // Equities, ETFs and pension titles never match a declaration application, and an
         // institution with caixinhas gets no suggestion, so the same money is not matched twice.
         if (string.IsNullOrWhiteSpace(conector) || EhRendaVariavel(inv) || EhPrevidencia(inv)) return null;
         if (CaixinhasDaInstituicao(conector, pessoa).Count > 0) return null;
-        var classe = ClasseETipo(inv).Classe;
+        var classe = ClasseETipo(inv).natureza;
         try
         {
             var candidatas = _conn.Query<(long Id, string Nome, string ValorAplicado, string? Banco)>("""
@@ -256,8 +256,8 @@ public sealed partial class CarteiraDoOpenFinance
 
         // Título que já está numa caixinha não vai para a declaração: o mesmo dinheiro contaria duas vezes.
         if (_vinculos.Obter("of-inv:" + id) is { } daCaixinha
-            && daCaixinha.Tipo == "aplicacao" && _vinculos.AlvoExiste(daCaixinha.Tipo, daCaixinha.AlvoId)
-            && CaixinhaDaAplicacao(daCaixinha.AlvoId) is { } caixinha)
+            && daCaixinha.tipo == "aplicacao" && _vinculos.AlvoExiste(daCaixinha.tipo, daCaixinha.alvoId)
+            && CaixinhaDaAplicacao(daCaixinha.alvoId) is { } caixinha)
             return $"Este título está na caixinha «{caixinha}»: ele continua nela e não foi ligado a «{nomeDec}». "
                  + "Ligar à aplicação da declaração contaria o mesmo dinheiro duas vezes.";
         // The reading is stored before the link so that SomaDosLigados already sees this title's
@@ -275,20 +275,20 @@ public sealed partial class CarteiraDoOpenFinance
             // Cleanup only applies when the title pointed at a different application that still
             // exists and was created by Open Finance; declaration or user applications are never
             // deleted here.
-            if (ligadoAntes is { Tipo: "aplicacao" } a && a.AlvoId != alvoDec
-                && _vinculos.AlvoExiste(a.Tipo, a.AlvoId) && DoOpenFinance(a.AlvoId))
+            if (ligadoAntes is { tipo: "aplicacao" } a && a.alvoId != alvoDec
+                && _vinculos.AlvoExiste(a.tipo, a.alvoId) && DoOpenFinance(a.alvoId))
             {
                 var movimentos = _conn.ExecuteScalar<long>(
-                    "SELECT count(*) FROM evento_aplicacao WHERE aplicacao_id=@a", new { a = a.AlvoId }, trans);
+                    "SELECT count(*) FROM evento_aplicacao WHERE aplicacao_id=@a", new { a = a.alvoId }, trans);
                 var presos = _conn.ExecuteScalar<long>(
                     "SELECT count(*) FROM of_vinculo WHERE tipo='aplicacao' AND alvo_id=@a AND id_externo<>@k",
-                    new { a = a.AlvoId, k = "of-inv:" + id }, trans);
+                    new { a = a.alvoId, k = "of-inv:" + id }, trans);
                 // With movements the old application holds user data: the whole operation rolls
                 // back and no link is made, not just the delete.
                 if (movimentos > 0)
                 {
                     trans.Rollback();
-                    return $"Este título já tem a aplicação «{_aplicacoes.Obter(a.AlvoId)?.Nome}» com movimentos "
+                    return $"Este título já tem a aplicação «{_aplicacoes.Obter(a.alvoId)?.Nome}» com movimentos "
                          + "lançados — apague os movimentos dela em Investimentos › Aplicações (renda fixa e fundos) antes "
                          + "de ligar à da declaração.";
                 }
@@ -296,8 +296,8 @@ public sealed partial class CarteiraDoOpenFinance
                 // "presos" excludes this title's own link, which is about to move.
                 if (presos == 0)
                 {
-                    var nomeVelho = _aplicacoes.Obter(a.AlvoId)?.Nome;
-                    _conn.Execute("DELETE FROM aplicacao_financeira WHERE id=@a", new { a = a.AlvoId }, trans);
+                    var nomeVelho = _aplicacoes.Obter(a.alvoId)?.Nome;
+                    _conn.Execute("DELETE FROM aplicacao_financeira WHERE id=@a", new { a = a.alvoId }, trans);
                     faxina = $" A aplicação «{nomeVelho}» que o Open Finance tinha criado para este título saiu (era a mesma).";
                 }
             }

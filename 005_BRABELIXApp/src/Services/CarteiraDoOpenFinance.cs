@@ -81,41 +81,41 @@ public sealed partial class CarteiraDoOpenFinance
         var vExistente = _vinculos.Obter("of-inv:" + id);
         // A link counts here only when its target still exists; a link to a deleted application
         // falls through to the status checks and can be registered again.
-        if (vExistente is { } ve && _vinculos.AlvoExiste(ve.entityType, ve.entityId) && ve.entityType == "aplicacao"
-            && PosicaoPelaSoma(ve.entityId))
+        if (vExistente is { } ve && _vinculos.AlvoExiste(ve.tipo, ve.alvoId) && ve.tipo == "aplicacao"
+            && PosicaoPelaSoma(ve.alvoId))
         {
             // Título ligado a uma aplicação cuja posição é a soma dos títulos ligados:
             // o saldo compara com essa soma; sem ela, com o saldo do título.
-            var apl = _aplicacoes.Obter(ve.entityId);
+            var apl = _aplicacoes.Obter(ve.alvoId);
             var baseDo = apl == null ? 0m : new MetaService(_conn).BaseDaAplicacao(apl.Id, _hojeIso);
-            var ligados = SomaDosLigados(ve.entityId);
+            var ligados = SomaDosLigados(ve.alvoId);
             // Without a sum of linked titles, the comparison falls back to this title's own
             // balance, so a single title still gets a verdict against the application's base.
             var somaLig = ligados.HasValue ? ligados.Value.Item1 : saldo;
             // When neither the sum nor the balance exists, somaLig is null and the line never
             // reports a difference, even if the base is not zero.
             var difere = somaLig is { } a && a != baseDo;
-            return new($"ligado a «{apl?.Nome ?? "aplicação"}»{(DaDeclaracao(ve.entityId) ? " (da declaração)" : "")}"
+            return new($"ligado a «{apl?.Nome ?? "aplicação"}»{(DaDeclaracao(ve.alvoId) ? " (da declaração)" : "")}"
                 + $"{(ligados is { } lg && lg.Item3 > 1 ? $" com {lg.Item3} títulos" : "")} · no BRABELIX: "
                 + $"{Fmt(baseDo)} × instituição: {(somaLig is { } b ? Fmt(b) : "—")}"
                 + $"{(difere ? " · difere — «Atualizar posição» põe a soma de hoje" : " · saldo confere")}",
-                false, difere, ve.entityId);
+                false, difere, ve.alvoId);
         }
         // This branch runs only for an application created from Open Finance that is in no group
         // while the tax return already has a matching item; it offers to merge them so the same
         // money is not counted twice in net worth.
-        if (vExistente is { } vj && _vinculos.AlvoExiste(vj.entityType, vj.entityId) && vj.entityType=="aplicacao" && DoOpenFinance(vj.entityId) && CaixinhaDaAplicacao(vj.entityId)==null && CandidataDaDeclaracao(inv, conector, pessoa) is { } cxE)
-            return new($"registrado como «{_aplicacoes.Obter(vj.entityId)?.Nome}», e a declaração já traz «{cxE.nome}» ({Fmt(cxE.principal)} em 31/12): "
+        if (vExistente is { } vj && _vinculos.AlvoExiste(vj.tipo, vj.alvoId) && vj.tipo=="aplicacao" && DoOpenFinance(vj.alvoId) && CaixinhaDaAplicacao(vj.alvoId)==null && CandidataDaDeclaracao(inv, conector, pessoa) is { } cxE)
+            return new($"registrado como «{_aplicacoes.Obter(vj.alvoId)?.Nome}», e a declaração já traz «{cxE.nome}» ({Fmt(cxE.principal)} em 31/12): "
                 + $"«Ligar à aplicação da declaração» junta as duas (o patrimônio deixa de contar em dobro)",
-                false, false, vj.entityId, false, cxE.grupoId);
-        if (vExistente is { } v && _vinculos.AlvoExiste(v.entityType, v.entityId))
+                false, false, vj.alvoId, false, cxE.grupoId);
+        if (vExistente is { } v && _vinculos.AlvoExiste(v.tipo, v.alvoId))
         {
-            var apl = _aplicacoes.Obter(v.entityId);
+            var apl = _aplicacoes.Obter(v.alvoId);
             var tinha = apl == null ? 0m : new MetaService(_conn).BaseDaAplicacao(apl.Id, _hojeIso);
             var difere = saldo is { } q && q != tinha;
             return new($"ligado a «{apl?.Nome ?? "aplicação"}» · no BRABELIX: {Fmt(tinha)} × instituição: {(saldo is { } s2 ? Fmt(s2) : "—")}"
                 + $"{(difere ? " · difere — «Atualizar posição» põe o saldo de hoje" : " · saldo confere")}",
-                false, difere, v.entityId);
+                false, difere, v.alvoId);
         }
         var status = (S(inv, "status") ?? "").Trim().ToUpperInvariant();
         if (status == "PENDING")
@@ -129,14 +129,14 @@ public sealed partial class CarteiraDoOpenFinance
             return new($"a instituição já tem {(carteiras.Count == 1 ? "a caixinha" : "as caixinhas")} {ListaDeNomes(carteiras)} no BRABELIX: "
                 + "escolha a caixinha ao lado e «Registrar aplicação» põe este título dentro dela (sai da parte sem detalhe). "
                 + "Ligar à aplicação da declaração contaria o mesmo dinheiro duas vezes",
-                Pode: true);
+                PodeRegistrar: true);
         if (CandidataDaDeclaracao(inv, conector, pessoa) is { } cx)
             return new($"a declaração já traz «{cx.nome}» ({Fmt(cx.principal)} em 31/12): "
                 + "«Ligar à aplicação da declaração» soma este título na posição dela, sem criar aplicação nova",
                 true, false, null, false, cx.grupoId);
         return new("ainda não ligado — «Registrar aplicação» cria a aplicação como posição informada pela instituição "
             + "(saldo de hoje, sem histórico; não entra em apuração)",
-            Pode: true);
+            PodeRegistrar: true);
 
     }
     private static (string natureza, string tipo) ClasseETipo(JsonElement inv)
@@ -200,12 +200,12 @@ public sealed partial class CarteiraDoOpenFinance
             throw new InvalidOperationException("A previdência exige plano e regime — cadastre-a na tela Previdência (PGBL/VGBL), no menu Investimentos.");
         // Vínculo já registrado: nunca duplica; com conta escolhida, liga a aplicação a
         // ela se estava sem conta.
-        if (_vinculos.Obter("of-inv:" + id) is { } existente && _vinculos.AlvoExiste(existente.entityType, existente.entityId))
+        if (_vinculos.Obter("of-inv:" + id) is { } existente && _vinculos.AlvoExiste(existente.tipo, existente.alvoId))
         {
             // The account is only adopted when the existing application has none; one that already
             // has an account is left as it is, and the plain "already registered" message comes
             // back.
-            if (contaId is { } cidExistente && AdotarContaSeOrfa(existente.entityId, cidExistente))
+            if (contaId is { } cidExistente && AdotarContaSeOrfa(existente.alvoId, cidExistente))
                 return "Este investimento já estava registrado no BRABELIX — agora ligado à conta de aplicações da pessoa.";
             return "Este investimento já está registrado no BRABELIX.";
         }
@@ -259,8 +259,8 @@ public sealed partial class CarteiraDoOpenFinance
             "of:" + conector + "|posicao|" + (Dia(S(inv, "date")) ?? _hojeIso),
             ""));
         var ap = _aplicacoes.Inserir(AplicacaoFinanceira.Nova(natureza, tipo, nome, principal, data,
-            Indexador(inv), taxa, vencimento: null, resgate: resgate,
-            contaId: contaId, origemImportId: origem.Id));
+            Indexador(inv), taxa, dataVencimento: resgate,
+            contaId: contaId, origemId: origem.Id));
         // The link is written before the reported position and the detail, and none of these steps
         // run in a transaction; an exception after this line leaves the link and the application
         // in place.
@@ -343,11 +343,11 @@ public sealed partial class CarteiraDoOpenFinance
     {
         var id = S(inv, "id") ?? "";
         // Aplicação com posição pela soma dos títulos: desfaz só a ligação.
-        if (_vinculos.Obter("of-inv:" + id) is { } vInv && vInv.entityType == "aplicacao"
-            && _vinculos.AlvoExiste(vInv.entityType, vInv.entityId) && PosicaoPelaSoma(vInv.entityId))
+        if (_vinculos.Obter("of-inv:" + id) is { } vInv && vInv.tipo == "aplicacao"
+            && _vinculos.AlvoExiste(vInv.tipo, vInv.alvoId) && PosicaoPelaSoma(vInv.alvoId))
         {
             _conn.Execute("DELETE FROM of_vinculo WHERE id_externo=@k", new { k = "of-inv:" + id });
-            return "A ligação deste título com «" + _aplicacoes.Obter(vInv.entityId)?.Nome + "» foi desfeita; a aplicação fica no BRABELIX.";
+            return "A ligação deste título com «" + _aplicacoes.Obter(vInv.alvoId)?.Nome + "» foi desfeita; a aplicação fica no BRABELIX.";
         }
         // The same check that ConferirDesfazer shows ahead of time; any question it returns stops
         // the undo before anything is deleted.

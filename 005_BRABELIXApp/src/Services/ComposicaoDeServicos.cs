@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using BRABELIX.App.ViewModels;
+using BRABELIX.Data.Backup;
 using BRABELIX.Data.Provider;
 using BRABELIX.Data.Security;
 using BRABELIX.Vocabulario;

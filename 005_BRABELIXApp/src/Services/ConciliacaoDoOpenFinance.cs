@@ -64,6 +64,19 @@ public sealed partial class ConciliacaoDoOpenFinance
     /// </summary>
     private static bool EhPagamento(string descricao) => EhPagamentoDeFatura(descricao);
 
+    /// <summary>
+    /// A descrição é de pagamento de fatura de cartão: um dos padrões escritos («pagamento de
+    /// fatura», «pgto fatura»…) no texto em minúsculas, ou uma das expressões em palavras inteiras
+    /// («PAGTO CARTAO», «ITAUCARD»…) na forma de <see cref="Palavras"/>.
+    /// </summary>
+    public static bool EhPagamentoDeFatura(string? descricao)
+    {
+        var minusculas = (descricao ?? "").ToLowerInvariant();
+        if (PadroesDePagamento.Any(minusculas.Contains)) return true;
+        var palavras = Palavras(descricao);
+        return PadroesPorPalavra.Any(p => palavras.Contains(" " + p + " "));
+    }
+
     public static string Palavras(string? texto)
     {
         // FormD splits accented letters into a base letter plus a mark. The marks are then

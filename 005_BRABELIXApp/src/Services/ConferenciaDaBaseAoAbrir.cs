@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using BRABELIX.Data.Backup;
 using BRABELIX.Data.Provider;
 
 namespace BRABELIX.App.Services;

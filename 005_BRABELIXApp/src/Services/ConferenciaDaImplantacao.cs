@@ -242,7 +242,7 @@ public sealed class ConferenciaDaImplantacao
             // A good's value is the sum of its components from the declaration, grouped by the
             // good's id.
             itens.Add(new ItemDeAbertura(rotulo, primeiro.Desc, 0, "—", bem.Sum(x => Dec(x.Valor)), true,
-                "não há instituição a ligar: confira o valor com a declaração (Investimentos › Bens)", IsBem: true));
+                "não há instituição a ligar: confira o valor com a declaração (Investimentos › Bens)", ConfiraComADeclaracao: true));
         }
 
         // 5. Criptoativos do corte.
@@ -253,7 +253,7 @@ public sealed class ConferenciaDaImplantacao
             itens.Add(new ItemDeAbertura("Criptoativo", $"{simbolo}: {Qtd(Dec(qtd))} em {Dia(data)}", 0, "—",
                 Math.Round(Dec(qtd) * Dec(preco), 2), true,
                 "não há instituição a ligar: confira o valor com a declaração e com o extrato da corretora ou da carteira (Investimentos › Criptos)",
-                IsBem: true));
+                ConfiraComADeclaracao: true));
         }
 
         // 6. Aplicação no exterior do corte.
@@ -264,7 +264,7 @@ public sealed class ConferenciaDaImplantacao
         {
             itens.Add(new ItemDeAbertura("Exterior", $"{nome} em {Dia(data)}", 0, "—", Dec(valor), true,
                 "não há instituição a ligar: confira o valor com a declaração e com o extrato da corretora no exterior (IRPF › Bens e renda no exterior)",
-                IsBem: true));
+                ConfiraComADeclaracao: true));
         }
 
         // 7. Crédito a receber (empréstimo concedido) do corte, pelo saldo inicial.
@@ -273,7 +273,7 @@ public sealed class ConferenciaDaImplantacao
         {
             itens.Add(new ItemDeAbertura("Crédito a receber", desc, 0, "—", Dec(saldoIni), true,
                 "não há instituição a ligar: confira o valor com a declaração e com o devedor (Investimentos › Empréstimos concedidos)",
-                IsBem: true));
+                ConfiraComADeclaracao: true));
         }
 
         return itens;
@@ -416,8 +416,8 @@ public sealed class ConferenciaDaImplantacao
                           "Parte da diferença pode ser o rendimento depois do corte, que só entra quando a posição é atualizada " +
                           "em Investimentos › Previdência (PGBL/VGBL)");
         // The item is always marked ok once both positions are read, even with a difference. The
-        // difference goes to the user through the text, SaldoAConferir and Diferenca.
-        return new ItemDeAbertura("Previdência", nome, contaId ?? 0, conta ?? "—", valor, true, por, SaldoAConferir: aCorte, Diferenca: dif);
+        // difference goes to the user through the text, ValorDaInstituicao and Diferenca.
+        return new ItemDeAbertura("Previdência", nome, contaId ?? 0, conta ?? "—", valor, true, por, ValorDaInstituicao: aCorte, Diferenca: dif);
 
         static bool Ligada(string? a, string? b) =>
             a is { Length: > 0 } && b is { Length: > 0 } && OpenFinanceViewModel.DaMesmaInstituicao(a, b);

@@ -3,7 +3,6 @@ using System.Text;
 using BRABELIX.App.ViewModels;
 using BRABELIX.Data;
 using BRABELIX.Data.Services;
-using Plural = BRABELIX.App.Services.Plural;
 
 namespace BRABELIX.App.Services;
 

@@ -230,7 +230,7 @@ public static class GraficosLote391
         var escala = Graficos.Escala(0, maior);
         // Bars are scaled to the top grid line, which is at least maior, so the tallest bar may
         // stop below the top.
-        var alto = escala.Inicio + escala.Degrau * escala.Divisoes;
+        var alto = escala.Minimo + escala.Passo * escala.Marcas;
         const double esquerda = 80;
         const double direita = 12;
         var chao = altura - 22;
@@ -238,11 +238,11 @@ public static class GraficosLote391
         // Maps a value to a vertical position: zero lands on chao and alto lands on TopoDoAno.
         // With altura 220, chao is 198 and util is 174, so half of alto sits at 111.
         double N(decimal no) => chao - (double)(no / alto) * util;
-        var rotuloDaEscala = Graficos.RotuloDaEscala(alto, escala.Degrau);
+        var rotuloDaEscala = Graficos.RotuloDaEscala(alto, escala.Passo);
 
-        for (var i = 0; i <= escala.Divisoes; i++)
+        for (var i = 0; i <= escala.Marcas; i++)
         {
-            var no = escala.Inicio + escala.Degrau * i;
+            var no = escala.Minimo + escala.Passo * i;
             caminho.Add(new TracoDoGrafico("grade",
                 $"{Px(esquerda)},{Px(N(no))} {Px(largura - direita)},{Px(N(no))}", "#CBD5E1", null, null));
             caminho.Add(new TracoDoGrafico("texto", "0," + Px(N(no) - 8), "#64748B", rotuloDaEscala(no), null));

@@ -75,7 +75,7 @@ public sealed class HttpClienteDeOpenFinance : IClienteDeOpenFinance
     {
         // The allow-list check comes before any network call, so a URL outside it never reaches
         // the HttpClient.
-        if (!BRABELIX.Import.LogosDasInstituicoes.UrlPermitida(url)) return null;
+        if (!LogosDasInstituicoes.UrlPermitida(url)) return null;
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, url);

@@ -9,11 +9,11 @@ public sealed class IndiqueEGanheDaGravacao : IClienteIndiqueEGanhe
     /// </summary>
     private readonly List<ConvidadoDoIndique> _convidados = new()
     {
-        new(5, "ca•••@exemplo.com", "convite registrado",                        "12/09/2026", TemAcaoPendente: true),
-        new(4, "ma•••@exemplo.com", "assinou: conta quando pagar a 2ª mensalidade", "28/08/2026", TemAcaoPendente: false),
-        new(3, "jo•••@exemplo.com", "contou",                                    "10/08/2026", TemAcaoPendente: false),
-        new(2, "an•••@exemplo.com", "contou para uma mensalidade grátis",        "02/07/2026", TemAcaoPendente: false),
-        new(1, "pe•••@exemplo.com", "contou para uma mensalidade grátis",        "25/06/2026", TemAcaoPendente: false),
+        new(5, "ca•••@exemplo.com", "convite registrado",                        "12/09/2026", PodeLembrar: true),
+        new(4, "ma•••@exemplo.com", "assinou: conta quando pagar a 2ª mensalidade", "28/08/2026", PodeLembrar: false),
+        new(3, "jo•••@exemplo.com", "contou",                                    "10/08/2026", PodeLembrar: false),
+        new(2, "an•••@exemplo.com", "contou para uma mensalidade grátis",        "02/07/2026", PodeLembrar: false),
+        new(1, "pe•••@exemplo.com", "contou para uma mensalidade grátis",        "25/06/2026", PodeLembrar: false),
     };
 
     /// <summary>

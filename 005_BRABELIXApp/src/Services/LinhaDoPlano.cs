@@ -67,6 +67,9 @@ public sealed partial record LinhaDoPlano(
 	/// <summary>Só a soma do que falta pagar (principal, multa e juros). A situação de cada mês que entra nela está em <see cref="Situacao"/>: quitado, sem imposto ou já pago fora nunca entram.</summary>
 	public bool EntraNoTotal => Situacao is SituacaoNoPlano.NoPrazo or SituacaoNoPlano.EmAtraso;
 
+	/// <summary>Os juros foram estimados: sem a SELIC de algum mês (<see cref="SelicQueFalta"/>), Juros fica nulo.</summary>
+	public bool JurosEstimados => Juros is not null;
+
 	/// <summary>
 	/// Juros is null when interest could not be estimated, and it counts as zero. The total is then
 	/// understated rather than missing: principal 50,00 plus fine 10,00 with no interest gives

@@ -161,6 +161,25 @@ public sealed partial record PlanoDeRegularizacao(
             var prazoVencido = m.Ano < contexto.AnoDaProximaDeclaracao;
             var entregue = contexto.Entregues.Contains(m.Ano);
 
+            // A linha do mês com a situação e a mora dadas; o principal é o que o mês deve (o DARF
+            // mais o acumulado dos meses abaixo do piso) só quando ainda há o que pagar.
+            LinhaDoPlano With(SituacaoNoPlano situacao, decimal acumulado, int dias, decimal multaPct,
+                decimal multa, decimal? jurosPct, decimal? juros, string? selicQueFalta, string? somadoEm,
+                DateOnly? diaPago, decimal? valorPago, bool pagoEmParte) =>
+                new(m.Ano, m.Mes, situacao, valor, acumulado,
+                    situacao is SituacaoNoPlano.EmAtraso or SituacaoNoPlano.EmDia or SituacaoNoPlano.NoPrazo
+                        or SituacaoNoPlano.SemRegraDeMora ? valor + acumulado : 0m,
+                    vencimento, dias, multaPct, multa, jurosPct, juros, selicQueFalta, somadoEm,
+                    m.DarfId is not null, m.Imposto, m.Irrf, diaPago, valorPago, pagoEmParte,
+                    maisDeCinco, prazoVencido, entregue)
+                {
+                    DoDarfGerado = m.DoDarfGerado,
+                    Codigo = m.Codigo ?? Codigo6015,
+                    NomeDoTributo = m.NomeDoTributo,
+                    DarfId = m.DarfId,
+                };
+
+
             // The branch order matters. A month recorded as paid is never checked for value or
             // floor, even when its value is zero.
             if (m.PagoNaBase)
@@ -190,7 +209,7 @@ public sealed partial record PlanoDeRegularizacao(
                 linhas.Add(With(SituacaoNoPlano.AbaixoDoMinimo, 0m, 0, 0m, 0m, 0m, 0m, null,
                     situacao.SomadoEm is { } somadoEm && competenciaPorChave.TryGetValue(somadoEm, out var c)
                         ? MmAaaa(c)
-                        : null, null,
+                        : null,
                     null, null, false));
             }
             else if (!temRegraDeVencimento)

@@ -190,7 +190,7 @@ SELECT a.id, a.nome FROM aplicacao_financeira a JOIN conta ct ON ct.id = a.conta
         // Sem aplicação automática cadastrada: nasce uma, na conta de aplicações da corrente.
         var contaApl = ContaDeAplicacoes(s.Corrente);
         reg.Aplicacao = new AplicacaoFinanceiraRepository(_c).Inserir(AplicacaoFinanceira.Nova("rf", "outro",
-          "Aplicação automática · " + s.NomeDaCorrente.Trim(), s.Saldo, s.Data, "pos_cdi", contaAplicacoesId: contaApl)).Id;
+          "Aplicação automática · " + s.NomeDaCorrente.Trim(), s.Saldo, s.Data, "pos_cdi", contaId: contaApl)).Id;
         reg.Criada = true;
         PosicaoInformada.Registrar(_c, reg.Aplicacao, s.Saldo, s.Data);
       }

@@ -132,7 +132,7 @@ public sealed class PrevidenciaForaDaDeclaracao
             PosicaoInformada.Registrar(_c, planoPrev.Id, saldo, dataIso);
 
             var origem = new OrigemImportRepository(_c).Inserir(OrigemImport.Nova(
-                "lote-manual", "plano cadastrado pelo saldo", arquivo: null, layout: "previdencia:saldo-no-corte"));
+                "lote-manual", "plano cadastrado pelo saldo", arquivoHash: null, layout: "previdencia:saldo-no-corte"));
             // The origin is created after the plan and linked by UPDATE; the plan id comes back
             // from the block so the caller can use it.
             _c.Execute("UPDATE aplicacao_financeira SET origem_id=@o WHERE id=@id",
@@ -176,7 +176,7 @@ public sealed class PrevidenciaForaDaDeclaracao
         Atomico.Executar(_c, "aporte_da_empresa", () =>
         {
             var origem = new OrigemImportRepository(_c).Inserir(OrigemImport.Nova(
-                "lote-manual", "aporte da empresa", arquivo: null, layout: "previdencia:aporte-da-empresa"));
+                "lote-manual", "aporte da empresa", arquivoHash: null, layout: "previdencia:aporte-da-empresa"));
             return new EventoAplicacaoRepository(_c).Inserir(EventoAplicacao.Novo(planoId, "aporte", dataIso, valor, origem.Id)).Id;
         });
 

@@ -191,7 +191,7 @@ public sealed class QuitacaoDeContratoService
                 _conn.Execute("UPDATE previsto SET data=@dataIso WHERE id=@id AND baixado_lancamento_id IS NULL",
                     new { id = prevista.Id, dataIso });
             }
-            new BaixaDePrevistoService(_conn).Baixar(prevista.Id, dataIso, true, lancamentoIdExtrato: lancamentoDoExtrato);
+            new BaixaDePrevistoService(_conn).Baixar(prevista.Id, dataIso, true, lancamentoDoExtrato: lancamentoDoExtrato);
             // A observação anota o lançamento da quitação.
             AnotarObservacao(baixaAlvo.Id, observacao);
             // Only a payment below the balance removes the open agenda entries and closes the
@@ -205,8 +205,8 @@ public sealed class QuitacaoDeContratoService
                 {
                     _previstos.ExcluirAbertosDeFinanciamento($"fin-{contrato.Id}", tx);
                     _contratos.Encerrar(contrato.Id, tx,
-                        dataPaga: DataPagaDe(baixaAlvo.Id) ?? dataIso,
-                        desagio: desconto);
+                        encerradoEm: DataPagaDe(baixaAlvo.Id) ?? dataIso,
+                        desconto: desconto);
                     tx.Commit();
                 }
                 catch
@@ -243,7 +243,7 @@ public sealed class QuitacaoDeContratoService
         try
         {
             _previstos.ExcluirAbertosDeFinanciamento($"fin-{contrato.Id}", transacao);
-            _contratos.Encerrar(contrato.Id, transacao, dataPaga: dataIso);
+            _contratos.Encerrar(contrato.Id, transacao, encerradoEm: dataIso);
             transacao.Commit();
         }
         catch
@@ -455,7 +455,7 @@ public sealed class QuitacaoDeContratoService
             var prevista = _previstos.DaParcela(parcelaCriada.Id)
                 ?? throw new InvalidOperationException("o compromisso do pagamento não nasceu — nada foi pago.");
             // O compromisso nasce ABERTO e a saída baixa aqui; quem vier do extrato liga-se à linha existente.
-            new BaixaDePrevistoService(_conn).Baixar(prevista.Id, dataIso, true, lancamentoIdExtrato: lancamentoDoExtrato);
+            new BaixaDePrevistoService(_conn).Baixar(prevista.Id, dataIso, true, lancamentoDoExtrato: lancamentoDoExtrato);
         }
         catch
         {
@@ -584,7 +584,7 @@ public sealed class QuitacaoDeContratoService
             // The reduce-term choice travels on the settlement service, which recalculates the
             // schedule when the extra parcel is settled.
             new BaixaDePrevistoService(_conn) { ReduzirPrazoNaAmortizacaoExtra = reduzirPrazo }
-                .Baixar(prevista.Id, dataIso, pago: true);
+                .Baixar(prevista.Id, dataIso, semPagamentoNoExtrato: true);
         }
         catch
         {

@@ -75,7 +75,7 @@ public sealed class RecalculoDeApuracaoRv
             if (soDoRecorte && grupo.Key != (recorteDoGravar ?? 0)) continue;
             long? pessoaId = grupo.Key == 0 ? null : grupo.Key;
             var comps = grupo
-                .Select(g => (g.Ano, Mes: (int)g.Mes!.Value)).Distinct().ToList();
+                .Select(g => (Ano: (int)g.Ano, Mes: (int)g.Mes!.Value)).Distinct().ToList();
             var recorte = comps
                 .Where(c => c.Ano > anoAfetado || (c.Ano == anoAfetado && c.Mes >= mesAfetado)).ToList();
             // The chain gets only the months from the affected one on. Months it returns from

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using BRABELIX.App.ViewModels;
+using BRABELIX.Data.Backup;
 using BRABELIX.Data.Migration;
 using BRABELIX.Data.Provider;
 using BRABELIX.Data.Repositories;

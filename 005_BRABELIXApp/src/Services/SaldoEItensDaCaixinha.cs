@@ -252,8 +252,8 @@ public sealed class SaldoEItensDaCaixinha
             new { grupoId });
         var novo = new AplicacaoFinanceiraRepository(_conn).Inserir(AplicacaoFinanceira.Nova(
             classe: "rf", tipo: "rdb", nome: NomeDoResto(nome), valorAplicado: 0m,
-            dataAplicacao: dataIso, indexador: null, taxaContratada: null, emissor: null,
-            dataVencimento: null, contaId: conta, grupoId: null));
+            dataAplicacao: dataIso, indexador: null, taxaContratada: null,
+            dataVencimento: null, contaId: conta));
         // The remainder is inserted without a group and attached afterwards. Once resto_id points
         // to it, ItensDe and the match queries leave it out of the items.
         _conn.Execute("UPDATE aplicacao_financeira SET grupo_id=@grupoId WHERE id=@id",
@@ -325,7 +325,7 @@ public sealed class SaldoEItensDaCaixinha
             var ap = new AplicacaoFinanceiraRepository(_conn).Inserir(AplicacaoFinanceira.Nova(
                 classe: "rf", tipo: tipo, nome: nomeItem, valorAplicado: item.Aplicado,
                 dataAplicacao: item.InicioIso, indexador: item.Indexador, taxaContratada: item.Taxa,
-                emissor: null, dataVencimento: item.VencimentoIso, contaId: contaId));
+                dataVencimento: item.VencimentoIso, contaId: contaId));
             // emitida_em is set to the typed start, so Iguais and ValorNaData find this item by
             // the same date.
             _conn.Execute("UPDATE aplicacao_financeira SET grupo_id=@grupoId, emissor=@emissor, " +

@@ -1,6 +1,7 @@
+using System.IO.Compression;
 using Microsoft.Data.Sqlite;
 
-namespace BRABELIX.App.Services;
+namespace BRABELIX.Data.Backup;
 
 /// <summary>
 /// A cópia de segurança de uma base aberta: o arquivo inteiro, com a mesma senha, num arquivo
@@ -95,7 +96,7 @@ public sealed class BackupBundleService
     {
         var pacote = PacoteDe(copia);
         if (File.Exists(pacote)) File.Delete(pacote);
-        using var zip = System.IO.Compression.ZipFile.Open(pacote, System.IO.Compression.ZipArchiveMode.Create);
+        using var zip = ZipFile.Open(pacote, ZipArchiveMode.Create);
         foreach (var arquivo in new[] { arquivoDePreferencias, arquivoDaNuvem })
             if (File.Exists(arquivo))
                 zip.CreateEntryFromFile(arquivo, Path.GetFileName(arquivo));
