@@ -93,7 +93,7 @@ public sealed partial class AjusteAnualService
     {
         var dentro = cobertos.ToHashSet();
         // Banco sem o que a consulta pede: não há o que listar.
-        try { return _conn.Query<(long Id, string Nome)>("SELECT id AS Id, nome AS Nome FROM pessoa WHERE natureza='fisica' AND estado_ciclo='ativa' AND " + BRABELIX.Data.Services.VinculoDependenciaService.SqlDependenteFiscalEm("pessoa") + " ORDER BY nome", new { data = $"{ano:D4}-12-31" }).Where(x => !dentro.Contains(x.Id)).Select(x => x.Nome).ToList(); }
+        try { return _conn.Query<(long Id, string Nome)>("SELECT id AS Id, nome AS Nome FROM pessoa WHERE natureza='fisica' AND estado_ciclo='ativa' AND " + BRABELIX.Data.Services.VinculoDependenciaService.SqlDependenteFiscalEm("pessoa") + " ORDER BY nome", new { d = $"{ano:D4}-12-31" }).Where(x => !dentro.Contains(x.Id)).Select(x => x.Nome).ToList(); }
         catch (SqliteException) { return Array.Empty<string>(); }
     }
 

@@ -101,7 +101,7 @@ public sealed partial class EspelhoDirpfService
         var movimentosRepo = new BRABELIX.Data.Services.EntreEmpresaESocioService(_conn);
         var movimentosPorSocio = movimentosRepo.MovimentosAte(corte);
         foreach (var item in movimentosPorSocio
-                     .Where(x => x.Natureza != BRABELIX.Data.Services.EmprestimoJuros.CapitalIntegralizado)
+                     .Where(x => x.Codigo is not (BRABELIX.Data.Services.EntreEmpresaESocioService.Aporte or BRABELIX.Data.Services.EntreEmpresaESocioService.DevolucaoDeCapital))
                      .GroupBy(x => (socio: x.Socio, emprestador: x.Empresa)))
         {
             // O saldo em 31/12 do ano-base e o do ano anterior saem dos mesmos movimentos.
@@ -109,7 +109,7 @@ public sealed partial class EspelhoDirpfService
             // The previous-year balance reuses the same grouped movements, keeping only those
             // dated up to the prior 31/12, so both columns come from one query instead of two.
             var saldoAnterior = BRABELIX.Data.Services.EntreEmpresaESocioService.Adiantamentos(
-                item.Where(x => x.DataCorte.CompareTo(corteAnterior) <= 0));
+                item.Where(x => x.Data.CompareTo(corteAnterior) <= 0));
             // Dívida de até R$ 5.000,00 nas duas datas fica fora.
             if (saldo <= 5000m && saldoAnterior <= 5000m) { abaixoDoTeto++; continue; }
             linhas.Add(new LinhaFicha("Adiantamento recebido de " + NomeDa(item.Key.emprestador), saldo,
@@ -333,10 +333,10 @@ public sealed partial class EspelhoDirpfService
             // Several paid DARFs in the same month are summed, and only those of people in scope
             // are kept; the key is the two-digit month string also used for lookups below.
             var darfPago = AjusteAnualService.DarfsDoCarnePagos(_conn, ano.ToString("D4"))
-                .Where(x => _escopo.Inclui(x.PessoaId))
+                .Where(x => _escopo.Inclui(x.Pessoa))
                 // por mês: a soma dos DARFs pagos
                 .GroupBy(x => x.Mes, StringComparer.Ordinal)
-                .ToDictionary(g => g.Key, g => g.Sum(x => x.ValorPago), StringComparer.Ordinal);
+                .ToDictionary(g => g.Key, g => g.Sum(x => x.Valor), StringComparer.Ordinal);
             // Months are formatted as two digits so they match the substr(data,6,2) text taken
             // from ledger dates, e.g. 3 becomes "03".
             var gravados = apuracoes.Select(a => (a.CompetenciaMes ?? 0).ToString("D2")).ToHashSet();

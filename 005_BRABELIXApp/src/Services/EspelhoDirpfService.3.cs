@@ -59,8 +59,7 @@ public sealed partial class EspelhoDirpfService
                     .ToList(),
                 dosDependentes.Count(x => x.IrTexto is null),
                 "valor = o BRUTO por fonte pagadora, como a ficha pede; uma linha por " +
-                    "dependente e fonte.",
-                suportado: true);
+                    "dependente e fonte.");
 
             // Agrupado pela FONTE PAGADORA. Recebimento sem fonte informada fica numa linha da
             // categoria, com um aviso.
@@ -91,8 +90,7 @@ public sealed partial class EspelhoDirpfService
                 "Ajustes para bater com o informe de rendimentos: na tela do ajuste anual" +
                 (semFonte > 0 ? $"; {semFonte} recebimento{(semFonte == 1 ? "" : "s")} sem a fonte pagadora informada" : "") +
                 (semIrrf > 0 ? $"; {semIrrf} recebimento{(semIrrf == 1 ? "" : "s")} sem o IRRF informado — o retido está INCOMPLETO" : "") +
-                (foraDoEscopo > 0 ? ";" + ForaDoEscopo(foraDoEscopo, "recebimento", "recebimentos").TrimEnd('.') : ""),
-                suportado: true);
+                (foraDoEscopo > 0 ? ";" + ForaDoEscopo(foraDoEscopo, "recebimento", "recebimentos").TrimEnd('.') : ""));
         }
         catch (SqliteException)
         {
@@ -105,8 +103,7 @@ public sealed partial class EspelhoDirpfService
                 "Rendimentos Tributáveis Recebidos de Pessoa Jurídica", "Ficha Rend. PJ",
                 Array.Empty<LinhaFicha>(), 0,
                 "esta base é de uma versão anterior e ainda não tem os dados do contracheque — " +
-                "a ficha aparece depois que a base for atualizada",
-                suportado: true);
+                "a ficha aparece depois que a base for atualizada");
         }
     }
 

@@ -56,8 +56,8 @@ public sealed partial class EspelhoDirpfService
                 new { anoTexto = ano.ToString("D4") });
             // Rows whose account does not pass EhPagamentoDaEmpresa are counted before being
             // dropped, so the note can say how many were left out instead of losing them silently.
-            int forasDoEscopo = rows.Count(r => !AporteDaEmpresa.EhPagamentoDaEmpresa(_conn, r.ContaId, 0));
-            rows = rows.Where(r => AporteDaEmpresa.EhPagamentoDaEmpresa(_conn, r.ContaId, 0)).ToList();
+            int forasDoEscopo = rows.Count(r => !_escopo.Inclui(DonoDaConta(r.ContaId)));
+            rows = rows.Where(r => _escopo.Inclui(DonoDaConta(r.ContaId))).ToList();
             var it = new List<LinhaFicha>();
             int semBeneficiario = 0;
             // Grouping by beneficiary, form group and dependant keeps the same provider paid for
@@ -77,8 +77,7 @@ public sealed partial class EspelhoDirpfService
                     "cód. " + CodigoDoPagamento(head.Grupo, head.CatFicha, head.Origem) + " · "
                     + RotuloDoGrupoFicha(head.Grupo)
                     + (head.Doc is null ? " · sem CPF/CNPJ (a ficha real pede)" : " · " + head.Doc)
-                    + (g.Key.ParaQuem is { } para ? " · despesa do dependente " + NomeDa(para) : ""),
-                    aviso: true));
+                    + (g.Key.ParaQuem is { } para ? " · despesa do dependente " + NomeDa(para) : "")));
             }
             // Payments without a beneficiary never become lines; they are only counted and listed
             // in the note.
@@ -115,9 +114,9 @@ public sealed partial class EspelhoDirpfService
                       FROM aplicacao_financeira f
                      WHERE f.classe='previdencia' AND f.plano='pgbl'",
                      new { anoTexto = ano.ToString("D4") }).ToList();
-                int forasPrev = prev.Count(p => !AporteDaEmpresa.EhPagamentoDaEmpresa(_conn, p.ContaId, 0));
+                int forasPrev = prev.Count(p => !_escopo.Inclui(DonoDaConta(p.ContaId)));
                 forasDoEscopo += forasPrev;
-                foreach (var p in prev.Where(p => AporteDaEmpresa.EhPagamentoDaEmpresa(_conn, p.ContaId, 0)))
+                foreach (var p in prev.Where(p => _escopo.Inclui(DonoDaConta(p.ContaId))))
                 {
                     // The value is rounded to cents because the REAL sum can leave binary residue;
                     // applications with nothing contributed in the year give zero and are skipped.
@@ -127,7 +126,7 @@ public sealed partial class EspelhoDirpfService
                         "cód. " + CodigoDoPagamento("previdencia", null) + " · " + RotuloDoGrupoFicha("previdencia")
                         + (string.IsNullOrWhiteSpace(p.Cnpj) ? " · sem CNPJ da entidade (a ficha real pede — informe na aplicação)"
                                                              : " · " + p.Cnpj)
-                        + " · aportes da aplicação de previdência no ano", aviso: true));
+                        + " · aportes da aplicação de previdência no ano"));
                 }
             }
             catch (SqliteException) { }

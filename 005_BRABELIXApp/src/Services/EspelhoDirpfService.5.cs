@@ -70,7 +70,7 @@ public sealed partial class EspelhoDirpfService
             semparcelas += PagamentosRegistradosNoBem(b.Id, corte);
             // Com o custo zerado, o item fica fora e conta como incompleto, salvo o
             // financiado com o próprio bem em garantia sem custo de aquisição informado.
-            if (semparcelas == 0m && regraFin != BemComponenteRepository.RegraDoFinanciado.Zero)
+            if (semparcelas == 0m && regraFin != BemComponenteRepository.RegraDoFinanciado.ComGarantia)
             { incompletos++; continue; }
 
             var custoAnterior = b.ExistiaEm(anterior)
@@ -82,13 +82,13 @@ public sealed partial class EspelhoDirpfService
                 ? $" ({"mercado "}{b.ValorMercado.Value.ToString("N2", Br)}{" — GERENCIAL, não vai à ficha)"}" : "";
             string nota = regraFin switch
             {
-                BemComponenteRepository.RegraDoFinanciado.Zero =>
+                BemComponenteRepository.RegraDoFinanciado.ComGarantia =>
                     " · financiado com o próprio bem em garantia (alienação fiduciária, hipoteca), sem custo de aquisição informado: o valor é a entrada mais as parcelas pagas até 31/12, e a dívida não vai à ficha Dívidas e Ônus Reais (Ajuda do IRPF 2026, pp. 196-197, 209 e 237)",
-                BemComponenteRepository.RegraDoFinanciado.Dado =>
+                BemComponenteRepository.RegraDoFinanciado.ComGarantiaCustoDaDeclaracao =>
                     " · financiado com o próprio bem em garantia (alienação fiduciária, hipoteca): o valor é o custo declarado na declaração importada mais as parcelas pagas depois, e a dívida não vai à ficha Dívidas e Ônus Reais (Ajuda do IRPF 2026, pp. 196-197, 209 e 237)",
-                BemComponenteRepository.RegraDoFinanciado.Declarado =>
+                BemComponenteRepository.RegraDoFinanciado.ComGarantiaCustoInformado =>
                     " · financiado com o próprio bem em garantia (alienação fiduciária, hipoteca): o valor é o custo de aquisição informado por você mais as parcelas pagas, e a dívida não vai à ficha Dívidas e Ônus Reais (Ajuda do IRPF 2026, pp. 196-197, 209 e 237)",
-                BemComponenteRepository.RegraDoFinanciado.Parcelas =>
+                BemComponenteRepository.RegraDoFinanciado.SemGarantia =>
                     " · financiado sem o próprio bem em garantia: o valor do bem, e o saldo devedor na ficha Dívidas e Ônus Reais; as parcelas pagas não somam ao valor (o caso análogo da Ajuda do IRPF 2026, p. 208)",
                 _ => "",
             };
@@ -153,7 +153,7 @@ public sealed partial class EspelhoDirpfService
         // The incomplete counter joins the counts returned by the investment and code sections.
         // The sheet then reports every line left out of the total.
         return new FichaEspelho("Bens e Direitos", "Ficha 3", linhas,
-            incompletos + bensCod99 + bensCodigos, total, temDono: true);
+            incompletos + bensCod99 + bensCodigos, total);
     }
 
     public static (string, string, string) CodigoDoAtivo(string classe) => classe switch
@@ -323,12 +323,12 @@ public sealed partial class EspelhoDirpfService
         var corteAnterior = $"{ano - 1:D4}-12-31";
         var quotasComBem = new BemRepository(_conn).Listar()
             .Where(b => b.EmpresaId != null)
-            .Select(b => (b.TitularPessoaId, b.EmpresaId!.Value))
+            .Select(b => (b.PessoaId, b.EmpresaId!.Value))
             .ToList();
         var comEmprestimoNaFicha = new EntreEmpresaESocioService(_conn).ParesComEmprestimoNaFicha();
         foreach (var g in mov
-                     .Where(m => _escopo.Inclui(m.SocioId))
-                     .GroupBy(m => (m.SocioId, m.EmpresaId)))
+                     .Where(m => _escopo.Inclui(m.Socio))
+                     .GroupBy(m => (m.Socio, m.Empresa)))
         {
             // The prior-year column uses only movements up to 31/12 of the previous year from the
             // same group. The two columns therefore come from one data set.

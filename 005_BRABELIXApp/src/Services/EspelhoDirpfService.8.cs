@@ -28,9 +28,10 @@ public sealed partial class EspelhoDirpfService
         // when nobody in scope held the asset that day.
         var posicoes = new PosicaoService(_conn);
         // A fração das ações do declarante na posição do dia é cortada por venda no meio do caminho e por outra pessoa que também tinha a posição (dado de outra pessoa não entra).
+        var daPosicao = new FracaoDaPosicao { servico = this, posicoes = posicoes, pt = pt };
         var jcpProventos = proventosJcp
-            .Where(x => EscopoDoEspelho.TemDono(posicoes.Posicao(x.AtivoId, DateOnly.ParseExact(x.Data, "yyyy-MM-dd")).Titular))
-            .Select(x => (p: x, fracao: _escopo.PosicaoDoProvento(x.AtivoId, DateOnly.ParseExact(x.Data, "yyyy-MM-dd"))))
+            .Where(x => daPosicao.TemPosicao(x.AtivoId, x.Data))
+            .Select(x => (p: x, fracao: daPosicao.Fracao(x.AtivoId, x.Data)))
             .ToList();
         // Payments dropped for lack of an owner in scope; reported at the end of the caveat.
         var descartados0 = proventosJcp.Count - jcpProventos.Count;
@@ -86,10 +87,10 @@ public sealed partial class EspelhoDirpfService
                 .ToList();
         }
         // Records authored outside the household are counted for the caveat but never summed.
-        var jcpPjForaDaCasa = proventosJcpPj.Count(p => !_escopo.Pertence(p.Autoria));
+        var jcpPjForaDaCasa = proventosJcpPj.Count(p => !_escopo.Inclui(p.Autoria));
         // Name and CNPJ are trimmed before grouping, so whitespace differences do not split one
         // company; a null CNPJ groups as empty.
-        foreach (var empresa in proventosJcpPj.Where(p => _escopo.Pertence(p.Autoria))
+        foreach (var empresa in proventosJcpPj.Where(p => _escopo.Inclui(p.Autoria))
             .GroupBy(p => (Nome: p.Nome.Trim(), Cnpj: (p.Cnpj ?? "").Trim()))
             .OrderBy(g => g.Key.Nome, StringComparer.Ordinal))
         {
@@ -104,9 +105,9 @@ public sealed partial class EspelhoDirpfService
         }
         // Aluguel de ações do doador, código 06: uma linha por ticker, pelo líquido do contrato lançado (o valor do informe da B3).
         var doador = new AluguelService(_conn).DoadorNoAno(ano);
-        // Only lines flagged for the return are listed; the rest of the lender's contracts stay
+        // Only the lines of accounts owned inside the scope are listed; the other lender contracts stay
         // out of the form.
-        var aluguelDoador = doador.Linhas.Where(l => l.Dirpf).ToList();
+        var aluguelDoador = doador.Linhas.Where(l => _escopo.Inclui(DonoDaConta(l.ContaId))).ToList();
         foreach (var contrato in aluguelDoador.GroupBy(l => l.Ticker).OrderBy(g => g.Key, StringComparer.Ordinal))
         {
             var liquido = Math.Round(contrato.Sum(l => l.Liquido), 2, MidpointRounding.AwayFromZero);
@@ -115,7 +116,7 @@ public sealed partial class EspelhoDirpfService
         }
         // Aplicações financeiras, código 06 — o programa da Receita pede o rendimento LÍQUIDO (rendimento menos imposto), que vive no informe de rendimentos de cada instituição:
         // a ficha aponta onde achar e conta cada uma como sem valor.
-        var aplicacoes = AplicacoesComRealizacaoNoAno(ano, membroFilho: false);
+        var aplicacoes = AplicacoesComRealizacaoNoAno(ano, isentas: false);
         // Each investment with a realization in the year counts as one line without value, because
         // the net figure has to come from the institution's statement.
         var espelho = f with
@@ -142,43 +143,25 @@ public sealed partial class EspelhoDirpfService
     /// </summary>
     private (List<Apuracao> apuracoes, int outroMotor, int foraDoEscopo, int semValor) EscolherApuracoes(int ano, string motor, long? declaracaoId)
     {
-        // Only calculated assessments are considered; those from another engine version are
-        // counted separately, never mixed into the preview.
-        var doAno = _apuracoes.DoAno(ano).Where(a => a.Calculada).ToList();
-        var outroMotor = doAno.Count(a => a.MotorVersao != motor);
-        var doMotor = doAno.Where(a => a.MotorVersao == motor).ToList();
-        // Authorship comes from the assessment itself and, when present, from its calculation
-        // memory; both must fall inside the preview's scope or the assessment is counted as out of
+        // Every saved assessment is a calculated one; those of another engine are counted
+        // separately, never mixed into the preview.
+        var doAno = _apuracoes.DoAno(ano).ToList();
+        var outroMotor = doAno.Count(a => a.Motor != motor);
+        var doMotor = doAno.Where(a => a.Motor == motor).ToList();
+        // The assessment's person must fall inside the preview's scope, or it is counted as out of
         // scope.
-        var foraDoEscopo = doMotor.Count(a => !EscopoDoEspelho.Pertence(a.Autoria, a.Memoria?.Autoria!.PessoaId));
-        doMotor = doMotor.Where(a => EscopoDoEspelho.Pertence(a.Autoria, a.Memoria?.Autoria!.PessoaId)).ToList();
-        // When the scope is a single person and ownerless data does not join it, only assessments
-        // whose holder is the ownerless id stay; the rest add to the out-of-scope count.
+        var foraDoEscopo = doMotor.Count(a => !_escopo.Inclui(a.PessoaId));
+        doMotor = doMotor.Where(a => _escopo.Inclui(a.PessoaId)).ToList();
+        // When the scope is a single person and ownerless data does not join it, the household
+        // rows (no person) add to the out-of-scope count, as in DasApuracoes.
         if (!_escopo.EhDaCasa && !_escopo.SemDonoEntra)
         {
-            foraDoEscopo += doMotor.Count(a => a.TitularPessoaId != _escopo.SemDonoId);
-            doMotor = doMotor.Where(a => a.TitularPessoaId == _escopo.SemDonoId).ToList();
+            foraDoEscopo += doMotor.Count(a => a.PessoaId == null);
+            doMotor = doMotor.Where(a => a.PessoaId != null).ToList();
         }
+        // A saved assessment has no draft or watched state: each one counts with its value.
         var semValor = 0;
-        var porMembro = new List<Apuracao>();
-        // Per person, a checked assessment wins: if any is checked, drafts and watched ones for
-        // that person are dropped and counted as without value. A person with no checked
-        // assessment keeps all of theirs.
-        foreach (var g in doMotor.GroupBy(a => a.PessoaId))
-        {
-            if (g.Any(a => a.Situacao == SituacaoLote.Conferida))
-            {
-                if (g.Any(a => a.Situacao != SituacaoLote.Conferida)) // rascunho ou vigiado não vale imposto: conta e fica de fora
-                {
-                    semValor += g.Count(a => a.Situacao != SituacaoLote.Conferida);
-                    porMembro.AddRange(g.Where(a => a.Situacao == SituacaoLote.Conferida));
-                    continue;
-                }
-            }
-            // Reached both when the person has no checked assessment and when every one of theirs
-            // is checked.
-            porMembro.AddRange(g);
-        }
+        var porMembro = doMotor;
         return (porMembro, outroMotor, foraDoEscopo, semValor);
     }
 }

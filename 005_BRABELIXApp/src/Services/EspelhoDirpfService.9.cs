@@ -129,7 +129,7 @@ public sealed partial class EspelhoDirpfService
 
                 mercados = LerMercados(a.ComputadoJson);
                 // A single market with zero totals adds no note.
-                if (mercados.Count > 1 || mercados.Any(r => r.Total != 0m))
+                if (mercados.Count > 1 || mercados.Any(r => r.Comum + r.DayTrade != 0m))
                     avisos.Add("Resultado por mercado: " + FichaComoOPrograma.Mercados(mercados));
 
                 // Payments are looked up per month, so annual rows get no "imposto pago" note.

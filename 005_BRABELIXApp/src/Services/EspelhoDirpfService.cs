@@ -48,7 +48,7 @@ public sealed partial class EspelhoDirpfService
                 ? "dependente_irpf=0 "
                 : "NOT " + VinculoDependenciaService.SqlDependenteFiscalEm("pessoa") + " ")
           + "ORDER BY CASE papel WHEN 'titular' THEN 0 ELSE 1 END, nome",
-            new { em = $"{ano ?? 9999:D4}-12-31" })
+            new { d = $"{ano ?? 9999:D4}-12-31" })
             .Select(x => new Declarante(x.Id, x.Nome)).ToList();
 
     public EspelhoDirpf Do(int ano, long? titularId = null, bool daCasa = false)
@@ -96,12 +96,13 @@ public sealed partial class EspelhoDirpfService
         // em arquivos separados; o programa monta um por vez. O titular
         // resolve sozinho: um titular e seus dependentes são uma declaração
         // só — dois titulares se escolhem.
-        var anuais = _declaracoes.Listar().Where(d =>
-                d.Ano == ano && d.TitularId is long t && _escopo.Inclui(t)).ToList();
-
         var pessoaDaUnidade = _conn.Query<(long Id, long? PessoaId)>(
             "SELECT id AS Id, pessoa_id AS PessoaId FROM unidade_declaratoria")
             .ToDictionary(x => x.Id, x => x.PessoaId);
+        // O titular de uma declaração é a pessoa da unidade declaratória dela.
+        long? TitularDe(Declaracao d) => pessoaDaUnidade.TryGetValue(d.UnidadeDeclaratoriaId, out var q) ? q : null;
+        var anuais = _declaracoes.Listar().Where(d =>
+                d.Ano == ano && TitularDe(d) is long t && _escopo.Inclui(t)).ToList();
         var declarantes = Declarantes(ano);
         // The titular is resolved in order: the explicit argument first, then the person of the
         // only annual return's declaring unit, then the only declarant of the year. The household
@@ -111,7 +112,7 @@ public sealed partial class EspelhoDirpfService
                 && pessoaDaUnidade.TryGetValue(u, out var p) ? p : null)
             ?? (declarantes.Count == 1 ? declarantes[0].Id : null);
         var anuaisNoEscopo = titular is long t2
-            ? anuais.Where(d => d.TitularId == t2).ToList() : anuais;
+            ? anuais.Where(d => TitularDe(d) == t2).ToList() : anuais;
         // The exercise is set only when exactly one return stays in scope. With zero or several it
         // is null, and the sections that take exercicio?.Id get no return to read.
         Declaracao? exercicio = anuaisNoEscopo.Count == 1 ? anuaisNoEscopo[0] : null;

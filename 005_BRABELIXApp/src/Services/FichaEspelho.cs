@@ -25,4 +25,16 @@ public sealed record FichaEspelho(string Nome, string? Codigo, IReadOnlyList<Lin
     /// Ficha em que o zero é sentinela, não valor declarado.
     /// </summary>
     public bool ZeroEhSentinela => !ValorEhDinheiro;
+
+    /// <summary>
+    /// As notas da linha de um bem: o grupo, o código e a localização gravados no bem (quando há) e a
+    /// composição do custo no ano.
+    /// </summary>
+    public static string Notas((long id, string grupo, string? pais) meta, int ano, string? custoExplicado)
+    {
+        var partes = new List<string>();
+        if (!string.IsNullOrEmpty(meta.grupo)) partes.Add(EspelhoDirpfService.LinhaDoCodigo(meta.grupo, meta.pais, null));
+        if (!string.IsNullOrEmpty(custoExplicado)) partes.Add(custoExplicado + $" até 31/12/{ano}");
+        return string.Join(" · ", partes);
+    }
 }

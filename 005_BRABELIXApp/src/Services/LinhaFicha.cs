@@ -33,9 +33,9 @@ public sealed record LinhaFicha(string Descricao, decimal Valor, string? Detalhe
     public bool TemDetalhe => !string.IsNullOrWhiteSpace(Detalhe);
 
     /// <summary>
-    /// As cifras da linha, por chave.
+    /// As cifras da linha, por chave; nula na linha que não as traz.
     /// </summary>
-    public required IReadOnlyDictionary<string, decimal> Campos { get; init; }
+    public IReadOnlyDictionary<string, decimal>? Campos { get; init; }
 
     /// <summary>
     /// A pessoa cuja linha é esta.
