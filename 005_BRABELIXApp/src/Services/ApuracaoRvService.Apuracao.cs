@@ -6,6 +6,7 @@ using BRABELIX.Data.Domain;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
 using BRABELIX.Motores;
+using BRABELIX.Vocabulario;
 using Microsoft.Data.Sqlite;
 
 namespace BRABELIX.App.Services;
