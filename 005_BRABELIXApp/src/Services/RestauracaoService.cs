@@ -26,6 +26,52 @@ public sealed class RestauracaoService
         _runner = runner ?? new MigrationRunner();
     }
 
+    /// <summary>
+    /// Recoloca <paramref name="destino"/> na cópia <paramref name="caminhoDoBackup"/>: abre o backup com a
+    /// senha só para ler a versão do esquema (senha errada: <see cref="InvalidPasswordException"/>), recusa o
+    /// backup de uma versão mais nova que a do programa, guarda a base de antes ao lado dela, copia o backup
+    /// sobre o destino e o migra até a última migração do esquema.
+    /// </summary>
+    public ResultadoRestauracao Restaurar(string caminhoDoBackup, string? senha, string destino, IReadOnlyList<IMigration> esquema)
+    {
+        var versaoDoApp = esquema.Count == 0 ? 0 : esquema.Max(m => m.Version);
+        if (!File.Exists(caminhoDoBackup))
+            return new ResultadoRestauracao(false, $"o arquivo «{caminhoDoBackup}» não existe.", 0, versaoDoApp, null);
+        if (string.Equals(Path.GetFullPath(caminhoDoBackup), Path.GetFullPath(destino), StringComparison.Ordinal))
+            return new ResultadoRestauracao(false, "o backup escolhido é a própria base em uso.", 0, versaoDoApp, null);
+
+        int versaoDoBackup;
+        var walAntes = File.Exists(caminhoDoBackup + "-wal");
+        var shmAntes = File.Exists(caminhoDoBackup + "-shm");
+        try
+        {
+            using var espiada = _provider.AbrirSomenteLeitura(caminhoDoBackup, senha);
+            versaoDoBackup = _runner.CurrentVersion(espiada);
+        }
+        finally { LimparRastrosDaEspiada(caminhoDoBackup, walAntes, shmAntes); }
+        if (versaoDoBackup > versaoDoApp)
+            return new ResultadoRestauracao(false,
+                $"o backup é de uma versão mais nova do BRABELIX (esquema {versaoDoBackup}; este programa vai até o {versaoDoApp}). Atualize o programa e restaure de novo.",
+                versaoDoBackup, versaoDoApp, null);
+
+        SqliteConnection.ClearAllPools();
+        string? copiaDoAnterior = null;
+        if (File.Exists(destino))
+        {
+            var pasta = Path.GetDirectoryName(Path.GetFullPath(destino)) ?? ".";
+            copiaDoAnterior = Path.Combine(pasta, Path.GetFileNameWithoutExtension(destino)
+                + $".antes-da-restauracao-{DateTime.Now:yyyyMMdd-HHmmss}" + Path.GetExtension(destino));
+            File.Copy(destino, copiaDoAnterior, overwrite: false);
+        }
+        foreach (var rastro in new[] { destino + "-wal", destino + "-shm" })
+            if (File.Exists(rastro)) File.Delete(rastro);
+        File.Copy(caminhoDoBackup, destino, overwrite: true);
+        using (var conn = _provider.Open(destino, senha))
+            if (versaoDoBackup < versaoDoApp) _runner.Migrate(conn, esquema);
+        SqliteConnection.ClearAllPools();
+        return new ResultadoRestauracao(true, "", versaoDoBackup, versaoDoApp, copiaDoAnterior);
+    }
+
     /// <summary>Solta as conexões em pool e remove os arquivos <c>-wal</c> e <c>-shm</c> que a
     /// espiada deixou, quando não existiam antes dela.</summary>
     private static void LimparRastrosDaEspiada(string caminho, bool walAntes, bool shmAntes)
