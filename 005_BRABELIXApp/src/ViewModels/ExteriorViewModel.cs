@@ -295,7 +295,7 @@ public sealed class ExteriorViewModel : ViewModelBase
             // replaced, and events already recorded keep the rate they were recorded with.
             var ja = _cotacoes.Existente(chave, iso, fonte: "manual");
             if (ja is not null)
-                _cotacoes.TrocarManual(ja.Id, valor, motivo: "informada manualmente (tela do exterior)");
+                _cotacoes.TrocarManual(ja.Id, valor, carimbo: "informada manualmente (tela do exterior)");
             else
                 _cotacoes.Inserir(new CotacaoOficial(0, chave, iso, valor, "manual",
                     "informada manualmente (tela do exterior)", "", null));
@@ -822,7 +822,7 @@ public sealed class ExteriorViewModel : ViewModelBase
 
         var criada = _aplicacoes.Inserir(AplicacaoExterior.Nova(
             NovoNomeAplicacao.Trim(), NovaMoedaAplicacao.Trim().ToUpperInvariant(),
-            instituicao: null, pais: pais, pessoaId: PessoaDaAplicacao?.Id) with
+            pais: pais, pessoaId: PessoaDaAplicacao?.Id) with
         {
             Ticker = string.IsNullOrWhiteSpace(NovoTickerAplicacao) ? null : NovoTickerAplicacao.Trim().ToUpperInvariant(),
             Quantidade = qtd?.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -1196,7 +1196,7 @@ public sealed class ExteriorViewModel : ViewModelBase
 
         _eventos.Inserir(EventoExterior.Novo(app.Id, tipo, data, valorEvento, cotacao.Valor,
             decimal.Round(valorEvento * cotacao.Valor, 2, MidpointRounding.AwayFromZero),
-            imposto: EhImposto ? ImpostoReembolsavel : null));
+            impostoReembolsavel: EhImposto ? ImpostoReembolsavel : null));
         ResultadoLancamento =
             $"Lançado: {TiposDeEvento[TipoEvento]} de {valorEvento.ToString("N2", Br)} {app.Moeda} " +
             $"em {DataDoDominio.ParaTela(data)} (PTAX {(deCompra ? "de compra " : "")}{cotacao.Valor.ToString("N4", Br)} → {(valorEvento * cotacao.Valor).ToString("N2", Br)} BRL).";

@@ -71,7 +71,7 @@ public sealed record FichaVM(FichaEspelho F, int Ano = 0)
 
     /// <summary>A coluna do ano anterior só existe onde alguma linha traz o que
     /// transcrever dele.</summary>
-    public bool TemAnterior => F.Linhas.Any(l => !string.IsNullOrWhiteSpace(l.Anterior));
+    public bool TemAnterior => F.Linhas.Any(l => !string.IsNullOrWhiteSpace(l.ValorAnteriorFmt));
 
     /// <summary>O rótulo da coluna do ano anterior, derivado do ano.
     /// Sem ano, cai no rótulo genérico.</summary>

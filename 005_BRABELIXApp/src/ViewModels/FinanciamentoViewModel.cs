@@ -371,7 +371,7 @@ public sealed class FinanciamentoViewModel : ViewModelBase
                 // deletion at the question step, and the pending id stays set while the message
                 // explains the alternatives.
                 var parcelas = new ParcelaRepository(_conn).DoContrato(id).Count;
-                var pagas = new ParcelaRepository(_conn).DoContrato(id).Count(p => p.Status == "pago");
+                var pagas = new ParcelaRepository(_conn).DoContrato(id).Count(p => p.Pago);
                 if (pagas > 0)
                 {
                     Resultado = $"«{c.Descricao}» tem {Plural.De(pagas, "parcela paga", "parcelas pagas")} no extrato e não pode ser excluído assim: desfaça o pagamento em «Ver as parcelas», nesta linha, ou use «Quitar / encerrar». Nada foi excluído.";
@@ -503,7 +503,7 @@ public sealed class FinanciamentoViewModel : ViewModelBase
         {
             return new ParcelaRepository(_conn!).DoContrato(contratoId)
                 .OrderBy(p => p.Numero)
-                .Select(p => new ParcelaDoEmprestimoVM(p.Id, p.Numero, p.DataVencimento, p.Valor.ToString("N2", BrF)))
+                .Select(p => new ParcelaDoEmprestimoVM(p.Id, p.Numero, p.Vencimento, p.Valor, p.Pago, p.DataPagamento ?? "", p.LancamentoId is not null))
                 .ToList();
         }
         return Array.Empty<ParcelaDoEmprestimoVM>();

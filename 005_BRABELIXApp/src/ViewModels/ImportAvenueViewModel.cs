@@ -439,7 +439,7 @@ public sealed class ImportAvenueViewModel : ViewModelBase
     /// remittance lines.
     /// </summary>
     public bool PodeConfirmar => PodeEscreverAgora && Previa != null && ContaEscolhida != null
-        && (Previa.ParaGravar > 0 || Previa.Posicoes.Count > 0 || Previa.Itens.Any(i => i.Status == StatusAvenue.Remessa));
+        && (Previa.ParaGravar > 0 || Previa.Posicoes.Count > 0 || Previa.Itens.Any(i => i.Linha.Tipo is TipoAvenue.CambioEntrada or TipoAvenue.CambioSaida));
 
     private AsyncRelayCommand? _cmdConfirmar;
     public AsyncRelayCommand ConfirmarCommand => _cmdConfirmar ??= new AsyncRelayCommand(async () =>

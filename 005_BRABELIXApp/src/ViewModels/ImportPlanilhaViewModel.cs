@@ -120,6 +120,46 @@ public sealed partial class ImportPlanilhaViewModel : ViewModelBase
 
     public RelayCommand DesfazerCommand => _cmdDesfazer ??= new(Desfazer);
 
+    /// <summary>Há uma importação desta tela para desfazer.</summary>
+    public bool PodeDesfazer => UltimaOrigemId is not null;
+
+    /// <summary>
+    /// Lê a planilha do caminho escolhido, no ano do campo, e monta a prévia: as linhas, com a
+    /// categoria sugerida, e os meses, para marcar o que entra.
+    /// </summary>
+    public void Analisar()
+    {
+        Linhas.Clear();
+        Meses.Clear();
+        Previa = null;
+        Resultado = "";
+        if (string.IsNullOrWhiteSpace(CaminhoArquivo))
+        {
+            Resultado = "Escolha a planilha (.xlsx).";
+        }
+        else if (!int.TryParse(AnoTxt, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var ano)
+                 || ano is < 1900 or > 2100)
+        {
+            Resultado = $"«{AnoTxt}» não é um ano: informe o ano em que os meses da planilha caíram (ex.: 2024).";
+        }
+        else
+        {
+            try
+            {
+                Previa = _servico.Analisar(File.ReadAllBytes(CaminhoArquivo), Path.GetFileName(CaminhoArquivo), ano, _hoje);
+                var categorias = _servico.Categorias();
+                foreach (var l in Previa.Linhas) Linhas.Add(new LinhaDaPlanilhaVM(l, categorias, Notificar));
+                foreach (var m in Previa.Meses) Meses.Add(new MesDaPlanilhaVM(m, Notificar));
+                if (Previa.JaTrazidaEm is { } quando)
+                    Resultado = $"Esta planilha já foi trazida em {quando}: o que já está no BRABELIX não entra de novo.";
+            }
+            catch (IOException ex) { Resultado = $"Não deu para ler «{CaminhoArquivo}»: {ex.Message}"; }
+            catch (UnauthorizedAccessException ex) { Resultado = $"Não deu para ler «{CaminhoArquivo}»: {ex.Message}"; }
+            catch (SqliteException ex) { Resultado = $"Não deu para montar a prévia: {MensagemDeErroDaBase.Para(ex, "leitura")}"; }
+        }
+        Notificar();
+    }
+
     private void Trazer()
     {
         if (Previa is null) return;

@@ -25,12 +25,12 @@ public sealed class ItemAvenueVM : ViewModelBase
         ImportAvenue.TipoAvenue.Compra => "compra",
         ImportAvenue.TipoAvenue.Venda => "venda",
         ImportAvenue.TipoAvenue.Dividendo => "dividendo",
-        ImportAvenue.TipoAvenue.ImpostoRetido => "imposto retido",
-        ImportAvenue.TipoAvenue.EstornoDeImposto => "estorno de imposto",
+        ImportAvenue.TipoAvenue.Imposto => "imposto retido",
+        ImportAvenue.TipoAvenue.EstornoImposto => "estorno de imposto",
         ImportAvenue.TipoAvenue.Corretagem => "corretagem",
-        ImportAvenue.TipoAvenue.CambioParaUsd => "câmbio R$ → US$",
-        ImportAvenue.TipoAvenue.CambioParaBrl => "câmbio US$ → R$",
-        ImportAvenue.TipoAvenue.Bonus => "bônus",
+        ImportAvenue.TipoAvenue.CambioEntrada => "câmbio R$ → US$",
+        ImportAvenue.TipoAvenue.CambioSaida => "câmbio US$ → R$",
+        ImportAvenue.TipoAvenue.Promocao => "bônus",
         _ => "outro",
     };
     public string Descricao => _item.Linha.Descricao;

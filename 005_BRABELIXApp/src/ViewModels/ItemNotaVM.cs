@@ -38,10 +38,10 @@ public sealed class ItemNotaVM : ObservableObject
 
     /// <summary>Ícone textual de status: ✓ (entra) ou ✗ (barrado).</summary>
     public string StatusIcone =>
-        _item.Status is StatusNegocio.Valido ? "✓" : "✗";
+        _item.Status is StatusNegocio.Importavel ? "✓" : "✗";
 
     /// <summary>true quando o negócio está pronto para importação.</summary>
-    public bool Entra => _item.Status == StatusNegocio.Valido;
+    public bool Entra => _item.Status == StatusNegocio.Importavel;
 
     /// <summary>
     /// Motivo de barramento.

@@ -562,7 +562,7 @@ public sealed class MetasViewModel : ViewModelBase
     }
 
     /// <summary>As despesas de que a reserva é calculada (pelo Kakeibo) e os meses mais usados — valores oferecidos, nunca pressupostos.</summary>
-    public IReadOnlyList<OpcaoRotulada> ModosDaReserva { get; } = ReservaDeEmergenciaService.Modos
+    public IReadOnlyList<OpcaoRotulada> ModosDaReserva { get; } = ModoDaReserva.Todos
         .Select(m => new OpcaoRotulada(m, ModoDaReserva.Rotulo(m))).ToArray();
     public OpcaoRotulada ModoDaReservaOpcao
     {
@@ -644,7 +644,7 @@ public sealed class MetasViewModel : ViewModelBase
             : s.Maiores.Select((c, i) => $"{(i + 1).ToString(CultureInfo.InvariantCulture)}. {c.Nome} ({GrupoKakeibo.Rotulo(c.Grupo)}): {c.MediaMensal.ToString("C2", Br)} por mês").ToList();
         var fora = new List<string>();
         foreach (var f in s.Fora.Where(f => f.Lancamentos > 0))
-            fora.Add(f.Rotulo + ": " + (f.Motivo == ForaDaReservaMotivo.SemCategoria ? Plural.De(f.Lancamentos, "saída", "saídas") : Plural.De(f.Lancamentos, "lançamento", "lançamentos")) +
+            fora.Add(f.Rotulo + ": " + (f.Motivo == MotivoForaDaReserva.SemCategoria ? Plural.De(f.Lancamentos, "saída", "saídas") : Plural.De(f.Lancamentos, "lançamento", "lançamentos")) +
                      ", somando " + f.Soma.ToString("C2", Br));
         if (s.LancamentosSemGrupo > 0)
             fora.Add("Em categorias sem grupo do Kakeibo: " + Plural.De(s.LancamentosSemGrupo, "despesa", "despesas"));
@@ -663,7 +663,7 @@ public sealed class MetasViewModel : ViewModelBase
     {
         var faltava = new List<string>();
         if (s.LancamentosSemCategoria > 0) faltava.Add("categorize as saídas sem categoria em Lançamentos › Para revisar");
-        var caiu = s.DoMotivo(ForaDaReservaMotivo.NaoClassificado);
+        var caiu = s.DoMotivo(MotivoForaDaReserva.NaoClassificado);
         if (caiu is { Lancamentos: > 0 }) faltava.Add("troque a categoria das linhas em «não classificado» em Lançamentos");
         if (s.LancamentosSemGrupo > 0) faltava.Add("dê o grupo à categoria em Cadastros › Categorias");
         // Returns "" when there is nothing to fix, so TemReservaAviso stays false.
@@ -852,7 +852,7 @@ public sealed class MetasViewModel : ViewModelBase
             if (PapelSelecionado is { } p) return FmtPct(_svc.PercentualLivreNoAtivo(p.Tipo, p.AlvoId)) + " da posição";
             if (CaixinhaSelecionada is { } cs) return FmtPct(_svc.PercentualLivre(null, cs)) + " da caixinha";
             if (AplicacaoSelecionada is not { } id) return "—";
-            return AlocaPorPercentual ? FmtPct(_svc.PercentualLivre(id)) + " da aplicação" : _svc.Livre(id).Livre.ToString("C2", Br);
+            return AlocaPorPercentual ? FmtPct(_svc.PercentualLivre(id, null)) + " da aplicação" : _svc.Livre(id).Livre.ToString("C2", Br);
         }
     }
     public string LivreRotulo => "livre: " + LivreFmt;

@@ -504,7 +504,7 @@ public sealed class ProjecaoViewModel : ViewModelBase
 
             // Every rate goes to the engine as a fraction: a return of 8,00 becomes 0.08 and a
             // withdrawal rate of 4,00 becomes 0.04.
-            _p = _svc.Projetar(seed, r.Valor / 100m, anos, taxaD / 100m, jurosSaldoNegativo: jurosNeg);
+            _p = _svc.Projetar(seed, r.Valor / 100m, anos, taxaD / 100m, jurosDoSaldoNegativo: jurosNeg);
             // Year 0 is a valid milestone, so -1 stands for "no milestone" in each row.
             foreach (var a in _p.Anos) Anos.Add(new LinhaDaProjecao(a, _p.NumeroFire, _p.AnoDoMarco ?? -1));
 
@@ -524,8 +524,8 @@ public sealed class ProjecaoViewModel : ViewModelBase
                 // With the same seed, scenario count and premises, the draw repeats, which is what
                 // NotaDaFaixa tells the user.
                 _sim = _svc.Simular(seed, r.Valor / 100m, vol.Valor / 100m, anos,
-                    seedMc, taxaRetirada: taxaD / 100m, numCenarios: nSims,
-                    jurosSaldoNegativo: jurosNeg);
+                    seedMc, taxaDeRetirada: taxaD / 100m, cenarios: nSims,
+                    jurosDoSaldoNegativo: jurosNeg);
                 foreach (var f in _sim.Anos) Faixa.Add(new LinhaDaFaixa(f));
             }
             // Reached only when every field was accepted, so a successful run clears any earlier

@@ -463,7 +463,7 @@ public sealed class RelatoViewModel : ViewModelBase
         try { pacote = _contextoDaFalha?.Invoke(ex); } catch { }
         if (pacote is null)
         {
-            try { pacote = ContextoDoRelato.MontarDaFalha(ex); } catch { pacote = null; }
+            try { pacote = ContextoDoRelato.MontarDaFalha(ex, Array.Empty<string>()); } catch { pacote = null; }
         }
         return new RelatoPedido(_cfg.Atual.InstallId, "crash",
             "Relato automático de erro (sem dados do usuário).",

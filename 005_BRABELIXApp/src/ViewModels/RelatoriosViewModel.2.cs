@@ -795,7 +795,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
     public string TotalGastoDetalhe => !TemNumerosDoPeriodo ? ""
         : "em " + Plural.De(Gastos.Count, "categoria", "categorias")
             + (_dePeriodo is { } de && _atePeriodo is { } ate
-                ? $", de {MesCurto.De(de)} a {MesCurto.De(ate)}" : "");
+                ? $", de {Graficos.MesCurto(de)} a {Graficos.MesCurto(ate)}" : "");
 
     public string ResultadoGrandeFmt
     {
@@ -1521,7 +1521,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
                 // own month.
                 int k = i;
                 TabelaDaEvolucao.Add(new LinhaDaEvolucaoVM(
-                    MesCurto.De(e.Competencias[i]),
+                    Graficos.MesCurto(e.Competencias[i]),
                     series.Select(s => s.Meses[k] is { } v ? v.ToString("N2", Br2B) : "—").ToList()));
             }
         }

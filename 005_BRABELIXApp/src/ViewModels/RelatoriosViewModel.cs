@@ -15,7 +15,7 @@ public sealed class LinhaFluxo
     public MesDoFluxo M { get; }
 
     public string Competencia => M.Competencia;
-    public string CompetenciaFmt => MesCurto.De(M.Competencia);
+    public string CompetenciaFmt => BRABELIX.App.Services.Graficos.MesCurto(M.Competencia);
     public string ReceitaFmt => M.TemDado ? M.Receita.ToString("C2", Br) : "—";
     public string DespesaFmt => M.TemDado ? M.Despesa.ToString("C2", Br) : "—";
     public string ResultadoFmt => M.TemDado ? M.Resultado.ToString("C2", Br) : "—";
@@ -82,7 +82,7 @@ public sealed class LinhaPatrimonio
     public PontoDoPatrimonio P { get; }
 
     public string Competencia => P.Competencia;
-    public string CompetenciaFmt => MesCurto.De(P.Competencia);
+    public string CompetenciaFmt => BRABELIX.App.Services.Graficos.MesCurto(P.Competencia);
     public string TotalFmt => P.TemDado ? P.Total.ToString("C2", Br) : "—";
 
     /// <summary>A ressalva completa: por quanto dinheiro a coluna mente, e nas várias contas juntas.</summary>
