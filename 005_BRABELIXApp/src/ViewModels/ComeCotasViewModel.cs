@@ -99,7 +99,7 @@ public sealed class ComeCotasViewModel : ViewModelBase
         // chosen semester and the one before it.
         var apu = new ApuracaoSemestral(Ano, Semestre, Array.Empty<ComeCotasDoFundo>());
         var ligados = new BRABELIX.Data.Repositories.AplicacaoFinanceiraRepository(_conn)
-            .PorClasse("fundo", ativos: true)
+            .PorClasse("fundo", soAtivas: true)
             .Where(a => !string.IsNullOrWhiteSpace(a.Cnpj)).ToList();
         // A fund counts as linked only when it is active and has a non-blank CNPJ; every other
         // fund gets its quota by hand.

@@ -88,7 +88,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
             conn,
             hojeIso ?? DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             Tronco,
-            aoTerminar: () => { if (TemConferencia) Conferir(); },
+            aoRecarregar: () => { if (TemConferencia) Conferir(); },
             guarda: () => Guarda);
 
         // PodeEscreverAgora is raised by the base class, and the buttons that depend on writing
@@ -121,23 +121,20 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
         // go to the credit column, so each row fills exactly one of the two.
         Tronco.Recarregar(Abertas.Select(a => new LinhaDoTronco(
             Id: a.Id,
-            Data: a.DataFmt,
-            Nome: "",
-            Parcela: "",
-            DescricaoCompleta: a.DescricaoFmt,
-            Titulo: "",
+            DataFmt: a.DataFmt,
+            Situacao: "",
+            Operacao: "",
+            Descricao: a.DescricaoFmt,
+            Observacao: "",
             Categoria: a.L.Categoria ?? "",
-            TipoOriginal: "",
-            EhTranferencia: false,
-            Debito: a.L.Valor < 0 ? Math.Abs(a.L.Valor).ToString("N2", CultureInfo.GetCultureInfo("pt-BR")) : "",
-            PodeDebitar: a.Vista,
-            Credito: a.L.Valor >= 0 ? a.L.Valor.ToString("N2", CultureInfo.GetCultureInfo("pt-BR")) : "",
-            Estado: "",
-            EhCabecalhoDeConta: true,
-            ExibirLancamento: false,
-            ExibirCategoria: true,
-            PodeExibirExclusao: true,
-            DataCompleta: a.L.Data)));
+            Tags: "",
+            TemAnexo: false,
+            Saidas: a.L.Valor < 0 ? Math.Abs(a.L.Valor).ToString("N2", CultureInfo.GetCultureInfo("pt-BR")) : "",
+            Conciliado: a.Vista,
+            Entrada: a.L.Valor >= 0 ? a.L.Valor.ToString("N2", CultureInfo.GetCultureInfo("pt-BR")) : "",
+            Saldo: "",
+            PodeExcluir: true,
+            OrdemIso: a.L.Data)));
     }
 
     public RelayCommand ConferirCommand { get; }
@@ -233,6 +230,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
 
     public string ConferidoFmt => _conferido is { } v ? Fmt(v) : "—";
     public string FaltaConferirFmt => Falta is { } v ? Fmt(v) : "—";
+    public bool TemFaltaConferir => Falta is { } f && Math.Abs(f) >= 0.005m;
     private decimal? Falta
     {
         // Falta = informed balance − checked balance. For example, a statement of 1.000,00 with
@@ -320,6 +318,9 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
             return MotivoDaEscrita;
         }
     }
+
+    /// <summary>O acerto está liberado: há escrita, saldo informado e diferença a lançar.</summary>
+    public bool PodeAcertar => MotivoDoAcertar.Length == 0;
 
     public RelayCommand AcertarCommand => _cmdAcertar ??= new RelayCommand(Acertar);
 
@@ -433,7 +434,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
             var txt = $"Foram conferidos {Plural.De(_c.TotalNoPeriodo, "lançamento", "lançamentos")} até " +
                       $"{DataDoDominio.ParaTela(_c.Ate)}: {Plural.De(_c.Conciliados, "já marcado como visto", "já marcados como vistos")} no " +
                       $"extrato e {_c.NaoConciliados} ainda em aberto.";
-            if (!_c.TemSaldoInformado)
+            if (_c.SaldoInformado is null)
                 return txt + " Você ainda não informou o saldo do extrato — sem ele o BRABELIX não tem o que " +
                        "comparar, e não afirma nada sobre diferença." + AvisoDasTortas;
             if (_c.NaoConciliados == 0)
@@ -548,7 +549,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
             // The write permission is demanded before checking whether anything is ticked, so a
             // blocked screen reports the block rather than "nothing marked".
             if (ids.Count == 0) { Resultado = "Marque as linhas que você viu no extrato."; return; }
-            int n = _svc.Conciliar(ids, vista: true);
+            int n = _svc.Conciliar(ids, conciliado: true);
             Resultado = null;
             // A conferência de baixo precisa refletir o estado GRAVADO — e a
             // mensagem da conclusão segue abaixo sem ser clobbered.
