@@ -13,10 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using BRABELIX.App.ViewModels;
-using BRABELIX.App.ViewModels.Pesquisa;
-using BRABELIX.App.ViewModels.Pesquisa.Blocos;
 using BRABELIX.Motores;
-using BRABELIX.Vocabulario.Datas;
 
 namespace BRABELIX.App.Views;
 

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BRABELIX.App.ViewModels;
-using BRABELIX.Data.Modelos;
 using System.Linq;
 
 namespace BRABELIX.App.Views;

@@ -8,10 +8,5 @@ namespace BRABELIX.App.Views
 {
     public partial class ApuracaoCriptoView : UserControl
     {
-        public ApuracaoCriptoView()
-        {
-            // Builds the controls declared in the matching AXAML; without it the view stays empty.
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

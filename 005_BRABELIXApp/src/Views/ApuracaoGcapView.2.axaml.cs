@@ -10,9 +10,4 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class ApuracaoGcapView : UserControl
 {
-    public ApuracaoGcapView()
-    {
-        // Loads the XAML layout; named controls exist only after this runs.
-        InitializeComponent();
-    }
 }

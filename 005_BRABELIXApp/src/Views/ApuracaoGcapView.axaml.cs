@@ -5,11 +5,11 @@ namespace BRABELIX.App.Views;
 public partial class ApuracaoGcapView : UserControl
 {
     /// <summary>
-    /// Code-behind only; layout comes from the paired markup file.
+    /// Code-behind only; the layout is built in code by MontarConteudo.
     /// </summary>
     public ApuracaoGcapView()
     {
-        // Must run first, before any named controls are accessed.
-        InitializeComponent();
+        // The screen is built in code (ApuracaoGcapView.axaml.c.cs).
+        MontarConteudo(this);
     }
 }

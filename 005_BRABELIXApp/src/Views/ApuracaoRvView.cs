@@ -15,8 +15,6 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class ApuracaoRvView : UserControl
 {
-    public ApuracaoRvView() => InitializeComponent();
-
     /// <summary>
     /// Linha de cada caixa na apuracao: vendas, ganho, base de calculo,
     /// aliquota, imposto, IRRF e situacao.

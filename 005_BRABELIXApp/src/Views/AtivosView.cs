@@ -3,7 +3,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using BRABELIX.Core.Models;
 using BRABELIX.Data.Repositories;
 
 namespace BRABELIX.App.Views;
@@ -11,10 +10,10 @@ namespace BRABELIX.App.Views;
 public partial class AtivosView : UserControl
 {
     /// <summary>
-    /// Constructor loads the XAML markup; named controls exist only after Load returns.
+    /// The screen is built in code (MontarLayout, AtivosView.axaml.cs).
     /// </summary>
     public AtivosView()
     {
-        AvaloniaXamlLoader.Load(this);
+        MontarLayout();
     }
 }

@@ -10,11 +10,6 @@ namespace BRABELIX.App.Views;
 
 public partial class BensListaView : UserControl
 {
-    public BensListaView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Constrói um texto com quebra de linha, ligado ao próprio item.
     /// </summary>

@@ -10,8 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using BRABELIX.App.Infra;
-using BRABELIX.App.Shared;
 using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;

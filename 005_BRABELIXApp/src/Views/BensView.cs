@@ -7,8 +7,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BRABELIX.Data.Db;
-using BRABELIX.Import.Inventario;
 using BRABELIX.Motores;
 
 namespace BRABELIX.App.Views;

@@ -29,11 +29,6 @@ public partial class CalendarioView : UserControl
     public static readonly IDataTemplate CartaoDoMesTemplate =
         new FuncDataTemplate<object>((_, _) => CriarCartaoDoMes());
 
-    public CalendarioView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Binding DoAncestral(System.Type tipo, string caminho) =>
         new Binding(caminho)
         {

@@ -15,7 +15,7 @@ namespace BRABELIX.App.Views;
 /// para automação: <see cref="ValorId"/> identifica o valor e
 /// <c>{ValorId}-rotulo</c> / <c>{ValorId}-detalhe</c> o restante.
 /// </summary>
-public class CartaoDeNumero : Border
+public partial class CartaoDeNumero : Border
 {
     public static readonly StyledProperty<string> RotuloProperty =
         AvaloniaProperty.Register<CartaoDeNumero, string>(nameof(Rotulo), "");

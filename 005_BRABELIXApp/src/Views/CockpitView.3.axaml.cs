@@ -27,7 +27,7 @@ public partial class CockpitView : UserControl
         var linha = new Border();
         linha.Classes.Add("linha-tabela");
         AutomationProperties.SetAutomationId(linha, "cockpit-vencimento");
-        linha.Bind(AutomationProperties.NameProperty, new Binding("RotuloAcessivel"));
+        linha.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
         // The star column gives the text whatever width remains, which lets descriptions trim
         // instead of pushing the amount out of view.
@@ -48,7 +48,7 @@ public partial class CockpitView : UserControl
 
         var data = new TextBlock();
         Grid.SetColumn(data, 1);
-        data.Bind(TextBlock.TextProperty, new Binding("DataCurta"));
+        data.Bind(TextBlock.TextProperty, new Binding("DataFmt"));
         data.Classes.Add("muted");
         // The fixed width keeps dates aligned across rows, since each row has its own grid.
         data.Width = 48;
@@ -68,20 +68,20 @@ public partial class CockpitView : UserControl
         textos.Children.Add(descricao);
 
         var quando = new TextBlock();
-        quando.Bind(TextBlock.TextProperty, new Binding("Quando"));
+        quando.Bind(TextBlock.TextProperty, new Binding("DetalheFmt"));
         quando.Classes.Add("footnote");
         quando.TextTrimming = TextTrimming.CharacterEllipsis;
         // When TemQuando is false the note takes no space and the row shrinks to one line.
-        quando.Bind(Visual.IsVisibleProperty, new Binding("TemQuando"));
-        quando.Bind(ToolTip.TipProperty, new Binding("Quando"));
+        quando.Bind(Visual.IsVisibleProperty, new Binding("TemDetalhe"));
+        quando.Bind(ToolTip.TipProperty, new Binding("DetalheFmt"));
         AutomationProperties.SetAutomationId(quando, "cockpit-vencimento-quando");
         textos.Children.Add(quando);
 
         var valor = new TextBlock();
         Grid.SetColumn(valor, 3);
-        valor.Bind(TextBlock.TextProperty, new Binding("ValorFormatado"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         // The "neg" class stays applied only while EhNegativo is true.
-        valor.BindClass("neg", new Binding("EhNegativo"), null);
+        valor.BindClass("neg", new Binding("Negativo"), null);
         valor.TextAlignment = TextAlignment.Right;
         valor.Margin = new Thickness(8, 0, 0, 0);
         AutomationProperties.SetAutomationId(valor, "cockpit-vencimento-valor");

@@ -17,10 +17,8 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class CockpitView : UserControl
 {
-    public CockpitView() => InitializeComponent();
-
     /// <summary>Modelo de uma linha de lançamento do cockpit.</summary>
-    internal static readonly FuncDataTemplate<object> ModeloLinha = new((_, _) => CriarLinha());
+    public static readonly FuncDataTemplate<object> ModeloLinha = new((_, _) => CriarLinha());
 
     /// <summary>
     /// Each row's DataContext is its entry, but the commands and NaoOcupado live on the
@@ -51,7 +49,7 @@ public partial class CockpitView : UserControl
         // aligned from row to row.
         var data = new TextBlock { Width = 70, VerticalAlignment = VerticalAlignment.Top };
         Grid.SetColumn(data, 0);
-        data.Bind(TextBlock.TextProperty, new Binding("DataTexto"));
+        data.Bind(TextBlock.TextProperty, new Binding("DataFmt"));
         data.Classes.Add("muted");
         grade.Children.Add(data);
 
@@ -66,9 +64,9 @@ public partial class CockpitView : UserControl
         textos.Children.Add(descricao);
 
         var conta = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-        conta.Bind(TextBlock.TextProperty, new Binding("ContaTexto"));
+        conta.Bind(TextBlock.TextProperty, new Binding("Conta"));
         conta.Classes.Add("footnote");
-        conta.Bind(ToolTip.TipProperty, new Binding("ContaTexto"));
+        conta.Bind(ToolTip.TipProperty, new Binding("Conta"));
         AutomationProperties.SetAutomationId(conta, "cockpit-conta");
         textos.Children.Add(conta);
 
@@ -78,12 +76,12 @@ public partial class CockpitView : UserControl
             TextAlignment = TextAlignment.Right
         };
         Grid.SetColumn(valor, 2);
-        valor.Bind(TextBlock.TextProperty, new Binding("ValorTexto"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         // The neg class is toggled by Negativo, so negative amounts are marked by style and not by
         // the text.
         valor.BindClass("neg", new Binding("Negativo"), null);
         // Screen readers announce ValorFalado instead of the formatted ValorTexto.
-        valor.Bind(AutomationProperties.NameProperty, new Binding("ValorFalado"));
+        valor.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
         AutomationProperties.SetAutomationId(valor, "cockpit-valor");
         grade.Children.Add(valor);
 
@@ -99,7 +97,7 @@ public partial class CockpitView : UserControl
         editar.Classes.Add("link");
         editar.Classes.Add("gesto");
         editar.Bind(Visual.IsVisibleProperty, new Binding("PodeEditar"));
-        editar.Bind(InputElement.IsEnabledProperty, DoCockpit("NaoOcupado"));
+        editar.Bind(InputElement.IsEnabledProperty, DoCockpit("PodeEscrever"));
         editar.Bind(Button.CommandProperty, DoCockpit("EditarCommand"));
         // The entry Id tells the shared command which row to act on.
         editar.Bind(Button.CommandParameterProperty, new Binding("Id"));
@@ -111,11 +109,11 @@ public partial class CockpitView : UserControl
         var excluir = new Button { Content = "excluir", Padding = new Thickness(4, 0, 4, 0) };
         excluir.Classes.Add("link");
         excluir.Classes.Add("gesto");
-        excluir.Bind(Visual.IsVisibleProperty, new Binding("PodeExcluir"));
-        excluir.Bind(InputElement.IsEnabledProperty, DoCockpit("NaoOcupado"));
+        excluir.Bind(Visual.IsVisibleProperty, new Binding("PodeEditar"));
+        excluir.Bind(InputElement.IsEnabledProperty, DoCockpit("PodeEscrever"));
         // This only asks for deletion. Nothing is removed until the confirmation below is
         // accepted.
-        excluir.Bind(Button.CommandProperty, DoCockpit("PedirExclusaoCommand"));
+        excluir.Bind(Button.CommandProperty, DoCockpit("ExcluirCommand"));
         excluir.Bind(Button.CommandParameterProperty, new Binding("Id"));
         ToolTip.SetTip(excluir, "Excluir este lançamento");
         AutomationProperties.SetAutomationId(excluir, "cockpit-excluir");
@@ -132,7 +130,7 @@ public partial class CockpitView : UserControl
         // Auto, so it takes no space while hidden.
         Grid.SetRow(confirmacao, 1);
         Grid.SetColumnSpan(confirmacao, 4);
-        confirmacao.Bind(Visual.IsVisibleProperty, new Binding("ConfirmandoExclusao"));
+        confirmacao.Bind(Visual.IsVisibleProperty, new Binding("Perguntando"));
         grade.Children.Add(confirmacao);
 
         var pergunta = new TextBlock
@@ -147,9 +145,9 @@ public partial class CockpitView : UserControl
         sim.Classes.Add("danger");
         // Disabled while the view model is busy, so a repeated click cannot start a second
         // deletion.
-        sim.Bind(InputElement.IsEnabledProperty, DoCockpit("NaoOcupado"));
+        sim.Bind(InputElement.IsEnabledProperty, DoCockpit("PodeEscrever"));
         // The delete runs only from this button, after the row has shown ConfirmandoExclusao.
-        sim.Bind(Button.CommandProperty, DoCockpit("ConfirmarExclusaoCommand"));
+        sim.Bind(Button.CommandProperty, DoCockpit("ConfirmarExcluirCommand"));
         sim.Bind(Button.CommandParameterProperty, new Binding("Id"));
         AutomationProperties.SetAutomationId(sim, "cockpit-excluir-sim");
         AutomationProperties.SetName(sim, "Confirmar: excluir este lançamento");
@@ -157,7 +155,7 @@ public partial class CockpitView : UserControl
 
         var cancelar = new Button { Content = "Cancelar" };
         cancelar.Classes.Add("secondary");
-        cancelar.Bind(Button.CommandProperty, DoCockpit("CancelarExclusaoCommand"));
+        cancelar.Bind(Button.CommandProperty, DoCockpit("CancelarExcluirCommand"));
         AutomationProperties.SetAutomationId(cancelar, "cockpit-excluir-cancelar");
         AutomationProperties.SetName(cancelar, "Cancelar sem excluir");
         confirmacao.Children.Add(cancelar);

@@ -9,22 +9,16 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using BRABELIX.Data.Models;
 
 namespace BRABELIX.App.Views;
 
 public partial class CockpitView : UserControl
 {
-    private static readonly IDataTemplate TemplateDaPrimeiraLista =
+    public static readonly IDataTemplate TemplateDaPrimeiraLista =
         new FuncDataTemplate<object>((_, _) => CriarLinhaDaLista());
 
-    private static readonly IDataTemplate TemplateDaSegundaLista =
+    public static readonly IDataTemplate TemplateDaSegundaLista =
         new FuncDataTemplate<object>((_, _) => CriarLinhaDaLista());
-
-    public CockpitView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Chaining to this() makes sure InitializeComponent runs before the view model is assigned.
@@ -74,7 +68,7 @@ public partial class CockpitView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(valor, 2);
-        valor.Bind(TextBlock.TextProperty, new Binding("ValorFormatado"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         grid.Children.Add(valor);
 
         var percentual = new TextBlock
@@ -83,7 +77,7 @@ public partial class CockpitView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(percentual, 3);
-        percentual.Bind(TextBlock.TextProperty, new Binding("PercentualFormatado"));
+        percentual.Bind(TextBlock.TextProperty, new Binding("ParteFmt"));
         percentual.Classes.Add("muted");
         grid.Children.Add(percentual);
 

@@ -30,7 +30,7 @@ public partial class CockpitView : UserControl
 
     public CockpitView()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
         DataContextChanged += (_, _) => Ligar();
         Ligar();
 

@@ -10,10 +10,9 @@ namespace BRABELIX.App.Views;
 /// <summary>Code-behind do cockpit.</summary>
 public partial class CockpitView : UserControl
 {
-    public CockpitView()
-    {
-        InitializeComponent();
-    }
+    /// <summary>Modelo de cada empresa no Início.</summary>
+    public static readonly Avalonia.Controls.Templates.FuncDataTemplate<object> ModeloEmpresa =
+        new((_, _) => CriarCartaoEmpresa());
 
     /// <summary>Cartão de uma empresa no cockpit: nome, caixa de hoje e resumo do mês.</summary>
     private static Control CriarCartaoEmpresa()
@@ -46,13 +45,13 @@ public partial class CockpitView : UserControl
 
         var caixa = new TextBlock();
         painel.Children.Add(caixa);
-        caixa.Bind(TextBlock.TextProperty, new Binding("CaixaHoje"));
+        caixa.Bind(TextBlock.TextProperty, new Binding("CaixaFmt"));
         caixa.Classes.Add("kpi-valor");
         AutomationProperties.SetAutomationId(caixa, "cockpit-empresa-caixa");
 
         var detalheCaixa = new TextBlock();
         painel.Children.Add(detalheCaixa);
-        detalheCaixa.Bind(TextBlock.TextProperty, new Binding("CaixaDetalhe"));
+        detalheCaixa.Bind(TextBlock.TextProperty, new Binding("ContasFmt"));
         detalheCaixa.Classes.Add("kpi-detalhe");
 
         // Labels take the star column and values the auto column, so the amounts line up against
@@ -74,7 +73,7 @@ public partial class CockpitView : UserControl
         var entradas = new TextBlock { TextAlignment = TextAlignment.Right };
         Grid.SetRow(entradas, 0);
         Grid.SetColumn(entradas, 1);
-        entradas.Bind(TextBlock.TextProperty, new Binding("EntradasMes"));
+        entradas.Bind(TextBlock.TextProperty, new Binding("EntradasFmt"));
         grade.Children.Add(entradas);
 
         var rotuloSaidas = new TextBlock { Text = "Saídas do mês" };
@@ -86,7 +85,7 @@ public partial class CockpitView : UserControl
         var saidas = new TextBlock { TextAlignment = TextAlignment.Right };
         Grid.SetRow(saidas, 1);
         Grid.SetColumn(saidas, 1);
-        saidas.Bind(TextBlock.TextProperty, new Binding("SaidasMes"));
+        saidas.Bind(TextBlock.TextProperty, new Binding("SaidasFmt"));
         grade.Children.Add(saidas);
 
         var rotuloResultado = new TextBlock
@@ -103,12 +102,12 @@ public partial class CockpitView : UserControl
         grade.Children.Add(resultado);
         Grid.SetRow(resultado, 2);
         Grid.SetColumn(resultado, 1);
-        resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoMes"));
+        resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoFmt"));
         // Both class bindings use no anchor, so the tint follows the card's data context; when
         // neither flag is true the value shows untinted, and if both were true it would carry both
         // classes.
-        resultado.BindClass("neg", new Binding("ResultadoNegativo"), null);
-        resultado.BindClass("pos", new Binding("ResultadoPositivo"), null);
+        resultado.BindClass("neg", new Binding("Negativo"), null);
+        resultado.BindClass("pos", new Binding("Positivo"), null);
         resultado.FontWeight = FontWeight.SemiBold;
         resultado.TextAlignment = TextAlignment.Right;
         // Polite lets screen readers announce a changed month result after current speech rather

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
-using BRABELIX.App.Messaging;
 using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
-using BRABELIX.Data.Modelos;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

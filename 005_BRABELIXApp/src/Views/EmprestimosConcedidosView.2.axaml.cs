@@ -20,11 +20,6 @@ public partial class EmprestimosConcedidosView : UserControl
     public static readonly FuncDataTemplate<object> MovimentoTemplate =
         new((_, _) => CriarLinhaMovimento());
 
-    public EmprestimosConcedidosView()
-    {
-        InitializeComponent();
-    }
-
     private static Control CriarLinhaEmprestimo()
     {
         // Debtor and creditor share the leftover width equally; the three fixed columns keep dates

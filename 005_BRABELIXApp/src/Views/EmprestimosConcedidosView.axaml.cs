@@ -11,9 +11,4 @@ public partial class EmprestimosConcedidosView : UserControl
         // Without loading the XAML, the view has no content or named controls.
         InitializeComponent();
     }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 }

@@ -100,14 +100,4 @@ public partial class EspelhoDirpfView : UserControl
 
         return grade;
     }
-
-    private void AoResolver(object? s, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        // The Tag carries the bound SecaoRef, so a click does nothing when it is not a string, and
-        // nothing when AbrirAreaDoEspelho is unset.
-        if (s is Control { Tag: string secaoRef })
-        {
-            AppServices.AbrirAreaDoEspelho?.Invoke(secaoRef);
-        }
-    }
 }

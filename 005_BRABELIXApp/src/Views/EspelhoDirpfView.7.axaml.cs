@@ -6,15 +6,12 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using BRABELIX.Import.Lotes;
 
 namespace BRABELIX.App.Views;
 
 /// <summary>Espelho DIRPF: juros com IR pendente + imóveis/bens a pré-preencher.</summary>
 public partial class EspelhoDirpfView : UserControl
 {
-    public EspelhoDirpfView() => InitializeComponent();
-
     /// <summary>Linha da ficha: descrição/detalhe, valor anterior e valor.</summary>
     private static Control CriarLinhaFicha()
     {

@@ -12,12 +12,8 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using BRABELIX.App.Aplicacao;
 using BRABELIX.App.ViewModels;
-using BRABELIX.App.ViewModels.Itens;
-using BRABELIX.App.Workers;
 using BRABELIX.Contracts;
-using BRABELIX.Data.Repositorios;
 
 namespace BRABELIX.App.Views;
 

@@ -5,16 +5,14 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
-using BRABELIX.Data.Repositorios;
 
 namespace BRABELIX.App.Views;
 
 public partial class ExtratoView : UserControl
 {
-    public ExtratoView()
+    /// <summary>Liga a linha do acumulado ao VM (chamado pelo construtor).</summary>
+    private void LigarLinhaDoAcumulado()
     {
-        InitializeComponent();
-
         DataContextChanged += (_, _) =>
         {
             if (DataContext is not ExtratoViewModel vm)

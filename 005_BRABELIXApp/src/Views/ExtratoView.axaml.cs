@@ -27,9 +27,10 @@ public partial class ExtratoView : UserControl
     {
         // Loads the layout before handlers are attached, so the named sections exist when Aplicar
         // first runs.
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
         // Liga a linha da visão ao VM quando o DataContext chega/muda.
         DataContextChanged += (_, _) => LigarLinha();
+        LigarLinhaDoAcumulado();
         // Liga o foco do modo Conferir.
         DataContextChanged += (_, _) => LigarOFocoDoModoConferir();
     }

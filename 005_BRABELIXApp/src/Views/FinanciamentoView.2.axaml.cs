@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
-using BRABELIX.App.Controles;
 using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
-using BRABELIX.App.Estilo;
 using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;
@@ -252,20 +251,6 @@ public partial class FinanciamentoView : UserControl
         AutomationProperties.SetAutomationId(botao, id);
         AutomationProperties.SetName(botao, nome);
         return botao;
-    }
-
-    /// <summary>Um campo do formulário: o rótulo em cima, o controle embaixo.</summary>
-    private static StackPanel Campo(string rotulo, Control controle)
-    {
-        // The "campo" and "rotulo" classes carry the spacing and the label look, which come from
-        // the styles.
-        var campo = new StackPanel();
-        campo.Classes.Add("campo");
-        var texto = new TextBlock { Text = rotulo };
-        texto.Classes.Add("rotulo");
-        campo.Children.Add(texto);
-        campo.Children.Add(controle);
-        return campo;
     }
 
     /// <summary>Uma propriedade da tela, lida do ItemsControl que contém a linha.</summary>

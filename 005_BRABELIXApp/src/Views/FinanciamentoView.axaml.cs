@@ -5,11 +5,11 @@ namespace BRABELIX.App.Views
     public partial class FinanciamentoView : UserControl
     {
         /// <summary>
-        /// InitializeComponent must run first so the XAML-defined controls exist before use.
+        /// The screen is built in code (MontarConteudo, FinanciamentoView.2.axaml.cs).
         /// </summary>
         public FinanciamentoView()
         {
-            InitializeComponent();
+            MontarConteudo();
         }
     }
 }

@@ -33,8 +33,6 @@ public partial class ImplantacaoView : UserControl
     internal static readonly IDataTemplate TextoTemplate =
         new FuncDataTemplate<object>((_, _) => CriarTexto());
 
-    public ImplantacaoView() => InitializeComponent();
-
     private static TextBlock CriarAviso()
     {
         var texto = new TextBlock

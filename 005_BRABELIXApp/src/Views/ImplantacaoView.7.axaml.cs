@@ -16,11 +16,6 @@ namespace BRABELIX.App.Views;
 
 public partial class ImplantacaoView : UserControl
 {
-    public ImplantacaoView()
-    {
-        InitializeComponent();
-    }
-
     private static Control CriarLinhaDoItem()
     {
         var painel = new StackPanel

@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using BRABELIX.App.ViewModels;
 using BRABELIX.Contracts;
-using BRABELIX.Data.Perguntas;
 
 namespace BRABELIX.App.Views;
 

@@ -11,6 +11,6 @@ public partial class ImplantacaoView : UserControl
     public ImplantacaoView()
     {
         // Must run first so named controls exist before any later access.
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
     }
 }

@@ -7,8 +7,6 @@ namespace BRABELIX.App.Views;
 
 public partial class AtivosView : UserControl
 {
-    public AtivosView() => InitializeComponent();
-
     /// <summary>
     /// With no path, the binding passes the whole data item to the converter, not one of its
     /// properties.

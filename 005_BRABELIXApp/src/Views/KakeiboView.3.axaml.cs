@@ -14,11 +14,6 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class KakeiboView : UserControl
 {
-    public KakeiboView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row whose bindings resolve against the row's data context, so the same control
     /// works for every spending group.

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BRABELIX.App.ViewModels;
-using BRABELIX.Motores.Metas;
 
 namespace BRABELIX.App.Views;
 
@@ -17,8 +16,6 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class MetasView : UserControl
 {
-    public MetasView() => InitializeComponent();
-
     private Window? JanelaPai()
     {
         // Sobe a hierarquia visual atrás da `Window` raiz da janela em que o

@@ -13,10 +13,9 @@ namespace BRABELIX.App.Views;
 
 public partial class MetasView : UserControl
 {
-    public MetasView()
+    /// <summary>Liga o ESC (chamado pelo construtor).</summary>
+    private void LigarTeclado()
     {
-        InitializeComponent();
-
         // ESC fecha o modal aberto. Tratado na View porque não mora na árvore
         // visual do controle com o foco, como o de Aplicações.
         AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Bubble);

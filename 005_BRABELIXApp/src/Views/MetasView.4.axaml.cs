@@ -16,11 +16,6 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class MetasView : UserControl
 {
-    public MetasView()
-    {
-        InitializeComponent();
-    }
-
     private void AoMudarVm(object? sender, EventArgs e)
     {
         // Any other kind of DataContext is ignored, and nothing gets subscribed.

@@ -12,5 +12,7 @@ public partial class MetasView : UserControl
     {
         // Must run first; named controls are null until the XAML loads.
         InitializeComponent();
+        LigarTeclado();
+        DataContextChanged += AoMudarVm;
     }
 }

@@ -8,9 +8,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.ViewModels;
-using BRABELIX.App.Views.Graficos;
 using BRABELIX.Contracts;
-using BRABELIX.Data.Repositorios;
 using BRABELIX.Motores;
 
 namespace BRABELIX.App.Views;

@@ -1,7 +1,6 @@
 using System.CodeDom.Compiler;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using BRABELIX.App.Controls;
 
 namespace BRABELIX.App.Views;
 
