@@ -42,11 +42,6 @@ public partial class AplicacoesView : UserControl
     private static readonly IDataTemplate ModeloItemPorTipo =
         new FuncDataTemplate<object?>((_, _) => MontarItemPorTipo());
 
-    public AplicacoesView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// The binding has no path, so the converter gets the whole item as its source. Each call
     /// builds a new TextBlock, so the shared static templates never share a control between rows.

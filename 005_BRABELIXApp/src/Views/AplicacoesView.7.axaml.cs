@@ -16,15 +16,13 @@ namespace BRABELIX.App.Views;
 
 public partial class AplicacoesView : UserControl
 {
-    public AplicacoesView() => InitializeComponent();
-
     /// <summary>
     /// Row template built in code rather than markup. The second argument turns on container
-    /// recycling, so a control tree built here can be reused for another AplicacaoLinha. Any state
+    /// recycling, so a control tree built here can be reused for another AplicacaoLinhaVM. Any state
     /// held only by the controls, such as the «Detalhes» toggle, can therefore carry over between
     /// rows.
     /// </summary>
-    internal static FuncDataTemplate<AplicacaoLinha> ModeloDaLinha { get; } =
+    internal static FuncDataTemplate<AplicacaoLinhaVM> ModeloDaLinha { get; } =
         new((_, escopo) => CriarLinha(escopo), true);
 
     private void AposAbrir(object sender, RoutedEventArgs e)
@@ -62,7 +60,7 @@ public partial class AplicacoesView : UserControl
     /// <summary>
     /// Binds to the DataContext of the nearest ancestor UserControl, which is the screen's view
     /// model, not the row. Use it for commands and for state shared by the whole screen. Plain
-    /// Binding paths inside the template resolve against the AplicacaoLinha.
+    /// Binding paths inside the template resolve against the AplicacaoLinhaVM.
     /// </summary>
     private static Binding DaVista(string caminho) =>
         new("DataContext." + caminho)

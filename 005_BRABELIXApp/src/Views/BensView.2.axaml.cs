@@ -16,10 +16,9 @@ namespace BRABELIX.App.Views;
 
 public partial class BensView : UserControl
 {
-    public BensView()
+    /// <summary>O arrastar do contrato e os diálogos do VM (chamado pelo construtor).</summary>
+    private void LigarContratoEDialogos()
     {
-        InitializeComponent();
-
         // Arrastar e soltar o contrato de financiamento (PDF): abre a leitura
         // assistida, como "Financiamento de um bem" (consentimento do operador
         // no passo 9 antes de o motor rodar).

@@ -11,8 +11,6 @@ namespace BRABELIX.App.Views;
 
 public partial class OpenFinanceDetalheView : UserControl
 {
-    public OpenFinanceDetalheView() => AvaloniaXamlLoader.Load(this);
-
     private static IDataTemplate CriarTemplateTextoSimples() =>
         new FuncDataTemplate<object>((_, _) =>
         {

@@ -16,11 +16,6 @@ namespace BRABELIX.App.Views;
 
 public partial class OpenFinanceView : UserControl
 {
-    public OpenFinanceView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a binding that climbs from the row's own DataContext to the nearest ancestor
     /// UserControl and reads the given path on that control's DataContext. Row controls live inside

@@ -12,8 +12,6 @@ namespace BRABELIX.App.Views;
 
 public partial class OpenFinanceView : UserControl
 {
-    public OpenFinanceView() { InitializeComponent(); }
-
     /// <summary>
     /// Item properties are bound by name, so the footnote appears only when TieneDetalle is true.
     /// </summary>

@@ -25,8 +25,6 @@ namespace BRABELIX.App.Views
     /// </summary>
     public partial class OpenFinanceView : UserControl
     {
-        public OpenFinanceView() { InitializeComponent(); }
-
         /// <summary>
         /// Builds the visual tree for one investment row with no event handlers, so every field
         /// reaches the row's data only through bindings resolved against the row's DataContext.

@@ -20,11 +20,6 @@ namespace BRABELIX.App.Views;
 /// e a opção de unir a linha à transferência que já existe na outra conta.</summary>
 public partial class OpenFinanceDetalheView : UserControl
 {
-    public OpenFinanceDetalheView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>O modelo de cada linha do extrato.</summary>
     internal static readonly FuncDataTemplate<object> ModeloDaLinha =
         new FuncDataTemplate<object>((_, _) => ConstruirLinha());

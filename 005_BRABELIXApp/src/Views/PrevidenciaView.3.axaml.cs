@@ -14,8 +14,6 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class PrevidenciaView : UserControl
 {
-    public PrevidenciaView() => InitializeComponent();
-
     /// <summary>Posição do Open Finance, com o botão que a usa no cadastro.</summary>
     internal static readonly IDataTemplate PosicaoOpenFinanceTemplate =
         new FuncDataTemplate<object>((_, _) => CriarLinhaPosicao());

@@ -11,11 +11,6 @@ namespace BRABELIX.App.Views;
 
 public partial class RelatoriosView : UserControl
 {
-    public RelatoriosView()
-    {
-        InitializeComponent();
-    }
-
     private void OnComparacaoKeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
     {
         // Both Enter and Return are accepted, and the CanExecute check comes first so an

@@ -120,13 +120,6 @@ public partial class RelatoriosView : UserControl
         return grade;
     }
 
-    private static Control CriarPainelHorizontal()
-    {
-        return new StackPanel
-        {
-            Orientation = Orientation.Horizontal
-        };
-    }
 
     /// <summary>
     /// Binding with no path takes the whole data context as the header text. The fixed width of 74

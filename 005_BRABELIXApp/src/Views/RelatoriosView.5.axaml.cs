@@ -15,16 +15,6 @@ namespace BRABELIX.App.Views;
 
 public partial class RelatoriosView : UserControl
 {
-    public RelatoriosView()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one grade row: fixed-width name column, one cell per item in Valores, then the total.
     /// Column widths (160, 74 per cell, 100) must match any header row, or the columns drift out of

@@ -29,10 +29,10 @@ public partial class RelatoriosView : UserControl
 {
     private DateTime _mesReferencia = DateTime.Today;
 
-    public RelatoriosView()
+    /// <summary>Atualiza a tela a cada carga (chamado pelo construtor). The view model is the
+    /// navigator's; a «DataContext = new RelatoriosViewModel()» that replaced it stood here.</summary>
+    private void LigarAtualizacao()
     {
-        InitializeComponent();
-        DataContext = new RelatoriosViewModel();
         // Loaded can fire each time the control is attached, so AtualizarTela has to rebuild
         // everything from scratch.
         Loaded += (_, _) => AtualizarTela();

@@ -22,6 +22,7 @@ public partial class RelatoriosView : UserControl
     public RelatoriosView()
     {
         InitializeComponent();
+        LigarAtualizacao();
         // Ao entrar na janela, a página ganha o seletor nativo da janela, se ainda não tiver um.
         AttachedToVisualTree += (_, _) =>
         {
