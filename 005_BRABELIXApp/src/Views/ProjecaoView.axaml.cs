@@ -10,7 +10,7 @@ public partial class ProjecaoView : UserControl
 
     public ProjecaoView()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
 
         // Each DataContext change subscribes a new PropertyChanged handler on the view model and
         // draws once right away, so the chart shows before the first Leque change.
