@@ -14,6 +14,7 @@ public partial class CalendarioView : UserControl
     public CalendarioView()
     {
         InitializeComponent();
+        MontarLayout();
         // O DataContext chega por vezes depois do anexo ao separador da vista (o separador
         // pede o CalendarioViewModel ao criar-se). Ligamos pelos tres momentos conhecidos
         // para o reatamento ter sempre eco na interface.

@@ -18,7 +18,8 @@ public partial class DarfView : UserControl
 {
     public DarfView()
     {
-        AvaloniaXamlLoader.Load(this);
+        // A tela é montada em código (DarfView.2: MontarTela).
+        MontarTela(this);
 
         // dispara o desenho do gráfico do ano quando o ViewModel é ligado à view.
         DataContextChanged += (_, _) =>
@@ -26,7 +27,7 @@ public partial class DarfView : UserControl
             if (DataContext is DarfViewModel viewModel)
             {
                 // Runs again on every DataContext change, binding the new ViewModel's chart.
-                Desenhador.Ligar(this, nameof(TelaImpostoDoAno), viewModel.GraficoDoAno, 280d);
+                Desenhador.Ligar(this, "TelaImpostoDoAno", viewModel.GraficoDoAno, 280d);
             }
         };
 
