@@ -107,3 +107,33 @@ public static class PontoDeQuebra
             c.Classes.Set("larga", e.NewSize.Width >= GetLargura(c));
     }
 }
+
+/// <summary>
+/// Máscara de dinheiro: ao sair da caixa, o valor digitado (<c>1234,5</c>) fica no formato
+/// brasileiro com duas casas (<c>1.234,50</c>). O que não se lê como número fica como está.
+/// </summary>
+public static class MascaraDeDinheiro
+{
+    public static readonly AttachedProperty<bool> LigadaProperty =
+        AvaloniaProperty.RegisterAttached<TextBox, bool>("Ligada", typeof(MascaraDeDinheiro));
+
+    public static bool GetLigada(TextBox t) => t.GetValue(LigadaProperty);
+    public static void SetLigada(TextBox t, bool ligada) => t.SetValue(LigadaProperty, ligada);
+
+    static MascaraDeDinheiro()
+    {
+        LigadaProperty.Changed.AddClassHandler<TextBox>((t, e) =>
+        {
+            if (e.NewValue is true) t.LostFocus += Formatar;
+            else t.LostFocus -= Formatar;
+        });
+    }
+
+    private static void Formatar(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        var br = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
+        if (sender is TextBox { Text: { Length: > 0 } texto } t
+            && decimal.TryParse(texto, System.Globalization.NumberStyles.Number, br, out var valor))
+            t.Text = valor.ToString("N2", br);
+    }
+}
