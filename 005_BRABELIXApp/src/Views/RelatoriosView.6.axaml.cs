@@ -8,9 +8,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.ViewModels;
-using BRABELIX.App.Views.Graficos;
 using BRABELIX.Contracts;
-using BRABELIX.Data.Repositorios;
 using BRABELIX.Motores;
 
 namespace BRABELIX.App.Views;
@@ -31,10 +29,10 @@ public partial class RelatoriosView : UserControl
 {
     private DateTime _mesReferencia = DateTime.Today;
 
-    public RelatoriosView()
+    /// <summary>Atualiza a tela a cada carga (chamado pelo construtor). The view model is the
+    /// navigator's; a «DataContext = new RelatoriosViewModel()» that replaced it stood here.</summary>
+    private void LigarAtualizacao()
     {
-        InitializeComponent();
-        DataContext = new RelatoriosViewModel();
         // Loaded can fire each time the control is attached, so AtualizarTela has to rebuild
         // everything from scratch.
         Loaded += (_, _) => AtualizarTela();
