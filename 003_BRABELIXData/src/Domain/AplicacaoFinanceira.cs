@@ -115,3 +115,11 @@ public sealed record EventoAplicacao(
         long? origemId = null) =>
         new(0, aplicacaoId, tipo, data, valor, origemId, "");
 }
+
+/// <summary>As classes da aplicação financeira (a coluna <c>classe</c>): renda fixa, fundo e previdência.</summary>
+public static class ClasseAplicacao
+{
+    public const string RendaFixa = "rf";
+    public const string Fundo = "fundo";
+    public const string Previdencia = "previdencia";
+}

@@ -41,6 +41,17 @@ public static class HorizonteDaMeta
 
     public const string Longo = "longo";
 
+    public static readonly IReadOnlyList<string> Todos = [Curto, Medio, Longo];
+
+    /// <summary>O rótulo que o usuário lê no quadro.</summary>
+    public static string Rotulo(string? horizonte) => horizonte switch
+    {
+        Curto => "Curto prazo (até 12 meses)",
+        Medio => "Médio prazo (de 1 a 5 anos)",
+        Longo => "Longo prazo (mais de 5 anos)",
+        _ => horizonte ?? "",
+    };
+
     /// <summary>Até 12 meses o horizonte é curto.</summary>
     public const int MesesCurto = 12;
 

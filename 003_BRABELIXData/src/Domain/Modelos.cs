@@ -36,6 +36,24 @@ public static class ObjetivoDaMeta
 }
 
 /// <summary>
+/// O tipo da meta (M051): a etiqueta reserva uma fatia do patrimônio; a medida só acompanha.
+/// </summary>
+public static class TipoDaMeta
+{
+    public const string Etiqueta = "etiqueta";
+    public const string Medida = "medida";
+
+    public static readonly IReadOnlyList<string> Todos = [Etiqueta, Medida];
+}
+
+/// <summary>Como uma aplicação se aloca numa meta: por percentual da aplicação ou por valor.</summary>
+public static class ModoAlocar
+{
+    public const string Percentual = "percentual";
+    public const string Valor = "valor";
+}
+
+/// <summary>
 /// O índice que corrige o valor alvo da meta.
 /// </summary>
 public static class IndiceDeCorrecao

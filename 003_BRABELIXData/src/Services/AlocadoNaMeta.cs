@@ -38,6 +38,9 @@ public sealed partial record AlocadoNaAplicacao(
     /// True se essa linha e um ativo; false pra meta/caixinha/gastar-depois.
     /// </summary>
     public bool EhAtivo => this.TipoDoAtivo is not null;
+
+    /// <summary>A linha é uma caixinha inteira alocada (por percentual), não uma aplicação dela.</summary>
+    public bool CaixinhaInteira => AplicacaoId == 0 && GrupoId is not null;
 }
 
 /// <summary>
