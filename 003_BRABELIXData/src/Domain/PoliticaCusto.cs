@@ -4,7 +4,7 @@ namespace BRABELIX.Data.Domain;
 /// Política de custo por bem (M013): custo TOTAL pago ou CONSERVADOR (só a parte financiada).
 /// Gravada na coluna bem.politica_custo como "total" / "conservador".
 /// </summary>
-public enum PoliticaCusto { Conservador, TotalPago }
+public enum PoliticaCusto { TotalPago, Conservador }
 
 /// <summary>Extensões da enum PoliticaCusto: ToDb/Parse.</summary>
 public static class PoliticaCustoX
