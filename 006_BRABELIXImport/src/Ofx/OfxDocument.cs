@@ -51,7 +51,11 @@ public sealed record OfxTransacao(
     string? Nome = null,
     string? RefNum = null,
     string? Sic = null,
-    string? PayeeId = null);
+    string? PayeeId = null)
+{
+    /// <summary>O valor veio ilegível: a linha aparece na prévia, mas não entra.</summary>
+    public bool ValorInvalido { get; init; }
+}
 
 /// <summary>
 /// O saldo da aplicação automática que o extrato informa no começo e no fim do período, à parte
