@@ -1,0 +1,93 @@
+using BRABELIX.Import.B3;
+using BRABELIX.Import.Btg;
+using BRABELIX.Import.Nota;
+using BRABELIX.Import.Pdf;
+using Xunit;
+
+namespace BRABELIX.Tests.Import;
+
+public class NotaEExtratoPdfTests
+{
+    private static NotaCorretagem LerNota(byte[] pdf) => new SinacorNotaParser().Parse(new PdfSharpNotaExtractor().Extrair(pdf));
+
+    [Fact]
+    public void Nota_de_corretagem_em_pdf_da_o_negocio_o_liquido_e_fecha()
+    {
+        var pdf = Arquivos.Pdf([
+            (40, 800, "NOTA DE NEGOCIAÇÃO"), (300, 800, "BTG PACTUAL CTVM S.A."),
+            (40, 770, "12345678"), (120, 770, "1"), (160, 770, "15/01/2025"),
+            (40, 700, "1-BOVESPA"), (100, 700, "C"), (120, 700, "VISTA"), (170, 700, "PETR4"), (220, 700, "ON"),
+            (300, 700, "100"), (360, 700, "30,00"), (430, 700, "3.000,00"), (500, 700, "D"),
+            (40, 500, "Líquido para"), (120, 500, "17/01/2025"), (430, 500, "3.001,05"), (500, 500, "D"),
+        ]);
+
+        var nota = LerNota(pdf);
+
+        Assert.Equal(("BTG", "12345678", "2025-01-15", "2025-01-17", 3001.05m, "D"),
+            (nota.Corretora, nota.NrNota, nota.DataPregaoIso, nota.LiquidacaoIso, nota.Liquido, nota.LiquidoDc));
+        var negocio = Assert.Single(nota.Negocios);
+        Assert.Equal(("C", "PETR4", 100m, 30m, 3000m), (negocio.Cv, negocio.Ticker, negocio.Quantidade, negocio.Preco, negocio.Valor));
+        Assert.Equal(1.05m, nota.Custos);
+        Assert.True(nota.Fecha);
+        Assert.Empty(nota.Erros);
+    }
+
+    [Fact]
+    public void Pdf_que_nao_e_nota_nao_tem_numero_liquido_nem_negocio()
+    {
+        var nota = LerNota(Arquivos.Pdf([(40, 800, "Relatório anual do condomínio")]));
+
+        Assert.False(nota.Fecha);
+        Assert.Empty(nota.Negocios);
+        Assert.Contains("Nr. nota não encontrado no cabeçalho.", nota.Erros);
+        Assert.Contains("Nenhuma operação à vista ou de opções reconhecida.", nota.Erros);
+    }
+
+    [Fact]
+    public void Extrato_da_conta_investimento_do_btg_em_pdf_vira_as_transacoes()
+    {
+        var pdf = Arquivos.Pdf([
+            (40, 800, "Extrato da Conta Investimento"),
+            (40, 785, "Conta investimento 001234567"),
+            (40, 770, "Período de 01/01/2025 a 31/01/2025"),
+            (40, 740, "Conta corrente - Movimentação"),
+            (40, 725, "Data"), (110, 725, "Histórico"), (300, 725, "Movimentação R$"), (420, 725, "Saldo R$"),
+            (40, 710, "01/01/2025"), (110, 710, "Saldo Anterior"), (470, 710, "1.000,00"),
+            (40, 695, "05/01/2025"), (110, 695, "PIX RECEBIDO FULANO"), (330, 695, "500,00"), (470, 695, "1.500,00"),
+            (40, 680, "10/01/2025"), (110, 680, "COMPRA CARTAO"), (330, 680, "-200,00"), (470, 680, "1.300,00"),
+            (40, 665, "31/01/2025"), (110, 665, "Saldo Final"), (470, 665, "1.300,00"),
+        ]);
+
+        var doc = ExtratoDeArquivo.Reconhecer(pdf, "extrato.pdf")!;
+
+        Assert.Equal(("208", "001234567", 1300m, "2025-01-01", "2025-01-31"), (doc.BankId, doc.AcctId, doc.LedgerBal, doc.DtStartIso, doc.DtEndIso));
+        Assert.Equal([("2025-01-05", 500m, "PIX RECEBIDO FULANO"), ("2025-01-10", -200m, "COMPRA CARTAO")],
+            doc.Transacoes.Select(t => (t.DataIso, t.Valor, t.Memo)));
+        Assert.Empty(doc.Erros);
+    }
+
+    [Fact]
+    public void Nota_de_criptoativos_do_btg_vira_compra_e_venda_com_a_taxa_rateada()
+    {
+        var pdf = Arquivos.Pdf([
+            (40, 800, "NOTA DE NEGOCIAÇÃO DE CRIPTOATIVOS"), (300, 800, "BTG Pactual"),
+            (40, 780, "Nº da nota"), (120, 780, "98765"), (200, 780, "Data da operação"), (300, 780, "03/02/2025"),
+            (40, 750, "Operação"), (120, 750, "Ativo"), (300, 750, "Quantidade"), (380, 750, "Preço R$"), (460, 750, "Valor R$"),
+            (40, 735, "Compra"), (120, 735, "MERCADO BITCOIN S.A. (XBT)"), (300, 735, "0,01000000"), (380, 735, "600.000,00"), (460, 735, "6.000,00"),
+            (40, 720, "Venda"), (120, 720, "ETHEREUM (ETH)"), (300, 720, "1,5"), (380, 720, "20.000,00"), (460, 720, "30.000,00"),
+            (40, 690, "Corretagem"), (460, 690, "36,00"),
+            (40, 675, "Valor líquido"), (460, 675, "23.964,00"),
+        ]);
+        using var b = new BaseTemporaria();
+        var svc = new B3ImportService(b.Conn);
+
+        var previa = svc.AnalisarNotaCripto("nota.pdf", PdfTextoExtractor.Linhas(pdf), "h1");
+
+        Assert.Equal([("2025-02-03", DestinoB3.CriptoCompra, "BTC", 0.01m, 600000m, 6000m, 6m), ("2025-02-03", DestinoB3.CriptoVenda, "ETH", 1.5m, 20000m, 30000m, 30m)],
+            previa.Itens.Select(i => i.Linha).Select(l => (l.DataIso, l.Destino, l.Ticker, l.Quantidade!.Value, l.PrecoUnitario!.Value, l.Valor!.Value, l.Custos!.Value)));
+        Assert.Equal((2, 0), (previa.Importaveis, previa.Erros.Count));
+        var outro = svc.AnalisarNotaCripto("nota.pdf", PdfTextoExtractor.Linhas(Arquivos.Pdf([(40, 800, "NOTA DE NEGOCIAÇÃO"), (300, 800, "BTG PACTUAL CTVM S.A.")])), "h2");
+        Assert.Empty(outro.Itens);
+        Assert.StartsWith("este PDF não é uma nota de negociação de criptoativos do BTG", Assert.Single(outro.Erros));
+    }
+}
