@@ -2,6 +2,7 @@ using System.Text;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
+using BRABELIX.Import.Ofx;
 using BRABELIX.Import.Pipeline;
 using Dapper;
 using Xunit;
@@ -60,17 +61,21 @@ public class ImportServiceTests
         var saldoInicial = b.Conn.ExecuteScalar<long>("SELECT id FROM categoria WHERE codigo='V2-11-05-02'");
         lancamentos.Inserir(Lancamento.Novo(b.Conta, "2025-01-08", 1000m, saldoInicial, "Saldo inicial"));
         var aMao = lancamentos.Inserir(Lancamento.Novo(b.Conta, "2025-01-14", -120.40m, null, "mercado do mês"));
+        lancamentos.Inserir(Lancamento.Novo(b.Conta, "2025-01-12", 1500m, null, "Salário", null, "csv:outro-arquivo"));
         var svc = new ImportService(b.Conn);
         var previa = svc.Analisar(OfxECsvTests.Ofx(
             ("20250105", "-50.00", "A1", "PADARIA"), ("20250110", "0.00", "A9", "SALDO ANTERIOR"),
             ("20250112", "1500.00", "A2", "SALARIO"), ("20250115", "-120.40", "A3", "MERCADO")), "extrato.ofx");
 
         Assert.Equal(1, svc.CasarComOutraFonte(previa, b.Conta));
+        svc.MarcarPossiveisRepeticoes(previa, b.Conta);
         svc.DesmarcarAntesDoSaldoInicial(previa, b.Conta);
 
         Assert.Equal([StatusItem.Importavel, StatusItem.PseudoSaldo, StatusItem.Importavel, StatusItem.Duplicata], previa.Itens.Select(i => i.Status));
-        Assert.Equal([false, false, true, false], previa.Itens.Select(i => i.Incluir));
+        Assert.Equal([false, false, false, false], previa.Itens.Select(i => i.Incluir));
         Assert.Contains("antes do saldo inicial", previa.Itens[0].Motivo);
+        Assert.Equal(1, previa.PossiveisRepeticoes);
+        previa.Itens[2].Incluir = true;   // o usuário confere: o salário é outro movimento
         Assert.Equal(1, svc.Confirmar(previa, b.Conta));
         Assert.Equal((1, 1), (svc.UltimosJaLancados, svc.UltimosDatadosPeloExtrato));
         // O lançado à mão passa à data do extrato e fica com o código dele: a releitura não o traz de novo.
@@ -107,5 +112,24 @@ public class ImportServiceTests
         Assert.Equal(1, svc.UltimasParcelasCasadas);
         var parcela = new LancamentoRepository(b.Conn).Obter(compra.Filhas[1].Id)!;
         Assert.Equal((previa.Itens[0].IdExterno, true), (parcela.IdExterno, parcela.Conciliado));
+    }
+
+    [Fact]
+    public void Open_finance_o_valor_que_a_instituicao_mudou_segue_salvo_no_que_o_usuario_editou()
+    {
+        using var b = new BaseTemporaria();
+        var svc = new ImportService(b.Conn);
+        OfxDocument Doc(decimal uber, decimal loja) => new("of:Banco", "1", "BRL", null, null, null,
+            [new OfxTransacao("DEBIT", "2025-03-02", uber, "of:t1", "UBER"), new OfxTransacao("DEBIT", "2025-03-03", loja, "of:t2", "LOJA USD")], []);
+        svc.Confirmar(svc.Analisar(Doc(-20m, -100m), "Open Finance · Banco", "h1"), b.Conta);
+        b.Conn.Execute("UPDATE lancamento SET valor='-25' WHERE id_externo='of:t1'");
+
+        var r = svc.AplicarAtualizacoes(Doc(-22m, -104.50m), b.Conta, "2025-03-10");
+
+        Assert.Equal(1, r.Atualizadas);
+        Assert.Equal(-104.50m, b.Conn.ExecuteScalar<decimal>("SELECT valor FROM lancamento WHERE id_externo='of:t2'"));
+        var p = Assert.Single(r.Pendentes);
+        Assert.Equal(("of:t1", -22m, -25m), (p.IdExterno, p.NaInstituicao, p.NoBrabelix));
+        Assert.Equal(0, svc.Analisar(Doc(-22m, -104.50m), "Open Finance · Banco", "h2").Importaveis);
     }
 }
