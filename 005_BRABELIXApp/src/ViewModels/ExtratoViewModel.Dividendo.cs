@@ -325,9 +325,9 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
         if (!DateTime.TryParseExact(dataIso, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var venc))
             return Array.Empty<CasamentoDeCompromisso.LinhaParaLigar>();
         return new CasamentoDeCompromisso(_conn).CandidatosParaLigar(conta, dataIso, valor)
-            .Where(l => Math.Abs((DateTime.ParseExact(l.DataIso, "yyyy-MM-dd", CultureInfo.InvariantCulture) - venc).Days) <= LigarPrevistoViewModel.JanelaEmDias
-                     && LancamentoMatcher.Diferenca(Math.Abs(valor), Math.Abs(l.Valor), valor < 0) <= LigarPrevistoViewModel.ToleranciaBase)
-            .OrderBy(l => LancamentoMatcher.Diferenca(Math.Abs(valor), Math.Abs(l.Valor), valor < 0)).ThenBy(l => Math.Abs((DateTime.ParseExact(l.DataIso, "yyyy-MM-dd", CultureInfo.InvariantCulture) - venc).Days)).ThenByDescending(l => l.Id)
+            .Where(l => Math.Abs((DateTime.ParseExact(l.Data, "yyyy-MM-dd", CultureInfo.InvariantCulture) - venc).Days) <= CasamentoDeCompromisso.JanelaDaLigacaoDias
+                     && Math.Abs(valor) == Math.Abs(l.Valor))
+            .OrderBy(l => Math.Abs((DateTime.ParseExact(l.Data, "yyyy-MM-dd", CultureInfo.InvariantCulture) - venc).Days)).ThenByDescending(l => l.Id)
             .ToList();
     }
 
