@@ -10,18 +10,15 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using BRABELIX.App.Infra;
-using BRABELIX.App.Shared;
 using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;
 
 public partial class BensView : UserControl
 {
-    public BensView()
+    /// <summary>O arrastar do contrato e os diálogos do VM (chamado pelo construtor).</summary>
+    private void LigarContratoEDialogos()
     {
-        InitializeComponent();
-
         // Arrastar e soltar o contrato de financiamento (PDF): abre a leitura
         // assistida, como "Financiamento de um bem" (consentimento do operador
         // no passo 9 antes de o motor rodar).
