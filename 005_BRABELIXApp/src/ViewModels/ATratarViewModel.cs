@@ -49,6 +49,9 @@ public sealed class ItemATratarVM(ItemATratar item) : ObservableObject
         ? quando.ToLocalTime().ToString("dd/MM HH:mm", System.Globalization.CultureInfo.InvariantCulture)
         : Item.CriadoEm;
 
+    /// <summary>Uma transferência que o app uniu e que espera confirmação (a linha oferece «Desunir as duas linhas»).</summary>
+    public bool EhTransferencia => Item.Tipo == "transferencia-unida";
+
     /// <summary>O aviso tem para onde levar (o botão «Ir para…»)?</summary>
     public bool TemRota => !string.IsNullOrWhiteSpace(Item.Rota);
 

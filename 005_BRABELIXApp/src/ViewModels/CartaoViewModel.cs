@@ -162,12 +162,42 @@ public sealed class CartaoViewModel : ViewModelBase, IOfereceSelecao
         _linhasDoCartao = _extrato.Extrato(_contaId, de, "9999-12-31");
         _catNomes = _categorias.Listar().ToDictionary(k => k.Id, k => k.Nome);
         _divididos = _partes.DaConta(_contaId);
+        _parcelas = NumerarParcelas(_linhasDoCartao);
         SaldoInicialTxt = MontarSaldoInicial();
         MostrarLinhas();
         Notificar();
     }
 
     private IReadOnlyList<LinhaExtrato> _linhasDoCartao = Array.Empty<LinhaExtrato>();
+
+    // «n/N» of each instalment of a purchase, by entry id.
+    private IReadOnlyDictionary<long, string> _parcelas = new Dictionary<long, string>();
+
+    private string? ParcelaDe(LinhaExtrato x) => _parcelas.TryGetValue(x.Lancamento.Id, out var p) ? p : null;
+
+    /// <summary>
+    /// Numbers the instalments of each purchase by date (then id): the n-th of the purchase's
+    /// N instalments reads «n/N». A base without the purchase table numbers nothing.
+    /// </summary>
+    private IReadOnlyDictionary<long, string> NumerarParcelas(IReadOnlyList<LinhaExtrato> linhas)
+    {
+        Dictionary<long, int> totais;
+        try
+        {
+            totais = _conn.Query<(long Id, long Total)>("SELECT id, parcelas_total FROM compra_parcelada WHERE conta_id=@c", new { c = _contaId })
+                .ToDictionary(t => t.Id, t => (int)t.Total);
+        }
+        catch (SqliteException) { return new Dictionary<long, string>(); }
+        var numeros = new Dictionary<long, string>();
+        foreach (var g in linhas.Where(x => x.Lancamento.CompraParceladaId is not null).GroupBy(x => x.Lancamento.CompraParceladaId!.Value))
+        {
+            var n = 0;
+            var total = totais.TryGetValue(g.Key, out var t) ? t : g.Count();
+            foreach (var x in g.OrderBy(x => x.Lancamento.Data, StringComparer.Ordinal).ThenBy(x => x.Lancamento.Id))
+                numeros[x.Lancamento.Id] = $"{++n}/{total}";
+        }
+        return numeros;
+    }
     private Dictionary<long, string> _catNomes = new();
     private IReadOnlyDictionary<long, IReadOnlyList<ParteDoLancamento>> _divididos = new Dictionary<long, IReadOnlyList<ParteDoLancamento>>();
 
@@ -271,7 +301,7 @@ public sealed class CartaoViewModel : ViewModelBase, IOfereceSelecao
             : _linhasDoCartao.Where(x => fatura!.Contem(x.Lancamento.Data, x.Lancamento.DataFatura));
         var catNomes = _catNomes;
         var divididos = _divididos;
-        Tronco.Recarregar(linhas.Select(x => new LinhaDoTronco(x, catNomes, divididos, x.Parcela)));
+        Tronco.Recarregar(linhas.Select(x => new LinhaDoTronco(x, catNomes, divididos, ParcelaDe(x))));
     }
 
     public string SaldoInicialTxt { get; private set; } = "";

@@ -309,7 +309,7 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
                 if (l is not null && l.TransferenciaId is not null && codigoDaCategoria is not null)
                 {
                     var eee = new EntreEmpresaESocioService(_conn);
-                    if (eee.EhEntreEmpresaESocio(id))
+                    if (eee.OpcoesDaLinha(id) is not null)
                     {
                         var (arrumou, voz) = eee.Classificar(id, codigoDaCategoria);
                         if (arrumou) arrumados.Add(voz);

@@ -225,8 +225,7 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
 
     private FormularioDoEmprestimoConcedidoVM NovoFormularioDoConcedido()
         => new(_conn,
-            _conn.ExecuteScalar<long?>("SELECT pessoa_id FROM conta WHERE id=@id", new { id = ContaId }),
-            estendeRevisao: false);
+            _conn.ExecuteScalar<long?>("SELECT pessoa_id FROM conta WHERE id=@id", new { id = ContaId }));
 
     /// <summary>A seção aparece na saída da categoria do empréstimo concedido, quando a linha ainda não registrou o crédito.</summary>
     public bool MostraEmprestimoConcedidoNovo
@@ -361,7 +360,7 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
         => c is not null && c.Id == CatsDoTomado.Id;
 
     private bool EhPagamentoDeEmprestimo(CategoriaOpcao? c)
-        => c is not null && CatsDoTomado.Pagamento.Contains(c.Id);
+        => c?.Id is long id && CatsDoTomado.Pagamento.Contains(id);
 
     private bool EhEmprestimoRecebido(long? categoriaId)
         => categoriaId is not null && categoriaId == CatsDoTomado.Id;

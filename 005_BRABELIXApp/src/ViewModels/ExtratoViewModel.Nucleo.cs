@@ -639,11 +639,8 @@ public sealed partial class ExtratoViewModel
                 var compra = compras.Obter(compraId);
                 var parcelas = _conn.Query<long>("SELECT id FROM lancamento WHERE compra_parcelada_id=@compraId", new { compraId })
                     .Select(i => _lanc.Obter(i)).Where(x => x is not null).Select(x => x!).ToList();
-                BRABELIX.Data.Infra.Atomico.Executar(_conn, "excluir_compra_parcelada", () =>
-                {
-                    foreach (var p in parcelas) _lanc.Excluir(p.Id);
-                    compras.Excluir(compraId);
-                });
+                // ExcluirEmBloco takes the installments and the purchase out in one transaction of its own.
+                compras.ExcluirEmBloco(compraId);
                 if (compra is not null) _compraExcluida = (compra, parcelas);
                 Recarregar();
                 voz = $"Compra parcelada excluída inteira: {Plural.De(parcelas.Count, "parcela saiu", "parcelas saíram")} do cartão.";
@@ -974,19 +971,40 @@ public sealed partial class ExtratoViewModel
     }
 }
 
-/// <summary>Os traços da árvore de cada categoria: um recuo por nível, para a linha mostrar onde ela mora.</summary>
+/// <summary>
+/// The icon of each category on the statement row: a stroke geometry (path data, as the category
+/// selector draws it) by the nature of the category's root — money coming in, money going out, the
+/// company's movements, and what moves without being spent. A category whose root has no known
+/// nature has no icon.
+/// </summary>
 public static class IconesDaArvore
 {
+    public const string Receita = "M12 3 V14 M7 9 L12 14 L17 9 M4 17 V20 H20 V17";
+    public const string Despesa = "M12 14 V3 M7 8 L12 3 L17 8 M4 17 V20 H20 V17";
+    public const string Juridica = "M4 21 V5 H14 V21 M14 10 H20 V21 M2 21 H22 M7 9 H11 M7 13 H11 M7 17 H11";
+    public const string NaoConsumo = "M4 12 H20 M14 6 L20 12 L14 18";
+
+    public static string? DaNatureza(string? natureza) => natureza switch
+    {
+        "receita" => Receita,
+        "despesa" => Despesa,
+        "juridica" => Juridica,
+        "nao_consumo" => NaoConsumo,
+        _ => null,
+    };
+
+    /// <summary>The icon of every category, taken from its root's nature (at most ten levels up).</summary>
     public static IReadOnlyDictionary<long, string> TracosPorCategoria(IReadOnlyList<Categoria> categorias)
     {
-        var porId = categorias.ToDictionary(c => c.Id);
-        var tracos = new Dictionary<long, string>();
+        var porId = new Dictionary<long, Categoria>();
+        foreach (var c in categorias) porId[c.Id] = c;
+        var icones = new Dictionary<long, string>();
         foreach (var c in categorias)
         {
-            var nivel = 0;
-            for (var pai = c.PaiId; pai is { } p && porId.TryGetValue(p, out var cp) && nivel < 10; pai = cp.PaiId) nivel++;
-            tracos[c.Id] = nivel == 0 ? "●" : new string('│', nivel - 1) + "└";
+            var raiz = c;
+            for (var n = 0; n < 10 && raiz.PaiId is { } p && porId.TryGetValue(p, out var pai); n++) raiz = pai;
+            if ((DaNatureza(raiz.Natureza) ?? DaNatureza(c.Natureza)) is { } icone) icones[c.Id] = icone;
         }
-        return tracos;
+        return icones;
     }
 }

@@ -6,7 +6,7 @@ namespace BRABELIX.App.ViewModels;
 /// One statement row as shown on screen; every amount and date arrives already formatted, so empty
 /// strings mean "absent" and the derived flags below test Length rather than values.
 /// </summary>
-public sealed record LinhaDoTronco(
+public sealed partial record LinhaDoTronco(
     long Id, string DataFmt, string Situacao, string Operacao, string Descricao,
     string Observacao, string Categoria, string Tags, bool TemAnexo,
     string Saidas, bool Conciliado, string Entrada, string Saldo,

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.Input;
 using BRABELIX.App.Services;
+using BRABELIX.Data.Backup;
 using BRABELIX.Data.Migration;
 using BRABELIX.Data.Provider;
 
