@@ -18,6 +18,10 @@ public partial class ExtratoTroncoView : UserControl
     public ExtratoTroncoView()
     {
         InitializeComponent();
+        // The list follows its view model (ExtratoTroncoView.xaml.cs: Ligar) and Esc closes the
+        // inclusion in the row.
+        DataContextChanged += (_, _) => Ligar();
+        AddHandler(KeyDownEvent, AoApertarEscNaInclusao, Avalonia.Interactivity.RoutingStrategies.Tunnel);
     }
 
     /// <summary>
