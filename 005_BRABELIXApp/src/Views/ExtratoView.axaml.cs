@@ -78,23 +78,11 @@ public partial class ExtratoView : UserControl
         Aplicar();
         vm.PropertyChanged += (_, e) =>
         {
-            // LinhasDoRefresh maps one changed property name to the set of names to react to, so
-            // one change can trigger several cases or none.
-            foreach (var linha in ExtratoViewModel.LinhasDoRefresh(e.PropertyName))
-                switch (linha)
-                {
-                    case nameof(ExtratoViewModel.Paginador):  Aplicar(); break;
-                    case nameof(ExtratoViewModel.TemImportacoes): Aplicar(); break;
-                    case nameof(ExtratoViewModel.TemGrafico):     Aplicar(); break;
-                    case nameof(ExtratoViewModel.PontoEm):
-                    case nameof(ExtratoViewModel.PontoFim):
-                    case nameof(ExtratoViewModel.PontoEmDelegado):
-                        Aplicar();
-                        // Only the Ponto* properties re-arm ContraRefresh; visibility changes
-                        // alone only need Aplicar.
-                        ContraRefresh.Rearmar(this);
-                        break;
-                }
+            // Only the sections' visibility follows the view model here. (The paging and chart
+            // points that an earlier design re-armed here — Paginador, PontoEm*, LinhasDoRefresh,
+            // ContraRefresh — stand nowhere in this program.)
+            if (e.PropertyName is nameof(ExtratoViewModel.TemImportacoes) or nameof(ExtratoViewModel.TemGrafico))
+                Aplicar();
         };
     }
 }
