@@ -13,6 +13,6 @@ public partial class CartaoView : UserControl
     public CartaoView()
     {
         // Builds the child controls from markup; none exist before this call.
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
     }
 }
