@@ -63,8 +63,8 @@ public sealed class ApuracaoDividendoPjService
             .GroupBy(x => new { Id = (long)x.Id, Nome = (string)x.Nome, PessoaId = (long?)x.PessoaId, Pessoa = (string?)x.Pessoa })
             .Where(g => declaranteId == null || g.Key.PessoaId == null || g.Key.PessoaId == declaranteId)
             .Select(g => new { g.Key.Id, g.Key.Nome, g.Key.PessoaId, g.Key.Pessoa,
-                Valor = g.Sum(x => Dinheiro(x.Valor)),          // comp(4): soma o mês
-                Irrf = g.Sum(x => Dinheiro(x.Irrf)),
+                Valor = g.Sum(x => Dinheiro((object?)x.Valor)),          // comp(4): soma o mês
+                Irrf = g.Sum(x => Dinheiro((object?)x.Irrf)),
                 Estoque = g.Max(x => Convert.ToInt32(x.Estoque ?? 0)) })   // 1 = Ramo 10 (estoque pré-2026)
             .OrderBy(x => x.Nome).ThenBy(x => x.PessoaId == null ? 1 : 0).ThenBy(x => x.Pessoa)
             .ToList();
@@ -81,15 +81,15 @@ public sealed class ApuracaoDividendoPjService
             // and person sum as Ramo 10.
             var estoquePre2026 = l.Estoque == 1;
             var irrfNaFonte = Math.Round(l.Irrf, 2);           // DI005: abate o IRRF do DAN
-            var origem = M09Origem.DistribuicaoPosLc224;
+            var origem = M09Origem.dividendo_propria;
             // numPj counts grouped rows with the same PessoaId, so a beneficiary paid by two or
             // more companies in the month gets ComMaisDeUmaPeriodicidadeMensal. Rows without a
             // person all share null and are counted together.
-            var numPj = linhas.Count(o => o.PessoaId == l.PessoaId) > 1 ? M09NumPj.ComMaisDeUmaPeriodicidadeMensal : M09NumPj.UmaPeriodicidadeMensal;
+            var numPj = linhas.Count(o => o.PessoaId == l.PessoaId) > 1 ? M09NumPj.multiplas : M09NumPj.uma;
             // The comparison against the presumed profit is always passed as
             // DistribuicaoMenorIgualPresumido, and origem is always DistribuicaoPosLc224, whatever
             // the row holds.
-            var cenario = new CenarioDividendoPJ(origem, bruto, numPj, M09DistribuicaoVsPresumido.DistribuicaoMenorIgualPresumido,
+            var cenario = new CenarioDividendoPJ(origem, bruto, numPj, M09DistribuicaoVsPresumido.ate_presumido,
                 $"dividendo-{ano:D4}-{mes:D2}-pj{l.Id}" + (l.PessoaId is not null ? $"-p{l.PessoaId}" : ""),
                 EstoquePre2026: estoquePre2026);
             // Antes de 2026 não há apuração M09 (a regra não existia): a distribuição do mês é
