@@ -4,6 +4,7 @@ namespace BRABELIX.App.Views
     using Avalonia.Automation;
     using Avalonia.Controls;
     using Avalonia.Data;
+    using Avalonia.Input;
     using Avalonia.Layout;
     using Avalonia.Media;
 

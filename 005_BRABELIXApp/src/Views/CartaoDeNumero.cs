@@ -4,6 +4,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;

@@ -179,4 +179,13 @@ public partial class ExtratoTroncoView : UserControl
         rotulo.Classes.Add("rotulo");
         return rotulo;
     }
+
+    /// <summary>A candidate statement line: its date, description and amount.</summary>
+    private static IDataTemplate CriarModeloDaLinhaCandidata() =>
+        new FuncDataTemplate<LinhaDoTronco>((_, _) =>
+        {
+            var texto = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            texto.Bind(TextBlock.TextProperty, new Binding(nameof(LinhaDoTronco.NomeAcessivel)));
+            return texto;
+        });
 }

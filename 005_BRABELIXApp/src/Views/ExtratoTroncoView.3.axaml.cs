@@ -1,7 +1,9 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -22,6 +24,14 @@ public partial class ExtratoTroncoView : UserControl
         // inclusion in the row.
         DataContextChanged += (_, _) => Ligar();
         AddHandler(KeyDownEvent, AoApertarEscNaInclusao, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        // Tab walks the rows in visual order; focus and scroll are remembered so a rebuild of the
+        // list gives them back (ExtratoTroncoView.xaml.cs).
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key == Key.Tab && (e.KeyModifiers is KeyModifiers.None or KeyModifiers.Shift)) TabNaOrdemDasLinhas(e);
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        AddHandler(GotFocusEvent, LembrarOFocoNaLinha);
+        AddHandler(PointerPressedEvent, (_, _) => LembrarARolagemDaLista(), Avalonia.Interactivity.RoutingStrategies.Tunnel);
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -174,6 +175,18 @@ public partial class ExtratoTroncoView : UserControl
 		/// the row is not hosted inside a ListBox, the binding finds no source and these buttons
 		/// get no command.
 		/// </summary>
+		/// <summary>The tags side by side.</summary>
+		public static object Build_13(IServiceProvider serviceProvider) => new WrapPanel { Orientation = Orientation.Horizontal };
+
+		/// <summary>One tag.</summary>
+		public static object Build_14(IServiceProvider serviceProvider)
+		{
+			var tag = new TextBlock { Margin = new Thickness(0.0, 0.0, 4.0, 0.0) };
+			tag.Classes.Add("footnote");
+			tag.Bind(TextBlock.TextProperty, new Binding());
+			return tag;
+		}
+
 		private static Binding BindingDaLista(string propriedade)
 		{
 			return new Binding("DataContext." + propriedade)

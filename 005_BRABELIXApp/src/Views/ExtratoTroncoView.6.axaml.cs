@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BRABELIX.App.ViewModels;
@@ -169,5 +170,21 @@ public partial class ExtratoTroncoView : UserControl
         acoes.Children.Add(excluir);
 
         return linha;
+    }
+
+    private static Panel ConstruirPainelDasCelulas() => new StackPanel { Orientation = Orientation.Horizontal };
+
+    /// <summary>One pair of value cells, one above the other, in the fixed cell width.</summary>
+    private static Control ConstruirParDeCelulas()
+    {
+        var par = new StackPanel { Width = 92 };
+        var cima = new TextBlock { TextAlignment = TextAlignment.Right };
+        cima.Bind(TextBlock.TextProperty, new Binding("Cima"));
+        var baixo = new TextBlock { TextAlignment = TextAlignment.Right, Classes = { "muted" } };
+        baixo.Bind(TextBlock.TextProperty, new Binding("Baixo"));
+        par.Children.Add(cima);
+        par.Children.Add(baixo);
+        AutomationProperties.SetAutomationId(par, "tronco-celula");
+        return par;
     }
 }

@@ -31,4 +31,16 @@ public partial class ExtratoTroncoView : UserControl
 
     public static readonly StyledProperty<bool> AlturaLivreProperty =
         AvaloniaProperty.Register<ExtratoTroncoView, bool>(nameof(AlturaLivre));
+
+    public bool OcupaOEspaco
+    {
+        get => GetValue(OcupaOEspacoProperty);
+        set => SetValue(OcupaOEspacoProperty, value);
+    }
+
+    public bool AlturaLivre
+    {
+        get => GetValue(AlturaLivreProperty);
+        set => SetValue(AlturaLivreProperty, value);
+    }
 }

@@ -16,7 +16,7 @@ public partial class ImportB3View : UserControl
             // O SeletorAvalonia exige a referência a um componente da janela em
             // que o seletor vai aparecer. Entrega ao VM antes do primeiro uso.
             if (DataContext is ImportB3ViewModel vm && vm.Seletor == null)
-                vm.Seletor = new BRABELIX.App.Services.SeletorAvalonia(
+                vm.Seletor = new SeletorAvalonia(
                     Avalonia.Controls.TopLevel.GetTopLevel(this));
         };
     }

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
 using CommunityToolkit.Mvvm.Input;
 
