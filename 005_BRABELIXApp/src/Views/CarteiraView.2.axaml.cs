@@ -2,17 +2,25 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;
 
 public partial class CarteiraView : UserControl
 {
+    // The builders below as the templates the markup (CarteiraView.axaml) and the grid use.
+    public static FuncDataTemplate<ClasseDaLegendaVM> ModeloDaLegendaDasClasses { get; } = new((_, _) => CriarItemLegendaClasse());
+    public static FuncDataTemplate<FatiaDaLegendaVM> ModeloDaLegendaDaRosca { get; } = new((_, _) => CriarItemLegendaAtivo());
+    public static FuncTemplate<Panel?> PainelDaLegenda { get; } = new(CriarPainelLegenda);
+    public static FuncDataTemplate<CabecalhoDeClasseVM> ModeloDoCabecalhoDaClasse { get; } = new((_, _) => CriarCabecalhoClasse());
+
     /// <summary>
     /// Builds one asset-class legend row; bindings resolve against the row's data context, which
-    /// must expose Dica, Cor, PercentualTexto, ValorTexto and Nome.
+    /// must expose NomeAcessivel, Cor, PercentualFmt, ValorFmt and Rotulo.
     /// </summary>
     private static Control CriarItemLegendaClasse()
     {
@@ -20,7 +28,7 @@ public partial class CarteiraView : UserControl
         {
             Margin = new Thickness(0.0, 2.0, 0.0, 2.0)
         };
-        dockPanel.Bind(ToolTip.TipProperty, new Binding("Dica"));
+        dockPanel.Bind(ToolTip.TipProperty, new Binding("NomeAcessivel"));
 
         var bolinha = new BolinhaDaCor
         {
@@ -42,7 +50,7 @@ public partial class CarteiraView : UserControl
         // DockPanel docks children in insertion order, so the percentage, added first, takes the
         // far right and the value sits to its left.
         DockPanel.SetDock(percentual, Dock.Right);
-        percentual.Bind(TextBlock.TextProperty, new Binding("PercentualTexto"));
+        percentual.Bind(TextBlock.TextProperty, new Binding("PercentualFmt"));
         AutomationProperties.SetAutomationId(percentual, "carteira-classes-legenda-percentual");
         dockPanel.Children.Add(percentual);
 
@@ -52,7 +60,7 @@ public partial class CarteiraView : UserControl
             TextAlignment = TextAlignment.Right
         };
         DockPanel.SetDock(valor, Dock.Right);
-        valor.Bind(TextBlock.TextProperty, new Binding("ValorTexto"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         AutomationProperties.SetAutomationId(valor, "carteira-classes-legenda-valor");
         dockPanel.Children.Add(valor);
 
@@ -63,7 +71,7 @@ public partial class CarteiraView : UserControl
         {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        classe.Bind(TextBlock.TextProperty, new Binding("Nome"));
+        classe.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
         AutomationProperties.SetAutomationId(classe, "carteira-classes-legenda-classe");
         dockPanel.Children.Add(classe);
 
@@ -111,7 +119,7 @@ public partial class CarteiraView : UserControl
             Margin = new Thickness(6.0, 0.0, 0.0, 0.0)
         };
         DockPanel.SetDock(percentual, Dock.Right);
-        percentual.Bind(TextBlock.TextProperty, new Binding("PercentualTexto"));
+        percentual.Bind(TextBlock.TextProperty, new Binding("PercentualFmt"));
         AutomationProperties.SetAutomationId(percentual, "carteira-legenda-percentual");
         dockPanel.Children.Add(percentual);
 
@@ -119,7 +127,7 @@ public partial class CarteiraView : UserControl
         {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        ativo.Bind(TextBlock.TextProperty, new Binding("Nome"));
+        ativo.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
         AutomationProperties.SetAutomationId(ativo, "carteira-legenda-ativo");
         dockPanel.Children.Add(ativo);
 
@@ -141,7 +149,7 @@ public partial class CarteiraView : UserControl
             FontWeight = FontWeight.SemiBold
         };
         Grid.SetColumn(classe, 0);
-        classe.Bind(TextBlock.TextProperty, new Binding("Nome"));
+        classe.Bind(TextBlock.TextProperty, new Binding("Classe"));
         AutomationProperties.SetAutomationId(classe, "carteira-classe");
         grid.Children.Add(classe);
 
@@ -153,7 +161,7 @@ public partial class CarteiraView : UserControl
         };
         Grid.SetColumn(subtotal, 1);
         subtotal.Classes.Add("footnote");
-        subtotal.Bind(TextBlock.TextProperty, new Binding("SubtotalTexto"));
+        subtotal.Bind(TextBlock.TextProperty, new Binding("Resumo"));
         AutomationProperties.SetAutomationId(subtotal, "carteira-classe-subtotal");
         grid.Children.Add(subtotal);
 

@@ -1,14 +1,18 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;
 
 public partial class CarteiraView : UserControl
 {
+    public static FuncDataTemplate<AvisoCarteiraVM> ModeloDoAviso { get; } = new((_, _) => CriarLinhaAviso());
+
     // Linha de aviso: texto à esquerda e link para o documento oficial à direita.
     // O DataContext é o item do aviso; o comando vem do view model da lista.
     private static Control CriarLinhaAviso()
@@ -46,7 +50,7 @@ public partial class CarteiraView : UserControl
         Grid.SetColumn(botao, 1);
         // The row's DataContext is the notice item, so the command is read from the enclosing
         // ItemsControl's DataContext; outside an ItemsControl it stays unbound.
-        botao.Bind(Button.CommandProperty, new Binding("DataContext.AbrirDocumentoCommand")
+        botao.Bind(Button.CommandProperty, new Binding("DataContext.VerDocumentoCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -54,7 +58,7 @@ public partial class CarteiraView : UserControl
             },
         });
         // Each row passes its own document URL to the shared command.
-        botao.Bind(Button.CommandParameterProperty, new Binding("UrlDocumento"));
+        botao.Bind(Button.CommandParameterProperty, new Binding("Link"));
         AutomationProperties.SetAutomationId(botao, "carteira-aviso-documento");
         AutomationProperties.SetName(botao, "Abrir o documento oficial na CVM");
 

@@ -19,6 +19,8 @@ public partial class CarteiraView : UserControl
     public CarteiraView()
     {
         InitializeComponent();
+        // The grid mixes class headers (built by CriarCabecalhoClasse) with the holdings rows.
+        gradeDeItens.DataTemplates.Insert(0, ModeloDoCabecalhoDaClasse);
 
         DataContextChanged += (_, _) => Ligar();
         // Covers a DataContext already set before the handler was attached.

@@ -1,5 +1,7 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -10,6 +12,8 @@ namespace BRABELIX.App.Views;
 
 public partial class DividendoPjView : UserControl
 {
+    public static FuncDataTemplate<DistribuicaoLinhaVM> ModeloDaDistribuicao { get; } = new((_, _) => CriarLinhaDeDistribuicao());
+
     /// <summary>
     /// Monta uma linha de distribuição da lista: data, valor, IRRF, tipo, origem, declarante e as
     /// ações de editar e excluir.
@@ -19,15 +23,15 @@ public partial class DividendoPjView : UserControl
         // The star column gives the amount the leftover width, and Auto sizes the last column to
         // fit both action buttons.
         var linha = new Grid { ColumnDefinitions = new ColumnDefinitions("70,*,90,60,170,120,Auto") };
-        // The row's accessible name and the date tooltip share DescricaoAcessivel, so screen
+        // The row's accessible name and the date tooltip share Rotulo, so screen
         // readers and hover show the same summary.
-        linha.Bind(AutomationProperties.NameProperty, new Binding("DescricaoAcessivel"));
+        linha.Bind(AutomationProperties.NameProperty, new Binding("Rotulo"));
 
         var data = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         linha.Children.Add(data);
         Grid.SetColumn(data, 0);
-        data.Bind(TextBlock.TextProperty, new Binding("DataTexto"));
-        data.Bind(ToolTip.TipProperty, new Binding("DescricaoAcessivel"));
+        data.Bind(TextBlock.TextProperty, new Binding("CompetenciaFmt"));
+        data.Bind(ToolTip.TipProperty, new Binding("Rotulo"));
         // These automation ids repeat on every row, so one id matches all rows of the list.
         AutomationProperties.SetAutomationId(data, "dpj-linha");
 
@@ -38,7 +42,7 @@ public partial class DividendoPjView : UserControl
         };
         linha.Children.Add(valor);
         Grid.SetColumn(valor, 1);
-        valor.Bind(TextBlock.TextProperty, new Binding("ValorTexto"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         AutomationProperties.SetAutomationId(valor, "dpj-linha-valor");
 
         var irrf = new TextBlock
@@ -48,7 +52,7 @@ public partial class DividendoPjView : UserControl
         };
         linha.Children.Add(irrf);
         Grid.SetColumn(irrf, 2);
-        irrf.Bind(TextBlock.TextProperty, new Binding("IrrfTexto"));
+        irrf.Bind(TextBlock.TextProperty, new Binding("IrrfFmt"));
         AutomationProperties.SetAutomationId(irrf, "dpj-linha-irrf");
 
         var tipo = new TextBlock
@@ -58,7 +62,7 @@ public partial class DividendoPjView : UserControl
         };
         linha.Children.Add(tipo);
         Grid.SetColumn(tipo, 3);
-        tipo.Bind(TextBlock.TextProperty, new Binding("Tipo"));
+        tipo.Bind(TextBlock.TextProperty, new Binding("TipoFmt"));
         AutomationProperties.SetAutomationId(tipo, "dpj-linha-tipo");
 
         var origem = new TextBlock
@@ -69,9 +73,9 @@ public partial class DividendoPjView : UserControl
         };
         linha.Children.Add(origem);
         Grid.SetColumn(origem, 4);
-        origem.Bind(TextBlock.TextProperty, new Binding("Origem"));
+        origem.Bind(TextBlock.TextProperty, new Binding("OrigemFmt"));
         origem.Classes.Add("muted");
-        origem.Bind(ToolTip.TipProperty, new Binding("Origem"));
+        origem.Bind(ToolTip.TipProperty, new Binding("OrigemFmt"));
         AutomationProperties.SetAutomationId(origem, "dpj-linha-origem");
 
         var declarante = new TextBlock
@@ -82,11 +86,11 @@ public partial class DividendoPjView : UserControl
         };
         linha.Children.Add(declarante);
         Grid.SetColumn(declarante, 5);
-        declarante.Bind(TextBlock.TextProperty, new Binding("Declarante"));
+        declarante.Bind(TextBlock.TextProperty, new Binding("DeclaranteFmt"));
         // The muted style applies only when SemDeclarante is true, while the source column is
         // always muted.
         declarante.BindClass("muted", new Binding("SemDeclarante"), null);
-        declarante.Bind(ToolTip.TipProperty, new Binding("Declarante"));
+        declarante.Bind(ToolTip.TipProperty, new Binding("DeclaranteFmt"));
         AutomationProperties.SetAutomationId(declarante, "dpj-linha-declarante");
 
         var acoes = new StackPanel
@@ -110,10 +114,10 @@ public partial class DividendoPjView : UserControl
         editar.Bind(InputElement.IsEnabledProperty, DoModeloDaTela("NaoOcupado"));
         // The command lives on the screen's view model, not on the row item, so it is reached
         // through the ItemsControl ancestor.
-        editar.Bind(Button.CommandProperty, DoModeloDaTela("EditarCommand"));
+        editar.Bind(Button.CommandProperty, DoModeloDaTela("EditarDistribuicaoCommand"));
         // The parameter comes from the row's own DataContext, so the command receives the
         // distribution of the row that was clicked.
-        editar.Bind(Button.CommandParameterProperty, new Binding("Distribuicao"));
+        editar.Bind(Button.CommandParameterProperty, new Binding("Id"));
         AutomationProperties.SetAutomationId(editar, "dpj-editar");
         AutomationProperties.SetName(editar, "Editar esta distribuição");
         ToolTip.SetTip(editar, "Editar esta distribuição");
@@ -128,8 +132,8 @@ public partial class DividendoPjView : UserControl
         };
         acoes.Children.Add(excluir);
         excluir.Bind(InputElement.IsEnabledProperty, DoModeloDaTela("NaoOcupado"));
-        excluir.Bind(BotaoComPergunta.CommandProperty, DoModeloDaTela("ExcluirCommand"));
-        excluir.Bind(BotaoComPergunta.CommandParameterProperty, new Binding("Distribuicao"));
+        excluir.Bind(BotaoComPergunta.CommandProperty, DoModeloDaTela("ExcluirDistribuicaoCommand"));
+        excluir.Bind(BotaoComPergunta.CommandParameterProperty, new Binding("Id"));
         excluir.BotaoId = "dpj-excluir";
         excluir.NomeAcessivel = "Excluir esta distribuição";
         excluir.Dica = "Excluir esta distribuição";

@@ -15,15 +15,11 @@ public partial class ExteriorView : UserControl
     /// Both templates build the same two-column row and differ only in binding paths and automation
     /// ids; the ids are fixed strings so UI automation finds the same element on every row.
     /// </summary>
-    private static readonly FuncDataTemplate<object> PosicaoTemplate =
-        new FuncDataTemplate<object>((_, _) => CriarLinha("Posicao", "ext-app-posicao", "PosicaoBrl", "ext-app-posicao-brl"));
+    public static readonly FuncDataTemplate<object> PosicaoTemplate =
+        new FuncDataTemplate<object>((_, _) => CriarLinha("Texto", "ext-app-posicao", "ValorBrlFmt", "ext-app-posicao-brl"));
 
-    private static readonly FuncDataTemplate<object> CustoTemplate =
-        new FuncDataTemplate<object>((_, _) => CriarLinha("Custo", "ext-app-custo", "CustoBrl", "ext-app-custo-brl"));
-
-#pragma warning disable CS0436
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-#pragma warning restore CS0436
+    public static readonly FuncDataTemplate<object> CustoTemplate =
+        new FuncDataTemplate<object>((_, _) => CriarLinha("Texto", "ext-app-custo", "CustoBrlFmt", "ext-app-custo-brl"));
 
     /// <summary>
     /// Each path binds against the row's DataContext; a missing property leaves that text empty

@@ -37,12 +37,12 @@ public partial class ExteriorView : UserControl
             Margin = new Thickness(0, 0, 0, 2)
         };
 
-        grade.Children.Add(CriarCelula(0, "Data", "ext-ev-data", false));
-        grade.Children.Add(CriarCelula(1, "Tipo", "ext-ev-tipo", false));
+        grade.Children.Add(CriarCelula(0, "DataFmt", "ext-ev-data", false));
+        grade.Children.Add(CriarCelula(1, "TipoFmt", "ext-ev-tipo", false));
         // Numeric cells are right-aligned so that digits line up down the column.
-        grade.Children.Add(CriarCelula(2, "Unidades", "ext-ev-unidades", true));
-        grade.Children.Add(CriarCelula(3, "ValorMoeda", "ext-ev-moeda", true));
-        grade.Children.Add(CriarCelula(4, "ValorBrl", "ext-ev-brl", true));
+        grade.Children.Add(CriarCelula(2, "QuantidadeFmt", "ext-ev-unidades", true));
+        grade.Children.Add(CriarCelula(3, "ValorMoedaFmt", "ext-ev-moeda", true));
+        grade.Children.Add(CriarCelula(4, "ValorBrlFmt", "ext-ev-brl", true));
 
         var observacao = new TextBlock
         {
@@ -65,7 +65,7 @@ public partial class ExteriorView : UserControl
         Grid.SetColumn(corrigir, 6);
         // Rows that are not editable hide the button. An Auto column holding only hidden content
         // takes no width.
-        corrigir.Bind(Visual.IsVisibleProperty, new Binding("Editavel"));
+        corrigir.Bind(Visual.IsVisibleProperty, new Binding("PodeMexer"));
         // The row's DataContext is the event itself, so screen-level state like NaoOcupado and the
         // commands must be reached through the ancestor list.
         corrigir.Bind(InputElement.IsEnabledProperty, DoModeloDaTela("NaoOcupado"));
@@ -89,7 +89,7 @@ public partial class ExteriorView : UserControl
             RotuloDoSim = "Sim, excluir"
         };
         Grid.SetColumn(excluir, 7);
-        excluir.Bind(Visual.IsVisibleProperty, new Binding("Editavel"));
+        excluir.Bind(Visual.IsVisibleProperty, new Binding("PodeMexer"));
         excluir.Bind(InputElement.IsEnabledProperty, DoModeloDaTela("NaoOcupado"));
         excluir.Bind(BotaoComPergunta.CommandProperty, DoModeloDaTela("ExcluirEventoCommand"));
         // As with the correct button, the parameter is the row's event, and it is sent only after
