@@ -49,7 +49,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
             return;
         }
         try { ExigirEscrita(); }
-        catch (Exception ex) { TrazerTudoFalhou = true; AvisoDoFim = MensagemDeErroDaBase.Para(ex); return; }
+        catch (Exception ex) { TrazerTudoFalhou = true; AvisoDoFim = MensagemDeErroDaBase.Para(ex, "gravação"); return; }
         // From here on the finally block must run, so Importando and _cts are reset even on
         // failure. The early returns above happen before any state is touched.
         Importando = true;
@@ -173,7 +173,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                             catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException)
                             {
                                 leituraInteira = false;
-                                linhas.Add(item.Conector + ": a posição das aplicações não foi atualizada (" + MensagemDeErroDaBase.Para(ex) + ")");
+                                linhas.Add(item.Conector + ": a posição das aplicações não foi atualizada (" + MensagemDeErroDaBase.Para(ex, "gravação") + ")");
                             }
                         }
                         var resp = await LerNaPassadaAsync("contas", item.ItemId,
@@ -376,7 +376,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                                 catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException)
                                 {
                                     leituraInteira = false;
-                                    linhas.Add(nome + ": as faturas da instituição não foram lidas (" + MensagemDeErroDaBase.Para(ex) + ")");
+                                    linhas.Add(nome + ": as faturas da instituição não foram lidas (" + MensagemDeErroDaBase.Para(ex, "gravação") + ")");
                                 }
                             if (atualizadas > 0)
                                 linhas.Add(nome + ": " + Plural.De(atualizadas,
@@ -463,7 +463,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                     catch (Exception ex) when (!(ex is OperationCanceledException))
                     {
                         Importacao.LimparPrevia();
-                        linhas.Add(item.Conector + ": não atualizou agora (" + MensagemDeErroDaBase.Para(ex) + ") — as outras conexões seguiram");
+                        linhas.Add(item.Conector + ": não atualizou agora (" + MensagemDeErroDaBase.Para(ex, "gravação") + ") — as outras conexões seguiram");
                     }
                 }
                 finally
@@ -484,7 +484,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
         catch (Exception ex)
         {
             TrazerTudoFalhou = true;
-            linhas.Add("parou com erro: " + MensagemDeErroDaBase.Para(ex));
+            linhas.Add("parou com erro: " + MensagemDeErroDaBase.Para(ex, "gravação"));
         }
         finally
         {

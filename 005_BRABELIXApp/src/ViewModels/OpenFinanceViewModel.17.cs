@@ -160,7 +160,21 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                 "tela.open-finance");
 
         return new OfxDocument($"of:{item.Conector ?? "instituicao"}", conta.Id, "BRL",
-            conta.Saldo, primeira, ultima, transacoes, problemas);
+            conta.Saldo, primeira?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+            ultima?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), transacoes, problemas);
+
+        // Each reading becomes a movement of the document once: the institution's key gives it the
+        // id it already entered with, and the first and last days bound the period.
+        void apurar(JsonElement r)
+        {
+            if (Mapear(r, conta.EhCartao, out _) is not { } lida) return;
+            var t = chaves.Apurar(lida, Str(r, "providerId"));
+            if (transacoes.Any(x => x.FitId == t.FitId)) return;
+            transacoes.Add(t);
+            var dia = DateTime.ParseExact(t.DataIso, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            if (primeira is null || dia < primeira) primeira = dia;
+            if (ultima is null || dia > ultima) ultima = dia;
+        }
     }
 
     /// <summary>

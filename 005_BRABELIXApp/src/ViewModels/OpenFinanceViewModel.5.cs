@@ -136,7 +136,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                 Nota = "fica de fora; dá para trazer depois, por esta mesma tela",
             });
             // Uma só aplicação igual na tela Exterior é ligada sozinha.
-            var iguais = ex.Where(a => a.Iguais).ToList();
+            var iguais = ex.Where(a => a.Parecida).ToList();
             if (iguais.Count == 1)
             { sugestao = destinos.First(o => o.ExteriorId == iguais[0].Id); porque = "o mesmo nome, na tela Exterior, na mesma moeda"; }
             var (numa, contaExterior) = ContasDoDinheiro(item, moeda);

@@ -176,7 +176,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                 !string.IsNullOrEmpty(declarada.Agencia) ? "agência " + declarada.Agencia : null,
                 !string.IsNullOrEmpty(declarada.Numero) ? "conta " + declarada.Numero : null,
                 !string.IsNullOrEmpty(declarada.Banco) ? "de " + declarada.Banco : null,
-                saldo is { } s ? "saldo na declaração R$ " + Reais(s) : null,
+                saldo is { } s ? "saldo na declaração " + Reais(s) : null,
             }.Where(x => x is not null));
         }
     }

@@ -53,7 +53,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
     }
 
     public AsyncRelayCommand<ConexaoOfVM> ConfirmarEncontradasCommand =>
-        _cmdConfirmarEncontradas ??= new AsyncRelayCommand<ConexaoOfVM>(ConfirmarEncontradasAsync);
+        _cmdConfirmarEncontradas ??= new AsyncRelayCommand<ConexaoOfVM>(ConfirmarContasAsync);
 
     /// <summary>
     /// Abre a linha para detalhar: seleciona a conta (ou o investimento) e, depois de a última carga
@@ -161,16 +161,16 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
     {
         try
         {
-            // Mappings whose key starts with "of:" plus this item's id are dropped first;
+            // Mappings whose key starts with "of:" plus this item's connector are dropped first;
             // otherwise the connection's own accounts would match themselves and all be hidden.
             var porOutra = _conn
                 .Query<(long conta, string chave)>("SELECT conta_id, chave_origem FROM mapeamento_import WHERE chave_origem LIKE 'of:%' AND conta_id IS NOT NULL")
-                .Where(m => !m.chave.StartsWith("of:" + item.Id + ":", StringComparison.Ordinal))
+                .Where(m => !m.chave.StartsWith("of:" + item.Conector + "|", StringComparison.Ordinal))
                 .GroupBy(m => m.conta).ToDictionary(g => g.Key, g => g.First().chave);
             // An account counts as already paired when any mapping key held by another connection
-            // ends in ":" plus its id, so the same provider account is shown under only one
+            // ends in "|" plus its id, so the same provider account is shown under only one
             // connection.
-            bool Pareada(string id) => porOutra.Values.Any(chave => chave.EndsWith(":" + id, StringComparison.Ordinal));
+            bool Pareada(string id) => porOutra.Values.Any(chave => chave.EndsWith("|" + id, StringComparison.Ordinal));
             return linhas.Where(l => l.Conta is not { } c || !Pareada(c.Id)).ToList();
         }
         catch (SqliteException) { return linhas; } // banco sem o mapeamento (antigo): mostra sem filtrar

@@ -158,7 +158,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                 await PedirAgoraAsync(item.ItemId);
                 break;
             case "confirmar":
-                if (item.TemTabela) await ConfirmarEncontradasAsync(item);
+                if (item.TemTabela) await ConfirmarContasAsync(item);
                 break;
             case "trazer":
                 // ToList takes a snapshot first, because each action may change the rows while the
@@ -166,7 +166,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                 foreach (var linha in item.Linhas
                              .Where(l => l.Conta is not null && !l.Ignorada && l.Acao == AcaoTrazerAgora)
                              .ToList())
-                    await ExecutarAcaoDaLinhaAsync(linha);
+                    await ExecutarAcaoAsync(linha);
                 break;
             case "licenca":
                 IrParaLicenca?.Invoke();

@@ -205,10 +205,10 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
         // the review box be checked.
         try { await TrazerTudoAsync(); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
-        { AvisoDoFim = "Não deu para trazer as novidades: " + MensagemDeErroDaBase.Para(ex); }
+        { AvisoDoFim = "Não deu para trazer as novidades: " + MensagemDeErroDaBase.Para(ex, "gravação"); }
         try { await LerPainelAsync(); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
-        { Resultado = "Não deu para ler o painel: " + MensagemDeErroDaBase.Para(ex); }
+        { Resultado = "Não deu para ler o painel: " + MensagemDeErroDaBase.Para(ex, "gravação"); }
         _leituraDaPassada = null;
         _puladasNaPassada.Clear();
         AbrirACaixaSeHouver();
@@ -279,7 +279,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
     private void DesfazerOrigem(long origem, string nomeDaConta)
     {
         // If the database cannot be written, the attempt stops here without touching anything.
-        try { ExigirEscrita(); } catch (Exception ex) { AvisoDoFim = MensagemDeErroDaBase.Para(ex); return; }
+        try { ExigirEscrita(); } catch (Exception ex) { AvisoDoFim = MensagemDeErroDaBase.Para(ex, "gravação"); return; }
         // A conta em que o lote entrou, lida antes de ele ser desfeito.
         var contaDoLote = _conn.ExecuteScalar<long?>(
             "SELECT conta_id FROM lancamento WHERE origem_id=@origem LIMIT 1", new { origem });
@@ -305,7 +305,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
             // Desfeito o lote guardado, não há mais o que desfazer por ele.
             if (d.Conciliados == 0 && _origemParaDesfazer == origem) _origemParaDesfazer = null;
         }
-        catch (Exception ex) { AvisoDoFim = "Não deu para desfazer: " + MensagemDeErroDaBase.Para(ex); }
+        catch (Exception ex) { AvisoDoFim = "Não deu para desfazer: " + MensagemDeErroDaBase.Para(ex, "gravação"); }
         // These notifications run even after a failure, so the buttons and texts reflect whatever
         // state the database ended up in.
         OnPropertyChanged(nameof(PodeDesfazer));
@@ -334,7 +334,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
             if (ATratar.Inserir(tipo, chave, texto, rota, transferenciaId) > 0) _novosATratar++;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
-        { Resultado = "A caixa «A tratar» não recebeu um item: " + MensagemDeErroDaBase.Para(ex); }
+        { Resultado = "A caixa «A tratar» não recebeu um item: " + MensagemDeErroDaBase.Para(ex, "gravação"); }
     }
 
     private void TratarGravacao(string nomeDaConta, long destino, RelatorioImport rel)
