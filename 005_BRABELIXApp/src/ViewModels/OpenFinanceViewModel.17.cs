@@ -159,7 +159,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                 $"a instituição usou a mesma referência em movimentações diferentes. O BRABELIX trouxe as duas: confira o saldo da conta",
                 "tela.open-finance");
 
-        return new OfxDocument($"of:{item.Conector ?? "instituicao"}", conta.Id, "BRL",
+        return new OfxDocument($"of:{item.Conector ?? "instituicao"}", conta.Id, conta.Moeda,
             conta.Saldo, primeira?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             ultima?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), transacoes, problemas);
 
