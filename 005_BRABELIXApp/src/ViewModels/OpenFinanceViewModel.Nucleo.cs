@@ -37,7 +37,6 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
         _cliente = cliente;
         _hojeIso = hojeIso;
         Importacao = new ImportOfxViewModel(conn, prefs);
-        if (_licenca is not null) _licenca.Mudou += NotificarCabecalho;
     }
 
     /// <summary>A importação que esta tela hospeda: a prévia, a conta escolhida e a gravação.</summary>
