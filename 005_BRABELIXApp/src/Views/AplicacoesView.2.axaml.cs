@@ -13,10 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using BRABELIX.App.ViewModels;
-using BRABELIX.App.ViewModels.Pesquisa;
-using BRABELIX.App.ViewModels.Pesquisa.Blocos;
 using BRABELIX.Motores;
-using BRABELIX.Vocabulario.Datas;
 
 namespace BRABELIX.App.Views;
 
@@ -44,11 +41,6 @@ public partial class AplicacoesView : UserControl
     // Linha da quebra por tipo: bolinha da cor, saldo à direita e rótulo aparado.
     private static readonly IDataTemplate ModeloItemPorTipo =
         new FuncDataTemplate<object?>((_, _) => MontarItemPorTipo());
-
-    public AplicacoesView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// The binding has no path, so the converter gets the whole item as its source. Each call

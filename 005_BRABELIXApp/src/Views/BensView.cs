@@ -2,13 +2,12 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BRABELIX.Data.Db;
-using BRABELIX.Import.Inventario;
 using BRABELIX.Motores;
 
 namespace BRABELIX.App.Views;

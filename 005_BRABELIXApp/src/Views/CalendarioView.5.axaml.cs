@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -28,11 +29,6 @@ public partial class CalendarioView : UserControl
 
     public static readonly IDataTemplate CartaoDoMesTemplate =
         new FuncDataTemplate<object>((_, _) => CriarCartaoDoMes());
-
-    public CalendarioView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private static Binding DoAncestral(System.Type tipo, string caminho) =>
         new Binding(caminho)

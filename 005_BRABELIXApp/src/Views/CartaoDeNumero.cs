@@ -4,6 +4,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;
@@ -15,7 +16,7 @@ namespace BRABELIX.App.Views;
 /// para automação: <see cref="ValorId"/> identifica o valor e
 /// <c>{ValorId}-rotulo</c> / <c>{ValorId}-detalhe</c> o restante.
 /// </summary>
-public class CartaoDeNumero : Border
+public partial class CartaoDeNumero : Border
 {
     public static readonly StyledProperty<string> RotuloProperty =
         AvaloniaProperty.Register<CartaoDeNumero, string>(nameof(Rotulo), "");

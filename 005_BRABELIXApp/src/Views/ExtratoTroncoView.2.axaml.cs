@@ -12,12 +12,8 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using BRABELIX.App.Aplicacao;
 using BRABELIX.App.ViewModels;
-using BRABELIX.App.ViewModels.Itens;
-using BRABELIX.App.Workers;
 using BRABELIX.Contracts;
-using BRABELIX.Data.Repositorios;
 
 namespace BRABELIX.App.Views;
 
@@ -183,4 +179,13 @@ public partial class ExtratoTroncoView : UserControl
         rotulo.Classes.Add("rotulo");
         return rotulo;
     }
+
+    /// <summary>A candidate statement line: its date, description and amount.</summary>
+    private static IDataTemplate CriarModeloDaLinhaCandidata() =>
+        new FuncDataTemplate<LinhaDoTronco>((_, _) =>
+        {
+            var texto = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            texto.Bind(TextBlock.TextProperty, new Binding(nameof(LinhaDoTronco.NomeAcessivel)));
+            return texto;
+        });
 }

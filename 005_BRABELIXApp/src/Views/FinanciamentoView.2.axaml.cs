@@ -4,9 +4,9 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using BRABELIX.App.Controles;
 using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -32,8 +33,6 @@ public partial class ImplantacaoView : UserControl
     /// </summary>
     internal static readonly IDataTemplate TextoTemplate =
         new FuncDataTemplate<object>((_, _) => CriarTexto());
-
-    public ImplantacaoView() => InitializeComponent();
 
     private static TextBlock CriarAviso()
     {

@@ -5,6 +5,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BRABELIX.App.ViewModels;
@@ -16,11 +17,6 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class MetasView : UserControl
 {
-    public MetasView()
-    {
-        InitializeComponent();
-    }
-
     private void AoMudarVm(object? sender, EventArgs e)
     {
         // Any other kind of DataContext is ignored, and nothing gets subscribed.

@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -11,8 +12,6 @@ namespace BRABELIX.App.Views;
 
 public partial class OpenFinanceDetalheView : UserControl
 {
-    public OpenFinanceDetalheView() => AvaloniaXamlLoader.Load(this);
-
     private static IDataTemplate CriarTemplateTextoSimples() =>
         new FuncDataTemplate<object>((_, _) =>
         {
