@@ -114,6 +114,12 @@ public sealed partial class ConciliacaoDoOpenFinance
         return achadas.Count == 1 ? achadas[0] : null;
     }
 
+    /// <summary>A conta já tem o saldo inicial (a linha da categoria de saldo inicial).</summary>
+    public bool TemSaldoInicial(long contaId) =>
+        _conn.ExecuteScalar<long>(
+            "SELECT count(*) FROM lancamento l JOIN categoria c ON c.id = l.categoria_id WHERE l.conta_id=@contaId AND c.codigo=@codigo",
+            new { contaId, codigo = CodigoSaldoInicial }) > 0;
+
     public decimal SaldoAte(long contaId, string ateIso) =>
         _conn.Query<string>($"SELECT valor FROM lancamento WHERE conta_id=@contaId AND data <= @ateIso AND {DataCalendario.SqlLente("data")}", new { contaId, ateIso })
             .Sum(v => decimal.Parse(v, CultureInfo.InvariantCulture))

@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using BRABELIX.Import;
 using BRABELIX.Import.Btg;
+using BRABELIX.App.ViewModels;
 using BRABELIX.Import.Pdf;
 
 namespace BRABELIX.App.Services;

@@ -309,4 +309,13 @@ public sealed class NuvemConfigService
         var iso = Iso(quando);
         Mudar(c => c with { SequenciaPedidaEm = iso });
     }
+
+    // ----- O Open Finance -----
+
+    /// <summary>Guarda as conexões que o servidor mostrou e quando: a tela as mostra na próxima abertura, antes de perguntar de novo.</summary>
+    public void LembrarConexoes(IEnumerable<ItemOf> conexoes, string quando)
+    {
+        var lista = conexoes.ToList();
+        Mudar(c => c with { ConexoesConhecidas = lista, ConexoesConhecidasEm = quando });
+    }
 }
