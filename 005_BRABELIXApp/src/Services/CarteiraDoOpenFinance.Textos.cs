@@ -11,11 +11,21 @@ public sealed partial class CarteiraDoOpenFinance
     /// declaração ou lançada à mão, não nascida do Open Finance); nula quando o título não está ligado
     /// a uma aplicação assim.
     /// </summary>
-    public Conferencia? ConferenciaDaLeitura(JsonElement inv, string conector, long? pessoa)
+    public Conferencia? ConferenciaDaLeitura(JsonElement inv, string? conector, long? pessoa)
     {
         var id = S(inv, "id") ?? "";
-        if (id.Length == 0 || _vinculos.Obter("of-inv:" + id) is not { } v || v.tipo != "aplicacao"
-            || !_vinculos.AlvoExiste(v.tipo, v.alvoId) || DoOpenFinance(v.alvoId)) return null;
+        if (id.Length == 0 || string.IsNullOrWhiteSpace(conector)) return null;
+        // Already linked (to something that still exists): nothing to recognise, nothing written.
+        if (_vinculos.Obter("of-inv:" + id) is { } v && _vinculos.AlvoExiste(v.Item1, v.Item2)) return null;
+        // Exactly one application the person typed in, similar and in the same currency; none or
+        // several stay for the person to choose.
+        var candidatas = AplicacoesQueCombinam(inv, conector, pessoa).Where(a => a.Parecida && a.MesmaMoeda).ToList();
+        if (candidatas.Count != 1) return null;
+        LigarAAplicacao(inv, candidatas[0].Id);
+        // LigarAAplicacao answers with a message also when it refuses; only a link actually written
+        // gives a new verdict.
+        if (_vinculos.Obter("of-inv:" + id) is not { } ligado || !_vinculos.AlvoExiste(ligado.Item1, ligado.Item2))
+            return null;
         return ConferirInvestimento(inv, conector, pessoa);
     }
 
