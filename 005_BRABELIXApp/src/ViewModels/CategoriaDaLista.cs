@@ -40,8 +40,11 @@ public sealed record CategoriaDaLista(long Id, string Rotulo, string? Codigo = n
     int IOpcaoDeCategoria.NivelDaOpcao => 0;
     bool IOpcaoDeCategoria.Selecionavel => true;
 
-    /// <summary>Se a categoria carrega um tratamento fiscal — entra na declaração.</summary>
-    public bool Fiscal => !string.IsNullOrEmpty(Tratamento);
+    /// <summary>
+    /// Se a categoria carrega um tratamento fiscal — entra na declaração. By default, its own
+    /// treatment says so; the import list sets it from the treatment the category inherits.
+    /// </summary>
+    public bool Fiscal { get; init; } = !string.IsNullOrEmpty(Tratamento);
 
     /// <summary>O que o seletor mostra.</summary>
     public override string ToString() => Rotulo;

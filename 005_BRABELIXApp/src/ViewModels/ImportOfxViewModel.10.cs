@@ -323,7 +323,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             dividendos.Registrar(
                 new ProventoAchado(
                     $"lancamento:{id.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
-                    dataIso, valor, memo, tipoDeProvento, ativo.Ticker, ativoId, IdDoLancamento: id),
+                    dataIso, valor, memo, tipoDeProvento, ativo.Ticker, ativoId, LancamentoId: id),
                 tipoDeProvento, ativoId, irrf);
             UltimosProventos++;
         }

@@ -160,7 +160,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         {
             var resultado = BRABELIX.Data.Services.MotorDeRegrasDeCategoria.Avaliar(
                 rascunhos, i.Chave, ContaMapeada ?? ContaEscolhida?.Id,
-                i.Item.Transacao.Valor, extratoDeCaixa: true, soPagas: false);
+                i.Item.Transacao.Valor, true, false);
             // A company is suggested only when the winning rule gives the same category the line
             // already has. A line whose category came from somewhere else gets nothing.
             if (resultado is null || resultado.CategoriaId != i.Item.CategoriaId!.Value) continue;
@@ -403,7 +403,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             // run here ahead of time so a rejected line stops the import before anything is
             // written.
             var recusa = servico.Recusa(conta, DataIso(i.Item.Transacao.DataIso),
-                i.Item.Transacao.Valor, resultado);
+                i.Item.Transacao.Valor, resultado, null, null);
             if (recusa != null)
             {
                 i.VozDoExterior = recusa;
@@ -436,7 +436,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
                 "SELECT id FROM lancamento WHERE conta_id=@conta AND id_externo=@ide ORDER BY id DESC LIMIT 1",
                 new { conta, ide });
             if (id is null) continue;
-            try { servico.Ligar(id.Value, aplicacao, resultado); UltimosDividendosDoExterior++; }
+            try { servico.Ligar(id.Value, aplicacao, resultado, null); UltimosDividendosDoExterior++; }
             catch (InvalidOperationException erro)
             {
                 // A lista pode sumir entre a previa e a gravacao (alguem apagou a

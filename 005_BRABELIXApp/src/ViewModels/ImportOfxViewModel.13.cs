@@ -96,9 +96,9 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             // for the same person with a small amount the pair is never weaker than split.
             forca[x.id] = total ? ForcaDoPar.Plena
 
-                : pessoasDiferentes ? (um ? ForcaDoPar.Dividida : ForcaDoPar.Fraca)
+                : pessoasDiferentes ? (um ? ForcaDoPar.SemUnir : ForcaDoPar.Fora)
 
-                : ForcaDoPar.Dividida;
+                : ForcaDoPar.SemUnir;
 
         }
 

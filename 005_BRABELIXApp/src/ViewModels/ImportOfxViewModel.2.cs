@@ -261,8 +261,8 @@ private void CarregarCategoriasDoApp()
         var todas   = new CategoriaRepository(_conn).Listar().Where(c => c.Ativa).ToList();
         // A parent id present in this set marks that category as having children. Only active
         // categories are considered.
-        var comFilhas = todas.Where(c => c.CategoriaPaiId is not null)
-                             .Select(c => c.CategoriaPaiId!.Value).ToHashSet();
+        var comFilhas = todas.Where(c => c.PaiId is not null)
+                             .Select(c => c.PaiId!.Value).ToHashSet();
         var porId = todas.ToDictionary(c => c.Id);
 
         // As opções de não-categoria começam a lista: transferência e pagamento de fatura;
@@ -274,12 +274,12 @@ private void CarregarCategoriasDoApp()
             new CategoriaDaLista(0, "— sem categoria —", null, null, null),
         };
         lista.AddRange(todas
-            .Where(c => c.CategoriaPaiId is not null)   // só as folhas escolhem-se
+            .Where(c => c.PaiId is not null)   // só as folhas escolhem-se
             .Select(c => new CategoriaDaLista(c.Id,
                 TemFilhasFiscais(c.Id, comFilhas, porId) ? $"{c.Nome} [integra o fiscal]" : c.Nome,
-                c.Tipo,
-                CodigoDaFolha(c, comFilhas, porId),
-                c.CodigoReceita) { Fiscal = ClassificaFiscal(c, comFilhas, porId, out _) })
+                Codigo: CodigoDaFolha(c, comFilhas, porId),
+                Tratamento: c.Tratamento,
+                Natureza: c.Natureza) { Fiscal = ClassificaFiscal(c, comFilhas, porId, out _) })
             .OrderBy(c => c.Rotulo, StringComparer.CurrentCultureIgnoreCase));
 
         CategoriasDoApp = lista;

@@ -55,8 +55,8 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         if (_prefs is not null && !_prefs.Atual.DetectarTransferenciaNoImport) return;
         // Remembers which items the user had unticked from joining, and with which pair, so a
         // rerun does not switch "unir" back on for that same pair.
-        var desunidos = Itens.Where(i => i.CandidatoId is not null && !i.Unir)
-            .ToDictionary(i => i, i => i.CandidatoId!.Value);
+        var desunidos = Itens.Where(i => i.ParCandidatoId is not null && !i.Unir)
+            .ToDictionary(i => i, i => i.ParCandidatoId!.Value);
 
         // All previous suggestions are cleared before recomputing, so stale pairs never survive a
         // change of account or preferences.
@@ -76,7 +76,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         var usados = new HashSet<long>();
         var destEhCartao = _conn.ExecuteScalar<string>(
             "SELECT tipo FROM conta WHERE id=@c", new { c = contaDest }) == "cartao";
-        foreach (var item in Itens.Where(i => i.Marcado))
+        foreach (var item in Itens.Where(i => i.Incluir))
         {
             var t = item.Item.Transacao;
             // Zero-value lines cannot mirror anything and are skipped.
@@ -119,7 +119,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             var forca = ForcaDosPares(contaDest, t.Memo, t.Valor, livres, doc);
             // Candidates without a strength entry are dropped before the document check narrows to
             // one.
-            livres = livres.Where(x => forca.ContainsKey(x.Id)).ToList();
+            livres = livres.Where(x => forca.TryGetValue(x.Id, out var f) && f != ForcaDoPar.Fora).ToList();
             // A match on the counterpart document overrides the date ordering and leaves a single
             // candidate.
             if (EscolherPeloDocumento(livres, doc) is { } peloDocumento)

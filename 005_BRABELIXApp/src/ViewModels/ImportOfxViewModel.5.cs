@@ -84,7 +84,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         var categorizados = Previa.Itens.Count(it => !it.Duplicado && it.CategoriaId is not null);
         var aplicacoes = Itens
             .Where(i => !i.Item.Duplicado && i.AplicacaoEscolhida is not null)
-            .Select(i => (i.Item.IdExterno, i.Item.Transacao.DataIso, i.AplicacaoEscolhida!.Id, i.AplicacaoEscolhida.Nome, i.Item.Transacao.Memo, i.Item.Transacao.Valor > 0))
+            .Select(i => (i.Item.IdExterno, i.Item.Transacao.DataIso, i.AplicacaoEscolhida!.Id, i.AplicacaoEscolhida.Rotulo, i.Item.Transacao.Memo, i.Item.Transacao.Valor > 0))
             .ToList();
 
         // These snapshots are read before _import.Confirmar writes anything. Each one is then

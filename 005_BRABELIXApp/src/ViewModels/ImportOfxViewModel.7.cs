@@ -141,9 +141,9 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
                 "SELECT instituicao, instituicao_id FROM conta WHERE id=@cid", new { cid })
             : default;
         // The institution the file declares wins over the one recorded on the source account.
-        var instituicao = doArquivo?.instituicao ?? padrao.Instituicao;
+        var instituicao = doArquivo?.Nome ?? padrao.Instituicao;
         var nomeDaInst = ArvoreDoPatrimonio.NomeDaInstituicao(instituicao);
-        var instId = doArquivo is { } a ? a.instituicaoId : padrao.InstituicaoId;
+        var instId = doArquivo is { } a ? a.Id : padrao.InstituicaoId;
         var pessoa = PessoaDoDestino();
         // Sem tabela de aplicação o universo é vazio, e a lista continua com a opção de não ligar a
         // um registro.
@@ -264,18 +264,18 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             // of the same link add nothing.
             foreach (var grupo in ligar.GroupBy(x => (x.AplicacaoId, x.Declarada)))
             {
-                _conn.Executar(@"INSERT OR IGNORE INTO aplicacao_conta_relacao
+                _conn.Execute(@"INSERT OR IGNORE INTO aplicacao_conta_relacao
                     (aplicacao_id, conta_id, papel) VALUES (@a, @c, @p)",
                     new { a = grupo.Key.AplicacaoId, c = conta, p = grupo.Key.Declarada ? "declarada" : "operacional" });
                 foreach (var x in grupo)
                 {
-                    _conn.Executar(@"INSERT OR IGNORE INTO lancamento_aplicacao
+                    _conn.Execute(@"INSERT OR IGNORE INTO lancamento_aplicacao
                         (importacao_item_id, aplicacao_id, tipo_movimento) VALUES (@o, @a, @t)",
                         new { o = origemId, a = x.AplicacaoId, t = x.Tipo });
                     // Só linha de previdência (PGBL/VGBL): tem carência, e o valor de hoje
                     // vem do cálculo (onDemand), não é digitado. Renda fixa, crédito
                     // digital, o que vier ligado em conta de investimento, continuam de fora.
-                    _conn.Executar(@"INSERT INTO aplicacao_financeira_ofx_link
+                    _conn.Execute(@"INSERT INTO aplicacao_financeira_ofx_link
                         (aplicacao_financeira_id, conta_id, conta_fonte, fitid, codigo_movimento,
                          sinal, data, valor, direita_contabil, padrao_ofx_derivado, conciliado, confianca,
                          justificativa)
@@ -332,7 +332,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         // The institution the file declares is used first; the mapped account comes next, then a
         // chosen account with a positive id.
         if (InstituicaoDoArquivo() is var d && d is not null)
-            return (d.Value.instituicaoId, d.Value.instituicao, ArvoreDoPatrimonio.NomeDaInstituicao(d.Value.instituicao));
+            return (d.Value.Id, d.Value.Nome, ArvoreDoPatrimonio.NomeDaInstituicao(d.Value.Nome));
         long cid;
         if (ContaMapeada is { } mapeada) cid = mapeada;
         else if (ContaEscolhida?.Id is { } cand && cand > 0) cid = cand;
@@ -360,7 +360,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         // any id.
         var i = ConciliacaoDoOpenFinance.InstituicoesDeCartao.FirstOrDefault(x => x.Nome == nome);
         var id = i.Codigo is null ? null : InstituicaoPeloCodigo(i.Codigo);
-        return (id?.id, id?.nome ?? nome, nome);
+        return (id?.Id, id?.NomeCurto ?? nome, nome);
     }
 
     /// <summary>Os cartões vigentes do usuário com a instituição e o dono gravados na conta.</summary>
@@ -380,13 +380,13 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         if (instId is { } i && c.InstId == i) return true;
         if (ArvoreDoPatrimonio.NomeDaInstituicao(c.Inst) == nome) return true;
         var ant = ConciliacaoDoOpenFinance.InstituicoesDeCartao.FirstOrDefault(x => x.Nome == nome);
-        if (ant.Resto is null) return false;
+        if (ant.Padroes is null) return false;
         // When both ids are recorded but differ, the looser word match below is not allowed to
         // override them.
         if (c.InstId is not null && instId is not null) return false;
         // Padding each word with spaces makes it match a whole word in the card's institution and
         // name.
         var t = ConciliacaoDoOpenFinance.Palavras(c.Inst + " " + c.Conta.Nome);
-        return ant.Resto.Any(p => t.Contains(" " + p + " ", StringComparison.Ordinal));
+        return ant.Padroes.Any(p => t.Contains(" " + p + " ", StringComparison.Ordinal));
     }
 }

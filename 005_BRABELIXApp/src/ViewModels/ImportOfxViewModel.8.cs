@@ -31,7 +31,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         var cartoesAtivos = CartoesAtivos();
         // Cards with no person come first, then the destination's person's cards; cards of other
         // people are left out, and when no person is set, only cards without a person remain.
-        var cartoes = cartoesAtivos.Where(c => c.pessoa is null).Concat(cartoesAtivos.Where(c => c.pessoa == pessoa)).ToList();
+        var cartoes = cartoesAtivos.Where(c => c.Pessoa is null).Concat(cartoesAtivos.Where(c => c.Pessoa == pessoa)).ToList();
         foreach (var vm in Itens)
         {
             // Assigned once per row and kept across repeated marking, so the button binding is not
@@ -49,7 +49,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             // With no institution named, no card is preferred and the ranking falls back to all
             // cards after the "no card" entry.
             var daInst = inst is null ? new() : cartoes.Where(c => DaInstituicao(c, inst.Value.Item1, inst.Value.Item3)).ToList();
-            var comFatura = daInst.Where(c => c.pessoa is null).ToList();
+            var comFatura = daInst.Where(c => c.Pessoa is null).ToList();
             var ranking = new List<ContaDoApp> { ItemOfxVM.SemCartao };
             ranking.AddRange(daInst.Select(c => c.Item1));
             ranking.AddRange(cartoes.Where(c => !daInst.Contains(c)).Select(c => c.Item1));
@@ -144,9 +144,9 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
     {
         // Runs inside an atomic block so a failed insert leaves no partial account.
         var id = Atomico.Executar(_conn, "criar_conta_do_arquivo", () =>
-            new ContaRepository(_conn).Criar(new() { Nome = nome, Tipo = tipo, Moeda = moeda, NomeCurto = nomeCurto,
-                InstituicaoId = instituicaoId, Agencia = agencia, Numero = numero, DiaFechamento = diaFechamento, DiaVencimento = diaVencimento,
-                PessoaId = pessoa })).Id;
+            new ContaRepository(_conn).Inserir(new Conta(0, nome, tipo, moeda, nomeCurto, true, "",
+                DiaFechamento: diaFechamento, DiaVencimento: diaVencimento, Agencia: agencia, Numero: numero,
+                InstituicaoId: instituicaoId), pessoa)).Id;
         // Clearing this after each creation lets the next read take the new account into account.
         SoCartao = null;
         // Remembers the owner so later creations on this screen can start from the same person.
@@ -177,7 +177,9 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
 
     /// Lê só o cabeçalho do arquivo (os primeiros 64 KB, em Latin-1) e tira dele as etiquetas BRANCHID, ACCTTYPE,
     /// FID e ORG, e se há um bloco de cartão (<CCACCTFROM>). Sem <OFX>, nada.
-    private static (string? bankId, string? tipoDaConta, bool cartao, string? fid, string? org) CabecalhoDaRevisao(byte[] bytes)
+    /// The tuple names say what the review reads from each tag: BRANCHID is the agency, ACCTTYPE the
+    /// account type, FID the bank's code and ORG the bank's (product's) name.
+    private static (string? Agencia, string? tipoDaConta, bool cartao, string? Org, string? Produto) CabecalhoDaRevisao(byte[] bytes)
     {
         // Only the first 64 KB is decoded; Latin-1 maps every byte to one char, so any byte
         // sequence decodes without error.
@@ -188,7 +190,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             Etiqueta("ORG", ref texto));
     }
 
-    private static string TipoDaRevisao((string? bankId, string? tipoDaConta, bool cartao, string? fid, string? org) cab, string? bankId, string? nomeDoArquivo)
+    private static string TipoDaRevisao((string? Agencia, string? tipoDaConta, bool cartao, string? Org, string? Produto) cab, string? bankId, string? nomeDoArquivo)
     {
         // A credit-card block or the "CARTAO" bank id overrides ACCTTYPE.
         if (cab.cartao || bankId == "CARTAO") return "cartao";
@@ -205,7 +207,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
 
     /// A instituição pelo código numérico (sem os zeros à esquerda). Um erro do SQLite na leitura
     /// não interrompe a revisão: a instituição apenas não é encontrada.
-    private (long id, string? codigo, string? nomeCurto)? InstituicaoPeloCodigo(string? codigo)
+    private (long Id, string? Codigo, string? NomeCurto)? InstituicaoPeloCodigo(string? codigo)
     {
         // Only ASCII digits are accepted, so codes such as "001" and "1" match the same row after
         // leading zeros are trimmed.

@@ -390,9 +390,9 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         var t = vm.Item.Transacao;
         // The pair sought is a line in the other account with the opposite sign and the same date,
         // for example -150.00 here against 150.00 there.
-        if (new ConciliacaoDoOpenFinance(_conn).JaUnidaNoExtrato(outra.Id, -t.Valor, t.DataIso) is not { } par) return null;
-        return $"A linha de {(-t.Valor).ToString("N2", CultureInfo.GetCultureInfo("pt-BR"))} de {DataDoDominio.ParaTela(par.DataIso)} em «{outra.Nome}» "
-               + $"já está unida a «{par.Descricao}»: o BRABELIX não cria outra linha lá. Esta entra sem categoria, par a encontrar; confira «{outra.Nome}» antes de unir.";
+        if (new ConciliacaoDoOpenFinance(_conn).JaUnidaNoExtrato(outra.Id, -t.Valor, t.DataIso, 0) is not { } par) return null;
+        return $"A linha de {(-t.Valor).ToString("N2", CultureInfo.GetCultureInfo("pt-BR"))} de {DataDoDominio.ParaTela(par.Data)} em «{outra.Nome}» "
+               + $"já está unida a «{par.Conta}»: o BRABELIX não cria outra linha lá. Esta entra sem categoria, par a encontrar; confira «{outra.Nome}» antes de unir.";
     }
 
     /// <summary>

@@ -15,9 +15,6 @@ public sealed partial class ItemOfxVM : ObservableObject
 {
     private readonly ItemPrevia _item;
 
-    /// <summary>Uma categoria da lista, ou uma das opções que não são categoria (transferência, fatura).</summary>
-    public sealed record CategoriaDaLista(long Id, string Rotulo, string? Tratamento, string? Tipo, string? Codigo);
-
     /// <summary>
     /// These ids match the ids of OpcaoTransferencia and OpcaoPagamentoDeFatura. Negative ids stay
     /// apart from real categories and from the "no category" entry, id 0.
@@ -276,6 +273,12 @@ public sealed partial class ItemOfxVM : ObservableObject
     // ---- A categoria ---------------------------------------------------------------------
 
     public bool CategoriaPeloUsuario { get; private set; }
+
+    /// <summary>
+    /// The category the user chose becomes a rule on import («vira regra ao importar»), unless the
+    /// rule waits for the user's answer (<see cref="RegraEmSuspenso"/>).
+    /// </summary>
+    public bool LembrarCategoria => CategoriaPeloUsuario && !RegraEmSuspenso;
 
     public string? OrigemDaCategoria
     {
@@ -1540,6 +1543,9 @@ public sealed partial class ItemOfxVM : ObservableObject
     private string? _vozDoEmprestimo;
 
     public bool TemVozDoEmprestimo => !string.IsNullOrWhiteSpace(VozDoEmprestimo);
+
+    /// <summary>The loan repayment leaves tied to its loan: the box shows, the row is included and a loan is chosen.</summary>
+    public bool VaiLigarEmprestimo => Incluir && MostraEmprestimo && EmprestimoId is not null;
 
     public bool MostraEmprestimo =>
         EmprestimoDisponivel && EhImportavel && Item.Transacao.Valor > 0m
