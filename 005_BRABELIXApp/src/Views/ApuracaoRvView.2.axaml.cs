@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Media;
@@ -14,6 +15,8 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class ApuracaoRvView : UserControl
 {
+    public static readonly FuncDataTemplate<BlocoRvDoCpf> ModeloDoBlocoPorCpf = new((_, _) => BuildRvPorCpfPanel());
+
     /// <summary>
     /// Builds the per-person variable-pay block. All four texts and the panel's accessible name
     /// bind by path against the inherited DataContext, so they stay empty until a view model
@@ -28,13 +31,13 @@ public partial class ApuracaoRvView : UserControl
         };
         // The panel's accessible name is bound separately from the child texts, so screen readers
         // announce the group with a name supplied by the view model.
-        panel.Bind(AutomationProperties.NameProperty, new Binding("RvPorCpfAutomationName"));
+        panel.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
         var nome = new TextBlock
         {
             FontWeight = FontWeight.SemiBold
         };
-        nome.Bind(TextBlock.TextProperty, new Binding("RvPorCpfTitulo"));
+        nome.Bind(TextBlock.TextProperty, new Binding("Titulo"));
         // These automation ids are fixed strings; UI automation that looks up the elements depends
         // on them staying unchanged.
         AutomationProperties.SetAutomationId(nome, "rv-por-cpf-nome");
@@ -44,7 +47,7 @@ public partial class ApuracaoRvView : UserControl
         {
             TextWrapping = TextWrapping.Wrap
         };
-        limite.Bind(TextBlock.TextProperty, new Binding("RvPorCpfLimite"));
+        limite.Bind(TextBlock.TextProperty, new Binding("LimiteTxt"));
         // The "footnote" class lets styles set elsewhere format the limit and caveat notes apart
         // from the title and summary.
         limite.Classes.Add("footnote");
@@ -55,7 +58,7 @@ public partial class ApuracaoRvView : UserControl
         {
             TextWrapping = TextWrapping.Wrap
         };
-        resumo.Bind(TextBlock.TextProperty, new Binding("RvPorCpfResumo"));
+        resumo.Bind(TextBlock.TextProperty, new Binding("ResumoTxt"));
         AutomationProperties.SetAutomationId(resumo, "rv-por-cpf-resumo");
         panel.Children.Add(resumo);
 
@@ -63,7 +66,7 @@ public partial class ApuracaoRvView : UserControl
         {
             TextWrapping = TextWrapping.Wrap
         };
-        ressalva.Bind(TextBlock.TextProperty, new Binding("RvPorCpfRessalva"));
+        ressalva.Bind(TextBlock.TextProperty, new Binding("Ressalva"));
         ressalva.Classes.Add("footnote");
         AutomationProperties.SetAutomationId(ressalva, "rv-por-cpf-ressalva");
         panel.Children.Add(ressalva);

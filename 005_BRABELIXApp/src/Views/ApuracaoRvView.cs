@@ -31,20 +31,20 @@ public partial class ApuracaoRvView : UserControl
         {
             ColumnDefinitions = new ColumnDefinitions("2*,*,*,*,70,*,*,90")
         };
-        // The row's accessible name comes from the item's RotuloAcessivel, so a screen reader
+        // The row's accessible name comes from the item's NomeAcessivel, so a screen reader
         // announces the whole row in one phrase instead of reading each cell.
-        grid.Bind(AutomationProperties.NameProperty, new Binding("RotuloAcessivel"));
+        grid.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
         var nome = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         Grid.SetColumn(nome, 0);
-        nome.Bind(TextBlock.TextProperty, new Binding("Nome"));
+        nome.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
         // The tooltip repeats the name because ellipsis trimming can cut off long account names.
-        nome.Bind(ToolTip.TipProperty, new Binding("Nome"));
+        nome.Bind(ToolTip.TipProperty, new Binding("Rotulo"));
         AutomationProperties.SetAutomationId(nome, "rv-caixa-nome");
         grid.Children.Add(nome);
 
         AdicionarValor(grid, 1, "Vendas", "rv-caixa-vendas");
-        AdicionarValor(grid, 2, "Ganho", "rv-caixa-ganho");
+        AdicionarValor(grid, 2, "Resultado", "rv-caixa-ganho");
         AdicionarValor(grid, 3, "Base", "rv-caixa-base");
         AdicionarValor(grid, 4, "Aliquota", "rv-caixa-aliquota");
         AdicionarValor(grid, 5, "Imposto", "rv-caixa-imposto");
@@ -52,7 +52,7 @@ public partial class ApuracaoRvView : UserControl
 
         var situacao = new TextBlock { Margin = new Thickness(8, 0, 0, 0) };
         Grid.SetColumn(situacao, 7);
-        situacao.Bind(TextBlock.TextProperty, new Binding("Situacao"));
+        situacao.Bind(TextBlock.TextProperty, new Binding("Isencao"));
         situacao.Classes.Add("footnote");
         AutomationProperties.SetAutomationId(situacao, "rv-caixa-situacao");
         grid.Children.Add(situacao);

@@ -36,15 +36,15 @@ public partial class EmprestimosConcedidosView : UserControl
         credor.TextTrimming = TextTrimming.CharacterEllipsis;
         AutomationProperties.SetAutomationId(credor, "empc-credor");
 
-        var abertura = Texto(grid, "Abertura", 2);
+        var abertura = Texto(grid, "AberturaFmt", 2);
         abertura.Classes.Add("footnote");
         AutomationProperties.SetAutomationId(abertura, "empc-abertura");
 
-        var recebido = Texto(grid, "Recebido", 3);
+        var recebido = Texto(grid, "RecebidoFmt", 3);
         recebido.HorizontalAlignment = HorizontalAlignment.Right;
         AutomationProperties.SetAutomationId(recebido, "empc-recebido");
 
-        var saldo = Texto(grid, "Saldo", 4);
+        var saldo = Texto(grid, "SaldoFmt", 4);
         saldo.FontWeight = FontWeight.SemiBold;
         saldo.HorizontalAlignment = HorizontalAlignment.Right;
         AutomationProperties.SetAutomationId(saldo, "empc-saldo");
@@ -56,23 +56,23 @@ public partial class EmprestimosConcedidosView : UserControl
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("100,*,*,110,120") };
 
-        var data = Texto(grid, "Data", 0);
+        var data = Texto(grid, "DataFmt", 0);
         data.Classes.Add("footnote");
 
         var descricao = Texto(grid, "Descricao", 1);
         descricao.TextTrimming = TextTrimming.CharacterEllipsis;
 
-        var observacao = Texto(grid, "Observacao", 2);
+        var observacao = Texto(grid, "ContaFmt", 2);
         observacao.Classes.Add("muted");
         observacao.TextTrimming = TextTrimming.CharacterEllipsis;
-        // The tooltip binds to the same Observacao value, so text cut off by the ellipsis can
+        // The tooltip binds to the same ContaFmt value, so text cut off by the ellipsis can
         // still be read in full.
-        observacao.Bind(ToolTip.TipProperty, new Binding("Observacao"));
+        observacao.Bind(ToolTip.TipProperty, new Binding("ContaFmt"));
 
-        var valor = Texto(grid, "Valor", 3);
+        var valor = Texto(grid, "ValorFmt", 3);
         valor.HorizontalAlignment = HorizontalAlignment.Right;
 
-        var tipo = Texto(grid, "Tipo", 4);
+        var tipo = Texto(grid, "ComoFmt", 4);
         tipo.Classes.Add("footnote");
         // The left margin keeps the type label from touching the right-aligned amount.
         tipo.Margin = new Thickness(12, 0, 0, 0);

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -13,6 +14,11 @@ namespace BRABELIX.App.Views;
 
 public partial class OrcamentoView : UserControl
 {
+    // The row builders (here and in OrcamentoView.2) as the templates the markup uses.
+    public static IDataTemplate ModeloDaMontagem { get; } = new FuncDataTemplate<ItemDoMontarVM>((_, _) => CriarLinhaDeMontagem());
+    public static IDataTemplate ModeloDaEscolhaDePessoa { get; } = CriarTemplateEscolhaPessoa();
+    public static IDataTemplate ModeloDoDono { get; } = CriarTemplateDonoItem();
+
     /// <summary>
     /// Builds one row of the budget-assembly list. Every binding is relative, so the row shows
     /// nothing until its DataContext is set to the item it represents.
@@ -27,14 +33,14 @@ public partial class OrcamentoView : UserControl
         // These automation ids repeat on every row; tests must pick a row by its position or its
         // bound name.
         AutomationProperties.SetAutomationId(linha, "orc-montar-item");
-        linha.Bind(AutomationProperties.NameProperty, new Binding("DescricaoAcessivel"));
+        linha.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
         var marca = new CheckBox();
         Grid.SetColumn(marca, 0);
-        marca.Bind(CheckBox.IsCheckedProperty, new Binding("Selecionado"));
+        marca.Bind(CheckBox.IsCheckedProperty, new Binding("Marcado"));
         marca.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetAutomationId(marca, "orc-montar-marca");
-        marca.Bind(AutomationProperties.NameProperty, new Binding("RotuloMarcar"));
+        marca.Bind(AutomationProperties.NameProperty, new Binding("NomeDaMarca"));
         linha.Children.Add(marca);
 
         var detalhes = new StackPanel
@@ -86,15 +92,15 @@ public partial class OrcamentoView : UserControl
         teto.Children.Add(rotulo);
 
         var valor = new TextBox();
-        // The mask is switched on before Text is bound, so the first value pushed from TetoTexto
+        // The mask is switched on before Text is bound, so the first value pushed from ValorDigitado
         // already passes through it.
         MascaraDeDinheiro.SetLigada(valor, true);
-        valor.Bind(TextBox.TextProperty, new Binding("TetoTexto"));
+        valor.Bind(TextBox.TextProperty, new Binding("ValorDigitado"));
         // 130 leaves 10 of the fixed 140-wide third column as slack, so the box never pushes into
         // the category text.
         valor.Width = 130;
         AutomationProperties.SetAutomationId(valor, "orc-montar-valor");
-        valor.Bind(AutomationProperties.NameProperty, new Binding("RotuloTeto"));
+        valor.Bind(AutomationProperties.NameProperty, new Binding("NomeDoValor"));
         teto.Children.Add(valor);
 
         return linha;
