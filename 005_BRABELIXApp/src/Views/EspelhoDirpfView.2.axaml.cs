@@ -24,7 +24,7 @@ public partial class EspelhoDirpfView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(descricao, 0);
-        descricao.Bind(TextBlock.TextProperty, new Binding("Descricao"));
+        descricao.Bind(TextBlock.TextProperty, new Binding("Texto"));
         grade.Children.Add(descricao);
 
         var resolver = new Button
@@ -36,8 +36,8 @@ public partial class EspelhoDirpfView : UserControl
         resolver.Classes.Add("link");
         Grid.SetColumn(resolver, 1);
         // Items without a section get no button, even though Tag is still bound.
-        resolver.Bind(Visual.IsVisibleProperty, new Binding("TemSecao"));
-        resolver.Bind(Control.TagProperty, new Binding("SecaoRef"));
+        resolver.Bind(Visual.IsVisibleProperty, new Binding("TemRota"));
+        resolver.Bind(Control.TagProperty, new Binding("Rota"));
         resolver.Click += AoResolver;
         AutomationProperties.SetAutomationId(resolver, "espelho-pendencia-resolver");
         AutomationProperties.SetName(resolver, "Abrir a tela onde esta pendência se resolve");
@@ -63,7 +63,7 @@ public partial class EspelhoDirpfView : UserControl
             Margin = new Thickness(0, 0, 8, 0)
         };
         Grid.SetColumn(rotulo, 0);
-        rotulo.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
+        rotulo.Bind(TextBlock.TextProperty, new Binding("Nome"));
         grade.Children.Add(rotulo);
 
         var valor = new TextBlock
@@ -71,7 +71,7 @@ public partial class EspelhoDirpfView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right
         };
         Grid.SetColumn(valor, 1);
-        valor.Bind(TextBlock.TextProperty, new Binding("Valor"));
+        valor.Bind(TextBlock.TextProperty, new Binding("TotalCurto"));
         grade.Children.Add(valor);
 
         var aviso = new TextBlock { Text = "incompleta" };
@@ -88,14 +88,14 @@ public partial class EspelhoDirpfView : UserControl
         // by its own flag; with both hidden, the Auto row takes no height.
         Grid.SetRow(pilula, 1);
         Grid.SetColumnSpan(pilula, 2);
-        pilula.Bind(Visual.IsVisibleProperty, new Binding("Incompleta"));
+        pilula.Bind(Visual.IsVisibleProperty, new Binding("Parcial"));
         grade.Children.Add(pilula);
 
         var nada = new TextBlock { Text = "nada a declarar" };
         nada.Classes.Add("footnote");
         Grid.SetRow(nada, 1);
         Grid.SetColumnSpan(nada, 2);
-        nada.Bind(Visual.IsVisibleProperty, new Binding("NadaADeclarar"));
+        nada.Bind(Visual.IsVisibleProperty, new Binding("VaziaECompleta"));
         grade.Children.Add(nada);
 
         return grade;

@@ -12,7 +12,7 @@ namespace BRABELIX.App.Views;
 public partial class EspelhoDirpfView : UserControl {
     /// <summary>
     /// Builds one month's row; every binding is by name against the row's DataContext, so the row
-    /// item must expose Cabecalho, Mes, Celulas, Nota and the Tem/Pode flags.
+    /// item must expose Cabecalho, MesTxt, Celulas, Nota and the Tem flags.
     /// </summary>
     private Control CriarLinhaDoMes() {
         Border linha = new Border {
@@ -41,13 +41,13 @@ public partial class EspelhoDirpfView : UserControl {
 
         TextBlock mes = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(mes, 0);
-        mes[!TextBlock.TextProperty] = new Binding("Mes");
+        mes[!TextBlock.TextProperty] = new Binding("MesTxt");
         AutomationProperties.SetAutomationId(mes, "espelho-rv-mes");
         grade.Children.Add(mes);
 
         ItemsControl celulas = new ItemsControl {
             ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal }),
-            ItemTemplate = new FuncDataTemplate<CelulaDoPrograma>((celula, _) => CriarCelulaDoPrograma()),
+            ItemTemplate = new FuncDataTemplate<CelulaDoPrograma>((celula, _) => CriarBotaoDaCelula()),
         };
         Grid.SetColumn(celulas, 1);
         celulas[!ItemsControl.ItemsSourceProperty] = new Binding("Celulas");
@@ -62,14 +62,14 @@ public partial class EspelhoDirpfView : UserControl {
 
         Button copiar = new Button { Content = "Copiar a linha" };
         copiar.Classes.Add("link");
-        copiar[!Visual.IsVisibleProperty] = new Binding("TemValores");
+        copiar[!Visual.IsVisibleProperty] = new Binding("TemLinhaParaCopiar");
         // The row's own DataContext is the month item, so the copy command is looked up on the
         // nearest enclosing UserControl's DataContext, while its parameter still comes from the
         // row item.
-        copiar[!Button.CommandProperty] = new Binding("DataContext.CopiarLinhaCommand") {
+        copiar[!Button.CommandProperty] = new Binding("DataContext.CopiarParaOProgramaCommand") {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         };
-        copiar[!Button.CommandParameterProperty] = new Binding("TextoParaCopiar");
+        copiar[!Button.CommandParameterProperty] = new Binding("ParaCopiarALinha");
         ToolTip.SetTip(copiar, "Copiar os valores do mês, separados por tabulação");
         AutomationProperties.SetAutomationId(copiar, "espelho-rv-copiar-linha");
         AutomationProperties.SetName(copiar, "Copiar os valores deste mês");
@@ -77,10 +77,10 @@ public partial class EspelhoDirpfView : UserControl {
 
         Button abrir = new Button { Content = "Abrir o mês" };
         abrir.Classes.Add("link");
-        abrir[!Visual.IsVisibleProperty] = new Binding("PodeAbrirMes");
-        // The month's Competencia rides in Tag so the shared AoResolver handler can tell which
+        abrir[!Visual.IsVisibleProperty] = new Binding("TemRota");
+        // The month's Rota rides in Tag so the shared AoResolver handler can tell which
         // month was clicked without capturing the row item.
-        abrir[!Control.TagProperty] = new Binding("Competencia");
+        abrir[!Control.TagProperty] = new Binding("Rota");
         abrir.Click += AoResolver;
         ToolTip.SetTip(abrir, "Abrir este mês na apuração de renda variável");
         AutomationProperties.SetAutomationId(abrir, "espelho-rv-abrir-mes");

@@ -22,20 +22,20 @@ public partial class EspelhoDirpfView : UserControl
         };
         botao.Classes.Add("link");
         botao.Bind(ContentControl.ContentProperty, new Binding("Texto"));
-        // When PodeCopiar is false the button is disabled, so its command never runs.
-        botao.Bind(IsEnabledProperty, new Binding("PodeCopiar"));
+        // When TemValor is false the button is disabled, so its command never runs.
+        botao.Bind(IsEnabledProperty, new Binding("TemValor"));
         ToolTip.SetTip(botao, "Copiar o valor para colar no programa da Receita");
         // The button's DataContext is the cell, so the command is looked up on the enclosing
         // view's DataContext; without the ancestor lookup the binding would find nothing.
-        botao.Bind(Button.CommandProperty, new Binding("DataContext.CopiarValorCommand")
+        botao.Bind(Button.CommandProperty, new Binding("DataContext.CopiarParaOProgramaCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         });
-        // The parameter is the raw Valor, not the formatted Texto shown on the button.
-        botao.Bind(Button.CommandParameterProperty, new Binding("Valor"));
+        // The parameter is the raw ParaCopiar, not the formatted Texto shown on the button.
+        botao.Bind(Button.CommandParameterProperty, new Binding("ParaCopiar"));
         // Every cell shares this automation id; the bound name below is what tells them apart.
         AutomationProperties.SetAutomationId(botao, "espelho-rv-celula");
-        botao.Bind(AutomationProperties.NameProperty, new Binding("DescricaoAcessivel"));
+        botao.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
         return botao;
     }
 
@@ -66,7 +66,7 @@ public partial class EspelhoDirpfView : UserControl
 
         var celulas = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<CelulaDoPrograma>((_, _) => CriarCelulaDoPrograma()),
+            ItemTemplate = new FuncDataTemplate<CelulaDoPrograma>((_, _) => CriarBotaoDaCelula()),
         };
         Grid.SetColumn(celulas, 1);
         celulas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Celulas"));

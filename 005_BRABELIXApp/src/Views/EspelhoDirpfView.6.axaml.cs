@@ -20,7 +20,7 @@ public partial class EspelhoDirpfView : UserControl
     {
         // Row bindings resolve against the item, so commands are looked up on the DataContext of
         // the nearest enclosing UserControl. Every copy button in the row shares that view's
-        // CopiarTextoCommand and differs only in its parameter.
+        // CopiarParaOProgramaCommand and differs only in its parameter.
         static Binding Comando(string nome) => new Binding($"DataContext.{nome}")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
@@ -57,7 +57,7 @@ public partial class EspelhoDirpfView : UserControl
         codigo.Bind(TextBlock.TextProperty, new Binding("Codigo"));
         // The code column shows only the short code, and its full description appears as a
         // tooltip.
-        codigo.Bind(ToolTip.TipProperty, new Binding("CodigoDescricao"));
+        codigo.Bind(ToolTip.TipProperty, new Binding("NomeDoCodigo"));
         AutomationProperties.SetAutomationId(codigo, "bens-codigo");
         grade.Children.Add(codigo);
 
@@ -82,7 +82,7 @@ public partial class EspelhoDirpfView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left
         };
         copiarDiscriminacao.Classes.Add("link");
-        copiarDiscriminacao.Bind(Button.CommandProperty, Comando("CopiarTextoCommand"));
+        copiarDiscriminacao.Bind(Button.CommandProperty, Comando("CopiarParaOProgramaCommand"));
         copiarDiscriminacao.Bind(Button.CommandParameterProperty, new Binding("Discriminacao"));
         ToolTip.SetTip(copiarDiscriminacao, "Copiar o texto da discriminação para colar no programa da Receita");
         AutomationProperties.SetAutomationId(copiarDiscriminacao, "bens-copiar-discriminacao");
@@ -133,9 +133,9 @@ public partial class EspelhoDirpfView : UserControl
         var copiarCnpj = new Button();
         copiarCnpj.Classes.Add("link");
         copiarCnpj.Bind(ContentControl.ContentProperty, new Binding("Cnpj"));
-        copiarCnpj.Bind(Visual.IsVisibleProperty, new Binding("TemBotaoCnpj"));
+        copiarCnpj.Bind(Visual.IsVisibleProperty, new Binding("TemCnpj"));
         copiarCnpj.Padding = new Thickness(0, 0, 0, 0);
-        copiarCnpj.Bind(Button.CommandProperty, Comando("CopiarTextoCommand"));
+        copiarCnpj.Bind(Button.CommandProperty, Comando("CopiarParaOProgramaCommand"));
         copiarCnpj.Bind(Button.CommandParameterProperty, new Binding("Cnpj"));
         ToolTip.SetTip(copiarCnpj, "Copiar o CNPJ");
         AutomationProperties.SetAutomationId(copiarCnpj, "bens-cnpj");
@@ -149,9 +149,9 @@ public partial class EspelhoDirpfView : UserControl
         cnpjFalta.TextWrapping = TextWrapping.Wrap;
         cnpjFalta.VerticalAlignment = VerticalAlignment.Center;
         // This label and the CNPJ button read the same Cnpj text but show on opposite values of
-        // TemBotaoCnpj, so exactly one of them is visible at a time. When the item has no button,
+        // TemCnpj, so exactly one of them is visible at a time. When the item has no button,
         // the text is shown muted and cannot be copied.
-        cnpjFalta.Bind(Visual.IsVisibleProperty, new Binding("!TemBotaoCnpj"));
+        cnpjFalta.Bind(Visual.IsVisibleProperty, new Binding("!TemCnpj"));
         AutomationProperties.SetAutomationId(cnpjFalta, "bens-cnpj-falta");
         rodape.Children.Add(cnpjFalta);
 
@@ -160,10 +160,10 @@ public partial class EspelhoDirpfView : UserControl
         var copiarAnterior = new Button();
         Grid.SetColumn(copiarAnterior, 2);
         copiarAnterior.Classes.Add("link");
-        copiarAnterior.Bind(ContentControl.ContentProperty, new Binding("AnoAnteriorRotulo"));
+        copiarAnterior.Bind(ContentControl.ContentProperty, new Binding("Anterior"));
         // Only the previous-year button is disabled when the item has no prior-year value. The
         // current-year button is always enabled.
-        copiarAnterior.Bind(InputElement.IsEnabledProperty, new Binding("TemSituacaoAnoAnterior"));
+        copiarAnterior.Bind(InputElement.IsEnabledProperty, new Binding("TemAnterior"));
         copiarAnterior.HorizontalAlignment = HorizontalAlignment.Right;
         // The right padding keeps the right-aligned amount from running into the neighbouring
         // column.
@@ -171,8 +171,8 @@ public partial class EspelhoDirpfView : UserControl
         // Top alignment keeps the amounts level with the first line of the description when the
         // description wraps to several lines.
         copiarAnterior.VerticalAlignment = VerticalAlignment.Top;
-        copiarAnterior.Bind(Button.CommandProperty, Comando("CopiarTextoCommand"));
-        copiarAnterior.Bind(Button.CommandParameterProperty, new Binding("SituacaoAnoAnterior"));
+        copiarAnterior.Bind(Button.CommandProperty, Comando("CopiarParaOProgramaCommand"));
+        copiarAnterior.Bind(Button.CommandParameterProperty, new Binding("AnteriorParaCopiar"));
         ToolTip.SetTip(copiarAnterior, "Copiar o valor para colar no programa da Receita");
         AutomationProperties.SetAutomationId(copiarAnterior, "bens-anterior");
         AutomationProperties.SetName(copiarAnterior, "Copiar a situação no ano anterior");
@@ -181,12 +181,12 @@ public partial class EspelhoDirpfView : UserControl
         var copiarAtual = new Button();
         Grid.SetColumn(copiarAtual, 3);
         copiarAtual.Classes.Add("link");
-        copiarAtual.Bind(ContentControl.ContentProperty, new Binding("AnoRotulo"));
+        copiarAtual.Bind(ContentControl.ContentProperty, new Binding("Atual"));
         copiarAtual.HorizontalAlignment = HorizontalAlignment.Right;
         copiarAtual.Padding = new Thickness(0, 0, 8, 0);
         copiarAtual.VerticalAlignment = VerticalAlignment.Top;
-        copiarAtual.Bind(Button.CommandProperty, Comando("CopiarTextoCommand"));
-        copiarAtual.Bind(Button.CommandParameterProperty, new Binding("SituacaoAno"));
+        copiarAtual.Bind(Button.CommandProperty, Comando("CopiarParaOProgramaCommand"));
+        copiarAtual.Bind(Button.CommandParameterProperty, new Binding("AtualParaCopiar"));
         ToolTip.SetTip(copiarAtual, "Copiar o valor para colar no programa da Receita");
         AutomationProperties.SetAutomationId(copiarAtual, "bens-atual");
         AutomationProperties.SetName(copiarAtual, "Copiar a situação no ano");

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -44,16 +45,16 @@ public partial class EspelhoDirpfView : UserControl
             Margin = new Thickness(0, 0, 12, 0),
         };
         Grid.SetColumn(valorAnterior, 1);
-        valorAnterior.Bind(TextBlock.TextProperty, new Binding("ValorAnterior"));
+        valorAnterior.Bind(TextBlock.TextProperty, new Binding("ValorAnteriorFmt"));
         valorAnterior.Classes.Add("muted");
         // When hidden, column 1 still reserves its 140 width, keeping Valor aligned with rows that
         // show a previous value.
-        valorAnterior.Bind(Visual.IsVisibleProperty, new Binding("TemValorAnterior"));
+        valorAnterior.Bind(Visual.IsVisibleProperty, new Binding("ValorAnterior") { Converter = ObjectConverters.IsNotNull });
         AutomationProperties.SetAutomationId(valorAnterior, "ficha-linha-valor-anterior");
 
         var valor = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right };
         Grid.SetColumn(valor, 2);
-        valor.Bind(TextBlock.TextProperty, new Binding("Valor"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         AutomationProperties.SetAutomationId(valor, "ficha-linha-valor");
 
         // Both value columns are fixed at 140 so previous and current values line up across rows;

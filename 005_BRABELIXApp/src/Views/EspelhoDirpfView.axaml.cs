@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using BRABELIX.App.Services;
@@ -19,6 +20,13 @@ public partial class EspelhoDirpfView : UserControl
     public EspelhoDirpfView()
     {
         AvaloniaXamlLoader.Load(this);
+        // The rows are built in code (EspelhoDirpfView.2 to .7).
+        Modelo<FichaVM>("ListaDasFichas", CriarLinhaDoEspelho);
+        Modelo<PendenciaDoEspelho>("ListaDasPendencias", CriarLinhaPendencia);
+        Modelo<LinhaFicha>("LinhasDaFicha", CriarLinhaFicha);
+        Modelo<LinhaDaGradeRv>("MesesComuns", CriarLinhaDoMes);
+        Modelo<LinhaDaGradeRv>("MesesFii", CriarLinhaDoMes);
+        Modelo<LinhaDeBem>("LinhasDosBens", CriarLinhaBem);
         SizeChanged += (_, e) => AjustarALargura(e.NewSize.Width);
         AttachedToVisualTree += (_, _) =>
         {
@@ -37,6 +45,12 @@ public partial class EspelhoDirpfView : UserControl
                     await board.SetTextAsync(texto);
                 };
         };
+    }
+
+    private void Modelo<T>(string lista, Func<Control> linha)
+    {
+        if (this.FindControl<ItemsControl>(lista) is { } itens)
+            itens.ItemTemplate = new FuncDataTemplate<T>((_, _) => linha());
     }
 
     /// <summary>Ajusta a largura da primeira coluna da grade das fichas

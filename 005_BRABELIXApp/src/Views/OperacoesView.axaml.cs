@@ -5,6 +5,8 @@ using Avalonia.Controls;
 
 public partial class OperacoesView : UserControl
 {
+    public OperacoesView() => InitializeComponent();
+
     private static TextBlock CriarRodapeErro()
     {
         var erro = new TextBlock

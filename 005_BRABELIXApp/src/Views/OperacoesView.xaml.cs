@@ -2,16 +2,21 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using BRABELIX.App.ViewModels;
 using System;
 
 namespace BRABELIX.App.Views
 {
     partial class OperacoesView : UserControl
     {
+        /// <summary>The payout row (Build_2) as the template the markup uses.</summary>
+        public static FuncDataTemplate<ProventoLinhaVM> ModeloDoProvento { get; } = new((_, _) => (Control)XamlClosure_62.Build_2(null!));
+
         private partial class XamlClosure_62
         {
             /// <summary>
@@ -44,21 +49,21 @@ namespace BRABELIX.App.Views
                 var marca = new CheckBox();
                 grid.Children.Add(marca);
                 Grid.SetColumn(marca, 0);
-                // Two-way by default, so ticking the box writes back to the item's Checked
+                // Two-way by default, so ticking the box writes back to the item's Marcada
                 // property.
-                marca.Bind(ToggleButton.IsCheckedProperty, new Binding("Checked"));
+                marca.Bind(ToggleButton.IsCheckedProperty, new Binding("Marcada"));
                 marca.VerticalAlignment = VerticalAlignment.Center;
                 AutomationProperties.SetAutomationId(marca, "op-prov-marca");
                 AutomationProperties.SetName(marca, "Marcar este provento para classificar");
 
                 AdicionarTexto(grid, 1, "Ticker", "op-prov-ticker", false);
-                AdicionarTexto(grid, 2, "DataFormatada", "op-prov-data-linha", false);
-                AdicionarTexto(grid, 3, "Natureza", "op-prov-natureza", false);
-                AdicionarTexto(grid, 4, "ValorFormatado", "op-prov-valor-linha", false);
-                AdicionarTexto(grid, 5, "IrrfFormatado", "op-prov-irrf-linha", false);
+                AdicionarTexto(grid, 2, "DataFmt", "op-prov-data-linha", false);
+                AdicionarTexto(grid, 3, "NaturezaFmt", "op-prov-natureza", false);
+                AdicionarTexto(grid, 4, "ValorBrutoFmt", "op-prov-valor-linha", false);
+                AdicionarTexto(grid, 5, "IrrfFmt", "op-prov-irrf-linha", false);
                 // Only the handling text wraps, because its star column is the only one whose
                 // width depends on the list width.
-                AdicionarTexto(grid, 6, "Tratamento", "op-prov-tratamento", true);
+                AdicionarTexto(grid, 6, "TratamentoFmt", "op-prov-tratamento", true);
 
                 var maisAcoes = new ToggleButton();
                 grid.Children.Add(maisAcoes);
@@ -69,11 +74,11 @@ namespace BRABELIX.App.Views
                 // OneWay, so the button only shows AcoesAbertas and never writes it. The command
                 // bound below does the toggling. A two-way binding would also write the click's
                 // own state back, giving two changes per click.
-                maisAcoes.Bind(ToggleButton.IsCheckedProperty, new Binding("AcoesAbertas") { Mode = BindingMode.OneWay });
-                maisAcoes.Bind(Button.CommandProperty, DaLista("AlternarAcoesCommand"));
+                maisAcoes.Bind(ToggleButton.IsCheckedProperty, new Binding("MaisAcoesAbertas") { Mode = BindingMode.OneWay });
+                maisAcoes.Bind(Button.CommandProperty, DaLista("MaisAcoesDoProventoCommand"));
                 // An empty Binding passes the row's own item, so the list-level command knows
                 // which payout was clicked.
-                maisAcoes.Bind(Button.CommandParameterProperty, new Binding());
+                maisAcoes.Bind(Button.CommandParameterProperty, new Binding("Id"));
                 ToolTip.SetTip(maisAcoes, "Mais ações deste provento: editar ou excluir");
                 AutomationProperties.SetAutomationId(maisAcoes, "op-prov-mais-acoes");
                 AutomationProperties.SetName(maisAcoes, "Mais ações deste provento: editar ou excluir");
@@ -87,7 +92,7 @@ namespace BRABELIX.App.Views
                 Grid.SetColumnSpan(acoes, 8);
                 acoes.Orientation = Orientation.Horizontal;
                 acoes.Spacing = 6;
-                acoes.Bind(Visual.IsVisibleProperty, new Binding("AcoesAbertas"));
+                acoes.Bind(Visual.IsVisibleProperty, new Binding("MaisAcoesAbertas"));
                 // The 28 px left margin equals the width of column 0, so the links line up under
                 // the asset code, not the tick box.
                 acoes.Margin = new Thickness(28, 4, 0, 0);
@@ -97,8 +102,8 @@ namespace BRABELIX.App.Views
                 editar.Classes.Add("link");
                 editar.Content = "Editar provento";
                 editar.Padding = new Thickness(6, 0, 6, 0);
-                editar.Bind(Button.CommandProperty, DaLista("UsarProventoAExcluirCommand"));
-                editar.Bind(Button.CommandParameterProperty, new Binding());
+                editar.Bind(Button.CommandProperty, DaLista("EditarProventoCommand"));
+                editar.Bind(Button.CommandParameterProperty, new Binding("Id"));
                 AutomationProperties.SetAutomationId(editar, "op-prov-editar");
                 AutomationProperties.SetName(editar, "Corrigir e classificar este provento pelo informe");
 
@@ -109,7 +114,7 @@ namespace BRABELIX.App.Views
                 excluir.Padding = new Thickness(6, 0, 6, 0);
                 excluir.Bind(InputElement.IsEnabledProperty, DaLista("Ocupado"));
                 excluir.Bind(Button.CommandProperty, DaLista("ExcluirProventoCommand"));
-                excluir.Bind(Button.CommandParameterProperty, new Binding());
+                excluir.Bind(Button.CommandParameterProperty, new Binding("Id"));
                 AutomationProperties.SetAutomationId(excluir, "op-prov-excluir");
                 AutomationProperties.SetName(excluir, "Excluir este provento lançado errado");
 
@@ -137,7 +142,7 @@ namespace BRABELIX.App.Views
                 // difference between the first press and the confirming press is decided by the
                 // command, not by this view.
                 sim.Bind(Button.CommandProperty, DaLista("ExcluirProventoCommand"));
-                sim.Bind(Button.CommandParameterProperty, new Binding());
+                sim.Bind(Button.CommandParameterProperty, new Binding("Id"));
                 AutomationProperties.SetAutomationId(sim, "op-prov-excluir-sim");
                 AutomationProperties.SetName(sim, "Confirmar: excluir este provento");
 
@@ -146,7 +151,7 @@ namespace BRABELIX.App.Views
                 cancelar.Classes.Add("secondary");
                 cancelar.Content = "Cancelar";
                 // No CommandParameter is set, so this command gets null instead of the row item.
-                cancelar.Bind(Button.CommandProperty, DaLista("CancelarExcluirProventoCommand"));
+                cancelar.Bind(Button.CommandProperty, DaLista("CancelarExclusaoProventoCommand"));
                 AutomationProperties.SetAutomationId(cancelar, "op-prov-excluir-cancelar");
                 AutomationProperties.SetName(cancelar, "Cancelar sem excluir");
 
