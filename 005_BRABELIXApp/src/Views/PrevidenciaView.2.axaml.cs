@@ -26,17 +26,8 @@ public partial class PrevidenciaView : UserControl
 
         // Abas da renda fixa
         var abasLugar = Identificar(new Panel(), "rf-abas-lugar");
-        // The tabs show only when Abas is not null and AbasOcultas is false; both must hold, so a
-        // null Abas hides the slot even if AbasOcultas is false.
-        abasLugar.Bind(Visual.IsVisibleProperty, new MultiBinding
-        {
-            Converter = BoolConverters.And,
-            Bindings =
-            {
-                new Binding("Abas") { Converter = ObjectConverters.IsNotNull },
-                new Binding("!AbasOcultas"),
-            },
-        });
+        // The tabs show only when Abas is not null.
+        abasLugar.Bind(Visual.IsVisibleProperty, new Binding("Abas") { Converter = ObjectConverters.IsNotNull });
         var abas = new AbasDaRendaFixaView();
         // The tab view takes Abas as its own DataContext, so its bindings resolve against that
         // object rather than this screen's view model.
@@ -55,7 +46,7 @@ public partial class PrevidenciaView : UserControl
         // OneTime reads PlanoForaAberto once when the binding starts, so it sets the starting
         // state only; later toggling is not written back, and later changes to PlanoForaAberto do
         // not move the toggle.
-        abrirPlanoFora.Bind(ToggleButton.IsCheckedProperty, new Binding("PlanoForaAberto") { Mode = BindingMode.OneTime });
+        abrirPlanoFora.Bind(ToggleButton.IsCheckedProperty, new Binding("AbrirOPlanoAoEntrar") { Mode = BindingMode.OneTime });
         ToolTip.SetTip(abrirPlanoFora, "Registra o plano PGBL que a declaração não traz, com o saldo do extrato na data de corte");
         Identificar(abrirPlanoFora, "previdencia-fora-abrir", "Abrir o cadastro do plano PGBL que não está na declaração");
         escopo.Register("AbrirPlanoFora", abrirPlanoFora);
@@ -67,7 +58,7 @@ public partial class PrevidenciaView : UserControl
             Content = "Aporte da empresa",
             VerticalAlignment = VerticalAlignment.Center,
         };
-        abrirAporte.Bind(Visual.IsVisibleProperty, new Binding("TemPlanos"));
+        abrirAporte.Bind(Visual.IsVisibleProperty, new Binding("TemPlanosParaAporte"));
         ToolTip.SetTip(abrirAporte, "Registra a parte que a empresa paga no seu plano");
         Identificar(abrirAporte, "previdencia-aporte-abrir", "Abrir o registro do aporte da empresa");
         escopo.Register("AbrirAporte", abrirAporte);
@@ -84,15 +75,15 @@ public partial class PrevidenciaView : UserControl
         var numeros = new WrapPanel { Classes = { "numeros" } };
         // The counts, grid, explanation toggle and yearly total all use !SemPlanos, and the empty
         // state uses SemPlanos, so exactly one of the two is shown at a time.
-        numeros.Bind(Visual.IsVisibleProperty, new Binding("!SemPlanos"));
-        numeros.Children.Add(Cartao("PLANOS", "QuantosPlanos", "cadastrados em Aplicações", "previdencia-kpi-planos"));
-        numeros.Children.Add(Cartao("RESGATES NO ANO", "QuantosResgates", "cada um com o seu imposto", "previdencia-kpi-resgates"));
-        numeros.Children.Add(Cartao("IMPOSTO DO ANO", "ImpostoDoAno", "a soma dos resgates, pelo serviço", "previdencia-kpi-imposto"));
+        numeros.Bind(Visual.IsVisibleProperty, new Binding("!Vazio"));
+        numeros.Children.Add(Cartao("PLANOS", "PlanosFmt", "cadastrados em Aplicações", "previdencia-kpi-planos"));
+        numeros.Children.Add(Cartao("RESGATES NO ANO", "ResgatesFmt", "cada um com o seu imposto", "previdencia-kpi-resgates"));
+        numeros.Children.Add(Cartao("IMPOSTO DO ANO", "TotalFmt", "a soma dos resgates, pelo serviço", "previdencia-kpi-imposto"));
         raiz.Children.Add(numeros);
 
         var vazio = new EstadoVazio { FraseId = "previdencia-vazio", Rota = "tela.aplicacoes" };
-        vazio.Bind(EstadoVazio.FraseProperty, new Binding("FraseDoVazio"));
-        vazio.Bind(Visual.IsVisibleProperty, new Binding("SemPlanos"));
+        vazio.Bind(EstadoVazio.FraseProperty, new Binding("MensagemVazio"));
+        vazio.Bind(Visual.IsVisibleProperty, new Binding("Vazio"));
         vazio.Bind(EstadoVazio.RotuloProperty, new Binding("RotuloDoVazio"));
         raiz.Children.Add(vazio);
 
@@ -118,21 +109,19 @@ public partial class PrevidenciaView : UserControl
         posicoes.Children.Add(new TextBlock { Text = "Posições de previdência que o Open Finance informou", FontWeight = FontWeight.SemiBold });
         var listaDePosicoes = Identificar(new ItemsControl(), "previdencia-of-posicoes");
         listaDePosicoes.Bind(ItemsControl.ItemsSourceProperty, new Binding("PosicoesDoOf"));
-        // Templates get the service provider so every row can build its controls with the same
-        // services as the screen.
-        listaDePosicoes.ItemTemplate = new FuncDataTemplate<PosicaoDoOfVM>((_, _) => ModeloDaPosicaoDoOf(servicos));
+        listaDePosicoes.ItemTemplate = new FuncDataTemplate<PosicaoDoOfVM>((_, _) => CriarLinhaPosicao());
         posicoes.Children.Add(listaDePosicoes);
         fora.Children.Add(posicoes);
 
         var linhaDoPlano = new WrapPanel { Classes = { "linha" } };
         var instituicao = Identificar(new TextBox { MinWidth = 200, Watermark = "Exemplo: Bradesco Vida e Previdência" },
             "previdencia-fora-instituicao", "Instituição que administra o plano");
-        instituicao.Bind(TextBox.TextProperty, new Binding("ForaInstituicao"));
+        instituicao.Bind(TextBox.TextProperty, new Binding("NovaInstituicao"));
         linhaDoPlano.Children.Add(Campo("Instituição", instituicao));
 
         var nome = Identificar(new TextBox { MinWidth = 200, Watermark = "Exemplo: PGBL da empresa" },
             "previdencia-fora-nome", "Nome do plano de previdência");
-        nome.Bind(TextBox.TextProperty, new Binding("ForaNome"));
+        nome.Bind(TextBox.TextProperty, new Binding("NovoNome"));
         linhaDoPlano.Children.Add(Campo("Nome do plano", nome));
 
         // The type is fixed text because this form registers PGBL plans only; there is no choice
@@ -143,24 +132,24 @@ public partial class PrevidenciaView : UserControl
 
         var regime = Identificar(new ComboBox { ItemsSource = PrevidenciaViewModel.Regimes, MinWidth = 170 },
             "previdencia-fora-regime", "Regime de tributação do plano");
-        regime.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ForaRegime"));
+        regime.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("NovoRegime"));
         linhaDoPlano.Children.Add(Campo("Regime", regime));
         fora.Children.Add(linhaDoPlano);
 
         var linhaDoSaldo = new WrapPanel { Classes = { "linha" } };
         var titular = Identificar(new ComboBox { MinWidth = 200 }, "previdencia-fora-titular", "Titular do plano");
-        titular.Bind(ItemsControl.ItemsSourceProperty, new Binding("Titulares"));
-        titular.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ForaTitular"));
+        titular.Bind(ItemsControl.ItemsSourceProperty, new Binding("Pessoas"));
+        titular.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("NovoTitular"));
         // The template is typed to object because Titulares may hold any item type;
-        // ModeloDoTitular is responsible for rendering it.
-        titular.ItemTemplate = new FuncDataTemplate<object>((_, _) => ModeloDoTitular(servicos));
+        // CriarTexto shows its name.
+        titular.ItemTemplate = new FuncDataTemplate<object>((_, _) => CriarTexto("Nome"));
         linhaDoSaldo.Children.Add(Campo("Titular", titular));
 
         var dataDoSaldo = new TextBox();
         // The date mask is attached before the Text binding so the masked field is in place when
         // the first ForaData value arrives.
         MascaraDeData.SetLigada(dataDoSaldo, true);
-        dataDoSaldo.Bind(TextBox.TextProperty, new Binding("ForaData"));
+        dataDoSaldo.Bind(TextBox.TextProperty, new Binding("NovaData"));
         dataDoSaldo.MinWidth = 110;
         dataDoSaldo.Watermark = "dd/mm/aaaa";
         Identificar(dataDoSaldo, "previdencia-fora-data", "Data do saldo do plano, a de corte");
@@ -168,15 +157,15 @@ public partial class PrevidenciaView : UserControl
 
         var saldo = Identificar(new TextBox { MinWidth = 130, Watermark = "Exemplo: 12.345,67" },
             "previdencia-fora-saldo", "Saldo do plano na data, como está no extrato");
-        saldo.Bind(TextBox.TextProperty, new Binding("ForaSaldo"));
+        saldo.Bind(TextBox.TextProperty, new Binding("NovoSaldo"));
         linhaDoSaldo.Children.Add(Campo("Saldo no extrato", saldo));
 
         var registrarPlano = Identificar(new Button { VerticalAlignment = VerticalAlignment.Bottom, Classes = { "secondary" }, Content = "Registrar o plano" },
             "previdencia-fora-cadastrar", "Registrar o plano PGBL com o saldo na data");
-        registrarPlano.Bind(Button.CommandProperty, new Binding("RegistrarPlanoForaCommand"));
+        registrarPlano.Bind(Button.CommandProperty, new Binding("CadastrarPlanoCommand"));
         // Both register buttons share Disponivel; while it is false they are disabled and the
         // Motivo footnote below explains why.
-        registrarPlano.Bind(InputElement.IsEnabledProperty, new Binding("Disponivel"));
+        registrarPlano.Bind(InputElement.IsEnabledProperty, new Binding("PodeEscrever"));
         linhaDoSaldo.Children.Add(registrarPlano);
         fora.Children.Add(linhaDoSaldo);
         raiz.Children.Add(cartaoFora);
@@ -186,7 +175,7 @@ public partial class PrevidenciaView : UserControl
         // This wrapper exists so that TemPlanos and the toggle's IsChecked can both gate the card
         // without a MultiBinding: a hidden parent hides the child whatever the child's own
         // IsVisible says.
-        lugarDoAporte.Bind(Visual.IsVisibleProperty, new Binding("TemPlanos"));
+        lugarDoAporte.Bind(Visual.IsVisibleProperty, new Binding("TemPlanosParaAporte"));
         var cartaoAporte = Identificar(new Border { Classes = { "card" } }, "previdencia-aporte-empresa");
         // Same pattern as the PGBL card: the toggle alone shows or hides the form. The outer panel
         // also needs TemPlanos, so with no plans the card stays hidden even if the toggle was left
@@ -205,14 +194,14 @@ public partial class PrevidenciaView : UserControl
 
         var linhaDoAporte = new WrapPanel { Classes = { "linha" } };
         var planoDoAporte = Identificar(new ComboBox { MinWidth = 220 }, "previdencia-aporte-plano", "Plano que recebeu o aporte da empresa");
-        planoDoAporte.Bind(ItemsControl.ItemsSourceProperty, new Binding("PlanosDoAporte"));
-        planoDoAporte.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("AportePlano"));
-        planoDoAporte.ItemTemplate = new FuncDataTemplate<object>((_, _) => ModeloDoPlanoDoAporte(servicos));
+        planoDoAporte.Bind(ItemsControl.ItemsSourceProperty, new Binding("PlanosParaAporte"));
+        planoDoAporte.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("PlanoDoAporte"));
+        planoDoAporte.ItemTemplate = new FuncDataTemplate<object>((_, _) => CriarTexto("Rotulo"));
         linhaDoAporte.Children.Add(Campo("Plano", planoDoAporte));
 
         var dataDoAporte = new TextBox();
         MascaraDeData.SetLigada(dataDoAporte, true);
-        dataDoAporte.Bind(TextBox.TextProperty, new Binding("AporteData"));
+        dataDoAporte.Bind(TextBox.TextProperty, new Binding("DataDoAporte"));
         dataDoAporte.MinWidth = 110;
         dataDoAporte.Watermark = "dd/mm/aaaa";
         Identificar(dataDoAporte, "previdencia-aporte-data", "Data do aporte da empresa");
@@ -220,34 +209,34 @@ public partial class PrevidenciaView : UserControl
 
         var valorDoAporte = Identificar(new TextBox { MinWidth = 120, Watermark = "Exemplo: 350,00" },
             "previdencia-aporte-valor", "Valor que a empresa aportou");
-        valorDoAporte.Bind(TextBox.TextProperty, new Binding("AporteValor"));
+        valorDoAporte.Bind(TextBox.TextProperty, new Binding("ValorDoAporte"));
         linhaDoAporte.Children.Add(Campo("Valor", valorDoAporte));
 
         var registrarAporte = Identificar(new Button { VerticalAlignment = VerticalAlignment.Bottom, Classes = { "secondary" }, Content = "Registrar o aporte da empresa" },
             "previdencia-aporte-registrar", "Registrar o aporte da empresa no plano");
-        registrarAporte.Bind(Button.CommandProperty, new Binding("RegistrarAporteCommand"));
-        registrarAporte.Bind(InputElement.IsEnabledProperty, new Binding("Disponivel"));
+        registrarAporte.Bind(Button.CommandProperty, new Binding("RegistrarAporteDaEmpresaCommand"));
+        registrarAporte.Bind(InputElement.IsEnabledProperty, new Binding("PodeEscrever"));
         linhaDoAporte.Children.Add(registrarAporte);
         aporte.Children.Add(linhaDoAporte);
         lugarDoAporte.Children.Add(cartaoAporte);
         raiz.Children.Add(lugarDoAporte);
 
         var aportes = new StackPanel { Spacing = 2 };
-        aportes.Bind(Visual.IsVisibleProperty, new Binding("TemAportes"));
+        aportes.Bind(Visual.IsVisibleProperty, new Binding("TemAportesDaEmpresa"));
         aportes.Children.Add(new TextBlock { Text = "Aportes da empresa", Classes = { "rotulo" } });
         var listaDeAportes = Identificar(new ItemsControl(), "previdencia-aporte-lista");
-        listaDeAportes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Aportes"));
+        listaDeAportes.Bind(ItemsControl.ItemsSourceProperty, new Binding("AportesDaEmpresa"));
         // The list repeats the TemAportes check of its parent panel, so it is hidden whenever the
         // panel is.
-        listaDeAportes.Bind(Visual.IsVisibleProperty, new Binding("TemAportes"));
-        listaDeAportes.ItemTemplate = new FuncDataTemplate<AporteDaEmpresaVM>((_, _) => ModeloDoAporte(servicos));
+        listaDeAportes.Bind(Visual.IsVisibleProperty, new Binding("TemAportesDaEmpresa"));
+        listaDeAportes.ItemTemplate = new FuncDataTemplate<AporteDaEmpresaVM>((_, _) => CriarLinhaAporte());
         aportes.Children.Add(listaDeAportes);
         raiz.Children.Add(aportes);
 
         // Avisos
         var voz = new TextBlock { Classes = { "pendente" }, TextWrapping = TextWrapping.Wrap };
-        voz.Bind(TextBlock.TextProperty, new Binding("VozDoPlanoFora"));
-        voz.Bind(Visual.IsVisibleProperty, new Binding("TemVozDoPlanoFora"));
+        voz.Bind(TextBlock.TextProperty, new Binding("Voz"));
+        voz.Bind(Visual.IsVisibleProperty, new Binding("TemVoz"));
         Identificar(voz, "previdencia-fora-voz");
         // Polite live setting lets screen readers announce new plan messages after the current
         // speech, without interrupting it.
@@ -255,27 +244,27 @@ public partial class PrevidenciaView : UserControl
         raiz.Children.Add(voz);
 
         var motivo = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-        motivo.Bind(TextBlock.TextProperty, new Binding("Motivo"));
+        motivo.Bind(TextBlock.TextProperty, new Binding("MotivoDaEscrita"));
         // The reason text shows exactly when Disponivel is false, the same condition that disables
         // the register buttons.
-        motivo.Bind(Visual.IsVisibleProperty, new Binding("!Disponivel"));
+        motivo.Bind(Visual.IsVisibleProperty, new Binding("!PodeEscrever"));
         Identificar(motivo, "previdencia-motivo");
         raiz.Children.Add(motivo);
 
         // Resgates do ano
         var grade = Identificar(new DataGrid { IsReadOnly = true, MinHeight = 160 }, "previdencia-grade");
-        grade.Bind(DataGrid.ItemsSourceProperty, new Binding("Linhas"));
-        grade.Bind(Visual.IsVisibleProperty, new Binding("!SemPlanos"));
+        grade.Bind(DataGrid.ItemsSourceProperty, new Binding("Resgates"));
+        grade.Bind(Visual.IsVisibleProperty, new Binding("!Vazio"));
         grade.Columns.Add(new DataGridTextColumn { Header = "Plano", Binding = new Binding("Plano") });
         grade.Columns.Add(new DataGridTextColumn { Header = "Tipo", Binding = new Binding("Tipo") });
         grade.Columns.Add(new DataGridTextColumn { Header = "Regime", Binding = new Binding("Regime") });
-        grade.Columns.Add(new DataGridTextColumn { Header = "Resgate", Binding = new Binding("Resgate") });
-        grade.Columns.Add(new DataGridTextColumn { Header = "Prazo", Binding = new Binding("Prazo") });
-        grade.Columns.Add(new DataGridTextColumn { Header = "Aportes", Binding = new Binding("Aportes") });
-        grade.Columns.Add(new DataGridTextColumn { Header = "Valor", Binding = new Binding("Valor") });
-        grade.Columns.Add(new DataGridTextColumn { Header = "Base", Binding = new Binding("Base") });
-        grade.Columns.Add(new DataGridTextColumn { Header = "Alíquota", Binding = new Binding("Aliquota") });
-        grade.Columns.Add(new DataGridTextColumn { Header = "Imposto", Binding = new Binding("Imposto") });
+        grade.Columns.Add(new DataGridTextColumn { Header = "Resgate", Binding = new Binding("DataFmt") });
+        grade.Columns.Add(new DataGridTextColumn { Header = "Prazo", Binding = new Binding("PrazoFmt") });
+        grade.Columns.Add(new DataGridTextColumn { Header = "Aportes", Binding = new Binding("AportesFmt") });
+        grade.Columns.Add(new DataGridTextColumn { Header = "Valor", Binding = new Binding("ResgateFmt") });
+        grade.Columns.Add(new DataGridTextColumn { Header = "Base", Binding = new Binding("BaseFmt") });
+        grade.Columns.Add(new DataGridTextColumn { Header = "Alíquota", Binding = new Binding("AliquotaFmt") });
+        grade.Columns.Add(new DataGridTextColumn { Header = "Imposto", Binding = new Binding("ImpostoFmt") });
         raiz.Children.Add(grade);
 
         var porQueAbrir = new ToggleButton
@@ -285,7 +274,7 @@ public partial class PrevidenciaView : UserControl
             Content = "Como cada imposto foi calculado",
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        porQueAbrir.Bind(Visual.IsVisibleProperty, new Binding("!SemPlanos"));
+        porQueAbrir.Bind(Visual.IsVisibleProperty, new Binding("!Vazio"));
         Identificar(porQueAbrir, "previdencia-porque-abrir", "Mostrar a conta de cada resgate: a base, os aportes e a alíquota");
         escopo.Register("PorQueAbrir", porQueAbrir);
         raiz.Children.Add(porQueAbrir);
@@ -293,30 +282,30 @@ public partial class PrevidenciaView : UserControl
         var porque = Identificar(new ItemsControl(), "previdencia-porque", "Como cada imposto foi calculado");
         // The explanation list uses the same Linhas source as the grid, so each explanation lines
         // up with one withdrawal row.
-        porque.Bind(ItemsControl.ItemsSourceProperty, new Binding("Linhas"));
+        porque.Bind(ItemsControl.ItemsSourceProperty, new Binding("Resgates"));
         // Explanations stay hidden until the user checks the toggle; the view model does not track
         // this state.
         porque.Bind(Visual.IsVisibleProperty, new Binding("IsChecked") { Source = porQueAbrir });
-        porque.ItemTemplate = new FuncDataTemplate<object>((_, _) => ModeloDoPorque(servicos));
+        porque.ItemTemplate = new FuncDataTemplate<object>((_, _) => CriarObservacao());
         raiz.Children.Add(porque);
 
         var total = new TextBlock { Classes = { "h3" } };
         // StringFormat applies to the bound ImpostoDoAno value, so the text reads, for example,
         // "Imposto do ano: R$ 1.234,56" when the view model supplies that string.
-        total.Bind(TextBlock.TextProperty, new Binding("ImpostoDoAno") { StringFormat = "Imposto do ano: {0}" });
-        total.Bind(Visual.IsVisibleProperty, new Binding("!SemPlanos"));
+        total.Bind(TextBlock.TextProperty, new Binding("TotalFmt") { StringFormat = "Imposto do ano: {0}" });
+        total.Bind(Visual.IsVisibleProperty, new Binding("!Vazio"));
         Identificar(total, "previdencia-total");
         raiz.Children.Add(total);
 
         // Planos sem regime escolhido
         var semRegime = Identificar(new StackPanel { Spacing = 8 }, "previdencia-sem-regime");
-        semRegime.Bind(Visual.IsVisibleProperty, new Binding("TemPlanosSemRegime"));
+        semRegime.Bind(Visual.IsVisibleProperty, new Binding("TemSemRegime"));
 
         var tituloSemRegime = Identificar(new TextBlock { Classes = { "h3" } }, "previdencia-sem-regime-titulo");
-        tituloSemRegime.Bind(TextBlock.TextProperty, new Binding("TituloSemRegime"));
+        tituloSemRegime.Bind(TextBlock.TextProperty, new Binding("SemRegimeTituloTxt"));
         semRegime.Children.Add(tituloSemRegime);
 
-        // The seven column widths here must match the row template used by ModeloDoPlanoSemRegime,
+        // The seven column widths here must match the row template used by CriarLinhaPlanoSemRegime,
         // or the headers will not sit over their values; the last Auto column has no header.
         var cabecalhoSemRegime = Identificar(new Grid { ColumnDefinitions = new ColumnDefinitions("2*,70,*,*,*,1.4*,Auto") },
             "previdencia-sem-regime-cabecalho");
@@ -332,7 +321,7 @@ public partial class PrevidenciaView : UserControl
 
         var listaSemRegime = Identificar(new ItemsControl(), "previdencia-sem-regime-lista", "Planos sem regime escolhido");
         listaSemRegime.Bind(ItemsControl.ItemsSourceProperty, new Binding("PlanosSemRegime"));
-        listaSemRegime.ItemTemplate = new FuncDataTemplate<PlanoSemRegimeLinha>((_, _) => ModeloDoPlanoSemRegime(servicos));
+        listaSemRegime.ItemTemplate = new FuncDataTemplate<PlanoSemRegimeLinha>((_, _) => CriarLinhaPlanoSemRegime());
         semRegime.Children.Add(listaSemRegime);
 
         semRegime.Children.Add(Identificar(new TextBlock

@@ -43,7 +43,7 @@ public partial class PrevidenciaView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap
         };
-        texto.Bind(TextBlock.TextProperty, new Binding("Descricao"));
+        texto.Bind(TextBlock.TextProperty, new Binding("Texto"));
         linha.Children.Add(texto);
 
         var usar = new Button { Content = "Usar esta posição" };
@@ -77,7 +77,7 @@ public partial class PrevidenciaView : UserControl
         // Unlike the position row, the summary does not wrap, so a long summary pushes the button
         // onto the next line.
         var texto = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        texto.Bind(TextBlock.TextProperty, new Binding("Resumo"));
+        texto.Bind(TextBlock.TextProperty, new Binding("Texto"));
         linha.Children.Add(texto);
 
         var desfazer = new Button { Content = "Desfazer o aporte" };
@@ -86,7 +86,7 @@ public partial class PrevidenciaView : UserControl
         // Each row's DataContext is the contribution itself, so the edit permission is read from
         // the nearest enclosing UserControl's DataContext. If this row is hosted under a different
         // UserControl, the lookup resolves against that control instead.
-        desfazer.Bind(Button.IsEnabledProperty, new Binding("DataContext.PodeEditar")
+        desfazer.Bind(Button.IsEnabledProperty, new Binding("DataContext.PodeEscrever")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -107,7 +107,7 @@ public partial class PrevidenciaView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4, 0, 4)
         };
-        texto.Bind(TextBlock.TextProperty, new Binding("Observacao"));
+        texto.Bind(TextBlock.TextProperty, new Binding("PorQue"));
         texto.Classes.Add("secundario");
         return texto;
     }

@@ -46,7 +46,7 @@ public partial class PrevidenciaView : UserControl
 			TextWrapping = TextWrapping.Wrap
 		};
 		Grid.SetColumn(plano, 0);
-		plano.Bind(TextBlock.TextProperty, new Binding("NomePlano"));
+		plano.Bind(TextBlock.TextProperty, new Binding("Plano"));
 		AutomationProperties.SetAutomationId(plano, "previdencia-sem-regime-plano");
 		// The accessible name comes from the item, so each row is announced by its own plan.
 		plano.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
@@ -54,7 +54,7 @@ public partial class PrevidenciaView : UserControl
 
 		TextBlock tipo = new TextBlock();
 		Grid.SetColumn(tipo, 1);
-		tipo.Bind(TextBlock.TextProperty, new Binding("TipoTexto"));
+		tipo.Bind(TextBlock.TextProperty, new Binding("Tipo"));
 		grade.Children.Add(tipo);
 
 		TextBlock saldo = new TextBlock
@@ -62,7 +62,7 @@ public partial class PrevidenciaView : UserControl
 			HorizontalAlignment = HorizontalAlignment.Right
 		};
 		Grid.SetColumn(saldo, 2);
-		saldo.Bind(TextBlock.TextProperty, new Binding("SaldoTexto"));
+		saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFmt"));
 		grade.Children.Add(saldo);
 
 		TextBlock aportes = new TextBlock
@@ -70,7 +70,7 @@ public partial class PrevidenciaView : UserControl
 			HorizontalAlignment = HorizontalAlignment.Right
 		};
 		Grid.SetColumn(aportes, 3);
-		aportes.Bind(TextBlock.TextProperty, new Binding("AportesTexto"));
+		aportes.Bind(TextBlock.TextProperty, new Binding("BaseFmt"));
 		grade.Children.Add(aportes);
 
 		TextBlock linha = new TextBlock
@@ -78,7 +78,7 @@ public partial class PrevidenciaView : UserControl
 			HorizontalAlignment = HorizontalAlignment.Right
 		};
 		Grid.SetColumn(linha, 4);
-		linha.Bind(TextBlock.TextProperty, new Binding("ProgressivoTexto"));
+		linha.Bind(TextBlock.TextProperty, new Binding("ProgressivoFmt"));
 		AutomationProperties.SetAutomationId(linha, "previdencia-sem-regime-linha");
 		grade.Children.Add(linha);
 
@@ -87,7 +87,7 @@ public partial class PrevidenciaView : UserControl
 			HorizontalAlignment = HorizontalAlignment.Right
 		};
 		Grid.SetColumn(regressivo, 5);
-		regressivo.Bind(TextBlock.TextProperty, new Binding("RegressivoTexto"));
+		regressivo.Bind(TextBlock.TextProperty, new Binding("RegressivoFmt"));
 		AutomationProperties.SetAutomationId(regressivo, "previdencia-sem-regime-regressivo");
 		grade.Children.Add(regressivo);
 
@@ -109,7 +109,7 @@ public partial class PrevidenciaView : UserControl
 		{
 			TextWrapping = TextWrapping.Wrap
 		};
-		detalhe.Bind(TextBlock.TextProperty, new Binding("DetalheTexto"));
+		detalhe.Bind(TextBlock.TextProperty, new Binding("DetalheFmt"));
 		detalhe.Classes.Add("secundario");
 		// The detail line is shown only while the toggle is checked; an indeterminate (null)
 		// IsChecked also hides it, so the line starts hidden until the user presses the toggle.

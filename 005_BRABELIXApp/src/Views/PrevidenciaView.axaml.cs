@@ -7,8 +7,8 @@ namespace BRABELIX.App.Views;
 public partial class PrevidenciaView : UserControl
 {
     /// <summary>
-    /// Builds the layout from compiled markup; child controls exist only afterward.
+    /// Builds the layout in code (PrevidenciaView.2: Build); child controls exist only afterward.
     /// </summary>
     public PrevidenciaView()
-        => AvaloniaXamlLoader.Load(this);
+        => Build(null!, this);
 }
