@@ -1,10 +1,12 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;
 
@@ -18,6 +20,8 @@ public partial class AgendaView : UserControl
     /// descrição, o detalhe e as opções de repetição. Tem também os botões de
     /// criar o compromisso e de descartar a sugestão.
     /// </summary>
+    public static FuncDataTemplate<RecorrenteSugeridoVM> ModeloDaSugestao { get; } = new((_, _) => CriarSugestaoRecorrente());
+
     internal static Control CriarSugestaoRecorrente()
     {
         var painel = new StackPanel { Spacing = 2, Margin = new Thickness(0, 6, 0, 6) };
@@ -43,7 +47,7 @@ public partial class AgendaView : UserControl
         // Avalonia keeps only one of them checked at a time. Each one binds to its own boolean on
         // the item.
         var porMeses = new RadioButton { Content = "por", VerticalAlignment = VerticalAlignment.Center };
-        porMeses.Bind(RadioButton.IsCheckedProperty, new Binding("RepetirPorMeses"));
+        porMeses.Bind(RadioButton.IsCheckedProperty, new Binding("PorMeses"));
         AutomationProperties.SetAutomationId(porMeses, "ag-rec-por-meses");
         AutomationProperties.SetName(porMeses, "Repetir por um número de meses");
         repetir.Children.Add(porMeses);
@@ -51,7 +55,7 @@ public partial class AgendaView : UserControl
         // The number of months is bound as text (MesesTexto), so the item receives what was typed
         // even when it is not a number.
         var meses = new TextBox { Width = 56, VerticalAlignment = VerticalAlignment.Center };
-        meses.Bind(TextBox.TextProperty, new Binding("MesesTexto"));
+        meses.Bind(TextBox.TextProperty, new Binding("MesesTxt"));
         AutomationProperties.SetAutomationId(meses, "ag-rec-meses");
         AutomationProperties.SetName(meses, "Repetir por quantos meses");
         repetir.Children.Add(meses);
@@ -71,7 +75,7 @@ public partial class AgendaView : UserControl
         repetir.Children.Add(ateData);
 
         var dataFim = new TextBox { Watermark = "dd/mm/aaaa", Width = 110, VerticalAlignment = VerticalAlignment.Center };
-        dataFim.Bind(TextBox.TextProperty, new Binding("DataFimTexto"));
+        dataFim.Bind(TextBox.TextProperty, new Binding("AteDataTxt"));
         // The typed end date goes through the date mask and reaches DataFimTexto as text in the
         // dd/mm/aaaa form of the watermark.
         MascaraDeData.SetLigada(dataFim, true);
@@ -94,22 +98,22 @@ public partial class AgendaView : UserControl
 
         var criar = new Button { Content = "Criar compromisso" };
         criar.Classes.Add("secondary");
-        // The command receives the item's Sugestao, not the item itself, so the AgendaViewModel
-        // knows which suggestion to create or dismiss.
-        criar.Bind(Button.CommandParameterProperty, new Binding("Sugestao"));
+        // The command receives the suggestion itself, so the AgendaViewModel knows which one to
+        // create or dismiss.
+        criar.Bind(Button.CommandParameterProperty, new Binding());
         // Criar and Descartar take the command and the enabled state from the AgendaViewModel of
         // the list, not from the item, because the item's DataContext is the suggestion. Both
         // buttons follow NaoOcupado, so neither can start while the agenda is busy.
         criar.Bind(InputElement.IsEnabledProperty, DaAgenda("NaoOcupado"));
         criar.Bind(Button.CommandProperty, DaAgenda("CriarRecorrenteCommand"));
-        criar.Bind(ToolTip.TipProperty, new Binding("DicaCriar"));
+        criar.Bind(ToolTip.TipProperty, new Binding("DicaDoCriar"));
         AutomationProperties.SetAutomationId(criar, "ag-rec-criar");
         AutomationProperties.SetName(criar, "Criar o compromisso mensal desta saída");
         linha.Children.Add(criar);
 
         var descartar = new Button { Content = "Descartar sugestão" };
         descartar.Classes.Add("muted");
-        descartar.Bind(Button.CommandParameterProperty, new Binding("Sugestao"));
+        descartar.Bind(Button.CommandParameterProperty, new Binding());
         descartar.Bind(InputElement.IsEnabledProperty, DaAgenda("NaoOcupado"));
         descartar.Bind(Button.CommandProperty, DaAgenda("DescartarSugestaoCommand"));
         // The fixed tooltip warns that dismissing is permanent, while the tooltip of Criar comes

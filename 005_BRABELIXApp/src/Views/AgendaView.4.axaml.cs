@@ -13,6 +13,8 @@ namespace BRABELIX.App.Views;
 public partial class AgendaView : UserControl
 {
     // A pergunta conversacional: as linhas candidatas do extrato ou um pedido de decisão.
+    public static FuncDataTemplate<PerguntaDaLigacaoVM> ModeloDaPergunta { get; } = new((_, _) => CriarCartaoDaPergunta());
+
     private static Control CriarCartaoDaPergunta()
     {
         // The path strings bound below resolve at runtime against the inherited DataContext. A
@@ -40,7 +42,7 @@ public partial class AgendaView : UserControl
         conteudo.Children.Add(explicacao);
 
         var linhas = new ItemsControl();
-        linhas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Candidatas"));
+        linhas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Candidatos"));
         AutomationProperties.SetAutomationId(linhas, "ag-pergunta-linhas");
         // The factory ignores the item. Bindings inside the row resolve against whichever
         // candidate the ItemsControl assigns as its DataContext.
@@ -53,7 +55,7 @@ public partial class AgendaView : UserControl
         var naoEsta = new Button();
         naoEsta.Classes.Add("secondary");
         naoEsta.Content = "Não está no extrato: registrar o pagamento";
-        naoEsta.Bind(Button.CommandProperty, new Binding("NaoEstaNoExtratoCommand"));
+        naoEsta.Bind(Button.CommandProperty, new Binding("NaoEstaCommand"));
         naoEsta.Margin = new Thickness(0, 0, 8, 0);
         AutomationProperties.SetAutomationId(naoEsta, "ag-pergunta-nao-esta");
         AutomationProperties.SetName(naoEsta, "O pagamento não está no extrato: registrar o pagamento do compromisso");
@@ -84,7 +86,7 @@ public partial class AgendaView : UserControl
 
         var descricao = new TextBlock();
         Grid.SetColumn(descricao, 0);
-        descricao.Bind(TextBlock.TextProperty, new Binding("Descricao"));
+        descricao.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
         descricao.VerticalAlignment = VerticalAlignment.Center;
         descricao.TextWrapping = TextWrapping.Wrap;
         AutomationProperties.SetAutomationId(descricao, "ag-pergunta-linha");
@@ -103,7 +105,7 @@ public partial class AgendaView : UserControl
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
         });
         // O parâmetro da resposta = o id do lançamento da linha.
-        ligar.Bind(Button.CommandParameterProperty, new Binding("LancamentoId"));
+        ligar.Bind(Button.CommandParameterProperty, new Binding("Id"));
         // This looks further out, to the UserControl's DataContext, so every link button goes
         // disabled while the screen is busy.
         ligar.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.NaoOcupado")
@@ -113,7 +115,7 @@ public partial class AgendaView : UserControl
         AutomationProperties.SetAutomationId(ligar, "ag-pergunta-ligar");
         // Every row's button has the same visible text and automation id, so this per-row name is
         // what lets a screen reader tell the rows apart.
-        ligar.Bind(AutomationProperties.NameProperty, new Binding("RotuloAcessivel"));
+        ligar.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
         linha.Children.Add(ligar);
 
         return linha;

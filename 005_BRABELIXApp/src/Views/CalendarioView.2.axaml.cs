@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
+using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views
@@ -51,10 +52,10 @@ namespace BRABELIX.App.Views
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
             });
             // The day's own Data value is passed to AbrirDiaCommand as its parameter.
-            botao.Bind(Button.CommandParameterProperty, new Binding("Data"));
+            botao.Bind(Button.CommandParameterProperty, new Binding("DataIso"));
             ToolTip.SetTip(botao, "Abrir os compromissos deste dia no painel ao lado");
             AutomationProperties.SetAutomationId(botao, "cal-abrir-dia");
-            botao.Bind(AutomationProperties.NameProperty, new Binding("AutomationNome"));
+            botao.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
             var celula = new Border();
             botao.Content = celula;
@@ -75,7 +76,7 @@ namespace BRABELIX.App.Views
             var numero = new TextBlock();
             painel.Children.Add(numero);
             DockPanel.SetDock(numero, Dock.Top);
-            numero.Bind(TextBlock.TextProperty, new Binding("Numero"));
+            numero.Bind(TextBlock.TextProperty, new Binding("DiaFmt"));
             numero.Classes.Add("footnote");
             AutomationProperties.SetAutomationId(numero, "cal-dia");
 
@@ -88,17 +89,71 @@ namespace BRABELIX.App.Views
             var saldo = new TextBlock();
             painel.Children.Add(saldo);
             DockPanel.SetDock(saldo, Dock.Bottom);
-            saldo.Bind(TextBlock.TextProperty, new Binding("Conteudo"));
+            saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFmt"));
             // The balance line is hidden whenever TemConteudo is false.
-            saldo.Bind(Visual.IsVisibleProperty, new Binding("TemConteudo"));
+            saldo.Bind(Visual.IsVisibleProperty, new Binding("MostraSaldo"));
             saldo.Classes.Add("footnote");
-            saldo.BindClass("destaque", new Binding("EhReceita"), null);
-            saldo.BindClass("quieto", new Binding("EhAlerta"), null);
-            saldo.BindClass("neg", new Binding("EhDespesa"), null);
+            saldo.BindClass("destaque", new Binding("SaldoEmDestaque"), null);
+            saldo.BindClass("quieto", new Binding("SaldoQuieto"), null);
+            saldo.BindClass("neg", new Binding("SaldoNegativo"), null);
             saldo.HorizontalAlignment = HorizontalAlignment.Right;
             AutomationProperties.SetAutomationId(saldo, "cal-dia-saldo");
 
             return botao;
+        }
+
+        // A classe de cor de cada situação da faixa (os estilos de CalendarioView.axaml).
+        private static readonly Dictionary<string, string> ClasseDaSituacao = new()
+        {
+            ["previsto"] = "cal-faixa-futura",
+            ["vencido"] = "cal-faixa-vencida",
+            ["realizado"] = "cal-faixa-quitado",
+            ["lancado"] = "cal-faixa-quitado",
+            ["parcela"] = "cal-faixa-agendada",
+            ["lembrete"] = "cal-faixa-agendar",
+        };
+
+        /// <summary>Uma faixa da célula do dia: o valor e a descrição, na cor da situação.</summary>
+        private static Border CriarFaixaDoDia()
+        {
+            var faixa = new Border { Margin = new Thickness(0, 1, 0, 0) };
+            faixa.Classes.Add("cal-faixa");
+            faixa.DataContextChanged += (_, _) =>
+            {
+                foreach (var classe in ClasseDaSituacao.Values) faixa.Classes.Remove(classe);
+                if (faixa.DataContext is FaixaDoDia f && ClasseDaSituacao.TryGetValue(f.Situacao, out var daSituacao))
+                    faixa.Classes.Add(daSituacao);
+            };
+            faixa.Bind(ToolTip.TipProperty, new Binding("Descricao"));
+
+            var valor = new TextBlock();
+            valor.Classes.Add("num");
+            valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
+            var descricao = new TextBlock { TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
+            descricao.Bind(TextBlock.TextProperty, new Binding("Descricao"));
+            faixa.Child = new StackPanel { Children = { valor, descricao } };
+            return faixa;
+        }
+
+        /// <summary>Uma fatura de cartão que vence no dia, com o atalho para o cartão.</summary>
+        private static Control LinhaDaFatura()
+        {
+            var linha = new WrapPanel { Margin = new Thickness(0, 2, 0, 2) };
+            var frase = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+            frase.Bind(TextBlock.TextProperty, new Binding("Frase"));
+            frase.BindClass("neg", new Binding("Vencida"), null);
+            linha.Children.Add(frase);
+
+            var abrir = new Button { Content = "Abrir o cartão", Margin = new Thickness(8, 0, 0, 0) };
+            abrir.Classes.Add("link");
+            abrir.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(CalendarioViewModel.AbrirCartaoCommand))
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+            });
+            abrir.Bind(Button.CommandParameterProperty, new Binding("CartaoId"));
+            AutomationProperties.SetAutomationId(abrir, "cal-fatura-abrir");
+            linha.Children.Add(abrir);
+            return linha;
         }
     }
 }

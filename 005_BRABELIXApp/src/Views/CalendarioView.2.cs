@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -67,7 +68,7 @@ public partial class CalendarioView : UserControl
                             {
                                 Margin = new Avalonia.Thickness(0, 0, 8, 0),
                                 [AutomationProperties.AutomationIdProperty] = "cal-item-valor",
-                                [!TextBlock.TextProperty] = new Binding("ValorTexto")
+                                [!TextBlock.TextProperty] = new Binding("ValorFmt")
                             },
                             new TextBlock
                             {
@@ -84,9 +85,9 @@ public partial class CalendarioView : UserControl
                         Content = "Pagar o DARF",
                         Classes = { "secondary" },
                         HorizontalAlignment = HorizontalAlignment.Left,
-                        [!Button.IsVisibleProperty] = new Binding("Ctrl.MostrarIrParaPagamentos"),
+                        [!Button.IsVisibleProperty] = new Binding("PodePagarODarf"),
                         [!Button.CommandProperty] = new Binding(
-                            "DataContext.IrParaPagamentoCommand")
+                            "DataContext.PagarODarfCommand")
                         {
                             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
                         },
@@ -101,13 +102,13 @@ public partial class CalendarioView : UserControl
                     {
                         Content = "Baixar",
                         [!Button.IsEnabledProperty] = new Binding(
-                            "DataContext.PodeBaixarPorLinha")
+                            "DataContext.PodeEscrever")
                         {
                             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
                         },
                         Classes = { "secondary" },
                         HorizontalAlignment = HorizontalAlignment.Left,
-                        [!Button.IsVisibleProperty] = new Binding("Ctrl.MostrarBaixar"),
+                        [!Button.IsVisibleProperty] = new Binding("PodeBaixar"),
                         [!Button.CommandProperty] = new Binding(
                             "DataContext.BaixarCommand")
                         {
@@ -122,35 +123,29 @@ public partial class CalendarioView : UserControl
                     // Editor de baixa inline, dentro do próprio card.
                     new ContentControl
                     {
-                        [!ContentControl.ContentProperty] = new Binding("Ctrl.BaixaEditor"),
-                        [!Visual.IsVisibleProperty] = new Binding("Ctrl.MostrarEditorInline"),
+                        [!ContentControl.ContentProperty] = new Binding("BaixaNoCalendario"),
+                        [!Visual.IsVisibleProperty] = new Binding("EmBaixaNoCalendario"),
                         Margin = new Avalonia.Thickness(0, 4, 0, 0),
                         [AutomationProperties.AutomationIdProperty] = "cal-baixa-editor",
-                        ContentTemplate = new Avalonia.Markup.Xaml.Templates.DataTemplate
-                        {
-                            DataType = typeof(CalendarioViewModel)
-                        }
+                        ContentTemplate = new FuncDataTemplate<CalendarioViewModel>((_, _) => CriarCartaoDaBaixa())
                     },
 
                     // Card de retorno autoral, exibido no item da ocorrência.
                     new ContentControl
                     {
-                        [!ContentControl.ContentProperty] = new Binding("Ctrl.BaixaEditor"),
-                        [!Visual.IsVisibleProperty] = new Binding("Ctrl.MostrarRetornoAutoral"),
+                        [!ContentControl.ContentProperty] = new Binding("RetornoNoCalendario"),
+                        [!Visual.IsVisibleProperty] = new Binding("TemRetornoNoCalendario"),
                         Margin = new Avalonia.Thickness(0, 4, 0, 0),
                         [AutomationProperties.AutomationIdProperty] = "cal-item-retorno",
-                        ContentTemplate = new Avalonia.Markup.Xaml.Templates.DataTemplate
-                        {
-                            DataType = typeof(CalendarioViewModel)
-                        }
+                        ContentTemplate = new FuncDataTemplate<CalendarioViewModel>((_, _) => CriarResultadoDoItem())
                     }
                 }
             }
         };
-        // The "em-baixa" style class is on while Ctrl.EstaBaixado is true and off otherwise, so
+        // The "em-baixa" style class is on while Baixado is true and off otherwise, so
         // the card's look follows that flag without any code-behind; null is passed as the
         // binding's anchor.
-        card.BindClass("em-baixa", new Binding("Ctrl.EstaBaixado"), null);
+        card.BindClass("em-baixa", new Binding("Baixado"), null);
         return card;
     }
 }

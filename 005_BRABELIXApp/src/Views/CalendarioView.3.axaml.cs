@@ -15,15 +15,6 @@ namespace BRABELIX.App.Views;
 public partial class CalendarioView : UserControl
 {
     /// <summary>
-    /// Declared async void so it can be attached as a click handler; an exception thrown by
-    /// PararAsync is not caught here and reaches the UI thread's handler.
-    /// </summary>
-    private static async void OnPararLigacaoClicked(object? sender, RoutedEventArgs e)
-    {
-        await BRABELIX.App.Ligacao.LigacaoCoordenador.PararAsync();
-    }
-
-    /// <summary>
     /// Card for confirming a payment: the title, the amount-paid field with confirm and cancel, and
     /// a footnote giving why confirming is not possible.
     /// </summary>
@@ -34,7 +25,7 @@ public partial class CalendarioView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
         };
-        titulo.Bind(TextBlock.TextProperty, new Binding("TituloDaBaixa"));
+        titulo.Bind(TextBlock.TextProperty, new Binding("BaixaTitulo"));
         AutomationProperties.SetAutomationId(titulo, "cal-baixa-titulo");
 
         var rotulo = new TextBlock { Text = "Valor pago" };
@@ -48,7 +39,7 @@ public partial class CalendarioView : UserControl
         // The money mask is switched on before the Text binding is attached, so ValorDaBaixa
         // reaches the field through the mask.
         MascaraDeDinheiro.SetLigada(valor, true);
-        valor.Bind(TextBox.TextProperty, new Binding("ValorDaBaixa"));
+        valor.Bind(TextBox.TextProperty, new Binding("BaixaValor"));
         AutomationProperties.SetAutomationId(valor, "cal-baixa-valor");
         AutomationProperties.SetName(valor, "Valor pago (positivo)");
 
@@ -64,9 +55,9 @@ public partial class CalendarioView : UserControl
         };
         confirmar.Classes.Add("secondary");
         confirmar.Bind(Button.CommandProperty, new Binding("ConfirmarBaixaCommand"));
-        // Enabling is bound to PodeConfirmarBaixa separately from the command, so the button greys
+        // Enabling is bound to PodeEscrever separately from the command, so the button greys
         // out whenever the view model says the payment cannot be confirmed.
-        confirmar.Bind(InputElement.IsEnabledProperty, new Binding("PodeConfirmarBaixa"));
+        confirmar.Bind(InputElement.IsEnabledProperty, new Binding("PodeEscrever"));
         ToolTip.SetTip(confirmar, "Grava a baixa com este valor: ele vira o lançamento real e o compromisso passa a valer o pago");
         AutomationProperties.SetAutomationId(confirmar, "cal-baixa-confirmar");
         AutomationProperties.SetName(confirmar, "Confirmar a baixa com este valor");
@@ -89,10 +80,10 @@ public partial class CalendarioView : UserControl
 
         var motivo = new TextBlock { TextWrapping = TextWrapping.Wrap };
         motivo.Classes.Add("footnote");
-        motivo.Bind(TextBlock.TextProperty, new Binding("MotivoDaBaixa"));
-        // The footnote is hidden whenever MotivoDaBaixa is null or empty, so a blank reason never
+        motivo.Bind(TextBlock.TextProperty, new Binding("MotivoDaEscrita"));
+        // The footnote is hidden whenever MotivoDaEscrita is null or empty, so a blank reason never
         // leaves an empty gap under the buttons.
-        motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoDaBaixa") { Converter = StringConverters.IsNotNullOrEmpty });
+        motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoDaEscrita") { Converter = StringConverters.IsNotNullOrEmpty });
         AutomationProperties.SetAutomationId(motivo, "cal-baixa-motivo");
 
         var painel = new StackPanel { Spacing = 6 };
@@ -113,8 +104,8 @@ public partial class CalendarioView : UserControl
     {
         var resultado = new TextBlock { TextWrapping = TextWrapping.Wrap };
         resultado.Classes.Add("footnote");
-        resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoDoItem"));
-        resultado.Bind(Visual.IsVisibleProperty, new Binding("TemResultadoDoItem"));
+        resultado.Bind(TextBlock.TextProperty, new Binding("Resultado"));
+        resultado.Bind(Visual.IsVisibleProperty, new Binding("TemResultado"));
         AutomationProperties.SetAutomationId(resultado, "cal-item-resultado");
         // Polite live setting makes screen readers announce a new result after the current speech
         // instead of interrupting it.
@@ -122,7 +113,7 @@ public partial class CalendarioView : UserControl
 
         var pergunta = new ContentControl
         {
-            ContentTemplate = new FuncDataTemplate<PerguntaDaLigacaoVM>((_, _) => CriarPerguntaDaLigacao()),
+            ContentTemplate = new FuncDataTemplate<PerguntaDaLigacaoVM>((_, _) => (Control)XamlClosure_20.Build_13(null!)),
         };
         pergunta.Bind(ContentControl.ContentProperty, new Binding("PerguntaDaLigacao"));
         // Visibility follows TemPerguntaDaLigacao rather than the content itself, so the view

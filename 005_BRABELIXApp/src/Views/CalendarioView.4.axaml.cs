@@ -46,13 +46,13 @@ public partial class CalendarioView : UserControl
             {
                 Margin = new Thickness(0, 0, 8, 0)
             };
-            conta.Bind(TextBlock.TextProperty, new Binding("ContaNome"));
+            conta.Bind(TextBlock.TextProperty, new Binding("Detalhe"));
             conta.Classes.Add("muted");
             AutomationProperties.SetAutomationId(conta, "cal-lancado-conta");
             detalhes.Children.Add(conta);
 
             var valor = new TextBlock();
-            valor.Bind(TextBlock.TextProperty, new Binding("ValorFormatado"));
+            valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
             AutomationProperties.SetAutomationId(valor, "cal-lancado-valor");
             detalhes.Children.Add(valor);
 
@@ -98,7 +98,7 @@ public partial class CalendarioView : UserControl
             var linhas = new ItemsControl
             {
                 ItemTemplate = new FuncDataTemplate<CandidatoDaLigacaoVM>(
-                    (_, _) => (Control)Build_14(serviceProvider))
+                    (_, _) => CriarLinhaDaPergunta())
             };
             // Candidatos is bound to ItemsSource, so the list comes only from the question's view
             // model; when it is null or empty the card still shows its title, explanation and both
@@ -116,7 +116,7 @@ public partial class CalendarioView : UserControl
                 Margin = new Thickness(0, 0, 8, 0)
             };
             naoEsta.Classes.Add("secondary");
-            naoEsta.Bind(Button.CommandProperty, new Binding("RegistrarPagamentoCommand"));
+            naoEsta.Bind(Button.CommandProperty, new Binding("NaoEstaCommand"));
             AutomationProperties.SetAutomationId(naoEsta, "cal-pergunta-nao-esta");
             // The accessible name spells out the commitment, since the short visible label alone
             // does not say which payment gets recorded.
@@ -128,7 +128,7 @@ public partial class CalendarioView : UserControl
                 Content = "Agora não"
             };
             fechar.Classes.Add("muted");
-            fechar.Bind(Button.CommandProperty, new Binding("FecharPerguntaCommand"));
+            fechar.Bind(Button.CommandProperty, new Binding("FecharCommand"));
             AutomationProperties.SetAutomationId(fechar, "cal-pergunta-fechar");
             // The name states that closing saves nothing, so screen-reader users can tell this
             // action apart from recording the payment.

@@ -50,7 +50,7 @@ public partial class CalendarioView : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         Grid.SetColumn(texto, 0);
-        texto.Bind(TextBlock.TextProperty, new Binding("Texto"));
+        texto.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
         AutomationProperties.SetAutomationId(texto, "cal-pergunta-linha");
         grade.Children.Add(texto);
 
@@ -62,10 +62,10 @@ public partial class CalendarioView : UserControl
         Grid.SetColumn(ligar, 1);
         ligar.Classes.Add("secondary");
         // The nearest ItemsControl ancestor is the list itself, whose DataContext is the screen's
-        // view model; the row's own DataContext is the item, which has no LigarLinhaCommand.
-        ligar.Bind(Button.CommandProperty, DoAncestral(typeof(ItemsControl), "DataContext.LigarLinhaCommand"));
+        // view model; the row's own DataContext is the item, which has no LigarCommand.
+        ligar.Bind(Button.CommandProperty, DoAncestral(typeof(ItemsControl), "DataContext.LigarCommand"));
         // The command receives the item's Linha, not the row item itself.
-        ligar.Bind(Button.CommandParameterProperty, new Binding("Linha"));
+        ligar.Bind(Button.CommandParameterProperty, new Binding("Id"));
         // Enabling comes from the whole view's view model, so every link button turns on or off
         // together, whatever the row.
         ligar.Bind(InputElement.IsEnabledProperty, DoAncestral(typeof(UserControl), "DataContext.PodeLigar"));
@@ -100,7 +100,7 @@ public partial class CalendarioView : UserControl
         pilha.Children.Add(nome);
 
         var saldo = new TextBlock();
-        saldo.Bind(TextBlock.TextProperty, new Binding("SaldoTexto"));
+        saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFimFmt"));
         saldo.Classes.Add("footnote");
         // Adds the "neg" class while SaldoNegativo is true and removes it when false, so the
         // negative style follows the balance.
@@ -115,11 +115,11 @@ public partial class CalendarioView : UserControl
         };
         abrir.Classes.Add("link");
         // The link is hidden, not just disabled, for months that cannot be opened.
-        abrir.Bind(Visual.IsVisibleProperty, new Binding("PodeAbrir"));
+        abrir.Bind(Visual.IsVisibleProperty, new Binding("TemAlgo"));
         // Same ancestor lookup as the question rows: the card's DataContext is the month item, so
         // the command is taken from the list's view model.
         abrir.Bind(Button.CommandProperty, DoAncestral(typeof(ItemsControl), "DataContext.AbrirMesCommand"));
-        abrir.Bind(Button.CommandParameterProperty, new Binding("Mes"));
+        abrir.Bind(Button.CommandParameterProperty, new Binding("Numero"));
         AutomationProperties.SetAutomationId(abrir, "cal-abrir-mes");
         AutomationProperties.SetName(abrir, "Abrir este mês na grade de dias");
         pilha.Children.Add(abrir);

@@ -176,21 +176,21 @@ public partial class CalendarioView : UserControl
                         // MostrarCabecalho, so the view can be embedded without its header by
                         // turning that one flag off.
                         Titulo = "Calendário da previsão",
-                        [!Visual.IsVisibleProperty] = new Binding("MostrarCabecalho"),
+                        [!Visual.IsVisibleProperty] = new Binding("MostraCabecalhoProprio"),
                     },
                     new Panel
                     {
-                        [!Visual.IsVisibleProperty] = new Binding("MostrarCabecalho"),
+                        [!Visual.IsVisibleProperty] = new Binding("MostraCabecalhoProprio"),
                         Children =
                         {
                             new TextBlock
                             {
                                 // The note is shown only when MotivoSemEscrita has text; a null or
                                 // empty reason hides it entirely.
-                                [!TextBlock.TextProperty] = new Binding("MotivoSemEscrita"),
+                                [!TextBlock.TextProperty] = new Binding("MotivoDaEscrita"),
                                 Classes = { "footnote" },
                                 TextWrapping = TextWrapping.Wrap,
-                                [!Visual.IsVisibleProperty] = new Binding("MotivoSemEscrita") { Converter = StringConverters.IsNotNullOrEmpty },
+                                [!Visual.IsVisibleProperty] = new Binding("MotivoDaEscrita") { Converter = StringConverters.IsNotNullOrEmpty },
                                 [AutomationProperties.AutomationIdProperty] = "calendario-motivo-escrita",
                                 [AutomationProperties.NameProperty] = "Por que os botões de gravar estão travados",
                             },
@@ -204,7 +204,7 @@ public partial class CalendarioView : UserControl
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("ResumoVencidos"),
+                        [!TextBlock.TextProperty] = new Binding("VencidosFmt"),
                         [!Visual.IsVisibleProperty] = new Binding("TemVencidos"),
                         Classes = { "muted" },
                         TextWrapping = TextWrapping.Wrap,
@@ -225,7 +225,7 @@ public partial class CalendarioView : UserControl
                                 Orientation = Orientation.Horizontal,
                                 Spacing = 8,
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Visual.IsVisibleProperty] = new Binding("MostrarCabecalho"),
+                                [!Visual.IsVisibleProperty] = new Binding("MostraCabecalhoProprio"),
                                 Children =
                                 {
                                     new SeletorDePeriodo
@@ -238,8 +238,8 @@ public partial class CalendarioView : UserControl
                                         AnteriorAutomationId = "cal-anterior",
                                         SeguinteAutomationId = "cal-seguinte",
                                         [!SeletorDePeriodo.TituloProperty] = new Binding("TituloDoPeriodo"),
-                                        [!SeletorDePeriodo.TituloIdProperty] = new Binding("TituloDoPeriodoId"),
-                                        [!SeletorDePeriodo.PeriodoProperty] = new Binding("Periodo"),
+                                        [!SeletorDePeriodo.TituloIdProperty] = new Binding("IdDoTituloDoPeriodo"),
+                                        [!SeletorDePeriodo.PeriodoProperty] = new Binding("PeriodoDasSetas"),
                                         [!SeletorDePeriodo.AnteriorCommandProperty] = new Binding("AnteriorCommand"),
                                         [!SeletorDePeriodo.SeguinteCommandProperty] = new Binding("SeguinteCommand"),
                                     },
@@ -249,7 +249,7 @@ public partial class CalendarioView : UserControl
                                         Classes = { "secondary" },
                                         [!Button.CommandProperty] = new Binding("AlternarVisaoCommand"),
                                         VerticalAlignment = VerticalAlignment.Center,
-                                        [!Visual.IsVisibleProperty] = new Binding("VendoMes"),
+                                        [!Visual.IsVisibleProperty] = new Binding("VisaoMensal"),
                                         [AutomationProperties.AutomationIdProperty] = "cal-ver-ano",
                                         [AutomationProperties.NameProperty] = "Ver o ano inteiro, mês a mês",
                                     },
@@ -259,7 +259,7 @@ public partial class CalendarioView : UserControl
                                         Classes = { "secondary" },
                                         [!Button.CommandProperty] = new Binding("AlternarVisaoCommand"),
                                         VerticalAlignment = VerticalAlignment.Center,
-                                        [!Visual.IsVisibleProperty] = new Binding("VendoAno"),
+                                        [!Visual.IsVisibleProperty] = new Binding("VisaoAnual"),
                                         [AutomationProperties.AutomationIdProperty] = "cal-ver-mes",
                                         [AutomationProperties.NameProperty] = "Voltar à grade do mês",
                                     },
@@ -272,7 +272,7 @@ public partial class CalendarioView : UserControl
                                 {
                                     new TextBlock
                                     {
-                                        // Selecting an account changes ContaSelecionadaIndice, and
+                                        // Selecting an account changes ContaEscolhida, and
                                         // the projected balances follow the filter, as the label
                                         // tells the user.
                                         Classes = { "rotulo" },
@@ -280,8 +280,8 @@ public partial class CalendarioView : UserControl
                                     },
                                     new ComboBox
                                     {
-                                        [!ItemsControl.ItemsSourceProperty] = new Binding("Contas"),
-                                        [!ComboBox.SelectedIndexProperty] = new Binding("ContaSelecionadaIndice"),
+                                        [!ItemsControl.ItemsSourceProperty] = new Binding("RotulosDeConta"),
+                                        [!ComboBox.SelectedIndexProperty] = new Binding("ContaEscolhida"),
                                         MinWidth = 160,
                                         [AutomationProperties.AutomationIdProperty] = "cal-conta",
                                         [AutomationProperties.NameProperty] = "Filtrar por conta (a projeção acompanha)",
@@ -292,9 +292,9 @@ public partial class CalendarioView : UserControl
                     },
                     new EstadoVazio
                     {
-                        [!EstadoVazio.FraseProperty] = new Binding("FraseVazio"),
+                        [!EstadoVazio.FraseProperty] = new Binding("MensagemVazio"),
                         FraseId = "cal-vazio",
-                        [!Visual.IsVisibleProperty] = new Binding("Vazio"),
+                        [!Visual.IsVisibleProperty] = new Binding("SemCompromissos"),
                         Rotulo = "Abrir a agenda",
                         Rota = "tela.agenda",
                     },
@@ -310,7 +310,7 @@ public partial class CalendarioView : UserControl
                     new Grid
                     {
                         ColumnDefinitions = new ColumnDefinitions("7*,3*"),
-                        [!Visual.IsVisibleProperty] = new Binding("VendoMes"),
+                        [!Visual.IsVisibleProperty] = new Binding("VisaoMensal"),
                         Children =
                         {
                             new Border
@@ -332,15 +332,15 @@ public partial class CalendarioView : UserControl
                                             // give the same column layout, or the header names
                                             // will not line up over the day columns.
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("DiasDaSemana"),
-                                            ItemsPanel = new FuncTemplate<Panel?>(() => PainelDaSemana()),
-                                            ItemTemplate = new FuncDataTemplate<object>((diaDaSemana, _) => CabecalhoDoDiaDaSemana(diaDaSemana)),
+                                            ItemsPanel = new FuncTemplate<Panel?>(() => CriarGradeDiasSemana()),
+                                            ItemTemplate = new FuncDataTemplate<object>((_, _) => CriarNomeDiaSemana()),
                                         },
                                         new ItemsControl
                                         {
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("Dias"),
                                             [AutomationProperties.AutomationIdProperty] = "cal-grade",
-                                            ItemsPanel = new FuncTemplate<Panel?>(() => PainelDaGrade()),
-                                            ItemTemplate = new FuncDataTemplate<DiaDoCalendario>((dia, _) => CelulaDoDia(dia)),
+                                            ItemsPanel = new FuncTemplate<Panel?>(() => CriarGradeDias()),
+                                            ItemTemplate = new FuncDataTemplate<DiaDoCalendario>((_, _) => CriarCelulaDia()),
                                         },
                                         new StackPanel
                                         {
@@ -402,7 +402,7 @@ public partial class CalendarioView : UserControl
                                             Text = "Clique num dia para ver os compromissos e os lançamentos dele.",
                                             Classes = { "footnote" },
                                             TextWrapping = TextWrapping.Wrap,
-                                            [!Visual.IsVisibleProperty] = new Binding("NenhumDiaAberto"),
+                                            [!Visual.IsVisibleProperty] = new Binding("SemDiaAberto"),
                                             [AutomationProperties.AutomationIdProperty] = "cal-dia-dica",
                                         },
                                         new TextBlock
@@ -410,7 +410,7 @@ public partial class CalendarioView : UserControl
                                             [!TextBlock.TextProperty] = new Binding("TituloDoDia"),
                                             Classes = { "h3" },
                                             TextWrapping = TextWrapping.Wrap,
-                                            [!Visual.IsVisibleProperty] = new Binding("DiaAberto"),
+                                            [!Visual.IsVisibleProperty] = new Binding("TemDiaAberto"),
                                             [AutomationProperties.AutomationIdProperty] = "cal-dia-titulo",
                                         },
                                         new TextBlock
@@ -418,61 +418,61 @@ public partial class CalendarioView : UserControl
                                             Text = "Nenhum compromisso neste dia.",
                                             Classes = { "footnote" },
                                             TextWrapping = TextWrapping.Wrap,
-                                            [!Visual.IsVisibleProperty] = new Binding("DiaSemCompromissos"),
+                                            [!Visual.IsVisibleProperty] = new Binding("DiaSemCompromisso"),
                                             [AutomationProperties.AutomationIdProperty] = "cal-dia-vazio",
                                         },
                                         new ItemsControl
                                         {
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("FaturasDoDia"),
-                                            [!Visual.IsVisibleProperty] = new Binding("TemFaturasDoDia"),
+                                            [!Visual.IsVisibleProperty] = new Binding("TemFaturasNoDia"),
                                             [AutomationProperties.AutomationIdProperty] = "cal-faturas-do-dia",
-                                            ItemTemplate = new FuncDataTemplate<FaturaDoDiaVM>((fatura, _) => LinhaDaFatura(fatura)),
+                                            ItemTemplate = new FuncDataTemplate<FaturaDoDiaVM>((_, _) => LinhaDaFatura()),
                                         },
                                         new ItemsControl
                                         {
-                                            [!ItemsControl.ItemsSourceProperty] = new Binding("PrevistosDoDia"),
-                                            [!Visual.IsVisibleProperty] = new Binding("DiaAberto"),
-                                            ItemTemplate = new FuncDataTemplate<PrevistoLinhaVM>((previsto, _) => LinhaDoPrevisto(previsto)),
+                                            [!ItemsControl.ItemsSourceProperty] = new Binding("DoDia"),
+                                            [!Visual.IsVisibleProperty] = new Binding("TemDiaAberto"),
+                                            ItemTemplate = new FuncDataTemplate<PrevistoLinhaVM>((_, _) => CriarCardDoItem()),
                                         },
                                         new TextBlock
                                         {
                                             Text = "Já registrado neste dia",
                                             Classes = { "section-title" },
-                                            [!Visual.IsVisibleProperty] = new Binding("TemLancadosDoDia"),
+                                            [!Visual.IsVisibleProperty] = new Binding("TemLancadosNoDia"),
                                             [AutomationProperties.AutomationIdProperty] = "cal-lancados-titulo",
                                         },
                                         new ItemsControl
                                         {
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("LancadosDoDia"),
-                                            [!Visual.IsVisibleProperty] = new Binding("TemLancadosDoDia"),
+                                            [!Visual.IsVisibleProperty] = new Binding("TemLancadosNoDia"),
                                             [AutomationProperties.AutomationIdProperty] = "cal-lancados",
                                             [AutomationProperties.NameProperty] = "Lançamentos já registrados neste dia",
-                                            ItemTemplate = new FuncDataTemplate<LancadoDoDiaVM>((lancado, _) => LinhaDoLancado(lancado)),
+                                            ItemTemplate = new FuncDataTemplate<LancadoDoDiaVM>((_, _) => (Control)XamlClosure_20.Build_12(null!)),
                                         },
                                         new Button
                                         {
                                             Content = "Fechar o dia",
                                             Classes = { "link" },
                                             [!Button.CommandProperty] = new Binding("FecharDiaCommand"),
-                                            [!Visual.IsVisibleProperty] = new Binding("DiaAberto"),
+                                            [!Visual.IsVisibleProperty] = new Binding("TemDiaAberto"),
                                             HorizontalAlignment = HorizontalAlignment.Left,
                                             [AutomationProperties.AutomationIdProperty] = "cal-fechar-dia",
                                         },
                                         new TextBlock
                                         {
-                                            [!TextBlock.TextProperty] = new Binding("Resultado"),
+                                            [!TextBlock.TextProperty] = new Binding("ResultadoNoPe"),
                                             Classes = { "footnote" },
                                             TextWrapping = TextWrapping.Wrap,
-                                            [!Visual.IsVisibleProperty] = new Binding("Resultado") { Converter = StringConverters.IsNotNullOrEmpty },
+                                            [!Visual.IsVisibleProperty] = new Binding("ResultadoNoPe") { Converter = StringConverters.IsNotNullOrEmpty },
                                             [AutomationProperties.AutomationIdProperty] = "cal-resultado",
                                             [AutomationProperties.LiveSettingProperty] = AutomationLiveSetting.Polite,
                                         },
                                         new ContentControl
                                         {
-                                            [!ContentControl.ContentProperty] = new Binding("PerguntaDaLigacao"),
-                                            [!Visual.IsVisibleProperty] = new Binding("TemPerguntaDaLigacao"),
+                                            [!ContentControl.ContentProperty] = new Binding("PerguntaNoPe"),
+                                            [!Visual.IsVisibleProperty] = new Binding("TemPerguntaNoPe"),
                                             [AutomationProperties.AutomationIdProperty] = "cal-pergunta-ligacao",
-                                            ContentTemplate = new FuncDataTemplate<PerguntaDaLigacaoVM>((pergunta, _) => CartaoDaPergunta(pergunta)),
+                                            ContentTemplate = new FuncDataTemplate<PerguntaDaLigacaoVM>((_, _) => (Control)XamlClosure_20.Build_13(null!)),
                                         },
                                     },
                                 },
@@ -482,13 +482,13 @@ public partial class CalendarioView : UserControl
                     new Border
                     {
                         Classes = { "card" },
-                        [!Visual.IsVisibleProperty] = new Binding("VendoAno"),
+                        [!Visual.IsVisibleProperty] = new Binding("VisaoAnual"),
                         Child = new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("MesesDoAno"),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("Meses"),
                             [AutomationProperties.AutomationIdProperty] = "cal-ano",
-                            ItemsPanel = new FuncTemplate<Panel?>(() => PainelDoAno()),
-                            ItemTemplate = new FuncDataTemplate<MesDoAno>((mes, _) => MiniaturaDoMes(mes)),
+                            ItemsPanel = new FuncTemplate<Panel?>(() => PainelDosMesesTemplate.Build()),
+                            ItemTemplate = new FuncDataTemplate<MesDoAno>((_, _) => CriarCartaoDoMes()),
                         },
                     },
                 },
