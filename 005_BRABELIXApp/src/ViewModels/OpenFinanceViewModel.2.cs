@@ -286,6 +286,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
         OnPropertyChanged(nameof(EmLeitura));
         OnPropertyChanged(nameof(FraseDaLeitura));
         OnPropertyChanged(nameof(PodeVerOAndamento));
+        OnPropertyChanged(nameof(NaoOcupado));
     }
     public string Atencao
     {
