@@ -298,6 +298,10 @@ public sealed class NuvemConfigService
 
     // ----- A primeira abertura -----
 
+    /// <summary>The person's answer about telemetry: on or off, and from now on answered (the notice
+    /// is not shown again).</summary>
+    public void DefinirTelemetria(bool ligada) => Mudar(c => c with { TelemetriaLigada = ligada, TelemetriaAvisada = true });
+
     public void DeclararOrigem(string origem) => Mudar(c => c with { OrigemDeclarada = origem, OrigemEnviada = false });
 
     public void MarcarOrigemEnviada() => Mudar(c => c with { OrigemEnviada = true });
