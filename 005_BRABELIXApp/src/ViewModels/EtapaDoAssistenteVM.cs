@@ -17,6 +17,9 @@ public sealed class EtapaDoAssistenteVM : ViewModelBase
     public AssistenteDeComeco.Etapa E { get; }
     public string Rotulo => E.Rotulo;
 
+    /// <summary>The step's short name alone («Extratos»), for the ruler's narrow cells.</summary>
+    public string RotuloCurto => E.Curto;
+
     // Como o leitor de tela diz a fileira: «2 · Contas, feito».
     public string NomeAcessivel => $"{E.Numero} · {E.Titulo}" + (EstadoDito.Length > 0 ? ", " + EstadoDito : "");
 
