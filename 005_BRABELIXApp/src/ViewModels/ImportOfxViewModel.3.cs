@@ -390,8 +390,8 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
     /// Latest import of the given type that left at least one entry in this account; the inner join
     /// skips imports whose entries are all gone.
     /// </summary>
-    public (long, string, long)? UltimaImportacaoDe(long contaId, string tipo = "open-finance") =>
-        _conn.QueryFirstOrDefault<(long, string, long)?>(
+    public (long Origem, string Quando, long Qtd)? UltimaImportacaoDe(long contaId, string tipo = "open-finance") =>
+        _conn.QueryFirstOrDefault<(long Origem, string Quando, long Qtd)?>(
             "SELECT o.id, o.importado_em, count(l.id) FROM origem_import o " +
             "JOIN lancamento l ON l.origem_id = o.id " +
             "WHERE o.tipo = @tipo AND l.conta_id = @contaId " +
