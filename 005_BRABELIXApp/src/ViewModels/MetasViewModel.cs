@@ -503,10 +503,10 @@ public sealed class MetasViewModel : ViewModelBase
         finally { _preenchendoSugestao = false; }
     }
 
-    public IReadOnlyList<string> Horizontes { get; } = HorizonteDaMeta.Validos;
-    public IReadOnlyList<string> Tipos { get; } = TipoDaMeta.Validos;
-    public IReadOnlyList<OpcaoRotulada> Objetivos { get; } = ObjetivoDaMeta.Validos.Select(o => new OpcaoRotulada(o, ObjetivoDaMeta.Rotulo(o))).ToArray();
-    public IReadOnlyList<OpcaoRotulada> Indices { get; } = IndiceDeCorrecao.Validos.Select(i => new OpcaoRotulada(i, IndiceDeCorrecao.Rotulo(i))).ToArray();
+    public IReadOnlyList<string> Horizontes { get; } = HorizonteDaMeta.Todos;
+    public IReadOnlyList<string> Tipos { get; } = TipoDaMeta.Todos;
+    public IReadOnlyList<OpcaoRotulada> Objetivos { get; } = ObjetivoDaMeta.Todos.Select(o => new OpcaoRotulada(o, ObjetivoDaMeta.Rotulo(o))).ToArray();
+    public IReadOnlyList<OpcaoRotulada> Indices { get; } = IndiceDeCorrecao.Todos.Select(i => new OpcaoRotulada(i, IndiceDeCorrecao.Rotulo(i))).ToArray();
 
     private OpcaoRotulada? _objetivoOpcao;
     /// <summary>O objetivo pelo rótulo (as chaves técnicas não aparecem na tela) — a chave vai para <see cref="Objetivo"/>.</summary>
@@ -583,7 +583,7 @@ public sealed class MetasViewModel : ViewModelBase
     }
     public bool TemReservaAviso => ReservaAvisoTxt.Length > 0;
 
-    public IReadOnlyList<string> MesesComunsDaReserva { get; } = ReservaDeEmergenciaService.MesesComuns
+    public IReadOnlyList<string> MesesComunsDaReserva { get; } = ModoDaReserva.MesesComuns
         .Select(n => n.ToString(CultureInfo.InvariantCulture)).ToArray();
 
     public const string ReservaLiquidezTxt =
@@ -737,7 +737,7 @@ public sealed class MetasViewModel : ViewModelBase
     public OpcaoRotulada? IndiceDaSelecionada { get => _indiceDaSelecionada; set => SetProperty(ref _indiceDaSelecionada, value); }
     private OpcaoRotulada? _horizonteDaSelecionada;
     public OpcaoRotulada? HorizonteDaSelecionada { get => _horizonteDaSelecionada; set => SetProperty(ref _horizonteDaSelecionada, value); }
-    public IReadOnlyList<OpcaoRotulada> HorizontesRotulados { get; } = HorizonteDaMeta.Validos.Select(h => new OpcaoRotulada(h, HorizonteDaMeta.Rotulo(h))).ToArray();
+    public IReadOnlyList<OpcaoRotulada> HorizontesRotulados { get; } = HorizonteDaMeta.Todos.Select(h => new OpcaoRotulada(h, HorizonteDaMeta.Rotulo(h))).ToArray();
     /// <summary>O índice que o BRABELIX sugere para o objetivo do formulário (técnica-leve: palpite sobre índice).</summary>
     public string? IndiceSugerido => SugestaoDoObjetivo.Indice(Objetivo);
     /// <summary>O horizonte que o BRABELIX sugere para o formulário — pelo objetivo (aposentadoria e reserva são conta) e, no resto, pelo prazo; <c>null</c> sem prazo.</summary>
