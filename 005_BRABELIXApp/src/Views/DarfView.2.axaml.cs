@@ -41,7 +41,7 @@ public partial class DarfView : UserControl
         filtro.Bind(Visual.IsVisibleProperty, new Binding("TemFiltro"));
         AutomationProperties.SetAutomationId(filtro, "darf-filtro");
         var textoDoFiltro = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        textoDoFiltro.Bind(TextBlock.TextProperty, new Binding("TextoDoFiltro"));
+        textoDoFiltro.Bind(TextBlock.TextProperty, new Binding("FiltroTxt"));
         AutomationProperties.SetAutomationId(textoDoFiltro, "darf-filtro-texto");
         // Polite lets screen readers announce the new filter text without interrupting what they
         // are reading.
@@ -67,12 +67,12 @@ public partial class DarfView : UserControl
             Rotulo = "Apurar renda variável",
             Rota = "tela.apuracao-rv",
         };
-        vazio.Bind(EstadoVazio.FraseProperty, new Binding("FraseVazia"));
-        vazio.Bind(Visual.IsVisibleProperty, new Binding("EstaVazio"));
+        vazio.Bind(EstadoVazio.FraseProperty, new Binding("MensagemVazio"));
+        vazio.Bind(Visual.IsVisibleProperty, new Binding("Vazio"));
         pagina.Children.Add(vazio);
 
         var numeros = new WrapPanel { Classes = { "numeros" } };
-        numeros.Bind(Visual.IsVisibleProperty, new Binding("TemDarfs"));
+        numeros.Bind(Visual.IsVisibleProperty, new Binding("TemNumerosDosDarfs"));
         AutomationProperties.SetAutomationId(numeros, "darf-numeros");
         var aRecolher = new CartaoDeNumero
         {
@@ -80,7 +80,7 @@ public partial class DarfView : UserControl
             ValorId = "darf-kpi-a-recolher",
         };
         aRecolher.Classes.Set("destaque", true);
-        aRecolher.Bind(CartaoDeNumero.ValorProperty, new Binding("ARecolher"));
+        aRecolher.Bind(CartaoDeNumero.ValorProperty, new Binding("ARecolherGrandeFmt"));
         aRecolher.Bind(CartaoDeNumero.DetalheProperty, new Binding("ARecolherDetalhe"));
         numeros.Children.Add(aRecolher);
         var vencimento = new CartaoDeNumero
@@ -88,7 +88,7 @@ public partial class DarfView : UserControl
             Rotulo = "PRÓXIMO VENCIMENTO",
             ValorId = "darf-kpi-vencimento",
         };
-        vencimento.Bind(CartaoDeNumero.ValorProperty, new Binding("ProximoVencimento"));
+        vencimento.Bind(CartaoDeNumero.ValorProperty, new Binding("ProximoVencimentoFmt"));
         vencimento.Bind(CartaoDeNumero.DetalheProperty, new Binding("ProximoVencimentoDetalhe"));
         numeros.Children.Add(vencimento);
         pagina.Children.Add(numeros);
@@ -115,24 +115,24 @@ public partial class DarfView : UserControl
             Classes = { "campo" },
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        campoAno.Bind(Visual.IsVisibleProperty, new Binding("TemAnos"));
+        campoAno.Bind(Visual.IsVisibleProperty, new Binding("TemVariosAnos"));
         campoAno.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Ano" });
         var ano = new ComboBox { MinWidth = 150 };
         ano.Bind(ItemsControl.ItemsSourceProperty, new Binding("Anos"));
         // TwoWay binding makes a year picked in the ComboBox write back to AnoSelecionado. The
         // selected item must be one of the values in Anos for the selection to show.
-        ano.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("AnoSelecionado") { Mode = BindingMode.TwoWay });
+        ano.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("AnoEscolhido") { Mode = BindingMode.TwoWay });
         AutomationProperties.SetAutomationId(ano, "darf-ano");
         AutomationProperties.SetName(ano, "Ano dos DARFs");
         campoAno.Children.Add(ano);
         pagina.Children.Add(campoAno);
 
         var cartaoDoGrafico = new Border { Classes = { "card" } };
-        cartaoDoGrafico.Bind(Visual.IsVisibleProperty, new Binding("TemGraficoDoAno"));
+        cartaoDoGrafico.Bind(Visual.IsVisibleProperty, new Binding("MostraGraficoDoAno"));
         AutomationProperties.SetAutomationId(cartaoDoGrafico, "darf-grafico-ano");
         var conteudoDoGrafico = new StackPanel { Spacing = 6 };
         var tituloDoGrafico = new TextBlock { Classes = { "h3" } };
-        tituloDoGrafico.Bind(TextBlock.TextProperty, new Binding("TituloDoGraficoDoAno"));
+        tituloDoGrafico.Bind(TextBlock.TextProperty, new Binding("TituloDoGrafico"));
         AutomationProperties.SetAutomationId(tituloDoGrafico, "darf-grafico-ano-titulo");
         conteudoDoGrafico.Children.Add(tituloDoGrafico);
         // Scrolling is horizontal only. Vertical scrolling is disabled so the canvas keeps its own
@@ -154,7 +154,7 @@ public partial class DarfView : UserControl
         };
         AutomationProperties.SetAutomationId(vozDoGrafico, "darf-grafico-ano-voz");
         // This is a nested path, so if GraficoDoAno is null the accessible name is simply empty.
-        vozDoGrafico.Bind(AutomationProperties.NameProperty, new Binding("GraficoDoAno.TextoParaLeitor"));
+        vozDoGrafico.Bind(AutomationProperties.NameProperty, new Binding("GraficoDoAno.Descricao"));
         var telaDoImposto = new Canvas
         {
             Name = "TelaImpostoDoAno",
@@ -221,21 +221,21 @@ public partial class DarfView : UserControl
             Classes = { "footnote" },
             TextWrapping = TextWrapping.Wrap,
         };
-        motivo.Bind(TextBlock.TextProperty, new Binding("MotivoDeEscritaTravada"));
+        motivo.Bind(TextBlock.TextProperty, new Binding("MotivoDaEscrita"));
         // Visibility uses the same property as the text, so a null or empty reason hides the
         // footnote instead of leaving a blank line.
-        motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoDeEscritaTravada") { Converter = StringConverters.IsNotNullOrEmpty });
+        motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoDaEscrita") { Converter = StringConverters.IsNotNullOrEmpty });
         AutomationProperties.SetAutomationId(motivo, "darf-motivo-escrita");
         AutomationProperties.SetName(motivo, "Por que os botões de gravar estão travados");
         conteudoDaTabela.Children.Add(motivo);
 
         // The template is typed to DarfLinhaVM, so items of any other type in Linhas get no row
-        // from MontarLinhaDoDarf.
+        // from ConstruirLinhaDarf.
         var linhas = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<DarfLinhaVM>((linha, _) => MontarLinhaDoDarf(linha)),
+            ItemTemplate = new FuncDataTemplate<DarfLinhaVM>((_, escopo) => ConstruirLinhaDarf(escopo)),
         };
-        linhas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Linhas"));
+        linhas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Darfs"));
         conteudoDaTabela.Children.Add(linhas);
 
         var resultado = new TextBlock
@@ -243,8 +243,8 @@ public partial class DarfView : UserControl
             Classes = { "muted" },
             TextWrapping = TextWrapping.Wrap,
         };
-        resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoDaBaixa"));
-        resultado.Bind(Visual.IsVisibleProperty, new Binding("TemResultadoDaBaixa"));
+        resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoBaixa"));
+        resultado.Bind(Visual.IsVisibleProperty, new Binding("TemResultadoBaixa"));
         AutomationProperties.SetAutomationId(resultado, "darf-resultado-baixa");
         // Same as the filter text: the write-off result is announced when it changes, without
         // cutting off other speech.

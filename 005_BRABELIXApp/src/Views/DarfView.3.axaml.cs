@@ -65,19 +65,19 @@ public partial class DarfView : UserControl
         identificacao.Children.Add(codigo);
 
         var tributo = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-        tributo.Bind(TextBlock.TextProperty, new Binding("Tributo"));
+        tributo.Bind(TextBlock.TextProperty, new Binding("TributoEContribuinte"));
         AutomationProperties.SetAutomationId(tributo, "darf-tributo");
         identificacao.Children.Add(tributo);
 
         var competencia = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(competencia, 1);
-        competencia.Bind(TextBlock.TextProperty, new Binding("Competencia"));
+        competencia.Bind(TextBlock.TextProperty, new Binding("CompetenciaFmt"));
         AutomationProperties.SetAutomationId(competencia, "darf-comp");
         grade.Children.Add(competencia);
 
         var valor = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(valor, 2);
-        valor.Bind(TextBlock.TextProperty, new Binding("Valor"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         AutomationProperties.SetAutomationId(valor, "darf-valor");
         grade.Children.Add(valor);
 
@@ -91,30 +91,30 @@ public partial class DarfView : UserControl
         Grid.SetColumn(pilula, 4);
         // Each class is switched on or off by its own boolean. More than one can be applied at the
         // same time, so the styles decide how the pill looks when the flags overlap.
-        pilula.BindClass("isento", new Binding("Isento"), null);
-        pilula.BindClass("recolher", new Binding("Recolher"), null);
-        pilula.BindClass("vencido", new Binding("Vencido"), null);
+        pilula.BindClass("isento", new Binding("AbaixoMinimo"), null);
+        pilula.BindClass("recolher", new Binding("EhARecolher"), null);
+        pilula.BindClass("vencido", new Binding("EhVencido"), null);
         grade.Children.Add(pilula);
 
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        status.Bind(TextBlock.TextProperty, new Binding("Status"));
+        status.Bind(TextBlock.TextProperty, new Binding("StatusTxt"));
         AutomationProperties.SetAutomationId(status, "darf-status");
         pilula.Child = status;
 
         var classificacao = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(classificacao, 5);
-        classificacao.Bind(TextBlock.TextProperty, new Binding("Classificacao"));
+        classificacao.Bind(TextBlock.TextProperty, new Binding("ClassificacaoTxt"));
         AutomationProperties.SetAutomationId(classificacao, "darf-classificacao");
         grade.Children.Add(classificacao);
 
         var diferenca = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(diferenca, 6);
-        diferenca.Bind(TextBlock.TextProperty, new Binding("Diferenca"));
+        diferenca.Bind(TextBlock.TextProperty, new Binding("DiferencaFmt"));
         AutomationProperties.SetAutomationId(diferenca, "darf-diferenca");
         grade.Children.Add(diferenca);
 
         var mora = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-        mora.Bind(TextBlock.TextProperty, new Binding("Mora"));
+        mora.Bind(TextBlock.TextProperty, new Binding("MoraTxt"));
         // Each footnote hides through its own Tem* flag rather than by text being empty. The flag
         // and the text must be kept in step on the item.
         mora.Bind(Visual.IsVisibleProperty, new Binding("TemMora"));
@@ -122,7 +122,7 @@ public partial class DarfView : UserControl
         pilha.Children.Add(mora);
 
         var acumulado = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-        acumulado.Bind(TextBlock.TextProperty, new Binding("Acumulado"));
+        acumulado.Bind(TextBlock.TextProperty, new Binding("AcumuladoTxt"));
         acumulado.Bind(Visual.IsVisibleProperty, new Binding("TemAcumulado"));
         AutomationProperties.SetAutomationId(acumulado, "darf-acumulado");
         pilha.Children.Add(acumulado);
@@ -133,14 +133,14 @@ public partial class DarfView : UserControl
             TextWrapping = TextWrapping.Wrap,
             FontWeight = FontWeight.SemiBold
         };
-        pagueAte.Bind(TextBlock.TextProperty, new Binding("PagueAte"));
-        pagueAte.Bind(Visual.IsVisibleProperty, new Binding("TemPagueAte"));
+        pagueAte.Bind(TextBlock.TextProperty, new Binding("PagueAteTxt"));
+        pagueAte.Bind(Visual.IsVisibleProperty, new Binding("TemPagueAteAntes"));
         AutomationProperties.SetAutomationId(pagueAte, "darf-pague-ate");
         pilha.Children.Add(pagueAte);
 
         var ajuste = new TextBlock { Classes = { "footnote" }, FontWeight = FontWeight.SemiBold };
-        ajuste.Bind(TextBlock.TextProperty, new Binding("Ajuste"));
-        ajuste.Bind(Visual.IsVisibleProperty, new Binding("TemAjuste"));
+        ajuste.Bind(TextBlock.TextProperty, new Binding("AjusteTxt"));
+        ajuste.Bind(Visual.IsVisibleProperty, new Binding("AjusteTxt") { Converter = StringConverters.IsNotNullOrEmpty });
         AutomationProperties.SetAutomationId(ajuste, "darf-ajuste");
         pilha.Children.Add(ajuste);
 
@@ -158,7 +158,7 @@ public partial class DarfView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(pagamento, 0);
-        pagamento.Bind(TextBlock.TextProperty, new Binding("Pagamento"));
+        pagamento.Bind(TextBlock.TextProperty, new Binding("PagamentoTxt"));
         AutomationProperties.SetAutomationId(pagamento, "darf-pagamento");
         linhaPagamento.Children.Add(pagamento);
 
@@ -178,8 +178,8 @@ public partial class DarfView : UserControl
         linhaPagamento.Children.Add(corrigirPagamento);
 
         var complemento = new TextBlock { Classes = { "warning" }, TextWrapping = TextWrapping.Wrap };
-        complemento.Bind(TextBlock.TextProperty, new Binding("Complemento"));
-        complemento.Bind(Visual.IsVisibleProperty, new Binding("TemComplemento"));
+        complemento.Bind(TextBlock.TextProperty, new Binding("ComplementoTxt"));
+        complemento.Bind(Visual.IsVisibleProperty, new Binding("FaltaAComplementar"));
         AutomationProperties.SetAutomationId(complemento, "darf-complemento");
         pilha.Children.Add(complemento);
 
@@ -195,7 +195,7 @@ public partial class DarfView : UserControl
             Converter = BoolConverters.Or,
             Bindings =
             {
-                new Binding("PedePagamento"),
+                new Binding("MostrarFormularioDePagamento"),
                 new Binding("IsChecked") { Source = corrigirPagamento }
             }
         });
@@ -204,7 +204,7 @@ public partial class DarfView : UserControl
         var campoData = new StackPanel { Classes = { "campo" } };
         campoData.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Pago em" });
         var dataPagamento = new TextBox { Watermark = "dd/mm/aaaa", Width = 110 };
-        dataPagamento.Bind(TextBox.TextProperty, new Binding("DataPagamento") { Mode = BindingMode.TwoWay });
+        dataPagamento.Bind(TextBox.TextProperty, new Binding("DataPagamentoDigitada") { Mode = BindingMode.TwoWay });
         AutomationProperties.SetAutomationId(dataPagamento, "darf-data-pagamento");
         // The date mask formats what the user types into the dd/mm/aaaa shape shown by the
         // watermark.
@@ -220,10 +220,10 @@ public partial class DarfView : UserControl
         // ValorPago.
         MascaraDeDinheiro.SetLigada(valorPago, true);
         valorPago.Width = 120;
-        valorPago.Bind(TextBox.TextProperty, new Binding("ValorPago") { Mode = BindingMode.TwoWay });
+        valorPago.Bind(TextBox.TextProperty, new Binding("ValorPagoDigitado") { Mode = BindingMode.TwoWay });
         // The suggested principal appears only as a watermark. It fills nothing into ValorPago, so
         // the bound value stays empty until the user types something.
-        valorPago.Bind(TextBox.WatermarkProperty, new Binding("ValorPagoSugerido"));
+        valorPago.Bind(TextBox.WatermarkProperty, new Binding("DevidoFmt"));
         AutomationProperties.SetAutomationId(valorPago, "darf-valor-pago");
         AutomationProperties.SetName(valorPago, "Principal pago deste DARF — a multa e os juros vão no registro do pagamento");
         campoPrincipal.Children.Add(valorPago);
@@ -232,10 +232,10 @@ public partial class DarfView : UserControl
         var campoMulta = new StackPanel { Classes = { "campo" } };
         campoMulta.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Multa paga" });
         var multa = new TextBox { Width = 120 };
-        multa.Bind(TextBox.TextProperty, new Binding("MultaPaga") { Mode = BindingMode.TwoWay });
+        multa.Bind(TextBox.TextProperty, new Binding("MultaDigitada") { Mode = BindingMode.TwoWay });
         // As with the principal, the suggested fine appears only as a watermark. It writes nothing
         // into MultaPaga.
-        multa.Bind(TextBox.WatermarkProperty, new Binding("MultaSugerida"));
+        multa.Bind(TextBox.WatermarkProperty, new Binding("MultaSugeridaFmt"));
         AutomationProperties.SetAutomationId(multa, "darf-multa");
         AutomationProperties.SetName(multa, "Multa paga neste DARF");
         campoMulta.Children.Add(multa);
@@ -244,8 +244,8 @@ public partial class DarfView : UserControl
         var campoJuros = new StackPanel { Classes = { "campo" } };
         campoJuros.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Juros pagos" });
         var juros = new TextBox { Width = 120 };
-        juros.Bind(TextBox.TextProperty, new Binding("JurosPagos") { Mode = BindingMode.TwoWay });
-        juros.Bind(TextBox.WatermarkProperty, new Binding("JurosSugeridos"));
+        juros.Bind(TextBox.TextProperty, new Binding("JurosDigitados") { Mode = BindingMode.TwoWay });
+        juros.Bind(TextBox.WatermarkProperty, new Binding("JurosSugeridosFmt"));
         AutomationProperties.SetAutomationId(juros, "darf-juros");
         AutomationProperties.SetName(juros, "Juros pagos neste DARF");
         campoJuros.Children.Add(juros);
@@ -254,12 +254,12 @@ public partial class DarfView : UserControl
         var campoConta = new StackPanel { Classes = { "campo" } };
         campoConta.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Pago pela conta" });
         var conta = new ComboBox { Width = 220, PlaceholderText = "escolha a conta" };
-        conta.Bind(ItemsControl.ItemsSourceProperty, new Binding("Contas"));
-        conta.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ContaPagamento") { Mode = BindingMode.TwoWay });
+        conta.Bind(ItemsControl.ItemsSourceProperty, new Binding("ContasDoPagamento"));
+        conta.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ContaDoPagamento") { Mode = BindingMode.TwoWay });
         AutomationProperties.SetAutomationId(conta, "darf-conta-pagamento");
         AutomationProperties.SetName(conta, "Conta pela qual o DARF é pago");
-        // Each account in Contas gets the template built by ConstruirItemConta. The selected item
-        // is written back two-way to ContaPagamento.
+        // Each account in ContasDoPagamento gets the template built by ConstruirItemConta. The selected item
+        // is written back two-way to ContaDoPagamento.
         conta.ItemTemplate = new FuncDataTemplate<object>((_, escopo) => ConstruirItemConta(escopo));
         campoConta.Children.Add(conta);
         registro.Children.Add(campoConta);
@@ -270,7 +270,7 @@ public partial class DarfView : UserControl
             Content = "Registrar pagamento",
             VerticalAlignment = VerticalAlignment.Bottom
         };
-        registrar.Bind(Visual.IsVisibleProperty, new Binding("MostraRegistrar"));
+        registrar.Bind(Visual.IsVisibleProperty, new Binding("PodeBaixar"));
         registrar.Bind(Button.CommandProperty, DoDarfView("RegistrarPagamentoCommand"));
         // An empty Binding passes the row's own DataContext, the DARF item, as the command
         // parameter. That is how the shared command on the list's view model knows which DARF to
@@ -300,7 +300,7 @@ public partial class DarfView : UserControl
         nomes.Register("ajustarAMao", ajustarAMao);
         // The toggle shares the PedePagamento condition with the panel it opens. This keeps the
         // button from appearing where the panel could never be shown.
-        ajustarAMao.Bind(Visual.IsVisibleProperty, new Binding("PedePagamento"));
+        ajustarAMao.Bind(Visual.IsVisibleProperty, new Binding("MostrarFormularioDePagamento"));
         AutomationProperties.SetAutomationId(ajustarAMao, "darf-ajuste-abrir");
         AutomationProperties.SetName(ajustarAMao, "Mostrar o ajuste à mão do valor deste DARF");
         aceleradores.Children.Add(ajustarAMao);
@@ -325,7 +325,7 @@ public partial class DarfView : UserControl
         pilha.Children.Add(sicalc);
 
         var camposSicalc = new ItemsControl();
-        camposSicalc.Bind(ItemsControl.ItemsSourceProperty, new Binding("CamposSicalc"));
+        camposSicalc.Bind(ItemsControl.ItemsSourceProperty, new Binding("SicalcCampos"));
         AutomationProperties.SetAutomationId(camposSicalc, "darf-sicalc-campos");
         // Each entry of CamposSicalc is rendered by ConstruirCampoSicalc, so the layout of the
         // fields follows that method and not this one.
@@ -338,7 +338,7 @@ public partial class DarfView : UserControl
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 640
         };
-        avisoSicalc.Bind(TextBlock.TextProperty, new Binding("AvisoSicalc"));
+        avisoSicalc.Bind(TextBlock.TextProperty, new Binding("SicalcAviso"));
         AutomationProperties.SetAutomationId(avisoSicalc, "darf-sicalc-aviso");
         sicalc.Children.Add(avisoSicalc);
 
@@ -358,7 +358,7 @@ public partial class DarfView : UserControl
             Content = "Copiar os campos",
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        copiar.Bind(Button.CommandProperty, DoDarfView("CopiarCamposSicalcCommand"));
+        copiar.Bind(Button.CommandProperty, DoDarfView("CopiarSicalcCommand"));
         copiar.Bind(Button.CommandParameterProperty, new Binding());
         AutomationProperties.SetAutomationId(copiar, "darf-sicalc-copiar");
         AutomationProperties.SetName(copiar, "Copiar os campos deste DARF para a área de transferência");
@@ -385,7 +385,7 @@ public partial class DarfView : UserControl
             Converter = BoolConverters.And,
             Bindings =
             {
-                new Binding("PedePagamento"),
+                new Binding("MostrarFormularioDePagamento"),
                 new Binding("IsChecked") { Source = ajustarAMao }
             }
         });
@@ -395,10 +395,10 @@ public partial class DarfView : UserControl
         campoAjustado.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Valor do DARF ajustado à mão" });
         var valorAjustado = new TextBox();
         MascaraDeDinheiro.SetLigada(valorAjustado, true);
-        valorAjustado.Bind(TextBox.TextProperty, new Binding("ValorAjustado") { Mode = BindingMode.TwoWay });
+        valorAjustado.Bind(TextBox.TextProperty, new Binding("ValorAjustadoDigitado") { Mode = BindingMode.TwoWay });
         // The calculated value is shown as a watermark, so an empty box still displays what the
         // adjustment would replace.
-        valorAjustado.Bind(TextBox.WatermarkProperty, new Binding("ValorCalculado"));
+        valorAjustado.Bind(TextBox.WatermarkProperty, new Binding("CalculadoFmt"));
         valorAjustado.Width = 140;
         AutomationProperties.SetAutomationId(valorAjustado, "darf-valor-ajustado");
         AutomationProperties.SetName(valorAjustado, "Valor do DARF ajustado à mão");
@@ -428,7 +428,7 @@ public partial class DarfView : UserControl
         };
         // "Voltar ao calculado" appears only when an adjustment already exists, because there is
         // nothing to undo otherwise.
-        voltar.Bind(Visual.IsVisibleProperty, new Binding("TemAjuste"));
+        voltar.Bind(Visual.IsVisibleProperty, new Binding("AjusteTxt") { Converter = StringConverters.IsNotNullOrEmpty });
         voltar.Bind(InputElement.IsEnabledProperty, DoDarfView("NaoOcupado"));
         voltar.Bind(Button.CommandProperty, DoDarfView("VoltarAoCalculadoCommand"));
         voltar.Bind(Button.CommandParameterProperty, new Binding());
@@ -450,4 +450,31 @@ public partial class DarfView : UserControl
     {
         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
     };
+
+    /// <summary>Uma conta na lista da conta do pagamento: o nome.</summary>
+    private static Control ConstruirItemConta(INameScope nomes)
+    {
+        var nome = new TextBlock();
+        nome.Bind(TextBlock.TextProperty, new Binding("Nome"));
+        return nome;
+    }
+
+    /// <summary>Um campo do Sicalc: o número, o rótulo e o valor a digitar lá.</summary>
+    private static Control ConstruirCampoSicalc(INameScope nomes)
+    {
+        var linha = new Grid { ColumnDefinitions = new ColumnDefinitions("40,320,*"), Margin = new Thickness(0, 1, 0, 1) };
+        var numero = new TextBlock { Classes = { "footnote" } };
+        numero.Bind(TextBlock.TextProperty, new Binding("Numero"));
+        var rotulo = new TextBlock { Classes = { "footnote" }, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
+        Grid.SetColumn(rotulo, 1);
+        rotulo.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
+        var valor = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
+        Grid.SetColumn(valor, 2);
+        valor.Bind(TextBlock.TextProperty, new Binding("Valor"));
+        AutomationProperties.SetAutomationId(valor, "darf-sicalc-valor");
+        linha.Children.Add(numero);
+        linha.Children.Add(rotulo);
+        linha.Children.Add(valor);
+        return linha;
+    }
 }

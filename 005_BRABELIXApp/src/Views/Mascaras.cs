@@ -137,3 +137,33 @@ public static class MascaraDeDinheiro
             t.Text = valor.ToString("N2", br);
     }
 }
+
+/// <summary>
+/// O preço unitário de uma cripto: ao sair do campo, o número digitado volta com o milhar e
+/// ao menos duas casas, guardando até oito (as frações de centavo do preço de uma cripto).
+/// </summary>
+public static class MascaraDePrecoDeCripto
+{
+    public static readonly AttachedProperty<bool> LigadaProperty =
+        AvaloniaProperty.RegisterAttached<TextBox, bool>("Ligada", typeof(MascaraDePrecoDeCripto));
+
+    public static bool GetLigada(TextBox t) => t.GetValue(LigadaProperty);
+    public static void SetLigada(TextBox t, bool ligada) => t.SetValue(LigadaProperty, ligada);
+
+    static MascaraDePrecoDeCripto()
+    {
+        LigadaProperty.Changed.AddClassHandler<TextBox>((t, e) =>
+        {
+            if (e.NewValue is true) t.LostFocus += Formatar;
+            else t.LostFocus -= Formatar;
+        });
+    }
+
+    private static void Formatar(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        var br = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
+        if (sender is TextBox { Text: { Length: > 0 } texto } t
+            && decimal.TryParse(texto, System.Globalization.NumberStyles.Number, br, out var valor))
+            t.Text = valor.ToString("#,##0.00######", br);
+    }
+}
