@@ -18,8 +18,8 @@ public partial class AluguelView : UserControl
 {
     /// <summary>
     /// Every child of the DockPanel docks to the top, so the order of the Children list is the
-    /// vertical order on screen. The buyer's form shows only when TemAluguelDoTomador and
-    /// FormularioTomadorAberto are both true.
+    /// vertical order on screen. The buyer's form shows only when TemContratoDoTomador and
+    /// FormularioDoTomadorAberto are both true.
     /// </summary>
     private void InitializeComponent()
     {
@@ -29,22 +29,22 @@ public partial class AluguelView : UserControl
             TituloId = "aluguel-titulo",
             Margin = new Thickness(0, 0, 0, 4),
             Acoes = Campo("Mostrar a conta",
-                Escolha("ContasDoFiltro", "ContaDoFiltro", 200,
+                Escolha("ContasDaLista", "ContaDaLista", 200,
                     "aluguel-lista-conta", "Conta que a lista e os números mostram")),
             [DockPanel.DockProperty] = Dock.Top,
         };
 
-        var contratos = Cartao("ContratosTexto", "na conta escolhida", "aluguel-kpi-contratos");
+        var contratos = Cartao("ContratosFmt", "na conta escolhida", "aluguel-kpi-contratos");
         contratos.Rotulo = "CONTRATOS";
 
-        var descoberto = Cartao("DescobertoTexto", "o resultado nasce na recompra", "aluguel-kpi-em-aberto");
+        var descoberto = Cartao("EmAbertoFmt", "o resultado nasce na recompra", "aluguel-kpi-em-aberto");
         descoberto.Rotulo = "DESCOBERTO";
 
-        var resultado = Cartao("ResultadoTexto", "na recompra, antes do imposto", "aluguel-kpi-resultado");
-        resultado.Bind(CartaoDeNumero.RotuloProperty, new Binding("ResultadoRotulo"));
+        var resultado = Cartao("ResultadoDoAnoFmt", "na recompra, antes do imposto", "aluguel-kpi-resultado");
+        resultado.Bind(CartaoDeNumero.RotuloProperty, new Binding("RotuloDoAno"));
 
-        var doador = Cartao("DoadorTexto", "líquido do informe, tributação exclusiva", "aluguel-kpi-doador");
-        doador.Bind(CartaoDeNumero.RotuloProperty, new Binding("DoadorRotulo"));
+        var doador = Cartao("LiquidoDoDoadorFmt", "líquido do informe, tributação exclusiva", "aluguel-kpi-doador");
+        doador.Bind(CartaoDeNumero.RotuloProperty, new Binding("RotuloDoDoador"));
 
         var numeros = new WrapPanel
         {
@@ -83,8 +83,8 @@ public partial class AluguelView : UserControl
                 {
                     Classes = { "secao" },
                     Content = "Venda ou recompra",
-                    [!ToggleButton.IsCheckedProperty] = new Binding("FormularioTomadorAberto"),
-                    [!Visual.IsVisibleProperty] = new Binding("TemAluguelDoTomador"),
+                    [!ToggleButton.IsCheckedProperty] = new Binding("FormularioDoTomadorAberto"),
+                    [!Visual.IsVisibleProperty] = new Binding("TemContratoDoTomador"),
                     [ToolTip.TipProperty] = "Abrir o formulário da venda a descoberto ou da recompra do tomador",
                     [AutomationProperties.AutomationIdProperty] = "aluguel-abrir-tomador",
                     [AutomationProperties.NameProperty] = "Abrir o formulário da venda a descoberto ou da recompra do tomador",
@@ -94,19 +94,19 @@ public partial class AluguelView : UserControl
 
         var linhaDoDoador = Linha(
             Campo("Remuneração bruta do informe",
-                CaixaDeTexto("RemuneracaoBruta", 110, "Exemplo: 200,00",
+                CaixaDeTexto("BrutaTexto", 110, "Exemplo: 200,00",
                     "aluguel-bruta", "Remuneração bruta do doador, pelo informe")),
             Campo("IR retido pela B3",
-                CaixaDeTexto("IrFonte", 110, "Exemplo: 45,00",
+                CaixaDeTexto("IrFonteTexto", 110, "Exemplo: 45,00",
                     "aluguel-ir-fonte", "Imposto retido na fonte sobre a remuneração, pelo informe")));
         linhaDoDoador.Bind(Visual.IsVisibleProperty, new Binding("EhDoador"));
 
         var linhaDoTomador = Linha(
             Campo("Taxa paga (opcional)",
-                CaixaDeTexto("Taxa", 110, "Exemplo: 60,00",
+                CaixaDeTexto("TaxaTexto", 110, "Exemplo: 60,00",
                     "aluguel-taxa", "Taxa do aluguel paga pelo tomador, em reais")),
             Campo("Emolumentos (opcional)",
-                CaixaDeTexto("Custos", 110, "Exemplo: 2,00",
+                CaixaDeTexto("CustosTexto", 110, "Exemplo: 2,00",
                     "aluguel-custos", "Emolumentos do aluguel pagos pelo tomador")));
         linhaDoTomador.Bind(Visual.IsVisibleProperty, new Binding("EhTomador"));
 
@@ -125,35 +125,35 @@ public partial class AluguelView : UserControl
                     Titulo("Registrar um contrato de aluguel"),
                     Linha(
                         Campo("Conta da corretora",
-                            Escolha("Contas", "Conta", 200,
+                            Escolha("Contas", "ContaEscolhida", 200,
                                 "aluguel-conta", "Conta da corretora do aluguel")),
                         Campo("Ação",
-                            CaixaDeTexto("Acao", 110, "Exemplo: PETR4",
+                            CaixaDeTexto("TickerTexto", 110, "Exemplo: PETR4",
                                 "aluguel-acao", "Código da ação do aluguel")),
                         Campo("Lado no aluguel",
-                            Escolha("Lados", "Lado", 220,
+                            Escolha("Lados", "LadoEscolhido", 220,
                                 "aluguel-lado", "Doador, que emprestou, ou tomador, que pegou emprestado"))),
-                    Nota("LadoVoz", "aluguel-lado-voz", avisaLeitor: true),
+                    Nota("VozDoLado", "aluguel-lado-voz", avisaLeitor: true),
                     Linha(
                         Campo("Quantidade",
-                            CaixaDeTexto("Quantidade", 100, "Exemplo: 1.000",
+                            CaixaDeTexto("QuantidadeTexto", 100, "Exemplo: 1.000",
                                 "aluguel-quantidade", "Quantidade de ações do aluguel")),
                         Campo("Início",
-                            CaixaDeTexto("Inicio", 110, "dd/mm/aaaa",
+                            CaixaDeTexto("InicioTexto", 110, "dd/mm/aaaa",
                                 "aluguel-inicio", "Data do início do aluguel", data: true)),
                         Campo("Devolução (opcional)",
-                            CaixaDeTexto("Fim", 110, "dd/mm/aaaa",
+                            CaixaDeTexto("FimTexto", 110, "dd/mm/aaaa",
                                 "aluguel-fim", "Data da devolução das ações", data: true))),
                     linhaDoDoador,
                     linhaDoTomador,
-                    Linha(Botao("Registrar o contrato", "primary", "RegistrarCommand", "aluguel-registrar")),
-                    Nota("ResultadoDoRegistro", "aluguel-resultado", avisaLeitor: true),
+                    Linha(Botao("Registrar o contrato", "primary", "RegistrarContratoCommand", "aluguel-registrar")),
+                    Nota("ResultadoDoContrato", "aluguel-resultado", avisaLeitor: true),
                     Motivo("aluguel-motivo"),
                 },
             },
         };
 
-        var aluguelDoTomador = Escolha("AlugueisDoTomador", "AluguelDoTomador", 240,
+        var aluguelDoTomador = Escolha("ContratosDoTomador", "ContratoDoTomador", 240,
             "aluguel-op-contrato", "Aluguel em que você é o tomador");
         aluguelDoTomador.MaxWidth = 520;
 
@@ -168,8 +168,8 @@ public partial class AluguelView : UserControl
                 Converter = BoolConverters.And,
                 Bindings =
                 {
-                    new Binding("TemAluguelDoTomador"),
-                    new Binding("FormularioTomadorAberto"),
+                    new Binding("TemContratoDoTomador"),
+                    new Binding("FormularioDoTomadorAberto"),
                 },
             },
             Child = new StackPanel
@@ -181,24 +181,24 @@ public partial class AluguelView : UserControl
                     Linha(
                         Campo("Aluguel do tomador", aluguelDoTomador),
                         Campo("Venda ou recompra",
-                            Escolha("TiposDeOperacao", "TipoDeOperacao", 180,
+                            Escolha("TiposDoTomador", "TipoDoTomador", 180,
                                 "aluguel-op-tipo", "Venda a descoberto ou recompra"))),
                     Linha(
                         Campo("Data do pregão",
-                            CaixaDeTexto("OperacaoData", 110, "dd/mm/aaaa",
+                            CaixaDeTexto("DataDaOperacaoTexto", 110, "dd/mm/aaaa",
                                 "aluguel-op-data", "Data do pregão da operação", data: true)),
                         Campo("Quantidade",
-                            CaixaDeTexto("OperacaoQuantidade", 100, "Exemplo: 500",
+                            CaixaDeTexto("QuantidadeDaOperacaoTexto", 100, "Exemplo: 500",
                                 "aluguel-op-quantidade", "Quantidade de ações da operação")),
                         Campo("Preço",
-                            CaixaDeTexto("OperacaoPreco", 110, "Exemplo: 30,00",
+                            CaixaDeTexto("PrecoDaOperacaoTexto", 110, "Exemplo: 30,00",
                                 "aluguel-op-preco", "Preço por ação da operação"))),
                     Linha(
                         Campo("Custos (opcional)",
-                            CaixaDeTexto("OperacaoCustos", 110, "Exemplo: 5,00",
+                            CaixaDeTexto("CustosDaOperacaoTexto", 110, "Exemplo: 5,00",
                                 "aluguel-op-custos", "Corretagem, emolumentos e taxas da operação")),
                         Campo("IRRF da nota (opcional)",
-                            CaixaDeTexto("OperacaoIrFonte", 110, "Exemplo: 0,75",
+                            CaixaDeTexto("IrrfDaOperacaoTexto", 110, "Exemplo: 0,75",
                                 "aluguel-op-irrf", "Imposto retido na fonte que a nota informa"))),
                     Linha(Botao("Registrar a operação do tomador", "secondary",
                         "RegistrarOperacaoCommand", "aluguel-op-registrar")),
@@ -230,15 +230,15 @@ public partial class AluguelView : UserControl
                         Rotulo = "Registrar o primeiro contrato",
                         AbreId = "aluguel-abrir-novo",
                         FocoId = "aluguel-acao",
-                        [!EstadoVazio.FraseProperty] = new Binding("FraseVazia"),
-                        [!Visual.IsVisibleProperty] = new Binding("ListaVazia"),
+                        [!EstadoVazio.FraseProperty] = new Binding("MensagemVazio"),
+                        [!Visual.IsVisibleProperty] = new Binding("Vazio"),
                     },
-                    Titulo("Contratos registrados", "!ListaVazia"),
+                    Titulo("Contratos registrados", "!Vazio"),
                     new Grid
                     {
                         ColumnDefinitions = new ColumnDefinitions("90,*,110"),
                         Margin = new Thickness(12, 0, 12, 4),
-                        [!Visual.IsVisibleProperty] = new Binding("!ListaVazia"),
+                        [!Visual.IsVisibleProperty] = new Binding("!Vazio"),
                         Children =
                         {
                             Coluna("Início", 0),
@@ -246,21 +246,21 @@ public partial class AluguelView : UserControl
                             Coluna("Apagar", 2),
                         },
                     },
-                    Tabela("Contratos", "!ListaVazia", 480,
+                    Tabela("Contratos", "!Vazio", 480,
                         "aluguel-lista-contratos", "Contratos de aluguel registrados",
-                        new FuncDataTemplate<AluguelNaListaVM>((contrato, _) => LinhaDoContrato(contrato))),
-                    Titulo("Doador: para a declaração", "TemRemuneracoes"),
-                    Tabela("Remuneracoes", "TemRemuneracoes", 240,
+                        new FuncDataTemplate<AluguelNaListaVM>((_, _) => CriarLinhaDoContrato())),
+                    Titulo("Doador: para a declaração", "TemDoador"),
+                    Tabela("Doador", "TemDoador", 240,
                         "aluguel-lista-doador", "Remunerações do doador no ano",
-                        new FuncDataTemplate<RemuneracaoDoDoadorVM>((remuneracao, _) => LinhaDaRemuneracao(remuneracao))),
+                        new FuncDataTemplate<RemuneracaoDoDoadorVM>((_, _) => CriarFraseDoDoador())),
                     Titulo("Resultados do tomador no ano", "TemResultados"),
-                    Tabela("ResultadosDoTomador", "TemResultados", 320,
+                    Tabela("Resultados", "TemResultados", 320,
                         "aluguel-lista-resultados", "Resultados do tomador apurados no ano",
-                        new FuncDataTemplate<ResultadoDoTomadorVM>((resultado, _) => LinhaDoResultado(resultado))),
+                        new FuncDataTemplate<ResultadoDoTomadorVM>((_, _) => CriarLinhaDeResultado())),
                     Titulo("Operações do tomador", "TemOperacoes"),
                     Tabela("Operacoes", "TemOperacoes", 320,
                         "aluguel-lista-operacoes", "Vendas a descoberto e recompras registradas",
-                        new FuncDataTemplate<OperacaoDoTomadorVM>((operacao, _) => LinhaDaOperacao(operacao))),
+                        new FuncDataTemplate<OperacaoDoTomadorVM>((_, _) => CriarLinhaDeOperacao())),
                 },
             },
         };
@@ -367,14 +367,14 @@ public partial class AluguelView : UserControl
     }
 
     /// <summary>
-    /// Every button made here is bound to PodeEditar. A button cannot be enabled while editing is
+    /// Every button made here is bound to PodeEscrever. A button cannot be enabled while editing is
     /// blocked, even if its command could run.
     /// </summary>
     private static Button Botao(string texto, string classe, string comando, string id) => new Button
     {
         Content = texto,
         Classes = { classe },
-        [!InputElement.IsEnabledProperty] = new Binding("PodeEditar"),
+        [!InputElement.IsEnabledProperty] = new Binding("PodeEscrever"),
         [!Button.CommandProperty] = new Binding(comando),
         [AutomationProperties.AutomationIdProperty] = id,
     };
@@ -397,10 +397,10 @@ public partial class AluguelView : UserControl
 
     private static TextBlock Motivo(string id)
     {
-        var motivo = Nota("MotivoDoBloqueio", id, avisaLeitor: false);
-        // Shown only while PodeEditar is false. That is the same condition that disables every
+        var motivo = Nota("MotivoDaEscrita", id, avisaLeitor: false);
+        // Shown only while PodeEscrever is false. That is the same condition that disables every
         // button made by Botao, so the reason appears exactly when the buttons are blocked.
-        motivo.Bind(Visual.IsVisibleProperty, new Binding("!PodeEditar"));
+        motivo.Bind(Visual.IsVisibleProperty, new Binding("!PodeEscrever"));
         return motivo;
     }
 
@@ -428,68 +428,5 @@ public partial class AluguelView : UserControl
         });
         tabela.ItemTemplate = modelo;
         return tabela;
-    }
-
-    /// <summary>
-    /// Runs as async void, so an exception here is not seen by any caller. A null entry returns
-    /// without asking. Excluir runs only when the dialog returns true. Cancelling or closing the
-    /// dialog leaves the entry in the list.
-    /// </summary>
-    private static async void ConfirmarAsync(RemuneracaoDoDoadorVM? remuneracao)
-    {
-        if (remuneracao is null)
-            return;
-
-        if (!await Dialogos.ConfirmarAsync(
-                "Tirar esta remuneração da lista?",
-                $"{remuneracao.Periodo} · Vencimento: {remuneracao.VencimentoTexto} · "
-                + $"Remuneração: {remuneracao.RemuneracaoTexto} · "
-                + $"IR fonte: {remuneracao.IrFonteTexto} · "
-                + $"Líquida: {remuneracao.ValorLiquidoTexto}\n\n"
-                + $"Origem: {remuneracao.Origem}"))
-            return;
-
-        remuneracao.Excluir();
-    }
-
-    /// <summary>
-    /// Works like the remuneration overload. The dialog shows the period, debit, credit, withheld
-    /// tax, net amount and origin, so the user can check the entry before removing it.
-    /// </summary>
-    private static async void ConfirmarAsync(ResultadoDoTomadorVM? resultado)
-    {
-        if (resultado is null)
-            return;
-
-        if (!await Dialogos.ConfirmarAsync(
-                "Tirar este resultado da lista?",
-                $"{resultado.Periodo} · Débito: {resultado.DebitoTexto} · "
-                + $"Crédito: {resultado.CreditoTexto} · "
-                + $"IR fonte: {resultado.IrFonteTexto} · "
-                + $"Líquido: {resultado.LiquidoTexto}\n\n"
-                + $"Origem: {resultado.Origem}"))
-            return;
-
-        resultado.Excluir();
-    }
-
-    /// <summary>
-    /// Works like the other overloads. The dialog text includes the quantity and price so that two
-    /// operations on the same date can be told apart.
-    /// </summary>
-    private static async void ConfirmarAsync(OperacaoDoTomadorVM? operacao)
-    {
-        if (operacao is null)
-            return;
-
-        if (!await Dialogos.ConfirmarAsync(
-                "Tirar esta operação da lista?",
-                $"{operacao.DataTexto} · {operacao.Tipo} · Quantidade: {operacao.Quantidade} · "
-                + $"Preço: {operacao.PrecoTexto} · Custos: {operacao.CustosTexto} · "
-                + $"IR fonte: {operacao.IrFonteTexto} · {operacao.ResultadoTexto}\n\n"
-                + $"Origem: {operacao.Origem}"))
-            return;
-
-        operacao.Excluir();
     }
 }

@@ -34,7 +34,7 @@ public partial class AluguelView : UserControl
 
         var data = new TextBlock();
         Grid.SetColumn(data, 0);
-        data.Bind(TextBlock.TextProperty, new Binding("Data"));
+        data.Bind(TextBlock.TextProperty, new Binding("InicioFmt"));
         data.Classes.Add("footnote");
         AutomationProperties.SetAutomationId(data, "aluguel-contrato-data");
         grade.Children.Add(data);
@@ -65,7 +65,7 @@ public partial class AluguelView : UserControl
         apagar.Dica = "Apagar este contrato de aluguel";
         // Rows are bound to a contract item, so PodeEditar is found on the ListBox's DataContext
         // through a relative source.
-        apagar.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.PodeEditar")
+        apagar.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.PodeEscrever")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) }
         });

@@ -29,7 +29,7 @@ namespace BRABELIX.App.Views
 
             var rotulo = new TextBlock();
             Grid.SetColumn(rotulo, 0);
-            rotulo.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
+            rotulo.Bind(TextBlock.TextProperty, new Binding("FraseCurta"));
             rotulo.Classes.Add("footnote");
             grid.Children.Add(rotulo);
 
@@ -37,7 +37,7 @@ namespace BRABELIX.App.Views
             Grid.SetColumn(meio, 1);
 
             var modalidade = new TextBlock();
-            modalidade.Bind(TextBlock.TextProperty, new Binding("Modalidade"));
+            modalidade.Bind(TextBlock.TextProperty, new Binding("ModalidadeFmt"));
             modalidade.Classes.Add("footnote");
             AutomationProperties.SetAutomationId(modalidade, "aluguel-resultado-modalidade");
             meio.Children.Add(modalidade);
@@ -57,7 +57,7 @@ namespace BRABELIX.App.Views
             // wider than that column are not wrapped.
             var valor = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right };
             Grid.SetColumn(valor, 2);
-            valor.Bind(TextBlock.TextProperty, new Binding("Valor"));
+            valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
             AutomationProperties.SetAutomationId(valor, "aluguel-resultado-valor");
             grid.Children.Add(valor);
 
@@ -82,7 +82,7 @@ namespace BRABELIX.App.Views
 
             var data = new TextBlock();
             Grid.SetColumn(data, 0);
-            data.Bind(TextBlock.TextProperty, new Binding("Data"));
+            data.Bind(TextBlock.TextProperty, new Binding("DataFmt"));
             data.Classes.Add("footnote");
             AutomationProperties.SetAutomationId(data, "aluguel-op-linha-data");
             grid.Children.Add(data);
@@ -114,7 +114,7 @@ namespace BRABELIX.App.Views
             // The item in each row has no PodeEditar or command, so this binding climbs to the
             // enclosing ListBox and reads its DataContext. The row only works when hosted inside a
             // ListBox.
-            apagar.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.PodeEditar")
+            apagar.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.PodeEscrever")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) },
             });

@@ -30,7 +30,7 @@ public partial class ApuracaoCriptoView : UserControl
         };
 
         var cabecalho = new CabecalhoDaTela { Titulo = "Apuração de cripto" };
-        cabecalho.Bind(CabecalhoDaTela.SubtituloProperty, new Binding("Subtitulo"));
+        cabecalho.Bind(CabecalhoDaTela.SubtituloProperty, new Binding("SubtituloTxt"));
         pagina.Children.Add(cabecalho);
 
         pagina.Children.Add(CriarFaixaDoPeriodo());
@@ -50,18 +50,18 @@ public partial class ApuracaoCriptoView : UserControl
         conteudo.Children.Add(new TextBlock { Text = "APURAR O MÊS", Classes = { "titulo-ficha" } });
 
         var sugestao = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-        sugestao.Bind(TextBlock.TextProperty, new Binding("SugestaoPessoa"));
+        sugestao.Bind(TextBlock.TextProperty, new Binding("SugestaoDePessoa"));
         // The hint has its own visibility flag, TemSugestaoPessoa, rather than being hidden when
         // empty. Both properties must be kept in step.
-        sugestao.Bind(Visual.IsVisibleProperty, new Binding("TemSugestaoPessoa"));
+        sugestao.Bind(Visual.IsVisibleProperty, new Binding("TemSugestaoDePessoa"));
         AutomationProperties.SetAutomationId(sugestao, "cripto-sugestao-pessoa");
         conteudo.Children.Add(sugestao);
 
         var linha = new WrapPanel { Classes = { "linha" } };
 
         var pessoa = new ComboBox { MinWidth = 200 };
-        pessoa.Bind(ItemsControl.ItemsSourceProperty, new Binding("Pessoas"));
-        pessoa.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("PessoaIndice"));
+        pessoa.Bind(ItemsControl.ItemsSourceProperty, new Binding("RotulosDePessoa"));
+        pessoa.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("PessoaEscolhida"));
         AutomationProperties.SetAutomationId(pessoa, "cripto-pessoa");
         AutomationProperties.SetName(pessoa, "Contribuinte da apuração de cripto (o CPF de quem vendeu)");
         linha.Children.Add(CriarCampo("Contribuinte", pessoa));
@@ -132,9 +132,9 @@ public partial class ApuracaoCriptoView : UserControl
     private static EstadoVazio CriarEstadoVazio()
     {
         var vazio = new EstadoVazio();
-        vazio.Bind(EstadoVazio.FraseProperty, new Binding("FraseVazio"));
+        vazio.Bind(EstadoVazio.FraseProperty, new Binding("MensagemVazio"));
         vazio.FraseId = "vazio-cripto";
-        vazio.Bind(Visual.IsVisibleProperty, new Binding("MostrarVazio"));
+        vazio.Bind(Visual.IsVisibleProperty, new Binding("SemAlienacao"));
         return vazio;
     }
 
@@ -146,20 +146,20 @@ public partial class ApuracaoCriptoView : UserControl
         AutomationProperties.SetAutomationId(resumo, "cripto-resumo");
 
         var ganho = new CartaoDeNumero { Rotulo = "GANHO DO MÊS" };
-        ganho.Bind(CartaoDeNumero.ValorProperty, new Binding("GanhoDoMes"));
+        ganho.Bind(CartaoDeNumero.ValorProperty, new Binding("GanhoTotalFmt"));
         ganho.ValorId = "cripto-kpi-ganho";
         resumo.Children.Add(ganho);
 
         var imposto = new CartaoDeNumero { Rotulo = "IMPOSTO APURADO" };
-        imposto.Bind(CartaoDeNumero.ValorProperty, new Binding("ImpostoDoMes"));
+        imposto.Bind(CartaoDeNumero.ValorProperty, new Binding("ImpostoTotalFmt"));
         imposto.ValorId = "cripto-kpi-imposto";
         resumo.Children.Add(imposto);
 
         var darf = new CartaoDeNumero();
         darf.Classes.Set("destaque", true);
         darf.Rotulo = "DARF 4600 DO MÊS";
-        darf.Bind(CartaoDeNumero.ValorProperty, new Binding("DarfDoMes"));
-        darf.Bind(CartaoDeNumero.DetalheProperty, new Binding("DetalheDoDarf"));
+        darf.Bind(CartaoDeNumero.ValorProperty, new Binding("DarfFmt"));
+        darf.Bind(CartaoDeNumero.DetalheProperty, new Binding("VencimentoTxt"));
         darf.ValorId = "cripto-kpi-darf";
         resumo.Children.Add(darf);
 
@@ -180,8 +180,8 @@ public partial class ApuracaoCriptoView : UserControl
         // either bar, so the split between them depends on TrilhoProporcional and on which bar is
         // visible.
         var trilho = new TrilhoProporcional();
-        trilho.Children.Add(CriarBarra("SuccessBrush", "DentroDaIsencao"));
-        trilho.Children.Add(CriarBarra("WarningBrush", "AcimaDaIsencao"));
+        trilho.Children.Add(CriarBarra("SuccessBrush", "DentroDoLimite"));
+        trilho.Children.Add(CriarBarra("WarningBrush", "PassouDoLimite"));
 
         // ClipToBounds keeps the bars inside the rounded ends. Without it the bars' square corners
         // would show past the 7-pixel radius of the 14-pixel-tall track.
@@ -198,12 +198,12 @@ public partial class ApuracaoCriptoView : UserControl
         conteudo.Children.Add(fundo);
 
         var texto = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-        texto.Bind(TextBlock.TextProperty, new Binding("TextoDoTermometro"));
+        texto.Bind(TextBlock.TextProperty, new Binding("TermometroTxt"));
         AutomationProperties.SetAutomationId(texto, "cripto-termometro-texto");
         conteudo.Children.Add(texto);
 
         var faixa = new Border { Classes = { "faixa-periodo" }, Child = conteudo };
-        faixa.Bind(Visual.IsVisibleProperty, new Binding("MostrarTermometro"));
+        faixa.Bind(Visual.IsVisibleProperty, new Binding("TemTermometro"));
         AutomationProperties.SetAutomationId(faixa, "cripto-termometro");
         return faixa;
     }
@@ -215,7 +215,7 @@ public partial class ApuracaoCriptoView : UserControl
         // the application resources. A missing key leaves the bar without a background.
         barra.Bind(Border.BackgroundProperty, barra.GetResourceObservable(pincel));
         barra.Bind(Visual.IsVisibleProperty, new Binding(visivel));
-        barra.Bind(TrilhoProporcional.FracaoProperty, new Binding("FracaoDaIsencao"));
+        barra.Bind(TrilhoProporcional.FracaoProperty, new Binding("FracaoDoLimite"));
         return barra;
     }
 
@@ -233,13 +233,13 @@ public partial class ApuracaoCriptoView : UserControl
 
         var blocos = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<BlocoCriptoDoCpf>((_, _) => CriarModeloDoBlocoPorCpf())
+            ItemTemplate = new FuncDataTemplate<BlocoCriptoDoCpf>((_, _) => BuildPosicaoCriptoPorCpf())
         };
-        blocos.Bind(ItemsControl.ItemsSourceProperty, new Binding("BlocosPorCpf"));
+        blocos.Bind(ItemsControl.ItemsSourceProperty, new Binding("PorCpf"));
         conteudo.Children.Add(blocos);
 
         var cartao = new Border { Classes = { "card" }, Child = conteudo };
-        cartao.Bind(Visual.IsVisibleProperty, new Binding("TemBlocosPorCpf"));
+        cartao.Bind(Visual.IsVisibleProperty, new Binding("EhPorCpf"));
         AutomationProperties.SetAutomationId(cartao, "cripto-por-cpf");
         return cartao;
     }
@@ -259,7 +259,7 @@ public partial class ApuracaoCriptoView : UserControl
         topo.Children.Add(titulo);
 
         var situacao = new TextBlock();
-        situacao.Bind(TextBlock.TextProperty, new Binding("Situacao"));
+        situacao.Bind(TextBlock.TextProperty, new Binding("PilulaTxt"));
         AutomationProperties.SetAutomationId(situacao, "cripto-situacao");
         AutomationProperties.SetLiveSetting(situacao, AutomationLiveSetting.Polite);
 
@@ -267,8 +267,8 @@ public partial class ApuracaoCriptoView : UserControl
         Grid.SetColumn(pilula, 1);
         // The recolher and isento classes are toggled separately from their own properties. If
         // both are ever true, the pill carries both style classes at once.
-        pilula.BindClass("recolher", new Binding("DeveRecolher"), null);
-        pilula.BindClass("isento", new Binding("Isento"), null);
+        pilula.BindClass("recolher", new Binding("SituacaoRecolher"), null);
+        pilula.BindClass("isento", new Binding("SituacaoIsento"), null);
         pilula.Bind(Visual.IsVisibleProperty, new Binding("TemApuracao"));
         topo.Children.Add(pilula);
         conteudo.Children.Add(topo);
@@ -297,7 +297,7 @@ public partial class ApuracaoCriptoView : UserControl
         {
             Classes = { "tabela" },
             Background = Brushes.Transparent,
-            ItemTemplate = new FuncDataTemplate<LinhaCriptoVM>((_, _) => CriarModeloDaLinhaCripto())
+            ItemTemplate = new FuncDataTemplate<LinhaCriptoVM>((_, _) => CriarLinhaCripto())
         };
         linhas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Linhas"));
         AutomationProperties.SetAutomationId(linhas, "linhas-cripto");
@@ -312,8 +312,8 @@ public partial class ApuracaoCriptoView : UserControl
 
         // The single space keeps the operator column as wide as the "=" in the total line, so the
         // two labels start at the same position.
-        conteudo.Children.Add(CriarLinhaDeMemoria("linha-memoria", " ", "Ganho total", "GanhoDoMes", "cripto-ganho-total"));
-        conteudo.Children.Add(CriarLinhaDeMemoria("total-memoria", "=", "Imposto", "ImpostoDoMes", "cripto-imposto-total"));
+        conteudo.Children.Add(CriarLinhaDeMemoria("linha-memoria", " ", "Ganho total", "GanhoTotalFmt", "cripto-ganho-total"));
+        conteudo.Children.Add(CriarLinhaDeMemoria("total-memoria", "=", "Imposto", "ImpostoTotalFmt", "cripto-imposto-total"));
 
         conteudo.Children.Add(CriarPeDaFicha());
 
@@ -325,15 +325,15 @@ public partial class ApuracaoCriptoView : UserControl
         };
         // The text shows only when a blocking reason exists. An empty or null reason hides the
         // note entirely.
-        motivo.Bind(TextBlock.TextProperty, new Binding("MotivoDaEscritaTravada"));
-        motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoDaEscritaTravada") { Converter = StringConverters.IsNotNullOrEmpty });
+        motivo.Bind(TextBlock.TextProperty, new Binding("MotivoDaEscrita"));
+        motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoDaEscrita") { Converter = StringConverters.IsNotNullOrEmpty });
         AutomationProperties.SetAutomationId(motivo, "cripto-motivo-escrita");
         AutomationProperties.SetName(motivo, "Por que os botões de gravar estão travados");
         conteudo.Children.Add(motivo);
 
         var resultado = new TextBlock();
-        resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoDaGravacao"));
-        resultado.Bind(Visual.IsVisibleProperty, new Binding("TemResultadoDaGravacao"));
+        resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoGravar"));
+        resultado.Bind(Visual.IsVisibleProperty, new Binding("TemResultadoGravar"));
         resultado.Classes.Add("muted");
         resultado.TextWrapping = TextWrapping.Wrap;
         resultado.Margin = new Thickness(0, 6, 0, 0);
@@ -342,10 +342,10 @@ public partial class ApuracaoCriptoView : UserControl
         conteudo.Children.Add(resultado);
 
         var pagar = new Button { Classes = { "link" }, Content = "Pagar este DARF" };
-        pagar.Bind(Button.CommandProperty, new Binding("PagarDarfCommand"));
+        pagar.Bind(Button.CommandProperty, new Binding("PagarEsteDarfCommand"));
         // The payment link depends on a saved payment slip (TemDarfGravado), not on a calculated
         // one. Preparing the slip must therefore have succeeded before it appears.
-        pagar.Bind(Visual.IsVisibleProperty, new Binding("TemDarfGravado"));
+        pagar.Bind(Visual.IsVisibleProperty, new Binding("TemDarfParaPagar"));
         pagar.HorizontalAlignment = HorizontalAlignment.Left;
         pagar.Padding = new Thickness(0, 2, 0, 2);
         AutomationProperties.SetAutomationId(pagar, "cripto-pagar-darf");
@@ -353,7 +353,7 @@ public partial class ApuracaoCriptoView : UserControl
         conteudo.Children.Add(pagar);
 
         var cartao = new Border { Classes = { "card" }, Child = conteudo };
-        cartao.Bind(Visual.IsVisibleProperty, new Binding("MostrarMemoria"));
+        cartao.Bind(Visual.IsVisibleProperty, new Binding("TemApuracao"));
         return cartao;
     }
 
@@ -395,7 +395,7 @@ public partial class ApuracaoCriptoView : UserControl
             "cripto-gravar-e-darf", "Gravar a apuração de cripto e preparar o DARF do valor calculado"));
         botoes.Children.Add(CriarBotaoDeEscrita("outline", "Gravar apuração", "GravarCommand",
             "cripto-gravar", "Gravar a apuração de cripto do mês"));
-        botoes.Children.Add(CriarBotaoDeEscrita("outline", "Preparar DARF", "PrepararDarfCommand",
+        botoes.Children.Add(CriarBotaoDeEscrita("outline", "Preparar DARF", "GerarDarfCommand",
             "cripto-gerar-darf", "Preparar o DARF 4600 do valor calculado pelo BRABELIX (quem emite é o Sicalc Web)"));
         grade.Children.Add(botoes);
 
@@ -414,7 +414,7 @@ public partial class ApuracaoCriptoView : UserControl
         // Deleting needs both the write permission and an already saved result for the month. A
         // fresh calculation that was never saved leaves this button disabled even when writing is
         // allowed.
-        apagar.Bind(InputElement.IsEnabledProperty, Ambos("PodeEscrever", "TemApuracaoGravada"));
+        apagar.Bind(InputElement.IsEnabledProperty, Ambos("PodeEscrever", "TemGravadaNoMes"));
         grade.Children.Add(apagar);
 
         return new Border { Classes = { "pe-da-ficha" }, Child = grade };

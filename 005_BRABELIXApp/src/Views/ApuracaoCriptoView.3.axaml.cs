@@ -21,13 +21,12 @@ namespace BRABELIX.App.Views
                 Spacing = 2,
                 Margin = new Thickness(0, 6, 0, 0),
             };
-            // The panel's accessible name follows the same NomeFinal value shown in the first
-            // line.
-            painel.Bind(AutomationProperties.NameProperty, new Binding("NomeFinal"));
+            // The panel's accessible name is the block's own NomeAcessivel.
+            painel.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
             var nome = new TextBlock();
             painel.Children.Add(nome);
-            nome.Bind(TextBlock.TextProperty, new Binding("NomeFinal"));
+            nome.Bind(TextBlock.TextProperty, new Binding("Titulo"));
             nome.FontWeight = FontWeight.SemiBold;
             // Automation IDs are fixed strings that lookups by ID depend on, so renaming them
             // breaks those lookups.
@@ -35,22 +34,22 @@ namespace BRABELIX.App.Views
 
             var limite = new TextBlock();
             painel.Children.Add(limite);
-            limite.Bind(TextBlock.TextProperty, new Binding("LimiteDeclaradoTexto"));
+            limite.Bind(TextBlock.TextProperty, new Binding("LimiteTxt"));
             limite.Classes.Add("footnote");
             limite.TextWrapping = TextWrapping.Wrap;
             AutomationProperties.SetAutomationId(limite, "cripto-por-cpf-limite");
 
             var resumo = new TextBlock();
             painel.Children.Add(resumo);
-            resumo.Bind(TextBlock.TextProperty, new Binding("ResumoTexto"));
+            resumo.Bind(TextBlock.TextProperty, new Binding("ResumoTxt"));
             resumo.TextWrapping = TextWrapping.Wrap;
             AutomationProperties.SetAutomationId(resumo, "cripto-por-cpf-resumo");
 
             var ressalva = new TextBlock();
             painel.Children.Add(ressalva);
-            ressalva.Bind(TextBlock.TextProperty, new Binding("MensagemRessalva"));
+            ressalva.Bind(TextBlock.TextProperty, new Binding("Ressalva"));
             // The caveat line's visibility comes only from TemRessalva, not from whether
-            // MensagemRessalva is empty. The two must be kept consistent.
+            // Ressalva is empty. The two must be kept consistent.
             ressalva.Bind(Visual.IsVisibleProperty, new Binding("TemRessalva"));
             ressalva.Classes.Add("footnote");
             ressalva.TextWrapping = TextWrapping.Wrap;

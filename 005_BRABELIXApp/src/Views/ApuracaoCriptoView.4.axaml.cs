@@ -33,16 +33,16 @@ public partial class ApuracaoCriptoView : UserControl
         regime.Classes.Add("footnote");
         regime.TextWrapping = TextWrapping.Wrap;
 
-        var volume = CriarCelula(grade, 2, "Volume", "cripto-linha-volume");
+        var volume = CriarCelula(grade, 2, "VolumeFmt", "cripto-linha-volume");
         volume.TextAlignment = TextAlignment.Right;
 
-        var ganho = CriarCelula(grade, 3, "Ganho", "cripto-linha-ganho");
+        var ganho = CriarCelula(grade, 3, "GanhoFmt", "cripto-linha-ganho");
         ganho.TextAlignment = TextAlignment.Right;
 
-        var imposto = CriarCelula(grade, 4, "Imposto", "cripto-linha-imposto");
+        var imposto = CriarCelula(grade, 4, "ImpostoFmt", "cripto-linha-imposto");
         imposto.TextAlignment = TextAlignment.Right;
 
-        var situacao = CriarCelula(grade, 5, "Situacao", "cripto-linha-situacao");
+        var situacao = CriarCelula(grade, 5, "SituacaoTxt", "cripto-linha-situacao");
         situacao.Classes.Add("footnote");
         // This left margin keeps the status text off the right-aligned tax figure beside it.
         situacao.Margin = new Thickness(12, 0, 0, 0);

@@ -210,7 +210,7 @@ public partial class FinanciamentoView : UserControl
         var bens = new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Bens"),
-            ItemTemplate = new FuncDataTemplate<FinanciamentoDeBemLinhaVM>((_, _) => CriarLinhaDeBem()),
+            ItemTemplate = new FuncDataTemplate<FinanciamentoDeBemLinhaVM>((_, _) => CriarLinhaFinanciamento()),
         };
         AutomationProperties.SetAutomationId(bens, "fin-bens-lista");
         // The card shares the TemBens flag with its heading so an empty list leaves neither an
@@ -253,7 +253,7 @@ public partial class FinanciamentoView : UserControl
         var emprestimos = new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Emprestimos"),
-            ItemTemplate = new FuncDataTemplate<EmprestimoLinhaVM>((_, _) => CriarLinhaDeEmprestimo()),
+            ItemTemplate = new FuncDataTemplate<EmprestimoLinhaVM>((_, _) => MontarLinhaDoEmprestimo()),
         };
         AutomationProperties.SetAutomationId(emprestimos, "emp-lista");
         raiz.Children.Add(new Border
@@ -280,6 +280,14 @@ public partial class FinanciamentoView : UserControl
     /// Wraps a control under a caption label so each field in a wrapping row keeps its label above
     /// it.
     /// </summary>
+    /// <summary>Um financiamento encerrado: a frase que o resume.</summary>
+    private static Control CriarLinhaDeEncerrado()
+    {
+        var texto = new TextBlock { TextWrapping = TextWrapping.Wrap, Classes = { "footnote" } };
+        texto.Bind(TextBlock.TextProperty, new Binding());
+        return texto;
+    }
+
     private static StackPanel Campo(string rotulo, Control controle)
     {
         var campo = new StackPanel { Classes = { "campo" } };

@@ -123,7 +123,7 @@ public partial class FinanciamentoView : UserControl
         parcelas.Children.Add(verParcelas);
         var listaDeParcelas = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ParcelaDoEmprestimoVM>((_, _) => MontarParcela()),
+            ItemTemplate = new FuncDataTemplate<ParcelaDoEmprestimoVM>((_, _) => ModelosDaParcela.CriarLinhaDoPagamento()),
         };
         listaDeParcelas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parcelas"));
         // Whether the installments are open lives only in this ToggleButton, not in the view

@@ -4,7 +4,6 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
-using BRABELIX.App.Views.Componentes;
 
 public partial class FinanciamentoView : Avalonia.Controls.UserControl
 {

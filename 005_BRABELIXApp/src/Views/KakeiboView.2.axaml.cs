@@ -2,11 +2,13 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;
 
@@ -30,7 +32,7 @@ public partial class KakeiboView : UserControl
         conteudo.Children.Add(new CabecalhoDaTela
         {
             Titulo = "Kakeibo e orçamento",
-            [!Visual.IsVisibleProperty] = new Binding("!Embutida"),
+            [!Visual.IsVisibleProperty] = new Binding("!EmOMes"),
             Acoes = new SeletorDePeriodo
             {
                 [!SeletorDePeriodo.CompetenciaProperty] = new Binding("Competencia"),
@@ -40,9 +42,9 @@ public partial class KakeiboView : UserControl
             },
         });
 
-        conteudo.Children.Add(TextoLigado("DoisOlhares", "kakeibo-dois-olhares", "footnote", new Binding("TemGastos")));
+        conteudo.Children.Add(TextoLigado("DoisOlharesTxt", "kakeibo-dois-olhares", "footnote", new Binding("MostraKakeibo")));
 
-        var motivo = TextoLigado("MotivoDaEscritaTravada", "kakeibo-motivo-escrita", "footnote", SeHouverTexto("MotivoDaEscritaTravada"));
+        var motivo = TextoLigado("MotivoDaEscrita", "kakeibo-motivo-escrita", "footnote", SeHouverTexto("MotivoDaEscrita"));
         AutomationProperties.SetName(motivo, "Por que os botões de gravar estão travados");
         conteudo.Children.Add(motivo);
 
@@ -52,7 +54,7 @@ public partial class KakeiboView : UserControl
 
         conteudo.Children.Add(new EstadoVazio
         {
-            [!EstadoVazio.FraseProperty] = new Binding("FraseDoMesVazio"),
+            [!EstadoVazio.FraseProperty] = new Binding("MesVazioFmt"),
             FraseId = "kak-mes-vazio",
             [!Visual.IsVisibleProperty] = new Binding("MesVazio"),
             Rotulo = "Importar extratos",
@@ -66,7 +68,7 @@ public partial class KakeiboView : UserControl
 
         conteudo.Children.Add(new NotaRecolhida
         {
-            [!Visual.IsVisibleProperty] = new Binding("MostrarPlano"),
+            [!Visual.IsVisibleProperty] = new Binding("MostraRenda"),
             Chamada = "Os percentuais são um ponto de partida, não uma regra.",
             Texto = "Os percentuais são parâmetro, não regra: cada perfil traz a sua origem escrita (um deles é uma regra de bolso sem estudo publicado; outro, uma adaptação). A tela mostra o desvio e não impede nenhum gasto. Aporte, parcela, imposto e dinheiro trocando de conta não entram no gasto de consumo, e o investimento sai antes, porque aporte aumenta o seu patrimônio: não é despesa.",
             NotaId = "kak-fronteira",
@@ -85,21 +87,21 @@ public partial class KakeiboView : UserControl
         corpo.Children.Add(LinhaDeTitulo("Quanto gastei — pelos quatro grupos", new TextBlock
         {
             Classes = { "h3" },
-            [!TextBlock.TextProperty] = new Binding("Total"),
+            [!TextBlock.TextProperty] = new Binding("TotalFmt"),
             [AutomationProperties.AutomationIdProperty] = "kak-total",
         }));
         corpo.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Grupos"),
-            ItemTemplate = CriarModeloDoGrupo(),
+            ItemTemplate = new FuncDataTemplate<LinhaKakeibo>((_, _) => CriarLinha()),
         });
         // Shown only when ForaDoConsumo has text, so an empty or null string hides the line and
         // leaves no gap.
-        corpo.Children.Add(TextoLigado("ForaDoConsumo", "kak-fora-do-consumo", "footnote", SeHouverTexto("ForaDoConsumo")));
+        corpo.Children.Add(TextoLigado("ForaDoConsumoFmt", "kak-fora-do-consumo", "footnote", SeHouverTexto("ForaDoConsumoFmt")));
 
         // The spending card depends on TemGastos, so a month without spending shows only the empty
         // state and the notes.
-        return Cartao(corpo, "TemGastos");
+        return Cartao(corpo, "MostraKakeibo");
     }
 
     private static Border CartaoDoPlano()
@@ -111,16 +113,16 @@ public partial class KakeiboView : UserControl
         {
             Classes = { "detalhe" },
             Content = "Editar o plano",
-            [!ToggleButton.IsCheckedProperty] = new Binding("EditandoPlano"),
+            [!ToggleButton.IsCheckedProperty] = new Binding("PlanoAberto"),
             [AutomationProperties.AutomationIdProperty] = "kak-plano-abrir",
             [AutomationProperties.NameProperty] = "Editar o plano em percentuais da renda",
         }));
         // PlanoEmVigor and AvisoSemPlano use separate flags, TemPlano and SemPlano. The view does
         // not stop both from showing at once.
-        corpo.Children.Add(TextoLigado("PlanoEmVigor", "kak-plano-em-vigor", null, new Binding("TemPlano")));
-        corpo.Children.Add(TextoLigado("AvisoSemPlano", "kak-sem-plano", "footnote", new Binding("SemPlano")));
+        corpo.Children.Add(TextoLigado("PlanoEmVigorFmt", "kak-plano-em-vigor", null, new Binding("TemPlanoEmVigor")));
+        corpo.Children.Add(TextoLigado("SemPlanoFmt", "kak-sem-plano", "footnote", new Binding("SemPlano")));
 
-        var edicao = new StackPanel { Spacing = 6, [!Visual.IsVisibleProperty] = new Binding("EditandoPlano") };
+        var edicao = new StackPanel { Spacing = 6, [!Visual.IsVisibleProperty] = new Binding("PlanoAberto") };
 
         // The middle column of 8 is only a gap, so the profile field goes in column 0 and the
         // button in column 2.
@@ -145,15 +147,15 @@ public partial class KakeiboView : UserControl
         });
         edicao.Children.Add(perfil);
 
-        edicao.Children.Add(TextoLigado("FonteDoPerfil", "kak-perfil-fonte", "footnote", SeHouverTexto("FonteDoPerfil")));
+        edicao.Children.Add(TextoLigado("PerfilFmt", "kak-perfil-fonte", "footnote", SeHouverTexto("PerfilFmt")));
 
         // Seven columns are four fields with gaps of 8 between them. Fields use only the even
         // indexes 0, 2, 4 and 6, and an odd index would squeeze a field into a gap.
         var percentuais = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*,8,*,8,*") };
-        percentuais.Children.Add(CampoDePercentual("Essencial (%)", "PercentualEssencial", "kak-pct-essencial", "Essencial %", 0));
-        percentuais.Children.Add(CampoDePercentual("Lazer (%)", "PercentualLazer", "kak-pct-lazer", "Lazer %", 2));
-        percentuais.Children.Add(CampoDePercentual("Compromisso (%)", "PercentualCompromisso", "kak-pct-compromisso", "Compromisso %", 4));
-        percentuais.Children.Add(CampoDePercentual("Investimento (%)", "PercentualInvestimento", "kak-pct-investimento", "Investimento %", 6));
+        percentuais.Children.Add(CampoDePercentual("Essencial (%)", "PctEssencial", "kak-pct-essencial", "Essencial %", 0));
+        percentuais.Children.Add(CampoDePercentual("Lazer (%)", "PctLazer", "kak-pct-lazer", "Lazer %", 2));
+        percentuais.Children.Add(CampoDePercentual("Compromisso (%)", "PctCompromisso", "kak-pct-compromisso", "Compromisso %", 4));
+        percentuais.Children.Add(CampoDePercentual("Investimento (%)", "PctInvestimento", "kak-pct-investimento", "Investimento %", 6));
         edicao.Children.Add(percentuais);
 
         // The sum of the percentages takes the free width on the left, and the save controls take
@@ -162,7 +164,7 @@ public partial class KakeiboView : UserControl
         rodape.Children.Add(new TextBlock
         {
             [Grid.ColumnProperty] = 0,
-            [!TextBlock.TextProperty] = new Binding("Soma"),
+            [!TextBlock.TextProperty] = new Binding("SomaFmt"),
             VerticalAlignment = VerticalAlignment.Center,
             [AutomationProperties.AutomationIdProperty] = "kak-soma",
         });
@@ -172,7 +174,7 @@ public partial class KakeiboView : UserControl
         {
             Width = 110,
             Watermark = "ex.: 09/2026",
-            [!TextBox.TextProperty] = new Binding("ValeAPartir"),
+            [!TextBox.TextProperty] = new Binding("ValeAPartirDe"),
             [ToolTip.TipProperty] = "O mês em que este plano começa a valer. Os meses antes dele seguem com o plano anterior.",
             [AutomationProperties.AutomationIdProperty] = "kak-vale-a-partir",
             [AutomationProperties.NameProperty] = "Mês e ano em que o plano começa a valer",
@@ -185,7 +187,7 @@ public partial class KakeiboView : UserControl
             Content = "Gravar o plano",
             Classes = { "primary" },
             VerticalAlignment = VerticalAlignment.Bottom,
-            [!Button.CommandProperty] = new Binding("SalvarCommand"),
+            [!Button.CommandProperty] = new Binding("SalvarPlanoCommand"),
             [AutomationProperties.AutomationIdProperty] = "kak-salvar",
         });
         rodape.Children.Add(gravar);
@@ -194,7 +196,7 @@ public partial class KakeiboView : UserControl
         corpo.Children.Add(edicao);
         // Same visibility flag as the planned and actual card, so the plan and its comparison
         // appear and disappear together.
-        return Cartao(corpo, "MostrarPlano");
+        return Cartao(corpo, "MostraRenda");
     }
 
     /// <summary>
@@ -206,10 +208,10 @@ public partial class KakeiboView : UserControl
         corpo.Children.Add(LinhaDeTitulo("Planejado e realizado", new TextBlock
         {
             Classes = { "h3" },
-            [!TextBlock.TextProperty] = new Binding("Renda"),
+            [!TextBlock.TextProperty] = new Binding("RendaFmt"),
             [AutomationProperties.AutomationIdProperty] = "kak-renda",
         }));
-        corpo.Children.Add(TextoLigado("AvisoSemRenda", "kak-sem-renda", "footnote", new Binding("SemRenda")));
+        corpo.Children.Add(TextoLigado("SemRendaFmt", "kak-sem-renda", "footnote", new Binding("SemRenda")));
 
         // The fixed widths here set the header layout. Rows from CriarModeloDaFatia line up with
         // these headers only if they use the same widths.
@@ -232,28 +234,28 @@ public partial class KakeiboView : UserControl
         corpo.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Fatias"),
-            ItemTemplate = CriarModeloDaFatia(),
+            ItemTemplate = new FuncDataTemplate<LinhaFatia>((_, _) => CriarLinhaFatia()),
         });
 
         // Hidden when RealizadoTotal is empty, so no blank right-aligned line is left under the
         // rows.
         corpo.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("RealizadoTotal"),
+            [!TextBlock.TextProperty] = new Binding("RealizadoTotalFmt"),
             FontWeight = FontWeight.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Right,
-            [!Visual.IsVisibleProperty] = SeHouverTexto("RealizadoTotal"),
+            [!Visual.IsVisibleProperty] = SeHouverTexto("RealizadoTotalFmt"),
             [AutomationProperties.AutomationIdProperty] = "kak-realizado-total",
         });
-        corpo.Children.Add(TextoLigado("Ponte", "kak-ponte", "footnote", new Binding("TemPonte")));
-        corpo.Children.Add(TextoLigado("ForaDoOrcamento", "kak-fora-do-orcamento", "footnote", SeHouverTexto("ForaDoOrcamento")));
+        corpo.Children.Add(TextoLigado("PonteFmt", "kak-ponte", "footnote", new Binding("TemPonte")));
+        corpo.Children.Add(TextoLigado("ForaDoOrcamentoFmt", "kak-fora-do-orcamento", "footnote", SeHouverTexto("ForaDoOrcamentoFmt")));
 
         // The extra top margin sets the guard rail apart from the footnotes above it.
         var guardRail = TextoLigado("GuardRail", "kak-guard-rail", null, new Binding("TemGuardRail"));
         guardRail.Margin = new Thickness(0, 6, 0, 0);
         corpo.Children.Add(guardRail);
 
-        return Cartao(corpo, "MostrarPlano");
+        return Cartao(corpo, "MostraRenda");
     }
 
     private static Border CartaoDasQuatroPerguntas()
@@ -264,20 +266,20 @@ public partial class KakeiboView : UserControl
         // Three equal columns hold the first three questions. The fourth is a full sentence, so it
         // goes below with wrapping.
         var perguntas = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*") };
-        perguntas.Children.Add(Pergunta("Quanto tenho?", "QuantoTenho", "kak-quanto-tenho", 0));
-        perguntas.Children.Add(Pergunta("Quanto quero poupar?", "QuantoPoupar", "kak-quanto-poupar", 1));
-        perguntas.Children.Add(Pergunta("Quanto gastei?", "QuantoGastei", "kak-quanto-gastei", 2));
+        perguntas.Children.Add(Pergunta("Quanto tenho?", "QuantoTenhoFmt", "kak-quanto-tenho", 0));
+        perguntas.Children.Add(Pergunta("Quanto quero poupar?", "QuantoQueroPouparFmt", "kak-quanto-poupar", 1));
+        perguntas.Children.Add(Pergunta("Quanto gastei?", "QuantoGasteiFmt", "kak-quanto-gastei", 2));
         corpo.Children.Add(perguntas);
 
         corpo.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("QuartaPergunta"),
+            [!TextBlock.TextProperty] = new Binding("QuartaPerguntaFmt"),
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 6, 0, 0),
             [AutomationProperties.AutomationIdProperty] = "kak-quarta-pergunta",
         });
 
-        return Cartao(corpo, "TemGastos");
+        return Cartao(corpo, "MostraKakeibo");
     }
 
     /// <summary>

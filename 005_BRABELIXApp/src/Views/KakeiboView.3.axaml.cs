@@ -30,7 +30,7 @@ public partial class KakeiboView : UserControl
 
         var grupo = new TextBlock();
         Grid.SetColumn(grupo, 0);
-        grupo.Bind(TextBlock.TextProperty, new Binding("Grupo"));
+        grupo.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
         AutomationProperties.SetAutomationId(grupo, "kak-linha-grupo");
         linha.Children.Add(grupo);
 
@@ -55,7 +55,7 @@ public partial class KakeiboView : UserControl
         // stretching to fill it.
         var barra = new Border { HorizontalAlignment = HorizontalAlignment.Left };
         barra.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SuccessBrush"));
-        barra.Bind(Layoutable.WidthProperty, new Binding("LarguraBarra"));
+        barra.Bind(Layoutable.WidthProperty, new Binding("Largura"));
         AutomationProperties.SetAutomationId(barra, "kak-linha-barra");
         trilho.Child = barra;
 
@@ -68,13 +68,13 @@ public partial class KakeiboView : UserControl
 
         var valor = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right };
         Grid.SetColumn(valor, 2);
-        valor.Bind(TextBlock.TextProperty, new Binding("Valor"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         AutomationProperties.SetAutomationId(valor, "kak-linha-valor");
         linha.Children.Add(valor);
 
         var fatia = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right };
         Grid.SetColumn(fatia, 3);
-        fatia.Bind(TextBlock.TextProperty, new Binding("Fatia"));
+        fatia.Bind(TextBlock.TextProperty, new Binding("FatiaFmt"));
         AutomationProperties.SetAutomationId(fatia, "kak-linha-fatia");
         linha.Children.Add(fatia);
 

@@ -18,12 +18,12 @@ public partial class KakeiboView : UserControl
             ColumnDefinitions = new ColumnDefinitions("130,90,100,90,100,90"),
             Margin = new Thickness(0, 3, 0, 3)
         };
-        AdicionarCelulaFatia(grid, 0, "Nome", "kak-fatia-nome", alinharDireita: false);
-        AdicionarCelulaFatia(grid, 1, "Planejado", "kak-fatia-planejado", alinharDireita: true);
-        AdicionarCelulaFatia(grid, 2, "PlanejadoValor", "kak-fatia-planejado-valor", alinharDireita: true);
-        AdicionarCelulaFatia(grid, 3, "Realizado", "kak-fatia-realizado", alinharDireita: true);
-        AdicionarCelulaFatia(grid, 4, "RealizadoValor", "kak-fatia-realizado-valor", alinharDireita: true);
-        AdicionarCelulaFatia(grid, 5, "Desvio", "kak-fatia-desvio", alinharDireita: true);
+        AdicionarCelulaFatia(grid, 0, "Rotulo", "kak-fatia-nome", alinharDireita: false);
+        AdicionarCelulaFatia(grid, 1, "PlanejadoFmt", "kak-fatia-planejado", alinharDireita: true);
+        AdicionarCelulaFatia(grid, 2, "PlanejadoValorFmt", "kak-fatia-planejado-valor", alinharDireita: true);
+        AdicionarCelulaFatia(grid, 3, "RealizadoFmt", "kak-fatia-realizado", alinharDireita: true);
+        AdicionarCelulaFatia(grid, 4, "RealizadoValorFmt", "kak-fatia-realizado-valor", alinharDireita: true);
+        AdicionarCelulaFatia(grid, 5, "DesvioFmt", "kak-fatia-desvio", alinharDireita: true);
         return grid;
     }
 
