@@ -64,6 +64,19 @@ public sealed partial class ConciliacaoDoOpenFinance
     /// </summary>
     private static bool EhPagamento(string descricao) => EhPagamentoDeFatura(descricao);
 
+    /// <summary>
+    /// A descrição é de pagamento de fatura de cartão: um dos padrões escritos («pagamento de
+    /// fatura», «pgto fatura»…) no texto em minúsculas, ou uma das expressões em palavras inteiras
+    /// («PAGTO CARTAO», «ITAUCARD»…) na forma de <see cref="Palavras"/>.
+    /// </summary>
+    public static bool EhPagamentoDeFatura(string? descricao)
+    {
+        var minusculas = (descricao ?? "").ToLowerInvariant();
+        if (PadroesDePagamento.Any(minusculas.Contains)) return true;
+        var palavras = Palavras(descricao);
+        return PadroesPorPalavra.Any(p => palavras.Contains(" " + p + " "));
+    }
+
     public static string Palavras(string? texto)
     {
         // FormD splits accented letters into a base letter plus a mark. The marks are then
@@ -100,6 +113,12 @@ public sealed partial class ConciliacaoDoOpenFinance
         // and no institution is returned.
         return achadas.Count == 1 ? achadas[0] : null;
     }
+
+    /// <summary>A conta já tem o saldo inicial (a linha da categoria de saldo inicial).</summary>
+    public bool TemSaldoInicial(long contaId) =>
+        _conn.ExecuteScalar<long>(
+            "SELECT count(*) FROM lancamento l JOIN categoria c ON c.id = l.categoria_id WHERE l.conta_id=@contaId AND c.codigo=@codigo",
+            new { contaId, codigo = CodigoSaldoInicial }) > 0;
 
     public decimal SaldoAte(long contaId, string ateIso) =>
         _conn.Query<string>($"SELECT valor FROM lancamento WHERE conta_id=@contaId AND data <= @ateIso AND {DataCalendario.SqlLente("data")}", new { contaId, ateIso })

@@ -2,7 +2,7 @@ using System.Globalization;
 using Dapper;
 using Microsoft.Data.Sqlite;
 
-namespace BRABELIX.App.ViewModels;
+namespace BRABELIX.App.Services;
 
 /// <summary>Um mês com venda de renda variável e sem apuração gravada, de um contribuinte (null = sem dono).</summary>
 public sealed record MesDeRvPendente(int Ano, int Mes, long? PessoaId)
