@@ -13,7 +13,6 @@ public partial class BensView : UserControl
     public BensView()
     {
         InitializeComponent();
-        LigarContratoEDialogos();
 
         // Waits for visual-tree attachment because TopLevel.GetTopLevel needs the control to be
         // inside a window; before that it returns null.
