@@ -508,5 +508,40 @@ namespace BRABELIX.App.Views
             // registered before this call.
             escopo.Complete();
         }
+
+        // Um texto do item (as classes na escolha e na conversão).
+        private static Control MontarItemDaClasse() => new TextBlock { [!TextBlock.TextProperty] = new Binding() };
+
+        private static Control MontarItemDaNovaClasse() => new TextBlock { [!TextBlock.TextProperty] = new Binding() };
+
+        // Uma sugestão do catálogo: o rótulo (ticker, nome e classe).
+        private static Control MontarItemDaSugestao()
+        {
+            var texto = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            texto.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
+            texto.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
+            return texto;
+        }
+
+        // Uma linha da lista: as seis colunas do cabeçalho (código, classe, nome, CNPJ, setor, de onde veio).
+        private static Control MontarLinhaDoAtivo()
+        {
+            var linha = new Grid { ColumnDefinitions = new ColumnDefinitions("90,110,*,150,140,140") };
+            linha.BindClass("inativa", new Binding("Inativo"), null);
+            void Celula(int coluna, string caminho)
+            {
+                var texto = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+                Grid.SetColumn(texto, coluna);
+                texto.Bind(TextBlock.TextProperty, new Binding(caminho));
+                linha.Children.Add(texto);
+            }
+            Celula(0, "Ticker");
+            Celula(1, "Classe");
+            Celula(2, "Nome");
+            Celula(3, "CnpjFmt");
+            Celula(4, "SetorFmt");
+            Celula(5, "Procedencia");
+            return linha;
+        }
     }
 }
