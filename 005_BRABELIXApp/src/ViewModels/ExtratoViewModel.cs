@@ -3,7 +3,6 @@ using System.Text;
 using CommunityToolkit.Mvvm.Input;
 using Dapper;
 using BRABELIX.App.Services;
-using BRABELIX.App.Views;
 using BRABELIX.Data;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Infra;

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using BRABELIX.Data;
 using BRABELIX.Data.Services;
 using BRABELIX.Motores;
-using BRABELIX.App.Views;
 using BRABELIX.Vocabulario;
 
 namespace BRABELIX.App.ViewModels

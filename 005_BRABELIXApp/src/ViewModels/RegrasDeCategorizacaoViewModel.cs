@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Globalization;
 using BRABELIX.App.Services;
-using BRABELIX.App.Views;
 using BRABELIX.Data;
 using BRABELIX.Data.Services;
 
