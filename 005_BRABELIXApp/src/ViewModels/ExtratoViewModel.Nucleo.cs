@@ -799,7 +799,12 @@ public sealed partial class ExtratoViewModel
         return sem + desfeitos;
     }
 
-    private static bool TemDividendoALigar((long PjId, int Ano, int Mes, string Tipo)? alvo) => true;
+    /// <summary>
+    /// A new entry has a distribution to tie: a company chosen for it, or — in an account abroad —
+    /// an income category whose dividend goes to an investment abroad. A plain entry has nothing to
+    /// tie or untie.
+    /// </summary>
+    private bool TemDividendoALigar((long PjId, int Ano, int Mes, string Tipo)? alvo) => alvo is not null || MostraDividendoDoExterior;
 
     // ---- O dividendo da conta do exterior ------------------------------------------------------
 
