@@ -30,4 +30,12 @@ public partial class LicencaView : UserControl
             };
         };
     }
+
+    /// <summary>Each section button names its section in its Tag.</summary>
+    private void AoEscolherSecao(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (sender is RadioButton { Tag: string secao } && DataContext is ViewModels.LicencaViewModel vm
+            && Enum.TryParse<Services.SecaoDaLicenca>(secao, out var escolhida))
+            vm.Secao = escolhida;
+    }
 }
