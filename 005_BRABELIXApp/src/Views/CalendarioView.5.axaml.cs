@@ -68,7 +68,7 @@ public partial class CalendarioView : UserControl
         ligar.Bind(Button.CommandParameterProperty, new Binding("Id"));
         // Enabling comes from the whole view's view model, so every link button turns on or off
         // together, whatever the row.
-        ligar.Bind(InputElement.IsEnabledProperty, DoAncestral(typeof(UserControl), "DataContext.PodeLigar"));
+        ligar.Bind(InputElement.IsEnabledProperty, DoAncestral(typeof(UserControl), "DataContext.PodeEscrever"));
         AutomationProperties.SetAutomationId(ligar, "cal-pergunta-ligar");
         ligar.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
         grade.Children.Add(ligar);

@@ -19,10 +19,10 @@ namespace BRABELIX.App.Views
         /// Both template arguments are ignored, so the bindings resolve against whatever
         /// DataContext the row receives.
         /// </summary>
-        private static readonly FuncDataTemplate<object> AtualizarEtapaTemplate =
+        public static readonly FuncDataTemplate<object> AtualizarEtapaTemplate =
             new FuncDataTemplate<object>((_, _) => CriarLinhaAtualizarEtapa());
 
-        private static readonly FuncTemplate<Panel?> EtapasPanelTemplate =
+        public static readonly FuncTemplate<Panel?> EtapasPanelTemplate =
             new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });
 
         private static Control CriarLinhaAtualizarEtapa()
@@ -42,7 +42,7 @@ namespace BRABELIX.App.Views
             ligada.Bind(ToggleButton.IsCheckedProperty, new Binding("Ligada"));
             AutomationProperties.SetAutomationId(ligada, "cockpit-atualizar-etapa-ligada");
             // The checkbox has no content, so this bound name is what screen readers speak for it.
-            ligada.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
+            ligada.Bind(AutomationProperties.NameProperty, new Binding("Nome"));
             grade.Children.Add(ligada);
 
             var etapa = new TextBlock
@@ -51,7 +51,7 @@ namespace BRABELIX.App.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(etapa, 1);
-            etapa.Bind(TextBlock.TextProperty, new Binding("Descricao"));
+            etapa.Bind(TextBlock.TextProperty, new Binding("Linha"));
             etapa.Classes.Add("footnote");
             AutomationProperties.SetAutomationId(etapa, "cockpit-atualizar-etapa");
             // Polite makes screen readers announce a changed description after current speech
