@@ -2,7 +2,6 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dapper;
-using BRABELIX.App.Views;
 using BRABELIX.Contracts;
 using BRABELIX.Data;
 using BRABELIX.Data.Domain;
