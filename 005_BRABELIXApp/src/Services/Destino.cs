@@ -24,7 +24,9 @@ public sealed record Destino(
     string Rotulo,
     string Grupo,
     Func<ContextoAbertura, ViewModelBase>? Fabrica = null,
-    bool PrecisaBanco = false,
+    // True unless said otherwise: every destination of RegistroTelas that works without a base
+    // passes false, and the factories' Conexao expects the Navegador to have refused the others.
+    bool PrecisaBanco = true,
     Func<ContextoAbertura, ResultadoDaAcao>? Acao = null,
     string? PrecisaSelecao = null,
     string? Entidade = null,

@@ -312,6 +312,20 @@ public sealed class RecorrentesDoHistorico
     /// <summary>Descarta a proposta: a tela não deve oferecê-la de novo.</summary>
     public void Descartar(string chave)
         => new PreferenciaRepository(_c).Definir(PrefixoDescartado + chave, "1");
-    private sealed record Linha(long Id, long ContaId, string Conta, string Data, string Valor,
-        string? Descricao, long? CategoriaId, string? Categoria, long EhGrupo, string? CategoriaCodigo);
+    // Properties, not a positional constructor: Dapper matches a constructor by the reader's column
+    // types, and on a base with no rows SQLite reports the EXISTS column (no declared type) as a
+    // blob, which no constructor takes; properties are converted value by value.
+    private sealed record Linha
+    {
+        public long Id { get; init; }
+        public long ContaId { get; init; }
+        public string Conta { get; init; } = "";
+        public string Data { get; init; } = "";
+        public string Valor { get; init; } = "";
+        public string? Descricao { get; init; }
+        public long? CategoriaId { get; init; }
+        public string? Categoria { get; init; }
+        public long EhGrupo { get; init; }
+        public string? CategoriaCodigo { get; init; }
+    }
 }
