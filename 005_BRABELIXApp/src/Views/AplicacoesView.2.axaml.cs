@@ -20,7 +20,7 @@ namespace BRABELIX.App.Views;
 public partial class AplicacoesView : UserControl
 {
     // Modelos de item: rótulo traduzido do slug técnico (CDB/LCA/...).
-    private static readonly IDataTemplate ModeloRotuloDoSlug =
+    public static readonly IDataTemplate ModeloRotuloDoSlug =
         new FuncDataTemplate<object?>((_, _) => MontarTextoDoSlug());
 
     private static readonly IDataTemplate ModeloRotuloDoSlugItem =
@@ -29,7 +29,7 @@ public partial class AplicacoesView : UserControl
     private static readonly IDataTemplate ModeloRotuloDoSlugSelecao =
         new FuncDataTemplate<object?>((_, _) => MontarTextoDoSlug());
 
-    private static readonly IDataTemplate ModeloRotulo =
+    public static readonly IDataTemplate ModeloRotulo =
         new FuncDataTemplate<object?>((_, _) => MontarTextoDoRotulo());
 
     private static readonly IDataTemplate ModeloNomeAparado =
@@ -39,7 +39,7 @@ public partial class AplicacoesView : UserControl
         new FuncDataTemplate<object?>((_, _) => MontarDescricao());
 
     // Linha da quebra por tipo: bolinha da cor, saldo à direita e rótulo aparado.
-    private static readonly IDataTemplate ModeloItemPorTipo =
+    public static readonly IDataTemplate ModeloItemPorTipo =
         new FuncDataTemplate<object?>((_, _) => MontarItemPorTipo());
 
     /// <summary>
@@ -102,7 +102,7 @@ public partial class AplicacoesView : UserControl
             Margin = new Thickness(8, 0, 0, 0),
         };
         DockPanel.SetDock(saldo, Dock.Right);
-        saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFormatado"));
+        saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFmt"));
         // Every row gets this same id, so it marks the kind of element rather than one particular
         // type.
         AutomationProperties.SetAutomationId(saldo, "apl-por-tipo-saldo");

@@ -1,6 +1,9 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using BRABELIX.App.Services;
+using BRABELIX.App.ViewModels;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -13,6 +16,8 @@ namespace BRABELIX.App.Views
         /// Builds one savings box card; every text binding resolves against the item the card is
         /// rendered for.
         /// </summary>
+        public static FuncDataTemplate<ResumoDaCaixinha> ModeloDaCaixinha { get; } = new((_, _) => CriarCartaoCaixinha());
+
         private static Control CriarCartaoCaixinha()
         {
             var cartao = new Border
@@ -31,12 +36,12 @@ namespace BRABELIX.App.Views
             painel.Children.Add(titulo);
 
             var saldo = new TextBlock();
-            saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFormatado"));
+            saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFmt"));
             AutomationProperties.SetAutomationId(saldo, "apl-caixinha-saldo");
             painel.Children.Add(saldo);
 
             var detalhe = new TextBlock();
-            detalhe.Bind(TextBlock.TextProperty, new Binding("Detalhe"));
+            detalhe.Bind(TextBlock.TextProperty, new Binding("AplicacoesFmt"));
             detalhe.Classes.Add("footnote");
             painel.Children.Add(detalhe);
 

@@ -15,6 +15,10 @@ namespace BRABELIX.App.Views;
 
 public partial class AplicacoesView : UserControl
 {
+    // The group (its header and its rows) and the caixinha candidate, as the markup uses them.
+    public static FuncDataTemplate<GrupoDeAplicacoes> ModeloDoGrupo { get; } = new((_, _) => (Control)XamlClosure_7.Build_16(null!));
+    public static FuncDataTemplate<object> ModeloDaCandidata { get; } = new((_, _) => (Control)XamlClosure_7.Build_15(null!));
+
     private partial class XamlClosure_7
     {
         public static object Build_15(IServiceProvider serviceProvider)
@@ -50,7 +54,7 @@ public partial class AplicacoesView : UserControl
                 Margin = new Thickness(0.0, 6.0, 0.0, 2.0)
             };
             // Only the header hides; the group's rows still show.
-            cabecalho.Bind(Visual.IsVisibleProperty, new Binding("MostrarCabecalho"));
+            cabecalho.Bind(Visual.IsVisibleProperty, new Binding("TemTitulo"));
             grupo.Children.Add(cabecalho);
 
             var titulo = new TextBlock
@@ -65,13 +69,13 @@ public partial class AplicacoesView : UserControl
 
             var subtotal = new TextBlock();
             Grid.SetColumn(subtotal, 1);
-            subtotal.Bind(TextBlock.TextProperty, new Binding("Subtotal"));
+            subtotal.Bind(TextBlock.TextProperty, new Binding("SubtotalFmt"));
             subtotal.Classes.Add("footnote");
             AutomationProperties.SetAutomationId(subtotal, "apl-grupo-subtotal");
             cabecalho.Children.Add(subtotal);
 
             var lista = new ItemsControl();
-            lista.Bind(ItemsControl.ItemsSourceProperty, new Binding("Linhas"));
+            lista.Bind(ItemsControl.ItemsSourceProperty, new Binding("Itens"));
             AutomationProperties.SetAutomationId(lista, "apl-lista");
             // NthChild(2, 0) matches the 2nd, 4th, 6th... presenter, so every second row gets
             // ZebraBrush; counting restarts in each group's list. The dynamic resource follows
@@ -83,7 +87,7 @@ public partial class AplicacoesView : UserControl
                     new Setter(ContentPresenter.BackgroundProperty, new DynamicResourceExtension("ZebraBrush"))
                 }
             });
-            lista.ItemTemplate = new FuncDataTemplate<AplicacaoLinhaVM>((_, _) => (Control)Build_17(serviceProvider));
+            lista.ItemTemplate = ModeloDaLinha;
             grupo.Children.Add(lista);
 
             return grupo;

@@ -22,40 +22,8 @@ public partial class AplicacoesView : UserControl
     /// held only by the controls, such as the «Detalhes» toggle, can therefore carry over between
     /// rows.
     /// </summary>
-    internal static FuncDataTemplate<AplicacaoLinhaVM> ModeloDaLinha { get; } =
+    public static FuncDataTemplate<AplicacaoLinhaVM> ModeloDaLinha { get; } =
         new((_, escopo) => CriarLinha(escopo), true);
-
-    private void AposAbrir(object sender, RoutedEventArgs e)
-    {
-        // Posting at Input priority defers the focus move and the spoken notice until the open has
-        // finished and layout has run. Focusing synchronously here could hit a control that is not
-        // yet ready to take focus.
-        Dispatcher.UIThread.Post(() =>
-        {
-            DataLab.Focus();
-            GfpAcessibilidade.Avisar(this, "Lançar aplicação");
-        },
-            DispatcherPriority.Input);
-    }
-
-    /// <summary>
-    /// The notice is posted on the same queue, so it is announced after the save's own UI updates
-    /// rather than in the middle of them.
-    /// </summary>
-    private void AposGravar(object sender, RoutedEventArgs e)
-    {
-        Dispatcher.UIThread.Post(() => GfpAcessibilidade.Avisar(this, "Aplicação lançada"),
-            DispatcherPriority.Input);
-    }
-
-    private void AposLimpar(object sender, RoutedEventArgs e)
-    {
-        Dispatcher.UIThread.Post(() => GfpAcessibilidade.Avisar(this, "Caixa de aplicações limpa"),
-            DispatcherPriority.Input);
-    }
-
-    private void Toggle_Clique(object sender, RoutedEventArgs e) =>
-        GfpAcessibilidade.Anunciar(sender, "aplicação");
 
     /// <summary>
     /// Binds to the DataContext of the nearest ancestor UserControl, which is the screen's view
@@ -115,16 +83,16 @@ public partial class AplicacoesView : UserControl
             Classes = { "liquidez" },
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("Liquidez"),
+                [!TextBlock.TextProperty] = new Binding("LiquidezTxt"),
                 FontSize = 12,
                 [AutomationProperties.AutomationIdProperty] = "apl-linha-liquidez"
             }
         };
         // Each flag adds or removes its own style class. If more than one flag is true, more than
         // one class applies, and the order of the style definitions decides which one wins.
-        liquidez.BindClass("diaria", new Binding("LiquidezDiaria"), null);
-        liquidez.BindClass("vencimento", new Binding("LiquidezNoVencimento"), null);
-        liquidez.BindClass("carencia", new Binding("LiquidezComCarencia"), null);
+        liquidez.BindClass("diaria", new Binding("EhDiaria"), null);
+        liquidez.BindClass("vencimento", new Binding("EhNoVencimento"), null);
+        liquidez.BindClass("carencia", new Binding("EhCarencia"), null);
 
         var detalhes = new ToggleButton
         {
@@ -165,7 +133,7 @@ public partial class AplicacoesView : UserControl
                                 new CheckBox
                                 {
                                     [DockPanel.DockProperty] = Dock.Left,
-                                    [!ToggleButton.IsCheckedProperty] = new Binding("Marcada"),
+                                    [!ToggleButton.IsCheckedProperty] = new Binding("Selecionada"),
                                     Margin = new Thickness(0, 0, 6, 0),
                                     VerticalAlignment = VerticalAlignment.Center,
                                     [AutomationProperties.AutomationIdProperty] = "apl-linha-marca",
@@ -192,7 +160,7 @@ public partial class AplicacoesView : UserControl
                                 {
                                     // The rate and the dot after it share the TemTaxa flag, so a
                                     // row without a rate shows no stray separator.
-                                    [!TextBlock.TextProperty] = new Binding("Taxa"),
+                                    [!TextBlock.TextProperty] = new Binding("TaxaTxt"),
                                     Classes = { "secundario" },
                                     [!Visual.IsVisibleProperty] = new Binding("TemTaxa"),
                                     [AutomationProperties.AutomationIdProperty] = "apl-linha-taxa"
@@ -205,7 +173,7 @@ public partial class AplicacoesView : UserControl
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("Tipo"),
+                                    [!TextBlock.TextProperty] = new Binding("TipoTxt"),
                                     Classes = { "secundario" },
                                     [AutomationProperties.AutomationIdProperty] = "apl-linha-tipo"
                                 },
@@ -216,7 +184,7 @@ public partial class AplicacoesView : UserControl
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("Classe"),
+                                    [!TextBlock.TextProperty] = new Binding("ClasseTxt"),
                                     Classes = { "secundario" },
                                     [AutomationProperties.AutomationIdProperty] = "apl-linha-classe"
                                 }
@@ -224,10 +192,10 @@ public partial class AplicacoesView : UserControl
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("Conta"),
+                            [!TextBlock.TextProperty] = new Binding("ContaTxt"),
                             Classes = { "footnote" },
                             TextTrimming = TextTrimming.CharacterEllipsis,
-                            [!ToolTip.TipProperty] = new Binding("Conta"),
+                            [!ToolTip.TipProperty] = new Binding("ContaTxt"),
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-conta"
                         }
                     }
@@ -244,7 +212,7 @@ public partial class AplicacoesView : UserControl
                         {
                             // Maturity and the liquidity badge are stacked in the same fixed 160
                             // column.
-                            [!TextBlock.TextProperty] = new Binding("Vencimento"),
+                            [!TextBlock.TextProperty] = new Binding("VencimentoFmt"),
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-vencimento"
                         },
                         liquidez
@@ -277,7 +245,7 @@ public partial class AplicacoesView : UserControl
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("ImpostoEstimado"),
+                            [!TextBlock.TextProperty] = new Binding("IrRetidoLinhaFmt"),
                             IsVisible = false,
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-ir"
                         }
@@ -311,7 +279,7 @@ public partial class AplicacoesView : UserControl
                             Content = "Resgatar",
                             HorizontalAlignment = HorizontalAlignment.Right,
                             [!ToggleButton.IsCheckedProperty] = new Binding("ResgateAberto") { Mode = BindingMode.OneWay },
-                            [!Button.CommandProperty] = DaVista("AbrirResgateCommand"),
+                            [!Button.CommandProperty] = DaVista("LancarResgateCommand"),
                             [!Button.CommandParameterProperty] = new Binding(),
                             [ToolTip.TipProperty] = "Abre o resgate desta aplicação logo abaixo da linha, já com o valor disponível para resgate hoje; nada é gravado antes de «Registrar o resgate»",
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-resgatar",
@@ -366,7 +334,7 @@ public partial class AplicacoesView : UserControl
                             Classes = { "secondary" },
                             Content = "Confirmar a data da aplicação",
                             VerticalAlignment = VerticalAlignment.Bottom,
-                            [!Button.CommandProperty] = DaVista("ConfirmarDataCommand"),
+                            [!Button.CommandProperty] = DaVista("ConfirmarDataDaAplicacaoCommand"),
                             [!Button.CommandParameterProperty] = new Binding(),
                             [!InputElement.IsEnabledProperty] = DaVista("NaoOcupado"),
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-confirmar-data",
@@ -384,7 +352,7 @@ public partial class AplicacoesView : UserControl
         {
             Width = 130,
             Watermark = "ex.: 500,00",
-            [!TextBox.TextProperty] = DaVista("ValorResgate"),
+            [!TextBox.TextProperty] = DaVista("EventoValor"),
             [AutomationProperties.AutomationIdProperty] = "apl-linha-resgate-valor",
             [AutomationProperties.NameProperty] = "Valor do resgate desta aplicação"
         };
@@ -396,7 +364,7 @@ public partial class AplicacoesView : UserControl
         {
             Width = 130,
             Watermark = "dd/mm/aaaa",
-            [!TextBox.TextProperty] = DaVista("DataResgate"),
+            [!TextBox.TextProperty] = DaVista("EventoData"),
             [AutomationProperties.AutomationIdProperty] = "apl-linha-resgate-data",
             [AutomationProperties.NameProperty] = "Data do resgate desta aplicação"
         };
@@ -439,7 +407,7 @@ public partial class AplicacoesView : UserControl
                             Classes = { "outline" },
                             Content = "Registrar o resgate",
                             VerticalAlignment = VerticalAlignment.Bottom,
-                            [!Button.CommandProperty] = DaVista("RegistrarResgateCommand"),
+                            [!Button.CommandProperty] = DaVista("LancarEventoCommand"),
                             [!InputElement.IsEnabledProperty] = DaVista("NaoOcupado"),
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-resgate-registrar",
                             [AutomationProperties.NameProperty] = "Registrar o resgate desta aplicação"
@@ -449,7 +417,7 @@ public partial class AplicacoesView : UserControl
                             Classes = { "secondary" },
                             Content = "Cancelar",
                             VerticalAlignment = VerticalAlignment.Bottom,
-                            [!Button.CommandProperty] = DaVista("CancelarResgateCommand"),
+                            [!Button.CommandProperty] = DaVista("FecharResgateCommand"),
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-resgate-cancelar",
                             [AutomationProperties.NameProperty] = "Fechar o resgate sem gravar"
                         }
@@ -459,13 +427,13 @@ public partial class AplicacoesView : UserControl
                 {
                     Classes = { "warning" },
                     TextWrapping = TextWrapping.Wrap,
-                    [!Visual.IsVisibleProperty] = DaVista("ResgateSemRegime"),
+                    [!Visual.IsVisibleProperty] = DaVista("EscolhidaSemRegime"),
                     Text = "Este plano ainda não tem regime: escolha o regime e confirme a ciência no cartão «Lançar na aplicação», abaixo, antes de registrar.",
                     [AutomationProperties.AutomationIdProperty] = "apl-linha-resgate-regime"
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = DaVista("ResgateAnuncio"),
+                    [!TextBlock.TextProperty] = DaVista("ResgateTxt"),
                     Classes = { "pendente" },
                     TextWrapping = TextWrapping.Wrap,
                     [AutomationProperties.AutomationIdProperty] = "apl-linha-resgate-voz",
@@ -483,28 +451,28 @@ public partial class AplicacoesView : UserControl
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto,Auto,Auto,Auto,Auto"),
             Children =
             {
-                Rotulo(0, "Posição em cotas", new Binding("TemCotas")),
+                Rotulo(0, "Posição em cotas", new Binding("TemPosicao")),
                 new StackPanel
                 {
                     [Grid.RowProperty] = 0,
                     [Grid.ColumnProperty] = 1,
                     Orientation = Orientation.Horizontal,
                     Spacing = 8,
-                    [!Visual.IsVisibleProperty] = new Binding("TemCotas"),
+                    [!Visual.IsVisibleProperty] = new Binding("TemPosicao"),
                     Children =
                     {
                         new TextBlock
                         {
                             // Row 0 of the details grid: quota position and market value, both
                             // shown only when TemCotas is true.
-                            [!TextBlock.TextProperty] = new Binding("PosicaoCotas"),
+                            [!TextBlock.TextProperty] = new Binding("PosicaoTxt"),
                             TextWrapping = TextWrapping.Wrap,
                             Classes = { "footnote" },
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-posicao"
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("ValorMercado"),
+                            [!TextBlock.TextProperty] = new Binding("ValorDeMercadoFmt"),
                             Classes = { "secundario" },
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-mercado"
                         },
@@ -516,7 +484,7 @@ public partial class AplicacoesView : UserControl
                 {
                     [Grid.RowProperty] = 1,
                     [Grid.ColumnProperty] = 1,
-                    [!TextBlock.TextProperty] = new Binding("Indexador"),
+                    [!TextBlock.TextProperty] = new Binding("IndexadorTxt"),
                     [!Visual.IsVisibleProperty] = new Binding("TemIndexador"),
                     Classes = { "footnote" },
                     TextWrapping = TextWrapping.Wrap,
@@ -543,19 +511,19 @@ public partial class AplicacoesView : UserControl
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("TesouroMercado"),
+                            [!TextBlock.TextProperty] = new Binding("TesouroMercadoFmt"),
                             Classes = { "secundario" },
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-tesouro-mercado"
                         },
                         new TextBlock { Text = "valor de mercado", Classes = { "secundario" } }
                     }
                 },
-                Rotulo(3, "Tratamento fiscal", new Binding("TratamentoFiscal") { Converter = StringConverters.IsNotNullOrEmpty }),
+                Rotulo(3, "Tratamento fiscal", new Binding("TratamentoFmt") { Converter = StringConverters.IsNotNullOrEmpty }),
                 new TextBlock
                 {
                     [Grid.RowProperty] = 3,
                     [Grid.ColumnProperty] = 1,
-                    [!TextBlock.TextProperty] = new Binding("TratamentoFiscal"),
+                    [!TextBlock.TextProperty] = new Binding("TratamentoFmt"),
                     TextWrapping = TextWrapping.Wrap,
                     Classes = { "footnote" },
                     [AutomationProperties.AutomationIdProperty] = "apl-linha-tratamento",
@@ -566,7 +534,7 @@ public partial class AplicacoesView : UserControl
                 {
                     [Grid.RowProperty] = 4,
                     [Grid.ColumnProperty] = 1,
-                    [!TextBlock.TextProperty] = new Binding("ConferenciaIr"),
+                    [!TextBlock.TextProperty] = new Binding("ConferenciaTxt"),
                     [!Visual.IsVisibleProperty] = new Binding("TemConferencia"),
                     TextWrapping = TextWrapping.Wrap,
                     Classes = { "footnote" },
@@ -585,13 +553,13 @@ public partial class AplicacoesView : UserControl
                     [AutomationProperties.AutomationIdProperty] = "apl-linha-instituicao",
                     [AutomationProperties.NameProperty] = "Posição informada pela instituição"
                 },
-                Rotulo(6, "Imposto do resgate", new Binding("TemImpostoResgate")),
+                Rotulo(6, "Imposto do resgate", new Binding("TemImpostoDoResgate")),
                 new TextBlock
                 {
                     [Grid.RowProperty] = 6,
                     [Grid.ColumnProperty] = 1,
-                    [!TextBlock.TextProperty] = new Binding("ImpostoResgate"),
-                    [!Visual.IsVisibleProperty] = new Binding("TemImpostoResgate"),
+                    [!TextBlock.TextProperty] = new Binding("ImpostoDoResgateTxt"),
+                    [!Visual.IsVisibleProperty] = new Binding("TemImpostoDoResgate"),
                     Classes = { "footnote" },
                     TextWrapping = TextWrapping.Wrap,
                     [AutomationProperties.AutomationIdProperty] = "apl-linha-ir-resgate"
@@ -611,7 +579,7 @@ public partial class AplicacoesView : UserControl
                 {
                     [Grid.RowProperty] = 8,
                     [Grid.ColumnProperty] = 1,
-                    [!TextBlock.TextProperty] = new Binding("DataExplicacao"),
+                    [!TextBlock.TextProperty] = new Binding("DataAConfirmarTxt"),
                     [!Visual.IsVisibleProperty] = new Binding("DataAConfirmar"),
                     Classes = { "footnote" },
                     TextWrapping = TextWrapping.Wrap,

@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using BRABELIX.App.ViewModels;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -10,6 +12,8 @@ namespace BRABELIX.App.Views;
 
 public partial class AplicacoesView
 {
+    public static FuncDataTemplate<EventoLinhaVM> ModeloDoEvento { get; } = new((_, _) => ModelosDeEvento.MontarLinhaDeEvento());
+
     private static class ModelosDeEvento
     {
         public static Control MontarRotuloDoSlug()
@@ -32,19 +36,19 @@ public partial class AplicacoesView
 
             var data = new TextBlock();
             Grid.SetColumn(data, 0);
-            data.Bind(TextBlock.TextProperty, new Binding("Data"));
+            data.Bind(TextBlock.TextProperty, new Binding("DataFmt"));
             AutomationProperties.SetAutomationId(data, "apl-ev-data");
             linha.Children.Add(data);
 
             var tipo = new TextBlock();
             Grid.SetColumn(tipo, 1);
-            tipo.Bind(TextBlock.TextProperty, new Binding("Tipo"));
+            tipo.Bind(TextBlock.TextProperty, new Binding("TipoTxt"));
             AutomationProperties.SetAutomationId(tipo, "apl-ev-tipo");
             linha.Children.Add(tipo);
 
             var valor = new TextBlock();
             Grid.SetColumn(valor, 2);
-            valor.Bind(TextBlock.TextProperty, new Binding("Valor"));
+            valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
             AutomationProperties.SetAutomationId(valor, "apl-ev-valor");
             linha.Children.Add(valor);
 
@@ -63,7 +67,7 @@ public partial class AplicacoesView
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 MaxWidth = 420
             };
-            origem.Bind(TextBlock.TextProperty, new Binding("Origem"));
+            origem.Bind(TextBlock.TextProperty, new Binding("OrigemTxt"));
             origem.Classes.Add("muted");
             AutomationProperties.SetAutomationId(origem, "apl-ev-origem");
             origemPainel.Children.Add(origem);
@@ -76,7 +80,7 @@ public partial class AplicacoesView
             verExtrato.Classes.Add("link");
             // Hidden when the event has no origin, since there is no statement line to open.
             verExtrato.Bind(Visual.IsVisibleProperty, new Binding("TemOrigem"));
-            verExtrato.Bind(Button.CommandProperty, DoViewModelDaLista("VerExtrato"));
+            verExtrato.Bind(Button.CommandProperty, DoViewModelDaLista("AbrirNoExtratoCommand"));
             // An empty Binding passes the row's own item as the parameter, so the command knows
             // which event to open.
             verExtrato.Bind(Button.CommandParameterProperty, new Binding());
@@ -90,11 +94,11 @@ public partial class AplicacoesView
             var apagar = new BotaoComPergunta();
             // Enablement comes from the list's view model rather than the row, so every delete
             // button turns on or off together.
-            apagar.Bind(InputElement.IsEnabledProperty, DoViewModelDaLista("SomentePorRota"));
+            apagar.Bind(InputElement.IsEnabledProperty, DoViewModelDaLista("PodeEscrever"));
             Grid.SetColumn(apagar, 4);
             apagar.Rotulo = "Excluir";
             apagar.ClasseDoBotao = "danger";
-            apagar.Bind(BotaoComPergunta.CommandProperty, DoViewModelDaLista("Apagar"));
+            apagar.Bind(BotaoComPergunta.CommandProperty, DoViewModelDaLista("ExcluirEventoCommand"));
             // The row item itself is handed to Apagar; the confirmation prompt runs first, so the
             // command only fires after the user answers yes.
             apagar.Bind(BotaoComPergunta.CommandParameterProperty, new Binding());
