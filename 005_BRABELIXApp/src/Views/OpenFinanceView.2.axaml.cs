@@ -314,13 +314,13 @@ public partial class OpenFinanceView : UserControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("ContasEncontradas"),
                         [AutomationProperties.AutomationIdProperty] = "of-tabela",
-                        ItemTemplate = new FuncDataTemplate<ContaEncontradaVM>((_, _) => CriarLinhaDaContaEncontrada()),
+                        ItemTemplate = new FuncDataTemplate<ContaEncontradaVM>((_, _) => CriarLinhaTabela()),
                     },
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("InvestimentosEncontrados"),
                         [AutomationProperties.AutomationIdProperty] = "of-tabela-investimentos",
-                        ItemTemplate = new FuncDataTemplate<InvestimentoEncontradoVM>((_, _) => CriarLinhaDoInvestimentoEncontrado()),
+                        ItemTemplate = new FuncDataTemplate<InvestimentoEncontradoVM>((_, _) => CriarLinhaDeInvestimento()),
                     },
                     new DockPanel
                     {
@@ -394,7 +394,7 @@ public partial class OpenFinanceView : UserControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Secoes"),
                         [!Visual.IsVisibleProperty] = new Binding("TemSecoes"),
-                        ItemTemplate = new FuncDataTemplate<SecaoDoPainelVM>((_, _) => CriarSecaoDoPainel()),
+                        ItemTemplate = new FuncDataTemplate<SecaoDoPainelVM>((_, _) => (Control)XamlClosure_61.Build_8(null!)),
                     },
                     new TextBlock
                     {

@@ -57,7 +57,7 @@ public partial class OpenFinanceView : UserControl
             [!ComboBox.SelectedItemProperty] = new Binding("DestinoSelecionado"),
             [AutomationProperties.AutomationIdProperty] = "of-encontrada-destino",
             [AutomationProperties.NameProperty] = "Para onde vai esta conta no BRABELIX",
-            ItemTemplate = new FuncDataTemplate<DestinoEncontrado>((item, _) => CriarItemDestino(item))
+            ItemTemplate = new FuncDataTemplate<DestinoEncontrado>((_, _) => CriarItemDeDestino())
         };
         // This style applies to the ComboBoxItem containers generated for this combo only, and
         // binds each item's IsEnabled to its own Habilitada so individual destinations can be

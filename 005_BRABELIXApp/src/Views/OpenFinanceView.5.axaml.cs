@@ -353,5 +353,13 @@ namespace BRABELIX.App.Views
             AutomationProperties.SetName(escolha, nome);
             return escolha;
         }
+
+        /// <summary>A destination in the choice of where the item goes: its label.</summary>
+        private static Control CriarItemDeDestino()
+        {
+            var texto = new TextBlock();
+            texto.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
+            return texto;
+        }
     }
 }

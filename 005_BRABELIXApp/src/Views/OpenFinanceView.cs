@@ -75,5 +75,38 @@ public partial class OpenFinanceView : UserControl
 
             return painel;
         }
+
+        /// <summary>A panel row: the item, where it goes, the suggested gesture and ignore.</summary>
+        public static object Build_9(IServiceProvider serviceProvider)
+        {
+            static Binding DoPainel(string caminho) => new("DataContext." + caminho)
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
+            };
+            var linha = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,Auto,Auto"), Margin = new Thickness(0, 1, 0, 1) };
+            linha.Bind(Visual.IsVisibleProperty, new Binding("Visivel"));
+            var item = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+            item.Bind(TextBlock.TextProperty, new Binding("Item"));
+            var ligado = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+            Grid.SetColumn(ligado, 1);
+            ligado.Bind(TextBlock.TextProperty, new Binding("LigadoA"));
+            var acao = new Button { Classes = { "link" }, Margin = new Thickness(8, 0, 0, 0) };
+            Grid.SetColumn(acao, 2);
+            acao.Bind(ContentControl.ContentProperty, new Binding("Acao"));
+            acao.Bind(Visual.IsVisibleProperty, new Binding("TemAcao"));
+            acao.Bind(Button.CommandProperty, DoPainel("ExecutarAcaoCommand"));
+            acao.Bind(Button.CommandParameterProperty, new Binding());
+            AutomationProperties.SetAutomationId(acao, "of-linha-acao");
+            var ignorar = new Button { Classes = { "link" }, Content = "ignorar", Margin = new Thickness(8, 0, 0, 0) };
+            Grid.SetColumn(ignorar, 3);
+            ignorar.Bind(Visual.IsVisibleProperty, new Binding("PodeIgnorar"));
+            ignorar.Bind(Button.CommandProperty, DoPainel("IgnorarLinhaCommand"));
+            ignorar.Bind(Button.CommandParameterProperty, new Binding());
+            linha.Children.Add(item);
+            linha.Children.Add(ligado);
+            linha.Children.Add(acao);
+            linha.Children.Add(ignorar);
+            return linha;
+        }
     }
 }
