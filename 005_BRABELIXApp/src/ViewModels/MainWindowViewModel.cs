@@ -50,9 +50,13 @@ public sealed class MainWindowViewModel : ViewModelBase
     private readonly CanalAvisos _avisos;
     private readonly PreferenciasService _prefs;
 
+    private readonly AtualizacaoAoAbrir? _atualizacao;
+    private JanelaDaAtualizacaoVM? _janelaDaAtualizacao;
+
     public MainWindowViewModel(Navegador nav, CanalAvisos avisos, PreferenciasService prefs,
-        PrimeirosPassosViewModel primeirosPassos)
+        PrimeirosPassosViewModel primeirosPassos, AtualizacaoAoAbrir? atualizacao = null)
     {
+        _atualizacao = atualizacao;
         _nav = nav;
         _avisos = avisos;
         _prefs = prefs;
@@ -68,6 +72,11 @@ public sealed class MainWindowViewModel : ViewModelBase
         _avisos.Mudou += () => Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(Aviso)));
         if (_nav.RotaAtiva is { } aberta) Ajuda.NavegouPara(aberta);
     }
+
+    /// <summary>A janela da atualização em segundo plano, sobre a casca enquanto a atualização pede para ser vista
+    /// (a atualização geral desta abertura, criada no primeiro uso).</summary>
+    public JanelaDaAtualizacaoVM? JanelaDaAtualizacao =>
+        _janelaDaAtualizacao ??= _atualizacao?.Geral is { } geral ? new JanelaDaAtualizacaoVM(geral) : null;
 
     /// <summary>A tela aberta, mostrada no hospedeiro da janela.</summary>
     public ViewModelBase? TelaAtiva => _nav.TelaAtiva;
