@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using BRABELIX.App.ViewModels;
@@ -26,12 +27,9 @@ public partial class MetasView : UserControl
         if (e.Key != Key.Escape) return;
         if (DataContext is not MetasViewModel vm) return;
 
-        // Only one dialog is closed per Escape press, and the allocation dialog is checked first.
-        // Marking the event handled stops it from bubbling further, so a single press never closes
-        // two dialogs.
-        if (vm.PedindoAlocar) { vm.CancelarAlocarCommand.Execute(null); e.Handled = true; }
-        else if (vm.PerguntandoCancelar)
-        { vm.NaoCancelarCommand.Execute(null); e.Handled = true; }
+        // The form «Nova meta» is the one panel of this screen that opens and closes. Marking the
+        // event handled stops it from bubbling further.
+        if (vm.FormularioNovaAberto) { vm.FormularioNovaAberto = false; e.Handled = true; }
     }
 
     // Linha de uma meta na lista: nome, barra do que foi posto e do que rendeu,
@@ -120,16 +118,16 @@ public partial class MetasView : UserControl
 
         var posto = new Border();
         posto.Bind(Border.BackgroundProperty, posto.GetResourceObservable("SuccessBrush"));
-        posto.Bind(TrilhoProporcional.FracaoProperty, new Binding("FracaoPosta"));
+        posto.Bind(TrilhoProporcional.FracaoProperty, new Binding("FracaoPosto"));
         AutomationProperties.SetAutomationId(posto, "meta-barra-posto");
         trilho.Children.Add(posto);
 
         var rendeu = new Border();
         rendeu.Bind(Border.BackgroundProperty, rendeu.GetResourceObservable("SuccessLightBrush"));
-        // The earnings segment takes its start from the same FracaoPosta value as the width of the
-        // posted segment, so it begins where that segment ends. For example, with FracaoPosta 0.4
+        // The earnings segment takes its start from the same FracaoPosto value as the width of the
+        // posted segment, so it begins where that segment ends. For example, with FracaoPosto 0.4
         // and FracaoRendeu 0.1 it runs from 40% to 50% of the bar.
-        rendeu.Bind(TrilhoProporcional.InicioProperty, new Binding("FracaoPosta"));
+        rendeu.Bind(TrilhoProporcional.InicioProperty, new Binding("FracaoPosto"));
         rendeu.Bind(TrilhoProporcional.FracaoProperty, new Binding("FracaoRendeu"));
         AutomationProperties.SetAutomationId(rendeu, "meta-barra-rendeu");
         trilho.Children.Add(rendeu);
@@ -139,7 +137,7 @@ public partial class MetasView : UserControl
         // Only the start is bound. The mark keeps its fixed 2-pixel width at the position of the
         // original target. It is hidden when there is no original target.
         marcaOriginal.Bind(TrilhoProporcional.InicioProperty, new Binding("FracaoAlvoOriginal"));
-        marcaOriginal.Bind(Visual.IsVisibleProperty, new Binding("TemAlvoOriginal"));
+        marcaOriginal.Bind(Visual.IsVisibleProperty, new Binding("TemMarcaDoOriginal"));
         AutomationProperties.SetAutomationId(marcaOriginal, "meta-barra-marca-original");
         trilho.Children.Add(marcaOriginal);
 
@@ -151,35 +149,35 @@ public partial class MetasView : UserControl
 
         // The situation takes only its own width. The plan fills the rest and wraps beside it.
         var linhaSituacao = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-        linhaSituacao.Bind(Visual.IsVisibleProperty, new Binding("TemLinhaDeSituacao"));
+        linhaSituacao.Bind(Visual.IsVisibleProperty, new Binding("Plano") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNotNull });
         corpo.Children.Add(linhaSituacao);
 
         var situacao = new TextBlock { FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 0, 8, 0) };
         Grid.SetColumn(situacao, 0);
-        situacao.Bind(TextBlock.TextProperty, new Binding("Situacao"));
+        situacao.Bind(TextBlock.TextProperty, new Binding("SituacaoFmt"));
         situacao.Bind(Visual.IsVisibleProperty, new Binding("TemSituacao"));
         // Class toggles let styles colour the situation text for late and on-track goals without
         // code here.
-        situacao.BindClass("atrasada", new Binding("Atrasada"), null);
-        situacao.BindClass("emdia", new Binding("EmDia"), null);
+        situacao.BindClass("atrasada", new Binding("EstaAtrasada"), null);
+        situacao.BindClass("emdia", new Binding("EstaEmDia"), null);
         AutomationProperties.SetAutomationId(situacao, "meta-linha-situacao");
         linhaSituacao.Children.Add(situacao);
 
-        var plano = Nota("Plano", "meta-linha-plano");
+        var plano = Nota("PlanoFmt", "meta-linha-plano");
         Grid.SetColumn(plano, 1);
         linhaSituacao.Children.Add(plano);
 
-        var disponivel = Nota("Disponivel", "meta-linha-disponivel");
+        var disponivel = Nota("DisponivelTxt", "meta-linha-disponivel");
         disponivel.Bind(Visual.IsVisibleProperty, new Binding("TemDisponivel"));
         corpo.Children.Add(disponivel);
 
-        var cobertura = Nota("Cobertura", "meta-linha-cobertura");
+        var cobertura = Nota("CoberturaTxt", "meta-linha-cobertura");
         cobertura.Bind(Visual.IsVisibleProperty, new Binding("TemCobertura"));
         corpo.Children.Add(cobertura);
 
         var avisoReserva = new Border { Padding = new Thickness(10, 6, 10, 6) };
         avisoReserva.Classes.Add("card");
-        avisoReserva.Bind(Visual.IsVisibleProperty, new Binding("TemAvisoReserva"));
+        avisoReserva.Bind(Visual.IsVisibleProperty, new Binding("TemAvisoDaReserva"));
         AutomationProperties.SetAutomationId(avisoReserva, "meta-linha-reserva-aviso");
         corpo.Children.Add(avisoReserva);
 
@@ -187,7 +185,7 @@ public partial class MetasView : UserControl
         avisoReserva.Child = conteudoAviso;
 
         var textoAviso = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        textoAviso.Bind(TextBlock.TextProperty, new Binding("AvisoReserva"));
+        textoAviso.Bind(TextBlock.TextProperty, new Binding("AvisoDaReservaTxt"));
         AutomationProperties.SetAutomationId(textoAviso, "meta-linha-reserva-aviso-texto");
         // Polite live setting lets assistive technology announce a new warning text without
         // interrupting what it is currently reading.
@@ -202,8 +200,8 @@ public partial class MetasView : UserControl
         usarNovoAlvo.Classes.Add("secondary");
         // Both reserve buttons are disabled whenever the screen reports it cannot act, even though
         // their commands are bound per row.
-        usarNovoAlvo.Bind(InputElement.IsEnabledProperty, DaTela("PodeAgir"));
-        usarNovoAlvo.Bind(Button.CommandProperty, DaTela("AceitarNovoAlvoReservaCommand"));
+        usarNovoAlvo.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
+        usarNovoAlvo.Bind(Button.CommandProperty, DaTela("AceitarNovaReservaCommand"));
         // An empty binding passes the row's own DataContext, the goal, as the parameter to the
         // screen-level command. It tells the command which reserve to act on.
         usarNovoAlvo.Bind(Button.CommandParameterProperty, new Binding());
@@ -214,8 +212,8 @@ public partial class MetasView : UserControl
 
         var manterAlvo = new Button { Content = "Manter o alvo" };
         manterAlvo.Classes.Add("muted");
-        manterAlvo.Bind(InputElement.IsEnabledProperty, DaTela("PodeAgir"));
-        manterAlvo.Bind(Button.CommandProperty, DaTela("ManterAlvoReservaCommand"));
+        manterAlvo.Bind(InputElement.IsEnabledProperty, DaTela("PodeEscrever"));
+        manterAlvo.Bind(Button.CommandProperty, DaTela("ManterReservaCommand"));
         manterAlvo.Bind(Button.CommandParameterProperty, new Binding());
         // The warning for a kept target comes back only if the calculation changes by more than
         // 10%, as this tooltip says.
@@ -258,7 +256,7 @@ public partial class MetasView : UserControl
 
         var listaAlocadas = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<AlocadaNaMetaLinha>((_, _) => MontarAlocadaNaMeta()),
+            ItemTemplate = CriarModeloAplicacaoAlocada(),
         };
         listaAlocadas.Bind(ItemsControl.ItemsSourceProperty, new Binding("Alocadas"));
         listaAlocadas.Bind(Visual.IsVisibleProperty, new Binding("TemAlocadas"));
@@ -267,7 +265,7 @@ public partial class MetasView : UserControl
         alocadas.Children.Add(listaAlocadas);
 
         var totalAlocado = new TextBlock { FontWeight = FontWeight.SemiBold };
-        totalAlocado.Bind(TextBlock.TextProperty, new Binding("TotalAlocado"));
+        totalAlocado.Bind(TextBlock.TextProperty, new Binding("AlocadoTotalFmt"));
         totalAlocado.Bind(Visual.IsVisibleProperty, new Binding("TemAlocadas"));
         AutomationProperties.SetAutomationId(totalAlocado, "meta-alocadas-total");
         alocadas.Children.Add(totalAlocado);
@@ -289,19 +287,19 @@ public partial class MetasView : UserControl
         detalhes.Children.Add(ficha);
 
         ficha.Children.Add(Rotulo("Tipo", 0));
-        var tipo = Nota("Tipo", "meta-linha-tipo");
+        var tipo = Nota("TipoDaMetaTxt", "meta-linha-tipo");
         Grid.SetRow(tipo, 0);
         Grid.SetColumn(tipo, 1);
         ficha.Children.Add(tipo);
 
         ficha.Children.Add(Rotulo("Prazo", 1));
-        var horizonte = Nota("Horizonte", "meta-linha-horizonte");
+        var horizonte = Nota("HorizonteFmt", "meta-linha-horizonte");
         Grid.SetRow(horizonte, 1);
         Grid.SetColumn(horizonte, 1);
         ficha.Children.Add(horizonte);
 
         ficha.Children.Add(Rotulo("Correção do alvo", 2));
-        var correcao = Nota("Correcao", "meta-linha-correcao");
+        var correcao = Nota("CorrecaoTxt", "meta-linha-correcao");
         Grid.SetRow(correcao, 2);
         Grid.SetColumn(correcao, 1);
         ficha.Children.Add(correcao);
@@ -309,17 +307,17 @@ public partial class MetasView : UserControl
         var rotuloModo = Rotulo("Como acompanha o dinheiro", 3);
         rotuloModo.TextWrapping = TextWrapping.Wrap;
         ficha.Children.Add(rotuloModo);
-        var modo = Nota("Modo", "meta-linha-modo");
+        var modo = Nota("ModoTxt", "meta-linha-modo");
         Grid.SetRow(modo, 3);
         Grid.SetColumn(modo, 1);
         ficha.Children.Add(modo);
 
         detalhes.Children.Add(Nota("Consequencia", "meta-linha-consequencia"));
         // Composition is kept on one line and not wrapped.
-        detalhes.Children.Add(Nota("Composicao", "meta-linha-composicao", quebra: false));
+        detalhes.Children.Add(Nota("ComposicaoFmt", "meta-linha-composicao", quebra: false));
 
-        var notaCorrecao = Nota("NotaCorrecao", "meta-linha-nota-correcao");
-        notaCorrecao.Bind(Visual.IsVisibleProperty, new Binding("TemNotaCorrecao"));
+        var notaCorrecao = Nota("NotaDaCorrecao", "meta-linha-nota-correcao");
+        notaCorrecao.Bind(Visual.IsVisibleProperty, new Binding("TemNotaDaCorrecao"));
         detalhes.Children.Add(notaCorrecao);
 
         // Children are added after the body, but grid placement comes from the row and column set
@@ -327,14 +325,14 @@ public partial class MetasView : UserControl
         var progresso = new TextBlock { Margin = new Thickness(12, 0, 0, 0) };
         Grid.SetRow(progresso, 0);
         Grid.SetColumn(progresso, 1);
-        progresso.Bind(TextBlock.TextProperty, new Binding("Progresso"));
+        progresso.Bind(TextBlock.TextProperty, new Binding("ProgressoFmt"));
         AutomationProperties.SetAutomationId(progresso, "meta-linha-progresso");
         grade.Children.Add(progresso);
 
         var percentual = new TextBlock { Margin = new Thickness(12, 0, 0, 0) };
         Grid.SetRow(percentual, 0);
         Grid.SetColumn(percentual, 2);
-        percentual.Bind(TextBlock.TextProperty, new Binding("Percentual"));
+        percentual.Bind(TextBlock.TextProperty, new Binding("PercentualFmt"));
         percentual.Classes.Add("muted");
         AutomationProperties.SetAutomationId(percentual, "meta-linha-percentual");
         grade.Children.Add(percentual);
@@ -347,13 +345,13 @@ public partial class MetasView : UserControl
         grade.Children.Add(alvos);
 
         var alvo = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right };
-        alvo.Bind(TextBlock.TextProperty, new Binding("Alvo"));
+        alvo.Bind(TextBlock.TextProperty, new Binding("AlvoCorrigidoFmt"));
         AutomationProperties.SetAutomationId(alvo, "meta-linha-alvo");
         alvos.Children.Add(alvo);
 
-        var alvoNominal = Nota("AlvoNominal", "meta-linha-alvo-nominal", quebra: false);
+        var alvoNominal = Nota("AlvoNominalFmt", "meta-linha-alvo-nominal", quebra: false);
         alvoNominal.HorizontalAlignment = HorizontalAlignment.Right;
-        alvoNominal.Bind(Visual.IsVisibleProperty, new Binding("TemAlvoNominal"));
+        alvoNominal.Bind(Visual.IsVisibleProperty, new Binding("MostraNominal"));
         alvos.Children.Add(alvoNominal);
 
         return cartao;

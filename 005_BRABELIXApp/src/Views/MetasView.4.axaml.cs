@@ -17,30 +17,6 @@ namespace BRABELIX.App.Views;
 /// </summary>
 public partial class MetasView : UserControl
 {
-    private void AoMudarVm(object? sender, EventArgs e)
-    {
-        // Any other kind of DataContext is ignored, and nothing gets subscribed.
-        if (DataContext is not MetasViewModel vm) return;
-        vm.Metas.CollectionChanged += AoMudarMetas;
-        InstalarPontosDasMetas(vm);
-    }
-
-    /// <summary>A lista de metas muda (criar/excluir): os pontos nascem/somem junto.</summary>
-    private void AoMudarMetas(object? sender, NotifyCollectionChangedEventArgs e)
-    {
-        // Any change to the list reinstalls every goal, so goals created later also get their
-        // progress bars.
-        if (DataContext is MetasViewModel vm) InstalarPontosDasMetas(vm);
-    }
-
-    /// <summary>Liga as barras de progresso às metas em memória (que nascem sem ponto).</summary>
-    private void InstalarPontosDasMetas(MetasViewModel vm)
-    {
-        // Every goal gets IncorporarPono and then Invalidar on each call, including goals that
-        // already had it, so the bars redraw after being attached.
-        foreach (var meta in vm.Metas) { meta.IncorporarPono(Direcao); meta.Invalidar(); }
-    }
-
     /// <summary>Linha de uma aplicação alocada na meta: nome, valor, data e o link para tirá-la da meta.</summary>
     private static IDataTemplate CriarModeloAplicacaoAlocada() =>
         new FuncDataTemplate<object>((_, _) =>
@@ -53,12 +29,12 @@ public partial class MetasView : UserControl
                 Margin = new Thickness(0, 1, 0, 1),
             };
             // Screen readers read the whole row from DescricaoAcessivel, not from each cell.
-            linha.Bind(AutomationProperties.NameProperty, new Binding("DescricaoAcessivel"));
+            linha.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
             // Wrapping keeps a long name from pushing the value, date and link out of the row.
             var nome = new TextBlock { TextWrapping = TextWrapping.Wrap };
             Grid.SetColumn(nome, 0);
-            nome.Bind(TextBlock.TextProperty, new Binding("NomeAplicacao"));
+            nome.Bind(TextBlock.TextProperty, new Binding("NomeTxt"));
             AutomationProperties.SetAutomationId(nome, "meta-alocadas-nome");
             linha.Children.Add(nome);
 
@@ -68,7 +44,7 @@ public partial class MetasView : UserControl
                 Margin = new Thickness(12, 0, 0, 0),
             };
             Grid.SetColumn(valor, 1);
-            valor.Bind(TextBlock.TextProperty, new Binding("ValorFormatado"));
+            valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
             AutomationProperties.SetAutomationId(valor, "meta-alocadas-valor");
             linha.Children.Add(valor);
 
@@ -79,7 +55,7 @@ public partial class MetasView : UserControl
             };
             data.Classes.Add("footnote");
             Grid.SetColumn(data, 2);
-            data.Bind(TextBlock.TextProperty, new Binding("DataFormatada"));
+            data.Bind(TextBlock.TextProperty, new Binding("DataFmt"));
             AutomationProperties.SetAutomationId(data, "meta-alocadas-data");
             linha.Children.Add(data);
 
@@ -94,7 +70,7 @@ public partial class MetasView : UserControl
             Grid.SetColumn(tirar, 3);
             // The row's DataContext is the allocated investment, so the permission flag is read
             // from the screen's view model through the enclosing UserControl.
-            tirar.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.PodeEditar")
+            tirar.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.PodeEscrever")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
             });

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using BRABELIX.App.ViewModels;
 
 namespace BRABELIX.App.Views;
 
@@ -13,6 +15,8 @@ public partial class MetasView : UserControl
         // Must run first; named controls are null until the XAML loads.
         InitializeComponent();
         LigarTeclado();
-        DataContextChanged += AoMudarVm;
+        // As linhas da lista e as pendências do alocar são montadas pelo código.
+        ListaDasMetas.ItemTemplate = new FuncDataTemplate<MetaLinha>((_, _) => MontarLinhaDaMeta());
+        ListaDePendentes.ItemTemplate = CriarModeloPendencia();
     }
 }

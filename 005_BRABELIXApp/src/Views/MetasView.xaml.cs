@@ -11,7 +11,7 @@ namespace BRABELIX.App.Views;
 public partial class MetasView : UserControl
 {
     /// <summary>Linha de resgate de uma meta: nome, quanto está alocado e quanto sai dela.</summary>
-    internal static readonly FuncDataTemplate<object> ModeloDaLinhaDeResgate = new((_, _) =>
+    public static readonly FuncDataTemplate<object> ModeloDaLinhaDeResgate = new((_, _) =>
     {
         // Columns are name, allocated amount, an 8-pixel gap, then a fixed 160-pixel input, so
         // long goal names take the spare width instead of shrinking the input.
@@ -29,7 +29,7 @@ public partial class MetasView : UserControl
 
         var alocado = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(alocado, 1);
-        alocado.Bind(TextBlock.TextProperty, new Binding("Alocado"));
+        alocado.Bind(TextBlock.TextProperty, new Binding("AlocadoFmt"));
         alocado.Classes.Add("muted");
         AutomationProperties.SetAutomationId(alocado, "meta-resgate-alocado");
         linha.Children.Add(alocado);
