@@ -33,7 +33,7 @@ public partial class RelatoriosView : UserControl
         AutomationProperties.SetAutomationId(linha, "rel-sankey-saida");
         // The row's accessible name comes from the item, since the bound texts are spread across
         // separate children.
-        linha.Bind(AutomationProperties.NameProperty, new Binding("RotuloAcessivel"));
+        linha.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
         var bolinha = new BolinhaDaCor
         {
@@ -63,11 +63,11 @@ public partial class RelatoriosView : UserControl
         abrir.Classes.Add("link");
         // Hidden, not disabled, when the flow has no categories; the Auto column then collapses to
         // zero width.
-        abrir.Bind(Visual.IsVisibleProperty, new Binding("TemCategorias"));
+        abrir.Bind(Visual.IsVisibleProperty, new Binding("Abre"));
         // The row's DataContext is one flow item, so the command is looked up on the nearest
         // ItemsControl's DataContext; outside an ItemsControl the binding finds nothing and the
         // link does nothing.
-        abrir.Bind(Button.CommandProperty, new Binding("DataContext.AbrirCategoriasSaidaCommand")
+        abrir.Bind(Button.CommandProperty, new Binding("DataContext.AbrirGrupoCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -78,19 +78,19 @@ public partial class RelatoriosView : UserControl
         // duplicate names cannot be told apart.
         abrir.Bind(Button.CommandParameterProperty, new Binding("Nome"));
         AutomationProperties.SetAutomationId(abrir, "rel-sankey-abrir");
-        abrir.Bind(AutomationProperties.NameProperty, new Binding("RotuloAbrirCategorias"));
+        abrir.Bind(AutomationProperties.NameProperty, new Binding("NomeDoAbrir"));
         linha.Children.Add(abrir);
 
         var valor = new TextBlock();
         Grid.SetColumn(valor, 3);
-        valor.Bind(TextBlock.TextProperty, new Binding("ValorTexto"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         valor.HorizontalAlignment = HorizontalAlignment.Right;
         AutomationProperties.SetAutomationId(valor, "rel-sankey-saida-valor");
         linha.Children.Add(valor);
 
         var parte = new TextBlock();
         Grid.SetColumn(parte, 4);
-        parte.Bind(TextBlock.TextProperty, new Binding("ParteTexto"));
+        parte.Bind(TextBlock.TextProperty, new Binding("ParteFmt"));
         parte.HorizontalAlignment = HorizontalAlignment.Right;
         parte.Classes.Add("secundario");
         AutomationProperties.SetAutomationId(parte, "rel-sankey-saida-parte");

@@ -51,7 +51,7 @@ public partial class RelatoriosView : UserControl
         };
         barra.Bind(Border.BackgroundProperty, barra.GetResourceObservable("Blue600Brush"));
         // The bar is left-aligned, so a width of 150 fills half the track from its left edge.
-        barra.Bind(Layoutable.WidthProperty, new Binding("LarguraBarra"));
+        barra.Bind(Layoutable.WidthProperty, new Binding("Largura"));
         AutomationProperties.SetAutomationId(barra, "rel-gasto-barra");
         fundo.Child = barra;
 
@@ -60,7 +60,7 @@ public partial class RelatoriosView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right
         };
         Grid.SetColumn(valor, 2);
-        valor.Bind(TextBlock.TextProperty, new Binding("ValorTexto"));
+        valor.Bind(TextBlock.TextProperty, new Binding("ValorFmt"));
         AutomationProperties.SetAutomationId(valor, "rel-gasto-valor");
         grade.Children.Add(valor);
 
@@ -69,7 +69,7 @@ public partial class RelatoriosView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right
         };
         Grid.SetColumn(fatia, 3);
-        fatia.Bind(TextBlock.TextProperty, new Binding("FatiaTexto"));
+        fatia.Bind(TextBlock.TextProperty, new Binding("FatiaFmt"));
         AutomationProperties.SetAutomationId(fatia, "rel-gasto-fatia");
         grade.Children.Add(fatia);
 
@@ -90,7 +90,7 @@ public partial class RelatoriosView : UserControl
 
         var mes = new TextBlock();
         Grid.SetColumn(mes, 0);
-        mes.Bind(TextBlock.TextProperty, new Binding("AnoMes"));
+        mes.Bind(TextBlock.TextProperty, new Binding("CompetenciaFmt"));
         mes.Classes.Add("secundario");
         AutomationProperties.SetAutomationId(mes, "rel-patr-mes");
         grade.Children.Add(mes);
@@ -100,7 +100,7 @@ public partial class RelatoriosView : UserControl
             HorizontalAlignment = HorizontalAlignment.Right
         };
         Grid.SetColumn(total, 1);
-        total.Bind(TextBlock.TextProperty, new Binding("TotalTexto"));
+        total.Bind(TextBlock.TextProperty, new Binding("TotalFmt"));
         AutomationProperties.SetAutomationId(total, "rel-patr-total");
         grade.Children.Add(total);
 
@@ -109,11 +109,11 @@ public partial class RelatoriosView : UserControl
             Margin = new Thickness(12, 0, 0, 0)
         };
         Grid.SetColumn(ressalva, 2);
-        ressalva.Bind(TextBlock.TextProperty, new Binding("RessalvaTexto"));
+        ressalva.Bind(TextBlock.TextProperty, new Binding("RessalvaFmt"));
         ressalva.Classes.Add("secundario");
-        // The tooltip is bound to RessalvaPresente, not to the caveat text itself, so what shows
-        // on hover is that value.
-        ressalva.Bind(ToolTip.TipProperty, new Binding("RessalvaPresente"));
+        // The tooltip is bound to DicaFmt, not to the caveat text itself: on hover it says what
+        // unlocks the gap.
+        ressalva.Bind(ToolTip.TipProperty, new Binding("DicaFmt"));
         AutomationProperties.SetAutomationId(ressalva, "rel-patr-ressalva");
         grade.Children.Add(ressalva);
 

@@ -16,7 +16,7 @@ namespace BRABELIX.App.Views;
 public partial class RelatoriosView : UserControl
 {
     /// <summary>
-    /// Builds one grade row: fixed-width name column, one cell per item in Valores, then the total.
+    /// Builds one grade row: fixed-width name column, one cell per item in Celulas, then the total.
     /// Column widths (160, 74 per cell, 100) must match any header row, or the columns drift out of
     /// line.
     /// </summary>
@@ -28,7 +28,7 @@ public partial class RelatoriosView : UserControl
             Margin = new Thickness(0, 2, 0, 2)
         };
         AutomationProperties.SetAutomationId(linha, "rel-grade-linha");
-        linha.Bind(AutomationProperties.NameProperty, new Binding("RotuloAcessivel"));
+        linha.Bind(AutomationProperties.NameProperty, new Binding("NomeAcessivel"));
 
         // ZIndex 1 on the name and total columns, with the card brush as background, lets them
         // paint over value cells that pass beneath them, which keeps both columns visually fixed.
@@ -40,10 +40,10 @@ public partial class RelatoriosView : UserControl
 
         var nome = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         nome.Bind(TextBlock.TextProperty, new Binding("Nome"));
-        nome.Bind(ToolTip.TipProperty, new Binding("NomeCompleto"));
-        // Only rows where EhFilho is false get the bold class, so child rows read as indented
-        // detail under their parent.
-        nome.BindClass("grade-forte", new Binding("!EhFilho"), null);
+        nome.Bind(ToolTip.TipProperty, new Binding("NomeInteiro"));
+        // Only rows that are not a category get the bold class, so category rows read as
+        // indented detail under their group.
+        nome.BindClass("grade-forte", new Binding("!EhCategoria"), null);
         nome.BindClass("grade-secao", new Binding("EhSecao"), null);
         AutomationProperties.SetAutomationId(nome, "rel-grade-nome");
         colunaNome.Children.Add(nome);
@@ -64,7 +64,7 @@ public partial class RelatoriosView : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(() => CriarPainelHorizontal()),
             ItemTemplate = new FuncDataTemplate<object>((_, _) => CriarCelulaGrade())
         };
-        valores.Bind(ItemsControl.ItemsSourceProperty, new Binding("Valores"));
+        valores.Bind(ItemsControl.ItemsSourceProperty, new Binding("Celulas"));
         linha.Children.Add(valores);
 
         var total = new TextBlock
@@ -75,9 +75,9 @@ public partial class RelatoriosView : UserControl
             FontWeight = FontWeight.SemiBold,
             ZIndex = 1
         };
-        total.Bind(TextBlock.TextProperty, new Binding("Total"));
+        total.Bind(TextBlock.TextProperty, new Binding("TotalFmt"));
         AutomationProperties.SetAutomationId(total, "rel-grade-total");
-        total.Bind(ToolTip.TipProperty, new Binding("TotalDica"));
+        total.Bind(ToolTip.TipProperty, new Binding("DicaDoTotal"));
         total.Classes.Add("grade-fixa-total");
         total.Bind(TextBlock.BackgroundProperty, total.GetResourceObservable("CartaoBrush"));
         linha.Children.Add(total);
@@ -98,7 +98,7 @@ public partial class RelatoriosView : UserControl
             Padding = new Thickness(0, 0, 4, 0),
             TextAlignment = TextAlignment.Right
         };
-        // The empty-path binding shows the item itself, so each entry in Valores is expected to
+        // The empty-path binding shows the item itself, so each entry in Celulas is expected to
         // already be display text.
         celula.Bind(TextBlock.TextProperty, new Binding());
         AutomationProperties.SetAutomationId(celula, "rel-grade-celula");
@@ -113,12 +113,12 @@ public partial class RelatoriosView : UserControl
     private static Control CriarCategoriaEvolucao()
     {
         var categoria = new CheckBox { Margin = new Thickness(0, 0, 16, 2) };
-        categoria.Bind(ContentControl.ContentProperty, new Binding("Nome"));
-        // Binds both ways by default, so ticking a box writes Selecionada back to the category's
+        categoria.Bind(ContentControl.ContentProperty, new Binding("Rotulo"));
+        // Binds both ways by default, so ticking a box writes Marcada back to the category's
         // view model.
-        categoria.Bind(ToggleButton.IsCheckedProperty, new Binding("Selecionada"));
+        categoria.Bind(ToggleButton.IsCheckedProperty, new Binding("Marcada"));
         AutomationProperties.SetAutomationId(categoria, "rel-evolucao-categoria");
-        categoria.Bind(AutomationProperties.NameProperty, new Binding("Nome"));
+        categoria.Bind(AutomationProperties.NameProperty, new Binding("Rotulo"));
         return categoria;
     }
 }

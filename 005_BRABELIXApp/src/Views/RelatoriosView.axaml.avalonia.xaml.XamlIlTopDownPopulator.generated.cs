@@ -26,30 +26,30 @@ namespace BRABELIX.App.Views
                 Margin = new Thickness(0, 2, 0, 2)
             };
 
-            var mes = CriarCelula(0, "Mes", "rel-fluxo-mes");
+            var mes = CriarCelula(0, "CompetenciaFmt", "rel-fluxo-mes");
             mes.Classes.Add("secundario");
             grid.Children.Add(mes);
 
-            var receita = CriarCelula(1, "Receita", "rel-fluxo-receita");
+            var receita = CriarCelula(1, "ReceitaFmt", "rel-fluxo-receita");
             receita.HorizontalAlignment = HorizontalAlignment.Right;
             grid.Children.Add(receita);
 
-            var despesa = CriarCelula(2, "Despesa", "rel-fluxo-despesa");
+            var despesa = CriarCelula(2, "DespesaFmt", "rel-fluxo-despesa");
             despesa.HorizontalAlignment = HorizontalAlignment.Right;
             grid.Children.Add(despesa);
 
-            var resultado = CriarCelula(3, "Resultado", "rel-fluxo-resultado");
+            var resultado = CriarCelula(3, "ResultadoFmt", "rel-fluxo-resultado");
             resultado.HorizontalAlignment = HorizontalAlignment.Right;
             // Only the result cell is a polite live region, so screen readers announce its changes
             // without interrupting.
             AutomationProperties.SetLiveSetting(resultado, AutomationLiveSetting.Polite);
             grid.Children.Add(resultado);
 
-            var movimento = CriarCelula(4, "Movimento", "rel-fluxo-movimento");
+            var movimento = CriarCelula(4, "MovimentoFmt", "rel-fluxo-movimento");
             movimento.HorizontalAlignment = HorizontalAlignment.Right;
             grid.Children.Add(movimento);
 
-            var previsto = CriarCelula(5, "Previsto", "rel-fluxo-previsto");
+            var previsto = CriarCelula(5, "PrevistoFmt", "rel-fluxo-previsto");
             previsto.HorizontalAlignment = HorizontalAlignment.Right;
             previsto.Classes.Add("secundario");
             grid.Children.Add(previsto);

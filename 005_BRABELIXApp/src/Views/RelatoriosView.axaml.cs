@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -19,10 +20,21 @@ public partial class RelatoriosView : UserControl
     private readonly TranslateTransform _fixaNome = new();
     private readonly TranslateTransform _fixaTotal = new();
 
+    /// <summary>As linhas das listas da página, montadas pelo código (CriarLinha*).</summary>
+    public static readonly FuncDataTemplate<LinhaFluxo> ModeloDoFluxo = new((_, _) => CriarLinhaFluxo());
+    public static readonly FuncDataTemplate<LinhaGasto> ModeloDoGasto = new((_, _) => CriarLinhaGasto());
+    public static readonly FuncDataTemplate<LinhaPatrimonio> ModeloDoPatrimonio = new((_, _) => CriarLinhaPatrimonio());
+    public static readonly FuncDataTemplate<NoDoFluxoVM> ModeloDaSaidaDoSankey = new((_, _) => CriarLinhaSankeySaida());
+    public static readonly FuncDataTemplate<LinhaDaGradeVM> ModeloDaGrade = new((_, _) => CriarLinhaGrade());
+    public static readonly FuncDataTemplate<object> ModeloDoCabecalho = new((_, _) => CriarCabecalhoGrade());
+    public static readonly FuncDataTemplate<object> ModeloDaCelula = new((_, _) => CriarCelulaGrade());
+    public static readonly FuncDataTemplate<CategoriaDaEvolucaoVM> ModeloDaCategoriaDaEvolucao = new((_, _) => CriarCategoriaEvolucao());
+    public static readonly FuncTemplate<Panel?> PainelDasCelulas = new(() => CriarPainelHorizontal());
+    public static readonly FuncTemplate<Panel?> PainelQueQuebra = new(() => CriarPainelQuebra());
+
     public RelatoriosView()
     {
         InitializeComponent();
-        LigarAtualizacao();
         // Ao entrar na janela, a página ganha o seletor nativo da janela, se ainda não tiver um.
         AttachedToVisualTree += (_, _) =>
         {
@@ -94,6 +106,7 @@ public partial class RelatoriosView : UserControl
         Desenhador.Ligar(this, "TelaFluxo", r.GraficoFluxo, 280);
         Desenhador.Ligar(this, "TelaPatrimonio", r.GraficoPatrimonio, 280);
         Desenhador.Ligar(this, "TelaSankey", r.GraficoSankey, 280);
+        Desenhador.Ligar(this, "TelaTendencia", r.GraficoTendencia, 160);
         Desenhador.Ligar(this, "TelaEvolucao", r.GraficoEvolucao, 280);
     }
 }
