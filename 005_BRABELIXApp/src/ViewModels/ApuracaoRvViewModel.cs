@@ -565,7 +565,7 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
     public bool SemOperacoes => !EhPorCpf && (Atual?.SemOperacoes ?? true);
 
     /// <summary>O consolidado apurado por CPF: um bloco para cada contribuinte.</summary>
-    public System.Collections.ObjectModel.ObservableCollection<BlocoRvDoCpf> PorCpf { get; }
+    public System.Collections.ObjectModel.ObservableCollection<BlocoRvDoCpf> PorCpf { get; } = new();
 
     public bool EhPorCpf => PorCpf.Count > 0;
 

@@ -33,6 +33,12 @@ public sealed class MetasViewModel : ViewModelBase
         _metas = new MetaRepository(conn);
         _aplic = new AplicacaoFinanceiraRepository(conn);
         _aporte = new AporteDaMeta(conn, hojeIso);
+        CriarCommand = new RelayCommand(Criar);
+        AlocarCommand = new RelayCommand(Alocar);
+        ConfirmarHorizonteCommand = new RelayCommand(ConfirmarHorizonte);
+        ConfirmarIndiceCommand = new RelayCommand(ConfirmarIndice);
+        PrepararResgateCommand = new RelayCommand(PrepararResgate);
+        ConfirmarResgateCommand = new RelayCommand(ConfirmarResgate);
         Recarregar();
     }
 
