@@ -41,10 +41,10 @@ namespace BRABELIX.App.Views
 
             var motivo = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
             DockPanel.SetDock(motivo, Dock.Top);
-            motivo.Bind(TextBlock.TextProperty, new Binding("MotivoBotoesTravados"));
+            motivo.Bind(TextBlock.TextProperty, new Binding("MotivoDaEscrita"));
             // The reason line takes up no space unless the bound text is non-empty. Both null and
             // "" hide it.
-            motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoBotoesTravados") { Converter = StringConverters.IsNotNullOrEmpty });
+            motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoDaEscrita") { Converter = StringConverters.IsNotNullOrEmpty });
             AutomationProperties.SetAutomationId(motivo, "ativos-motivo-escrita");
             AutomationProperties.SetName(motivo, "Por que os botões de gravar estão travados");
             painel.Children.Add(motivo);
@@ -71,17 +71,17 @@ namespace BRABELIX.App.Views
                 Margin = new Thickness(6, 0, 12, 0)
             };
             Grid.SetColumn(carimboSync, 1);
-            carimboSync.Bind(TextBlock.TextProperty, new Binding("UltimaAtualizacaoCatalogoTexto"));
-            carimboSync.Bind(ToolTip.TipProperty, new Binding("UltimaAtualizacaoCatalogoTexto"));
+            carimboSync.Bind(TextBlock.TextProperty, new Binding("CarimboCatalogo"));
+            carimboSync.Bind(ToolTip.TipProperty, new Binding("CarimboCatalogo"));
             AutomationProperties.SetAutomationId(carimboSync, "catalogo-carimbo-sync");
             linhaCatalogo.Children.Add(carimboSync);
 
             var atualizarCatalogo = new Button { Content = "Atualizar catálogo", Classes = { "link" }, VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(atualizarCatalogo, 2);
-            atualizarCatalogo.Bind(Button.CommandProperty, new Binding("AtualizarCatalogoCmd"));
+            atualizarCatalogo.Bind(Button.CommandProperty, new Binding("AtualizarCatalogoCommand"));
             // The "!" prefix negates the bound boolean, so refreshing the catalogue is blocked
             // while any action is running.
-            atualizarCatalogo.Bind(InputElement.IsEnabledProperty, new Binding("!AcaoEmAndamento"));
+            atualizarCatalogo.Bind(InputElement.IsEnabledProperty, new Binding("!Atualizando"));
             AutomationProperties.SetAutomationId(atualizarCatalogo, "catalogo-atualizar");
             AutomationProperties.SetName(atualizarCatalogo, "Atualizar catálogo");
             linhaCatalogo.Children.Add(atualizarCatalogo);
@@ -98,7 +98,7 @@ namespace BRABELIX.App.Views
             Grid.SetColumn(campoTermo, 0);
             campoTermo.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Código ou nome da empresa" });
             var termo = new TextBox { Watermark = "ex.: PETR" };
-            termo.Bind(TextBox.TextProperty, new Binding("FiltroTexto"));
+            termo.Bind(TextBox.TextProperty, new Binding("Termo"));
             AutomationProperties.SetAutomationId(termo, "ativo-termo");
             AutomationProperties.SetName(termo, "Código ou nome da empresa (ex.: PETR)");
             campoTermo.Children.Add(termo);
@@ -114,8 +114,8 @@ namespace BRABELIX.App.Views
                 PlaceholderText = "escolha a classe",
                 ItemTemplate = new FuncDataTemplate<string>((_, _) => MontarItemDaClasse())
             };
-            classe.Bind(ItemsControl.ItemsSourceProperty, new Binding("ClassesDoCatalogo"));
-            classe.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ClasseSelecionada"));
+            classe.Bind(ItemsControl.ItemsSourceProperty, new Binding("Classes"));
+            classe.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Classe"));
             AutomationProperties.SetAutomationId(classe, "ativo-classe");
             AutomationProperties.SetName(classe, "Classe do ativo");
             campoClasse.Children.Add(classe);
@@ -123,12 +123,12 @@ namespace BRABELIX.App.Views
 
             var criar = new Button { Content = "Criar o ativo", VerticalAlignment = VerticalAlignment.Bottom };
             Grid.SetColumn(criar, 2);
-            criar.Bind(InputElement.IsEnabledProperty, new Binding("BotoesHabilitados"));
-            criar.Bind(Button.CommandProperty, new Binding("IncluirAtivoCmd"));
+            criar.Bind(InputElement.IsEnabledProperty, new Binding("PodeEscrever"));
+            criar.Bind(Button.CommandProperty, new Binding("CriarCommand"));
             // In include mode the button is also enabled only through BotoesHabilitados, so a
             // visible but greyed button means writing is locked, and the reason shows in the
             // MotivoBotoesTravados footnote.
-            criar.Bind(Visual.IsVisibleProperty, new Binding("ModoDeIncluir"));
+            criar.Bind(Visual.IsVisibleProperty, new Binding("NaoEmEdicao"));
             AutomationProperties.SetAutomationId(criar, "ativo-criar");
             linhaEdicao.Children.Add(criar);
 
@@ -137,26 +137,26 @@ namespace BRABELIX.App.Views
             // ModoDeIncluir and EditandoEmAtivos are never both true; if they are, the two buttons
             // overlap.
             Grid.SetColumn(gravar, 2);
-            gravar.Bind(InputElement.IsEnabledProperty, new Binding("BotoesHabilitados"));
-            gravar.Bind(Button.CommandProperty, new Binding("SalvarEdicaoCmd"));
-            gravar.Bind(Visual.IsVisibleProperty, new Binding("EditandoEmAtivos"));
+            gravar.Bind(InputElement.IsEnabledProperty, new Binding("PodeEscrever"));
+            gravar.Bind(Button.CommandProperty, new Binding("SalvarEdicaoCommand"));
+            gravar.Bind(Visual.IsVisibleProperty, new Binding("EmEdicao"));
             AutomationProperties.SetAutomationId(gravar, "ativo-salvar-edicao");
             linhaEdicao.Children.Add(gravar);
 
             var cancelar = new Button { Content = "Cancelar", VerticalAlignment = VerticalAlignment.Bottom };
             Grid.SetColumn(cancelar, 3);
-            cancelar.Bind(Button.CommandProperty, new Binding("CancelarEdicaoCmd"));
-            cancelar.Bind(Visual.IsVisibleProperty, new Binding("EditandoEmAtivos"));
+            cancelar.Bind(Button.CommandProperty, new Binding("CancelarEdicaoCommand"));
+            cancelar.Bind(Visual.IsVisibleProperty, new Binding("EmEdicao"));
             AutomationProperties.SetAutomationId(cancelar, "ativo-cancelar-edicao");
             linhaEdicao.Children.Add(cancelar);
 
             var campoCnpj = new StackPanel { Classes = { "campo" }, HorizontalAlignment = HorizontalAlignment.Left };
-            campoCnpj.Bind(Visual.IsVisibleProperty, new Binding("EditandoEmAtivos"));
+            campoCnpj.Bind(Visual.IsVisibleProperty, new Binding("EmEdicao"));
             campoCnpj.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "CNPJ (do catálogo da CVM)" });
             var cnpj = new TextBox { IsReadOnly = true, Width = 220 };
             // OneWay matches the read-only box. The CNPJ comes from the catalogue and the user
             // never writes it back.
-            cnpj.Bind(TextBox.TextProperty, new Binding("CnpjEditado") { Mode = BindingMode.OneWay });
+            cnpj.Bind(TextBox.TextProperty, new Binding("CnpjDoEditado") { Mode = BindingMode.OneWay });
             AutomationProperties.SetAutomationId(cnpj, "ativo-cnpj");
             AutomationProperties.SetName(cnpj, "CNPJ do ativo, do catálogo da CVM (somente leitura)");
             campoCnpj.Children.Add(cnpj);
@@ -168,11 +168,11 @@ namespace BRABELIX.App.Views
                 Background = Brushes.Transparent,
                 ItemTemplate = new FuncDataTemplate<SugestaoAtivo>((_, _) => MontarItemDaSugestao())
             };
-            sugestoes.Bind(ItemsControl.ItemsSourceProperty, new Binding("SugestoesAtivo"));
+            sugestoes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sugestoes"));
             // Picking an item only selects it. The choice is applied by the "Usar a sugestão
             // escolhida" command below, which shows only together with the list.
-            sugestoes.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SugestaoAtivoSelecionada"));
-            sugestoes.Bind(Visual.IsVisibleProperty, new Binding("MostrandoSugestoesAtivo"));
+            sugestoes.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SugestaoSelecionada"));
+            sugestoes.Bind(Visual.IsVisibleProperty, new Binding("TemSugestoes"));
             AutomationProperties.SetAutomationId(sugestoes, "sugestoes-ativo");
             AutomationProperties.SetName(sugestoes, "Sugestões de ativo");
             // The accessible name of each suggestion item comes from NomeAcessivel on the item.
@@ -184,14 +184,14 @@ namespace BRABELIX.App.Views
             edicao.Children.Add(sugestoes);
 
             var usarSugestao = new Button { Content = "Usar a sugestão escolhida", HorizontalAlignment = HorizontalAlignment.Left };
-            usarSugestao.Bind(Button.CommandProperty, new Binding("UsarSugestaoAtivoCmd"));
-            usarSugestao.Bind(Visual.IsVisibleProperty, new Binding("MostrandoSugestoesAtivo"));
+            usarSugestao.Bind(Button.CommandProperty, new Binding("UsarSugestaoCommand"));
+            usarSugestao.Bind(Visual.IsVisibleProperty, new Binding("TemSugestoes"));
             AutomationProperties.SetAutomationId(usarSugestao, "ativo-usar-sugestao");
             edicao.Children.Add(usarSugestao);
 
             var avisoForaDoCatalogo = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
-            avisoForaDoCatalogo.Bind(TextBlock.TextProperty, new Binding("MensagemAvisoForaDoCatalogo"));
-            avisoForaDoCatalogo.Bind(Visual.IsVisibleProperty, new Binding("MostrandoAvisoForaDoCatalogo"));
+            avisoForaDoCatalogo.Bind(TextBlock.TextProperty, new Binding("AvisoForaDoCatalogo"));
+            avisoForaDoCatalogo.Bind(Visual.IsVisibleProperty, new Binding("ForaDoCatalogo"));
             AutomationProperties.SetAutomationId(avisoForaDoCatalogo, "aviso-fora-catalogo");
             // Polite live regions let screen readers announce a new result or warning without
             // interrupting speech.
@@ -199,8 +199,8 @@ namespace BRABELIX.App.Views
             edicao.Children.Add(avisoForaDoCatalogo);
 
             var resultado = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-            resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoAtivo"));
-            resultado.Bind(Visual.IsVisibleProperty, new Binding("ResultadoAtivo") { Converter = StringConverters.IsNotNullOrEmpty });
+            resultado.Bind(TextBlock.TextProperty, new Binding("Resultado"));
+            resultado.Bind(Visual.IsVisibleProperty, new Binding("Resultado") { Converter = StringConverters.IsNotNullOrEmpty });
             AutomationProperties.SetAutomationId(resultado, "ativo-resultado");
             AutomationProperties.SetLiveSetting(resultado, AutomationLiveSetting.Polite);
             edicao.Children.Add(resultado);
@@ -209,28 +209,28 @@ namespace BRABELIX.App.Views
             var caixaPendencia = new Border { Classes = { "card" }, Padding = new Thickness(12), Margin = new Thickness(0, 4, 0, 0) };
             // The notice box sits inside the edit stack, under the result line, and shows only
             // while HaPendencia is true.
-            caixaPendencia.Bind(Visual.IsVisibleProperty, new Binding("HaPendencia"));
+            caixaPendencia.Bind(Visual.IsVisibleProperty, new Binding("TemPendencia"));
             AutomationProperties.SetAutomationId(caixaPendencia, "pendencia-caixa");
             var pendencia = new StackPanel { Spacing = 8 };
             caixaPendencia.Child = pendencia;
 
             var pergunta = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            pergunta.Bind(TextBlock.TextProperty, new Binding("PerguntaPendencia"));
+            pergunta.Bind(TextBlock.TextProperty, new Binding("TextoDaPendencia"));
             AutomationProperties.SetAutomationId(pergunta, "pendencia-pergunta");
             pendencia.Children.Add(pergunta);
 
             var detalhe = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-            detalhe.Bind(TextBlock.TextProperty, new Binding("DetalhePendencia"));
+            detalhe.Bind(TextBlock.TextProperty, new Binding("EnvioDaPendencia"));
             AutomationProperties.SetAutomationId(detalhe, "pendencia-envio");
             pendencia.Children.Add(detalhe);
 
             var respostas = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             var aceitar = new Button { Content = "Sim, pode avisar" };
-            aceitar.Bind(Button.CommandProperty, new Binding("AceitarPendenciaCmd"));
+            aceitar.Bind(Button.CommandProperty, new Binding("AceitarPendenciaCommand"));
             AutomationProperties.SetAutomationId(aceitar, "pendencia-aceitar");
             respostas.Children.Add(aceitar);
             var recusar = new Button { Content = "Não enviar" };
-            recusar.Bind(Button.CommandProperty, new Binding("RecusarPendenciaCmd"));
+            recusar.Bind(Button.CommandProperty, new Binding("RecusarPendenciaCommand"));
             AutomationProperties.SetAutomationId(recusar, "pendencia-recusar");
             respostas.Children.Add(recusar);
             pendencia.Children.Add(respostas);
@@ -238,9 +238,9 @@ namespace BRABELIX.App.Views
 
             // Estado vazio
             var vazio = new EstadoVazio { FraseId = "vazio-ativos", Margin = new Thickness(0, 0, 0, 8) };
-            vazio.Bind(EstadoVazio.FraseProperty, new Binding("TextoDoEstadoVazioAtivos"));
+            vazio.Bind(EstadoVazio.FraseProperty, new Binding("MensagemVazio"));
             DockPanel.SetDock(vazio, Dock.Top);
-            vazio.Bind(Visual.IsVisibleProperty, new Binding("VazioAtivosVisivel"));
+            vazio.Bind(Visual.IsVisibleProperty, new Binding("Vazio"));
             painel.Children.Add(vazio);
 
             // Ações do ativo selecionado
@@ -249,22 +249,22 @@ namespace BRABELIX.App.Views
             // The selected-asset actions and the list header use the inverse of
             // VazioAtivosVisivel. That way the empty-state message and the list never show at the
             // same time.
-            acoes.Bind(Visual.IsVisibleProperty, new Binding("!VazioAtivosVisivel"));
+            acoes.Bind(Visual.IsVisibleProperty, new Binding("!Vazio"));
             painel.Children.Add(acoes);
 
             var linhaSelecionado = new WrapPanel { Classes = { "linha" } };
             linhaSelecionado.Children.Add(new TextBlock { Text = "Ativo selecionado:", VerticalAlignment = VerticalAlignment.Center, Classes = { "footnote" } });
 
             var editar = new Button { Content = "Editar o ativo" };
-            editar.Bind(Button.CommandProperty, new Binding("EditarAtivoCmd"));
-            editar.Bind(InputElement.IsEnabledProperty, new Binding("EditarAtivoHabilitado"));
+            editar.Bind(Button.CommandProperty, new Binding("EditarCommand"));
+            editar.Bind(InputElement.IsEnabledProperty, new Binding("PodeAgirNoSelecionado"));
             AutomationProperties.SetAutomationId(editar, "ativo-editar");
             linhaSelecionado.Children.Add(editar);
 
             var abrirConversao = new ToggleButton { Classes = { "detalhe" }, Content = "Conversão de classe", VerticalAlignment = VerticalAlignment.Center };
             // TwoWay lets the toggle both open the conversion area and show it closed when the
             // view model clears ConversaoClasseAberta.
-            abrirConversao.Bind(ToggleButton.IsCheckedProperty, new Binding("ConversaoClasseAberta") { Mode = BindingMode.TwoWay });
+            abrirConversao.Bind(ToggleButton.IsCheckedProperty, new Binding("MostrarConversao") { Mode = BindingMode.TwoWay });
             AutomationProperties.SetAutomationId(abrirConversao, "ativo-conversao-abrir");
             AutomationProperties.SetName(abrirConversao, "Registrar que um evento societário mudou a classe do ativo a partir de uma data");
             linhaSelecionado.Children.Add(abrirConversao);
@@ -283,9 +283,9 @@ namespace BRABELIX.App.Views
             AutomationProperties.SetAutomationId(painelMaisAcoes, "ativos-mais-acoes-painel");
 
             var inativar = new Button { Classes = { "secondary" } };
-            inativar.Bind(InputElement.IsEnabledProperty, new Binding("AcoesDoAtivoHabilitadas"));
-            inativar.Bind(ContentControl.ContentProperty, new Binding("RotuloInativarAtivo"));
-            inativar.Bind(Button.CommandProperty, new Binding("InativarAtivoCmd"));
+            inativar.Bind(InputElement.IsEnabledProperty, new Binding("PodeAgirNoSelecionado"));
+            inativar.Bind(ContentControl.ContentProperty, new Binding("RotuloInativar"));
+            inativar.Bind(Button.CommandProperty, new Binding("InativarCommand"));
             AutomationProperties.SetAutomationId(inativar, "ativo-inativar");
             AutomationProperties.SetName(inativar, "Inativar ou reativar o ativo selecionado — o histórico e a apuração ficam");
             painelMaisAcoes.Children.Add(inativar);
@@ -293,11 +293,11 @@ namespace BRABELIX.App.Views
             var abrirMover = new ToggleButton { Classes = { "detalhe" }, Content = "Mover a movimentação", VerticalAlignment = VerticalAlignment.Center };
             // TwoWay here too. The mover card itself binds to the same MoverMovimentacaoAberta, so
             // both stay in sync.
-            abrirMover.Bind(ToggleButton.IsCheckedProperty, new Binding("MoverMovimentacaoAberta") { Mode = BindingMode.TwoWay });
+            abrirMover.Bind(ToggleButton.IsCheckedProperty, new Binding("MostrarMudanca") { Mode = BindingMode.TwoWay });
             // Opening the move area depends on EditarAtivoHabilitado. The move button inside it
             // depends on AcoesDoAtivoHabilitadas, so an open card can still have a disabled
             // button.
-            abrirMover.Bind(InputElement.IsEnabledProperty, new Binding("EditarAtivoHabilitado"));
+            abrirMover.Bind(InputElement.IsEnabledProperty, new Binding("PodeAgirNoSelecionado"));
             AutomationProperties.SetAutomationId(abrirMover, "ativo-mover-abrir");
             AutomationProperties.SetName(abrirMover, "Mover as operações e os proventos do ativo selecionado para outro ativo da mesma classe");
             painelMaisAcoes.Children.Add(abrirMover);
@@ -312,8 +312,8 @@ namespace BRABELIX.App.Views
             };
             // The delete button asks for confirmation inside BotaoComPergunta before it runs
             // ExcluirAtivoCmd.
-            excluir.Bind(InputElement.IsEnabledProperty, new Binding("AcoesDoAtivoHabilitadas"));
-            excluir.Bind(BotaoComPergunta.CommandProperty, new Binding("ExcluirAtivoCmd"));
+            excluir.Bind(InputElement.IsEnabledProperty, new Binding("PodeAgirNoSelecionado"));
+            excluir.Bind(BotaoComPergunta.CommandProperty, new Binding("ExcluirCommand"));
             painelMaisAcoes.Children.Add(excluir);
             acoes.Children.Add(painelMaisAcoes);
 
@@ -322,7 +322,7 @@ namespace BRABELIX.App.Views
             // Panels docked to Top stack in the order they are added. The mover card therefore
             // appears above the conversion area, the filter and the list.
             DockPanel.SetDock(cartaoMover, Dock.Top);
-            cartaoMover.Bind(Visual.IsVisibleProperty, new Binding("MoverMovimentacaoAberta"));
+            cartaoMover.Bind(Visual.IsVisibleProperty, new Binding("MostrarMudanca"));
             var mover = new StackPanel { Spacing = 6 };
             cartaoMover.Child = mover;
             mover.Children.Add(new TextBlock { Text = "Mover a movimentação para o ativo certo", Classes = { "h3" } });
@@ -338,15 +338,15 @@ namespace BRABELIX.App.Views
             campoDestino.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Ativo que vai receber" });
             var destino = new ComboBox { MinWidth = 220 };
             destino.Bind(ItemsControl.ItemsSourceProperty, new Binding("DestinosDaMudanca"));
-            destino.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("MudancaDestino"));
+            destino.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("DestinoDaMudanca"));
             AutomationProperties.SetAutomationId(destino, "ativo-mover-destino");
             AutomationProperties.SetName(destino, "Ativo que vai receber a movimentação");
             campoDestino.Children.Add(destino);
             linhaMover.Children.Add(campoDestino);
 
             var moverMovimentacao = new Button { Content = "Mover a movimentação", Classes = { "primary" }, VerticalAlignment = VerticalAlignment.Bottom };
-            moverMovimentacao.Bind(Button.CommandProperty, new Binding("MoverMovimentacaoCmd"));
-            moverMovimentacao.Bind(InputElement.IsEnabledProperty, new Binding("AcoesDoAtivoHabilitadas"));
+            moverMovimentacao.Bind(Button.CommandProperty, new Binding("MoverMovimentacaoCommand"));
+            moverMovimentacao.Bind(InputElement.IsEnabledProperty, new Binding("PodeAgirNoSelecionado"));
             AutomationProperties.SetAutomationId(moverMovimentacao, "ativo-mover");
             linhaMover.Children.Add(moverMovimentacao);
             mover.Children.Add(linhaMover);
@@ -355,7 +355,7 @@ namespace BRABELIX.App.Views
             // Conversão de classe
             var conversao = new StackPanel { Spacing = 6, Margin = new Thickness(0, 0, 0, 8) };
             DockPanel.SetDock(conversao, Dock.Top);
-            conversao.Bind(Visual.IsVisibleProperty, new Binding("ConversaoClasseAberta"));
+            conversao.Bind(Visual.IsVisibleProperty, new Binding("MostrarConversao"));
             AutomationProperties.SetAutomationId(conversao, "ativo-conversao");
 
             var explica = new TextBlock
@@ -383,11 +383,11 @@ namespace BRABELIX.App.Views
                 MinWidth = 110,
                 ItemTemplate = new FuncDataTemplate<string>((_, _) => MontarItemDaNovaClasse())
             };
-            novaClasse.Bind(ItemsControl.ItemsSourceProperty, new Binding("ClassesDoCatalogo"));
+            novaClasse.Bind(ItemsControl.ItemsSourceProperty, new Binding("Classes"));
             // The new-class choice uses the same ClassesDoCatalogo as the edit field but binds a
             // separate selection, so choosing a conversion target leaves the edited asset's class
             // unchanged.
-            novaClasse.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ConversaoClasseDestino"));
+            novaClasse.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("NovaClasseDaConversao"));
             AutomationProperties.SetAutomationId(novaClasse, "ativo-conversao-classe");
             AutomationProperties.SetName(novaClasse, "Classe que o ativo passa a ter depois do evento");
             campoNovaClasse.Children.Add(novaClasse);
@@ -396,7 +396,7 @@ namespace BRABELIX.App.Views
             var campoData = new StackPanel { Classes = { "campo" } };
             campoData.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "A partir de" });
             var dataConversao = new TextBox { Width = 130, Watermark = "dd/mm/aaaa" };
-            dataConversao.Bind(TextBox.TextProperty, new Binding("ConversaoData"));
+            dataConversao.Bind(TextBox.TextProperty, new Binding("DataDaConversao"));
             // The date mask is attached behaviour on the text box. The view model still gets a
             // plain string in the form dd/mm/aaaa.
             MascaraDeData.SetLigada(dataConversao, true);
@@ -406,24 +406,24 @@ namespace BRABELIX.App.Views
             linhaConversao.Children.Add(campoData);
 
             var registrar = new Button { Classes = { "primary" }, Content = "Registrar a conversão", VerticalAlignment = VerticalAlignment.Bottom };
-            registrar.Bind(InputElement.IsEnabledProperty, new Binding("BotoesHabilitados"));
-            registrar.Bind(Button.CommandProperty, new Binding("RegistrarConversaoClasseCmd"));
+            registrar.Bind(InputElement.IsEnabledProperty, new Binding("PodeEscrever"));
+            registrar.Bind(Button.CommandProperty, new Binding("ConverterClasseCommand"));
             AutomationProperties.SetAutomationId(registrar, "ativo-conversao-registrar");
             linhaConversao.Children.Add(registrar);
 
             var desfazer = new Button { Content = "Desfazer a última conversão", Classes = { "secondary" }, VerticalAlignment = VerticalAlignment.Bottom };
-            desfazer.Bind(InputElement.IsEnabledProperty, new Binding("BotoesHabilitados"));
+            desfazer.Bind(InputElement.IsEnabledProperty, new Binding("PodeEscrever"));
             // The undo button and the conversions list share MostrandoDesfazerClasseo, so they
             // appear and disappear together.
-            desfazer.Bind(Button.CommandProperty, new Binding("DesfazerClasseoCmd"));
-            desfazer.Bind(Visual.IsVisibleProperty, new Binding("MostrandoDesfazerClasseo"));
+            desfazer.Bind(Button.CommandProperty, new Binding("DesfazerConversaoCommand"));
+            desfazer.Bind(Visual.IsVisibleProperty, new Binding("TemConversoes"));
             AutomationProperties.SetAutomationId(desfazer, "ativo-conversao-desfazer");
             linhaConversao.Children.Add(desfazer);
             conversao.Children.Add(linhaConversao);
 
             var conversoes = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-            conversoes.Bind(TextBlock.TextProperty, new Binding("TextoDasMudancasClasseo"));
-            conversoes.Bind(Visual.IsVisibleProperty, new Binding("MostrandoDesfazerClasseo"));
+            conversoes.Bind(TextBlock.TextProperty, new Binding("ConversoesTxt"));
+            conversoes.Bind(Visual.IsVisibleProperty, new Binding("TemConversoes"));
             AutomationProperties.SetAutomationId(conversoes, "ativo-conversoes");
             conversao.Children.Add(conversoes);
             painel.Children.Add(conversao);
@@ -433,16 +433,16 @@ namespace BRABELIX.App.Views
             DockPanel.SetDock(linhaFiltro, Dock.Top);
             // The filter line shows only while MostrandoTodosAtivos is true, which is the flag for
             // when there is a filter to clear.
-            linhaFiltro.Bind(Visual.IsVisibleProperty, new Binding("MostrandoTodosAtivos"));
+            linhaFiltro.Bind(Visual.IsVisibleProperty, new Binding("TemFiltro"));
 
             var textoFiltro = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 760, VerticalAlignment = VerticalAlignment.Center };
-            textoFiltro.Bind(TextBlock.TextProperty, new Binding("TextoDoFiltroAtivos"));
+            textoFiltro.Bind(TextBlock.TextProperty, new Binding("FiltroTxt"));
             AutomationProperties.SetAutomationId(textoFiltro, "ativos-filtro-txt");
             AutomationProperties.SetLiveSetting(textoFiltro, AutomationLiveSetting.Polite);
             linhaFiltro.Children.Add(textoFiltro);
 
             var mostrarTodos = new Button { Classes = { "link" }, Content = "Mostrar todos os ativos", VerticalAlignment = VerticalAlignment.Center };
-            mostrarTodos.Bind(Button.CommandProperty, new Binding("MostrarTodosAtivosCmd"));
+            mostrarTodos.Bind(Button.CommandProperty, new Binding("MostrarTodosOsAtivosCommand"));
             AutomationProperties.SetAutomationId(mostrarTodos, "ativos-filtro-limpar");
             AutomationProperties.SetName(mostrarTodos, "Tirar o filtro e mostrar todos os ativos");
             linhaFiltro.Children.Add(mostrarTodos);
@@ -451,7 +451,7 @@ namespace BRABELIX.App.Views
             // Cabeçalho da lista
             var cabecalhoLista = new Grid { ColumnDefinitions = new ColumnDefinitions("110,70,2*,150,*,130"), Margin = new Thickness(12, 0, 12, 2) };
             DockPanel.SetDock(cabecalhoLista, Dock.Top);
-            cabecalhoLista.Bind(Visual.IsVisibleProperty, new Binding("!VazioAtivosVisivel"));
+            cabecalhoLista.Bind(Visual.IsVisibleProperty, new Binding("!Vazio"));
             AutomationProperties.SetAutomationId(cabecalhoLista, "lista-ativos-cabecalho");
 
             // Titles from column 3 on get an 8-pixel indent to line up with row cells that carry
@@ -483,8 +483,8 @@ namespace BRABELIX.App.Views
             // MaxHeight 640 gives the list its own scroll inside the outer ScrollViewer. Without a
             // limit, the outer scroller would give the list unlimited height and it would lose its
             // own scrolling.
-            lista.Bind(ItemsControl.ItemsSourceProperty, new Binding("AtivosVisiveis"));
-            lista.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("AtivoSelecionado"));
+            lista.Bind(ItemsControl.ItemsSourceProperty, new Binding("Ativos"));
+            lista.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Selecionado"));
             AutomationProperties.SetAutomationId(lista, "lista-ativos");
             AutomationProperties.SetName(lista, "Lista de ativos");
             lista.Styles.Add(new Style(x => x.OfType<ListBoxItem>())

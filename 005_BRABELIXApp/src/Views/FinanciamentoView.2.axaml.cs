@@ -41,8 +41,8 @@ public partial class FinanciamentoView : UserControl
         {
             Classes = { "footnote" },
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding("MotivoEscritaTravada"),
-            [!Visual.IsVisibleProperty] = new Binding("MotivoEscritaTravada")
+            [!TextBlock.TextProperty] = new Binding("MotivoDaEscrita"),
+            [!Visual.IsVisibleProperty] = new Binding("MotivoDaEscrita")
             {
                 Converter = StringConverters.IsNotNullOrEmpty,
             },
@@ -72,7 +72,7 @@ public partial class FinanciamentoView : UserControl
         {
             Width = 150d,
             Watermark = "ex.: 30000,00",
-            [!TextBox.TextProperty] = new Binding("PrincipalTexto"),
+            [!TextBox.TextProperty] = new Binding("PrincipalTxt"),
         };
         MascaraDeDinheiro.SetLigada(principal, true);
         AutomationProperties.SetAutomationId(principal, "fin-principal");
@@ -83,7 +83,7 @@ public partial class FinanciamentoView : UserControl
         {
             Width = 120d,
             Watermark = "ex.: 1,20",
-            [!TextBox.TextProperty] = new Binding("TaxaTexto"),
+            [!TextBox.TextProperty] = new Binding("TaxaMensalTxt"),
         };
         AutomationProperties.SetAutomationId(taxa, "fin-taxa");
         AutomationProperties.SetName(taxa, "Taxa mensal em porcento");
@@ -93,7 +93,7 @@ public partial class FinanciamentoView : UserControl
         {
             Width = 110d,
             Watermark = "ex.: 36",
-            [!TextBox.TextProperty] = new Binding("PrazoTexto"),
+            [!TextBox.TextProperty] = new Binding("PrazoTxt"),
         };
         AutomationProperties.SetAutomationId(prazo, "fin-prazo");
         AutomationProperties.SetName(prazo, "Prazo em meses");
@@ -103,7 +103,7 @@ public partial class FinanciamentoView : UserControl
         {
             Width = 150d,
             [!ItemsControl.ItemsSourceProperty] = new Binding("Sistemas"),
-            [!ComboBox.SelectedItemProperty] = new Binding("SistemaSelecionado"),
+            [!ComboBox.SelectedItemProperty] = new Binding("SistemaEscolhido"),
         };
         AutomationProperties.SetAutomationId(sistema, "fin-sistema");
         AutomationProperties.SetName(sistema, "Sistema de amortização");
@@ -113,7 +113,7 @@ public partial class FinanciamentoView : UserControl
         {
             Classes = { "primary" },
             Content = "Gerar tabela",
-            [!Button.CommandProperty] = new Binding("GerarTabelaCommand"),
+            [!Button.CommandProperty] = new Binding("GerarCommand"),
             VerticalAlignment = VerticalAlignment.Bottom,
         };
         AutomationProperties.SetAutomationId(gerar, "fin-gerar");
@@ -133,7 +133,7 @@ public partial class FinanciamentoView : UserControl
         {
             Width = 240d,
             Watermark = "ex.: Consignado 2026",
-            [!TextBox.TextProperty] = new Binding("DescricaoEmprestimo"),
+            [!TextBox.TextProperty] = new Binding("EmpDescricao"),
         };
         AutomationProperties.SetAutomationId(descricao, "emp-descricao");
         AutomationProperties.SetName(descricao, "Nome do empréstimo");
@@ -143,7 +143,7 @@ public partial class FinanciamentoView : UserControl
         {
             Width = 150d,
             Watermark = "dd/mm/aaaa",
-            [!TextBox.TextProperty] = new Binding("InicioTexto"),
+            [!TextBox.TextProperty] = new Binding("EmpDataInicio"),
         };
         AutomationProperties.SetAutomationId(inicio, "emp-inicio");
         AutomationProperties.SetName(inicio, "Data de início do contrato");
@@ -155,8 +155,8 @@ public partial class FinanciamentoView : UserControl
         var conta = new ComboBox
         {
             Width = 200d,
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Contas"),
-            [!ComboBox.SelectedIndexProperty] = new Binding("ContaIndice"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("RotulosDeContaPagadora"),
+            [!ComboBox.SelectedIndexProperty] = new Binding("ContaPagadoraEscolhida"),
         };
         AutomationProperties.SetAutomationId(conta, "emp-conta");
         AutomationProperties.SetName(conta, "Conta pagadora das parcelas");
@@ -191,9 +191,9 @@ public partial class FinanciamentoView : UserControl
         // the focus on the first simulation field.
         raiz.Children.Add(new EstadoVazio
         {
-            [!EstadoVazio.FraseProperty] = new Binding("FraseVazia"),
+            [!EstadoVazio.FraseProperty] = new Binding("MensagemVazio"),
             FraseId = "vazio-financiamento",
-            [!Visual.IsVisibleProperty] = new Binding("MostrarVazio"),
+            [!Visual.IsVisibleProperty] = new Binding("Vazio"),
             Rotulo = "Simular o primeiro financiamento",
             FocoId = "fin-principal",
         });
@@ -202,14 +202,14 @@ public partial class FinanciamentoView : UserControl
         {
             Text = "Financiamentos de bens",
             Classes = { "h3" },
-            [!Visual.IsVisibleProperty] = new Binding("TemBens"),
+            [!Visual.IsVisibleProperty] = new Binding("TemFinanciamentosDeBens"),
         });
 
         // The template ignores the item and the namespace scope and builds a fresh row each time;
         // the row gets its data through the inherited DataContext.
         var bens = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Bens"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("FinanciamentosDeBens"),
             ItemTemplate = new FuncDataTemplate<FinanciamentoDeBemLinhaVM>((_, _) => CriarLinhaFinanciamento()),
         };
         AutomationProperties.SetAutomationId(bens, "fin-bens-lista");
@@ -218,7 +218,7 @@ public partial class FinanciamentoView : UserControl
         raiz.Children.Add(new Border
         {
             Classes = { "card" },
-            [!Visual.IsVisibleProperty] = new Binding("TemBens"),
+            [!Visual.IsVisibleProperty] = new Binding("TemFinanciamentosDeBens"),
             Child = bens,
         });
 
@@ -230,7 +230,7 @@ public partial class FinanciamentoView : UserControl
         AutomationProperties.SetAutomationId(encerrados, "emp-encerrados");
         encerrados.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("TituloEncerrados"),
+            [!TextBlock.TextProperty] = new Binding("TituloDosEncerrados"),
             Classes = { "h3" },
             TextWrapping = TextWrapping.Wrap,
         });
@@ -238,7 +238,7 @@ public partial class FinanciamentoView : UserControl
         // template.
         encerrados.Children.Add(new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Encerrados"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("EmprestimosEncerrados"),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => CriarLinhaDeEncerrado()),
         });
         raiz.Children.Add(encerrados);
@@ -271,7 +271,7 @@ public partial class FinanciamentoView : UserControl
             Classes = { "card" },
             Child = new ExtratoTroncoView
             {
-                [!StyledElement.DataContextProperty] = new Binding("Extrato"),
+                [!StyledElement.DataContextProperty] = new Binding("Tronco"),
             },
         });
     }

@@ -73,9 +73,9 @@ public partial class FinanciamentoView : UserControl
         acoes.Children.Add(excluir);
         // PodeEditar is read from the list's view-model, not from the item. It enables or disables
         // the delete link on every row at once.
-        excluir.Bind(InputElement.IsEnabledProperty, DoFinanciamento("PodeEditar"));
+        excluir.Bind(InputElement.IsEnabledProperty, DoFinanciamento("PodeEscrever"));
         excluir.Bind(Button.CommandProperty, DoFinanciamento("PedirExclusaoCommand"));
-        excluir.Bind(Button.CommandParameterProperty, new Binding("Id"));
+        excluir.Bind(Button.CommandParameterProperty, new Binding("ContratoId"));
         ToolTip.SetTip(excluir, "Exclui um financiamento criado errado, com as parcelas e os compromissos da agenda — pede confirmação");
         AutomationProperties.SetAutomationId(excluir, "fin-bem-excluir");
         AutomationProperties.SetName(excluir, "Excluir este financiamento criado errado");
@@ -108,7 +108,7 @@ public partial class FinanciamentoView : UserControl
         confirmar.Classes.Add("danger");
         botoes.Children.Add(confirmar);
         confirmar.Bind(Button.CommandProperty, DoFinanciamento("ConfirmarExclusaoCommand"));
-        confirmar.Bind(Button.CommandParameterProperty, new Binding("Id"));
+        confirmar.Bind(Button.CommandParameterProperty, new Binding("ContratoId"));
         AutomationProperties.SetAutomationId(confirmar, "fin-bem-confirmar");
         AutomationProperties.SetName(confirmar, "Confirmar a exclusão deste financiamento");
 

@@ -33,7 +33,7 @@ public partial class FinanciamentoView : UserControl
             CornerRadius = new CornerRadius(4),
         };
         // The highlight class follows the row's Destaque property, and the style above paints it.
-        linha.BindClass("destaque", new Binding("Destaque"), null);
+        linha.BindClass("destaque", new Binding("Destacado"), null);
         AutomationProperties.SetAutomationId(linha, "emp-linha");
         // The style sits in the row's own Styles. It applies to this Border and to any inner
         // Border that gets the "destaque" class. confirmacao uses "card", so it keeps its own
@@ -72,7 +72,7 @@ public partial class FinanciamentoView : UserControl
         Grid.SetColumn(gestos, 1);
         // This is the negation of the binding on confirmacao below. Either the actions or the
         // confirmation show, never both, so a second action cannot start over an open question.
-        gestos.Bind(Visual.IsVisibleProperty, new Binding("!EmConfirmacao"));
+        gestos.Bind(Visual.IsVisibleProperty, new Binding("!TemPergunta"));
 
         var voltarAoSaldo = BotaoDoContrato("Voltar ao saldo calculado", "VoltarAoSaldoCalculadoCommand",
             "Descarta o saldo informado pela instituição: o saldo devedor volta a ser calculado pelas parcelas pagas",
@@ -140,7 +140,7 @@ public partial class FinanciamentoView : UserControl
         Grid.SetRow(confirmacao, 1);
         Grid.SetColumnSpan(confirmacao, 2);
         confirmacao.Classes.Add("card");
-        confirmacao.Bind(Visual.IsVisibleProperty, new Binding("EmConfirmacao"));
+        confirmacao.Bind(Visual.IsVisibleProperty, new Binding("TemPergunta"));
         AutomationProperties.SetAutomationId(confirmacao, "emp-confirmacao");
         var corpo = new StackPanel { Spacing = 6 };
         confirmacao.Child = corpo;
@@ -154,7 +154,7 @@ public partial class FinanciamentoView : UserControl
         formulario.Classes.Add("linha");
         // The form is visible only for actions that need data. For the others, the question and
         // the two buttons are enough.
-        formulario.Bind(Visual.IsVisibleProperty, new Binding("FormularioVisivel"));
+        formulario.Bind(Visual.IsVisibleProperty, new Binding("TemFormulario"));
         AutomationProperties.SetAutomationId(formulario, "emp-formulario");
 
         var data = new TextBox { Width = 150, Watermark = "dd/mm/aaaa" };
@@ -193,7 +193,7 @@ public partial class FinanciamentoView : UserControl
         var campoDoEfeito = Campo("Efeito no contrato", efeito);
         // Visibility is set on the whole field, so the label disappears together with the combo
         // box.
-        campoDoEfeito.Bind(Visual.IsVisibleProperty, new Binding("EfeitoVisivel"));
+        campoDoEfeito.Bind(Visual.IsVisibleProperty, new Binding("TemEfeitoDaAmortizacao"));
         formulario.Children.Add(campoDoEfeito);
 
         var observacao = new TextBox { Width = 260, Watermark = "ex.: boleto de janeiro" };
@@ -203,17 +203,17 @@ public partial class FinanciamentoView : UserControl
         var campoDaObservacao = Campo("Observação (opcional)", observacao);
         // The same applies to the note: the field is hidden as a whole when ObservacaoVisivel is
         // false.
-        campoDaObservacao.Bind(Visual.IsVisibleProperty, new Binding("ObservacaoVisivel"));
+        campoDaObservacao.Bind(Visual.IsVisibleProperty, new Binding("TemObservacao"));
         formulario.Children.Add(campoDaObservacao);
         corpo.Children.Add(formulario);
 
         var botoes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var confirmar = new Button();
         confirmar.Classes.Add("primary");
-        confirmar.Bind(ContentControl.ContentProperty, new Binding("TextoDoConfirmar"));
+        confirmar.Bind(ContentControl.ContentProperty, new Binding("RotuloDoSim"));
         // Confirm is not tied to Livre: it must stay clickable while the screen is busy with the
         // action this row asked for.
-        confirmar.Bind(Button.CommandProperty, DaLista("ConfirmarCommand"));
+        confirmar.Bind(Button.CommandProperty, DaLista("ConfirmarEmprestimoCommand"));
         // Confirm sends the Id so the screen knows which row's pending action to carry out. Cancel
         // passes no parameter, so it acts on whatever confirmation is open.
         confirmar.Bind(Button.CommandParameterProperty, new Binding("Id"));
@@ -222,7 +222,7 @@ public partial class FinanciamentoView : UserControl
         botoes.Children.Add(confirmar);
         var cancelar = new Button { Content = "Cancelar" };
         cancelar.Classes.Add("secondary");
-        cancelar.Bind(Button.CommandProperty, DaLista("CancelarCommand"));
+        cancelar.Bind(Button.CommandProperty, DaLista("CancelarEmprestimoCommand"));
         AutomationProperties.SetAutomationId(cancelar, "emp-cancelar");
         AutomationProperties.SetName(cancelar, "Cancelar sem alterar nada");
         botoes.Children.Add(cancelar);

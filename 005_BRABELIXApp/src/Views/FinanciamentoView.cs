@@ -24,7 +24,7 @@ public partial class FinanciamentoView : Avalonia.Controls.UserControl
             // leaves.
             DockPanel.SetDock(desfazer, Dock.Right);
             desfazer.Rotulo = "Desfazer o pagamento";
-            desfazer.Bind(Visual.IsVisibleProperty, new Binding("EstaPaga"));
+            desfazer.Bind(Visual.IsVisibleProperty, new Binding("Paga"));
             desfazer.ClasseDoBotao = "muted";
             // The row's DataContext is the instalment item, so the command is looked up on the
             // nearest UserControl's DataContext, the view model.
@@ -36,7 +36,7 @@ public partial class FinanciamentoView : Avalonia.Controls.UserControl
                 }
             });
             // The command receives the instalment to reopen, not the row item.
-            desfazer.Bind(BotaoComPergunta.CommandParameterProperty, new Binding("Parcela"));
+            desfazer.Bind(BotaoComPergunta.CommandParameterProperty, new Binding("Id"));
             desfazer.BotaoId = "emp-desfazer-pagamento";
             desfazer.NomeAcessivel = "Desfazer o pagamento desta parcela";
             desfazer.Pergunta = "Desfazer este pagamento? A parcela volta a ficar em aberto, e o que ele lançou no extrato sai.";
@@ -44,7 +44,7 @@ public partial class FinanciamentoView : Avalonia.Controls.UserControl
 
             var texto = new TextBlock();
             linha.Children.Add(texto);
-            texto.Bind(TextBlock.TextProperty, new Binding("Descricao"));
+            texto.Bind(TextBlock.TextProperty, new Binding("Frase"));
             texto.Classes.Add("footnote");
             texto.VerticalAlignment = VerticalAlignment.Center;
             AutomationProperties.SetAutomationId(texto, "emp-parcela");
