@@ -13,19 +13,11 @@ namespace BRABELIX.App.Views;
 public partial class CockpitView : UserControl
 {
     /// <summary>
-    /// Built in code rather than XAML; each row binds by path "Nome", "SaldoFormatado" and
-    /// "SaldoNegativo", so those names must match the row view model's properties.
+    /// Built in code rather than XAML; each row binds by path "Nome", "SaldoFmt" and
+    /// "Negativo", so those names must match the row view model's properties (CockpitConta).
     /// </summary>
     public static readonly FuncDataTemplate<object> LinhaContaTemplate =
         new((_, _) => BuildLinhaConta());
-
-    public CockpitView()
-    {
-        InitializeComponent();
-        // Without focus the view receives no KeyDown, and the shortcuts would not fire.
-        Focusable = true;
-        KeyDown += OnKeyDown;
-    }
 
     // Linha da tabela de contas: nome à esquerda, saldo à direita.
     private static Control BuildLinhaConta()
@@ -39,12 +31,12 @@ public partial class CockpitView : UserControl
 
         var saldo = new TextBlock();
         Grid.SetColumn(saldo, 1);
-        saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFormatado"));
+        saldo.Bind(TextBlock.TextProperty, new Binding("SaldoFmt"));
         saldo.Margin = new Thickness(12, 0, 0, 0);
         saldo.TextAlignment = TextAlignment.Right;
-        // The "neg" class is toggled by SaldoNegativo, so styles targeting it mark negative
+        // The "neg" class is toggled by Negativo, so styles targeting it mark negative
         // balances.
-        saldo.BindClass("neg", new Binding("SaldoNegativo"), null);
+        saldo.BindClass("neg", new Binding("Negativo"), null);
         AutomationProperties.SetAutomationId(saldo, "cockpit-conta-saldo");
 
         // The name column takes the remaining width and the balance column sizes to its text, so
@@ -56,31 +48,5 @@ public partial class CockpitView : UserControl
         var border = new Border { Child = grid };
         border.Classes.Add("linha-tabela");
         return border;
-    }
-
-    private void OnKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (DataContext is not CockpitViewModel vm) return;
-
-        switch (e.Key)
-        {
-            case Key.L:
-                vm.LancarContaCommand.Execute(null);
-                e.Handled = true;
-                break;
-            case Key.N:
-                vm.NovaConferenciaCommand.Execute(null);
-                e.Handled = true;
-                break;
-            case Key.Q:
-                vm.QuitarContaCommand.Execute(null);
-                e.Handled = true;
-                break;
-            // Only F requires Alt; L, N and Q fire with any modifier held.
-            case Key.F when e.KeyModifiers == KeyModifiers.Alt:
-                vm.FinalizarCommand.Execute(null);
-                e.Handled = true;
-                break;
-        }
     }
 }
