@@ -6,6 +6,7 @@ using BRABELIX.Data.Domain;
 using BRABELIX.Data.Infra;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Data.Services;
+using BRABELIX.Vocabulario;
 using Microsoft.Data.Sqlite;
 
 namespace BRABELIX.Import.B3;
@@ -221,6 +222,194 @@ public sealed class B3ImportService
             De = linhas.Count == 0 ? null : linhas.Min(l => l.DataIso),
             Ate = linhas.Count == 0 ? null : linhas.Max(l => l.DataIso),
         };
+    }
+
+    /// Grava o que a prévia marcou para entrar, numa origem só ("b3"): as compras e vendas como
+    /// operações (cada instituição na sua conta), os proventos, as operações de cripto (na
+    /// custódia escolhida), os movimentos e as posições das aplicações, a custódia da B3 e, por
+    /// fim, os contratos de aluguel. Cada linha gravada fica em b3_linha_importada, e a mesma
+    /// linha lida de novo vira duplicata.
+    public ResultadoB3 Confirmar(B3Previa previa, long? contaId)
+    {
+        var r = new ResultadoB3();
+        var aGravar = previa.Itens.Where(i => i.Incluir && i.Status == StatusB3.Importavel).ToList();
+        if (aGravar.Count == 0) return r;
+        var inv = CultureInfo.InvariantCulture;
+        var gravadas = new List<string>();
+        var alugueis = new List<LinhaB3>();
+        Atomico.Executar(_conn, "importar_b3", () =>
+        {
+            var origem = _origens.Inserir(OrigemImport.Nova(TipoOrigem, previa.ArquivoNome, previa.ArquivoHash));
+            r.OrigemId = origem.Id;
+            var contas = ContasDasInstituicoes(aGravar, contaId, r);
+            var pessoa = contaId is { } c0 ? _conn.ExecuteScalar<long?>("SELECT pessoa_id FROM conta WHERE id=@c0", new { c0 }) : null;
+            // Os resgates gravados por aplicação, para o rendimento do fechamento no fim.
+            var resgatadas = new Dictionary<long, string>();
+            var comPosicao = new HashSet<long>();
+            foreach (var i in aGravar)
+            {
+                var l = i.Linha;
+                switch (l.Destino)
+                {
+                    case DestinoB3.Compra or DestinoB3.Venda when l.Quantidade is > 0:
+                    {
+                        var (ativo, criado) = Pipeline.AtivoDoArquivo.Garantir(_conn, l.Ticker, r.ClassesPresumidas);
+                        if (criado) r.AtivosCriados++;
+                        var preco = l.PrecoUnitario ?? Math.Round((l.Valor ?? 0) / l.Quantidade.Value, 8);
+                        var conta = contas.TryGetValue(ChaveDaInstituicao(l.Instituicao), out var daInstituicao) ? daInstituicao : contaId;
+                        _operacoes.Inserir(Operacao.Nova(ativo.Id, l.Destino == DestinoB3.Compra ? "compra" : "venda", l.DataIso,
+                            l.Quantidade.Value, preco, l.Custos ?? 0m, conta, origem.Id));
+                        r.Operacoes++;
+                        if (r.PrimeiraDataRv is null || string.CompareOrdinal(l.DataIso, r.PrimeiraDataRv) < 0) r.PrimeiraDataRv = l.DataIso;
+                        break;
+                    }
+                    case DestinoB3.Dividendo or DestinoB3.Jcp or DestinoB3.Rendimento:
+                    {
+                        var (ativo, criado) = Pipeline.AtivoDoArquivo.Garantir(_conn, l.Ticker, r.ClassesPresumidas);
+                        if (criado) r.AtivosCriados++;
+                        var (tipo, bruto, ir) = Provento(l);
+                        _proventos.Inserir(BRABELIX.Data.Domain.Provento.Novo(ativo.Id, tipo, l.DataIso, bruto, ir, origem.Id));
+                        r.Proventos++;
+                        break;
+                    }
+                    case DestinoB3.CriptoCompra or DestinoB3.CriptoVenda when l.Quantidade is > 0:
+                    {
+                        // Sem a custódia escolhida a operação não entra: ela decide a apuração.
+                        if (!CustodiaCripto.Existe(previa.CustodiaCripto)) { r.CriptoSemCustodia++; continue; }
+                        var simbolo = l.Ticker.Trim().ToUpperInvariant();
+                        var criptoId = _conn.ExecuteScalar<long?>("SELECT id FROM cripto_ativo WHERE upper(simbolo)=@simbolo", new { simbolo })
+                            ?? new CriptoAtivoRepository(_conn).Inserir(CriptoAtivo.Novo(simbolo, l.Produto)).Id;
+                        var preco = l.PrecoUnitario ?? Math.Round((l.Valor ?? 0) / l.Quantidade.Value, 8);
+                        new CriptoOperacaoRepository(_conn).Inserir(CriptoOperacao.Nova(criptoId,
+                            l.Destino == DestinoB3.CriptoCompra ? "compra" : "venda", l.DataIso, l.Quantidade.Value, preco,
+                            l.Custos ?? 0m, l.Instituicao, origem.Id, previa.CustodiaCripto) with { PessoaId = pessoa });
+                        r.Cripto++;
+                        if (r.PrimeiraDataCripto is null || string.CompareOrdinal(l.DataIso, r.PrimeiraDataCripto) < 0) r.PrimeiraDataCripto = l.DataIso;
+                        break;
+                    }
+                    case DestinoB3.AporteAplicacao or DestinoB3.ResgateAplicacao or DestinoB3.IrAplicacao or DestinoB3.PosicaoAplicacao:
+                    {
+                        var aplicacao = AplicacaoDaLinha(l, contaId, origem.Id, r);
+                        if (aplicacao is null) continue;
+                        if (l.Destino == DestinoB3.PosicaoAplicacao)
+                        {
+                            PosicaoInformada.Registrar(_conn, aplicacao.Value, l.Valor ?? 0m, l.DataIso);
+                            comPosicao.Add(aplicacao.Value);
+                            r.PosicoesInformadas++;
+                            break;
+                        }
+                        new EventoAplicacaoRepository(_conn).Inserir(EventoAplicacao.Novo(aplicacao.Value, TipoDoEvento(l.Destino), l.DataIso, l.Valor ?? 0m, origem.Id));
+                        r.EventosDeAplicacao++;
+                        if (l.Destino == DestinoB3.ResgateAplicacao && !l.EhPrevidencia
+                            && (!resgatadas.TryGetValue(aplicacao.Value, out var ultimo) || string.CompareOrdinal(l.DataIso, ultimo) > 0))
+                            resgatadas[aplicacao.Value] = l.DataIso;
+                        break;
+                    }
+                    case DestinoB3.CustodiaB3:
+                        _conn.Execute(
+                            "INSERT OR IGNORE INTO custodia_b3(data, ticker, instituicao, quantidade, preco, valor, cpf, origem_id, criado_em) "
+                            + "VALUES(@DataIso, @ticker, @Instituicao, @q, @p, @v, @cpf, @o, @agora)",
+                            new { l.DataIso, ticker = l.Ticker.Trim().ToUpperInvariant(), l.Instituicao, q = (l.Quantidade ?? 0m).ToString(inv),
+                                  p = l.PrecoUnitario?.ToString(inv), v = l.Valor?.ToString(inv),
+                                  cpf = previa.CpfDaPosicao is { } cpf ? new string(cpf.Where(char.IsAsciiDigit).ToArray()) : null,
+                                  o = origem.Id, agora = Agora() });
+                        r.CustodiasB3++;
+                        break;
+                    case DestinoB3.AluguelDoador or DestinoB3.AluguelTomador:
+                        // Sem a conta da corretora o contrato não entra; os demais vão depois,
+                        // pelo serviço do aluguel, que abre a própria transação.
+                        if (contaId is null) r.AlugueisSemConta++;
+                        else alugueis.Add(l);
+                        continue;
+                    default:
+                        continue;
+                }
+                gravadas.Add(l.IdExterno);
+            }
+            // A aplicação que o arquivo zerou (saiu mais do que entrou, sem posição informada
+            // depois): o que sobra do resgate é o rendimento, no dia do último resgate.
+            foreach (var (aplicacaoId, dataDoResgate) in resgatadas.Where(x => !comPosicao.Contains(x.Key)))
+            {
+                var saldo = _conn.ExecuteScalar<double>(
+                    "SELECT CAST(a.valor_aplicado AS REAL) + COALESCE((SELECT SUM(CASE e.tipo WHEN 'resgate' THEN -CAST(e.valor AS REAL) "
+                    + "WHEN 'aporte' THEN CAST(e.valor AS REAL) WHEN 'rendimento' THEN CAST(e.valor AS REAL) ELSE 0 END) "
+                    + "FROM evento_aplicacao e WHERE e.aplicacao_id = a.id), 0) FROM aplicacao_financeira a WHERE a.id=@aplicacaoId",
+                    new { aplicacaoId });
+                var rendimento = Math.Round(-(decimal)saldo, 2, MidpointRounding.AwayFromZero);
+                if (rendimento <= 0) continue;
+                new EventoAplicacaoRepository(_conn).Inserir(EventoAplicacao.Novo(aplicacaoId, "rendimento", dataDoResgate, rendimento, origem.Id));
+                r.RendimentosNoFechamento++;
+            }
+            MarcarLidas(gravadas, origem.Id);
+        });
+
+        // Os contratos de aluguel: o serviço confere cada um e diz por que recusa.
+        var aluguel = new AluguelService(_conn);
+        var doAluguel = new List<string>();
+        foreach (var l in alugueis)
+        {
+            var doador = l.Destino == DestinoB3.AluguelDoador;
+            var registro = aluguel.RegistrarContrato(new EntradaDeAluguel(l.Ticker, contaId, doador ? AluguelContrato.Doador : AluguelContrato.Tomador,
+                l.Quantidade ?? 0m, l.DataIso, string.IsNullOrEmpty(l.FimDoAluguel) ? null : l.FimDoAluguel,
+                doador ? 0m : l.Valor ?? 0m, doador ? l.Valor ?? 0m : 0m, doador ? l.IrRetido : 0m, doador ? 0m : l.Custos ?? 0m));
+            if (!registro.Gravou || registro.Id is not { } contratoId)
+            {
+                r.RecusasDoAluguel.Add($"{l.Ticker} ({DataDoDominio.ParaTela(l.DataIso)}): {registro.Frase}");
+                continue;
+            }
+            _conn.Execute("UPDATE aluguel_contrato SET origem_id=@o WHERE id=@contratoId", new { o = r.OrigemId, contratoId });
+            r.Alugueis++;
+            if (l.Corretagem > 0)
+            {
+                var data = string.IsNullOrEmpty(l.LiquidacaoDoAluguel) ? l.DataIso : l.LiquidacaoDoAluguel;
+                var custo = _perna.GarantirCusto(contaId!.Value, data, -l.Corretagem,
+                    $"Corretagem do aluguel de {l.Ticker} · nota {l.NotaDoAluguel}", CodigoDaCorretagem, r.OrigemId);
+                if (custo is null) r.CorretagensAguardandoOExtrato++;
+                else r.CorretagensDoAluguel++;
+            }
+            doAluguel.Add(l.IdExterno);
+        }
+        if (doAluguel.Count > 0) MarcarLidas(doAluguel, r.OrigemId!.Value);
+        return r;
+    }
+
+    /// As linhas gravadas, pelo id externo, ligadas à origem.
+    private void MarcarLidas(IEnumerable<string> ids, long origemId)
+    {
+        var agora = Agora();
+        foreach (var id in ids)
+            _conn.Execute("INSERT OR IGNORE INTO b3_linha_importada(id_externo, origem_id, criado_em) VALUES(@id, @origemId, @agora)",
+                new { id, origemId, agora });
+    }
+
+    private static string Agora() => DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+
+    /// A aplicação de um movimento ou posição: a do mesmo nome; sem ela, a previdência nasce do
+    /// extrato (com o regime que ele diz), a renda fixa nasce com o movimento, e a posição de um
+    /// fundo sem cadastro fica de fora. Null = a linha não entra (contada no resultado).
+    private long? AplicacaoDaLinha(LinhaB3 l, long? contaId, long origemId, ResultadoB3 r)
+    {
+        var id = _conn.ExecuteScalar<long?>(
+            "SELECT id FROM aplicacao_financeira WHERE nome=@Produto COLLATE NOCASE ORDER BY ativa DESC, id LIMIT 1", new { l.Produto });
+        if (id is not null) return id;
+        if (l.EhPrevidencia)
+        {
+            // Sem o regime o plano não pode nascer: o regime decide o imposto do resgate.
+            if (string.IsNullOrEmpty(l.RegimeDaPrevidencia) && l.PlanoDaPrevidencia is "pgbl" or "vgbl")
+            {
+                if (l.Destino == DestinoB3.ResgateAplicacao) r.ResgatesSemRegime++;
+                else r.PrevidenciasSemCadastro++;
+                return null;
+            }
+            var plano = PlanoDoExtrato(l, contaId, origemId, r);
+            if (plano is null) r.PrevidenciasSemCadastro++;
+            return plano?.Id;
+        }
+        if (l.Destino == DestinoB3.PosicaoAplicacao) { r.PosicoesSemCadastro++; return null; }
+        var tipo = l.TipoDaAplicacao is "cdb" or "lci" or "lca" or "tesouro" or "rdb" or "fundo_aberto" ? l.TipoDaAplicacao : "outro";
+        r.AplicacoesCriadas++;
+        return new AplicacaoFinanceiraRepository(_conn).Inserir(
+            AplicacaoFinanceira.Nova(ClasseAplicacao.RendaFixa, tipo, l.Produto, 0m, l.DataIso, contaId: contaId, origemId: origemId)).Id;
     }
 
     /// Venda cujo volume passa do que o BRABELIX já tem mais as compras lidas antes dela: avisa,
