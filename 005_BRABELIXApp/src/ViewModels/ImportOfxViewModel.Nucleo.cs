@@ -19,7 +19,7 @@ public sealed partial class ImportOfxViewModel
     /// The value of an SGML tag of an OFX header (<c>&lt;TAG&gt;valor</c>, with or without the
     /// closing tag), trimmed; null when the tag is absent or empty. Case is ignored.
     /// </summary>
-    internal static string? ValorDaTag(string tag, string texto)
+    public static string? ValorDaTag(string tag, string texto)
     {
         var m = Regex.Match(texto, "<" + Regex.Escape(tag) + @">\s*([^<\r\n]*)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         if (!m.Success) return null;
