@@ -362,7 +362,7 @@ public sealed partial class ExtratoViewModel : ViewModelBase, BRABELIX.App.Servi
 
                     GravarOSimDoIr(lancamento.Id);
 
-                    foreach (var tag in NovasTags.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                    foreach (var tag in (NovasTags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                         _tags.Etiquetar(lancamento.Id, tag);
 
                     // Notes and tags are written after the entry is created, so the list is

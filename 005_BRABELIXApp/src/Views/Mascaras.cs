@@ -17,23 +17,10 @@ public static class MascaraDeData
 
     static MascaraDeData()
     {
+        // The mask itself is Formatacao.MascaraDeData (it formats digit by digit, also after the
+        // first slash, and refuses a bad date on leaving the field).
         LigadaProperty.Changed.AddClassHandler<TextBox>((t, e) =>
-        {
-            if (e.NewValue is true) t.TextChanged += Formatar;
-            else t.TextChanged -= Formatar;
-        });
-    }
-
-    private static void Formatar(object? sender, TextChangedEventArgs e)
-    {
-        if (sender is not TextBox t || t.Text is not { Length: > 0 } texto || texto.Contains('/')) return;
-        var digitos = new string(texto.Where(char.IsDigit).Take(8).ToArray());
-        if (digitos.Length != texto.Length || digitos.Length <= 2) return;
-        var formatado = digitos.Length <= 4
-            ? digitos[..2] + "/" + digitos[2..]
-            : digitos[..2] + "/" + digitos[2..4] + "/" + digitos[4..];
-        t.Text = formatado;
-        t.CaretIndex = formatado.Length;
+            BRABELIX.App.Formatacao.MascaraDeData.SetLigada(t, e.NewValue is true));
     }
 }
 
