@@ -83,7 +83,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         // category.
         var categorizados = Previa.Itens.Count(it => !it.Duplicado && it.CategoriaId is not null);
         var aplicacoes = Itens
-            .Where(i => !i.Item.Duplicado && i.AplicacaoEscolhida is not null)
+            .Where(i => !i.Item.Duplicado && i.VaiLigarAplicacao)
             .Select(i => (i.Item.IdExterno, i.Item.Transacao.DataIso, i.AplicacaoEscolhida!.Id, i.AplicacaoEscolhida.Rotulo, i.Item.Transacao.Memo, i.Item.Transacao.Valor > 0))
             .ToList();
 

@@ -1,0 +1,75 @@
+using System.Text;
+using Avalonia.Headless.XUnit;
+using BRABELIX.App.ViewModels;
+using BRABELIX.Tests.Import;
+using Xunit;
+
+namespace BRABELIX.Tests.App.Jobs.GrupoB;
+
+/// <summary>tela.import-ofx: OFX, CSV and a bank PDF land in the chosen account; a second import adds nothing.</summary>
+public class ImportOfxTests
+{
+    internal const string Ofx =
+        "OFXHEADER:100\r\nDATA:OFXSGML\r\nCHARSET:1252\r\n\r\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>BRL" +
+        "<BANKACCTFROM><BANKID>0341<BRANCHID>0001<ACCTID>12345-6</BANKACCTFROM><BANKTRANLIST><DTSTART>20260301<DTEND>20260331" +
+        "<STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20260305120000[-3:BRT]<TRNAMT>3000.00<FITID>N1<MEMO>TED RECEBIDA EMPRESA</STMTTRN>" +
+        "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260310120000[-3:BRT]<TRNAMT>-150.00<FITID>N2<MEMO>CONTA DE LUZ</STMTTRN>" +
+        "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260320120000[-3:BRT]<TRNAMT>-89.90<FITID>N3<MEMO>PADARIA CENTRAL</STMTTRN>" +
+        "</BANKTRANLIST><LEDGERBAL><BALAMT>2760.10<DTASOF>20260331</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>";
+
+    private static ImportOfxViewModel Importar(BaseDoTeste b, string arquivo, long conta)
+    {
+        var vm = b.Abrir<ImportOfxViewModel>("tela.import-ofx");
+        vm.CaminhoArquivo = arquivo;
+        vm.AnalisarCommand.Execute(null);
+        vm.ContaEscolhida = vm.ContasDoApp.Single(c => c.Id == conta);
+        vm.ConfirmarCommand.Execute(null);
+        return vm;
+    }
+
+    [AvaloniaFact]
+    public void Ofx_csv_e_pdf_do_banco_entram_na_conta_e_a_segunda_vez_nada_entra()
+    {
+        var b = new BaseDoTeste();
+        var conta = b.Conta("Itaú", numero: "12345-6");
+        var ofx = b.Arquivo("marco.ofx", Encoding.Latin1.GetBytes(Ofx));
+
+        var primeira = Importar(b, ofx, conta).ResultadoImport;
+        Assert.Contains("3 lançamentos importados", primeira);
+        Assert.DoesNotContain("ligado", primeira);   // no investment was chosen in the preview
+        Assert.Equal(2760.10m, b.Saldo(conta));
+        Importar(b, ofx, conta);
+        Assert.Equal(2760.10m, b.Saldo(conta));
+
+        var csv = b.Arquivo("fevereiro.csv", "Data;Descrição;Valor\n02/02/2026;SUPERMERCADO BOM;-210,50\n15/02/2026;PIX RECEBIDO JOAO;400,00\n28/02/2026;FARMACIA SAUDE;-35,20\n");
+        Importar(b, csv, conta);
+        Importar(b, csv, conta);
+        Assert.Equal(2760.10m + 154.30m, b.Saldo(conta));
+
+        var pdf = b.Arquivo("janeiro.pdf", Arquivos.Pdf([
+            (40, 800, "Extrato da Conta Investimento"), (40, 785, "Conta investimento 001234567"),
+            (40, 770, "Período de 01/01/2026 a 31/01/2026"), (40, 740, "Conta corrente - Movimentação"),
+            (40, 725, "Data"), (110, 725, "Histórico"), (300, 725, "Movimentação R$"), (420, 725, "Saldo R$"),
+            (40, 710, "01/01/2026"), (110, 710, "Saldo Anterior"), (470, 710, "1.000,00"),
+            (40, 695, "05/01/2026"), (110, 695, "PIX RECEBIDO FULANO"), (330, 695, "500,00"), (470, 695, "1.500,00"),
+            (40, 680, "10/01/2026"), (110, 680, "COMPRA CARTAO"), (330, 680, "-200,00"), (470, 680, "1.300,00"),
+            (40, 665, "20/01/2026"), (110, 665, "TARIFA PACOTE"), (330, 665, "-25,00"), (470, 665, "1.275,00"),
+            (40, 650, "31/01/2026"), (110, 650, "Saldo Final"), (470, 650, "1.275,00"),
+        ]));
+        Importar(b, pdf, conta);
+        Importar(b, pdf, conta);
+        Assert.Equal(2760.10m + 154.30m + 275m, b.Saldo(conta));
+    }
+
+    [AvaloniaFact]
+    public void Arquivo_de_outro_tipo_da_a_mensagem_e_nada_entra()
+    {
+        var b = new BaseDoTeste();
+        var conta = b.Conta("Itaú");
+        var vm = b.Abrir<ImportOfxViewModel>("tela.import-ofx");
+        vm.CaminhoArquivo = b.Arquivo("pessoas.csv", "Nome;Cidade\nMaria;Recife\n");
+        vm.AnalisarCommand.Execute(null);
+        Assert.Contains("não é legível", vm.ErroLeitura);
+        Assert.Equal(0m, b.Saldo(conta));
+    }
+}
