@@ -510,13 +510,13 @@ public sealed class BaseDeDadosViewModel : ViewModelBase
                       ? EscadaFalha.MensagemMaisNova(dg)
                       : _escada.Mensagem;
             // Com uma senha digitada, a falha é dita como senha que não confere.
-            if (tipo == TipoFalha.NaoEncontrado && !string.IsNullOrEmpty(Senha))
+            if (tipo == TipoFalha.Trancado && !string.IsNullOrEmpty(Senha))
             {
                 Resultado = "A senha não confere. Confira as maiúsculas e tente de novo. "
                           + "Se você tem certeza da senha, o arquivo pode estar danificado: "
                           + "nesse caso, restaure um backup.";
             }
-            _avisos.Falha("Não abriu: " + (tipo == TipoFalha.NaoEncontrado && !string.IsNullOrEmpty(Senha)
+            _avisos.Falha("Não abriu: " + (tipo == TipoFalha.Trancado && !string.IsNullOrEmpty(Senha)
                 ? Resultado
                 : _escada.Mensagem));
         }

@@ -179,10 +179,14 @@ public sealed class RestauracaoViewModel : ViewModelBase
 
     private bool? BackupCifrado => File.Exists(_caminhoDoBackup) ? SqlCipherProvider.EstaProtegido(_caminhoDoBackup) : null;
 
+    /// <summary>Um arquivo sem o cabeçalho do SQLite que nem por tamanho pode ser base cifrada: não é backup.</summary>
+    private bool NaoEBase => BackupCifrado == true
+        && EscadaFalha.Classificar(_caminhoDoBackup, new InvalidPasswordException(_caminhoDoBackup)) == TipoFalha.NaoEBase;
+
     /// <summary>O backup tem (ou pode ter) senha: o campo dela aparece.</summary>
     public bool PedeSenha => BackupCifrado is not false;
 
-    public string? AvisoDeCifra => BackupCifrado switch
+    public string? AvisoDeCifra => NaoEBase ? EscadaFalha.Para(TipoFalha.NaoEBase).Mensagem : BackupCifrado switch
     {
         true => "Este backup tem senha: informe a senha que protegia a base quando a cópia foi feita.",
         null when _caminhoDoBackup.Length > 0 => $"«{_caminhoDoBackup}» não foi encontrado.",
@@ -225,6 +229,7 @@ public sealed class RestauracaoViewModel : ViewModelBase
         ResultadoDaRestauracao = "";
         if (_caminhoDoBackup.Trim().Length == 0) { ResultadoDaRestauracao = "Informe o caminho do backup (.db3)."; return; }
         if (!File.Exists(_caminhoDoBackup)) { ResultadoDaRestauracao = $"«{_caminhoDoBackup}» não foi encontrado."; return; }
+        if (NaoEBase) { ResultadoDaRestauracao = "O backup NÃO foi restaurado: " + EscadaFalha.Para(TipoFalha.NaoEBase).Mensagem; return; }
         if (BackupCifrado == true && _senhaDoBackup.Length == 0)
         {
             ResultadoDaRestauracao = "Este backup tem senha: informe-a para restaurar.";
@@ -267,7 +272,9 @@ public sealed class RestauracaoViewModel : ViewModelBase
         }
         catch (Exception e)
         {
-            ResultadoDaRestauracao = "O backup NÃO foi restaurado: " + MensagemDeErroDaBase.Para(e, "restauração");
+            ResultadoDaRestauracao = "O backup NÃO foi restaurado: " + (e is InvalidPasswordException
+                ? EscadaFalha.SenhaNaoConfere
+                : MensagemDeErroDaBase.Para(e, "restauração"));
             if (estavaAberta && !_sessao.Aberto)
             {
                 try { _sessao.Abrir(destino, senhaAntes); } catch (Exception) { /* fica fechada; a porta de entrada reabre */ }
