@@ -308,6 +308,9 @@ public sealed class NuvemConfigService
 
     public void DispensarPerguntas() => Mudar(c => c with { PerguntasDispensadas = true });
 
+    /// <summary>The person accepted the Termo whose wording has this hash (what the opening's notice reads).</summary>
+    public void RegistrarAceiteDoTermo(string hash) => Mudar(c => c with { TermoAceitoHash = hash });
+
     public void MarcarSequenciaPedida(DateTimeOffset quando)
     {
         var iso = Iso(quando);

@@ -490,7 +490,7 @@ public static class RegistroTelas
                 c => TelaDaCampanhaDeIndicacao(c),
                 false),
             new("app.termo", "Termo de licença", "Ajuda",
-                _ => new TermoViewModel(),
+                c => new TermoViewModel(c.Sp.GetService<NuvemConfigService>(), c.Sp.GetService<IClienteDeAssinatura>()),
                 false),
             // O que cada instituição conectada envia, para o suporte conferir.
             new("app.of-inventario", "Ver o que as instituições enviam (para o suporte)", "Ajuda",
@@ -575,7 +575,8 @@ public static class RegistroTelas
                     new HttpTelemetriaEnvio(
                         ClienteHttp.Novo(),
                         EnderecoDaNuvem.Resolver().Url),
-                    VersaoLocal()),
+                    VersaoLocal())
+                { Uso = c.Sp.GetService<UsoDeFuncoes>() },
                 false),
 
             new("tela.assistente", "Assistente de começo", "Ajuda",

@@ -27,6 +27,7 @@ public sealed class LicencaViewModel : ViewModelBase
     private string? _linkDePagamento;
     private string _precoFmt = "";
     private string _codigoDeIndicacao = "";
+    private string _codigoDoAmigo = "";
     private string _diagnosticoFmt = "";
 
     public LicencaViewModel(LicencaAppService validador, NuvemConfigService nuvem, PoliticaLicenca? politica, IClockApp? relogio)
@@ -49,6 +50,9 @@ public sealed class LicencaViewModel : ViewModelBase
             if (!SetProperty(ref _secao, value)) return;
             foreach (var n in new[] { nameof(EmEstado), nameof(EmAssinar), nameof(EmCancelar), nameof(EmDevolucao), nameof(EmIndicacao) })
                 OnPropertyChanged(n);
+            // A section picked on the screen loads what it shows, as its route does.
+            if (value == SecaoDaLicenca.Assinar) _ = CarregarPrecoAsync();
+            else if (value == SecaoDaLicenca.Indicacao) _ = CarregarIndicacaoAsync();
         }
     }
     public bool EmEstado => _secao == SecaoDaLicenca.Estado;
@@ -143,6 +147,9 @@ public sealed class LicencaViewModel : ViewModelBase
     // ---- Assinar --------------------------------------------------------------------------------
 
     public string Email { get => _email; set => SetProperty(ref _email, value ?? ""); }
+
+    /// <summary>The referral code of the friend who invited the person (optional).</summary>
+    public string CodigoDoAmigo { get => _codigoDoAmigo; set => SetProperty(ref _codigoDoAmigo, value ?? ""); }
     public string PrecoFmt { get => _precoFmt; private set => SetProperty(ref _precoFmt, value); }
     public string? LinkDePagamento { get => _linkDePagamento; private set { if (SetProperty(ref _linkDePagamento, value)) OnPropertyChanged(nameof(TemLinkDePagamento)); } }
     public bool TemLinkDePagamento => !string.IsNullOrEmpty(_linkDePagamento);
@@ -183,7 +190,23 @@ public sealed class LicencaViewModel : ViewModelBase
         Ocupado = true;
         try
         {
-            var r = await Assinatura.PedirLinkAsync(email);
+            // A referral code is checked with the server first: one it does not know holds the
+            // subscription back, and the person corrects or clears it.
+            var codigo = CodigoDoAmigo.Trim();
+            if (codigo.Length > 0)
+            {
+                var (valido, razao) = await Assinatura.ValidarCodigoDeIndicacaoAsync(codigo);
+                if (!valido)
+                {
+                    Resultado = razao == "servidor-mudo"
+                        ? "Sem conexão com o servidor de licenças: o código de indicação não pôde ser conferido. Tente de novo daqui a pouco."
+                        : $"O código de indicação {codigo.ToUpperInvariant()} não vale ({razao}). Confira com quem indicou, ou apague o código para assinar sem ele.";
+                    return;
+                }
+            }
+            var r = codigo.Length > 0
+                ? await Assinatura.PedirLinkAsync(email, 0, null!, null!, null!, codigo, _nuvem.Atual.InstallId)
+                : await Assinatura.PedirLinkAsync(email);
             if (!r.Ok || string.IsNullOrWhiteSpace(r.InitPoint)) { Resultado = r.Mensagem; return; }
             LinkDePagamento = r.InitPoint;
             var falha = LinkExterno.Visitar(r.InitPoint, AbrirNavegador);
@@ -204,9 +227,16 @@ public sealed class LicencaViewModel : ViewModelBase
         Ocupado = true;
         try
         {
-            var (conectou, jwt, porta) = await Assinatura.VerificarCompraAsync(email);
-            if (!conectou) { Resultado = "Sem conexão com o servidor de licenças (" + porta + "). Tente de novo daqui a pouco."; return; }
-            if (string.IsNullOrWhiteSpace(jwt)) { Resultado = "Ainda não há compra aprovada para " + email + ". Se acabou de pagar, espere um minuto e tente de novo."; return; }
+            // The client's first value is whether the sale knows of a purchase (its "tem"); the
+            // third is the server's message, or what failed when it did not answer.
+            var (temCompra, jwt, mensagem) = await Assinatura.VerificarCompraAsync(email);
+            if (!temCompra || string.IsNullOrWhiteSpace(jwt))
+            {
+                Resultado = string.IsNullOrWhiteSpace(mensagem)
+                    ? "Ainda não há compra aprovada para " + email + ". Se acabou de pagar, espere um minuto e tente de novo."
+                    : mensagem;
+                return;
+            }
             var r = _politica?.RegistrarLicencaDoServidor(jwt) ?? _validador.Validar(jwt, Agora);
             if (_politica is null && r.Estado == EstadoLicenca.Ativa) _nuvem.SalvarLicenca(jwt);
             Resultado = r.Estado == EstadoLicenca.Ativa ? "Licença registrada neste equipamento. Obrigado!" : "A licença que chegou não confere: fale com o suporte.";
@@ -230,7 +260,10 @@ public sealed class LicencaViewModel : ViewModelBase
         {
             var (funcionou, mensagem) = await Assinatura.CancelarCobrancaAsync(jwt);
             if (funcionou) _politica?.CancelarRecorrencia();
-            Resultado = mensagem;
+            // The client brings no message when the server said nothing (or did not answer).
+            Resultado = !string.IsNullOrWhiteSpace(mensagem) ? mensagem
+                : funcionou ? "Cobrança cancelada: a licença vale até o fim do período já pago."
+                : "A cobrança não foi cancelada: o servidor de licenças não respondeu. Tente de novo daqui a pouco.";
             Notificar();
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { Resultado = "Sem conexão com o servidor de licenças: " + ex.Message; }
@@ -243,7 +276,13 @@ public sealed class LicencaViewModel : ViewModelBase
     {
         if (Assinatura is null || Jwt is not { } jwt) { Resultado = "Não há assinatura neste equipamento."; return; }
         Ocupado = true;
-        try { Resultado = (await Assinatura.PedirDevolucaoAsync(jwt)).mensagem; }
+        try
+        {
+            var (funcionou, mensagem) = await Assinatura.PedirDevolucaoAsync(jwt);
+            Resultado = !string.IsNullOrWhiteSpace(mensagem) ? mensagem
+                : funcionou ? "Pedido de devolução registrado."
+                : "O pedido de devolução não foi feito: o servidor de licenças não respondeu. Tente de novo daqui a pouco.";
+        }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { Resultado = "Sem conexão com o servidor de licenças: " + ex.Message; }
         finally { Ocupado = false; }
     });
@@ -263,7 +302,12 @@ public sealed class LicencaViewModel : ViewModelBase
 
     private async Task CarregarIndicacaoAsync()
     {
-        if (Assinatura is null || Jwt is not { } jwt) return;
+        if (Assinatura is null) return;
+        if (Jwt is not { } jwt)
+        {
+            Resultado = "O código de indicação é de quem tem a licença paga ativa: não há licença neste equipamento.";
+            return;
+        }
         try
         {
             var (ok, codigo, razao) = await Assinatura.MeuCodigoDeIndicacaoAsync(jwt);

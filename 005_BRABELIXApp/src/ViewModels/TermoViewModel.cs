@@ -8,7 +8,8 @@ namespace BRABELIX.App.ViewModels;
 /// <summary>
 /// O Termo de licença em tela: o texto integral, que viaja dentro do programa, a versão e a data
 /// dele, o hash que identifica esta redação (o que a licença e a nuvem registram como aceito) e a
-/// gravação do texto em arquivo.
+/// gravação do texto em arquivo; e o aceite desta redação, guardado neste equipamento e, com uma
+/// licença guardada, registrado também no servidor.
 /// </summary>
 public sealed class TermoViewModel : ViewModelBase
 {
@@ -37,9 +38,19 @@ public sealed class TermoViewModel : ViewModelBase
         "seguintes à contratação.\n\n" +
         "7. Uma nova versão deste Termo é mostrada ao abrir o programa e vale a partir do aceite.\n";
 
+    private readonly NuvemConfigService? _nuvem;
+    private readonly IClienteDeAssinatura? _assinatura;
     private string _resultado = "";
     private ISeletorDeArquivo? _seletor;
     private AsyncRelayCommand? _cmdSalvar;
+    private AsyncRelayCommand? _cmdAceitar;
+
+    public TermoViewModel(NuvemConfigService? nuvem = null, IClienteDeAssinatura? assinatura = null)
+    {
+        _nuvem = nuvem;
+        _assinatura = assinatura;
+        if (Aceito) _resultado = $"Você já aceitou esta versão ({VersaoAtual}) do Termo.";
+    }
 
     public string Titulo => "Termo de licença";
 
@@ -60,6 +71,29 @@ public sealed class TermoViewModel : ViewModelBase
 
     /// <summary>O que a última gravação disse.</summary>
     public string Resultado { get => _resultado; private set => SetProperty(ref _resultado, value); }
+
+    /// <summary>Esta redação já foi aceita neste equipamento.</summary>
+    public bool Aceito => _nuvem is { } n && string.Equals(n.Atual.TermoAceitoHash, Hash, StringComparison.OrdinalIgnoreCase);
+
+    public bool PodeAceitar => _nuvem is not null && !Aceito;
+
+    /// <summary>
+    /// Guarda o aceite desta redação (o hash) neste equipamento; com uma licença guardada, manda
+    /// também a versão e o hash ao servidor, e diz o que ele respondeu.
+    /// </summary>
+    public AsyncRelayCommand AceitarCommand => _cmdAceitar ??= new AsyncRelayCommand(async () =>
+    {
+        if (_nuvem is null) { Resultado = "As configurações deste equipamento não estão disponíveis: o aceite não foi registrado."; return; }
+        _nuvem.RegistrarAceiteDoTermo(Hash);
+        OnPropertyChanged(nameof(Aceito));
+        OnPropertyChanged(nameof(PodeAceitar));
+        Resultado = $"Aceite da versão {VersaoAtual} registrado neste equipamento.";
+        if (_assinatura is null || _nuvem.Atual.LicencaJwt is not { Length: > 0 } jwt) return;
+        var (ok, detalhe) = await _assinatura.AceitarTermoAsync(jwt, VersaoAtual, Hash);
+        Resultado += ok
+            ? " O servidor de licenças também o registrou."
+            : " O servidor de licenças não o registrou" + (string.IsNullOrWhiteSpace(detalhe) ? "." : ": " + detalhe);
+    });
 
     /// <summary>Grava o texto integral, com o hash ao fim, num arquivo escolhido.</summary>
     public AsyncRelayCommand SalvarCommand => _cmdSalvar ??= new AsyncRelayCommand(async () =>
