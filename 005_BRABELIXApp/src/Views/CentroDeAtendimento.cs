@@ -5,8 +5,9 @@ using BRABELIX.App.ViewModels;
 namespace BRABELIX.App.Views;
 
 /// <summary>
-/// O centro da janela principal, acima da tela aberta: as boas-vindas dos primeiros passos,
-/// visíveis enquanto não são dispensadas e enquanto o roteiro não é a própria tela aberta.
+/// O centro da janela principal, por cima da tela aberta: as boas-vindas dos primeiros passos,
+/// visíveis enquanto não são dispensadas e enquanto o roteiro não é a própria tela aberta. Abrir
+/// outra tela (ou uma base) por trás delas é a sugestão respondida: elas se fecham nesta abertura.
 /// </summary>
 public sealed class CentroDeAtendimento : ContentControl
 {
@@ -14,7 +15,6 @@ public sealed class CentroDeAtendimento : ContentControl
 
     public CentroDeAtendimento()
     {
-        MaxHeight = 360;
         IsVisible = false;
     }
 
@@ -30,6 +30,12 @@ public sealed class CentroDeAtendimento : ContentControl
 
     private void AoMudar(object? sender, PropertyChangedEventArgs e)
     {
+        // The guide re-evaluates NaBoasVindas whenever the screen or the base changes.
+        if (e.PropertyName is nameof(PrimeirosPassosViewModel.NaBoasVindas) && IsVisible && _vm is not null)
+        {
+            _vm.Aberto = false;
+            return;
+        }
         if (e.PropertyName is nameof(PrimeirosPassosViewModel.Aberto) or nameof(PrimeirosPassosViewModel.NaBoasVindas))
             Mostrar();
     }
