@@ -1069,6 +1069,7 @@ public sealed partial class ContasViewModel : ViewModelBase, IOfereceSelecao
         // false without deleting.
         if (_contas.TemLancamentos(id) || _contas.TemPrevistos(id)) return false;
         _contas.Excluir(id);
+        if (UltimaCriada?.Conta.Id == id) UltimaCriada = null;   // não oferece ligar a conta que saiu
         Recarregar();
         return true;
     }
