@@ -59,12 +59,18 @@ public sealed class PrimeirosPassosViewModel : ViewModelBase
 
         // Starts open unless the key was silenced. Dispensar only closes it for the current run
         // and writes nothing.
-        _aberto = !_prefs.AvisoSilenciado("primeiros-passos.nao-mostrar");
+        var silenciado = _prefs.AvisoSilenciado("primeiros-passos.nao-mostrar");
+        _aberto = !silenciado;
 
         _sessao.Mudou += Reavaliar;
-        // Reopens when preferences change and the key is no longer silenced. Closing after
-        // silencing stays closed, because AvisoSilenciado is checked first.
-        _prefs.Mudou += () => { if (!_prefs.AvisoSilenciado("primeiros-passos.nao-mostrar") && !Aberto) Aberto = true; };
+        // Reopens when preferences change and the key is no longer silenced (it was, and now is
+        // not). Any other preference change leaves a «Agora não» of this run closed.
+        _prefs.Mudou += () =>
+        {
+            var agora = _prefs.AvisoSilenciado("primeiros-passos.nao-mostrar");
+            if (silenciado && !agora && !Aberto) Aberto = true;
+            silenciado = agora;
+        };
         // Ir a uma tela É a sugestão respondida: assim o contador mostra os passos cumpridos, sem novo
         // armazenamento.
         _nav.TelaMudou += QuandoATelaMudar;
