@@ -109,7 +109,7 @@ public sealed class ImportDecService
 
     /// <summary>Quando esta declaração (pelo hash do arquivo) já foi importada nesta base; nulo quando não foi.</summary>
     public string? JaImportadoEm(string hash) =>
-        _conn.ExecuteScalar<string?>("SELECT MIN(criado_em) FROM origem_import WHERE tipo='dirpf' AND arquivo_hash=@hash", new { hash });
+        _conn.ExecuteScalar<string?>("SELECT MIN(importado_em) FROM origem_import WHERE tipo='dirpf' AND arquivo_hash=@hash", new { hash });
 
     private static IReadOnlyList<long> Origens(SqliteConnection conn, string hash) =>
         conn.Query<long>("SELECT id FROM origem_import WHERE tipo='dirpf' AND arquivo_hash=@hash", new { hash }).ToList();
@@ -240,7 +240,7 @@ public sealed class ImportDecService
             foreach (var d in dec.Dependentes.Where(d => !string.IsNullOrWhiteSpace(d.Nome)))
             {
                 var id = PorCpf(d.Cpf);
-                if (id is null) { id = pessoaRepo.Inserir(Pessoa.Nova(d.Nome!, Digitos(d.Cpf), d.NascimentoIso), "dependente", dependenteIrpf: true).Id; pessoas++; }
+                if (id is null) { id = pessoaRepo.Inserir(Pessoa.Nova(d.Nome!, Digitos(d.Cpf), d.NascimentoIso), "dependente_outro", dependenteIrpf: true).Id; pessoas++; }
                 if (Digitos(d.Cpf) is { Length: > 0 } cpf) donos[cpf] = id.Value;
             }
             long? DonoDe(ItemDec i) => i.CpfDoDono is { } c && donos.TryGetValue(c, out var p) ? p : titular;
