@@ -23,12 +23,14 @@ public sealed class ApuracaoSemestralFundoService
 
     private readonly SqliteConnection _conn;
     private readonly AplicacaoFinanceiraRepository _aplicacoes;
+    private readonly CotaDoFundoService _cotas;
     private readonly ComeCotasMotor _motor = new();
 
     public ApuracaoSemestralFundoService(SqliteConnection conn)
     {
         _conn = conn;
         _aplicacoes = new AplicacaoFinanceiraRepository(conn);
+        _cotas = new CotaDoFundoService(conn);
     }
 
     /// <summary>A ordem dos eventos do mesmo dia: aporte, rendimento, come-cotas, IR retido e resgate.</summary>
@@ -231,29 +233,58 @@ public sealed class ApuracaoSemestralFundoService
 
     /// <summary>
     /// O come-cotas do semestre (fato em 31/05 ou 30/11): para cada fundo ativo que não é de ações,
-    /// o rendimento lançado desde o fato anterior, pela alíquota do prazo.
+    /// o rendimento lançado desde o fato anterior ou, sem rendimento lançado, o que a cota da CVM do
+    /// fundo ligado ao catálogo dá, pela alíquota do prazo. O fundo sem prazo fiscal que rendeu, o
+    /// fundo ligado sem cota e o come-cotas lançado (o do informe) que não bate voltam à parte.
     /// </summary>
     public ApuracaoSemestral ApurarSemestre(int ano, int semestre)
     {
         var molde = new ApuracaoSemestral(ano, semestre, Array.Empty<ComeCotasDoFundo>());
         var fundos = new List<ComeCotasDoFundo>();
         var deAcoes = new List<string>();
+        var semPrazo = new List<string>();
+        var semCota = new List<string>();
+        var confrontos = new List<ConfrontoDoInforme>();
         foreach (var a in _aplicacoes.PorClasse("fundo", soAtivas: false)
                      .Where(a => string.CompareOrdinal(a.DataAplicacao, molde.DataDoFato) <= 0))
         {
             if (_aplicacoes.EhFundoDeAcoes(a.Id)) { deAcoes.Add(a.Nome); continue; }
-            var rendimento = Math.Round(
-                EventosAte(a.Id, molde.DataDoFato)
-                    .Where(e => e.Tipo == "rendimento" && string.CompareOrdinal(e.Data, molde.DataDoFatoAnterior) > 0)
-                    .Sum(e => e.Valor), 2, MidpointRounding.AwayFromZero);
+            var doSemestre = EventosAte(a.Id, molde.DataDoFato)
+                .Where(e => string.CompareOrdinal(e.Data, molde.DataDoFatoAnterior) > 0).ToList();
+            var lancados = doSemestre.Where(e => e.Tipo == "rendimento").ToList();
+            var rendimento = Math.Round(lancados.Sum(e => e.Valor), 2, MidpointRounding.AwayFromZero);
+            var origem = "pelos rendimentos lançados";
+            if (lancados.Count == 0 && !string.IsNullOrWhiteSpace(a.Cnpj))
+            {
+                // Sem rendimento lançado, o fundo ligado ao catálogo rende pela cota da CVM.
+                var (pelaCota, falta) = _cotas.RendimentoPorCota(a.Id, new ChaveDeFundo(a.Cnpj, a.Subclasse ?? ""),
+                    molde.DataDoFatoAnterior, molde.DataDoFato);
+                if (pelaCota is null) { semCota.Add($"«{a.Nome}»: {falta}"); continue; }
+                rendimento = pelaCota.Rendimento;
+                origem = pelaCota.Origem;
+            }
             if (rendimento <= 0 && SaldoNaData(a.Id, molde.DataDoFato) <= 0) continue;
-            var prazo = a.PrazoFiscal ?? "longo";
-            var cenario = new CenarioComeCotas(prazo == "curto" ? M04ClassePrazo.CP : M04ClassePrazo.LP,
+            if (a.PrazoFiscal is not ("curto" or "longo"))
+            {
+                if (rendimento > 0) semPrazo.Add(a.Nome);
+                continue;
+            }
+            var cenario = new CenarioComeCotas(a.PrazoFiscal == "curto" ? M04ClassePrazo.CP : M04ClassePrazo.LP,
                 M04TipoFundo.aberto, M04Evento.come_cotas_mai_nov, false, M04EdicaoAporte.nenhuma,
                 $"come-cotas-{a.Id}-{molde.DataDoFato}", RendimentoSemestre: Math.Max(0m, rendimento));
-            fundos.Add(new ComeCotasDoFundo(a.Id, a.Nome, prazo, rendimento, cenario, _motor.Apurar(cenario)));
+            var resultado = _motor.Apurar(cenario);
+            fundos.Add(new ComeCotasDoFundo(a.Id, a.Nome, a.PrazoFiscal, rendimento, cenario, resultado, origem));
+            // O come-cotas que a instituição reteve, lançado à mão do informe, confrontado com a conta.
+            var retidos = doSemestre.Where(e => e.Tipo == "come_cotas").ToList();
+            var retido = retidos.Sum(e => e.Valor);
+            if (retidos.Count > 0 && Math.Abs(retido - resultado.Imposto) >= 0.01m)
+                confrontos.Add(new ConfrontoDoInforme(a.Id, a.Nome, retido, resultado.Imposto));
         }
-        return molde with { Fundos = fundos, FundosDeAcoes = deAcoes };
+        return molde with
+        {
+            Fundos = fundos, FundosDeAcoes = deAcoes, SemPrazoComRendimento = semPrazo,
+            SemCota = semCota, Confrontos = confrontos,
+        };
     }
 
     /// <summary>

@@ -46,8 +46,9 @@ public sealed class TaxasDiariasService
     {
         var t = (taxaContratada ?? "").Replace("%", "").Trim();
         if (t.Length == 0) return 1m;
-        if (!decimal.TryParse(t, NumberStyles.Number, Inv, out var v)
-            && !decimal.TryParse(t, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out v)) return 1m;
+        // The screen stores the rate as typed in pt-BR («98,5»), so the comma is read as decimal first.
+        if (!decimal.TryParse(t, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out var v)
+            && !decimal.TryParse(t, NumberStyles.Number, Inv, out v)) return 1m;
         if (v <= 0) return 1m;
         return v > 5m ? v / 100m : v;
     }

@@ -176,6 +176,77 @@ public sealed class BensViewModel : ViewModelBase
     });
     private RelayCommand<PagamentoDoBemVM?>? _cmdDesligar;
 
+    // ---- Baixa e comprovante de uma parcela -----------------------------------------------------------
+
+    private bool _ocupado;
+    /// <summary>No row action starts while the receipt picker is open.</summary>
+    public bool NaoOcupado => !_ocupado;
+    private void Ocupar(bool sim) { _ocupado = sim; OnPropertyChanged(nameof(NaoOcupado)); }
+
+    /// <summary>
+    /// Pays an open instalment today by its own amount, through its commitment: amortisation and
+    /// interest (the BRABELIX split) enter the asset's cost. A payment already in the statement with
+    /// the exact amount is tied instead of repeated.
+    /// </summary>
+    public RelayCommand<ParcelaVmLinha?> BaixarParcelaCommand => _cmdBaixar ??= new RelayCommand<ParcelaVmLinha?>(p =>
+    {
+        if (p is null || p.Paga) return;
+        if (Barrado(out var motivo)) { Dizer(motivo, true); return; }
+        try
+        {
+            var previsto = new PrevistoRepository(_conn).DaParcela(p.Id)
+                ?? throw new InvalidOperationException($"A parcela {p.Numero} não tem compromisso na Agenda: pague-a pela tela do financiamento. Nada foi gravado.");
+            var lanc = new BaixaDePrevistoService(_conn).Baixar(previsto.Id, _hojeIso);
+            Recarregar();
+            Dizer($"Parcela {p.Numero} baixada em {DataDoDominio.ParaTela(_hojeIso)} (lançamento #{lanc.Id}): o custo do bem é agora {CustoFmt}.");
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or SqliteException)
+        {
+            Dizer(ex is SqliteException ? MensagemDeErroDaBase.Para(ex, "gravação") : ex.Message, true);
+        }
+    });
+    private RelayCommand<ParcelaVmLinha?>? _cmdBaixar;
+
+    /// <summary>Attaches the receipt (PDF or image) to the payment of a paid instalment.</summary>
+    public RelayCommand<ParcelaVmLinha?> AnexarComprovanteCommand => _cmdAnexar ??= new RelayCommand<ParcelaVmLinha?>(async p =>
+    {
+        if (p is not { PodeAnexarComprovante: true }) return;
+        if (Seletor is null) { Dizer("O seletor de arquivos não está disponível nesta janela.", true); return; }
+        string? caminho;
+        Ocupar(true);
+        try { caminho = await Seletor.EscolherAsync("Anexar comprovante", "Comprovantes (PDF e imagens)", "*.pdf", "*.jpg", "*.jpeg", "*.png"); }
+        catch (Exception ex) { Dizer(ex.Message, true); return; }
+        finally { Ocupar(false); }
+        if (caminho is not null) AnexarArquivo(p.Id, caminho);
+    });
+    private RelayCommand<ParcelaVmLinha?>? _cmdAnexar;
+
+    /// <summary>Attaches the file at <paramref name="caminho"/> to the payment of the instalment.</summary>
+    public void AnexarArquivo(long parcelaId, string caminho)
+    {
+        if (Barrado(out var motivo)) { Dizer(motivo, true); return; }
+        try
+        {
+            var lancamentoId = new ParcelaRepository(_conn).Obter(parcelaId)?.LancamentoId
+                ?? throw new InvalidOperationException("Esta parcela não tem o lançamento do pagamento: baixe-a antes de anexar o comprovante.");
+            var nome = Path.GetFileName(caminho);
+            var mime = Path.GetExtension(nome).ToLowerInvariant() switch
+            {
+                ".pdf" => "application/pdf",
+                ".png" => "image/png",
+                _ => "image/jpeg",
+            };
+            var anexos = new AnexoRepository(_conn);
+            anexos.VincularALancamento(lancamentoId, anexos.Guardar(nome, mime, File.ReadAllBytes(caminho)).Id);
+            Recarregar();
+            Dizer($"Comprovante «{nome}» anexado ao pagamento da parcela.");
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException or SqliteException)
+        {
+            Dizer(ex is SqliteException ? MensagemDeErroDaBase.Para(ex, "gravação") : ex.Message, true);
+        }
+    }
+
     // ---- Parcela paga com outro valor --------------------------------------------------------------
 
     /// <summary>The instalment being paid with another amount; null when none.</summary>
