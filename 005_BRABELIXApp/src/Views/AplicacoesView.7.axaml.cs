@@ -221,7 +221,7 @@ public partial class AplicacoesView : UserControl
                 new TextBlock
                 {
                     [Grid.ColumnProperty] = 2,
-                    [!TextBlock.TextProperty] = new Binding("Aplicado"),
+                    [!TextBlock.TextProperty] = new Binding("AplicadoFmt"),
                     VerticalAlignment = VerticalAlignment.Center,
                     TextAlignment = TextAlignment.Right,
                     [AutomationProperties.AutomationIdProperty] = "apl-linha-aplicado"
@@ -238,7 +238,7 @@ public partial class AplicacoesView : UserControl
                             // Balance is the emphasized figure of the row. It is right-aligned
                             // like the invested amount and the yield, so the values line up across
                             // rows.
-                            [!TextBlock.TextProperty] = new Binding("Saldo"),
+                            [!TextBlock.TextProperty] = new Binding("SaldoFmt"),
                             FontWeight = FontWeight.SemiBold,
                             TextAlignment = TextAlignment.Right,
                             [AutomationProperties.AutomationIdProperty] = "apl-linha-saldo"
@@ -254,7 +254,7 @@ public partial class AplicacoesView : UserControl
                 new TextBlock
                 {
                     [Grid.ColumnProperty] = 4,
-                    [!TextBlock.TextProperty] = new Binding("Rendimento"),
+                    [!TextBlock.TextProperty] = new Binding("RendimentoFmt"),
                     VerticalAlignment = VerticalAlignment.Center,
                     TextAlignment = TextAlignment.Right,
                     [AutomationProperties.AutomationIdProperty] = "apl-linha-rendimento"
