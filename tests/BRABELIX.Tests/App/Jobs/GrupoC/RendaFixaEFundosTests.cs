@@ -1,0 +1,54 @@
+using Avalonia.Headless.XUnit;
+using BRABELIX.App.ViewModels;
+using Xunit;
+
+namespace BRABELIX.Tests.App.Jobs.GrupoC;
+
+/// <summary>tela.aplicacoes and tela.come-cotas: a fixed-income application and funds, and the
+/// half-yearly come-cotas of each fund by its fiscal term.</summary>
+public class RendaFixaEFundosTests
+{
+    private static void Cadastrar(AplicacoesViewModel vm, string classe, string nome, string valor, string data, string prazo = "")
+    {
+        vm.NovaClasse = classe; vm.NovoNome = nome; vm.NovoValor = valor; vm.NovaData = data; vm.NovoPrazoFiscal = prazo;
+        vm.CadastrarCommand.Execute(null);
+    }
+
+    private static AplicacaoLinhaVM Linha(AplicacoesViewModel vm, string nome)
+        => vm.Grupos.SelectMany(g => g.Itens).Single(l => l.Nome == nome);
+
+    private static void Render(AplicacoesViewModel vm, string nome, string valor, string data)
+    {
+        vm.Escolhida = Linha(vm, nome).Id;
+        vm.EventoTipo = "rendimento"; vm.EventoValor = valor; vm.EventoData = data;
+        vm.LancarEventoCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
+    public void Cdb_e_fundo_cadastrados_e_o_come_cotas_do_semestre_pela_aliquota_do_prazo()
+    {
+        var b = new BaseDoTeste();
+        var vm = b.Abrir<AplicacoesViewModel>("tela.aplicacoes");
+        Cadastrar(vm, "rf", "CDB Banco Azul 2028", "10.000,00", "01/07/2026");
+        Assert.StartsWith("«CDB Banco Azul 2028» cadastrada com 10.000,00", vm.Resultado);
+        Cadastrar(vm, "fundo", "Fundo Sem Prazo", "5.000,00", "02/01/2026");
+        Assert.StartsWith("Fundo precisa do prazo fiscal", vm.Resultado);
+        Cadastrar(vm, "fundo", "Fundo Longo", "20.000,00", "02/01/2026", "longo");
+        Cadastrar(vm, "fundo", "Fundo Curto", "5.000,00", "02/01/2026", "curto");
+        Assert.Equal(3, vm.Grupos.Sum(g => g.Itens.Count));
+
+        Render(vm, "Fundo Longo", "800,00", "30/09/2026");
+        Render(vm, "Fundo Curto", "500,00", "30/09/2026");
+        Assert.Equal(("20.000,00", "20.800,00", "800,00"),
+            (Linha(vm, "Fundo Longo").AplicadoFmt, Linha(vm, "Fundo Longo").SaldoFmt, Linha(vm, "Fundo Longo").RendimentoFmt));
+
+        var cc = b.Abrir<ComeCotasViewModel>("tela.come-cotas");
+        cc.ApurarSemestre(2026, 2);
+        // Long-term funds lose 15% of the semester's income, short-term ones 20%.
+        Assert.Equal("120,00", cc.Fundos.Single(f => f.Nome == "Fundo Longo").ImpostoFmt);
+        Assert.Equal("100,00", cc.Fundos.Single(f => f.Nome == "Fundo Curto").ImpostoFmt);
+        Assert.Equal("220,00", cc.ImpostoTotalFmt);
+        cc.GravarSemestreCommand.Execute(null);
+        Assert.StartsWith("2 lançamentos de come-cotas gravados", cc.ResultadoGravar);
+    }
+}
