@@ -30,6 +30,9 @@ internal sealed class BaseDoTeste
         Nav = sp.GetRequiredService<Navegador>();
     }
 
+    public long Conta(string nome, string tipo = "corretora")
+        => new BRABELIX.Data.Repositories.ContaRepository(Conn).Inserir(BRABELIX.Data.Domain.Conta.Nova(nome, tipo)).Id;
+
     /// <summary>Opens the route (about the item given) and returns its screen.</summary>
     public T Abrir<T>(string rota, ItemSelecionado? sobre = null, string? nuvem = null) where T : ViewModelBase
     {
