@@ -60,7 +60,7 @@ public sealed class CarneViewModel : ViewModelBase
 
     public RelayCommand VerMesCommand => _cmdVerMes ??= new RelayCommand(() =>
     {
-        if (DateTime.TryParseExact(Competencia.Trim(), "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
+        if (DateTime.TryParseExact(Competencia.Trim(), new[] { "yyyy-MM", "MM/yyyy", "M/yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             IrParaMes(d.Year, d.Month);
     });
     private RelayCommand? _cmdVerMes;
@@ -98,7 +98,8 @@ public sealed class CarneViewModel : ViewModelBase
     }
 
     private long? PessoaDoRecorte => _pessoaEscolhida >= 1 && _pessoaEscolhida <= Pessoas.Count ? Pessoas[_pessoaEscolhida - 1].Id : null;
-    public bool TemPessoa => PessoaDoRecorte is not null;
+    /// <summary>There are people to choose from (the «Contribuinte» field shows).</summary>
+    public bool TemPessoa => Pessoas.Count > 0;
 
     /// <summary>The month's personal deductions (only for a person): dependents, alimony, INSS.</summary>
     public string DependentesTxt { get => _dependentesTxt; set => SetProperty(ref _dependentesTxt, value ?? ""); }
@@ -111,7 +112,7 @@ public sealed class CarneViewModel : ViewModelBase
     public ObservableCollection<BlocoCarneDoCpf> PorCpf { get; } = new();
     public ObservableCollection<AbatimentoCarne> Abatimentos { get; } = new();
     public bool EhPorCpf => PorCpf.Count > 0;
-    public bool TemApuracao => Apuracao is not null;
+    public bool TemApuracao => Apuracao is not null || EhPorCpf;
     public string Motivo { get; private set; } = "";
     public bool TemMotivo => Motivo.Length > 0;
 
@@ -136,7 +137,7 @@ public sealed class CarneViewModel : ViewModelBase
         : FichaDeApuracao.Pago(DarfDoMes, a.Imposto) ?? ("DARF a recolher até " + FichaDeApuracao.Vencimento(Ano, Mes) + ".");
 
     /// <summary>The DARF can be prepared: one person, tax at or above the minimum, and no paid DARF for the month.</summary>
-    public bool PodePrepararDarf => TemPessoa && Apuracao is { Imposto: > 0m } a && !FichaDeApuracao.AbaixoDoMinimo(a.Imposto)
+    public bool PodePrepararDarf => PessoaDoRecorte is not null && Apuracao is { Imposto: > 0m } a && !FichaDeApuracao.AbaixoDoMinimo(a.Imposto)
         && DarfDoMes?.Status is not ("pago" or "pago_parcial");
 
     public string? Resultado

@@ -1214,6 +1214,8 @@ public sealed class ExteriorViewModel : ViewModelBase
         OnPropertyChanged(nameof(SemAplicacoes));
         RecarregarPessoas();
         OnPropertyChanged(nameof(RotulosDeAplicacao));
+        // A new list clears the box's choice: the chosen index is shown again.
+        OnPropertyChanged(nameof(AplicacaoEscolhida));
         RecarregarPosicoes();
         RecarregarCustos();
         MoedaDaAplicacao();

@@ -28,7 +28,7 @@ namespace BRABELIX.App.Views
             view.Content = new ScrollViewer { Content = pagina };
 
             var cabecalho = new CabecalhoDaTela { Titulo = "Ganho de capital" };
-            cabecalho.Bind(CabecalhoDaTela.SubtituloProperty, new Binding("Subtitulo"));
+            cabecalho.Bind(CabecalhoDaTela.SubtituloProperty, new Binding("SubtituloTxt"));
             pagina.Children.Add(cabecalho);
 
             // Faixa do ano e perguntas da isenção
@@ -44,12 +44,12 @@ namespace BRABELIX.App.Views
             linhaAno.Children.Add(campoAno);
             campoAno.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Ano" });
             var caixaAno = new TextBox { Watermark = "ex.: 2026", Width = 90d };
-            caixaAno.Bind(TextBox.TextProperty, new Binding("AnoTexto"));
+            caixaAno.Bind(TextBox.TextProperty, new Binding("Ano"));
             AutomationProperties.SetAutomationId(caixaAno, "gcap-ano");
             AutomationProperties.SetName(caixaAno, "Ano");
             campoAno.Children.Add(caixaAno);
 
-            // IsDefault makes Enter in the year box run ApurarAnoCommand, without the user
+            // IsDefault makes Enter in the year box run ApurarCommand, without the user
             // reaching for the button.
             var apurar = new Button
             {
@@ -58,7 +58,7 @@ namespace BRABELIX.App.Views
                 IsDefault = true,
                 VerticalAlignment = VerticalAlignment.Bottom,
             };
-            apurar.Bind(Button.CommandProperty, new Binding("ApurarAnoCommand"));
+            apurar.Bind(Button.CommandProperty, new Binding("ApurarCommand"));
             AutomationProperties.SetAutomationId(apurar, "gcap-apurar");
             linhaAno.Children.Add(apurar);
 
@@ -68,23 +68,23 @@ namespace BRABELIX.App.Views
                 Classes = { "muted" },
                 TextWrapping = TextWrapping.Wrap,
             };
-            // The leading "!" negates SelecionadaEhGcap, so this hint and the questions panel
+            // The leading "!" negates TemBemEscolhido, so this hint and the questions panel
             // below are never shown together.
-            semBem.Bind(Visual.IsVisibleProperty, new Binding("!SelecionadaEhGcap"));
+            semBem.Bind(Visual.IsVisibleProperty, new Binding("!TemBemEscolhido"));
             AutomationProperties.SetAutomationId(semBem, "gcap-perguntas-sem-bem");
             faixa.Children.Add(semBem);
 
             var perguntas = new StackPanel { Spacing = 8d };
-            perguntas.Bind(Visual.IsVisibleProperty, new Binding("SelecionadaEhGcap"));
+            perguntas.Bind(Visual.IsVisibleProperty, new Binding("TemBemEscolhido"));
             AutomationProperties.SetAutomationId(perguntas, "gcap-perguntas");
             faixa.Children.Add(perguntas);
 
             var origem = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-            origem.Bind(TextBlock.TextProperty, new Binding("RotuloOrigemRespostas"));
-            // Visibility is bound to OrigemRespostas while the text comes from
-            // RotuloOrigemRespostas, so the origin note shows only when that property converts to
+            origem.Bind(TextBlock.TextProperty, new Binding("OrigemDasRespostasTxt"));
+            // Visibility is bound to TemOrigemDasRespostas while the text comes from
+            // OrigemDasRespostasTxt, so the origin note shows only when that property converts to
             // true.
-            origem.Bind(Visual.IsVisibleProperty, new Binding("OrigemRespostas"));
+            origem.Bind(Visual.IsVisibleProperty, new Binding("TemOrigemDasRespostas"));
             AutomationProperties.SetAutomationId(origem, "gcap-origem-respostas");
             // Polite live setting lets screen readers announce a change in where the answers came
             // from, without interrupting the user.
@@ -92,52 +92,52 @@ namespace BRABELIX.App.Views
             perguntas.Children.Add(origem);
 
             // Único imóvel
-            var unicoImovel = Secao("TemSugestao", "RotuloSugestao");
+            var unicoImovel = Secao("MostraUnicoImovel", "PerguntaUnicoImovelTxt");
             perguntas.Children.Add(unicoImovel);
             unicoImovel.Children.Add(new WrapPanel
             {
                 Classes = { "linha" },
                 Children =
                 {
-                    Opcao("gcap-unico-imovel", "Sim", "ResSimIsento", "gcap-unico-imovel-sim",
+                    Opcao("gcap-unico-imovel", "Sim", "UnicoImovelSim", "gcap-unico-imovel-sim",
                         "Sim: era o único imóvel, vendido por até 440 mil reais, sem outra venda de imóvel em 5 anos"),
-                    Opcao("gcap-unico-imovel", "Não", "ResNaoIsento", "gcap-unico-imovel-nao",
+                    Opcao("gcap-unico-imovel", "Não", "UnicoImovelNao", "gcap-unico-imovel-nao",
                         "Não: não era o único imóvel, ou a venda passou de 440 mil reais, ou houve outra venda de imóvel em 5 anos"),
                 },
             });
-            // The suggestion sits inside its section, so it disappears whenever TemSugestao hides
+            // The suggestion sits inside its section, so it disappears whenever MostraUnicoImovel hides
             // the section.
-            unicoImovel.Children.Add(Sugestao("SugestaoUnicoImovel", "TemSugestaoUnicoImovel", "gcap-sugestao-unico-imovel"));
+            unicoImovel.Children.Add(Sugestao("SugestaoUnicoImovelTxt", "TemSugestaoUnicoImovel", "gcap-sugestao-unico-imovel"));
 
             // Pequeno valor
-            var pequenoValor = Secao("TemSugestaoPequenoValor", "RotuloSugestaoPequenoValor");
+            var pequenoValor = Secao("MostraPequenoValor", "PerguntaPequenoValorTxt");
             perguntas.Children.Add(pequenoValor);
             pequenoValor.Children.Add(new WrapPanel
             {
                 Classes = { "linha" },
                 Children =
                 {
-                    Opcao("gcap-pequeno-valor", "Sim", "ResPequenoSim", "gcap-pequeno-valor-sim",
+                    Opcao("gcap-pequeno-valor", "Sim", "PequenoValorSim", "gcap-pequeno-valor-sim",
                         "Sim: as vendas de bens da mesma natureza no mês somam até 35 mil reais"),
-                    Opcao("gcap-pequeno-valor", "Não", "ResPequenoNao", "gcap-pequeno-valor-nao",
+                    Opcao("gcap-pequeno-valor", "Não", "PequenoValorNao", "gcap-pequeno-valor-nao",
                         "Não: as vendas de bens da mesma natureza no mês passam de 35 mil reais"),
                 },
             });
             // Same layout as the single-property question. The suggestion's own flag only matters
             // while its section is visible.
-            pequenoValor.Children.Add(Sugestao("SugestaoPequenoValor", "TemSugestaoPequenoValor", "gcap-sugestao-pequeno-valor"));
+            pequenoValor.Children.Add(Sugestao("SugestaoPequenoValorTxt", "TemSugestaoPequenoValor", "gcap-sugestao-pequeno-valor"));
 
             // Reinvestimento
-            var reinvestiu = Secao("TemSugestaoReinvestiu", "RotuloSugestaoReinvestiu");
+            var reinvestiu = Secao("MostraReinvestiu", "PerguntaReinvestiuTxt");
             perguntas.Children.Add(reinvestiu);
             reinvestiu.Children.Add(new WrapPanel
             {
                 Classes = { "linha" },
                 Children =
                 {
-                    Opcao("gcap-reinvestiu", "Sim", "ResReinvestiuSim", "gcap-reinvestiu-sim",
+                    Opcao("gcap-reinvestiu", "Sim", "ReinvestiuSim", "gcap-reinvestiu-sim",
                         "Sim: comprou outro imóvel residencial em até 180 dias com o dinheiro da venda"),
-                    Opcao("gcap-reinvestiu", "Não", "ResReinvestiuNao", "gcap-reinvestiu-nao",
+                    Opcao("gcap-reinvestiu", "Não", "ReinvestiuNao", "gcap-reinvestiu-nao",
                         "Não: não comprou outro imóvel residencial em até 180 dias com o dinheiro da venda"),
                 },
             });
@@ -145,23 +145,23 @@ namespace BRABELIX.App.Views
             var campoReinvestido = new StackPanel { Classes = { "campo" }, HorizontalAlignment = HorizontalAlignment.Left };
             // The reinvested amount is asked only while MostrarReinvestido holds. It is added to
             // the questions panel, not the reinvestment section, so it has its own visibility.
-            campoReinvestido.Bind(Visual.IsVisibleProperty, new Binding("MostrarReinvestido"));
+            campoReinvestido.Bind(Visual.IsVisibleProperty, new Binding("PedeReinvestido"));
             perguntas.Children.Add(campoReinvestido);
             campoReinvestido.Children.Add(new TextBlock { Classes = { "rotulo" }, Text = "Quanto da venda foi reinvestido (R$)" });
             var caixaReinvestido = new TextBox { Watermark = "ex.: 300.000,00", MinWidth = 160d };
             // Turns on the money mask for this box, so typed digits are formatted as currency, as
             // in the watermark.
             MascaraDeDinheiro.SetLigada(caixaReinvestido, true);
-            caixaReinvestido.Bind(TextBox.TextProperty, new Binding("ReinvestidoTexto"));
+            caixaReinvestido.Bind(TextBox.TextProperty, new Binding("ValorReinvestidoTxt"));
             AutomationProperties.SetAutomationId(caixaReinvestido, "gcap-reinvestido");
             AutomationProperties.SetName(caixaReinvestido, "Quanto do valor da venda foi reinvestido em outro imóvel residencial, em reais");
             campoReinvestido.Children.Add(caixaReinvestido);
 
             var motivo = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
-            motivo.Bind(TextBlock.TextProperty, new Binding("MotivoGcap"));
+            motivo.Bind(TextBlock.TextProperty, new Binding("MotivoApurar"));
             // Hides the reason line when MotivoGcap is null or empty, so no blank gap is left in
             // the band.
-            motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoGcap") { Converter = StringConverters.IsNotNullOrEmpty });
+            motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoApurar") { Converter = StringConverters.IsNotNullOrEmpty });
             AutomationProperties.SetAutomationId(motivo, "gcap-motivo");
             faixa.Children.Add(motivo);
 
@@ -172,17 +172,17 @@ namespace BRABELIX.App.Views
             bens.Children.Add(new TextBlock { Text = "BENS VENDIDOS NO ANO", Classes = { "titulo-ficha" } });
 
             var vazio = new EstadoVazio { FraseId = "vazio-gcap" };
-            vazio.Bind(EstadoVazio.FraseProperty, new Binding("TextoVazio"));
-            // The empty state follows TemVendasSemBem rather than the list count, so the view
+            vazio.Bind(EstadoVazio.FraseProperty, new Binding("MensagemVazio"));
+            // The empty state follows Vazio rather than the list count, so the view
             // model decides when the placeholder replaces the list.
-            vazio.Bind(Visual.IsVisibleProperty, new Binding("TemVendasSemBem"));
+            vazio.Bind(Visual.IsVisibleProperty, new Binding("Vazio"));
             bens.Children.Add(vazio);
 
             var lista = new ListBox { Background = Brushes.Transparent };
-            lista.Bind(ItemsControl.ItemsSourceProperty, new Binding("BensVendidos"));
-            // Two-way selection drives SelecionadaEhGcap and the question panel above. Changing
+            lista.Bind(ItemsControl.ItemsSourceProperty, new Binding("Vendidos"));
+            // Two-way selection drives TemBemEscolhido and the question panel above. Changing
             // the selected item changes which questions show.
-            lista.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("BemVendidoSelecionado"));
+            lista.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Selecionado"));
             AutomationProperties.SetAutomationId(lista, "bens-vendidos");
             AutomationProperties.SetName(lista, "Bens vendidos no ano");
             // The style gives each ListBoxItem an accessible name from the item's NomeAcessivel.
@@ -198,11 +198,11 @@ namespace BRABELIX.App.Views
                 var item = new StackPanel { Spacing = 2d, Margin = new Thickness(0d, 0d, 0d, 8d) };
 
                 var titulo = new TextBlock { Classes = { "campo-grande" } };
-                titulo.Bind(TextBlock.TextProperty, new Binding("Titulo"));
+                titulo.Bind(TextBlock.TextProperty, new Binding("Descricao"));
                 item.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { titulo } });
 
                 var linha1 = new TextBlock { Classes = { "rotulo" }, TextWrapping = TextWrapping.Wrap };
-                linha1.Bind(TextBlock.TextProperty, new Binding("Linha1"));
+                linha1.Bind(TextBlock.TextProperty, new Binding("Rotulo"));
                 item.Children.Add(linha1);
 
                 var linha2 = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -222,18 +222,18 @@ namespace BRABELIX.App.Views
 
             // Resumo
             var resumo = new UniformGrid { Columns = 4 };
-            resumo.Bind(Visual.IsVisibleProperty, new Binding("TemDados"));
+            resumo.Bind(Visual.IsVisibleProperty, new Binding("TemApuracao"));
             AutomationProperties.SetAutomationId(resumo, "gcap-resumo");
             pagina.Children.Add(resumo);
 
-            resumo.Children.Add(Cartao("VALOR DE VENDA", "ValorVastoTexto", "gcap-kpi-venda"));
-            resumo.Children.Add(Cartao("CUSTO DECLARÁVEL", "CustoTexto", "gcap-kpi-custo"));
-            resumo.Children.Add(Cartao("GANHO DE CAPITAL", "GanhoTexto", "gcap-kpi-ganho"));
-            var cartaoImposto = Cartao("IMPOSTO", "ImpostoTexto", "gcap-kpi-imposto");
+            resumo.Children.Add(Cartao("VALOR DE VENDA", "VendaFmt", "gcap-kpi-venda"));
+            resumo.Children.Add(Cartao("CUSTO DECLARÁVEL", "CustoFmt", "gcap-kpi-custo"));
+            resumo.Children.Add(Cartao("GANHO DE CAPITAL", "GanhoBrutoFmt", "gcap-kpi-ganho"));
+            var cartaoImposto = Cartao("IMPOSTO", "ImpostoFmt", "gcap-kpi-imposto");
             cartaoImposto.Classes.Add("destaque");
             // Only the tax card carries a detail line, which holds the explanation of how the tax
             // was reached.
-            cartaoImposto.Bind(CartaoDeNumero.DetalheProperty, new Binding("ExplicacaoImposto"));
+            cartaoImposto.Bind(CartaoDeNumero.DetalheProperty, new Binding("VencimentoTxt"));
             resumo.Children.Add(cartaoImposto);
 
             // Memória de cálculo
@@ -252,11 +252,11 @@ namespace BRABELIX.App.Views
             Grid.SetColumn(pilula, 1);
             // BindClass adds or removes "recolher" and "isento" as each flag changes. The pill's
             // style follows whichever class is set.
-            pilula.BindClass("recolher", new Binding("RecolherGanho"), null);
-            pilula.BindClass("isento", new Binding("IsentoGanho"), null);
-            pilula.Bind(Visual.IsVisibleProperty, new Binding("TemDados"));
+            pilula.BindClass("recolher", new Binding("SituacaoRecolher"), null);
+            pilula.BindClass("isento", new Binding("SituacaoIsento"), null);
+            pilula.Bind(Visual.IsVisibleProperty, new Binding("TemApuracao"));
             var situacao = new TextBlock();
-            situacao.Bind(TextBlock.TextProperty, new Binding("SituacaoGanho"));
+            situacao.Bind(TextBlock.TextProperty, new Binding("PilulaTxt"));
             AutomationProperties.SetAutomationId(situacao, "gcap-situacao");
             AutomationProperties.SetLiveSetting(situacao, AutomationLiveSetting.Polite);
             pilula.Child = situacao;
@@ -264,20 +264,20 @@ namespace BRABELIX.App.Views
 
             // Every row gets an operator cell, a single space here, so the label stays in the
             // middle column like the other rows.
-            memoria.Children.Add(LinhaDeMemoria("linha-memoria", " ", "Valor de venda", "ValorVastoTexto", "gcap-venda", false));
-            memoria.Children.Add(LinhaDeMemoria("linha-memoria", "−", "Custo declarável", "CustoTexto", "gcap-custo", false));
+            memoria.Children.Add(LinhaDeMemoria("linha-memoria", " ", "Valor de venda", "VendaFmt", "gcap-venda", false));
+            memoria.Children.Add(LinhaDeMemoria("linha-memoria", "−", "Custo declarável", "CustoFmt", "gcap-custo", false));
             // Only gross gain is drawn semibold, through the last argument.
-            memoria.Children.Add(LinhaDeMemoria("linha-memoria", "=", "Ganho bruto", "GanhoTexto", "gcap-ganho", true));
-            memoria.Children.Add(LinhaDeMemoria("linha-memoria", "=", "Ganho depois das reduções e da isenção escolhida", "GanhoDepoisReducaoTexto", "gcap-reduzido", false));
+            memoria.Children.Add(LinhaDeMemoria("linha-memoria", "=", "Ganho bruto", "GanhoBrutoFmt", "gcap-ganho", true));
+            memoria.Children.Add(LinhaDeMemoria("linha-memoria", "=", "Ganho depois das reduções e da isenção escolhida", "GanhoReduzidoFmt", "gcap-reduzido", false));
             // The tax total uses the "total-memoria" class instead of "linha-memoria" to set it
             // apart from the steps above.
-            memoria.Children.Add(LinhaDeMemoria("total-memoria", "=", "Imposto", "ImpostoTexto", "gcap-imposto", false));
+            memoria.Children.Add(LinhaDeMemoria("total-memoria", "=", "Imposto", "ImpostoFmt", "gcap-imposto", false));
 
             var notas = new StackPanel { Spacing = 4d, Margin = new Thickness(0d, 8d, 0d, 0d) };
             memoria.Children.Add(notas);
 
             var politica = new TextBlock { Classes = { "footnote" }, TextWrapping = TextWrapping.Wrap };
-            politica.Bind(TextBlock.TextProperty, new Binding("ExplicacaoPolitica"));
+            politica.Bind(TextBlock.TextProperty, new Binding("PoliticaTxt"));
             AutomationProperties.SetAutomationId(politica, "gcap-politica");
             notas.Children.Add(politica);
 
@@ -296,35 +296,35 @@ namespace BRABELIX.App.Views
             pe.Children.Add(botoes);
 
             var gravarEDarf = new Button { Classes = { "secondary" }, Content = "Gravar e preparar o DARF" };
-            gravarEDarf.Bind(Button.CommandProperty, new Binding("GravarEDarfCommand"));
+            gravarEDarf.Bind(Button.CommandProperty, new Binding("GravarEPrepararDarfCommand"));
             AutomationProperties.SetAutomationId(gravarEDarf, "gcap-gravar-e-darf");
             AutomationProperties.SetName(gravarEDarf, "Gravar a apuração do ganho de capital e preparar o DARF do valor calculado");
             // Enabled only when all three flags are true. The actions that prepare a DARF also
-            // need ExecutarPrincipal, while plain saving needs only PodeGravar and TemDados.
-            gravarEDarf.Bind(InputElement.IsEnabledProperty, Todos("PodeGravar", "TemDados", "ExecutarPrincipal"));
+            // need TemImpostoAPagar, while plain saving needs only PodeEscrever and TemApuracao.
+            gravarEDarf.Bind(InputElement.IsEnabledProperty, Todos("PodeEscrever", "TemApuracao", "TemImpostoAPagar"));
             botoes.Children.Add(gravarEDarf);
 
             var gravar = new Button { Classes = { "outline" }, Content = "Gravar apuração" };
-            gravar.Bind(Button.CommandProperty, new Binding("GravarGanhoCommand"));
+            gravar.Bind(Button.CommandProperty, new Binding("GravarCommand"));
             AutomationProperties.SetAutomationId(gravar, "gcap-gravar");
             AutomationProperties.SetName(gravar, "Gravar a apuração de ganho de capital do mês da venda");
-            gravar.Bind(InputElement.IsEnabledProperty, Todos("PodeGravar", "TemDados"));
+            gravar.Bind(InputElement.IsEnabledProperty, Todos("PodeEscrever", "TemApuracao"));
             botoes.Children.Add(gravar);
 
             var prepararDarf = new Button { Classes = { "outline" }, Content = "Preparar DARF" };
-            prepararDarf.Bind(Button.CommandProperty, new Binding("PrepararDarfCommand"));
+            prepararDarf.Bind(Button.CommandProperty, new Binding("GerarDarfCommand"));
             AutomationProperties.SetAutomationId(prepararDarf, "gcap-gerar-darf");
             AutomationProperties.SetName(prepararDarf, "Preparar o DARF 4600 do ganho de capital, do valor calculado pelo BRABELIX (quem emite é o Sicalc Web)");
-            prepararDarf.Bind(InputElement.IsEnabledProperty, Todos("PodeGravar", "TemDados", "ExecutarPrincipal"));
+            prepararDarf.Bind(InputElement.IsEnabledProperty, Todos("PodeEscrever", "TemApuracao", "TemImpostoAPagar"));
             botoes.Children.Add(prepararDarf);
 
             var regravar = new Button { Classes = { "outline" }, Content = "Regravar a apuração" };
             regravar.Bind(Button.CommandProperty, new Binding("RegravarCommand"));
             AutomationProperties.SetAutomationId(regravar, "gcap-regravar");
             AutomationProperties.SetName(regravar, "Regravar a apuração deste bem com os dados de agora (e atualizar o DARF não pago)");
-            // Re-saving and deleting need TemGanho instead of TemDados, so they depend on a saved
+            // Re-saving and deleting need TemGravadaNoMes instead of TemApuracao, so they depend on a saved
             // calculation rather than a fresh one.
-            regravar.Bind(InputElement.IsEnabledProperty, Todos("PodeGravar", "TemGanho"));
+            regravar.Bind(InputElement.IsEnabledProperty, Todos("PodeEscrever", "TemGravadaNoMes"));
             botoes.Children.Add(regravar);
 
             var semDarf = new TextBlock
@@ -333,9 +333,9 @@ namespace BRABELIX.App.Views
                 TextWrapping = TextWrapping.Wrap,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            semDarf.Bind(TextBlock.TextProperty, new Binding("TextoSemDarf"));
-            // Shown through MostrarSemDarf. The text itself comes from TextoSemDarf.
-            semDarf.Bind(Visual.IsVisibleProperty, new Binding("MostrarSemDarf"));
+            semDarf.Bind(TextBlock.TextProperty, new Binding("MotivoSemDarf"));
+            // Shown through TemMotivoSemDarf. The text itself comes from MotivoSemDarf.
+            semDarf.Bind(Visual.IsVisibleProperty, new Binding("TemMotivoSemDarf"));
             AutomationProperties.SetAutomationId(semDarf, "gcap-sem-darf");
             AutomationProperties.SetLiveSetting(semDarf, AutomationLiveSetting.Polite);
             botoes.Children.Add(semDarf);
@@ -351,12 +351,12 @@ namespace BRABELIX.App.Views
             // Column 1 of the footer grid is Auto, so delete stays at the right while the other
             // buttons wrap in the star column.
             Grid.SetColumn(apagar, 1);
-            apagar.Bind(BotaoComPergunta.CommandProperty, new Binding("ApagarGanhoGravadoCommand"));
+            apagar.Bind(BotaoComPergunta.CommandProperty, new Binding("ApagarGravadaCommand"));
             apagar.BotaoId = "gcap-apagar-gravada";
             apagar.NomeAcessivel = "Apagar a apuração gravada deste bem (e o DARF não pago)";
             apagar.Pergunta = "Apagar a apuração gravada?";
             apagar.RotuloDoSim = "Sim, apagar";
-            apagar.Bind(InputElement.IsEnabledProperty, Todos("PodeGravar", "TemGanho"));
+            apagar.Bind(InputElement.IsEnabledProperty, Todos("PodeEscrever", "TemGravadaNoMes"));
             pe.Children.Add(apagar);
 
             var motivoEscrita = new TextBlock
@@ -365,10 +365,10 @@ namespace BRABELIX.App.Views
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0d, 6d, 0d, 0d),
             };
-            motivoEscrita.Bind(TextBlock.TextProperty, new Binding("MensagemControles"));
+            motivoEscrita.Bind(TextBlock.TextProperty, new Binding("MotivoDaEscrita"));
             // This line explains why the save buttons are locked, and shows only when
-            // MensagemControles has text.
-            motivoEscrita.Bind(Visual.IsVisibleProperty, new Binding("MensagemControles") { Converter = StringConverters.IsNotNullOrEmpty });
+            // MotivoDaEscrita has text.
+            motivoEscrita.Bind(Visual.IsVisibleProperty, new Binding("MotivoDaEscrita") { Converter = StringConverters.IsNotNullOrEmpty });
             AutomationProperties.SetAutomationId(motivoEscrita, "gcap-motivo-escrita");
             AutomationProperties.SetName(motivoEscrita, "Por que os botões de gravar estão travados");
             memoria.Children.Add(motivoEscrita);
@@ -380,7 +380,7 @@ namespace BRABELIX.App.Views
                 Margin = new Thickness(0d, 6d, 0d, 0d),
             };
             resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoGravar"));
-            resultado.Bind(Visual.IsVisibleProperty, new Binding("MostrarResultado"));
+            resultado.Bind(Visual.IsVisibleProperty, new Binding("TemResultadoGravar"));
             AutomationProperties.SetAutomationId(resultado, "gcap-resultado-gravar");
             AutomationProperties.SetLiveSetting(resultado, AutomationLiveSetting.Polite);
             memoria.Children.Add(resultado);
@@ -392,8 +392,8 @@ namespace BRABELIX.App.Views
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Padding = new Thickness(0d, 2d, 0d, 2d),
             };
-            pagarDarf.Bind(Button.CommandProperty, new Binding("AbrirDarfCommand"));
-            pagarDarf.Bind(Visual.IsVisibleProperty, new Binding("MostrarAbrirDarf"));
+            pagarDarf.Bind(Button.CommandProperty, new Binding("PagarEsteDarfCommand"));
+            pagarDarf.Bind(Visual.IsVisibleProperty, new Binding("TemDarfParaPagar"));
             AutomationProperties.SetAutomationId(pagarDarf, "gcap-pagar-darf");
             AutomationProperties.SetName(pagarDarf, "Abrir a tela de DARFs neste DARF, para registrar o pagamento");
             memoria.Children.Add(pagarDarf);
@@ -404,10 +404,9 @@ namespace BRABELIX.App.Views
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0d, 6d, 0d, 0d),
             };
-            avisoGravada.Bind(TextBlock.TextProperty, new Binding("TextoDarfMes"));
-            // Shares MostrarAbrirDarf with the pay link, so the note and the link always appear
-            // and disappear together.
-            avisoGravada.Bind(Visual.IsVisibleProperty, new Binding("MostrarAbrirDarf"));
+            avisoGravada.Bind(TextBlock.TextProperty, new Binding("AvisoDaGravada"));
+            // Shown only while the saved calculation differs from the one on screen.
+            avisoGravada.Bind(Visual.IsVisibleProperty, new Binding("TemAvisoDaGravada"));
             AutomationProperties.SetAutomationId(avisoGravada, "gcap-aviso-gravada");
             AutomationProperties.SetLiveSetting(avisoGravada, AutomationLiveSetting.Polite);
             memoria.Children.Add(avisoGravada);
