@@ -1214,7 +1214,12 @@ public sealed class ExteriorViewModel : ViewModelBase
         OnPropertyChanged(nameof(SemAplicacoes));
         RecarregarPessoas();
         OnPropertyChanged(nameof(RotulosDeAplicacao));
-        // A new list clears the box's choice: the chosen index is shown again.
+        // A new list clears the box's choice, and the binding skips a repeated value: the chosen
+        // index is sent again through -1, so the box shows it.
+        var escolhida = _aplicacaoEscolhida;
+        _aplicacaoEscolhida = -1;
+        OnPropertyChanged(nameof(AplicacaoEscolhida));
+        _aplicacaoEscolhida = escolhida;
         OnPropertyChanged(nameof(AplicacaoEscolhida));
         RecarregarPosicoes();
         RecarregarCustos();

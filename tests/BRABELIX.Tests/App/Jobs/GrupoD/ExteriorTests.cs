@@ -1,0 +1,51 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BRABELIX.App.ViewModels;
+using BRABELIX.Tests.App.Jobs.GrupoB;
+using Dapper;
+using Xunit;
+
+namespace BRABELIX.Tests.App.Jobs.GrupoD;
+
+/// <summary>tela.exterior: an application abroad bought and sold at the day's PTAX, and the year's 15% tax.</summary>
+public class ExteriorTests
+{
+    [AvaloniaFact]
+    public void Aplicacao_em_dolar_comprada_e_vendida_pela_ptax_da_o_imposto_anual_de_15pct()
+    {
+        var b = new BaseDoTeste();
+        b.Conn.Execute("INSERT INTO pessoa(nome,cpf,criado_em) VALUES('Ana','52998224725','2025-01-01T00:00:00')");
+        var vm = b.Abrir<ExteriorViewModel>("tela.exterior");
+        var janela = new Window { Content = new BRABELIX.App.ViewLocator().Build(vm), DataContext = vm };
+        janela.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        vm.CriarAplicacaoCommand.Execute(null);
+        Assert.StartsWith("Informe o nome e a moeda", vm.ResultadoLancamento);
+        vm.NovoNomeAplicacao = "Corretora US";
+        vm.CriarAplicacaoCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        // The box shows the new application (a new list used to leave it blank).
+        Assert.Equal(0, janela.GetVisualDescendants().OfType<ComboBox>()
+            .Single(c => AutomationProperties.GetAutomationId(c) == "ext-aplicacao").SelectedIndex);
+
+        void Evento(int tipo, string data, string ptax, string valor)
+        {
+            vm.PtaxData = data; vm.PtaxValor = ptax;
+            vm.InformarPtaxCommand.Execute(null);
+            vm.TipoEvento = tipo; vm.DataEvento = data; vm.ValorEvento = valor; vm.QuantidadeEvento = "50";
+            vm.LancarEventoCommand.Execute(null);
+        }
+        Evento(2, "10/03/2025", "5,2000", "10000");
+        Assert.Contains("custo 52.000,00 BRL", vm.ResultadoLancamento);
+        Evento(3, "22/09/2025", "5,5000", "12000");
+        Assert.Contains("ganho 14.000,00", vm.ResultadoLancamento);
+
+        vm.AnoAnual = "2025";
+        vm.ApurarAnoCommand.Execute(null);
+        Assert.Equal(("14.000,00", "2.100,00"), (vm.AnualBaseFmt, vm.AnualImpostoFmt));
+    }
+}
