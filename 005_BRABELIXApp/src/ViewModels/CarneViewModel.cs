@@ -134,7 +134,7 @@ public sealed class CarneViewModel : ViewModelBase
         : a.SemRendimento ? "Sem rendimento de carnê-leão no mês."
         : a.Imposto <= 0m ? "Sem imposto no mês."
         : FichaDeApuracao.AbaixoDoMinimo(a.Imposto) ? "Abaixo de R$ 10: soma ao próximo DARF."
-        : FichaDeApuracao.Pago(DarfDoMes, a.Imposto) ?? ("DARF a recolher até " + FichaDeApuracao.Vencimento(Ano, Mes) + ".");
+        : FichaDeApuracao.Pago(DarfDoMes, a.Imposto) ?? ("DARF a recolher, " + FichaDeApuracao.Vencimento(Ano, Mes) + ".");
 
     /// <summary>The DARF can be prepared: one person, tax at or above the minimum, and no paid DARF for the month.</summary>
     public bool PodePrepararDarf => PessoaDoRecorte is not null && Apuracao is { Imposto: > 0m } a && !FichaDeApuracao.AbaixoDoMinimo(a.Imposto)
@@ -224,6 +224,7 @@ public sealed class CarneViewModel : ViewModelBase
         if (Barrado(out var motivo)) { Resultado = motivo; return; }
         try
         {
+            GravarApuracao(pessoa, a);
             var darf = _darfs.Gerar(M13Codigo.carne_0190, Ano, Mes, a.Imposto, pessoa, a.Imposto);
             DarfDoMes = darf;
             Resultado = $"DARF 0190 de {MesFmt} preparado: {darf.Valor.ToString("N2", Br)}, vence em "
@@ -235,6 +236,40 @@ public sealed class CarneViewModel : ViewModelBase
         Notificar();
     });
     private RelayCommand? _cmdPreparar;
+
+    /// <summary>
+    /// Records the month's apuração for the person (motor «carne»), the snapshot the annual
+    /// adjustment and the DIRPF mirror read: gross income, the art. 42 exclusions and the tax.
+    /// An earlier snapshot of the same month and person is recomputed, not duplicated.
+    /// </summary>
+    public RelayCommand GravarCommand => _cmdGravar ??= new RelayCommand(() =>
+    {
+        Apurar();
+        if (PessoaDoRecorte is not { } pessoa) { Resultado = "Escolha a pessoa: a apuração do carnê-leão é de um CPF."; return; }
+        if (Apuracao is not { } a) { Resultado = TemMotivo ? Motivo : "Nada apurado no mês."; return; }
+        if (a.SemRendimento) { Resultado = $"Sem rendimento de carnê-leão em {MesFmt}: nada a gravar."; return; }
+        if (Barrado(out var motivo)) { Resultado = motivo; return; }
+        try
+        {
+            GravarApuracao(pessoa, a);
+            Resultado = $"Apuração de {MesFmt} gravada: entra nos rendimentos tributáveis do ajuste anual.";
+        }
+        catch (SqliteException ex) { Resultado = MensagemDeErroDaBase.Para(ex, "gravação"); }
+    });
+    private RelayCommand? _cmdGravar;
+
+    private void GravarApuracao(long pessoa, ApuracaoCarne a)
+    {
+        var json = System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, decimal>
+        {
+            ["renda_bruta"] = a.RendaBruta, ["deducoes"] = a.TotalEncargos, ["imposto"] = a.Imposto,
+        });
+        var repositorio = new ApuracaoRepository(_conn);
+        if (repositorio.DoAno(Ano).FirstOrDefault(x => x.Motor == "carne" && x.CompetenciaMes == Mes && x.PessoaId == pessoa) is { } antiga)
+            repositorio.Recompute(antiga.Id, json);
+        else
+            repositorio.Criar("carne", Ano, Mes, json, null, pessoa);
+    }
 
     public RelayCommand AbrirDarfsCommand => _cmdDarfs ??= new RelayCommand(() =>
     {
