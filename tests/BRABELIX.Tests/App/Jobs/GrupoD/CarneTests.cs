@@ -11,16 +11,33 @@ namespace BRABELIX.Tests.App.Jobs.GrupoD;
 /// <summary>tela.carne: a month's income from people gives the carnê-leão tax by the monthly table.</summary>
 public class CarneTests
 {
-    [AvaloniaFact]
-    public void Servico_a_pessoa_fisica_de_8_mil_da_o_imposto_do_mes_e_o_darf_0190()
+    /// <summary>Ana, her account, and 8.000,00 of services to people received on 10/11/2026.</summary>
+    internal static long AnaComServicoEmNovembro(BaseDoTeste b)
     {
-        var b = new BaseDoTeste();
         var ana = new PessoaRepository(b.Conn).Inserir(Pessoa.Nova("Ana Souza", "52998224725")).Id;
         var conta = b.Conta("Corrente Ana");
         b.Conn.Execute("UPDATE conta SET pessoa_id=@ana WHERE id=@conta", new { ana, conta });
         var categoria = b.Conn.ExecuteScalar<long>(
             "SELECT id FROM categoria WHERE tratamento='carne_leao' AND nome LIKE 'serviços prestados%'");
         new LancamentoRepository(b.Conn).Inserir(Lancamento.Novo(conta, "2026-11-10", 8000m, categoria, "Consultas"));
+        return ana;
+    }
+
+    /// <summary>The month's apuração recorded from the screen, as the user does.</summary>
+    internal static void GravarNovembro(BaseDoTeste b)
+    {
+        var carne = b.Abrir<CarneViewModel>("tela.carne");
+        carne.IrParaMes(2026, 11);
+        carne.PessoaEscolhida = 1;
+        carne.GravarCommand.Execute(null);
+        Assert.Contains("gravada", carne.Resultado);
+    }
+
+    [AvaloniaFact]
+    public void Servico_a_pessoa_fisica_de_8_mil_da_o_imposto_do_mes_e_o_darf_0190()
+    {
+        var b = new BaseDoTeste();
+        AnaComServicoEmNovembro(b);
 
         var vm = b.Abrir<CarneViewModel>("tela.carne");
         vm.IrParaMes(2026, 11);

@@ -1,10 +1,7 @@
 using Avalonia.Headless.XUnit;
 using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
-using BRABELIX.Data.Domain;
-using BRABELIX.Data.Repositories;
 using BRABELIX.Tests.App.Jobs.GrupoB;
-using Dapper;
 using Xunit;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoD;
@@ -16,17 +13,8 @@ public class DaaTests
     public void Carne_gravado_entra_nos_tributaveis_e_o_ajuste_da_o_saldo_a_restituir()
     {
         var b = new BaseDoTeste();
-        var ana = new PessoaRepository(b.Conn).Inserir(Pessoa.Nova("Ana Souza", "52998224725")).Id;
-        var conta = b.Conta("Corrente Ana");
-        b.Conn.Execute("UPDATE conta SET pessoa_id=@ana WHERE id=@conta", new { ana, conta });
-        var categoria = b.Conn.ExecuteScalar<long>(
-            "SELECT id FROM categoria WHERE tratamento='carne_leao' AND nome LIKE 'serviços prestados%'");
-        new LancamentoRepository(b.Conn).Inserir(Lancamento.Novo(conta, "2026-11-10", 8000m, categoria, "Consultas"));
-        var carne = b.Abrir<CarneViewModel>("tela.carne");
-        carne.IrParaMes(2026, 11);
-        carne.PessoaEscolhida = 1;
-        carne.GravarCommand.Execute(null);
-        Assert.Contains("gravada", carne.Resultado);
+        CarneTests.AnaComServicoEmNovembro(b);
+        CarneTests.GravarNovembro(b);
 
         var vm = b.Abrir<DaaViewModel>("tela.daa");
         vm.AnoTxt = "2026";
