@@ -43,7 +43,7 @@ public sealed class MetaRepository : RepositorioBase
                 HorizonteConfirmado = m.HorizonteConfirmado ? 1 : 0,
                 m.Tipo,
                 m.EncerradaEm,
-                agora,
+                Agora = agora,
                 m.Objetivo,
                 m.IndiceCorrecao,
                 IndiceConfirmado = m.IndiceConfirmado ? 1 : 0,

@@ -91,7 +91,7 @@ public partial class CalendarioView : UserControl
                         {
                             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
                         },
-                        [!Button.CommandParameterProperty] = new Binding("."),
+                        [!Button.CommandParameterProperty] = new Binding("Id"),
                         [AutomationProperties.AutomationIdProperty] = "cal-pagar-darf",
                         [AutomationProperties.NameProperty] = "Abrir a tela de DARFs para pagar este DARF"
                     },
@@ -110,11 +110,11 @@ public partial class CalendarioView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Left,
                         [!Button.IsVisibleProperty] = new Binding("PodeBaixar"),
                         [!Button.CommandProperty] = new Binding(
-                            "DataContext.BaixarCommand")
+                            "DataContext.AbrirBaixaCommand")
                         {
                             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
                         },
-                        [!Button.CommandParameterProperty] = new Binding("."),
+                        [!Button.CommandParameterProperty] = new Binding("Id"),
                         [AutomationProperties.AutomationIdProperty] = "cal-baixar",
                         [AutomationProperties.NameProperty] = "Baixar (virar lançamento real)",
                         [ToolTip.TipProperty] = "Baixar este compromisso: ele vira lançamento real"
