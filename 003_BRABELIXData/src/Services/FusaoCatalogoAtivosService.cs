@@ -83,8 +83,8 @@ ON CONFLICT(ticker) DO UPDATE SET
     vigencia_fim = NULL;", new
             {
                 chave,
-                item.Classe,
-                item.Tipo,
+                classe = item.Classe,
+                tipo = item.Tipo,
                 segmento = string.IsNullOrWhiteSpace(item.Segmento) ? null : item.Segmento,
                 setor = string.IsNullOrWhiteSpace(item.Setor) ? null : item.Setor,
                 nome = item.Nome.Trim(),
