@@ -1,0 +1,40 @@
+using Avalonia.Headless.XUnit;
+using BRABELIX.App.ViewModels;
+using Xunit;
+
+namespace BRABELIX.Tests.App.Jobs.GrupoE;
+
+/// <summary>tela.metas: a goal with its horizon, the monthly amount it asks for, and how far it is.</summary>
+public class MetasTests
+{
+    [AvaloniaFact]
+    public void Meta_nova_com_prazo_horizonte_e_quanto_pede_por_mes()
+    {
+        var b = new BaseDoTeste();
+        b.Lancar(1, 5000m, "salário", meses: 1);
+        b.Lancar(2, -2000m, "aluguel", meses: 1);
+        var vm = b.Abrir<MetasViewModel>("tela.metas");
+        Assert.True(vm.Vazio);
+
+        vm.CriarCommand.Execute(null);
+        Assert.Equal("Dê um nome à meta.", vm.Resultado);
+
+        vm.Nome = "Viagem";
+        vm.Objetivo = "viagem";
+        vm.Tipo = "etiqueta";
+        vm.Alvo = "12.000,00";
+        vm.DataAlvo = DateTime.Today.AddDays(-1).ToString("dd/MM/yyyy");
+        vm.CriarCommand.Execute(null);
+        Assert.Contains("já passou", vm.Resultado);
+        Assert.True(vm.Vazio);
+
+        vm.DataAlvo = new DateTime(DateTime.Today.Year + 1, DateTime.Today.Month, 28).ToString("dd/MM/yyyy");
+        vm.CriarCommand.Execute(null);
+        Assert.StartsWith("Meta «Viagem» criada", vm.Resultado);
+        var meta = Assert.Single(vm.Metas);
+        Assert.Equal("curto", meta.Meta.Horizonte);
+        Assert.Equal(0m, meta.Progresso);
+        Assert.Contains("faltam 12 meses", meta.PlanoFmt);
+        Assert.Contains("1.000,00/mês", meta.PlanoFmt);
+    }
+}
