@@ -15,8 +15,14 @@ public static class CotacoesDaGravacao
         void Trazer()
         {
             if (sessao.Conexao is not { } conexao) return;
-            try { Copiar(conexao, arquivo); }
-            catch (Exception ex) { RegistroDeFalhas.Gravar(ex, "gravação: cotações"); }
+            // A base created in the session is migrated right after it opens: the copy waits for
+            // the interface's next turn, when cotacao_local exists.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                if (!ReferenceEquals(sessao.Conexao, conexao)) return;
+                try { Copiar(conexao, arquivo); }
+                catch (Exception ex) { RegistroDeFalhas.Gravar(ex, "gravação: cotações"); }
+            });
         }
         sessao.Mudou += Trazer;
         Trazer();
