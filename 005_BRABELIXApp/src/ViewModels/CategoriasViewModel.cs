@@ -168,7 +168,7 @@ public sealed class CategoriasViewModel : ViewModelBase
             if (value is not null)
             {
                 Nome = value.Nome;
-                Tratamento = value.Categoria.Tratamento;
+                Tratamento = value.Categoria.Tratamento ?? SemTratamento;   // sem tratamento: a opção da caixa que diz isso
             }
             foreach (var nome in new[]
             {

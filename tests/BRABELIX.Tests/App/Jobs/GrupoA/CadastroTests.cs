@@ -85,6 +85,7 @@ public class CadastroTests
         vm.Nome = "Hobbies"; vm.CriarCommand.Execute(null);
 
         vm.Selecionada = No("Hobbies");
+        Assert.Equal(CategoriasViewModel.SemTratamento, vm.Tratamento);
         vm.Nome = "Hobbies e jogos";
         vm.RenomearCommand.Execute(null);
         Assert.Contains("agora se chama", vm.Resultado);
