@@ -1162,6 +1162,7 @@ public sealed class CarteiraViewModel : ViewModelBase, IOfereceSelecao
 
         // Reload at the end so the screen shows what was written and the new effective date.
         Recarregar();
+        OnPropertyChanged(nameof(CarimboSincronizacao));
         return gravadas;
     }
 

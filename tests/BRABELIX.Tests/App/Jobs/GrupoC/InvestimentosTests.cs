@@ -64,7 +64,12 @@ public class InvestimentosTests
         var vm = b.Abrir<CarteiraViewModel>("tela.carteira", nuvem: nuvem.Url);
         Assert.Equal("7.480,00", vm.TotalCustoFmt);
         Assert.Equal("—", vm.TotalMercadoFmt);
+        var avisadas = new List<string?>();
+        vm.PropertyChanged += (_, e) => avisadas.Add(e.PropertyName);
         await vm.AtualizarCommand.ExecuteAsync(null);
+        // The footer's sync stamp is told to the screen, not left at «nunca sincronizadas».
+        Assert.Contains(nameof(vm.CarimboSincronizacao), avisadas);
+        Assert.StartsWith("Última sincronização:", vm.CarimboSincronizacao);
 
         var petr = vm.Linhas.Single(l => l.Ticker == "PETR4");
         Assert.Equal(("140", "32,00", "38,00", "5.320,00"), (petr.QuantidadeFmt, petr.PmFmt, petr.CotacaoFmt, petr.ValorMercadoFmt));
