@@ -1,5 +1,9 @@
+using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using BRABELIX.App.ViewModels;
+using BRABELIX.Data.Domain;
+using BRABELIX.Data.Repositories;
+using BRABELIX.Nuvem.Stub;
 using Xunit;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoC;
@@ -50,5 +54,26 @@ public class RendaFixaEFundosTests
         Assert.Equal("220,00", cc.ImpostoTotalFmt);
         cc.GravarSemestreCommand.Execute(null);
         Assert.StartsWith("2 lançamentos de come-cotas gravados", cc.ResultadoGravar);
+    }
+
+    [AvaloniaFact]
+    public async Task Sem_rendimento_lancado_o_come_cotas_sai_pela_cota_da_cvm_do_fundo_do_catalogo()
+    {
+        var b = new BaseDoTeste();
+        new AplicacaoFinanceiraRepository(b.Conn).Inserir(AplicacaoFinanceira.Nova("fundo", "fundo_aberto", "Fundo RF do catálogo",
+            10_000m, "2026-01-02", prazoFiscal: "longo") with { Cnpj = "12345678000199", Subclasse = "" });
+        var dados = Path.Combine(Path.GetTempPath(), "brabelix-nuvem-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dados, "serie"));
+        var cotas = new Dictionary<string, string> { ["2026-01-02"] = "10.000000", ["2026-05-29"] = "10.300000", ["2026-11-30"] = "10.600000" };
+        File.WriteAllText(Path.Combine(dados, "serie", "cotas-fundo.json"), JsonSerializer.Serialize(
+            cotas.Select(c => new { data = c.Key, cnpj = "12345678000199", subclasse = "", cota = c.Value })));
+        await using var nuvem = await ServidorDaNuvem.IniciarAsync(dados);
+
+        var cc = b.Abrir<ComeCotasViewModel>("tela.come-cotas", nuvem: nuvem.Url);
+        cc.Ano = 2026; cc.Semestre = 2;
+        await cc.BuscarCotasAsync();
+        // 1.000 shares × (10,60 − 10,30) = 300,00 of income in the semester; 15% for a long-term fund.
+        var fundo = Assert.Single(cc.Fundos);
+        Assert.Equal(("300,00", "45,00"), (fundo.RendimentoFmt, fundo.ImpostoFmt));
     }
 }
