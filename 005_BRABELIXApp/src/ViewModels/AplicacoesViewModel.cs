@@ -766,15 +766,19 @@ public sealed class AplicacoesViewModel : ViewModelBase
         }
         var indexadas = _aplicacoes.PorClasse("rf", true)
             .Where(a => TaxasDiariasService.SerieDo(a.Indexador) is not null).ToList();
-        if (indexadas.Count == 0)
+        // An unpaid DARF needs the SELIC for its interest: the DARF screens send the user here.
+        var darfEmAberto = _conn.ExecuteScalar<string?>(
+            "SELECT min(vencimento) FROM darf WHERE status IN ('a_recolher','pago_parcial')");
+        if (indexadas.Count == 0 && darfEmAberto is null)
         {
             Dizer("Nenhuma aplicação indexada ao CDI ou à SELIC: as taxas só servem a elas (indexador «pos_cdi» ou «selic»).");
             return leituras;
         }
-        // The first year comes from the earliest DataAplicacao among the indexed ones, read as
-        // yyyy from the first 4 characters. For example, 2022-05-10 up to a _hoje of 2024 fetches
-        // 2022, 2023 and 2024, one call per year.
-        var de = int.Parse(indexadas.Min(a => a.DataAplicacao)!.Substring(0, 4), CultureInfo.InvariantCulture);
+        // The first year comes from the earliest DataAplicacao among the indexed ones (or the
+        // earliest unpaid DARF's due date), read as yyyy from the first 4 characters. For example,
+        // 2022-05-10 up to a _hoje of 2024 fetches 2022, 2023 and 2024, one call per year.
+        var de = int.Parse(indexadas.Select(a => a.DataAplicacao).Append(darfEmAberto)
+            .Where(d => d is not null).Min()!.Substring(0, 4), CultureInfo.InvariantCulture);
         var ate = int.Parse(_hoje.Substring(0, 4), CultureInfo.InvariantCulture);
         for (var ano = de; ano <= ate; ano++)
             leituras.Add(await _taxas.BuscarAsync(_fonteTaxas, ano.ToString(CultureInfo.InvariantCulture), _agoraIso, default));
