@@ -33,4 +33,21 @@ public class GcapTests
         var darf = Assert.Single(new DarfRepository(b.Conn).Listar());
         Assert.Equal(("4600", "2025-10", "2025-11-28"), (darf.Codigo, darf.Competencia, darf.Vencimento));
     }
+
+    [AvaloniaFact]
+    public void Unico_imovel_vendido_por_ate_440_mil_e_isento()
+    {
+        var b = new BaseDoTeste();
+        b.Conn.Execute("""
+            INSERT INTO bem(descricao,grupo_dirpf,data_aquisicao,situacao,data_saida,valor_saida,criado_em)
+              VALUES('Casa','imovel','2015-05-10','vendido','2025-10-15','400000','2025-01-01');
+            INSERT INTO bem_componente(bem_id,tipo,data,valor,criado_em) VALUES(1,'custo_aquisicao','2015-05-10','300000','2025-01-01');
+            """);
+        var vm = b.Abrir<ApuracaoGcapViewModel>("tela.gcap");
+        vm.Ano = 2025;
+        vm.UnicoImovelSim = true;
+        vm.ApurarCommand.Execute(null);
+        Assert.True(vm.SituacaoIsento);
+        Assert.False(vm.TemImpostoAPagar);
+    }
 }
