@@ -85,7 +85,10 @@ public sealed class AgendaViewModel : ViewModelBase
     public bool EmLista => _modo == "lista";
     public bool EmCalendario => _modo == "calendario";
 
-    /// <summary>The calendar of the same commitments, inside the Agenda (it hides its own header).</summary>
+    /// <summary>
+    /// The calendar of the same commitments, inside the Agenda. It keeps its own header: that is
+    /// where its month and year selector stands, and the Agenda has no other.
+    /// </summary>
     public CalendarioViewModel Calendario
     {
         get
@@ -93,7 +96,7 @@ public sealed class AgendaViewModel : ViewModelBase
             if (_calendario is null)
             {
                 var hoje = DateTime.TryParseExact(_hojeIso, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var h) ? h : DateTime.Today;
-                _calendario = new CalendarioViewModel(_conn, hoje.Year, hoje.Month, _hojeIso) { EmAgenda = true, Navegar = Navegar };
+                _calendario = new CalendarioViewModel(_conn, hoje.Year, hoje.Month, _hojeIso) { Navegar = Navegar };
             }
             return _calendario;
         }

@@ -46,6 +46,8 @@ public class AgendaTests
         var agenda = b.Abrir<AgendaViewModel>("tela.calendario");
         Assert.True(agenda.EmCalendario);
         var cal = agenda.Calendario;
+        // Its month selector stands in its own header, which the Agenda shows.
+        Assert.True(cal.MostraCabecalhoProprio);
         Assert.Contains("1.250,00", cal.Dias.Single(d => d.DataIso == hoje).SaldoFmt);
 
         cal.AbrirDiaCommand.Execute(hoje);
