@@ -174,6 +174,9 @@ public sealed class AtualizacaoAoAbrir
         // Counted before any check, so skipped runs (preference off, no base, writing blocked)
         // still count as triggers.
         Disparos++;
+        // The pass starts after the code that opened the base has finished: a base just created
+        // is migrated right after SessaoBanco.Criar raises Mudou, and the steps read its tables.
+        await Task.Yield();
         try
         {
             if (!_prefs.Atual.AtualizarCotacoesAoAbrir) { Resultado = "Atualização ao abrir desligada em Preferências."; return; }
