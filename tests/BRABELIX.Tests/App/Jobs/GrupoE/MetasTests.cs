@@ -37,4 +37,29 @@ public class MetasTests
         Assert.Contains("faltam 12 meses", meta.PlanoFmt);
         Assert.Contains("1.000,00/mês", meta.PlanoFmt);
     }
+
+    [AvaloniaFact]
+    public void Meta_da_independencia_acompanha_o_patrimonio_e_so_uma_pode()
+    {
+        var b = new BaseDoTeste();
+        b.Lancar(1, 25000m, "salário", meses: 1);
+        var vm = b.Abrir<MetasViewModel>("tela.metas");
+
+        vm.Nome = "Independência";
+        vm.Objetivo = "aposentadoria";
+        vm.Tipo = "medida";
+        vm.Alvo = "100.000,00";
+        vm.CriarCommand.Execute(null);
+        var meta = Assert.Single(vm.Metas);
+        Assert.Equal(25000m, meta.Progresso);
+        Assert.Equal("25%", meta.PercentualFmt);
+
+        vm.Nome = "Outra";
+        vm.Objetivo = "aposentadoria";
+        vm.Tipo = "medida";
+        vm.Alvo = "50.000,00";
+        vm.CriarCommand.Execute(null);
+        Assert.StartsWith("Só uma meta acompanha o patrimônio inteiro", vm.Resultado);
+        Assert.Single(vm.Metas);
+    }
 }
