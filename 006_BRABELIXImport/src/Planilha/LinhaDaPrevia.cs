@@ -28,4 +28,8 @@ public sealed class MesDaPrevia(string mes, int lancamentosNoBrabelix, bool aind
 }
 
 /// <summary>Uma categoria que se pode escolher para uma linha: o caminho inteiro pai › filha.</summary>
-public sealed record CategoriaDoMapa(long Id, string Caminho, bool Receita);
+public sealed record CategoriaDoMapa(long Id, string Caminho, bool Receita)
+{
+    /// <summary>O seletor de categoria mostra o caminho.</summary>
+    public override string ToString() => Caminho;
+}
