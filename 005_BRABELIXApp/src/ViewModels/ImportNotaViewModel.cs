@@ -130,6 +130,8 @@ public sealed class ImportNotaViewModel : ViewModelBase
         Status = _previas.Count == 0
             ? "Nenhuma nota de corretagem legível" + (falhas.Count > 0 ? ": " + string.Join(" · ", falhas) : " nos arquivos escolhidos.")
             : Plural.De(_previas.Count, "nota lida", "notas lidas") + (falhas.Count > 0 ? " · não lidos: " + string.Join(" · ", falhas) : "");
+        // The seal that shows Status sits in the preview card; with no note read, the reason goes to Resultado.
+        if (_previas.Count == 0) Resultado = Status;
         MostrarNota();
         OnPropertyChanged(nameof(TemArquivosDoGrupo));
     }
@@ -220,7 +222,8 @@ public sealed class ImportNotaViewModel : ViewModelBase
     /// <summary>Imports the included trades of every note read into the chosen account.</summary>
     public RelayCommand ConfirmarCommand => _cmdConfirmar ??= new RelayCommand(Importar);
     private RelayCommand? _cmdConfirmar;
-    public RelayCommand ImportarCommand => ConfirmarCommand;
+    /// <summary>The view's «Analisar a nota» button: reads the PDF in <see cref="CaminhoArquivo"/>.</summary>
+    public RelayCommand ImportarCommand => AnalisarCommand;
 
     private void Importar()
     {
