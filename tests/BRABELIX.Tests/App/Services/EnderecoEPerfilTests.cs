@@ -56,6 +56,11 @@ public class EnderecoEPerfilTests
             Assert.Equal(new DateTimeOffset(2026, 1, 1, 15, 0, 0, TimeSpan.Zero), PerfilDoProcesso.Relogio().Agora);
             Directory.Delete(pasta, true);
         }
-        finally { PerfilDoProcesso.Esquecer(); }
+        finally
+        {
+            // Back to the test assembly's own profile, so no later test writes into ApplicationData.
+            PerfilDoProcesso.Esquecer();
+            PerfilDoProcesso.Resolver(["--perfil=" + BRABELIX.Tests.App.Views.AplicacaoDeTeste.Perfil]);
+        }
     }
 }

@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using BRABELIX.App.Services;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(BRABELIX.Tests.App.Views.AplicacaoDeTeste))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BRABELIX.Tests.App.Views;
 
