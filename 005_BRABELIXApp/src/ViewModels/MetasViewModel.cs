@@ -540,7 +540,7 @@ public sealed class MetasViewModel : ViewModelBase
             // Afirmado, não inferido: a aposentadoria acompanha o patrimônio inteiro, o resto é uma fatia.
             Tipo = value == ObjetivoDaMeta.Aposentadoria ? TipoDaMeta.Medida : TipoDaMeta.Etiqueta;
             // A reserva se guarda no curto: quem a quer em dez anos é outra coisa. A troca passa pela sugestão.
-            if (value == ObjetivoDaMeta.Reserva && Horizonte != HorizonteDaMeta.Curto) Horizonte = HorizonteDaMeta.Curto;
+            if (value == ObjetivoDaMeta.Reserva && Horizonte != HorizonteDaMeta.Curto) _horizonte = "";
             NotificarSugestao();
             AtualizarReserva();
         }

@@ -46,7 +46,11 @@ public class MetasTests
         var vm = b.Abrir<MetasViewModel>("tela.metas");
 
         vm.Nome = "Independência";
+        vm.Objetivo = "reserva";
+        Assert.Equal("curto", vm.Horizonte);
+        // Changing one's mind: the horizon follows the objective while it is still the suggested one.
         vm.Objetivo = "aposentadoria";
+        Assert.Equal("longo", vm.Horizonte);
         vm.Tipo = "medida";
         vm.Alvo = "100.000,00";
         vm.CriarCommand.Execute(null);
