@@ -217,7 +217,7 @@ public sealed class ImportDecService
         var ano = dec.Cabecalho.AnoCalendario;
         var corte = $"{ano:D4}-12-31";
         int pessoas = 0, contas = 0, aplicacoes = 0, rv = 0, bens = 0, previdencias = 0, fora = 0, criptos = 0,
-            exteriores = 0, contasExterior = 0, emprestimos = 0, outrosCreditos = 0, porCodigo = 0, empresas = 0;
+            exteriores = 0, contasExterior = 0, emprestimos = 0, outrosCreditos = 0, porCodigo = 0, empresas = 0, dividas = 0;
         var dividasSemParcelas = 0;
 
         Atomico.Executar(_conn, "importacao_dec", () =>
@@ -366,9 +366,23 @@ public sealed class ImportDecService
                         break;
                     }
                     case DestinoDoItemDec.Divida:
-                        dividasSemParcelas++;
-                        fora++;
+                    {
+                        // Com as parcelas preenchidas a dívida vira contrato: o saldo de 31/12 informado e as
+                        // parcelas que faltam a vencer, a primeira em janeiro do ano seguinte.
+                        if ((int?)Numero(i.ParcelasContratadas) is not { } total || (int?)Numero(i.ParcelasFaltantes) is not { } faltam
+                            || Numero(i.ValorDaParcela) is not { } valorDaParcela || faltam > total)
+                        { dividasSemParcelas++; fora++; break; }
+                        var inicio = new DateTime(ano, 12, 31).AddMonths(faltam - total + 1);
+                        var contrato = new ContratoFinanciamentoRepository(_conn).Inserir(ContratoFinanciamento.Novo(
+                            i.Discriminacao.Trim(), "price", Numero(i.Principal) ?? i.Valor, total, inicio.ToString("yyyy-MM-dd"), pessoaId: dono));
+                        new ContratoFinanciamentoRepository(_conn).DefinirSaldoInformado(contrato.Id, i.Valor, corte);
+                        var parcelas = new ParcelaRepository(_conn);
+                        for (var n = total - faltam + 1; n <= total; n++)
+                            parcelas.Inserir(new Parcela(0, contrato.Id, n, inicio.AddMonths(n - 1).ToString("yyyy-MM-dd"),
+                                valorDaParcela, false, null, null, null, ""));
+                        dividas++;
                         break;
+                    }
                 }
             }
         });
@@ -381,7 +395,7 @@ public sealed class ImportDecService
             ? $"{Plural.De(dividasSemParcelas, "dívida da declaração ficou", "dívidas da declaração ficaram")} para cadastrar com as parcelas em Investimentos › Financiamento (SAC/PRICE)."
             : "";
         return new ResultadoDec(pessoas, contas, aplicacoes, rv, bens, previdencias, fora, criptos, prejuizo, exteriores, empresas,
-            0, contasExterior, frase, emprestimos, "", outrosCreditos, porCodigo);
+            dividas, contasExterior, frase, emprestimos, "", outrosCreditos, porCodigo);
     }
 
     private static string Nome(ItemDec i)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoB;
 
-/// <summary>tela.import-dec: the IRPF .DEC brings the declarant, a dependant and an asset into the base.</summary>
+/// <summary>tela.import-dec: the IRPF .DEC brings the declarant, a dependant, an asset and a debt into the base.</summary>
 public class ImportDecTests
 {
     private static string Linha(int tamanho, params (int Posicao, string Texto)[] campos)
@@ -18,7 +18,7 @@ public class ImportDecTests
     }
 
     [AvaloniaFact]
-    public void Declaracao_traz_o_declarante_o_dependente_e_o_bem()
+    public void Declaracao_traz_o_declarante_o_dependente_o_bem_e_a_divida_com_as_parcelas()
     {
         var b = new BaseDoTeste();
         var dec = b.Arquivo("declaracao.DEC", Encoding.Latin1.GetBytes(string.Join("\r\n",
@@ -34,10 +34,16 @@ public class ImportDecTests
         vm.CaminhoArquivo = dec;
         vm.Analisar();
         Assert.True(vm.TemPrevia, vm.Resultado);
+        var divida = vm.Itens.Single(i => i.PedeParcelas);
+        (divida.ParcelasContratadas, divida.ParcelasFaltantes, divida.ValorDaParcela, divida.Incluir) = ("48", "30", "600,00", true);
         vm.Confirmar();
 
         Assert.Contains("2 pessoas", vm.Resultado);
         Assert.Contains("1 bem ou direito por código", vm.Resultado);
         Assert.Equal(2, b.Conn.ExecuteScalar<int>("SELECT count(*) FROM pessoa WHERE nome IN ('ANA TESTE','PEDRO TESTE')"));
+        Assert.Contains("1 empréstimo ou financiamento", vm.Resultado);
+        // The 30 instalments left, from the 19th, the first in January of the year after.
+        Assert.Equal((30, 19, "2026-01-31"), b.Conn.QuerySingle<(int, int, string)>(
+            "SELECT count(*), min(numero), min(vencimento) FROM parcela p JOIN contrato_financiamento c ON c.id=p.contrato_id WHERE c.descricao='FINANCIAMENTO DO CARRO'"));
     }
 }
