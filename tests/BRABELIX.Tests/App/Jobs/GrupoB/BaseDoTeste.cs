@@ -35,13 +35,23 @@ internal sealed class BaseDoTeste
     public long Conta(string nome, string tipo = "corrente", string? numero = null)
         => new ContaRepository(Conn).Inserir(BRABELIX.Data.Domain.Conta.Nova(nome, tipo) with { Numero = numero }).Id;
 
-    /// <summary>Opens the route (about the item given) and returns its screen.</summary>
-    public T Abrir<T>(string rota, ItemSelecionado? sobre = null) where T : ViewModelBase
+    /// <summary>Opens the route (about the item given; with the cloud address, when given, pointing at
+    /// the stand-in) and returns its screen.</summary>
+    public T Abrir<T>(string rota, ItemSelecionado? sobre = null, string? nuvem = null) where T : ViewModelBase
     {
-        var aberta = sobre is null ? Nav.Abrir(rota) : Nav.Abrir(rota, sobre);
-        var avisos = BRABELIX.App.App.Services.GetRequiredService<CanalAvisos>();
-        if (!aberta) throw new InvalidOperationException($"{rota} não abriu: {avisos.Ultimo?.Texto}");
-        return Assert.IsType<T>(Nav.TelaAtiva);
+        var antes = Environment.GetEnvironmentVariable("BRABELIX_NUVEM_URL");
+        if (nuvem is not null) Environment.SetEnvironmentVariable("BRABELIX_NUVEM_URL", nuvem);
+        try
+        {
+            var aberta = sobre is null ? Nav.Abrir(rota) : Nav.Abrir(rota, sobre);
+            var avisos = BRABELIX.App.App.Services.GetRequiredService<CanalAvisos>();
+            if (!aberta) throw new InvalidOperationException($"{rota} não abriu: {avisos.Ultimo?.Texto}");
+            return Assert.IsType<T>(Nav.TelaAtiva);
+        }
+        finally
+        {
+            if (nuvem is not null) Environment.SetEnvironmentVariable("BRABELIX_NUVEM_URL", antes);
+        }
     }
 
     public string Arquivo(string nome, string texto)

@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
 using Xunit;
+using BRABELIX.Tests.App.Jobs.GrupoB;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoC;
 

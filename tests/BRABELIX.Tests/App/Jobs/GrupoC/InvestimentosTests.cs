@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using BRABELIX.App.ViewModels;
 using BRABELIX.Nuvem.Stub;
 using Xunit;
+using BRABELIX.Tests.App.Jobs.GrupoB;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoC;
 

@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using BRABELIX.App.ViewModels;
 using Dapper;
 using Xunit;
+using BRABELIX.Tests.App.Jobs.GrupoB;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoC;
 
@@ -43,7 +44,7 @@ public class MercadoTests
     public void Futuro_comprado_fica_em_posicao_e_a_venda_encerra_com_o_resultado_dos_ajustes()
     {
         var b = new BaseDoTeste();
-        b.Conta("Corretora XP");
+        b.Conta("Corretora XP", "corretora");
         var vm = b.Abrir<FuturosViewModel>("tela.futuros");
         void Registrar(string tipo, string data, string preco)
         {
@@ -67,7 +68,7 @@ public class MercadoTests
     public void Termo_comprado_e_liquidado_poe_as_acoes_na_posicao_pelo_preco_a_termo()
     {
         var b = new BaseDoTeste();
-        b.Conta("Corretora XP");
+        b.Conta("Corretora XP", "corretora");
         CompraDe(b, "VALE3", "50", "60,00");
         var vm = b.Abrir<ContratoATermoViewModel>("tela.termo");
         vm.TickerTexto = "VALE3"; vm.QuantidadeTexto = "100"; vm.PrecoTermoTexto = "66,00";
@@ -85,7 +86,7 @@ public class MercadoTests
     public void Aluguel_doado_fica_na_lista_com_a_remuneracao_liquida_e_a_posicao_nao_muda()
     {
         var b = new BaseDoTeste();
-        b.Conta("Corretora XP");
+        b.Conta("Corretora XP", "corretora");
         CompraDe(b, "PETR4", "100", "30,00");
         var vm = b.Abrir<AluguelViewModel>("tela.aluguel");
         vm.TickerTexto = "PETR4"; vm.QuantidadeTexto = "100"; vm.InicioTexto = "01/12/2026"; vm.FimTexto = "12/12/2026";

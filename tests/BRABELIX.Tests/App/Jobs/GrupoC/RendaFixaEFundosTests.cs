@@ -5,6 +5,7 @@ using BRABELIX.Data.Domain;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Nuvem.Stub;
 using Xunit;
+using BRABELIX.Tests.App.Jobs.GrupoB;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoC;
 
