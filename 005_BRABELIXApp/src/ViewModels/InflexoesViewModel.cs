@@ -212,6 +212,8 @@ public sealed class InflacaoPessoalViewModel : ViewModelBase
     public string Motivo => _m?.Motivo ?? "";
     public bool TemMotivo => Motivo.Length > 0;
     public bool TemResultado => _m?.TemInflacaoPessoal == true;
+    /// <summary>Há o que mostrar no painel das medidas: o resultado, ou o motivo de não haver um (com o IPCA).</summary>
+    public bool TemMedidas => TemResultado || TemMotivo;
     public string DescarteFmt
     {
         get
@@ -397,7 +399,7 @@ public sealed class InflacaoPessoalViewModel : ViewModelBase
         // atualizar a série e não mudar o número leria como "nada mudou", que é exatamente o que aconteceu.
         foreach (var p in new[] { nameof(CarimboFmt), nameof(AvisoDeCompetenciaNova), nameof(TemAvisoDeCompetenciaNova) })
             OnPropertyChanged(p);
-        foreach (var p in new[] { nameof(InflacaoPessoalFmt), nameof(VariacaoDoGastoFmt), nameof(GastoNoMesInicialFmt), nameof(GastoNoMesFinalFmt), nameof(Motivo), nameof(TemMotivo), nameof(TemResultado), nameof(DescarteFmt), nameof(TemDescarte),
+        foreach (var p in new[] { nameof(InflacaoPessoalFmt), nameof(VariacaoDoGastoFmt), nameof(GastoNoMesInicialFmt), nameof(GastoNoMesFinalFmt), nameof(Motivo), nameof(TemMotivo), nameof(TemResultado), nameof(TemMedidas), nameof(DescarteFmt), nameof(TemDescarte),
             nameof(JanelaFmt), nameof(SemSeries), nameof(ComSeries), nameof(IpcaFmt), nameof(MotivoCurto), nameof(DescarteCurtoFmt),
             nameof(FirmezaFmt), nameof(TemFirmeza), nameof(AvisoProvisoriaFmt), nameof(TemAvisoProvisoria), nameof(Provisoria) })
             OnPropertyChanged(p);

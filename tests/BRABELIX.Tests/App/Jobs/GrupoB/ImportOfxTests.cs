@@ -1,6 +1,13 @@
 using System.Text;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BRABELIX.App;
 using BRABELIX.App.ViewModels;
+using BRABELIX.Data.Domain;
+using BRABELIX.Data.Repositories;
 using BRABELIX.Tests.Import;
 using Xunit;
 
@@ -59,6 +66,36 @@ public class ImportOfxTests
         Importar(b, pdf, conta);
         Importar(b, pdf, conta);
         Assert.Equal(2760.10m + 154.30m + 275m, b.Saldo(conta));
+    }
+
+    [AvaloniaFact]
+    public void A_conta_do_arquivo_que_falta_e_criada_pela_tela_para_a_pessoa_escolhida()
+    {
+        var b = new BaseDoTeste();
+        new PessoaRepository(b.Conn).Inserir(Pessoa.Nova("Ana Souza"));
+        new PessoaRepository(b.Conn).Inserir(Pessoa.Nova("Bruno Lima"));
+        var vm = b.Abrir<ImportOfxViewModel>("tela.import-ofx");
+        vm.CaminhoArquivo = b.Arquivo("marco.ofx", Encoding.Latin1.GetBytes(Ofx));
+        vm.AnalisarCommand.Execute(null);
+        Assert.Contains("crie a conta do arquivo", vm.MotivoDoImportarTravado);
+
+        var janela = new Window { Width = 1280, Height = 800, Content = new ViewLocator().Build(vm), DataContext = vm };
+        janela.Show();
+        Dispatcher.UIThread.RunJobs();
+        janela.UpdateLayout();
+        T Controle<T>(string id) where T : Control => janela.GetVisualDescendants().OfType<T>()
+            .Single(c => AutomationProperties.GetAutomationId(c) == id && c.IsEffectivelyVisible);
+        var pessoa = Controle<ComboBox>("ofx-conta-do-arquivo-pessoa");
+        pessoa.SelectedItem = vm.PessoasDaBase.Single(p => p.Nome == "Bruno Lima");
+        Controle<Button>("ofx-criar-conta-do-arquivo").Command!.Execute(null);
+        janela.Close();
+
+        var conta = Assert.IsType<ContaDoApp>(vm.ContaEscolhida);
+        Assert.Equal("Bruno Lima", Dapper.SqlMapper.ExecuteScalar<string>(b.Conn,
+            "SELECT p.nome FROM conta c JOIN pessoa p ON p.id=c.pessoa_id WHERE c.id=@id AND c.numero='12345-6'", new { id = conta.Id }));
+        vm.ConfirmarCommand.Execute(null);
+        Assert.Contains("3 lançamentos importados", vm.ResultadoImport);
+        Assert.Equal(2760.10m, b.Saldo(conta.Id));
     }
 
     [AvaloniaFact]

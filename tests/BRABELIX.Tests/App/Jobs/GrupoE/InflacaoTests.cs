@@ -1,5 +1,10 @@
 using System.Text.Json.Nodes;
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BRABELIX.App;
 using BRABELIX.App.ViewModels;
 using BRABELIX.Nuvem.Stub;
 using Xunit;
@@ -38,8 +43,6 @@ public class InflacaoTests
     public async Task Inflacao_pessoal_pesa_os_grupos_pelo_seu_gasto()
     {
         var b = new BaseDoTeste();
-        b.Lancar(2, -1500m, "aluguel", meses: 2);
-        b.Lancar(2, -500m, "supermercado", meses: 2);
         b.Lancar(2, -1500m, "aluguel", meses: 1);
         b.Lancar(2, -500m, "supermercado", meses: 1);
         var dados = Path.Combine(Path.GetTempPath(), "brabelix-nuvem-" + Guid.NewGuid().ToString("N"));
@@ -54,6 +57,23 @@ public class InflacaoTests
             await vm.AtualizarSeriesAsync();
             Assert.True(vm.UltimaAtualizacaoRespondeu);
 
+            // One month of spending is short of the measure: the screen says why, and shows the IPCA.
+            var janela = new Window { Width = 1280, Height = 800, Content = new ViewLocator().Build(vm), DataContext = vm };
+            janela.Show();
+            Dispatcher.UIThread.RunJobs();
+            janela.UpdateLayout();
+            TextBlock Texto(string id) => janela.GetVisualDescendants().OfType<TextBlock>()
+                .Single(t => AutomationProperties.GetAutomationId(t) == id);
+            Assert.False(vm.TemResultado);
+            Assert.True(Texto("inflacao-motivo").IsEffectivelyVisible);
+            Assert.StartsWith("Faltam 11 meses", Texto("inflacao-motivo").Text);
+            Assert.True(Texto("inflacao-ipca").IsEffectivelyVisible);
+            Assert.Equal("2,00%", Texto("inflacao-ipca").Text);
+            janela.Close();
+
+            b.Lancar(2, -1500m, "aluguel", meses: 2);
+            b.Lancar(2, -500m, "supermercado", meses: 2);
+            vm = b.Abrir<InflacaoPessoalViewModel>("tela.inflacao");
             Assert.True(vm.TemResultado, vm.Motivo + " / " + vm.Resultado);
             // 75% of the spending in housing (+1%), 25% in food (+4%): 1,75%, against the IPCA's 2%.
             Assert.Equal("1,75%", vm.InflacaoPessoalFmt);
