@@ -279,6 +279,8 @@ public sealed partial class ExtratoViewModel
             AoAbrirCategoriaNaLinha = AbrirCategoriaNaCelula,
             AoGravarCategoriaNaLinha = GravarCategoriaNaCelula,
         };
+        // A linha de inclusão do próprio tronco escreve nos campos deste extrato.
+        Tronco.EditorDaLinha = this;
         Tronco.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(TroncoDoExtratoVM.IncluindoNaLinha))

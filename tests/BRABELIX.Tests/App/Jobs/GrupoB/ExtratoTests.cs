@@ -59,5 +59,12 @@ public class ExtratoTests
         Assert.Equal(4650m, b.Saldo(conta));
         Assert.DoesNotContain(vm.Tronco.Linhas, l => l.Descricao == "Farmácia");
         Assert.Contains("4.650,00", vm.SaldoFinalFmt);
+
+        // «Novo lançamento» of the list opens the line whose fields the view takes from EditorDaLinha.
+        vm.Tronco.NovoNaLinhaCommand.Execute(null);
+        var linha = Assert.IsType<ExtratoViewModel>(vm.Tronco.EditorDaLinha);
+        linha.NovaDescricao = "Padaria"; linha.NovoValor = "20,00";
+        linha.LancarCommand.Execute(null);
+        Assert.Equal(4630m, b.Saldo(conta));
     }
 }
