@@ -63,6 +63,8 @@ public sealed partial class BaixaDePrevistoService
             }
         }
 
+        // A imagem do cronograma antes da baixa, para o pagamento extraordinário re-amortizar o saldo.
+        var parcelasAntes = new ParcelaRepository(_conn).DoContrato(contrato.Id);
         using var tx = _conn.BeginTransaction();
         try
         {
@@ -73,6 +75,10 @@ public sealed partial class BaixaDePrevistoService
             _conn.Execute("UPDATE previsto SET valor=@v WHERE id=@id AND baixado_lancamento_id IS NULL",
                 new { v = -pago, id = previsto.Id }, transaction: tx);
             _prev.Baixar(previsto.Id, l.Id, tx);
+            // O pagamento extraordinário (acima do prazo) re-amortiza o saldo nas parcelas abertas, com
+            // o efeito escolhido, ou encerra o contrato que ficou sem saldo.
+            if (parcela.Numero > contrato.ParcelasTotal)
+                new FinanciamentoService(_conn).RecalcularAposBalao(contrato, parcelasAntes, parcela, tx, data, ReduzirPrazoNaAmortizacaoExtra);
             tx.Commit();
             return l;
         }

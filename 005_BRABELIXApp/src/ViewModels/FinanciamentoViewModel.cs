@@ -277,7 +277,8 @@ public sealed class FinanciamentoViewModel : ViewModelBase
                 _registrarPendente = id; _quitarEmprestimoPendente = null; _excluirEmprestimoPendente = null;
                 _ligarPendente = null; _amortizarPendente = null;
                 PreencherFormulario(c, null);
-                Resultado = "Registrar um pagamento de «" + c.Descricao + "» (saldo devedor " + quit.Olhar(c).Saldo.ToString("N2", BrF) + "). " + RegraDoPagamento;
+                Resultado = "Registrar um pagamento de «" + c.Descricao + "» (saldo devedor " + quit.Olhar(c).Saldo.ToString("N2", BrF) + "). " +
+                    (quit.Olhar(c).SemCronograma ? RegraDoPagamento : "O valor paga a parcela em aberto mais antiga, pelo compromisso dela na agenda.");
                 var provaveis = quit.PagamentosProvaveisNoExtrato(c);
                 if (provaveis.Count > 0)
                 {
@@ -346,6 +347,23 @@ public sealed class FinanciamentoViewModel : ViewModelBase
             // All three pending fields are cleared before writing, so the row returns to its plain
             // state whether the write succeeds or the catch runs.
             _registrarPendente = null; _ligarPendente = null; _perguntaPendente = null;
+            // Com cronograma, o pagamento é o da parcela em aberto mais antiga: o compromisso dela na agenda
+            // passa para a conta escolhida e é baixado como na Agenda (a saída que o extrato já tem se liga a ele).
+            if (!quit.Olhar(c).SemCronograma)
+            {
+                var parcela = new ParcelaRepository(_conn).DoContrato(id).Where(p => !p.Pago && p.Numero >= 1).MinBy(p => p.Numero)
+                    ?? throw new InvalidOperationException("não há parcela em aberto.");
+                var prevista = new PrevistoRepository(_conn).DaParcela(parcela.Id)
+                    ?? throw new InvalidOperationException($"a parcela {parcela.Numero} não tem compromisso na agenda.");
+                _conn.Execute("UPDATE previsto SET conta_id=@conta WHERE id=@id AND baixado_lancamento_id IS NULL", new { conta = conta.Id, id = prevista.Id });
+                var lancamento = new BaixaDePrevistoService(_conn).Baixar(prevista.Id, data, false, -valLido.Valor);
+                if (!string.IsNullOrWhiteSpace(PagamentoObservacao))
+                    _conn.Execute("UPDATE lancamento SET observacao=@obs WHERE id=@id AND (observacao IS NULL OR trim(observacao)='')", new { obs = PagamentoObservacao.Trim(), id = lancamento.Id });
+                RecarregarEmprestimos();
+                Resultado = $"Parcela {parcela.Numero} de «{c.Descricao}» paga em {DataDoDominio.ParaTela(data)} com {valLido.Valor.ToString("N2", BrF)} " +
+                            $"na conta «{conta.Nome}». Saldo devedor agora: {quit.Olhar(c).Saldo.ToString("N2", BrF)}.";
+                return;
+            }
             Resultado = quit.RegistrarPagamento(c, data, valLido.Valor, conta.Id,
                 string.IsNullOrWhiteSpace(PagamentoObservacao) ? null : PagamentoObservacao);
             RecarregarEmprestimos();

@@ -88,7 +88,7 @@ public partial class FinanciamentoView : UserControl
         registrar.Bind(Visual.IsVisibleProperty, new Binding("PodeRegistrarPagamento"));
         gestos.Children.Add(registrar);
 
-        var amortizar = BotaoDoContrato("Amortização extra", "AmortizarCommand",
+        var amortizar = BotaoDoContrato("Amortização extra", "AmortizarExtraCommand",
             "Um pagamento à instituição fora das parcelas: reduz o saldo devedor, e você escolhe se as parcelas ficam menores ou se o prazo cai",
             "emp-amortizar", "Amortização extra deste contrato");
         amortizar.Bind(Visual.IsVisibleProperty, new Binding("PodeAmortizar"));
@@ -158,8 +158,8 @@ public partial class FinanciamentoView : UserControl
         AutomationProperties.SetAutomationId(formulario, "emp-formulario");
 
         var data = new TextBox { Width = 150, Watermark = "dd/mm/aaaa" };
-        data.Bind(TextBox.TextProperty, new Binding("Formulario.Data"));
-        // The date mask turns typed digits into dd/mm/aaaa, so Formulario.Data receives text in
+        data.Bind(TextBox.TextProperty, new Binding("Tela.PagamentoData"));
+        // The date mask turns typed digits into dd/mm/aaaa, so Tela.PagamentoData receives text in
         // that shape.
         MascaraDeData.SetLigada(data, true);
         AutomationProperties.SetAutomationId(data, "emp-pag-data");
@@ -167,7 +167,7 @@ public partial class FinanciamentoView : UserControl
         formulario.Children.Add(Campo("Data do pagamento", data));
 
         var valor = new TextBox { Width = 150, Watermark = "ex.: 3238,09" };
-        valor.Bind(TextBox.TextProperty, new Binding("Formulario.Valor"));
+        valor.Bind(TextBox.TextProperty, new Binding("Tela.PagamentoValor"));
         // The money mask formats the amount like the watermark, with a decimal comma.
         MascaraDeDinheiro.SetLigada(valor, true);
         AutomationProperties.SetAutomationId(valor, "emp-pag-valor");
@@ -175,19 +175,19 @@ public partial class FinanciamentoView : UserControl
         formulario.Children.Add(Campo("Valor pago", valor));
 
         var conta = new ComboBox { Width = 220 };
-        conta.Bind(ItemsControl.ItemsSourceProperty, new Binding("Formulario.Contas"));
-        // The account is bound by position in Formulario.Contas. The index must match that list's
-        // order, and -1 leaves the box with nothing selected.
-        conta.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("Formulario.IndiceDaConta"));
+        conta.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tela.RotulosDeContaPagadora"));
+        // The account is bound by position in Tela.RotulosDeContaPagadora. The index must match that
+        // list's order, and -1 leaves the box with nothing selected.
+        conta.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("Tela.PagamentoContaEscolhida"));
         AutomationProperties.SetAutomationId(conta, "emp-pag-conta");
         AutomationProperties.SetName(conta, "Conta de onde o pagamento saiu");
         formulario.Children.Add(Campo("Conta de onde saiu", conta));
 
         var efeito = new ComboBox { Width = 240 };
-        efeito.Bind(ItemsControl.ItemsSourceProperty, new Binding("Formulario.Efeitos"));
-        // The effect is also bound by index into Formulario.Efeitos. It matters only in the extra
-        // repayment, which is why EfeitoVisivel hides it elsewhere.
-        efeito.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("Formulario.IndiceDoEfeito"));
+        efeito.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tela.EfeitosDaAmortizacao"));
+        // The effect is also bound by index into Tela.EfeitosDaAmortizacao. It matters only in the
+        // extra repayment, which is why EfeitoVisivel hides it elsewhere.
+        efeito.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("Tela.AmortizacaoEfeitoEscolhido"));
         AutomationProperties.SetAutomationId(efeito, "emp-amort-efeito");
         AutomationProperties.SetName(efeito, "Efeito da amortização extra: reduzir o valor das parcelas ou o prazo");
         var campoDoEfeito = Campo("Efeito no contrato", efeito);
@@ -197,7 +197,7 @@ public partial class FinanciamentoView : UserControl
         formulario.Children.Add(campoDoEfeito);
 
         var observacao = new TextBox { Width = 260, Watermark = "ex.: boleto de janeiro" };
-        observacao.Bind(TextBox.TextProperty, new Binding("Formulario.Observacao"));
+        observacao.Bind(TextBox.TextProperty, new Binding("Tela.PagamentoObservacao"));
         AutomationProperties.SetAutomationId(observacao, "emp-pag-obs");
         AutomationProperties.SetName(observacao, "Observação do pagamento, opcional");
         var campoDaObservacao = Campo("Observação (opcional)", observacao);

@@ -1,19 +1,24 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using BRABELIX.App;
 using BRABELIX.App.ViewModels;
 using Xunit;
 using BRABELIX.Tests.App.Jobs.GrupoB;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoC;
 
-/// <summary>tela.financiamento: the SAC and PRICE schedules of one loan, and the loan contracted with
-/// its instalments.</summary>
+/// <summary>tela.financiamento: the SAC and PRICE schedules of one loan, the loan contracted with
+/// its instalments, and a payment and an extra amortisation through the contract row's form.</summary>
 public class FinanciamentoTests
 {
     [AvaloniaFact]
     public void Sac_amortiza_igual_e_price_paga_prestacao_igual_e_o_contrato_gera_as_parcelas()
     {
         var b = new BaseDoTeste();
-        b.Conta("Corrente", "corrente");
+        var conta = b.Conta("Corrente", "corrente");
         var vm = b.Abrir<FinanciamentoViewModel>("tela.financiamento");
         vm.PrincipalTxt = "12.000,00"; vm.TaxaMensalTxt = "1,00"; vm.PrazoTxt = "12";
 
@@ -38,5 +43,40 @@ public class FinanciamentoTests
         Assert.StartsWith("Empréstimo «Empréstimo pessoal» contratado: 12 parcelas", vm.Resultado);
         var contrato = Assert.Single(vm.Emprestimos);
         Assert.Equal(("12.000,00", 12), (contrato.SaldoFmt, contrato.ParcelasAbertas));
+
+        // The row's form, as the screen builds and binds it: the gesture, the fields, the confirmation.
+        var janela = new Window { Width = 1400, Height = 900, Content = new ViewLocator().Build(vm), DataContext = vm };
+        janela.Show();
+        T Na<T>(string id) where T : Control
+        {
+            Dispatcher.UIThread.RunJobs();
+            janela.UpdateLayout();
+            return janela.GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == id);
+        }
+        void Clicar(string id) { var botao = Na<Button>(id); botao.Command!.Execute(botao.CommandParameter); }
+
+        Clicar("emp-registrar");
+        Assert.Equal(["Corrente"], Na<ComboBox>("emp-pag-conta").Items.Cast<string>());
+        Assert.Equal(0, Na<ComboBox>("emp-pag-conta").SelectedIndex);
+        Assert.DoesNotContain("não tem parcelas nem taxa", Na<TextBlock>("emp-pergunta").Text);
+        Clicar("emp-confirmar");
+        Assert.Equal("Informe o valor — ex.: 6.000,50. Nada foi gravado.", vm.Resultado);
+        Na<TextBox>("emp-pag-data").Text = "10/02/2027";
+        Na<TextBox>("emp-pag-valor").Text = "1.066,19";
+        Clicar("emp-confirmar");
+        contrato = Assert.Single(vm.Emprestimos);
+        Assert.Equal(("11.053,81", 11, true), (contrato.SaldoFmt, contrato.ParcelasAbertas, contrato.Parcelas[0].Paga));
+        Assert.Equal(-1066.19m, b.Saldo(conta));
+
+        // The extra amortisation with the effect «reduce the term» rewrites the schedule.
+        Clicar("emp-amortizar");
+        Na<TextBox>("emp-pag-data").Text = "10/02/2027";
+        Na<TextBox>("emp-pag-valor").Text = "3.000,00";
+        Na<ComboBox>("emp-amort-efeito").SelectedIndex = 1;
+        Clicar("emp-confirmar");
+        contrato = Assert.Single(vm.Emprestimos);
+        Assert.Equal(("8.053,81", 8), (contrato.SaldoFmt, contrato.ParcelasAbertas));
+        Assert.Equal(-4066.19m, b.Saldo(conta));
+        janela.Close();
     }
 }
