@@ -629,7 +629,7 @@ public sealed class QuitacaoDeContratoService
 
     /// <summary>Anota a observação do gesto de pagamento no LANÇAMENTO da parcela: vazio não mexe, e uma
     /// observação já anotada não é sobrescrita.</summary>
-    private void AnotarObservacao(long parcelaId, string? observacao)
+    internal void AnotarObservacao(long parcelaId, string? observacao)
     {
         if (string.IsNullOrWhiteSpace(observacao))
         {

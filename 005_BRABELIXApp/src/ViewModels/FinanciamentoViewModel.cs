@@ -356,9 +356,8 @@ public sealed class FinanciamentoViewModel : ViewModelBase
                 var prevista = new PrevistoRepository(_conn).DaParcela(parcela.Id)
                     ?? throw new InvalidOperationException($"a parcela {parcela.Numero} não tem compromisso na agenda.");
                 _conn.Execute("UPDATE previsto SET conta_id=@conta WHERE id=@id AND baixado_lancamento_id IS NULL", new { conta = conta.Id, id = prevista.Id });
-                var lancamento = new BaixaDePrevistoService(_conn).Baixar(prevista.Id, data, false, -valLido.Valor);
-                if (!string.IsNullOrWhiteSpace(PagamentoObservacao))
-                    _conn.Execute("UPDATE lancamento SET observacao=@obs WHERE id=@id AND (observacao IS NULL OR trim(observacao)='')", new { obs = PagamentoObservacao.Trim(), id = lancamento.Id });
+                new BaixaDePrevistoService(_conn).Baixar(prevista.Id, data, false, -valLido.Valor);
+                quit.AnotarObservacao(parcela.Id, PagamentoObservacao);
                 RecarregarEmprestimos();
                 Resultado = $"Parcela {parcela.Numero} de «{c.Descricao}» paga em {DataDoDominio.ParaTela(data)} com {valLido.Valor.ToString("N2", BrF)} " +
                             $"na conta «{conta.Nome}». Saldo devedor agora: {quit.Olhar(c).Saldo.ToString("N2", BrF)}.";

@@ -91,16 +91,16 @@ public partial class FinanciamentoView : UserControl
         var amortizar = BotaoDoContrato("Amortização extra", "AmortizarExtraCommand",
             "Um pagamento à instituição fora das parcelas: reduz o saldo devedor, e você escolhe se as parcelas ficam menores ou se o prazo cai",
             "emp-amortizar", "Amortização extra deste contrato");
-        amortizar.Bind(Visual.IsVisibleProperty, new Binding("PodeAmortizar"));
+        amortizar.Bind(Visual.IsVisibleProperty, new Binding("ComCronograma"));
         gestos.Children.Add(amortizar);
 
         // Settle and delete have no visibility binding, so every contract always offers them. The
         // second click comes from the in-row confirmation.
-        gestos.Children.Add(BotaoDoContrato("Quitar / encerrar", "QuitarCommand",
+        gestos.Children.Add(BotaoDoContrato("Quitar / encerrar", "QuitarEmprestimoCommand",
             "Pede a data e o valor pagos (sugere hoje e o saldo devedor) e encerra o contrato, ou só encerra se não há saldo. Pede um segundo clique",
             "emp-quitar", "Quitar ou encerrar este empréstimo"));
 
-        gestos.Children.Add(BotaoDoContrato("Excluir contrato", "ExcluirCommand",
+        gestos.Children.Add(BotaoDoContrato("Excluir contrato", "ExcluirEmprestimoCommand",
             "Exclui um contrato criado errado, com as parcelas e os compromissos da agenda — pede um segundo clique",
             "emp-excluir", "Excluir este empréstimo criado errado"));
         grade.Children.Add(gestos);
