@@ -77,6 +77,13 @@ public class FinanciamentoTests
         contrato = Assert.Single(vm.Emprestimos);
         Assert.Equal(("8.053,81", 8), (contrato.SaldoFmt, contrato.ParcelasAbertas));
         Assert.Equal(-4066.19m, b.Saldo(conta));
+
+        // «Quitar / encerrar» pays the balance due and closes the contract.
+        Clicar("emp-quitar");
+        Na<TextBox>("emp-pag-data").Text = "10/02/2027";
+        Clicar("emp-confirmar");
+        Assert.Empty(vm.Emprestimos);
+        Assert.Equal(-12120m, b.Saldo(conta));
         janela.Close();
     }
 }
