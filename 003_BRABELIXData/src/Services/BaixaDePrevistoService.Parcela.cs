@@ -63,8 +63,9 @@ public sealed partial class BaixaDePrevistoService
             }
         }
 
-        // A imagem do cronograma antes da baixa, para o pagamento extraordinário re-amortizar o saldo.
-        var parcelasAntes = new ParcelaRepository(_conn).DoContrato(contrato.Id);
+        // A imagem do cronograma antes da baixa, só para o pagamento extraordinário (acima do prazo)
+        // re-amortizar o saldo.
+        var parcelasAntes = parcela.Numero > contrato.ParcelasTotal ? new ParcelaRepository(_conn).DoContrato(contrato.Id) : null;
         using var tx = _conn.BeginTransaction();
         try
         {
@@ -77,7 +78,7 @@ public sealed partial class BaixaDePrevistoService
             _prev.Baixar(previsto.Id, l.Id, tx);
             // O pagamento extraordinário (acima do prazo) re-amortiza o saldo nas parcelas abertas, com
             // o efeito escolhido, ou encerra o contrato que ficou sem saldo.
-            if (parcela.Numero > contrato.ParcelasTotal)
+            if (parcelasAntes is not null)
                 new FinanciamentoService(_conn).RecalcularAposBalao(contrato, parcelasAntes, parcela, tx, data, ReduzirPrazoNaAmortizacaoExtra);
             tx.Commit();
             return l;

@@ -277,8 +277,9 @@ public sealed class FinanciamentoViewModel : ViewModelBase
                 _registrarPendente = id; _quitarEmprestimoPendente = null; _excluirEmprestimoPendente = null;
                 _ligarPendente = null; _amortizarPendente = null;
                 PreencherFormulario(c, null);
-                Resultado = "Registrar um pagamento de «" + c.Descricao + "» (saldo devedor " + quit.Olhar(c).Saldo.ToString("N2", BrF) + "). " +
-                    (quit.Olhar(c).SemCronograma ? RegraDoPagamento : "O valor paga a parcela em aberto mais antiga, pelo compromisso dela na agenda.");
+                var retrato = quit.Olhar(c);
+                Resultado = "Registrar um pagamento de «" + c.Descricao + "» (saldo devedor " + retrato.Saldo.ToString("N2", BrF) + "). " +
+                    (retrato.SemCronograma ? RegraDoPagamento : "O valor paga a parcela em aberto mais antiga, pelo compromisso dela na agenda.");
                 var provaveis = quit.PagamentosProvaveisNoExtrato(c);
                 if (provaveis.Count > 0)
                 {
