@@ -386,7 +386,7 @@ public sealed class ProjecaoViewModel : ViewModelBase
             // A deterministic shortfall takes precedence. The simulated-risk warning appears only
             // when the deterministic path reaches the target.
             if (_p?.FaltaNoHorizonte is { } falta)
-                return $"Fraltatrom {falta.ToString("C2", Br)} no fim do horizonte. " + realavanque;
+                return $"Faltam {falta.ToString("C2", Br)} no fim do horizonte. " + realavanque;
             // Shows the share ending below the target. For example, 0,873 ending above gives
             // "12,70%".
             if (_sim is { AlvoConhecido: true, FaixaColapsada: false } s && s.ProporcaoQueTerminaAcima < 1m)

@@ -51,7 +51,7 @@ public partial class FinanciamentoView : UserControl
         // The "!" negates the bound value, so this row of actions and the confirmation card at
         // line 81 are never visible together. Hiding the delete link while confirming keeps a
         // second request from being made for the same item.
-        acoes.Bind(Visual.IsVisibleProperty, new Binding("!ConfirmandoExclusao"));
+        acoes.Bind(Visual.IsVisibleProperty, new Binding("!TemPergunta"));
 
         var abrir = new Button { Content = "Ver as parcelas no bem" };
         abrir.Classes.Add("secondary");
@@ -74,7 +74,7 @@ public partial class FinanciamentoView : UserControl
         // PodeEditar is read from the list's view-model, not from the item. It enables or disables
         // the delete link on every row at once.
         excluir.Bind(InputElement.IsEnabledProperty, DoFinanciamento("PodeEscrever"));
-        excluir.Bind(Button.CommandProperty, DoFinanciamento("PedirExclusaoCommand"));
+        excluir.Bind(Button.CommandProperty, DoFinanciamento("ExcluirEmprestimoCommand"));
         excluir.Bind(Button.CommandParameterProperty, new Binding("ContratoId"));
         ToolTip.SetTip(excluir, "Exclui um financiamento criado errado, com as parcelas e os compromissos da agenda — pede confirmação");
         AutomationProperties.SetAutomationId(excluir, "fin-bem-excluir");
@@ -85,8 +85,8 @@ public partial class FinanciamentoView : UserControl
         Grid.SetRow(confirmacao, 1);
         Grid.SetColumnSpan(confirmacao, 2);
         confirmacao.Classes.Add("card");
-        // Shown only while this row's ConfirmandoExclusao is true.
-        confirmacao.Bind(Visual.IsVisibleProperty, new Binding("ConfirmandoExclusao"));
+        // Shown only while this row has a pending question (TemPergunta).
+        confirmacao.Bind(Visual.IsVisibleProperty, new Binding("TemPergunta"));
         AutomationProperties.SetAutomationId(confirmacao, "fin-bem-confirmacao");
 
         var corpo = new StackPanel { Spacing = 6 };
@@ -94,7 +94,7 @@ public partial class FinanciamentoView : UserControl
 
         var pergunta = new TextBlock { TextWrapping = TextWrapping.Wrap };
         corpo.Children.Add(pergunta);
-        pergunta.Bind(TextBlock.TextProperty, new Binding("PerguntaExclusao"));
+        pergunta.Bind(TextBlock.TextProperty, new Binding("Pergunta"));
         AutomationProperties.SetAutomationId(pergunta, "fin-bem-pergunta");
 
         var botoes = new StackPanel
@@ -107,7 +107,7 @@ public partial class FinanciamentoView : UserControl
         var confirmar = new Button { Content = "Sim, excluir contrato" };
         confirmar.Classes.Add("danger");
         botoes.Children.Add(confirmar);
-        confirmar.Bind(Button.CommandProperty, DoFinanciamento("ConfirmarExclusaoCommand"));
+        confirmar.Bind(Button.CommandProperty, DoFinanciamento("ConfirmarEmprestimoCommand"));
         confirmar.Bind(Button.CommandParameterProperty, new Binding("ContratoId"));
         AutomationProperties.SetAutomationId(confirmar, "fin-bem-confirmar");
         AutomationProperties.SetName(confirmar, "Confirmar a exclusão deste financiamento");
@@ -117,7 +117,7 @@ public partial class FinanciamentoView : UserControl
         botoes.Children.Add(cancelar);
         // No CommandParameter is passed here, unlike confirm and open. The list view-model has to
         // know on its own which item is waiting for confirmation.
-        cancelar.Bind(Button.CommandProperty, DoFinanciamento("CancelarExclusaoCommand"));
+        cancelar.Bind(Button.CommandProperty, DoFinanciamento("CancelarEmprestimoCommand"));
         AutomationProperties.SetAutomationId(cancelar, "fin-bem-cancelar");
         AutomationProperties.SetName(cancelar, "Cancelar sem alterar nada");
 
