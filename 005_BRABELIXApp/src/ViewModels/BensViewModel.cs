@@ -230,14 +230,8 @@ public sealed class BensViewModel : ViewModelBase
             var lancamentoId = new ParcelaRepository(_conn).Obter(parcelaId)?.LancamentoId
                 ?? throw new InvalidOperationException("Esta parcela não tem o lançamento do pagamento: baixe-a antes de anexar o comprovante.");
             var nome = Path.GetFileName(caminho);
-            var mime = Path.GetExtension(nome).ToLowerInvariant() switch
-            {
-                ".pdf" => "application/pdf",
-                ".png" => "image/png",
-                _ => "image/jpeg",
-            };
             var anexos = new AnexoRepository(_conn);
-            anexos.VincularALancamento(lancamentoId, anexos.Guardar(nome, mime, File.ReadAllBytes(caminho)).Id);
+            anexos.VincularALancamento(lancamentoId, anexos.Guardar(nome, ExtratoViewModel.MimeDe(nome) ?? "image/jpeg", File.ReadAllBytes(caminho)).Id);
             Recarregar();
             Dizer($"Comprovante «{nome}» anexado ao pagamento da parcela.");
         }

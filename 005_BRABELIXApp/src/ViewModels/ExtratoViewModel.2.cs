@@ -187,7 +187,7 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
         NotificarVozAnexo();
     }
 
-    private static string? MimeDe(string nome) => Path.GetExtension(nome).ToLowerInvariant() switch
+    internal static string? MimeDe(string nome) => Path.GetExtension(nome).ToLowerInvariant() switch
     {
         ".pdf" => "application/pdf",
         ".jpg" or ".jpeg" => "image/jpeg",
