@@ -373,9 +373,10 @@ public sealed class ImportDecService
                             || Numero(i.ValorDaParcela) is not { } valorDaParcela || faltam > total)
                         { dividasSemParcelas++; fora++; break; }
                         var inicio = new DateTime(ano, 12, 31).AddMonths(faltam - total + 1);
-                        var contrato = new ContratoFinanciamentoRepository(_conn).Inserir(ContratoFinanciamento.Novo(
+                        var contratos = new ContratoFinanciamentoRepository(_conn);
+                        var contrato = contratos.Inserir(ContratoFinanciamento.Novo(
                             i.Discriminacao.Trim(), "price", Numero(i.Principal) ?? i.Valor, total, inicio.ToString("yyyy-MM-dd"), pessoaId: dono));
-                        new ContratoFinanciamentoRepository(_conn).DefinirSaldoInformado(contrato.Id, i.Valor, corte);
+                        contratos.DefinirSaldoInformado(contrato.Id, i.Valor, corte);
                         var parcelas = new ParcelaRepository(_conn);
                         for (var n = total - faltam + 1; n <= total; n++)
                             parcelas.Inserir(new Parcela(0, contrato.Id, n, inicio.AddMonths(n - 1).ToString("yyyy-MM-dd"),
