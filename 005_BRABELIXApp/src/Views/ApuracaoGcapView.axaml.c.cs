@@ -143,7 +143,7 @@ namespace BRABELIX.App.Views
             });
 
             var campoReinvestido = new StackPanel { Classes = { "campo" }, HorizontalAlignment = HorizontalAlignment.Left };
-            // The reinvested amount is asked only while MostrarReinvestido holds. It is added to
+            // The reinvested amount is asked only while PedeReinvestido holds. It is added to
             // the questions panel, not the reinvestment section, so it has its own visibility.
             campoReinvestido.Bind(Visual.IsVisibleProperty, new Binding("PedeReinvestido"));
             perguntas.Children.Add(campoReinvestido);
@@ -159,7 +159,7 @@ namespace BRABELIX.App.Views
 
             var motivo = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
             motivo.Bind(TextBlock.TextProperty, new Binding("MotivoApurar"));
-            // Hides the reason line when MotivoGcap is null or empty, so no blank gap is left in
+            // Hides the reason line when MotivoApurar is null or empty, so no blank gap is left in
             // the band.
             motivo.Bind(Visual.IsVisibleProperty, new Binding("MotivoApurar") { Converter = StringConverters.IsNotNullOrEmpty });
             AutomationProperties.SetAutomationId(motivo, "gcap-motivo");
