@@ -50,4 +50,24 @@ public class MigracoesTests
             foreach (var f in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(outro) + "*")) File.Delete(f);
         }
     }
+
+    [Fact]
+    public void Darf_ja_pago_antes_da_v23_chega_a_ultima_versao_com_o_valor_pago()
+    {
+        var caminho = Path.Combine(Path.GetTempPath(), "brabelix-v22-" + Guid.NewGuid().ToString("N") + ".db");
+        var c = BaseTemporaria.Provedor.Open(caminho);
+        try
+        {
+            new MigrationRunner().Migrate(c, EsquemaBrabelix.Ate(22));
+            c.Execute("INSERT INTO darf(codigo, competencia, valor, vencimento, status, criado_em) VALUES('6015','2024-03','150.00','2024-04-30','pago','2024-04-01')");
+            new MigrationRunner().Migrate(c, EsquemaBrabelix.Aplicaveis);
+            Assert.Equal(EsquemaBrabelix.VersaoAplicavel, new MigrationRunner().CurrentVersion(c));
+            Assert.Equal("150.00", c.ExecuteScalar<string>("SELECT valor_pago FROM darf WHERE codigo='6015'"));
+        }
+        finally
+        {
+            SqlCipherProvider.CloseUntimed(c);
+            foreach (var f in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(caminho) + "*")) File.Delete(f);
+        }
+    }
 }

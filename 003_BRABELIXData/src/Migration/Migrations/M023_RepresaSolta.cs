@@ -28,8 +28,8 @@ public sealed class M023_RepresaSolta : IMigration
     // O M13 já registrava o IMPOSTO como pago — mas o status SOZINHO não diz SE o pagamento bastou.
     private static void DarfComValorPago(Microsoft.Data.Sqlite.SqliteConnection conn)
     {
-        // Only the listed columns are copied. valor_pago is not in the list, so every carried row
-        // starts with it NULL.
+        // Only the listed columns are copied. valor_pago is filled from valor for rows already
+        // marked paid and starts NULL for the others.
         ReconstrutorDeTabela.Reconstruir(conn, "darf", """
             CREATE TABLE darf_nova (
                 id          INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -45,7 +45,9 @@ public sealed class M023_RepresaSolta : IMigration
                 -- §0.5, o `sse`: «pago»/«pago_parcial» sem valor e valor sem pagamento são ambos ficção.
                 CHECK ((status IN ('pago','pago_parcial')) = (valor_pago IS NOT NULL))
             );
-            """, "darf_nova", new[] { "id", "codigo", "competencia", "valor", "vencimento", "status", "criado_em" });
+            """, "darf_nova", new[] { "id", "codigo", "competencia", "valor", "vencimento", "status", "valor_pago", "criado_em" },
+            new List<string> { "id", "codigo", "competencia", "valor", "vencimento", "status",
+                               "CASE WHEN status = 'pago' THEN valor END", "criado_em" });
 
         using var pre = conn.CreateCommand();
         pre.CommandText = "UPDATE darf SET valor_pago = valor WHERE status = 'pago' AND valor_pago IS NULL;";
