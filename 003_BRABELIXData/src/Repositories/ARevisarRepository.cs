@@ -120,6 +120,7 @@ namespace BRABELIX.Data.Repositories
                         AND l.parcela_id IS NULL AND l.compra_parcelada_id IS NULL
                         AND " + DataCalendario.SqlLente("l.data") + @"
                         AND NOT EXISTS (SELECT 1 FROM a_revisar r WHERE r.lancamento_id = l.id)
+                        AND NOT EXISTS (SELECT 1 FROM lancamento_parte p WHERE p.lancamento_id = l.id)
                         AND NOT EXISTS (SELECT 1 FROM evento_aplicacao e WHERE e.lancamento_id = l.id)
                         AND NOT EXISTS (SELECT 1 FROM operacao o WHERE o.lancamento_id = l.id)
                         AND NOT EXISTS (SELECT 1 FROM evento_exterior x WHERE x.lancamento_id = l.id)",
