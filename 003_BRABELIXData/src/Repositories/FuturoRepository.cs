@@ -105,11 +105,12 @@ public sealed class FuturoRepository : RepositorioBase
                 return (ContratoPorCodigo(c.Codigo, tx)!, divergente);
             }
             var agora = Agora();
+            var codigo = c.Codigo.Trim().ToUpperInvariant();
             var id = Conn.ExecuteScalar<long>(
                 "INSERT INTO futuro_contrato(codigo,raiz,vencimento,multiplicador,linha,criado_em) VALUES(@Codigo,@Raiz,@Vencimento,@m,@Linha,@agora); SELECT last_insert_rowid();",
-                new { c.Codigo, c.Raiz, c.Vencimento, m = Txt(c.Multiplicador), c.Linha, agora }, tx);
+                new { Codigo = codigo, c.Raiz, c.Vencimento, m = Txt(c.Multiplicador), c.Linha, agora }, tx);
             // A newly created contract has nothing to diverge from.
-            return (c with { Id = id, CriadoEm = agora }, false);
+            return (c with { Id = id, Codigo = codigo, CriadoEm = agora }, false);
         });
 
     public FuturoOperacao Inserir(FuturoOperacao o, SqliteTransaction? tx = null) => Timing.Run("Futuro.Inserir", () =>
