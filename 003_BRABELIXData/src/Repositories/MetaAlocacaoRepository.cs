@@ -26,7 +26,7 @@ public sealed class MetaAlocacaoRepository : RepositorioBase
         long id = Conn.ExecuteScalar<long>(
             "INSERT INTO meta_alocacao(meta_id,aplicacao_id,valor,data,motivo,criado_em) " +
             "VALUES(@MetaId,@AplicacaoId,@Valor,@Data,@Motivo,@Agora); SELECT last_insert_rowid();",
-            new { a.MetaId, a.AplicacaoId, a.Valor, a.Data, a.Motivo, agora });
+            new { a.MetaId, a.AplicacaoId, a.Valor, a.Data, a.Motivo, Agora = agora });
         // The copy carries the new id and timestamp, and every other field is kept as the caller
         // passed it.
         return a with { Id = id, CriadoEm = agora };

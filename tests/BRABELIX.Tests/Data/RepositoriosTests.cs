@@ -96,4 +96,16 @@ public class RepositoriosTests
         darfs.RegistrarPagamento(seguinte.Id, 26m);
         Assert.Equal("pago", darfs.Obter(seguinte.Id)!.Status);
     }
+
+    [Fact]
+    public void Meta_guarda_o_valor_alocado_de_uma_aplicacao()
+    {
+        using var b = new BaseTemporaria();
+        var aplicacao = new AplicacaoFinanceiraRepository(b.Conn).Inserir(AplicacaoFinanceira.Nova("rf", "cdb", "CDB X", 10_000m, "2025-01-02"));
+        var meta = new MetaRepository(b.Conn).Inserir(Meta.Nova("Viagem", 12_000m, "2025-01-02", horizonte: "curto"));
+
+        var alocada = new MetaService(b.Conn).Alocar(meta.Id, aplicacao.Id, 3_000m, "2025-02-03");
+
+        Assert.Equal("3000", b.Conn.ExecuteScalar<string>("SELECT valor FROM meta_alocacao WHERE id=@Id", new { alocada.Id }));
+    }
 }
