@@ -152,7 +152,9 @@ public sealed class CriptoPosicaoService
     /// Compat T2: total disponível numa custódia.
     public decimal QuantidadeDisponivel(long criptoAtivoId, string? custodia, string corteIso = "9999-12-31",
         long? pessoaId = null)
-        => Posicoes(criptoAtivoId, corteIso, pessoaId: pessoaId).Where(p => p.Custodia == custodia).Sum(p => p.Quantidade);
+        => Posicoes(criptoAtivoId, corteIso, pessoaId: pessoaId)
+            .Where(p => p.Custodia == (string.IsNullOrWhiteSpace(custodia) ? null : custodia.Trim()))
+            .Sum(p => p.Quantidade);
 
     /// Compat T2: o MENOR saldo alcançado pela fatia da pessoa (ou do conjunto), varrendo
     /// a partir de cada data distinta do histórico. Não-positivo => ficou descoberto num
@@ -191,5 +193,5 @@ public sealed class CriptoPosicaoService
     /// <summary>
     /// Invariant culture reads "." as the decimal separator whatever the machine's locale.
     /// </summary>
-    private static decimal Dec(string v) => decimal.Parse(v, CultureInfo.InvariantCulture);
+    private static decimal Dec(string v) => string.IsNullOrWhiteSpace(v) ? 0m : decimal.Parse(v, CultureInfo.InvariantCulture);
 }
