@@ -68,7 +68,13 @@ public sealed class CronogramaDoContratoService
             .Select(k => valorDaParcela + (k == parcelasTotal ? balao ?? 0m : 0m)).ToList();
 
         // O «principal» de cada parcela: o valor dela trazido à data do contrato pela taxa.
-        var principais = valores.Select((v, idx) => Math.Round(v / Fator(taxa, idx + 1), 2)).ToList();
+        // A distância até o primeiro vencimento conta em meses inteiros mais os dias que sobram
+        // (mês de 30 dias); cada parcela seguinte fica um mês mais longe.
+        var dataContrato = DateTime.ParseExact(dataContratoIso, "yyyy-MM-dd", Inv);
+        var mesesAtePrimeiro = (primeiro.Year - dataContrato.Year) * 12 + primeiro.Month - dataContrato.Month;
+        var periodosAtePrimeiro = mesesAtePrimeiro
+            + (primeiro - dataContrato.AddMonths(mesesAtePrimeiro)).TotalDays / 30d;
+        var principais = valores.Select((v, idx) => Math.Round(v / Fator(taxa, periodosAtePrimeiro + idx), 2)).ToList();
 
         // A soma dos principais tem de fechar com o valor financiado, com a folga do
         // arredondamento: até R$ 1 ou 0,1% do financiado, o que for maior.
