@@ -287,7 +287,8 @@ public sealed class PatrimonioService
         var saldos = SaldosJaLidos is { } pre && pre.TryGetValue(corteIso, out var lidos)
             ? lidos
             : SaldosNoCorte(new ExtratoService(_conn, _timing), corteIso);
-        var contasFora = saldos.Where(s => s.Conta.Tipo == "exterior").ToList();
+        var daPj = ContasDaPj();
+        var contasFora = saldos.Where(s => s.Conta.Tipo == "exterior" && !daPj.Contains(s.Conta.Id)).ToList();
         var noExterior = contasFora.Sum(s => s.SaldoBrl ?? 0m);
 
         var criptos = new CriptoAtivoRepository(_conn, _timing).Listar();
@@ -316,7 +317,6 @@ public sealed class PatrimonioService
 
         if (Ativo("Contas") > 0)
         {
-            var daPj = ContasDaPj();
             // Company accounts and accounts abroad are left out. A negative sum is clamped to zero
             // so it does not reduce nacional.
             nacional += Math.Max(0m, saldos
