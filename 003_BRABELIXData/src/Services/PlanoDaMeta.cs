@@ -98,6 +98,20 @@ public static class CalculoDoPlanoDaMeta
         return $"{primeiro.Year:D4}-{primeiro.Month:D2}";
     }
 
+    /// <summary>Os meses para cobrir a falta num ritmo positivo; null além do último mês que uma data alcança.</summary>
+    private static int? MesesNoRitmo(decimal falta, decimal ritmo, string hojeIso)
+    {
+        var hoje = DateOnly.Parse(hojeIso, CultureInfo.InvariantCulture);
+        var limite = (DateOnly.MaxValue.Year - hoje.Year) * 12 + (DateOnly.MaxValue.Month - hoje.Month);
+        // The comparison avoids dividing by a pace below 1, whose quotient could overflow.
+        if (ritmo < 1m ? falta > ritmo * limite : falta / ritmo > limite)
+        {
+            return null;
+        }
+
+        return (int)Math.Ceiling(falta / ritmo);
+    }
+
     /// <summary>
     /// O plano do dia: o que falta, no prazo acordado e no ritmo das declarações.
     /// <paramref name="progressoNoInicio"/> nulo = não houve declaração antes da janela.
@@ -132,7 +146,7 @@ public static class CalculoDoPlanoDaMeta
         // gives null.
         int? mesesParaChegar = falta == 0m
             ? 0
-            : ritmo is { } r && r > 0m ? (int)Math.Ceiling(falta / r) : null;
+            : ritmo is { } r && r > 0m ? MesesNoRitmo(falta, r, hojeIso) : null;
 
         var competencia = mesesParaChegar is { } ch ? CompetenciaDaqui(hojeIso, ch) : null;
 

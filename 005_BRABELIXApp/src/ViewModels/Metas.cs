@@ -113,7 +113,8 @@ public sealed record MetaLinha(
             else if (Plano.RitmoMensal <= 0m)
                 linhas.Add("nada entrou nos últimos " + Plural.De(Plano.MesesDoRitmo, "mês", "meses"));
             else
-                linhas.Add($"ritmo atual {Plano.RitmoMensal.Value.ToString("C2", Br)}/mês · chega em {MesAno(Plano.CompetenciaEstimada)}");
+                linhas.Add($"ritmo atual {Plano.RitmoMensal.Value.ToString("C2", Br)}/mês"
+                    + (Plano.CompetenciaEstimada is null ? "" : $" · chega em {MesAno(Plano.CompetenciaEstimada)}"));
 
             var ritmo = string.Join(" · ", linhas);
             // The pace line goes below the deadline line, separated by a line break; with no pace
