@@ -255,15 +255,20 @@ public sealed class ProjecaoIndependenciaService
                 ausencias.Add("Não há patrimônio avaliado nesta base: a projeção parte de zero porque não há o " +
                               "que somar — este zero é ausência de dado, não medição.");
 
-            // The message is chosen in order: goals explain the negative figure, then the sign of
-            // Passivos, then the account balances.
+            // The message is chosen in order: goals explain the negative figure, then the assets that
+            // yield nothing, then the sign of Passivos, then the account balances.
             if (partida < 0m)
-                ausencias.Add(deduzirMetas > 0m && patrimonio.Liquido >= 0m
+                ausencias.Add(deduzirMetas > patrimonio.Liquido && patrimonio.Liquido >= 0m
                     ? $"O ponto de partida da projeção ficou NEGATIVO ({Fmt(partida)}): não é dívida — é que " +
                       $"o etiquetado em metas de curto e médio prazo ({Fmt(deduzirMetas)}) passou do " +
                       $"patrimônio líquido ({Fmt(patrimonio.Liquido)}), e elas não financiam a independência. " +
                       "Reveja as etiquetas em «Metas» — o dinheiro pode ter rendido menos do que se etiquetou, " +
                       "ou o Leão levou parte dele."
+                    : patrimonio.Liquido >= 0m
+                    ? $"O ponto de partida da projeção ficou NEGATIVO ({Fmt(partida)}): não é dívida — o " +
+                      $"patrimônio líquido é positivo ({Fmt(patrimonio.Liquido)}), mas os bens que não dão " +
+                      "renda (veja acima) e o etiquetado em metas passaram dele. A projeção não aplica " +
+                      "retorno sobre a parte negativa."
                     : patrimonio.Passivos < 0m
                     ? "O patrimônio líquido está NEGATIVO (" + Fmt(partida) + "): a dívida é maior que os " +
                       "ativos avaliados. A projeção não aplica retorno sobre a parte negativa — dívida não " +
