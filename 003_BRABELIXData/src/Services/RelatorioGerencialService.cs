@@ -143,10 +143,11 @@ public sealed class RelatorioGerencialService
         var aVencer = new Dictionary<string, decimal>();
         var aReceber = new Dictionary<string, decimal>();
         // Only forecasts not yet settled and not of type 'agenda' are counted. For the family view
-        // no account filter is added.
+        // only forecasts on family accounts in reais, or with no account, are counted.
         var sqlPrevisto = "SELECT data AS Data, valor AS Valor FROM previsto WHERE baixado_lancamento_id IS NULL AND tipo <> 'agenda' AND substr(data,1,7) >= @de AND substr(data,1,7) <= @ate" +
             (Recorte.Empresas ? " AND conta_id IN (SELECT k.id FROM conta k JOIN pessoa pk ON pk.id = k.pessoa_id WHERE pk.natureza = 'juridica' AND (@pj IS NULL OR pk.id = @pj))" : "") +
-            (Recorte.EhDaPessoa ? " AND conta_id IN (SELECT k.id FROM conta k WHERE k.pessoa_id = @pf)" : "");
+            (Recorte.EhDaPessoa ? " AND conta_id IN (SELECT k.id FROM conta k WHERE k.pessoa_id = @pf)" : "") +
+            (!Recorte.Empresas && !Recorte.EhDaPessoa ? " AND (conta_id IS NULL OR conta_id IN (SELECT k.id FROM conta k LEFT JOIN pessoa pk ON pk.id = k.pessoa_id WHERE COALESCE(k.moeda,'BRL') = 'BRL' AND COALESCE(pk.natureza,'fisica') <> 'juridica'))" : "");
         foreach (var (vencimentoIso, valorOrientado) in _conn.Query<(string Data, decimal Valor)>(sqlPrevisto, new { de, ate, pj = Recorte.PessoaJuridicaId, pf = Recorte.PessoaFisicaId }))
         {
             if (!DataCalendario.EhValida(vencimentoIso)) continue;
