@@ -508,7 +508,7 @@ public sealed class AporteDaMeta(SqliteConnection conn, string hojeIso)
         // Um lançamento já ligado a um evento de aplicação não ganha outro: o aporte não
         // entra em dobro.
         var jaEnviado = _conn.ExecuteScalar<long>(
-            "SELECT count(*) FROM evento_aplicacao WHERE lancamento_id=@id", new { lanc.Id }) > 0;
+            "SELECT count(*) FROM evento_aplicacao WHERE lancamento_id=@id", new { id = lanc.Id }) > 0;
         if (!jaEnviado)
         {
             var evento = new EventoAplicacaoRepository(_conn).Inserir(EventoAplicacao.Novo(
