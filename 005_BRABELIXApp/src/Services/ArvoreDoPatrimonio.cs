@@ -116,7 +116,7 @@ public static class ArvoreDoPatrimonio
                     .ThenBy(c => c.Nome, StringComparer.CurrentCultureIgnoreCase).ToList(),
                 aplicacoes.Where(a => InstituicaoDaAplicacao(a) == nome).ToList(),
                 minhas.Where(c => InstituicaoDaConta(c) == nome && !mostrarOcultas && c.Oculta && !c.Encerrada)
-                    .Sum(c => c.SaldoBrl!.Value),
+                    .Sum(c => c.SaldoBrl ?? 0m),
                 minhas.Count(c => InstituicaoDaConta(c) == nome && !mostrarOcultas && c.Oculta && !c.Encerrada),
                 papeis.Where(p => InstituicaoDoPapel(p) == nome)
                     .OrderBy(p => p.Ticker, StringComparer.Ordinal).ToList()))
@@ -557,7 +557,7 @@ public static class ArvoreDoPatrimonio
             var grupos = Grupos.Select(gr => new GrupoDeTipo(gr.Nome, gr.Icone,
                 minhas.Where(c => gr.Tipos.Contains(c.Tipo) && (mostrarOcultas || !c.Oculta)).ToList(),
                 minhas.Where(c => gr.Tipos.Contains(c.Tipo) && !mostrarOcultas && c.Oculta && !c.Encerrada)
-                      .Sum(c=>c.SaldoBrl!.Value),
+                      .Sum(c=>c.SaldoBrl ?? 0m),
                 minhas.Where(c => !mostrarOcultas && c.Oculta && !c.Encerrada
                     && gr.Tipos.Contains(c.Tipo)).Count()))
                 .Where(gr => gr.Contas.Count > 0).ToList();
