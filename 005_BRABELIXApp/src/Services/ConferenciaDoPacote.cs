@@ -166,7 +166,9 @@ public sealed class ConferenciaDoPacote
                 if (!executavel)
                 {
                     // Fora os executáveis, só importa a configuração de partida que pede código de fora do pacote.
-                    if (!noPacote.EndsWith(".runtimeconfig.json", StringComparison.OrdinalIgnoreCase) || !ConfiguracaoDePartidaPerigosa(entrada))
+                    if (!(noPacote.EndsWith(".runtimeconfig.json", StringComparison.OrdinalIgnoreCase)
+                            || noPacote.EndsWith(".runtimeconfig.dev.json", StringComparison.OrdinalIgnoreCase))
+                        || !ConfiguracaoDePartidaPerigosa(entrada))
                         continue;
 
                     return ResultadoDaConferencia.Recusado(
