@@ -443,6 +443,9 @@ public sealed class CotaDoFundoService
         if (naData == null) return (null, SemCotaPara(dataIso));
         var cotasHoje = lotes.Sum(l => l.Cotas);
         var cotasResgatar = valorResgate / naData.Cota;
+        // O valor de mercado arredondado aos centavos vale como o saldo inteiro.
+        if (cotasResgatar > cotasHoje && valorResgate <= Math.Round(cotasHoje * naData.Cota, 2, MidpointRounding.AwayFromZero))
+            cotasResgatar = cotasHoje;
         // The check compares shares, not money, at the quote of the date; a value that matches the
         // balance exactly passes and marks the redemption as total.
         if (cotasResgatar > cotasHoje)
