@@ -168,7 +168,7 @@ public static class ExteriorNaCarteira
                         && linhas.Where(l => l.Quantidade != 0m)
                             .All(l => l.MercadoBrl == null || l.ResultadoMoeda != null)
                         && linhas.Any(l => l.Quantidade != 0m)
-            ? linhas.Where(l => l.Quantidade != 0m).Sum(l => l.ResultadoMoeda!.Value)
+            ? linhas.Where(l => l.Quantidade != 0m && l.MercadoBrl != null).Sum(l => l.ResultadoMoeda!.Value)
             : null);
 
     /// <summary>
