@@ -308,7 +308,7 @@ public static class InventarioDoOpenFinance
                     var raiz = doc.RootElement;
                     // Unlike Inventariar, a "results" that is not an array makes this loop read
                     // nothing.
-                    var registros = raiz.TryGetProperty("results", out var r) ? r : doc.RootElement;
+                    var registros = raiz.ValueKind == JsonValueKind.Object && raiz.TryGetProperty("results", out var r) ? r : doc.RootElement;
                     if (registros.ValueKind == JsonValueKind.Array)
                     {
                         foreach (var c in registros.EnumerateArray())
