@@ -79,8 +79,11 @@ public static class LogoVetorial
             // Id of the gradient currently open; null outside one, so stops elsewhere are not
             // recorded.
             string grad = null;
-            while (r.Read())
+            // Set when the style branch has already moved the reader on to the next node.
+            bool avancou = false;
+            while (avancou || r.Read())
             {
+                avancou = false;
                 if (r.NodeType == XmlNodeType.Element && r.LocalName is "linearGradient" or "radialGradient")
                 {
                     // A gradient without an id gets null here, and its stops are then skipped.
@@ -105,6 +108,8 @@ public static class LogoVetorial
                     // the pattern.
                     foreach (Match c in Regex.Matches(r.ReadElementContentAsString(), @"\.([\w-]+)\s*\{([^}]*)\}"))
                         classes[c.Groups[1].Value] = c.Groups[2].Value;
+                    // The content read leaves the reader on the node after </style>.
+                    avancou = true;
                 }
             }
         }
