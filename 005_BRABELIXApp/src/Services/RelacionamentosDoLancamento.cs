@@ -293,7 +293,8 @@ public sealed class RelacionamentosDoLancamento
                     new { status = l["status"], valor_pago = l["valor_pago"], data_pagamento = l["data_pagamento"], multa_paga = l["multa_paga"], juros_pagos = l["juros_pagos"], novoId, id = s.Id });
             else
             {
-                object? valor = s.Antes is not null && Convert.ToInt64(s.Antes) == r.LancamentoId ? novoId : s.Antes;
+                object? valor = s.Antes is not null && Decisoes.Any(d => d.Tabela == s.Tabela && d.Coluna == s.Coluna)
+                                && Convert.ToInt64(s.Antes) == r.LancamentoId ? novoId : s.Antes;
                 try {
                     // The "IS NULL" guard restores a link only if nothing has claimed the column
                     // since the deletion, so undo never steals a link that was set again in the
