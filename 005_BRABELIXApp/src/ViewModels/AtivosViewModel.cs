@@ -541,6 +541,11 @@ public sealed class AtivosViewModel : ViewModelBase
 
             var ticker = Termo.Trim().ToUpperInvariant();
             if (ticker.Length == 0) { Resultado = "Digite o código do ativo."; return; }
+            if (!Regex.IsMatch(ticker, @"^[A-Z0-9.]{1,15}$"))
+            {
+                Resultado = $"«{ticker}» não é o código de um ativo. Use letras e números, sem espaço, como ITUB4 ou PETR4.";
+                return;
+            }
 
             var atual = _ativos.Obter(id);
             if (atual is null)
