@@ -345,6 +345,9 @@ public sealed class ComeCotasViewModel : ViewModelBase
         Cenario = cenario;
         Atual = _motor.Apurar(cenario);
         DoSemestre = null;                      // um resultado por vez
+        foreach (var p in new[] { nameof(DoSemestre), nameof(SemFundos), nameof(TemFundos), nameof(Fundos), nameof(FundosDeAcoesTxt),
+                                  nameof(ImpostoTotalFmt), nameof(MensagemVazio), nameof(AvisoDoSemestre),
+                                  nameof(ConfrontoTxt), nameof(TemConfronto), nameof(SemCotaTxt), nameof(TemSemCota) }) OnPropertyChanged(p);
         Notificar();
     }
 
