@@ -141,14 +141,14 @@ public sealed partial record DarfLinhaVM(Darf D)
     /// </summary>
     public bool SomadoEmOutro => AbaixoMinimo && SomadoAoComp is not null;
     public string ClassificacaoTxt => SomadoEmOutro ? "somado"
-        : Resultado.Classificacao switch
+        : Resultado?.Classificacao switch
         {
             M13Classificacao.quitado => "quitado",
             M13Classificacao.a_complementar => "a complementar",
             M13Classificacao.a_restituir => "a restituir",
             _ => "não pago",
         };
-    public string DiferencaFmt => SomadoEmOutro ? "—" : Resultado.Diferenca.ToString("N2", Br);
+    public string DiferencaFmt => SomadoEmOutro ? "—" : Resultado?.Diferenca.ToString("N2", Br) ?? "—";
     public string ValorPagoDigitado { get; set; } = "";
     /// <summary>
     /// After a partial payment the amount due is what was paid plus what is missing, e.g. 80,00
@@ -219,7 +219,7 @@ public sealed partial record DarfLinhaVM(Darf D)
         : "";
 
     // ---- Mora (pagamento fora do prazo) -------------------------------------
-    public bool TemMora => Resultado.TemMora;
+    public bool TemMora => Resultado?.TemMora == true;
     public ResultadoMora? Mora { get; init; }
     /// <summary>Data de hoje como a tela a mostra, citada nos textos de estimativa.</summary>
     public string HojeTela { get; init; } = "";
@@ -279,7 +279,7 @@ public sealed partial record DarfLinhaVM(Darf D)
 
     /// <summary>Há campos do SICALC e a guia não está quitada nem a restituir.</summary>
     public bool TemSicalc => SicalcCampos.Count > 0
-        && Resultado.Classificacao is not (M13Classificacao.quitado or M13Classificacao.a_restituir);
+        && Resultado?.Classificacao is not (M13Classificacao.quitado or M13Classificacao.a_restituir);
 
     public string MoraTxt
     {
