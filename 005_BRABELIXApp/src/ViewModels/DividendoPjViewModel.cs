@@ -299,6 +299,10 @@ public sealed class DividendoPjViewModel : ViewModelBase
         Atual = _motor.Apurar(c);
         DoMes = null;
         PjsDoMes = Array.Empty<PjDoMesVM>();
+        foreach (var p in new[] { nameof(DoMes), nameof(SemDistribuicao), nameof(IrrfTotalFmt),
+            nameof(MensagemVazio), nameof(OrigemTxt), nameof(TemAlertas), nameof(AlertasTxt), nameof(RetemNoMes),
+            nameof(TemPilula), nameof(PilulaTxt) })
+            OnPropertyChanged(p);
         Notificar();
     }
 
