@@ -1190,6 +1190,15 @@ public sealed class ExteriorViewModel : ViewModelBase
         }
 
         var tipo = EhImposto ? "imposto_pago" : "rendimento";
+        // A corrected buy or sale that becomes income or tax leaves the position, so it is rebuilt
+        // without that event first, and the correction is refused if the rebuild fails.
+        var quebra = _corrigindo is null ? null : MovimentoQueQuebraAPosicao(app.Id, _corrigindo.Id, null);
+        if (quebra is not null)
+        {
+            ResultadoLancamento = "Não lançado: sem " + _corrigindo!.ComArtigo + ", " + quebra;
+            Notificar();
+            return;
+        }
         // Income and tax carry no units, so the repetition check compares type, date and value
         // only.
         if (!ConfereRepeticao(app, tipo, data, valorEvento, null)) return;
