@@ -133,28 +133,33 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
         if (l.TransferenciaId is { } tid) { _transf.Excluir(tid); }
         else BRABELIX.Data.Infra.Atomico.Executar(_conn, "excluir_lancamento", () =>
         {
-            // Guarda o código da linha (id do banco-origem) entre as linhas ignoradas: senão o
-            // catálogo segue achando a linha e a oferece de volta como nova. A mesma linha pode
-            // ter chegado com mais de um código (os apelidos) — guarda todos.
-            try
-            {
-                // Two keys are written per code, "apagado:" and "conhecido:". UNION merges the
-                // entry's own external id with its aliases and drops duplicates. A code already
-                // stored is kept by OR IGNORE.
-                foreach (var letra in new[] { "apagado:", "conhecido:" })
-                    Dapper.SqlMapper.Execute(_conn,
-                        "INSERT OR IGNORE INTO of_linha_ignorada(chave, criado_em) " +
-                        "SELECT @p || ide, @agora FROM (SELECT id_externo AS ide FROM lancamento WHERE id=@id AND id_externo IS NOT NULL " +
-                        "UNION SELECT id_externo FROM lancamento_id_externo_apelido WHERE lancamento_id=@id)",
-                        new { p = letra, agora = DateTimeOffset.UtcNow.ToString("O"), id });
-            }
-            catch (SqliteException e) when (e.Message.Contains("no such table", StringComparison.OrdinalIgnoreCase)) { /* base sem OF integrado */ }
+            GuardarEntreAsIgnoradas(id);
             // The snapshot has to be taken before _lanc.Excluir, while the dependent rows still
             // exist.
             _ultimoRetrato = new RelacionamentosDoLancamento(_conn).ApagarJunto(id); // captura os dependentes antes de apagar
             _lanc.Excluir(id);
         });
         Recarregar();
+    }
+
+    /// <summary>Guarda o código da linha (id do banco-origem) entre as linhas ignoradas: senão o
+    /// catálogo segue achando a linha e a oferece de volta como nova. A mesma linha pode ter
+    /// chegado com mais de um código (os apelidos) — guarda todos.</summary>
+    private void GuardarEntreAsIgnoradas(long id)
+    {
+        try
+        {
+            // Two keys are written per code, "apagado:" and "conhecido:". UNION merges the
+            // entry's own external id with its aliases and drops duplicates. A code already
+            // stored is kept by OR IGNORE.
+            foreach (var letra in new[] { "apagado:", "conhecido:" })
+                Dapper.SqlMapper.Execute(_conn,
+                    "INSERT OR IGNORE INTO of_linha_ignorada(chave, criado_em) " +
+                    "SELECT @p || ide, @agora FROM (SELECT id_externo AS ide FROM lancamento WHERE id=@id AND id_externo IS NOT NULL " +
+                    "UNION SELECT id_externo FROM lancamento_id_externo_apelido WHERE lancamento_id=@id)",
+                    new { p = letra, agora = DateTimeOffset.UtcNow.ToString("O"), id });
+        }
+        catch (SqliteException e) when (e.Message.Contains("no such table", StringComparison.OrdinalIgnoreCase)) { /* base sem OF integrado */ }
     }
 
     /// <summary>Restaura os dependentes do lançamento, apontando para o id novo dele, e tira os
@@ -258,7 +263,7 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
             BRABELIX.Data.Infra.Atomico.Executar(_conn, "excluir_lote", () =>
             {
                 var rels = new RelacionamentosDoLancamento(_conn);
-                foreach (var l in avulsos) { retratosDoLote[l.Id] = rels.ApagarJunto(l.Id); _lanc.Excluir(l.Id); }
+                foreach (var l in avulsos) { GuardarEntreAsIgnoradas(l.Id); retratosDoLote[l.Id] = rels.ApagarJunto(l.Id); _lanc.Excluir(l.Id); }
             });
             // The snapshots are published only after the whole batch committed. If the batch
             // fails, no partial undo state is left.
