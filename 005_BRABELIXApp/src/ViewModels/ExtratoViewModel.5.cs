@@ -24,20 +24,24 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
             // not as it is restored.
             var comComprovante = lote.Count(TinhaComprovante);
             var conciliados = lote.Count(EstavaConciliado);
-            foreach (var antigo in lote)
+            // Restaurar o lote inteiro OU nada, como na exclusão: um erro no meio desfaz as linhas
+            // já reinseridas.
+            BRABELIX.Data.Infra.Atomico.Executar(_conn, "desfazer_lote", () =>
             {
-                // The new row gets a fresh Id, so dependents and snapshots are keyed by the old Id
-                // and re-pointed to novo.Id. The attachment link is dropped, which is why the
-                // message asks for receipts to be attached again.
-                var novo = _lanc.Inserir(antigo with { Id = 0, AnexoId = null }, null);
-                if (_dependentesDoLote.TryGetValue(antigo.Id, out var dependentes))
-                    RestaurarDependentes(dependentes, novo.Id);
-                if (_retratosDoLote.TryGetValue(antigo.Id, out var retrato))
-                    RestaurarRetrato(retrato, novo.Id);
-            }
+                foreach (var antigo in lote)
+                {
+                    // The new row gets a fresh Id, so dependents and snapshots are keyed by the old Id
+                    // and re-pointed to novo.Id. The attachment link is dropped, which is why the
+                    // message asks for receipts to be attached again.
+                    var novo = _lanc.Inserir(antigo with { Id = 0, AnexoId = null }, null);
+                    if (_dependentesDoLote.TryGetValue(antigo.Id, out var dependentes))
+                        RestaurarDependentes(dependentes, novo.Id);
+                    if (_retratosDoLote.TryGetValue(antigo.Id, out var retrato))
+                        RestaurarRetrato(retrato, novo.Id);
+                }
+            });
             // The stored batch is cleared only after every row was reinserted. If an insert
-            // throws, the batch stays and the undo can be tried again, but rows already inserted
-            // before the failure are not rolled back.
+            // throws, nothing stays reinserted and the batch stays, so the undo can be tried again.
             _loteExcluido = new List<Lancamento>();
             _dependentesDoLote = new Dictionary<long, DependentesDoExcluido>();
             _retratosDoLote = new Dictionary<long, RelacionamentosDoLancamento.Retrato>();
