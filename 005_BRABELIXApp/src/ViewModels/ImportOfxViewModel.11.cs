@@ -39,7 +39,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             // Folders are compared ignoring case, so the same folder written in two casings counts
             // once.
             var pastas = LinhasDaFila.Select(l => Path.GetDirectoryName(l.Caminho) ?? "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            var total = Plural.De(LinhasDaFila.Count, FiltroJaNoArquivo, "arquivos");
+            var total = Plural.De(LinhasDaFila.Count, "arquivo", "arquivos");
             var deQuemEstaOLoteVeioDescrito = pastas.Count == 1
                 ? "Pasta " + Path.GetFileName(pastas[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) + ": " + total
                 : $"{total} de {pastas.Count} pastas";
