@@ -215,7 +215,7 @@ public sealed class InvestimentoEncontradoVM : ObservableObject
         // Only fill in "exterior" when the screen asks for the location. A location that is not
         // asked for is never set from here.
         if (m.NoExterior && PedeLocal)
-            _local = "exterior";
+            LocalDito = "exterior";
         OnPropertyChanged(nameof(Opcoes));
         OnPropertyChanged(nameof(Escolha));
         OnPropertyChanged(nameof(VaiRegistrar));
