@@ -174,15 +174,19 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
         catch (System.Text.Json.JsonException) { return 1; }
     }
 
+    private int _geracaoDosMovimentos;
+
     /// <summary>Lê do servidor os movimentos (transactions) de um investimento, página a página, e lista as linhas
     /// que a carteira pré-calculou.</summary>
     private async Task LerMovimentosAsync(InvestimentoOfVM investimento)
     {
+        var geracao = ++_geracaoDosMovimentos;
         if (_cliente is null || ItemSelecionado is null) return;
         Movimentos.Clear();
         OnPropertyChanged(nameof(TemMovimentos));
         var br = CultureInfo.GetCultureInfo("pt-BR");
         var res = await _cliente.MovimentosDoInvestimentoAsync(Jwt, InstallId, ItemSelecionado.ItemId, investimento.Id, 1);
+        if (geracao != _geracaoDosMovimentos) return;
         if (!res.Ok)
         {
             TituloDosMovimentos = $"Movimentações de «{investimento.Nome}»: não deu para ler ({res.Mensagem ?? res.Razao}).";
@@ -196,6 +200,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
         for (int pg = 2; pg <= System.Math.Min(paginas, 50); pg++)
         {
             var outra = await _cliente.MovimentosDoInvestimentoAsync(Jwt, InstallId, ItemSelecionado.ItemId, investimento.Id, pg);
+            if (geracao != _geracaoDosMovimentos) return;
             if (!outra.Ok) { paginaFalhou = true; break; }
             todos.AddRange(Resultados(outra.Json));
         }
