@@ -664,7 +664,8 @@ public sealed partial class PessoasViewModel : ViewModelBase
 
     private void Criar()
     {
-        ExigirEscrita();
+        try { ExigirEscrita(); }
+        catch (Exception ex) { Resultado = ex.Message; return; }
         var nome = (Nome ?? "").Trim();
         if (nome.Length == 0) { Resultado = "Informe o nome."; return; }
         // The length limit is checked after trimming, so surrounding spaces never count.
@@ -1063,14 +1064,16 @@ public sealed partial class PessoasViewModel : ViewModelBase
 
     private void CriarUnidade()
     {
-        ExigirEscrita();
+        try { ExigirEscrita(); }
+        catch (Exception ex) { Resultado = ex.Message; return; }
         if (Selecionada is null) { Resultado = "Escolha uma pessoa na lista."; return; }
         if (!Selecionada.SemUnidade)
         {
             Resultado = "«" + Selecionada.Nome + "» já está em «Quem declara».";
             return;
         }
-        _unidades.Inserir(UnidadeDeclaratoria.DePessoa(Selecionada.P.Pessoa.Id, Selecionada.Nome, PrimeiroDiaDoAno()));
+        try { _unidades.Inserir(UnidadeDeclaratoria.DePessoa(Selecionada.P.Pessoa.Id, Selecionada.Nome, PrimeiroDiaDoAno())); }
+        catch (SqliteException ex) { Resultado = "Não foi possível pôr em «Quem declara»: " + ex.Message; return; }
         Resultado = "«" + Selecionada.Nome + "» passa a declarar.";
         Recarregar();
     }
