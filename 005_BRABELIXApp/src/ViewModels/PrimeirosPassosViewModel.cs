@@ -228,8 +228,8 @@ public sealed class PrimeirosPassosViewModel : ViewModelBase
         foreach (var passo in Passos)
         {
             passo.ComBase = comBase;
-            // Without a database and off the guide page, only step 1 is hidden from the list.
-            passo.NaLista = comBase || naApp || passo.Numero != 1;
+            // Without a database and off the guide page, only step 1 stays in the list.
+            passo.NaLista = comBase || naApp || passo.Numero == 1;
             passo.EhOProximo = ReferenceEquals(passo, proximo);
             passo.Reavaliar();
         }
