@@ -664,15 +664,14 @@ public sealed class TroncoDoExtratoVM : ViewModelBase
 
     public RelayCommand MarcarTodosCommand => _cmdMarcarTodos ??= new RelayCommand(() =>
     {
-        // Unlike the header checkbox, this marks every row with a non-zero id, without checking
-        // PodeMarcar.
-        foreach (var l in Linhas) if (l.Id != 0) _marcados.Add(l.Id);
+        // Like the header checkbox, this marks only the rows whose PodeMarcar allows it.
+        foreach (var l in Linhas) if (l.PodeMarcar) _marcados.Add(l.Id);
         Refiltrar();
     });
     private RelayCommand? _cmdMarcarTodos;
 
-    public string MarcarTodosFmt => $"Marcar todos os {Linhas.Count(l => l.Id != 0)} da lista";
-    public bool TemMarcarTodos   => TemLote && TemFiltro && Linhas.Any(l => l.Id != 0);
+    public string MarcarTodosFmt => $"Marcar todos os {MarcaveisNaLista.Count()} da lista";
+    public bool TemMarcarTodos   => TemLote && TemFiltro && MarcaveisNaLista.Any();
 
     /// <summary>
     /// O que o quadradinho do cabeçalho consegue marcar <b>nesta lista</b>: só as
