@@ -70,7 +70,7 @@ public partial class CarteiraView : UserControl
         double alvo = Math.Max(pagina.Viewport.Height - grade.Margin.Top - grade.Margin.Bottom, acima + PisoDaLista);
         // Setting Height triggers LayoutUpdated again; the half-pixel tolerance stops that handler
         // from re-assigning near-equal values in an endless loop.
-        if (Math.Abs(grade.Height - alvo) > 0.5)
+        if (double.IsNaN(grade.Height) || Math.Abs(grade.Height - alvo) > 0.5)
         {
             grade.Height = alvo;
         }
