@@ -8,25 +8,35 @@ public partial class ProjecaoView : UserControl
     // Largura mínima da coluna para os dois cartões ficarem lado a lado.
     public const double LarguraLadoALado = 880;
 
+    private ViewModels.ProjecaoViewModel? _vmAssinado;
+    private System.ComponentModel.PropertyChangedEventHandler? _aoMudarLeque;
+
     public ProjecaoView()
     {
         InitializeComponent();
 
-        // Each DataContext change subscribes a new PropertyChanged handler on the view model and
+        // Each DataContext change removes the handler from the previous view model, subscribes a
+        // new PropertyChanged handler on the current one and
         // draws once right away, so the chart shows before the first Leque change.
         DataContextChanged += (_, _) =>
         {
+            if (_vmAssinado != null && _aoMudarLeque != null)
+                _vmAssinado.PropertyChanged -= _aoMudarLeque;
+            _vmAssinado = null;
+            _aoMudarLeque = null;
             if (DataContext is not ViewModels.ProjecaoViewModel vm) return;
             var tela = this.FindControl<Canvas>("LequeDaProjecao");
             if (tela == null) return;
 
             Desenhador.Desenhar(tela, vm.Leque);
             // Quando o leque muda, o painel redesenha
-            vm.PropertyChanged += (_, e) =>
+            _aoMudarLeque = (_, e) =>
             {
                 if (e.PropertyName == nameof(ViewModels.ProjecaoViewModel.Leque))
                     Desenhador.Desenhar(tela, vm.Leque);
             };
+            vm.PropertyChanged += _aoMudarLeque;
+            _vmAssinado = vm;
         };
 
         // Os cartões se rearranjam conforme a largura da coluna do resultado.
