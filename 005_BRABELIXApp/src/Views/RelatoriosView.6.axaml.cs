@@ -84,6 +84,8 @@ public partial class RelatoriosView : UserControl
             var linhaSerie = new List<double>();
             foreach (var m in meses)
                 linhaSerie.Add(m.Pontos ?? 0);
+            if (linhaSerie.Count > 24)
+                linhaSerie = linhaSerie.Skip(linhaSerie.Count - 24).ToList();
             LineSerie.Values = linhaSerie;
         }
 
