@@ -102,7 +102,7 @@ public static class AvenuePdf
             var credito = xEntrada is { } e && xSaida is { } s
                 ? Math.Abs(x - e) < Math.Abs(x - s)   // o valor pousa mais perto da coluna em que entra
                 : CreditoPelaDescricao(cs[0].Item2, cs[3].Item2);
-            var assinado = credito ? valor.Value : -valor.Value;
+            var assinado = credito ? valor.Value : -Math.Abs(valor.Value);
 
             // The description is the next line on the same page, 1 to 14 units lower (Y falls down
             // the page). It must not start a new movement or a «Total» row; otherwise it is empty.
