@@ -76,9 +76,10 @@ public static class BtgExtratoPdf
                 if (c.X < xMov - 20 || !ValorDoPdf.Parece(c.Texto)) continue;
                 decimal? v = ValorDoPdf.Ler(c.Texto);
                 if (v is null) { ilegivel = true; continue; }
-                // Positions are read relative to the header: a number left of the "Saldo" header x
-                // plus 40 is the movement, anything further right is the row's running balance.
-                if (c.X < xSaldo + 40) mov = v; else saldoLinha = v;
+                // Positions are read relative to the header: a number left of the midpoint between the
+                // movement and "Saldo" header x is the movement, anything further right is the row's
+                // running balance.
+                if (c.X < (xMov + xSaldo) / 2) mov = v; else saldoLinha = v;
             }
 
             // As linhas de saldo anterior e de saldo final não viram
