@@ -179,11 +179,11 @@ public static class BtgPrevidenciaPdf
             // matches the certificate line, which would otherwise overwrite the fund's final
             // balance.
             if (id.StartsWith("Saldo Bruto Final do Certificado", StringComparison.OrdinalIgnoreCase)) continue;
-            if (id.StartsWith("Saldo Bruto Inicial", StringComparison.OrdinalIgnoreCase)) { saldoIni = valor; cotasIni = cotasLinha; continue; }
+            if (id.StartsWith("Saldo Bruto Inicial", StringComparison.OrdinalIgnoreCase)) { saldoIni = valor is { } vi ? (saldoIni ?? 0m) + vi : saldoIni; cotasIni = cotasLinha is { } ci ? (cotasIni ?? 0m) + ci : cotasIni; continue; }
             if (id.StartsWith("Saldo Bruto Final", StringComparison.OrdinalIgnoreCase))
             {
-                saldoFim = valor;
-                cotasFim = cotasLinha;
+                saldoFim = valor is { } vf ? (saldoFim ?? 0m) + vf : saldoFim;
+                cotasFim = cotasLinha is { } cf ? (cotasFim ?? 0m) + cf : cotasFim;
                 // o saldo final do fundo é a posição informada
                 if (valor is { } pf && iso != null && fundo != null)
                     saida.Add(new LinhaB3(iso, "Credito", "Previdência · posição informada (saldo bruto)",
@@ -273,7 +273,7 @@ public static class BtgPrevidenciaPdf
         }
         // O valor do certificado entra na posição só com uma ÚNICA posição cujo bruto fecha com o
         // bruto do certificado; com mais de uma, cada posição fica pelo saldo bruto, com a nota.
-        if (LiquidoDoCertificado(linhas) is (var brutoComIr, _, var irLine))
+        if (LiquidoDoCertificado(linhas) is (var brutoComIr, var liquido, _))
         {
             // The index is kept so that the position can be replaced in place in saida.
             var pos = saida.Select((l, i) => (l, i)).Where(x => x.l.Destino == DestinoB3.PosicaoAplicacao).ToList();
@@ -281,13 +281,13 @@ public static class BtgPrevidenciaPdf
             // certificate's, and only when the value read is positive and no greater than the
             // gross.
             if (pos.Count == 1 && pos[0].l.Valor is { } bruto && ValorDoPdf.Fecha(brutoComIr, bruto)
-                && irLine > 0 && irLine <= bruto)
+                && liquido > 0 && liquido <= bruto)
             {
                 var (l0, i0) = pos[0];
                 saida[i0] = l0 with
                 {
-                    Valor = irLine, ValorBruto = bruto, Movimentacao = "Previdência · posição informada (saldo líquido)",
-                    Motivo = ItauPosicaoPdf.NotaDosDoisSaldos(bruto, irLine) + ", pela alíquota que a seguradora informa"
+                    Valor = liquido, ValorBruto = bruto, Movimentacao = "Previdência · posição informada (saldo líquido)",
+                    Motivo = ItauPosicaoPdf.NotaDosDoisSaldos(bruto, liquido) + ", pela alíquota que a seguradora informa"
                 };
             }
             else if (pos.Count > 1)
