@@ -89,8 +89,8 @@ public static class ExtratoCsvGenerico
             }
             // Saldo do DIA: em banco BR a descrição começa com «SALDO» (SDO_E_CTA_APLIC, SALDO TOTAL DISPONÍVEL DIA…)
             // e o valor é o acumulado, não um lançamento
-            var nDesc = Regex.Replace(desc.ToUpperInvariant(), @"[\s\.]", "");
-            if (nDesc.StartsWith("SALDO", StringComparison.Ordinal) || nDesc.StartsWith("SDOCTA", StringComparison.Ordinal))
+            var nDesc = Regex.Replace(desc.ToUpperInvariant(), @"[\s\._]", "");
+            if (nDesc.StartsWith("SALDO", StringComparison.Ordinal) || nDesc.StartsWith("SDOCTA", StringComparison.Ordinal) || nDesc.StartsWith("SDOECTA", StringComparison.Ordinal))
                 continue;
             var valor = iValor >= 0 ? Numero(C(iValor)) : null;
             if (valor == null && (iCred >= 0 || iDeb >= 0))
