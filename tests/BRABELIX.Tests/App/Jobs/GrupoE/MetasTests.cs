@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using BRABELIX.App.ViewModels;
+using BRABELIX.Data.Services;
 using Xunit;
 
 namespace BRABELIX.Tests.App.Jobs.GrupoE;
@@ -65,5 +66,14 @@ public class MetasTests
         vm.CriarCommand.Execute(null);
         Assert.StartsWith("Só uma meta acompanha o patrimônio inteiro", vm.Resultado);
         Assert.Single(vm.Metas);
+    }
+
+    [Fact]
+    public void Ritmo_de_um_centavo_por_mes_nao_chega_ao_alvo_e_nao_derruba_o_plano()
+    {
+        var plano = CalculoDoPlanoDaMeta.Calcular(100_000m, 0.06m, 0m, 6, "2030-12-31", "2026-12-10");
+
+        Assert.Equal((0.01m, (int?)null, (string?)null, SituacaoDaMeta.FalhaRealista),
+            (plano.RitmoMensal, plano.MesesParaChegar, plano.CompetenciaEstimada, plano.Situacao));
     }
 }
