@@ -90,4 +90,23 @@ public class NotaEExtratoPdfTests
         Assert.Empty(outro.Itens);
         Assert.StartsWith("este PDF não é uma nota de negociação de criptoativos do BTG", Assert.Single(outro.Erros));
     }
+
+    [Fact]
+    public void Extrato_do_btg_com_o_saldo_da_linha_sob_o_cabecalho_do_saldo_nao_o_toma_por_movimento()
+    {
+        var pdf = Arquivos.Pdf([
+            (40, 800, "Extrato da Conta Investimento"),
+            (40, 740, "Conta corrente - Movimentação"),
+            (40, 725, "Data"), (110, 725, "Histórico"), (300, 725, "Movimentação R$"), (420, 725, "Saldo R$"),
+            (40, 710, "01/01/2025"), (110, 710, "Saldo Anterior"), (420, 710, "1.000,00"),
+            (40, 695, "05/01/2025"), (110, 695, "PIX RECEBIDO FULANO"), (330, 695, "500,00"), (420, 695, "1.500,00"),
+            (40, 665, "31/01/2025"), (110, 665, "Saldo Final"), (420, 665, "1.500,00"),
+        ]);
+
+        var doc = ExtratoDeArquivo.Reconhecer(pdf, "extrato.pdf")!;
+
+        Assert.Equal(500m, Assert.Single(doc.Transacoes).Valor);
+        Assert.Equal(1500m, doc.LedgerBal);
+        Assert.Empty(doc.Erros);
+    }
 }
