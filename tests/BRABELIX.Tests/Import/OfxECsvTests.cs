@@ -66,4 +66,14 @@ public class OfxECsvTests
     {
         Assert.Null(ExtratoDeArquivo.Reconhecer(Encoding.UTF8.GetBytes("Nome;Cidade\nMaria;Recife\n"), "pessoas.csv"));
     }
+
+    [Fact]
+    public void Csv_com_o_saldo_do_dia_em_codigo_com_sublinhado_nao_o_importa()
+    {
+        var csv = "Data;Descrição;Valor\n05/01/2025;PADARIA;-50,00\n05/01/2025;SDO_E_CTA_APLIC;950,00\n";
+
+        var doc = ExtratoDeArquivo.Reconhecer(Encoding.UTF8.GetBytes(csv), "extrato.csv")!;
+
+        Assert.Equal(-50m, Assert.Single(doc.Transacoes).Valor);
+    }
 }
