@@ -71,6 +71,17 @@ public class CadastroTests
     }
 
     [AvaloniaFact]
+    public void Conta_oculta_em_dolar_sem_cotacao_fica_fora_do_total_sem_derrubar_a_arvore()
+    {
+        var b = new BaseDoTeste();
+        var usd = new ContaRepository(b.Conn).Inserir(Conta.Nova("Conta US", "corrente", "USD", "Avenue")).Id;
+        b.Conn.Execute("UPDATE conta SET oculta=1 WHERE id=@usd", new { usd });
+
+        var arvore = ArvoreDoPatrimonio.Projetar(b.Conn, DateTime.Today.ToString("yyyy-MM-dd"));
+        Assert.Equal(0m, Assert.Single(arvore).TotalBrl);
+    }
+
+    [AvaloniaFact]
     public void Categorias_criar_renomear_e_excluir_com_nome_vazio_recusado()
     {
         var b = new BaseDoTeste();

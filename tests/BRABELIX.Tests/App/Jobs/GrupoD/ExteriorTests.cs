@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
 using BRABELIX.Tests.App.Jobs.GrupoB;
 using Dapper;
@@ -47,5 +48,18 @@ public class ExteriorTests
         vm.AnoAnual = "2025";
         vm.ApurarAnoCommand.Execute(null);
         Assert.Equal(("14.000,00", "2.100,00"), (vm.AnualBaseFmt, vm.AnualImpostoFmt));
+    }
+
+    [Fact]
+    public void Total_em_dolar_deixa_em_branco_a_linha_sem_cotacao_e_soma_as_outras()
+    {
+        var dia = "2025-09-22";
+        var cotada = new LinhaExteriorCarteira(1, "AAPL", "Apple", "USD", 10m, 5000m,
+            new CotaEncontrada(120m, dia, dia, "teste", null), new CotaEncontrada(5m, dia, dia, "teste", null), null, 1000m);
+        var semCotacao = new LinhaExteriorCarteira(2, "MSFT", "Microsoft", "USD", 5m, 2500m,
+            null, null, "sem cotação de MSFT: clique em Atualizar cotações", 500m);
+
+        var total = ExteriorNaCarteira.Total([cotada, semCotacao]);
+        Assert.Equal((200m, 1), (total.ResultadoMoeda, total.SemValor));   // 10 × 120 − 1.000
     }
 }
