@@ -57,6 +57,23 @@ public class ExtratoExclusaoTests : IDisposable
     }
 
     [Fact]
+    public void Excluir_em_lote_guarda_os_codigos_importados_e_desfazer_devolve_o_lote()
+    {
+        var a = _lanc.Inserir(Lancamento.Novo(_conta, "2026-03-04", -10m, descricao: "Café", idExterno: "FIT-1")).Id;
+        var b = _lanc.Inserir(Lancamento.Novo(_conta, "2026-03-05", -20m, descricao: "Pão", idExterno: "FIT-2")).Id;
+        var vm = Tela();
+
+        Assert.False(vm.ExcluirEmLote(new[] { a, b }));
+        Assert.True(vm.ExcluirEmLote(new[] { a, b }));
+        // Como na exclusão de um só: o catálogo não oferece de volta, como novas, as linhas apagadas.
+        Assert.Equal(new[] { "apagado:FIT-1", "apagado:FIT-2" },
+            Dapper.SqlMapper.Query<string>(_conn, "SELECT chave FROM of_linha_ignorada WHERE chave LIKE 'apagado:%' ORDER BY chave"));
+
+        vm.DesfazerExclusaoCommand.Execute(null);
+        Assert.Equal(2, Dapper.SqlMapper.ExecuteScalar<int>(_conn, "SELECT count(*) FROM lancamento WHERE descricao IN ('Café','Pão')"));
+    }
+
+    [Fact]
     public void A_linha_conciliada_pede_um_segundo_clique()
     {
         var id = _lanc.Inserir(Lancamento.Novo(_conta, "2026-03-03", -40m, descricao: "Padaria")).Id;
