@@ -48,6 +48,13 @@ public class ExteriorTests
         vm.AnoAnual = "2025";
         vm.ApurarAnoCommand.Execute(null);
         Assert.Equal(("14.000,00", "2.100,00"), (vm.AnualBaseFmt, vm.AnualImpostoFmt));
+
+        // The buy corrected into income would leave the later sale without units: refused, the buy stays.
+        vm.CorrigirEventoCommand.Execute(vm.EventosDaAplicacao.Single(e => e.Tipo == "aporte"));
+        vm.TipoEvento = 0;
+        vm.LancarEventoCommand.Execute(null);
+        Assert.StartsWith("Não lançado: sem", vm.ResultadoLancamento);
+        Assert.Contains(vm.EventosDaAplicacao, e => e.Tipo == "aporte");
     }
 
     [Fact]
