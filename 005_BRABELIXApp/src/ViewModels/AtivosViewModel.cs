@@ -211,7 +211,8 @@ public sealed class AtivosViewModel : ViewModelBase
     /// </summary>
     public Ativo? Criar()
     {
-        ExigirEscrita();
+        try { ExigirEscrita(); }
+        catch (Exception ex) { Resultado = ex.Message; return null; }
         var ticker = Termo.Trim().ToUpperInvariant();
         if (ticker.Length == 0) { Resultado = "Digite o código do ativo."; return null; }
 
