@@ -203,4 +203,29 @@ public sealed class OpenFinanceTests : IAsyncLifetime
         Assert.Empty(vm.Itens);
         Assert.StartsWith("Você já usa 0 de 0 conexões", vm.Resultado);
     });
+
+    [Fact]
+    public Task Trocar_de_investimento_durante_a_leitura_lista_so_os_movimentos_do_novo() => NaTela(async () =>
+    {
+        var banco = JsonNode.Parse(File.ReadAllText(Instituicao))!;
+        banco["investimentos"] = new JsonArray(
+            new JsonObject { ["id"] = "inv-a", ["name"] = "CDB A", ["type"] = "FIXED_INCOME", ["balance"] = 1000m, ["currencyCode"] = "BRL" },
+            new JsonObject { ["id"] = "inv-b", ["name"] = "CDB B", ["type"] = "FIXED_INCOME", ["balance"] = 2000m, ["currencyCode"] = "BRL" });
+        banco["movimentos_de_investimento"] = new JsonArray(
+            new JsonObject { ["id"] = "m-a", ["investmentId"] = "inv-a", ["type"] = "BUY", ["date"] = "2026-11-03", ["amount"] = 1000m },
+            new JsonObject { ["id"] = "m-b", ["investmentId"] = "inv-b", ["type"] = "BUY", ["date"] = "2026-11-04", ["amount"] = 2000m });
+        File.WriteAllText(Instituicao, banco.ToJsonString());
+        var vm = await ConectarAsync();
+        vm.ItemSelecionado = vm.Itens[0];
+        await vm.UltimaCarga;
+        await vm.LerCarteiraAsync();
+
+        vm.InvestimentoSelecionado = vm.Investimentos.Single(i => i.Id == "inv-a");
+        var daPrimeira = vm.UltimaCarga;
+        vm.InvestimentoSelecionado = vm.Investimentos.Single(i => i.Id == "inv-b");
+        await daPrimeira;
+        await vm.UltimaCarga;
+
+        Assert.Equal(["m-b"], vm.Movimentos.Select(m => m.Linha.Id));
+    });
 }
