@@ -73,7 +73,7 @@ public sealed class AgendadosDoOpenFinance
                 // mirror is created for it.
                 if (LancamentoDe(contaId, a.IdExterno) is not null) continue; // já é lançamento confirmado
                 _conn.Execute("INSERT INTO previsto(tipo, conta_id, data, valor, descricao, grupo, criado_em) VALUES(@tipo, @contaId, @data, @valor, @descricao, @grupo, @agora)",
-                    new { tipo = a.Valor < 0 ? "pagar" : "receber", contaId, data = a.Data, valor, a.Descricao, grupo = Prefixo + a.IdExterno, agora = _hojeIso });
+                    new { tipo = a.Valor < 0 ? "pagar" : "receber", contaId, data = a.Data, valor, descricao = a.Descricao, grupo = Prefixo + a.IdExterno, agora = _hojeIso });
                 novos++;
                 continue;
             }
