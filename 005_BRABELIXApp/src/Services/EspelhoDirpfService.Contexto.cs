@@ -6,7 +6,7 @@ namespace BRABELIX.App.Services;
 
 public sealed partial class EspelhoDirpfService
 {
-    // O contexto que as linhas do exterior e da renda variável consultam (EspelhoDirpfService.10):
+    // O contexto que as linhas do exterior e da renda variável consultam (EspelhoDirpfService.Auxiliares):
     // o serviço, o ano e o corte, as operações de renda variável e as deduções já carregadas.
     private sealed partial class bnr
     {
