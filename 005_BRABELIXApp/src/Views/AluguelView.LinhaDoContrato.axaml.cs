@@ -15,7 +15,7 @@ public partial class AluguelView : UserControl
 {
     public AluguelView()
     {
-        // The view is built in code (AluguelView.2's InitializeComponent); another screen's set-up
+        // The view is built in code (AluguelView.Tela's InitializeComponent); another screen's set-up
         // calls and attach hook (AvaliaMenu, AtalhosTeclado, Tema, TelaExpediente) stood here and
         // stand nowhere in this program.
         InitializeComponent();
