@@ -18,7 +18,7 @@ public partial class DarfView : UserControl
 {
     public DarfView()
     {
-        // A tela é montada em código (DarfView.2: MontarTela).
+        // A tela é montada em código (DarfView.Tela: MontarTela).
         MontarTela(this);
 
         // dispara o desenho do gráfico do ano quando o ViewModel é ligado à view.
