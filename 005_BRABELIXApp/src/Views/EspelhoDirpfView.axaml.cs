@@ -20,7 +20,7 @@ public partial class EspelhoDirpfView : UserControl
     public EspelhoDirpfView()
     {
         AvaloniaXamlLoader.Load(this);
-        // The rows are built in code (EspelhoDirpfView.2 to .7).
+        // The rows are built in code (EspelhoDirpfView.Pendencias to .7).
         Modelo<FichaVM>("ListaDasFichas", CriarLinhaDoEspelho);
         Modelo<PendenciaDoEspelho>("ListaDasPendencias", CriarLinhaPendencia);
         Modelo<LinhaFicha>("LinhasDaFicha", CriarLinhaFicha);
