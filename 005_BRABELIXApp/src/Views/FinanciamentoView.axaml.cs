@@ -5,7 +5,7 @@ namespace BRABELIX.App.Views
     public partial class FinanciamentoView : UserControl
     {
         /// <summary>
-        /// The screen is built in code (MontarConteudo, FinanciamentoView.2.axaml.cs).
+        /// The screen is built in code (MontarConteudo, FinanciamentoView.Conteudo.axaml.cs).
         /// </summary>
         public FinanciamentoView()
         {
