@@ -14,7 +14,7 @@ namespace BRABELIX.App.Views;
 
 public partial class OrcamentoView : UserControl
 {
-    // The row builders (here and in OrcamentoView.2) as the templates the markup uses.
+    // The row builders (here and in OrcamentoView.EscolhaEDono) as the templates the markup uses.
     public static IDataTemplate ModeloDaMontagem { get; } = new FuncDataTemplate<ItemDoMontarVM>((_, _) => CriarLinhaDeMontagem());
     public static IDataTemplate ModeloDaEscolhaDePessoa { get; } = CriarTemplateEscolhaPessoa();
     public static IDataTemplate ModeloDoDono { get; } = CriarTemplateDonoItem();
