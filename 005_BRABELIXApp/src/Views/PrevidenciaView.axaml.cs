@@ -7,7 +7,7 @@ namespace BRABELIX.App.Views;
 public partial class PrevidenciaView : UserControl
 {
     /// <summary>
-    /// Builds the layout in code (PrevidenciaView.2: Build); child controls exist only afterward.
+    /// Builds the layout in code (PrevidenciaView.Tela: Build); child controls exist only afterward.
     /// </summary>
     public PrevidenciaView()
         => Build(null!, this);
