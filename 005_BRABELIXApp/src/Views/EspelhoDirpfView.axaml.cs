@@ -20,7 +20,8 @@ public partial class EspelhoDirpfView : UserControl
     public EspelhoDirpfView()
     {
         AvaloniaXamlLoader.Load(this);
-        // The rows are built in code (EspelhoDirpfView.Pendencias to .7).
+        // The rows are built in code (EspelhoDirpfView.Pendencias, .LinhaDoMes, .RendaVariavel,
+        // .BotaoCopiar, .LinhaDoBem and .LinhaDaFicha).
         Modelo<FichaVM>("ListaDasFichas", CriarLinhaDoEspelho);
         Modelo<PendenciaDoEspelho>("ListaDasPendencias", CriarLinhaPendencia);
         Modelo<LinhaFicha>("LinhasDaFicha", CriarLinhaFicha);
