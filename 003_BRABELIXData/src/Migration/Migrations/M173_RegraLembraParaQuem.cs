@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 
 namespace BRABELIX.Data.Migration.Migrations;
 
-public sealed class M173_RegraLgalmeVioraQuem : IMigration
+public sealed class M173_RegraLembraParaQuem : IMigration
 {
     public int Version => 173;
     public string Name => "regra-lembra-para-quem";
