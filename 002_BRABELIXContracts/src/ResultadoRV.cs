@@ -1,7 +1,7 @@
 namespace BRABELIX.Contracts
 {
     /// <summary>
-    /// ImpostoAPagar and IrrfAComensar default to zero, so callers may leave them out when nothing
+    /// ImpostoAPagar and IrrfACompensar default to zero, so callers may leave them out when nothing
     /// applies.
     /// </summary>
     public sealed record ResultadoRV(
@@ -10,7 +10,7 @@ namespace BRABELIX.Contracts
         bool Isento,
         decimal PrejuizoAcumuladoFinal,
         decimal ImpostoAPagar = 0m,
-        decimal IrrfAComensar = 0m)
+        decimal IrrfACompensar = 0m)
     {
     }
 }

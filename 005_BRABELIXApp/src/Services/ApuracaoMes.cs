@@ -158,7 +158,7 @@ public sealed record ApuracaoMes(
     public decimal IrrfRetido => Baldes.Sum(b => b.Cenario.IrrfRetido);
 
     /// <summary>Quanto sobrou do retido e ainda dá para abater mês a mês (FC-01).</summary>
-    public decimal IrrfAComensar => IrrfAComensarSwing + IrrfAComensarFii + IrrfAComensarDayTrade;
+    public decimal IrrfACompensar => IrrfACompensarSwing + IrrfACompensarFii + IrrfACompensarDayTrade;
 
     /// <summary>
     /// O abatimento de IRRF do mês INTEIRO (FC-02) — comum e day trade entram juntos
@@ -187,13 +187,13 @@ public sealed record ApuracaoMes(
         Baldes.Where(b => b.Cenario.Modalidade == M02Modalidade.FII).Sum(b => b.Cenario.IrrfRetido);
 
     /// <summary>Saldo do retido da Lei 11.033 em operação comum ao fim do mês.</summary>
-    public decimal IrrfAComensarSwing => IrrfDoMes.SaldoLei11033;
+    public decimal IrrfACompensarSwing => IrrfDoMes.SaldoLei11033;
 
     /// <summary>Saldo de IRRF do fundo imobiliário ao fim do mês.</summary>
-    public decimal IrrfAComensarFii => SaldoDe(M02Modalidade.FII, IrrfEntrandoFii);
+    public decimal IrrfACompensarFii => SaldoDe(M02Modalidade.FII, IrrfEntrandoFii);
 
     /// <summary>Saldo de IRRF day trade (1%) ao fim do mês.</summary>
-    public decimal IrrfAComensarDayTrade => IrrfDoMes.SaldoDayTrade;
+    public decimal IrrfACompensarDayTrade => IrrfDoMes.SaldoDayTrade;
 
     /// <summary>Imposto devido no mês pelo fundo imobiliário, à parte do platô.</summary>
     public decimal ImpostoFii => Baldes
@@ -207,7 +207,7 @@ public sealed record ApuracaoMes(
 
     /// <summary>Quanto do IRRF day trade sobra em 31/12 e não tem próximo mês de day trade para onde ir.</summary>
     public decimal IrrfDayTradeParaRestituicao =>
-        Mes == 12 ? IrrfAComensarDayTrade : 0m;
+        Mes == 12 ? IrrfACompensarDayTrade : 0m;
 
     /// <summary>
     /// Quanto da Lei 11.033 — swing e FII — sobra em 31/12 e NÃO passa para janeiro:
@@ -215,7 +215,7 @@ public sealed record ApuracaoMes(
     /// O saldo de day trade, por sua vez, é pedido em restituição.
     /// </summary>
     public decimal IrrfLei11033ParaAjuste =>
-        Mes == 12 ? IrrfAComensarSwing + IrrfAComensarFii : 0m;
+        Mes == 12 ? IrrfACompensarSwing + IrrfACompensarFii : 0m;
 
     /// <summary>
     /// Leftover withheld tax does not roll past December: day-trade leftover goes to a refund
@@ -252,7 +252,7 @@ public sealed record ApuracaoMes(
         // When the month has no bucket of this kind, the incoming balance passes through
         // unchanged, so a carried balance never drops to zero just because a month had no trades
         // of that kind.
-        return alDaModalidade.Count > 0 ? alDaModalidade.Sum(b => b.Resultado.IrrfAComensar) : entrando;
+        return alDaModalidade.Count > 0 ? alDaModalidade.Sum(b => b.Resultado.IrrfACompensar) : entrando;
     }
 
     /// <summary>O IRRF que entra no mês, por alíquota, antes de somar os baldes (FC-02).</summary>

@@ -237,9 +237,9 @@ public sealed class ApuracaoRvService
             ["irrf_dt_mes"] = C(m.IrrfRetidoDayTrade),
             ["irrf_lei11033_mes"] = C(m.IrrfRetidoComum),
             ["irrf_fii_mes"] = C(m.IrrfRetidoFii),
-            ["irrf_a_compensar_swing"] = C(m.IrrfAComensarSwing),
-            ["irrf_a_compensar_fii"] = C(m.IrrfAComensarFii),
-            ["irrf_a_compensar_dt"] = C(m.IrrfAComensarDayTrade),
+            ["irrf_a_compensar_swing"] = C(m.IrrfACompensarSwing),
+            ["irrf_a_compensar_fii"] = C(m.IrrfACompensarFii),
+            ["irrf_a_compensar_dt"] = C(m.IrrfACompensarDayTrade),
             ["irrf_dt_para_restituicao"] = C(m.IrrfDayTradeParaRestituicao),
             ["irrf_lei11033_para_ajuste"] = C(m.IrrfLei11033ParaAjuste),
             ["mercado"] = m.Mercados.ToDictionary(x => x.Linha, x => new Dictionary<string, decimal> { ["comum"] = x.Comum, ["day_trade"] = x.DayTrade }),
@@ -347,7 +347,7 @@ public sealed class ApuracaoRvService
             var entra = SaldoInformadoGravado(ano, mes, pessoaId)
                 ?? (anterior is { } a
                     ? new SaldoDigitado(a.PrejuizoAcumuladoFinal, a.PrejuizoFiiFinal, a.PrejuizoDayTradeFinal,
-                        a.Mes == 12 ? 0 : a.IrrfAComensarSwing, a.Mes == 12 ? 0 : a.IrrfAComensarFii, a.Mes == 12 ? 0 : a.IrrfAComensarDayTrade)
+                        a.Mes == 12 ? 0 : a.IrrfACompensarSwing, a.Mes == 12 ? 0 : a.IrrfACompensarFii, a.Mes == 12 ? 0 : a.IrrfACompensarDayTrade)
                     : SaldoDaCadeia(ano, mes, pessoaId));
             var m = Apurar(ano, mes, pessoaId, OperacoesDoMes(ano, mes, pessoaId), entra)
                 with { SaldoInformado = SaldoInformadoGravado(ano, mes, pessoaId) };

@@ -173,9 +173,9 @@ public sealed class RecalculoDeApuracaoRv
             || Difere("prejuizo_final", m.PrejuizoAcumuladoFinal)
             || Difere("prejuizo_fii_final", m.PrejuizoFiiFinal)
             || Difere("prejuizo_dt_final", m.PrejuizoDayTradeFinal)
-            || Difere("irrf_a_compensar_swing", m.IrrfAComensarSwing)
-            || Difere("irrf_a_compensar_fii", m.IrrfAComensarFii)
-            || Difere("irrf_a_compensar_dt", m.IrrfAComensarDayTrade);
+            || Difere("irrf_a_compensar_swing", m.IrrfACompensarSwing)
+            || Difere("irrf_a_compensar_fii", m.IrrfACompensarFii)
+            || Difere("irrf_a_compensar_dt", m.IrrfACompensarDayTrade);
     }
 
     /// <summary>

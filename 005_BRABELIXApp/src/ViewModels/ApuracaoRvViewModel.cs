@@ -349,7 +349,7 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
                     nameof(LinhasPorCaixa), nameof(TemMaisDeUmaCaixa), nameof(SemOperacoes), nameof(EhPorCpf), nameof(NaoEhPorCpf), nameof(AvisoPorCpf),
                     nameof(VendasFmt), nameof(ResultadoFmt), nameof(IsentoTxt), nameof(BaseFmt),
                     nameof(PrejuizoCompensadoFmt), nameof(AliquotaFmt), nameof(ImpostoFmt), nameof(IrrfFmt), nameof(IrrfAnteriorUsadoFmt), nameof(TemIrrfAnteriorUsado), nameof(TemIrrf),
-                    nameof(IrrfAComensarFmt), nameof(TemSaldoIrrf), nameof(DarfDevidoFmt), nameof(BaldesTxt), nameof(TemAvisos), nameof(AvisosTxt), nameof(AvisoPrejuizo), nameof(TemAvisoPrejuizo), nameof(AvisoIrrf), nameof(TemAvisoIrrf), nameof(TemDiferencaDaGravada),
+                    nameof(IrrfACompensarFmt), nameof(TemSaldoIrrf), nameof(DarfDevidoFmt), nameof(BaldesTxt), nameof(TemAvisos), nameof(AvisosTxt), nameof(AvisoPrejuizo), nameof(TemAvisoPrejuizo), nameof(AvisoIrrf), nameof(TemAvisoIrrf), nameof(TemDiferencaDaGravada),
                     nameof(TemOpcoes), nameof(OpcoesFmt), nameof(OpcoesTxt), nameof(TemFuturos), nameof(FuturosFmt), nameof(FuturosTxt), nameof(TemTermo), nameof(TermoFmt),
                     nameof(TermoTxt), nameof(TemAluguel), nameof(TemAluguelComResultado), nameof(AluguelFmt), nameof(AluguelTxt),
                     nameof(CompetenciaTxt), nameof(SubtituloTxt), nameof(TemResultado), nameof(VencimentoTxt), nameof(Situacao), nameof(SituacaoTxt), nameof(TemSituacao), nameof(SituacaoRecolher),
@@ -398,12 +398,12 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
 
         if (m.Mes == 12 && m.DestinoDoSaldoDeDezembro.Length > 0)
             avisos.Add(m.DestinoDoSaldoDeDezembro);
-        else if (m.IrrfAComensar > 0)
+        else if (m.IrrfACompensar > 0)
         {
             var mas = new List<string>();
-            if (m.IrrfAComensarSwing > 0) mas.Add("operação comum " + N(m.IrrfAComensarSwing));
-            if (m.IrrfAComensarFii > 0) mas.Add("FII " + N(m.IrrfAComensarFii));
-            if (m.IrrfAComensarDayTrade > 0) mas.Add("day-trade " + N(m.IrrfAComensarDayTrade));
+            if (m.IrrfACompensarSwing > 0) mas.Add("operação comum " + N(m.IrrfACompensarSwing));
+            if (m.IrrfACompensarFii > 0) mas.Add("FII " + N(m.IrrfACompensarFii));
+            if (m.IrrfACompensarDayTrade > 0) mas.Add("day-trade " + N(m.IrrfACompensarDayTrade));
             avisos.Add("Sobrou IRRF a compensar: " + string.Join(" · ", mas)
                      + ". O mês seguinte já abre com ele preenchido; ele compensa até dezembro deste ano.");
         }
@@ -679,11 +679,11 @@ public sealed class ApuracaoRvViewModel : ViewModelBase
     public string IrrfAnteriorUsadoFmt => N(IrrfAnteriorUsado);
     public bool TemIrrfAnteriorUsado => IrrfAnteriorUsado > 0;
 
-    public bool TemIrrf => (Atual?.IrrfRetido ?? 0m) > 0 || (Atual?.IrrfAComensar ?? 0m) > 0;
+    public bool TemIrrf => (Atual?.IrrfRetido ?? 0m) > 0 || (Atual?.IrrfACompensar ?? 0m) > 0;
 
-    public string IrrfAComensarFmt => N(Atual?.IrrfAComensar);
+    public string IrrfACompensarFmt => N(Atual?.IrrfACompensar);
 
-    public bool TemSaldoIrrf => (Atual?.IrrfAComensar ?? 0m) > 0;
+    public bool TemSaldoIrrf => (Atual?.IrrfACompensar ?? 0m) > 0;
 
     public string NotaDoIrrf =>
         "O IRRF é antecipação: o de day trade e o da operação comum abatem o imposto total do mês (operação comum mais day trade), como no programa da Receita; o do FII abate só o imposto do FII. O que sobra segue para os meses seguintes até dezembro. Ele não é custo da operação nem reduz a base de cálculo. O prejuízo, esse sim, só compensa o da mesma modalidade.";
