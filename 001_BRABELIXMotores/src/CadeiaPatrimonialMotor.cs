@@ -9,15 +9,15 @@ public sealed class CadeiaPatrimonialMotor : IMotorCadeiaPatrimonial
     public ResultadoCadeiaPatrimonial Apurar(CenarioCadeiaPatrimonial c)
     {
         // Both outputs carry the input value unchanged.
-        decimal valorBruto = c.ValorBase;
-        decimal baseVault = c.ValorBase;
+        decimal valorDeclaravel = c.ValorBase;
+        decimal valorGerencial = c.ValorBase;
         // Any value other than One or Five, including ones not named in the enum, yields 15 years.
-        int anosHistorico = c.AnosHistorico switch
+        int snapshotsPorAno = c.AnosHistorico switch
         {
             M12AnosHistorico.um => 1,
             M12AnosHistorico.cinco => 5,
             _ => 15
         };
-        return new ResultadoCadeiaPatrimonial(valorBruto, baseVault, anosHistorico);
+        return new ResultadoCadeiaPatrimonial(valorDeclaravel, valorGerencial, snapshotsPorAno);
     }
 }

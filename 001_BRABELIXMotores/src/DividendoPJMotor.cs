@@ -13,14 +13,14 @@ public sealed class DividendoPJMotor : IMotorDividendoPJ
     private const decimal LimiteMensalPorPj = 50_000m;
 
     /// <summary>
-    /// Pre-2026 stock returns all zeros at once. Despite their names, both output fields carry
+    /// Pre-2026 stock returns all zeros at once. Both output fields carry
     /// amounts: 10% of the whole monthly value, or the full excess value.
     /// </summary>
     public ResultadoDividendoPJ Apurar(CenarioDividendoPJ c)
     {
-        decimal isentoEstoque = 0m;
-        decimal isentoLucroRedirecionado = 0m;
-        bool excedeu = false;
+        decimal excedenteRenda = 0m;
+        decimal irrf = 0m;
+        bool retencaoNoMes = false;
         if (c.EstoquePre2026) return new ResultadoDividendoPJ(0m, 0m, false);
         bool redirecionado = c.Origem is M09Origem.dividendo_propria or M09Origem.PJ_presumido;
         // Só incide quando o valor mensal por PJ passa do limite.
@@ -30,12 +30,12 @@ public sealed class DividendoPJMotor : IMotorDividendoPJ
             // 6,000 on the full amount.
             if (c.ValorMensalPorPj > LimiteMensalPorPj)
             {
-                isentoLucroRedirecionado = 0.10m * c.ValorMensalPorPj;
-                excedeu = true;
+                irrf = 0.10m * c.ValorMensalPorPj;
+                retencaoNoMes = true;
             }
         }
         else if (c.DistribuicaoVsPresumido == M09DistribuicaoVsPresumido.acima_presumido)
-            isentoEstoque = c.ValorMensalPorPj;
-        return new ResultadoDividendoPJ(isentoLucroRedirecionado, isentoEstoque, excedeu);
+            excedenteRenda = c.ValorMensalPorPj;
+        return new ResultadoDividendoPJ(irrf, excedenteRenda, retencaoNoMes);
     }
 }

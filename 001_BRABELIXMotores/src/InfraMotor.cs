@@ -8,12 +8,12 @@ namespace BRABELIX.Motores;
 public sealed class InfraMotor : IMotorInfra
 {
     /// <summary>
-    /// Always returns true and applicable; only the intent flag depends on the schema version.
+    /// Always returns true and applicable; only the downgrade flag depends on the schema version.
     /// </summary>
     public ResultadoInfra Apurar(CenarioInfra c)
     {
-        bool temDolo = c.VersaoSchema == M14VersaoSchema.futura_downgrade;
-        bool aplicavel = true;
-        return new ResultadoInfra(true, aplicavel, temDolo);
+        bool downgradeBloqueado = c.VersaoSchema == M14VersaoSchema.futura_downgrade;
+        bool atomico = true;
+        return new ResultadoInfra(true, atomico, downgradeBloqueado);
     }
 }

@@ -6,19 +6,19 @@ public sealed class ReprocessamentoMotor : IMotorReprocessamento
     public ResultadoReprocessamento Apurar(CenarioReprocessamento c)
     {
         // The flag is set only when all three conditions hold together.
-        bool girou = c.FonteEditada == M11FonteEditada.lote
+        bool bloqueado = c.FonteEditada == M11FonteEditada.lote
             && c.TipoEdicao == M11TipoEdicao.editar_valor
             && c.LoteConsumido == M11LoteConsumido.sim;
         // Any other combination reports a fixed difference.
-        decimal diferenca = girou ? 0m : 10000m;
-        decimal rsc = 8000m;
+        decimal computado = bloqueado ? 0m : 10000m;
+        decimal declarado = 8000m;
         // Any other flip status maps to 0.
-        int flip = c.FlipStatus switch
+        int obrigacoesDelta = c.FlipStatus switch
         {
             M11FlipStatus.isento_para_devido => 1,
             M11FlipStatus.devido_para_isento => -1,
             _ => 0
         };
-        return new ResultadoReprocessamento(diferenca, rsc, flip, girou);
+        return new ResultadoReprocessamento(computado, declarado, obrigacoesDelta, bloqueado);
     }
 }
