@@ -3,14 +3,14 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BRABELIX.App.Services;
 using BRABELIX.Data.Services;
-using TDado = BRABELIX.Vocabulario.DataDoDominio;
+using BRABELIX.Vocabulario;
 
 namespace BRABELIX.App.ViewModels;
 
 /// <summary>Um aviso captado da CVM (FCAdm.aspx), já em linguagem da tela.</summary>
 public sealed record AvisoCarteiraVM(AvisoNaCarteira A)
 {
-    private static string D(string iso) => TDado.ParaTela(iso);
+    private static string D(string iso) => DataDoDominio.ParaTela(iso);
 
     private static readonly CultureInfo BrAviso = new("pt-BR");
 

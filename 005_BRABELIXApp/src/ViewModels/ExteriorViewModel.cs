@@ -9,7 +9,6 @@ using BRABELIX.Data.Infra;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Motores;
 using Microsoft.Data.Sqlite;
-using CotacaoOficial = BRABELIX.Data.Domain.CotacaoLocal;
 using AplicacaoExterior = BRABELIX.Data.Domain.AplicacaoExterior;
 using BRABELIX.Vocabulario;
 
@@ -297,7 +296,7 @@ public sealed class ExteriorViewModel : ViewModelBase
             if (ja is not null)
                 _cotacoes.TrocarManual(ja.Id, valor, carimbo: "informada manualmente (tela do exterior)");
             else
-                _cotacoes.Inserir(new CotacaoOficial(0, chave, iso, valor, "manual",
+                _cotacoes.Inserir(new CotacaoLocal(0, chave, iso, valor, "manual",
                     "informada manualmente (tela do exterior)", "", null));
             ResultadoPtax =
                 $"PTAX {(PtaxDeCompra ? "de compra " : "")}manual {(ja is null ? "gravada" : "trocada")}: 1 {moeda} = {valor.ToString("N4", Br)} em {DataDoDominio.ParaTela(iso)}." +
@@ -474,7 +473,7 @@ public sealed class ExteriorViewModel : ViewModelBase
         var ja = _cotacoes.Existente(moeda, dataIso, "snapshot");
         if (ja is null)
         {
-            _cotacoes.Inserir(new CotacaoOficial(0, moeda, dataIso, valor, "snapshot", carimbo, "", provedor));
+            _cotacoes.Inserir(new CotacaoLocal(0, moeda, dataIso, valor, "snapshot", carimbo, "", provedor));
             return;
         }
         // A rewrite happens when either the value or the stamp changed. The events already
