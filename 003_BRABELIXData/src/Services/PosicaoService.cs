@@ -7,8 +7,6 @@ using BRABELIX.Data.Infra;
 using BRABELIX.Data.Repositories;
 using Microsoft.Data.Sqlite;
 
-using D = System.Decimal;
-
 namespace BRABELIX.Data.Services;
 
 /// <summary>
@@ -19,7 +17,7 @@ namespace BRABELIX.Data.Services;
 public sealed class PosicaoService
 {
     // Saldos residuais abaixo desta tolerância são tratados como zero.
-    public static readonly D ToleranciaDeQuantidade = 0.000001m;
+    public static readonly decimal ToleranciaDeQuantidade = 0.000001m;
 
     private readonly OperacaoRepository _operacoes;
     private readonly AtivoRepository _ativos;
@@ -87,7 +85,7 @@ public sealed class PosicaoService
             if (grupos.Count <= 1) return Posicao(ativoId, corteIso);
 
             var eventos = _eventos.AteCorte(ativoId, corteIso);
-            D qtd = 0m, custo = 0m;
+            decimal qtd = 0m, custo = 0m;
             foreach (var grupo in grupos)
             {
                 Posicao p;
@@ -150,9 +148,9 @@ public sealed class PosicaoService
                                    (string Data, long Id)? antesDe = null,
                                    Func<string>? ticker = null)
     {
-        D qtd = 0, pm = 0;
-        D? pmCorte = null;   // posição congelada no momento de `antesDe`
-        D qtdCorte = 0;
+        decimal qtd = 0, pm = 0;
+        decimal? pmCorte = null;   // posição congelada no momento de `antesDe`
+        decimal qtdCorte = 0;
         var i = 0;
         // O casamento de daytrade é por dia inteiro.
         var dt = DayTradeDoDia.NaPosicao(ops);
@@ -213,7 +211,7 @@ public sealed class PosicaoService
             : new Posicao(ativoId, qtd, qtd == 0 ? 0 : pm, qtd * pm);
     }
 
-    public static (D qtd, D pm) Aplicar(EventoCorporativo e, D qtd, D pm)
+    public static (decimal qtd, decimal pm) Aplicar(EventoCorporativo e, decimal qtd, decimal pm)
     {
         // Zero or negative quantity leaves both values unchanged.
         if (qtd <= 0) return (qtd, pm);                // evento sem posição não tem efeito
@@ -242,7 +240,7 @@ public sealed class PosicaoService
         return _timing.Run("Posicao.ExtratoPosicional", () =>
         {
             var linhas = new List<LinhaPosicional>();
-            D qtd = 0, pm = 0;
+            decimal qtd = 0, pm = 0;
             var doTomador = IdsDoTomador(ativoId);
             var ops = OpsCruas(ativoId, corteIso, pessoaId);
             // Same-day matching leaves out the borrower's operations, so quantities agree with
@@ -374,7 +372,7 @@ public sealed class PosicaoService
 /// </summary>
 public sealed record LinhaPosicional(
     Operacao Operacao,
-    D QtdAcumulada,
-    D PmVigente,
-    D CustoAcumulado,
+    decimal QtdAcumulada,
+    decimal PmVigente,
+    decimal CustoAcumulado,
     EventoCorporativo? Evento = null);

@@ -3,7 +3,7 @@ using Dapper;
 using BRABELIX.Contracts;
 using BRABELIX.Data.Domain;
 using BRABELIX.Motores;
-using Lmv = Microsoft.Data.Sqlite.SqliteConnection;
+using Microsoft.Data.Sqlite;
 
 namespace BRABELIX.App.Services;
 
@@ -197,6 +197,6 @@ public sealed class ApuracaoCarneService
                   new Competencia(ano, mes)).GetValueOrDefault()
               + Math.Max(0m, p.Pensao) + Math.Max(0m, p.Inss), 2, MidpointRounding.AwayFromZero);
 
-    private readonly Lmv _conn;
-    public ApuracaoCarneService(Lmv conn) => _conn = conn;
+    private readonly SqliteConnection _conn;
+    public ApuracaoCarneService(SqliteConnection conn) => _conn = conn;
 }
