@@ -81,8 +81,8 @@ public sealed partial class CarteiraDoOpenFinance
         if (EhRotativo(loan))
         {
             // A informação vale: o uso informado pela instituição é mostrado, mas nada é cadastrado.
-            var aviso = VozDoRotativo + (info is { } roto && roto > 0
-                ? " · em uso segundo a instituição: " + Fmt(roto) + VozDoRotativoEmUso
+            var aviso = VozDoRotativo + (info is { } emUso && emUso > 0
+                ? " · em uso segundo a instituição: " + Fmt(emUso) + VozDoRotativoEmUso
                 : " · sem uso hoje");
             return new ConferenciaDeEmprestimo(aviso, false, null, false);
         }

@@ -337,7 +337,7 @@ public sealed partial class CarteiraDoOpenFinance
     /// <summary>
     /// A aplicação ativa do exterior com este ticker e esta moeda, com a posição que tem na moeda.
     /// </summary>
-    public (long Id, string Nome, decimal DineiroNaMoeda)? NoExteriorPeloTicker(string ticker, string moeda)
+    public (long Id, string Nome, decimal DinheiroNaMoeda)? NoExteriorPeloTicker(string ticker, string moeda)
     {
         try
         {

@@ -349,9 +349,9 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
             var trailer = ultimo.AddDays(-3);
             anterior = anterior is { } q && q > trailer ? q : trailer;
         }
-        DateTime resu = anterior ?? InicioDaEscolha();
-        Guardar(resu);
-        return resu;
+        DateTime inicio = anterior ?? InicioDaEscolha();
+        Guardar(inicio);
+        return inicio;
 
         void Guardar(DateTime inicio)
         {

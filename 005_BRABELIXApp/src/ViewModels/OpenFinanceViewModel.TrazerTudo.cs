@@ -291,12 +291,12 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                             // is null and the read is unbounded.
                             DateTime? desde = DateTime.TryParseExact(marcaDaguaAte, "yyyy-MM-dd",
                                 System.Globalization.CultureInfo.InvariantCulture,
-                                System.Globalization.DateTimeStyles.None, out var acimaite)
-                                ? acimaite.AddDays(-10)
+                                System.Globalization.DateTimeStyles.None, out var marcaDagua)
+                                ? marcaDagua.AddDays(-10)
                                 : DateTime.TryParseExact(maisRecente, "yyyy-MM-dd",
                                     System.Globalization.CultureInfo.InvariantCulture,
-                                    System.Globalization.DateTimeStyles.None, out var acima)
-                                    ? acima.AddDays(-10) : null;
+                                    System.Globalization.DateTimeStyles.None, out var maisRecenteLido)
+                                    ? maisRecenteLido.AddDays(-10) : null;
                             var pendentesDesde = _conn.ExecuteScalar<string>(
                                     "SELECT min(data) FROM of_pendente WHERE conta_id=@destino", new { destino });
                             // An older pending card purchase pulls the start back so it can still
@@ -400,14 +400,14 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
 
                             var semNada = Importacao.Importaveis == 0 && Importacao.ParcelasCasadas == 0
                                                                       && Importacao.JaLancados == 0;
-                            var aviosoIncompleto = doc.Erros.Count > 0 ? " (" + Plural.De(doc.Erros.Count, "mês", "meses") + " não lidos — tente de novo daqui a pouco)" : "";
+                            var avisoIncompleto = doc.Erros.Count > 0 ? " (" + Plural.De(doc.Erros.Count, "mês", "meses") + " não lidos — tente de novo daqui a pouco)" : "";
                             // Even with nothing to import, the watermark advances and vanished
                             // pendings are checked. The account is still queued for the final
                             // conciliation.
                             if (semNada)
                             {
                                 GravarMarcaDagua(assinaturaDaConta, destino, doc, historicoPedido);
-                                linhas.Add(nome + ": sem novidades" + aviosoIncompleto);
+                                linhas.Add(nome + ": sem novidades" + avisoIncompleto);
                                 Importacao.LimparPrevia();
                                 ConferirSumidas(item, conta, destino, nome, doc, linhas);
                                 if (doc.Erros.Count > 0)
@@ -446,7 +446,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                                     + (r.JaLancados > 0 ? $", {r.JaLancados} já estavam na conta por extrato importado ou lançados à mão (ligados, não duplicaram)" : "")
                                     + (r.ParesAdotados > 0 ? ", " + Plural.De(r.ParesAdotados, "transferência unida", "transferências unidas") + " à linha que já existia noutra conta" : "")
                                     + (_pendentesDoCartao.Count > 0 ? " (" + Plural.De(_pendentesDoCartao.Count, "pendente", "pendentes") + " na fatura em formação)" : "")
-                                    + aviosoIncompleto);
+                                    + avisoIncompleto);
                                 Importacao.LimparPrevia();
                                 aConciliar.Add((nome, destino, conta));
                                 // Progress per account is only advanced on the import branch.
