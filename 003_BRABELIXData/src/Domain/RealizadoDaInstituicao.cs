@@ -30,10 +30,10 @@ public static class RealizadoDaInstituicao
         }
 
         DateOnly fim = hoje;
-        int torcida = 0;
+        int passos = 0;
         // The counter caps the walk at eleven steps. A run of non-business days longer than that
         // stops on a day that is itself not a business day instead of looping forever.
-        while (!CalendarioFiscal.EhDiaUtil(fim) && torcida++ < 10)
+        while (!CalendarioFiscal.EhDiaUtil(fim) && passos++ < 10)
         {
             fim = fim.AddDays(1); // s&#225;bado/domingo/feriado: a folga vai at&#233; o &#250;til que a encerra
         }

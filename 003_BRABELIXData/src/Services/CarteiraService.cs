@@ -60,13 +60,13 @@ public sealed class CarteiraService
                 // letter case. The fallbacks below compare dates by ordinal string order. When the
                 // series' latest date equals the quote date, neither fallback runs, because the
                 // first lookup already asked for that date.
-                bool serieExtedida = carimboSerieMaisRecente.TryGetValue(a.Ticker, out var maisRecenteInformada);
+                bool serieEstendida = carimboSerieMaisRecente.TryGetValue(a.Ticker, out var maisRecenteInformada);
                 // A — cotação oficial para a data de cotação:
                 var cotacao = _cotacoes.Oficial(a.Ticker, dataCotacao)
                     // B — fechamento oficial da data mais recente da série, quando ela é anterior à data de cotação:
-                    ?? (serieExtedida && string.CompareOrdinal(maisRecenteInformada, dataCotacao) < 0 ? _cotacoes.Oficial(a.Ticker, maisRecenteInformada) : null)
+                    ?? (serieEstendida && string.CompareOrdinal(maisRecenteInformada, dataCotacao) < 0 ? _cotacoes.Oficial(a.Ticker, maisRecenteInformada) : null)
                     // C — última cotação até a data de cotação, dentro da janela, quando a série vai além dela:
-                    ?? (serieExtedida && string.CompareOrdinal(dataCotacao, maisRecenteInformada) < 0 ? _cotacoes.UltimaAte(a.Ticker, dataCotacao, JanelaDaCotacaoHistorica) : null);
+                    ?? (serieEstendida && string.CompareOrdinal(dataCotacao, maisRecenteInformada) < 0 ? _cotacoes.UltimaAte(a.Ticker, dataCotacao, JanelaDaCotacaoHistorica) : null);
                 // O valor de mercado — quantidade × cotação — e, contra ele, o LUCRO OU PREJUÍZO:
                 decimal? valorizacaoMercado = cotacao is null ? null : p.Quantidade * cotacao.Valor; 
                 // Lifted decimal arithmetic: with no price, the market value is null and so is the

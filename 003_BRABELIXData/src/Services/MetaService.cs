@@ -677,16 +677,16 @@ public sealed class MetaService
    {
       var fixo = new Dictionary<long, decimal>();
       var ultimoEm = new Dictionary<long, string>();
-      foreach (var (rdtId, nata, valor) in _conn.Query<(long, string, decimal)>(
+      foreach (var (aplicacaoId, data, valor) in _conn.Query<(long, string, decimal)>(
          "SELECT aplicacao_id AS AplicacaoId, data AS Data, valor AS Valor FROM meta_alocacao WHERE meta_id=@id" +
          (ate == null ? "" : " AND data <= @ate"), new { id = metaId, ate }))
       {
-         if (!DataCalendario.EhValida(nata)) continue;
-         fixo[rdtId] = fixo.GetValueOrDefault(rdtId) + valor;
+         if (!DataCalendario.EhValida(data)) continue;
+         fixo[aplicacaoId] = fixo.GetValueOrDefault(aplicacaoId) + valor;
          // The date kept is the latest positive entry. Removals never move it, and only valid
          // dates reach this point.
-         if (valor > 0 && (!ultimoEm.TryGetValue(rdtId, out var no) || string.CompareOrdinal(nata, no) > 0))
-            ultimoEm[rdtId] = nata; // a data do aporte MAIS RECENTE desta aplicação nesta meta
+         if (valor > 0 && (!ultimoEm.TryGetValue(aplicacaoId, out var ultimaData) || string.CompareOrdinal(data, ultimaData) > 0))
+            ultimoEm[aplicacaoId] = data; // a data do aporte MAIS RECENTE desta aplicação nesta meta
       }
 
       var temCaixinha = TemColuna("aplicacao_financeira", "grupo_id");
@@ -695,12 +695,12 @@ public sealed class MetaService
 
       var linhas = new List<AlocadoNaAplicacao>();
       decimal total = 0;
-      foreach (var (rdtId, nt) in fixo)
+      foreach (var (aplicacaoId, nt) in fixo)
       {
          // Applications whose fixed entries net to zero get no row.
          if (nt == 0) continue;
          var nome = _conn.ExecuteScalar<string>(
-            "SELECT nome FROM aplicacao_financeira WHERE id=@aplicacaoId", new { aplicacaoId = rdtId });
+            "SELECT nome FROM aplicacao_financeira WHERE id=@aplicacaoId", new { aplicacaoId });
          // A parte sem detalhe de uma caixinha leva o nome dela; as outras aplicações,
          // o da caixinha a que pertencem.
          string? caixinha = null;
@@ -711,15 +711,15 @@ public sealed class MetaService
          {
             var nomePsd = _conn.ExecuteScalar<string>(
                "SELECT nome FROM aplicacao_grupo WHERE resto_id=@aplicacaoId LIMIT 1",
-               new { aplicacaoId = rdtId });
+               new { aplicacaoId });
             if (nomePsd is not null) { caixinha = nomePsd; parteSemDetalhe = true; }
          }
          if (temCaixinha && !parteSemDetalhe)
             caixinha = _conn.ExecuteScalar<string?>(
                "SELECT g.nome FROM aplicacao_financeira a JOIN aplicacao_grupo g ON g.id = a.grupo_id "
-               + "WHERE a.id=@aplicacaoId", new { aplicacaoId = rdtId });
-         linhas.Add(new AlocadoNaAplicacao(rdtId, nome ?? $"Aplicação {rdtId}", caixinha,
-            parteSemDetalhe, nt, ultimoEm.GetValueOrDefault(rdtId)));
+               + "WHERE a.id=@aplicacaoId", new { aplicacaoId });
+         linhas.Add(new AlocadoNaAplicacao(aplicacaoId, nome ?? $"Aplicação {aplicacaoId}", caixinha,
+            parteSemDetalhe, nt, ultimoEm.GetValueOrDefault(aplicacaoId)));
          total += nt;
       }
 
@@ -962,11 +962,11 @@ public sealed class MetaService
       string? ate = null) => _timing.Run("Meta.ValoresPorAplicacao", () =>
    {
       var por = new Dictionary<long, decimal>();
-      foreach (var (rdtId, nata, valor) in _conn.Query<(long RdtId, string Nata, decimal Valor)>(
+      foreach (var (rdtId, data, valor) in _conn.Query<(long RdtId, string Data, decimal Valor)>(
          "SELECT aplicacao_id AS AplicacaoId, data AS Data, valor AS Valor FROM meta_alocacao WHERE meta_id=@id" +
          (ate == null ? "" : " AND data <= @ate"), new { id = metaId, ate }))
       {
-         if (!DataCalendario.EhValida(nata)) continue;
+         if (!DataCalendario.EhValida(data)) continue;
          por[rdtId] = por.GetValueOrDefault(rdtId) + valor;
       }
       foreach (var p in PercentuaisDaMeta(metaId, ate))

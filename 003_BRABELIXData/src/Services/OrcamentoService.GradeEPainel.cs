@@ -157,10 +157,10 @@ public sealed class OrcamentoService
     {
         // A null or blank name becomes "sem pessoa", so ["A", null, "B"] gives "A, sem pessoa e
         // B". An empty list gives "".
-        var ortanto = nomes.Select(n => string.IsNullOrWhiteSpace(n) ? "sem pessoa" : n!.Trim()).ToList();
-        if (ortanto.Count > 1)
-            return string.Join(", ", ortanto.Take(ortanto.Count - 1)) + " e " + ortanto[^1];
-        return ortanto.FirstOrDefault() ?? "";
+        var limpos = nomes.Select(n => string.IsNullOrWhiteSpace(n) ? "sem pessoa" : n!.Trim()).ToList();
+        if (limpos.Count > 1)
+            return string.Join(", ", limpos.Take(limpos.Count - 1)) + " e " + limpos[^1];
+        return limpos.FirstOrDefault() ?? "";
     }
 
     // O Painel da aba: a grade do mês, o ranking das despesas sem teto e as contas da faixa do topo.

@@ -76,9 +76,9 @@ public sealed record RegraDeCategoria(
         {
             // Examples: exact match + account + single value = 10+10+10 = 30, doubled to 60.
             // «comeca» + range = 2+5 = 7. Exact match + range = 10+5 = 15, not doubled.
-            int PontosNomeagem() => Operador == "e" ? 10 :
+            int PontosDoOperador() => Operador == "e" ? 10 :
                 Operador == "comeca" ? 2 : 0;
-            int p = PontosNomeagem();
+            int p = PontosDoOperador();
             var simples = Operador == "e";
             if (ContaId is not null) p += 10;
             if (ValorMin is not null)
