@@ -229,15 +229,15 @@ public sealed partial class SinacorNotaParser
         var notas = new List<List<TokenPosicionado>>(); var idx = 0; string? notaA = null;
         foreach (var g in tokens.GroupBy(t => t.Pagina).OrderBy(g => g.Key))
         {
-            var faixote = g.ToList();
-            var num = Agrupar(faixote).Select(l => RxHeader().Match(l.Texto)).FirstOrDefault(m => m.Success)?.Groups[1].Value;
+            var tokensDaPagina = g.ToList();
+            var num = Agrupar(tokensDaPagina).Select(l => RxHeader().Match(l.Texto)).FirstOrDefault(m => m.Success)?.Groups[1].Value;
             // The first page always opens a note even without a header number; later pages without
             // a number, or repeating the current number, stay with the previous note.
             if (notas.Count == 0 || (num is not null && num != notaA)) { notas.Add([]); idx = 0; } // cabeçalho numerado = nota nova; sem número acompanha a nota anterior
             if (num is not null) notaA = num;
             // Pages are renumbered from 0 inside each note because Parse reads the header and
             // broker only from page 0.
-            var pagina = idx++; notas[^1].AddRange(faixote.Select(t => t with { Pagina = pagina }));
+            var pagina = idx++; notas[^1].AddRange(tokensDaPagina.Select(t => t with { Pagina = pagina }));
         }
         // Only reached when there are no tokens at all, so callers always get at least one
         // (possibly empty) list.
