@@ -179,13 +179,13 @@ public sealed class ApuracaoPrevidenciaService
             var fatEmMeses = fatiasEmMeses.Count > 0 ? fatiasEmMeses : null;
             // Only the regime argument changes between the two calls. Balance, contribution share,
             // slices and months are shared.
-            CenarioPrevidencia cenar(M06Regime regime) => new(
+            CenarioPrevidencia cenario(M06Regime regime) => new(
                 p.Plano == "pgbl" ? M06TipoPlano.PGBL : M06TipoPlano.VGBL, regime,
                 M06Evento.resgate, Faixa(anos), M06PgblDeducao.nao_aplicavel,
                 saldo, parcela.AporteProporcional, $"hipotese-{p.Id}-{data}",
                 MesesEntre(p.DataAplicacao, data), Fatias: fatEmMeses);
-            var prog = _motor.Apurar(cenar(M06Regime.progressivo));
-            var reg = _motor.Apurar(cenar(M06Regime.regressivo));
+            var prog = _motor.Apurar(cenario(M06Regime.progressivo));
+            var reg = _motor.Apurar(cenario(M06Regime.regressivo));
             // Base comes from the regressive result. Both runs use the same inputs.
             saida.Add(new HipoteseSemRegime(p, data, saldo, parcela.AporteProporcional, reg.Base, prog, reg, parcela.Fatias, fatiasEmMeses));
         }

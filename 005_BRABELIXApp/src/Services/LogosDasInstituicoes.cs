@@ -225,8 +225,8 @@ public sealed class LogosDasInstituicoes
         {
             // Files are cached by name, but a missing resource is not cached, so each later lookup
             // of it queries the assembly again.
-            if (_arquivosDoPacote.TryGetValue(arquivo, out var quardado))
-                return quardado;
+            if (_arquivosDoPacote.TryGetValue(arquivo, out var guardado))
+                return guardado;
             using var fluxo = typeof(LogosDasInstituicoes).Assembly.GetManifestResourceStream("BRABELIX.Logos." + arquivo);
             if (fluxo is null)
                 return null;

@@ -30,15 +30,15 @@ public sealed class PapelDoEspelhoService
         {
             // Both cases reach this branch: zero declarations and more than one. Only the count
             // tells them apart, so the wording must not assume which one applies.
-            var vieuMaisDeUma = e.DeclaracoesNoAno > 1;
+            var veioMaisDeUma = e.DeclaracoesNoAno > 1;
             // Inserted at position 0 so the warning prints before every section. The
             // household-scope check below is skipped when SemDeclaracao is set, so at most one
             // warning section is produced.
             secoes.Insert(0, new SecaoDoPapel("Aviso", [
-                LinhaDoPapel.De(vieuMaisDeUma
+                LinhaDoPapel.De(veioMaisDeUma
                     ? $"Há {e.DeclaracoesNoAno} declarações registradas para este ano"
                     : "Não há declaração registrada para este ano", "—")],
-                Limpar(vieuMaisDeUma
+                Limpar(veioMaisDeUma
                     ? "Com mais de uma declaração neste ano a fração depende de QUEM declara, e o BRABELIX não escolhe por você. Enquanto houver mais de uma, os valores abaixo são os INTEIROS, SEM a sua fração — confira com o seu contador de quem é cada parte antes de transcrever."
                     : "As fichas abaixo saem do que você lançou, e não de uma declaração que você tenha aberto no BRABELIX. Os valores são os INTEIROS, SEM fração por declarante.")));
         }

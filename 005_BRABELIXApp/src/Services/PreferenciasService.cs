@@ -252,13 +252,13 @@ public sealed class PreferenciasService
     {
         // Captured before the reload because the restored file may carry another machine's or an
         // older recents list and backup folder.
-        var vidos = (Atual.Recentes, Atual.UltimoBanco, Atual.PastaBackup);
+        var daMaquina = (Atual.Recentes, Atual.UltimoBanco, Atual.PastaBackup);
         Preferencias disco;
         try { disco = JsonSerializer.Deserialize<Preferencias>(File.ReadAllText(_arquivo)) ?? new Preferencias(); }
         catch { disco = Atual; }
-        disco.Recentes = vidos.Item1;
-        disco.UltimoBanco = vidos.Item2;
-        disco.PastaBackup = vidos.Item3;
+        disco.Recentes = daMaquina.Item1;
+        disco.UltimoBanco = daMaquina.Item2;
+        disco.PastaBackup = daMaquina.Item3;
         Atual = disco;
         Salvar(); // também recria o arquivo se a restauração o tinha apagado
         // O tema recarregado volta a valer na hora.

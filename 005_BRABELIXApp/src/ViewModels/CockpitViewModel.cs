@@ -272,12 +272,12 @@ public sealed class CockpitViewModel : ViewModelBase
         var brasil = Math.Max(0m, Math.Min(fr.BrasilPorEvidencia, totalAtivo - exterior));   // nunca passa do que sobra
         // The no-country slice is the remainder, so the three rows of Fronteira add up to the
         // total. When the total itself is zero or negative, the remainder carries it unchanged.
-        var semPaiz = totalAtivo - exterior - brasil;
+        var semPais = totalAtivo - exterior - brasil;
         var formaDaFronteira = new[]
         {
             new FatiaDoAnel("Exterior (registrado)", exterior, "#7A3B96"),
             new FatiaDoAnel("Brasil (por evidência)", brasil, "#0284C7"),
-            new FatiaDoAnel("Sem país registrado", semPaiz, "#94A3B8"),
+            new FatiaDoAnel("Sem país registrado", semPais, "#94A3B8"),
         };
         var gv = _patrimonio.Passivos;
         GraficoComposicao.Mostrar(

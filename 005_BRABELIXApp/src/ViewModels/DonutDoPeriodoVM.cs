@@ -183,10 +183,10 @@ public sealed class DonutDoPeriodoVM : ViewModelBase
         if (Legenda.Count > 0)
             MaiorFmt = $"A maior: {Legenda[0].Nome}, {Legenda[0].ValorFmt} ({Legenda[0].ParteFmt})";
 
-        var lendaParaVoz = string.Join("; ", Legenda.Select(l => $"{l.Nome} {l.ParteFmt} ({l.ValorFmt})"));
+        var legendaParaVoz = string.Join("; ", Legenda.Select(l => $"{l.Nome} {l.ParteFmt} ({l.ValorFmt})"));
         // Total text is lowered to fit in the middle of the sentence: "Total gasto: ..." becomes
         // "total gasto: ...".
-        var legenda = $"{(Despesas ? "Despesas" : "Receitas")} de {IntervaloFmt}, {TotalFmt.ToLower(Br)}: {lendaParaVoz}.";
+        var legenda = $"{(Despesas ? "Despesas" : "Receitas")} de {IntervaloFmt}, {TotalFmt.ToLower(Br)}: {legendaParaVoz}.";
         Grafico.Mostrar(Services.Graficos.Rosca(fatias, 190), legenda,
             Services.Graficos.Tabela(["Grupo", "Valor", "Parte", "Lançamentos"], tabela));
     }

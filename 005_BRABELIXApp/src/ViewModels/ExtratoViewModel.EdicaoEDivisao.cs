@@ -124,7 +124,7 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
         // Dividendo: o que ele recusa também barra antes de gravar; o que ele aceita entra
         // depois, junto com o lançamento.
         string? erroDiv = RecusaDoDividendo(valor, iso,
-            out (long AtivoId, int Ano, int Mes, string Composicao)? dudiv);
+            out (long AtivoId, int Ano, int Mes, string Composicao)? dividendo);
         if (erroDiv is not null)
         {
             ResultadoLancamento = erroDiv;
@@ -165,7 +165,7 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
         // message; an empty string means that link had nothing to say.
         string avisos = AplicarVinculoDeAplicacao(id, iso, valor);
         avisos += AplicarTransferenciaDaLinha(id, iso, valor);
-        avisos += AplicarDividendo(id, dudiv);
+        avisos += AplicarDividendo(id, dividendo);
         avisos += AplicarEmprestimo(id);
         avisos += AplicarEmprestimoTomado(id);
         // The one-shot link fields are cleared only after all of them have been applied, because

@@ -1391,9 +1391,9 @@ public sealed class MetasViewModel : ViewModelBase
                 }
                 // The starting point is computed at most once per reload, however many goals reach
                 // this line. The ??= assigns it on first use and reuses it after that.
-                var punt = pontoDeFormula ??= new ProjecaoIndependenciaService(_conn).PontoDePartida(_hojeIso);
+                var ponto = pontoDeFormula ??= new ProjecaoIndependenciaService(_conn).PontoDePartida(_hojeIso);
                 var alvoMedida = _correcao.Alvo(m, _hojeIso);
-                Metas.Add(new MetaLinha(m, punt, alvoMedida, punt) { Plano = _svc.Plano(m, alvoMedida, _hojeIso, punt) });
+                Metas.Add(new MetaLinha(m, ponto, alvoMedida, ponto) { Plano = _svc.Plano(m, alvoMedida, _hojeIso, ponto) });
                 continue;
             }
             var p = _svc.Progresso(m.Id);

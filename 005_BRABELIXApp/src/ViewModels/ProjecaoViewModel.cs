@@ -382,16 +382,16 @@ public sealed class ProjecaoViewModel : ViewModelBase
     {
         get
         {
-            const string realavanque = "Aumentar o aporte, estender o horizonte ou reduzir a despesa-alvo muda o resultado — e nada aqui é recomendação de investimento.";
+            const string comoMudarOResultado = "Aumentar o aporte, estender o horizonte ou reduzir a despesa-alvo muda o resultado — e nada aqui é recomendação de investimento.";
             // A deterministic shortfall takes precedence. The simulated-risk warning appears only
             // when the deterministic path reaches the target.
             if (_p?.FaltaNoHorizonte is { } falta)
-                return $"Faltam {falta.ToString("C2", Br)} no fim do horizonte. " + realavanque;
+                return $"Faltam {falta.ToString("C2", Br)} no fim do horizonte. " + comoMudarOResultado;
             // Shows the share ending below the target. For example, 0,873 ending above gives
             // "12,70%".
             if (_sim is { AlvoConhecido: true, FaixaColapsada: false } s && s.ProporcaoQueTerminaAcima < 1m)
                 return $"O cenário determinístico alcança o alvo, mas em {(1m - s.ProporcaoQueTerminaAcima).ToString("P2", Br)} dos cenários " +
-                    "simulados o patrimônio termina abaixo dele. " + realavanque;
+                    "simulados o patrimônio termina abaixo dele. " + comoMudarOResultado;
             return "";
         }
     }
@@ -494,12 +494,12 @@ public sealed class ProjecaoViewModel : ViewModelBase
             decimal? jurosNeg = null;
             if (!string.IsNullOrWhiteSpace(JurosSaldoNegativo))
             {
-                var jlido = DinheiroDigitado.LerTaxa(JurosSaldoNegativo);
-                if (!jlido.EhOk || jlido.Valor < 0m)
-                { Resultado = jlido.Mensagem ?? "Os juros do saldo negativo não podem ser negativos."; return; }
+                var jurosLido = DinheiroDigitado.LerTaxa(JurosSaldoNegativo);
+                if (!jurosLido.EhOk || jurosLido.Valor < 0m)
+                { Resultado = jurosLido.Mensagem ?? "Os juros do saldo negativo não podem ser negativos."; return; }
                 // The field is in percent per year and the engine takes a fraction. For example,
                 // 8,23 becomes 0.0823.
-                jurosNeg = jlido.Valor / 100m; // o campo é percentual ao ano (ex.: 8,23)
+                jurosNeg = jurosLido.Valor / 100m; // o campo é percentual ao ano (ex.: 8,23)
             }
 
             // Every rate goes to the engine as a fraction: a return of 8,00 becomes 0.08 and a
