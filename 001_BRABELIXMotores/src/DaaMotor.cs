@@ -29,7 +29,7 @@ public sealed class DaaMotor : IMotorDaa
 
     /// <summary>Teto anual do desconto simplificado, por ANO-CALENDÁRIO.</summary>
     public static decimal TetoSimplificado(int ano) =>
-        ano < 2026 ? 16754.34m : 17640.00m;
+        ano < 2026 ? 16754.34m : SimplificadoTeto;
 
     // Encadeia a apuração do IRPFM sobre a mesma renda.
     private readonly IrpfmMotor _irpfm = new();

@@ -52,7 +52,7 @@ public sealed class GcapMotor : IMotorGcap
                 int anoCompra = Math.Max(anoInicial, c.DataAquisicao.Year);
                 // Purchases in 1969 or earlier get 0% of the gain removed, 1970 gets 5%, and 1988
                 // gets 95%.
-                decimal x = Math.Max(0m, 100m - (anoCompra - 1969) * 5m) / 100m;
+                decimal x = Math.Max(0m, 100m - (anoCompra - anoInicial) * 5m) / 100m;
                 ganho *= 1m - x;
             }
             // Fator de redução de 0,60% ao mês de 1996 até novembro de 2005.
