@@ -198,7 +198,7 @@ public sealed class ApuracaoGcapService
 
     /// <summary>O limite do pequeno valor para ESTE bem — R$ 20 mil para ação
     /// de balcão (choice §252), R$ 35 mil para os demais bens da mesma natureza.</summary>
-    public decimal LimitePequenoValorDo(Bem bem) => EhAcaoDeBalcao(bem) ? 20000m : 35000m;
+    public decimal LimitePequenoValorDo(Bem bem) => EhAcaoDeBalcao(bem) ? LimiteDasAcoesDeBalcao : PerguntasDaIsencaoGcap.LimitePequenoValorNoMes;
 
     /// <summary>A pergunta do pequeno valor com o limite DESTE bem.</summary>
     public string PerguntaPequenoValorDo(Bem bem) => EhAcaoDeBalcao(bem)
