@@ -277,7 +277,7 @@ public sealed class ImportarArquivoViewModel : ViewModelBase
             return;
         }
         // Above 400 files the whole batch is refused, with no partial reading.
-        if (arquivos.Count > 400)
+        if (arquivos.Count > BRABELIX.App.Services.LoteDeArquivos.MaximoDeArquivos)
         {
             Resultado = "Esta pasta tem mais de 400 arquivos, com as subpastas. Escolha a pasta de uma instituição de cada vez.";
             Notificar();

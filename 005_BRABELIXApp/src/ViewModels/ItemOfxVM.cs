@@ -24,11 +24,11 @@ public sealed partial class ItemOfxVM : ObservableObject
 
     /// <summary>A escolha de categoria «transferência entre as minhas contas».</summary>
     public static readonly CategoriaDaLista OpcaoTransferencia = new(
-        -1L, "Transferência entre as minhas contas", null, null, null);
+        IdTransferencia, "Transferência entre as minhas contas", null, null, null);
 
     /// <summary>A escolha de categoria «pagamento de fatura do cartão».</summary>
     public static readonly CategoriaDaLista OpcaoPagamentoDeFatura = new(
-        -2L, "Pagamento de fatura do cartão", null, null, null);
+        IdPagamentoDeFatura, "Pagamento de fatura do cartão", null, null, null);
 
     /// <summary>O cartão «nenhum»: a linha entra solta, para unir depois.</summary>
     public static readonly ContaDoApp SemCartao = new(0L, "sem cartão por enquanto (entra solto, para unir depois)", "outra", null);
