@@ -990,7 +990,7 @@ public static class Graficos
     /// abre um vão, não vira zero.
     /// </summary>
     public static DesenhoDoGrafico LinhaCurta(IReadOnlyList<PontoDaSerie> serie, string legenda,
-        double largura = 96, double altura = AlturaDaLinhaCurta)
+        double largura = LarguraDaLinhaCurta, double altura = AlturaDaLinhaCurta)
     {
         var tracos = new List<TracoDoGrafico>();
         var valores = serie.Where(p => p.Valor.HasValue).Select(p => p.Valor!.Value).ToList();

@@ -58,7 +58,7 @@ public static class NomeCurtoDoBem
     }
 
     /// <summary>Corta em palavra inteira dentro da linha; sem espaço que sirva, corta no limite.</summary>
-    public static string CortarEmUmaLinha(string? texto, int largura = 32)
+    public static string CortarEmUmaLinha(string? texto, int largura = LarguraDeUmaLinha)
     {
         var t = (texto ?? "").Trim();
         if (t.Length <= largura)

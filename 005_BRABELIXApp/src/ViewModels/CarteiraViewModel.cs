@@ -739,7 +739,7 @@ public sealed class CarteiraViewModel : ViewModelBase, IOfereceSelecao
         var (total, semValor) = GraficosCarteira.TotaisDasClasses(classes);
         TotalPorClasse = total;
         GraficoClasses.Mostrar(
-            GraficosCarteira.Rosca(fatias, 170),
+            GraficosCarteira.Rosca(fatias, GraficosCarteira.TamanhoDaRoscaDasClasses),
             GraficosCarteira.DescreverClasses(fatias, semValor),
             Graficos.Tabela(new[] { "classe", "valor (R$)", "%" },
                 fatias.Select(f => new[] { f.Rotulo, f.Valor.ToString("N2", BrT), f.Percentual.ToString("N1", BrT) + "%" })));
@@ -785,7 +785,7 @@ public sealed class CarteiraViewModel : ViewModelBase, IOfereceSelecao
         // Comparing null to 0 gives false, so assets without a quote are not counted.
         var comValor = ativos.Count(a => a.Mercado > 0);
         GraficoRosca.Mostrar(
-            GraficosCarteira.Rosca(fatias, 170),
+            GraficosCarteira.Rosca(fatias, GraficosCarteira.TamanhoDaRosca),
             GraficosCarteira.DescreverRosca(fatias, comValor, semCotacao),
             GraficosCarteira.TabelaDaRosca(fatias));
 

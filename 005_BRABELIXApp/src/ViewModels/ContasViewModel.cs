@@ -1175,7 +1175,7 @@ public sealed partial class ContasViewModel : ViewModelBase, IOfereceSelecao
                 perguntaJunto,
                 confirmando ? "Sim, excluir a conta e o que falta" : null,
                 logos.DaConta(c.Id),
-                series.TryGetValue(c.Id, out var serie) ? Graficos.LinhaCurta(serie, VozDa(serie, c.Moeda), 96, 28) : null,
+                series.TryGetValue(c.Id, out var serie) ? Graficos.LinhaCurta(serie, VozDa(serie, c.Moeda), Graficos.LarguraDaLinhaCurta, Graficos.AlturaDaLinhaCurta) : null,
                 serie is null ? "" : VozDa(serie, c.Moeda),
                 c.Tipo == "cartao" ? DesenhoDoCartao(c.Id) : null));
         }
