@@ -1543,7 +1543,7 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
     /// quando inválido.</summary>
     private int? AnoDoCadastro =>
         int.TryParse(PcAno, NumberStyles.None, CultureInfo.InvariantCulture, out var a)
-        && a >= 2010 && a <= 2099
+        && a >= DeclaracaoDoAno.PrimeiroAno && a <= DeclaracaoDoAno.UltimoAno
             ? a : null;
 
     /// <summary>
@@ -1654,7 +1654,7 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
                     return;
                 }
                 if (!int.TryParse((SitAno ?? "").Trim(), NumberStyles.None,
-                        CultureInfo.InvariantCulture, out var ano) || ano < 2010 || ano > 2099)
+                        CultureInfo.InvariantCulture, out var ano) || ano < DeclaracaoDoAno.PrimeiroAno || ano > DeclaracaoDoAno.UltimoAno)
                 {
                     ResultadoBem = "Ano inválido: «" + SitAno + "». Use o ano-calendário com quatro dígitos, de 2010 a 2099.";
                     return;

@@ -278,7 +278,7 @@ public sealed class EspelhoDirpfViewModel : ViewModelBase
                 : "";
 
             // Só recarrega quando o ano do espelho em tela é outro.
-            if (RecusaDoAno.Length == 0 && value is >= 2010 and <= 2099
+            if (RecusaDoAno.Length == 0 && value is >= DeclaracaoDoAno.PrimeiroAno and <= DeclaracaoDoAno.UltimoAno
                 && Atual is not null && Atual.Ano != value) Gerar(value);
         }
     }
