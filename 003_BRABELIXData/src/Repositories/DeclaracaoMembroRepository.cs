@@ -19,7 +19,7 @@ public sealed class DeclaracaoMembroRepository : RepositorioBase
         {
             var agora = Agora();
             // Nothing here checks whether the pessoa is already a member of this declaração.
-            var id = (long)Conn.ExecuteScalar<long>(
+            var id = Conn.ExecuteScalar<long>(
                 "INSERT INTO declaracao_membro(declaracao_id,pessoa_id,papel_na_declaracao,criado_em) " +
                 "VALUES(@DeclaracaoId,@PessoaId,@PapelNaDeclaracao,@Agora); SELECT last_insert_rowid();",
                 new { m.DeclaracaoId, m.PessoaId, m.PapelNaDeclaracao, Agora = agora });

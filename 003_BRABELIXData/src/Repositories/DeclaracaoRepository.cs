@@ -19,7 +19,7 @@ public sealed class DeclaracaoRepository : RepositorioBase
         {
             var agora = Agora();
             // EntregueEm is stored as given and is not derived from Estado.
-            var id = (long)Conn.ExecuteScalar<long>(
+            var id = Conn.ExecuteScalar<long>(
                 "INSERT INTO declaracao(unidade_declaratoria_id,ano,forma,arranjo_conjugal,estado,entregue_em,criado_em) " +
                 "VALUES(@UnidadeDeclaratoriaId,@Ano,@Forma,@ArranjoConjugal,@Estado,@EntregueEm,@Agora); SELECT last_insert_rowid();",
                 new { d.UnidadeDeclaratoriaId, d.Ano, d.Forma, d.ArranjoConjugal, d.Estado, d.EntregueEm, Agora = agora });

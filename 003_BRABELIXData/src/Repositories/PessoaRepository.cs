@@ -26,7 +26,7 @@ public sealed class PessoaRepository : RepositorioBase
             // When papel is null the column is left out of the INSERT, so the row gets whatever
             // the schema gives it rather than an explicit NULL.
             if (papel != null) { colunas += ",papel"; valores += ",@Papel"; }
-            var id = (long)Conn.ExecuteScalar<long>(
+            var id = Conn.ExecuteScalar<long>(
                 $"INSERT INTO pessoa({colunas}) VALUES({valores}); SELECT last_insert_rowid();",
                 new { p.Nome, p.Cpf, p.DataNascimento, p.EstadoCiclo, p.Visibilidade, Agora = agora, Papel = papel, Dep = dependenteIrpf ? 1 : 0, p.Natureza, p.Cnpj });
             // Reset on every call: 0 for a física, so the property always reflects only the latest

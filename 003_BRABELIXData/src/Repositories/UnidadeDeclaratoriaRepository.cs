@@ -26,7 +26,7 @@ public sealed class UnidadeDeclaratoriaRepository : RepositorioBase
             if (exige == 1 && u.PessoaId is null) throw new InvalidOperationException($"Unidade do tipo '{u.TipoCodigo}' exige uma pessoa.");
 
             var agora = Agora();
-            var id = (long)Conn.ExecuteScalar<long>(
+            var id = Conn.ExecuteScalar<long>(
                 "INSERT INTO unidade_declaratoria(tipo_codigo,pessoa_id,rotulo,vigencia_inicio,vigencia_fim,ativa,criado_em) " +
                 "VALUES(@TipoCodigo,@PessoaId,@Rotulo,@VigenciaInicio,@VigenciaFim,@Ativa,@Agora); SELECT last_insert_rowid();",
                 new { u.TipoCodigo, u.PessoaId, u.Rotulo, u.VigenciaInicio, u.VigenciaFim, u.Ativa, Agora = agora });
