@@ -194,7 +194,7 @@ public sealed partial class EspelhoDirpfService
         // The fallback to the company name and CNPJ applies only where a distribution can be
         // linked to its entry. Without that link the column is read as it stands, and an empty
         // payer groups under the empty key.
-        var fonteSql = new DistribuicaoPjRepository(_conn, (BRABELIX.Data.Infra.TimedExecutor?)null).TemLigacaoAoLancamento()
+        var fonteSql = new DistribuicaoPjRepository(_conn).TemLigacaoAoLancamento()
             ? "COALESCE(NULLIF(TRIM(l.fonte_pagadora),''), (SELECT pj_.nome || COALESCE(' · CNPJ ' || NULLIF(TRIM(pj_.cnpj),''), '') FROM distribuicao_pj d_ JOIN pessoa_juridica pj_ ON pj_.id = d_.pj_id WHERE d_.lancamento_id = l.id ORDER BY d_.id LIMIT 1))"
             : "l.fonte_pagadora";
         // Dividends paid into accounts in Brazil become lines here, and those in accounts abroad

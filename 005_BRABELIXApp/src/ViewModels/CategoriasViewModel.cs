@@ -128,7 +128,7 @@ public sealed class CategoriasViewModel : ViewModelBase
                 OnPropertyChanged(nameof(MotivoCriar));
             }
         };
-        _cats = new CategoriaRepository(conn, (TimedExecutor?)null);
+        _cats = new CategoriaRepository(conn);
         CriarCommand = new RelayCommand(() => Criar());
         RenomearCommand = new RelayCommand(Renomear);
         ExcluirCommand = new RelayCommand(Excluir);

@@ -336,7 +336,7 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
             AvisoDoFim = "";
             DateTime inicioDaPrevia = InicioDaPrevia(item, conta);
             OfxDocument documento = await MontarDocumentoAsync(item, conta, null, _cts.Token, inicioDaPrevia);
-            Previa previa = new ImportService(_conn, (TimedExecutor?)null)
+            Previa previa = new ImportService(_conn)
                 .Analisar(documento, $"Open Finance · {item.Conector} · {conta.Rotulo}", HashDe(documento));
             // Copies of the dictionaries are handed over, so later changes to the originals do not
             // alter this preview.
