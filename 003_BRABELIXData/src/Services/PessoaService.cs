@@ -107,7 +107,7 @@ public sealed class PessoaService
         var declarando = pessoas.Where(p => p.TemUnidade).ToList();
         // People exist but none owns an active unit. Unidades is 0, so Ambiguo stays false.
         if (declarando.Count == 0)
-            return new("Titular: — (" + Vocabulario.Plural.De((long)pessoas.Count, "pessoa", "pessoas") + ", ninguém em «Quem declara»)", 0);
+            return new("Titular: — (" + Vocabulario.Plural.De(pessoas.Count, "pessoa", "pessoas") + ", ninguém em «Quem declara»)", 0);
         // Unidades counts declaring people, one unit each as picked above, not units in the table.
         // Any count above 1 makes Ambiguo true.
         return declarando.Count == 1

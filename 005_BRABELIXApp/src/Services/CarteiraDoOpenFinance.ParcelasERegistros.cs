@@ -54,24 +54,24 @@ public sealed partial class CarteiraDoOpenFinance
             case "ANO":
             case "YEAR":
                 // A yearly term is turned into monthly instalments: 5 years gives 60.
-                if (noEixo is > 0) return (noEixo.Value * 12, $" (prazo informado: {Plural.De((long)(noEixo ?? 0), "ano", "anos")})");
+                if (noEixo is > 0) return (noEixo.Value * 12, $" (prazo informado: {Plural.De(noEixo ?? 0, "ano", "anos")})");
                 break;
             case "DAY":
             case "DIA":
                 // For daily and weekly terms the paid-plus-due count from the institution wins
                 // over the converted term, which is only an estimate.
-                if (paraCalcular > 0) return (paraCalcular, $" (prazo informado: {Plural.De((long)(noEixo ?? 0), "dia", "dias")}; parcelas contadas pela instituição)");
+                if (paraCalcular > 0) return (paraCalcular, $" (prazo informado: {Plural.De(noEixo ?? 0, "dia", "dias")}; parcelas contadas pela instituição)");
                 // Days become months at 30.4375 days each, the average month over a leap-year
                 // cycle; 365 days gives round(11.99) = 12. Max keeps a short term at one month,
                 // never zero.
-                if (noEixo is > 0) return (Math.Max(1, (int)Math.Round(noEixo.Value / 30.4375)), $" (prazo informado: {Plural.De((long)(noEixo ?? 0), "dia", "dias")})");
+                if (noEixo is > 0) return (Math.Max(1, (int)Math.Round(noEixo.Value / 30.4375)), $" (prazo informado: {Plural.De(noEixo ?? 0, "dia", "dias")})");
                 break;
             case "WEEK":
             case "SEMANA":
-                if (paraCalcular > 0) return (paraCalcular, $" (prazo informado: {Plural.De((long)(noEixo ?? 0), "semana", "semanas")}; parcelas contadas pela instituição)");
+                if (paraCalcular > 0) return (paraCalcular, $" (prazo informado: {Plural.De(noEixo ?? 0, "semana", "semanas")}; parcelas contadas pela instituição)");
                 // Weeks become months at 4.348 weeks each; 104 weeks gives round(23.92) = 24. Max
                 // keeps the result at least 1.
-                if (noEixo is > 0) return (Math.Max(1, (int)Math.Round(noEixo.Value / 4.348)), $" (prazo informado: {Plural.De((long)(noEixo ?? 0), "semana", "semanas")})");
+                if (noEixo is > 0) return (Math.Max(1, (int)Math.Round(noEixo.Value / 4.348)), $" (prazo informado: {Plural.De(noEixo ?? 0, "semana", "semanas")})");
                 break;
         }
         // Reached for an unknown unit, or when the unit's own branch had no positive term; the

@@ -72,7 +72,7 @@ namespace BRABELIX.App.ViewModels
 
         public string Situacao => Estado switch
         {
-            EstadoNaFila.Importado => Plural.De((long)Importados, "importado", "importados"),
+            EstadoNaFila.Importado => Plural.De(Importados, "importado", "importados"),
             EstadoNaFila.Ignorado => PorRepeticao
                 ? "Ignorado: repete lançamentos já importados"
                 : Importados < 0 ? "Ignorado: nada entrou" : "Ignorado",

@@ -42,7 +42,7 @@ public sealed record DiaDoCalendario(
             // Only unposted strips are counted, so posted entries never raise the commitment
             // number.
             b.Append(TemAlgo
-                ? ": " + Plural.De((long)Faixas.Count(f => !f.EhLancado), "compromisso", "compromissos")
+                ? ": " + Plural.De(Faixas.Count(f => !f.EhLancado), "compromisso", "compromissos")
                 : ": nenhum compromisso");
             // Only the first posted strip is spoken; any later posted strips are left out of the
             // label.

@@ -270,8 +270,8 @@ public sealed class FuturosViewModel : ViewModelBase
             Posicoes.Add(new PosicaoDeFuturoVM(p,
                 p.ContaId is { } id && nomes.TryGetValue(id, out var n) ? n : "sem conta"));
 
-        OperacoesFmt = Plural.De((long)r.Operacoes, "operação", "operações");
-        PosicoesFmt = Plural.De((long)r.PosicoesAbertas, "posição aberta", "posições abertas");
+        OperacoesFmt = Plural.De(r.Operacoes, "operação", "operações");
+        PosicoesFmt = Plural.De(r.PosicoesAbertas, "posição aberta", "posições abertas");
         RotuloDoAno = $"RESULTADO EM {r.Ano}";
         ResultadoDoAnoFmt = r.ResultadoDoAno.ToString("N2", Br);
         Avisos = r.Avisos.Count == 0 ? null : string.Join(" ", r.Avisos);

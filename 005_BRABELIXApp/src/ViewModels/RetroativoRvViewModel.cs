@@ -139,7 +139,7 @@ public sealed class RetroativoRvViewModel : ViewModelBase
     /// <summary>A contagem e a lista por extenso dos meses pendentes do recorte.</summary>
     public string PendentesTxt =>
         _pendentes.Count == 0 ? ""
-            : Plural.De((long)_pendentes.Count, "mês com venda e sem apuração gravada", "meses com venda e sem apuração gravada")
+            : Plural.De(_pendentes.Count, "mês com venda e sem apuração gravada", "meses com venda e sem apuração gravada")
               + ": " + MesesDeRvPendentes.PorExtenso(_pendentes) + ".";
 
     public string RotuloDoPrimario => "Apurar, gravar e preparar os DARFs";
