@@ -1366,14 +1366,14 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
     public IReadOnlyList<AtivoOpcao> AcoesDoJcp => new AtivoRepository(_conn).Listar()
         .Where(a => a.Classe == "acao" || a.Classe == "unit")
         .OrderBy(a => a.Ticker, StringComparer.Ordinal)
-        .Select(a => new AtivoOpcao((long?)a.Id, a.Ticker + (a.Nome is { Length: > 0 } n ? " · " + n : "")))
+        .Select(a => new AtivoOpcao(a.Id, a.Ticker + (a.Nome is { Length: > 0 } n ? " · " + n : "")))
         .Prepend(new AtivoOpcao(null, "sem ação na bolsa"))
         .ToList();
     /// <summary>As contas do usuário, para em que conta o JCP vai entrar (ele só
     /// vira «a receber» se souber onde).</summary>
     public IReadOnlyList<ContaOpcao> ContasDoJcp => new ContaRepository(_conn).Listar()
         .Where(c => c.Ativa)
-        .Select(c => new ContaOpcao((long?)c.Id, c.Nome))
+        .Select(c => new ContaOpcao(c.Id, c.Nome))
         .Prepend(new ContaOpcao(null, "a conta da corretora da ação"))
         .ToList();
     public AtivoOpcao AcaoDoJcp { get => _acaoDoJcp; set => SetProperty(ref _acaoDoJcp, value); }

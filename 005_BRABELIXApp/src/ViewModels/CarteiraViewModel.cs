@@ -1076,7 +1076,7 @@ public sealed class CarteiraViewModel : ViewModelBase, IOfereceSelecao
                         // Divides the close by the factor and rounds to cents, with midpoints away
                         // from zero. A close of 10.00 with factor 4 gives 2.50, and with factor 3
                         // gives 3.33.
-                        var valor = decimal.Round(fechamento / (decimal)item.Fator, 2, MidpointRounding.AwayFromZero);
+                        var valor = decimal.Round(fechamento / item.Fator, 2, MidpointRounding.AwayFromZero);
                         var fonte = string.IsNullOrWhiteSpace(item.Fonte) ? "B3" : item.Fonte;
                         try
                         {

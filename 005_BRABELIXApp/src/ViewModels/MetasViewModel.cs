@@ -1383,7 +1383,7 @@ public sealed class MetasViewModel : ViewModelBase
                 // Medida goal tracks the whole portfolio. If two of them got it, the same money
                 // would count twice. The others are shown with zero progress and listed in the
                 // warning built below.
-                if ((long?)m.Id != primeira)
+                if (m.Id != primeira)
                 {
                     duplicadas.Add(m.Nome);
                     Metas.Add(new MetaLinha(m, 0m, _correcao.Alvo(m, _hojeIso), 0m));
