@@ -120,9 +120,8 @@ public sealed class FaturaCartaoService
 
         // Net purchases by statement date from the day after the last closing through today, both
         // inclusive.
-        var avulsosAposUltimoFechamento = SomaAvulsos(contaId,
+        aberta = SomaAvulsos(contaId,
             De(ultimoFechamento.AddDays(1)), hojeIso);
-        aberta = avulsosAposUltimoFechamento;
 
         var margem = new FaturaCartao(inicioCiclo, De(ultimoFechamento),
             De(hojeVencimento), faturaImpactada, aberturaImpactada);

@@ -304,8 +304,7 @@ public sealed class OrcamentoService
         // With cap -500, spending -300 and nothing from earlier, 500 - 300 = 200 is carried.
         if (teto > 0) return 0;
         // Anything spent beyond what came in gives 0, never a negative carry.
-        var trazida = Math.Max(0, vindoDeTras - Math.Max(0, -gasto));
-        return trazida;
+        return Math.Max(0, vindoDeTras - Math.Max(0, -gasto));
     }
 
     // Limpa o teto da categoria no mês — só a linha da pessoa indicada (ou a sem pessoa).

@@ -177,13 +177,10 @@ public sealed class ProjecaoIndependenciaService
                 // the window size, so empty months do not dilute it. Example: 120,000 − 96,000
                 // over 10 months gives 2,400.
                 var aporteRaw = sobra / meses;
-                var aporteFinal = Math.Round(aporteRaw, 2, MidpointRounding.AwayFromZero);
-                var valorN = aporteFinal;
-                var origemN = "dado";
-                var formulaN = $"o que sobrou de {MesBr(deComp)} a {MesBr(ateComp)} " +
+                aporte = new Premissa(Math.Round(aporteRaw, 2, MidpointRounding.AwayFromZero), "dado",
+                               $"o que sobrou de {MesBr(deComp)} a {MesBr(ateComp)} " +
                                $"({(meses == 1 ? "1 mês fechado" : $"{meses} meses fechados")}): " +
-                               $"receita {Fmt(receita)} − despesa {Fmt(despesa)} = {Fmt(sobra)}, dividido por {meses}";
-                aporte = new Premissa(valorN, origemN, formulaN);
+                               $"receita {Fmt(receita)} − despesa {Fmt(despesa)} = {Fmt(sobra)}, dividido por {meses}");
                 if (meses < MinimoDeMesesDeHistorico)
                     ausencias.Add(
                         $"O histórico tem {meses} de {MinimoDeMesesDeHistorico} meses. O aporte " +

@@ -222,8 +222,7 @@ public sealed class AtualizacaoNaAbertura
     {
         // Desfecho and UltimoDesfecho are set only after Correr returns, so readers never see a
         // half-finished run.
-        var d = await Correr();
-        Desfecho = d;
+        Desfecho = await Correr();
         UltimoDesfecho = Desfecho;
         // The panel is folded only for outcomes that leave the program open without a new version;
         // for Reiniciando the program is closing.
