@@ -410,10 +410,9 @@ public sealed class EspelhoDirpfViewModel : ViewModelBase
         // A escolha sobrevive à recarga do espelho (trocar de escopo ou de ano);
         // se a ficha não existe na nova lista, vai para a primeira com valores, ou
         // para a primeira.
-        var foi = Fichas.FirstOrDefault(f => f.Nome == antes)
+        FichaEscolhida = Fichas.FirstOrDefault(f => f.Nome == antes)
                   ?? Fichas.FirstOrDefault(f => !f.Vazia)
                   ?? Fichas.FirstOrDefault();
-        FichaEscolhida = foi;
 
         // These are computed properties with no setter, so each one is announced by hand after
         // every reload.

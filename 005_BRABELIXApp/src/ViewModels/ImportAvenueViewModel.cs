@@ -392,8 +392,7 @@ public sealed class ImportAvenueViewModel : ViewModelBase
         {
             // Prefers the Avenue brokerage account and otherwise takes the first active dollar
             // account. When none exists, the choice stays null.
-            var pref = ContaDaCorretoraAvenue(_conn, Contas) ?? Contas.FirstOrDefault();
-            ContaEscolhida = pref;
+            ContaEscolhida = ContaDaCorretoraAvenue(_conn, Contas) ?? Contas.FirstOrDefault();
         }
         // a conta que a tela escolheu sozinha fica marcada como automática
         if (antiga == null && ContaEscolhida != null) _contaAutomatica = true;

@@ -443,9 +443,8 @@ public sealed partial class OpenFinanceViewModel : ViewModelBase
                 : null;
             // Only the rows the user left marked are imported. Item2 is the text shown to the
             // user.
-            var f = Carteira.ImportarMovimentos(inv.Json, Movimentos.Where(m => m.Incluir).Select(m => m.Linha),
+            AvisoDaCarteira = Carteira.ImportarMovimentos(inv.Json, Movimentos.Where(m => m.Incluir).Select(m => m.Linha),
                                                 ConectorDoGesto, conta).Item2;
-            AvisoDaCarteira = f;
             Conferir(inv);                 // a posição MUDOU — o botão deste investimento deve refletir
             UltimaCarga = LerMovimentosAsync(inv);   // e os movimentos gravados entram na lista
         }
