@@ -511,10 +511,9 @@ public sealed partial class ExtratoViewModel : ViewModelBase, IOfereceSelecao
             // The category is read after the undo, because the row keeps the category of the first
             // part.
             long? catFinal = _lanc.Obter(id)?.CategoriaId;
-            string? nomeFinal = catFinal is { } c
+            string? primeira = catFinal is { } c
                 ? CategoriasDoLancamento.FirstOrDefault(o => o.Id == c)?.Nome.Trim()
                 : null;
-            string? primeira = nomeFinal;
             // O dividendo ligado ao lançamento acompanha a categoria que ficou.
             string avisoDestravo = ReligarDividendoDaDivisao(id);
             Recarregar();
