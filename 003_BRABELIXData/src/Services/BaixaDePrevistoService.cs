@@ -110,7 +110,7 @@ public sealed partial class BaixaDePrevistoService
         if (valorPago is { } vp && (vp == 0m || previsto.Valor != 0m && Math.Sign(vp) != Math.Sign(previsto.Valor)))
             throw new InvalidOperationException(
                 "O valor pago tem de ser maior que zero, do mesmo lado do compromisso. Nada foi gravado.");
-        var valor = (valorPago is { } v2 ? v2 : previsto.Valor);
+        var valor = valorPago ?? previsto.Valor;
 
         // Sem candidato exato no extrato mas com linhas parecidas, a escolha volta para a pessoa.
         var casador = new CasamentoDeCompromisso(_conn);
