@@ -13,7 +13,6 @@ public sealed class InfraMotor : IMotorInfra
     public ResultadoInfra Apurar(CenarioInfra c)
     {
         bool temDolo = c.VersaoSchema == M14VersaoSchema.futura_downgrade;
-        bool aplicavel = true;
-        return new ResultadoInfra(true, aplicavel, temDolo);
+        return new ResultadoInfra(true, true, temDolo);
     }
 }
