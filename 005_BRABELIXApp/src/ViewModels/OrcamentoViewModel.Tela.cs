@@ -19,11 +19,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
     public const int PassosDoMontar = 6;
 
     private static readonly CultureInfo Br = new("pt-BR");
-    private static readonly CultureInfo BrL391 = new("pt-BR");
-    private static readonly CultureInfo BrL396 = new("pt-BR");
-    private static readonly CultureInfo Br2B = new("pt-BR");
     private static readonly string[] MesCurto = { "jan", "fev", "mar", "abr", "mai", "jun", "jul", "ago", "set", "out", "nov", "dez" };
-    private static readonly string[] MesCurtoL475 = { "jan", "fev", "mar", "abr", "mai", "jun", "jul", "ago", "set", "out", "nov", "dez" };
 
     private readonly OrcamentoService _svc;
     private readonly CategoriaRepository _categorias;
@@ -325,7 +321,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
     public decimal RealizadoDe(long categoriaId) => _svc.RealizadoDaCategoria(categoriaId, Ano, Mes, _visao);
 
     // Os três números grandes do topo: orçado, gasto e sobra.
-    private static string Reais(decimal v) => "R$ " + v.ToString("N2", BrL391);
+    private static string Reais(decimal v) => "R$ " + v.ToString("N2", Br);
 
     public string OrcadoGrandeFmt => Painel is { Orcado: > 0 } p ? Reais(p.Orcado) : "—";
 
@@ -335,7 +331,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
 
     public string GastoGrandeFmt => Painel is { Orcado: > 0 } p ? Reais(p.Gasto) : "—";
 
-    public string GastoDetalhe => Painel is { Orcado: > 0 } p ? p.Percentual.ToString("0", BrL391) + "% do orçado" : "";
+    public string GastoDetalhe => Painel is { Orcado: > 0 } p ? p.Percentual.ToString("0", Br) + "% do orçado" : "";
 
     public string SobraGrandeFmt => Painel is { Orcado: > 0 } p
         ? p.Sobra > 0 ? "+" + Reais(p.Sobra) : p.Sobra < 0 ? "−" + Reais(-p.Sobra) : Reais(0m)
@@ -400,8 +396,6 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
     /// The text must be exactly yyyy-MM, or ParseExact throws.
     /// </summary>
     private static string MesAno(string aaaaMm) => MesAno(DateTime.ParseExact(aaaaMm, "yyyy-MM", CultureInfo.InvariantCulture));
-
-    private static string ReaisL396(decimal v) => "R$ " + v.ToString("N2", BrL396);
 
     /// <summary>O mês de referência da base: o mês aberto, mas nunca depois do mês de hoje.</summary>
     private (int Ano, int Mes) ReferenciaDaBase()
@@ -646,10 +640,10 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
         {
             decimal proposto = OrcamentoPeloHistorico.Propor(g.PorMes, _calculo);
             decimal arredondado = OrcamentoPeloHistorico.Arredondar(proposto, _passoDoArredondamento);
-            string origem = $"{NomeDoCalculo(_baseMeses)}: {ReaisL396(proposto)}; {g.MesesComGasto} de {_baseMeses} meses com gasto";
+            string origem = $"{NomeDoCalculo(_baseMeses)}: {Reais(proposto)}; {g.MesesComGasto} de {_baseMeses} meses com gasto";
             string aviso;
             if (g.JaOrcado is decimal jaOrcado)
-                aviso = "já tem teto de " + ReaisL396(jaOrcado) + " neste mês: marque para trocar pelo valor ao lado";
+                aviso = "já tem teto de " + Reais(jaOrcado) + " neste mês: marque para trocar pelo valor ao lado";
             else if (g.CobertaPor is { } cobertaPor)
                 aviso = "já entra no teto de " + cobertaPor + " neste mês";
             else if (g.Pontual)
@@ -731,14 +725,14 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
         var inicio = new DateTime(Ano, Mes, 1);
         var fim = inicio.AddMonths(QuantosMesesGravar - 1);
         string periodo = QuantosMesesGravar == 1 ? "só em " + MesAno(inicio) : "de " + MesAno(inicio) + " a " + MesAno(fim);
-        ResumoDoMontar = $"{ReaisL396(total)} por mês em {Plural.De(escolhidas.Count, "categoria", "categorias")}, {periodo}.";
+        ResumoDoMontar = $"{Reais(total)} por mês em {Plural.De(escolhidas.Count, "categoria", "categorias")}, {periodo}.";
 
         var b = _bases.TryGetValue(_baseMeses, out var lida) ? lida : null;
         var fora = new List<string>();
         if (b != null && b.SemCategoria > 0m)
-            fora.Add(ReaisL396(b.SemCategoria) + " sem categoria não entrou (" + Plural.De(b.LancamentosSemCategoria, "saída", "saídas") + " na base): categorize no extrato para entrar.");
+            fora.Add(Reais(b.SemCategoria) + " sem categoria não entrou (" + Plural.De(b.LancamentosSemCategoria, "saída", "saídas") + " na base): categorize no extrato para entrar.");
         if (b != null && b.Arquivadas > 0m)
-            fora.Add(ReaisL396(b.Arquivadas) + " em categorias arquivadas também ficou de fora.");
+            fora.Add(Reais(b.Arquivadas) + " em categorias arquivadas também ficou de fora.");
         SemCategoriaDoMontar = string.Join(" ", fora);
 
         // Only categories that already had a ceiling in the open month are listed as replaced.
@@ -746,7 +740,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
         var trocas = escolhidas.Where(e => e.Item.G.JaOrcado.HasValue).ToList();
         TrocasDoMontar = trocas.Count == 0 ? "" :
             "O teto de " + string.Join(", ", trocas.Select(t =>
-                $"{t.Item.Categoria} em {MesAno(inicio)} passa de {ReaisL396(t.Item.G.JaOrcado.Value)} a {ReaisL396(t.Valor)}")) + ".";
+                $"{t.Item.Categoria} em {MesAno(inicio)} passa de {Reais(t.Item.G.JaOrcado.Value)} a {Reais(t.Valor)}")) + ".";
         foreach (var n in new[] { nameof(ResumoDoMontar), nameof(SemCategoriaDoMontar), nameof(TemSemCategoriaDoMontar), nameof(TrocasDoMontar), nameof(TemTrocasDoMontar) })
             OnPropertyChanged(n);
     }
@@ -1251,7 +1245,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
         {
             // Item3 is used as a month 1..12 into the short names. Only the first 6 are listed,
             // with "e outros" added beyond that.
-            var vejaOs = string.Join("; ", d.Ficam.Take(6).Select(f => $"{f.Item1} em {MesCurtoL475[f.Item3 - 1]}/{f.Item2}"));
+            var vejaOs = string.Join("; ", d.Ficam.Take(6).Select(f => $"{f.Item1} em {MesCurto[f.Item3 - 1]}/{f.Item2}"));
             fala += $" {(d.Ficam.Count == 1 ? "Fica" : "Ficam")} sem pessoa {BRABELIX.App.Services.Plural.De(d.Ficam.Count, "teto", "tetos")} ({vejaOs}{(d.Ficam.Count > 6 ? "; e outros" : "")}), " +
                     $"porque {p.Nome} já tem teto nessa categoria nesse mês: nada passa por cima.";
         }
@@ -1265,7 +1259,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
     private (bool Ok, long? Dono, string Recusa) DonoDoGesto(LinhaOrcamentoVM linha) => _visao.DonoDoGesto(linha.L.Donos);
 
     // Falta dar destino: a receita do mês menos os tetos, os aportes e o que as metas pedem.
-    private static string Reais2B(decimal v) => v.ToString("C2", Br2B);
+    private static string Reais2B(decimal v) => v.ToString("C2", Br);
 
     public BRABELIX.Data.Services.DestinoDoMes Destino { get; private set; }
 
