@@ -899,8 +899,7 @@ public sealed class CockpitViewModel : ViewModelBase
 
     // ══════════ O CONTROLE DO MÊS, O COMPARATIVO E O NOVO LANÇAMENTO
     private static readonly CultureInfo BrEmpresas = new("pt-BR");
-    private static readonly CultureInfo Br399 = new("pt-BR");
-    private static string Moeda399(decimal v) => v.ToString("C2", Br399);
+    private static string Moeda399(decimal v) => v.ToString("C2", BrEmpresas);
 
     private ControleDoMes? _controle;
     private ComparativoDoMes? _comparativo;
@@ -927,7 +926,7 @@ public sealed class CockpitViewModel : ViewModelBase
 
     // ══════════ O CARTÃO «RENDA GASTA NO MÊS»
     public bool TemRendaGasta => _controle is { TemRenda: true };
-    public string RendaGastaFmt => _controle?.PercentualDaRenda is { } pct ? pct.ToString("0", Br399) + "%" : "—";
+    public string RendaGastaFmt => _controle?.PercentualDaRenda is { } pct ? pct.ToString("0", BrEmpresas) + "%" : "—";
     /// <summary>
     /// The fill is capped at 100 percent and turned into a 0..1 fraction for the bar. The text
     /// shows the uncapped percentage.
@@ -979,7 +978,7 @@ public sealed class CockpitViewModel : ViewModelBase
     /// </summary>
     public bool ComparativoMais => _comparativo is { Menos: false };
     public string ComparativoFmt => _comparativo is { } a
-        ? a.Percentual == 0 ? "Quase igual" : a.Percentual.ToString("0", Br399) + "% a " + (a.Menos ? "menos" : "mais")
+        ? a.Percentual == 0 ? "Quase igual" : a.Percentual.ToString("0", BrEmpresas) + "% a " + (a.Menos ? "menos" : "mais")
         : "";
 
     private static string Janela(string de, string ate)
@@ -987,8 +986,8 @@ public sealed class CockpitViewModel : ViewModelBase
         var inicio = DateTime.ParseExact(de, "yyyy-MM-dd", CultureInfo.InvariantCulture);
         var fim = DateTime.ParseExact(ate, "yyyy-MM-dd", CultureInfo.InvariantCulture);
         return inicio == fim
-            ? "em " + fim.ToString("dd/MM", Br399)
-            : $"de {inicio:dd} a {fim.ToString("dd/MM", Br399)}";
+            ? "em " + fim.ToString("dd/MM", BrEmpresas)
+            : $"de {inicio:dd} a {fim.ToString("dd/MM", BrEmpresas)}";
     }
 
     public string ComparativoLinha => _comparativo is { } a
@@ -1000,7 +999,7 @@ public sealed class CockpitViewModel : ViewModelBase
         {
             if (_comparativo is not { } a) return "";
             var frase = a.Percentual != 0
-                ? $"Gastou {a.Percentual.ToString("0", Br399)}% a {(a.Menos ? "menos" : "mais")} com {a.Grupo} que no mês passado"
+                ? $"Gastou {a.Percentual.ToString("0", BrEmpresas)}% a {(a.Menos ? "menos" : "mais")} com {a.Grupo} que no mês passado"
                 : "Gastou quase o mesmo com " + a.Grupo + " que no mês passado";
             return frase + $", nos mesmos dias: {Moeda399(a.Atual)} {Janela(a.DeAtual, a.AteAtual)} contra {Moeda399(a.Anterior)} {Janela(a.DeAnterior, a.AteAnterior)}.";
         }

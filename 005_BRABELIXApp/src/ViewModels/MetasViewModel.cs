@@ -1510,16 +1510,11 @@ public sealed class MetasViewModel : ViewModelBase
     #region Lote 391
     public BRABELIX.App.Services.TotalDasMetas? TotalDasMetas { get; private set; }
     public bool TemTotalDasMetas => TotalDasMetas is { Quantas: > 0 };
-    public string GuardadoGrandeFmt => TotalDasMetas is { Quantas: > 0 } t ? t.Guardado.ToString("C2", BrL391) : "—";
+    public string GuardadoGrandeFmt => TotalDasMetas is { Quantas: > 0 } t ? t.Guardado.ToString("C2", Br) : "—";
     public string GuardadoDetalhe => TotalDasMetas is { Quantas: > 0 } d
-        ? "de " + d.Alvo.ToString("C2", BrL391) + (d.Fracao is { } f ? " · " + f.ToString("P0", BrL391) + " do alvo" : "") +
+        ? "de " + d.Alvo.ToString("C2", Br) + (d.Fracao is { } f ? " · " + f.ToString("P0", Br) + " do alvo" : "") +
           " · " + Plural.De(d.Quantas, "meta", "metas")
         : "";
-
-    /// <summary>
-    /// This is a second pt-BR culture kept for this region. It formats in the same way as Br.
-    /// </summary>
-    private static readonly System.Globalization.CultureInfo BrL391 = new("pt-BR");
 
     private void AtualizarLote391()
     {

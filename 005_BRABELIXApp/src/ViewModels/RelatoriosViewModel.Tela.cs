@@ -16,8 +16,6 @@ namespace BRABELIX.App.ViewModels;
 public sealed class RelatoriosViewModel : ViewModelBase
 {
     private static readonly CultureInfo Br = new("pt-BR");
-    private static readonly CultureInfo BrL391 = new("pt-BR");
-    private static readonly CultureInfo Br2B = new("pt-BR");
 
     private BRABELIX.Data.Services.RelatorioGerencialService _svc;
     private readonly System.Func<Microsoft.Data.Sqlite.SqliteConnection>? _conexaoParalela;
@@ -790,7 +788,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
     /// </summary>
     public string TotalGastoGrandeFmt => !TemNumerosDoPeriodo ? "—"
         : EsconderValores ? Oculto
-        : NumerosDasTelasLote391.TotalGasto(Gastos.Select(g => g.G)).ToString("C2", BrL391);
+        : NumerosDasTelasLote391.TotalGasto(Gastos.Select(g => g.G)).ToString("C2", Br);
 
     public string TotalGastoDetalhe => !TemNumerosDoPeriodo ? ""
         : "em " + Plural.De(Gastos.Count, "categoria", "categorias")
@@ -808,10 +806,10 @@ public sealed class RelatoriosViewModel : ViewModelBase
             // The sign is written out, using the minus character, and the amount is formatted from
             // its absolute value, so the currency format never adds its own negative pattern.
             return r.Sobra > 0m
-                ? "+" + r.Sobra.ToString("C2", BrL391)
+                ? "+" + r.Sobra.ToString("C2", Br)
                 : r.Sobra < 0m
-                    ? "−" + (-r.Sobra).ToString("C2", BrL391)
-                    : r.Sobra.ToString("C2", BrL391);
+                    ? "−" + (-r.Sobra).ToString("C2", Br)
+                    : r.Sobra.ToString("C2", Br);
         }
     }
 
@@ -997,7 +995,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
             var f = _fluxoDin;
             if (f is null || f.EntradaSemCategoria <= 0m || EsconderValores)
                 return "";
-            return f.EntradaSemCategoria.ToString("C2", Br2B)
+            return f.EntradaSemCategoria.ToString("C2", Br)
                 + " entraram sem categoria e não estão no desenho: não são receita até você dizer o que são.";
         }
     }
@@ -1010,8 +1008,8 @@ public sealed class RelatoriosViewModel : ViewModelBase
             var f = _fluxoDin;
             if (f is null || !f.TemDado || EsconderValores)
                 return "";
-            return $"A sobra do período (receita menos despesa) foi {(f.Sobra > 0 ? "+" : "")}{f.Sobra.ToString("C2", Br2B)}; o «Sobrou na conta» do desenho é o que ficou depois do guardado e do dinheiro para as empresas."
-                + (f.ContrapartidaDaPlanilha != 0m ? " Dessa conta, " + Math.Abs(f.ContrapartidaDaPlanilha).ToString("C2", Br2B) + " vêm dos meses trazidos da sua planilha: são totais do mês e não passaram por uma conta do BRABELIX." : "");
+            return $"A sobra do período (receita menos despesa) foi {(f.Sobra > 0 ? "+" : "")}{f.Sobra.ToString("C2", Br)}; o «Sobrou na conta» do desenho é o que ficou depois do guardado e do dinheiro para as empresas."
+                + (f.ContrapartidaDaPlanilha != 0m ? " Dessa conta, " + Math.Abs(f.ContrapartidaDaPlanilha).ToString("C2", Br) + " vêm dos meses trazidos da sua planilha: são totais do mês e não passaram por uma conta do BRABELIX." : "");
         }
     }
     public string SankeySaldoInicialFmt
@@ -1020,7 +1018,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
         {
             var f = _fluxoDin;
             return f is { TemSaldoInicial: true } && !EsconderValores
-                ? "Saldo inicial (disponível): " + f.SaldoInicial.ToString("C2", Br2B)
+                ? "Saldo inicial (disponível): " + f.SaldoInicial.ToString("C2", Br)
                   + " — o que as contas já tinham quando começaram no BRABELIX (o 31/12 da declaração ou o saldo informado pela instituição). Fica fora do desenho: não é resgate nem entrada do período."
                 : "";
         }
@@ -1093,14 +1091,14 @@ public sealed class RelatoriosViewModel : ViewModelBase
 
     public string GradeResumoFmt => _grade is { TemDado: true } g
         ? (MostraDeQuemDaGrade ? RotuloDeQuemDaGrade + ", " : "")
-          + $"{g.Ano}: receita {g.ReceitaDoAno.ToString("C2", Br2B)} · despesa {g.DespesaDoAno.ToString("C2", Br2B)} · quanto sobra {Sinal(g.SobraDoAno)} "
+          + $"{g.Ano}: receita {g.ReceitaDoAno.ToString("C2", Br)} · despesa {g.DespesaDoAno.ToString("C2", Br)} · quanto sobra {Sinal(g.SobraDoAno)} "
           + $"({Plural.De(g.MesesComDado, "mês", "meses")} com lançamento)."
           + (g.DaPessoa
-            ? $" Com as outras pessoas da família: entrou {g.TransferenciaDeEntradaDoAno.ToString("C2", Br2B)} e saiu {g.TransferenciaDeSaidaDoAno.ToString("C2", Br2B)}; "
+            ? $" Com as outras pessoas da família: entrou {g.TransferenciaDeEntradaDoAno.ToString("C2", Br)} e saiu {g.TransferenciaDeSaidaDoAno.ToString("C2", Br)}; "
               + $"depois das transferências, quanto sobra {Sinal(g.SobraDepoisDoAno)}."
             : "")
           + (g.EntrouSemCategoriaDoAno != 0m
-            ? " Entraram " + g.EntrouSemCategoriaDoAno.ToString("C2", Br2B) + " sem categoria: não são receita, e estão em «Ficou na conta»."
+            ? " Entraram " + g.EntrouSemCategoriaDoAno.ToString("C2", Br) + " sem categoria: não são receita, e estão em «Ficou na conta»."
             : "")
           + (g.ContrapartidaDaPlanilhaDoAno != 0m
             ? " " + BRABELIX.Data.Services.PapelDaGradeDoAno.NotaDaPlanilha(g.ContrapartidaDaPlanilhaDoAno)
@@ -1273,16 +1271,16 @@ public sealed class RelatoriosViewModel : ViewModelBase
     /// The minus character is written out and the amount formatted from its absolute value. For
     /// example, -12.5 gives "−R$ 12,50".
     /// </summary>
-    private static string Sinal(decimal v) => v > 0m ? "+" + v.ToString("C2", Br2B)
-        : v < 0m ? "−" + (-v).ToString("C2", Br2B) : v.ToString("C2", Br2B);
+    private static string Sinal(decimal v) => v > 0m ? "+" + v.ToString("C2", Br)
+        : v < 0m ? "−" + (-v).ToString("C2", Br) : v.ToString("C2", Br);
 
     // mês sem dado mostra «—», não um 0
-    private static string Celula(decimal? v) => v is { } x ? x.ToString("N2", Br2B) : "—";
+    private static string Celula(decimal? v) => v is { } x ? x.ToString("N2", Br) : "—";
 
     /// <summary>O que sobra (e o que volta) pode ser negativo: o sinal vai no texto, não só na cor</summary>
     private static string CelulaComSinal(decimal? v) => v is { } x
-        ? x > 0m ? "+" + x.ToString("N2", Br2B)
-            : x < 0m ? "−" + (-x).ToString("N2", Br2B) : x.ToString("N2", Br2B)
+        ? x > 0m ? "+" + x.ToString("N2", Br)
+            : x < 0m ? "−" + (-x).ToString("N2", Br) : x.ToString("N2", Br)
         : "—";
 
     /// <summary>O último mês do ano que tem saldo</summary>
@@ -1300,7 +1298,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
     /// A balance carries no plus sign, only the minus sign for a negative value.
     /// </summary>
     private static string CelulaDeSaldo(decimal? v) => v is { } x
-        ? x < 0m ? "−" + (-x).ToString("N2", Br2B) : x.ToString("N2", Br2B)
+        ? x < 0m ? "−" + (-x).ToString("N2", Br) : x.ToString("N2", Br)
         : "—";
 
     public RelayCommand ExportarGradeCommand => _cmdExportarGrade ??= new RelayCommand(() => ExportarGradeAsync());
@@ -1522,7 +1520,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
                 int k = i;
                 TabelaDaEvolucao.Add(new LinhaDaEvolucaoVM(
                     Graficos.MesCurto(e.Competencias[i]),
-                    series.Select(s => s.Meses[k] is { } v ? v.ToString("N2", Br2B) : "—").ToList()));
+                    series.Select(s => s.Meses[k] is { } v ? v.ToString("N2", Br) : "—").ToList()));
             }
         }
         else
