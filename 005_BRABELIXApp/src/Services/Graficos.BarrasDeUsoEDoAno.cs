@@ -19,12 +19,12 @@ public sealed record UsoDaCategoria(string Categoria, decimal Gasto, decimal Tet
 public sealed record MesDoImposto(int Mes, decimal Pago, decimal APagar);
 
 /// <summary>
-/// Os gráficos do Lote 391: o uso do teto de cada categoria do orçamento, e quanto já saiu e quanto
+/// Os gráficos: o uso do teto de cada categoria do orçamento, e quanto já saiu e quanto
 /// vai sair de imposto a pagar em cada mês do ano. Cada gráfico tem o desenho, a descrição em
 /// palavras e a tabela com os mesmos números. Nada aqui abre o banco ou chama a rede: é tudo dado
 /// que chega pronto.
 /// </summary>
-public static class GraficosLote391
+public static class GraficosDeUsoEImposto
 {
     /// <summary>
     /// Currency and numbers use Brazilian formatting (R$, comma decimals), while coordinates in Px
@@ -67,8 +67,8 @@ public static class GraficosLote391
 
     /// <summary>A cor de uma categoria pelo percentual usado do teto, vermelho quando passou do teto.</summary>
     static string CorDoUso(decimal percentual) =>
-        percentual > 100 ? GraficosLote391.CorPassou :
-        percentual > 80 ? GraficosLote391.CorPerto : GraficosLote391.CorDentro;
+        percentual > 100 ? GraficosDeUsoEImposto.CorPassou :
+        percentual > 80 ? GraficosDeUsoEImposto.CorPerto : GraficosDeUsoEImposto.CorDentro;
 
     /// <summary>
     /// A faixa do uso do teto em palavras, para o título, a descrição e a tabela do gráfico dizerem
@@ -122,7 +122,7 @@ public static class GraficosLote391
 
         // Each category takes a 28-unit row, plus 4 so the last bar is not clipped. Three
         // categories give 3 × 28 + 4 = 88.
-        var altura = itens.Count * GraficosLote391.AlturaDaLinhaDeUso + 4;
+        var altura = itens.Count * GraficosDeUsoEImposto.AlturaDaLinhaDeUso + 4;
         var doNome = LarguraDoNome;
         // The bar track is what remains after the name and value columns, never less than 80. With
         // the default 720 it is 720 − 190 − 230 = 300.
@@ -131,7 +131,7 @@ public static class GraficosLote391
         for (var i = 0; i < itens.Count; i++)
         {
             var u = itens[i];
-            var y = i * GraficosLote391.AlturaDaLinhaDeUso;
+            var y = i * GraficosDeUsoEImposto.AlturaDaLinhaDeUso;
             var barra = y + 8;
             caminho.Add(new TracoDoGrafico("texto", "0," + Px(y + 6), "#64748B", Encurtar(u.Categoria, 28), null));
 
@@ -152,10 +152,10 @@ public static class GraficosLote391
             // O gasto, o teto e o percentual, escritos na ponta da linha.
             caminho.Add(new TracoDoGrafico("texto",
                 Px(doNome + ate + 10) + "," + Px(y + 6),
-                u.Percentual > 100 ? GraficosLote391.CorPassou : "#64748B",
+                u.Percentual > 100 ? GraficosDeUsoEImposto.CorPassou : "#64748B",
                 $"{Moeda(u.Gasto)} de {Moeda(u.Teto)} · {Pct(u.Percentual)}", null));
             // The hover area spans the whole row, name and value included, not just the bar.
-            caminho.Add(Alvo(0, y, largura, GraficosLote391.AlturaDaLinhaDeUso, descricao));
+            caminho.Add(Alvo(0, y, largura, GraficosDeUsoEImposto.AlturaDaLinhaDeUso, descricao));
         }
 
         return new DesenhoDoGrafico(largura, altura, caminho);
@@ -286,10 +286,10 @@ public static class GraficosLote391
         caminho.Add(new TracoDoGrafico("linha", $"{Px(esquerda)},{Px(chao)} {Px(largura - direita)},{Px(chao)}", "#CBD5E1", null, null));
         // All months of one colour go into a single path. TrimEnd drops the trailing separator,
         // and the path is empty when no month has that part.
-        caminho.Add(new TracoDoGrafico("caminho", rotuloPago.ToString().TrimEnd(), GraficosLote391.CorPago, null, null));
-        caminho.Add(new TracoDoGrafico("caminho", rotuloAPagar.ToString().TrimEnd(), GraficosLote391.CorAPagar, null, null));
-        caminho.Add(new TracoDoGrafico("marca", Px(largura - direita - 170) + ",2", GraficosLote391.CorPago, "pago", null));
-        caminho.Add(new TracoDoGrafico("marca", Px(largura - direita - 100) + ",2", GraficosLote391.CorAPagar, "a recolher", null));
+        caminho.Add(new TracoDoGrafico("caminho", rotuloPago.ToString().TrimEnd(), GraficosDeUsoEImposto.CorPago, null, null));
+        caminho.Add(new TracoDoGrafico("caminho", rotuloAPagar.ToString().TrimEnd(), GraficosDeUsoEImposto.CorAPagar, null, null));
+        caminho.Add(new TracoDoGrafico("marca", Px(largura - direita - 170) + ",2", GraficosDeUsoEImposto.CorPago, "pago", null));
+        caminho.Add(new TracoDoGrafico("marca", Px(largura - direita - 100) + ",2", GraficosDeUsoEImposto.CorAPagar, "a recolher", null));
         return new DesenhoDoGrafico(largura, altura, caminho);
     }
 

@@ -472,15 +472,15 @@ public sealed class DarfViewModel : ViewModelBase
             var pequenos = MesesSoAbaixoDoMinimo(linhas, ano);
             // Base drawing size; the window redraws with its own size through the callback below.
             const double l0 = 720.0, a0 = 220.0;
-            var desenho = GraficosLote391.BarrasDoAno(ano, meses, l0, a0, pequenos);
+            var desenho = GraficosDeUsoEImposto.BarrasDoAno(ano, meses, l0, a0, pequenos);
             // A year whose months produce no bars is shown as empty rather than as a blank frame.
             if (desenho.Tracos.Count == 0)
                 GraficoDoAno.Esvaziar();
             else
                 GraficoDoAno.Mostrar(desenho,
-                    GraficosLote391.DescreverBarrasDoAno(ano, meses, pago, aRecolher, pequenos),
-                    GraficosLote391.TabelaDoAno(ano, meses),
-                    (l, a) => GraficosLote391.BarrasDoAno(ano, meses, l, a, pequenos));
+                    GraficosDeUsoEImposto.DescreverBarrasDoAno(ano, meses, pago, aRecolher, pequenos),
+                    GraficosDeUsoEImposto.TabelaDoAno(ano, meses),
+                    (l, a) => GraficosDeUsoEImposto.BarrasDoAno(ano, meses, l, a, pequenos));
         }
 
         foreach (var n in new[] { nameof(ARecolher), nameof(TemNumerosDosDarfs), nameof(ARecolherGrandeFmt),

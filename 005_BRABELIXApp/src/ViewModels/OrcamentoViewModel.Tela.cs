@@ -363,10 +363,10 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
             GraficoDeUso.Esvaziar();
         else
             GraficoDeUso.Mostrar(
-                GraficosLote391.BarrasDeUso(itens, 720d),
-                GraficosLote391.DescreverBarrasDeUso(MesFmt, itens),
-                GraficosLote391.TabelaDeUso(itens),
-                (largura, _) => GraficosLote391.BarrasDeUso(itens, largura));
+                GraficosDeUsoEImposto.BarrasDeUso(itens, 720d),
+                GraficosDeUsoEImposto.DescreverBarrasDeUso(MesFmt, itens),
+                GraficosDeUsoEImposto.TabelaDeUso(itens),
+                (largura, _) => GraficosDeUsoEImposto.BarrasDeUso(itens, largura));
         foreach (var n in new[]
                  {
                      nameof(OrcadoGrandeFmt), nameof(OrcadoDetalhe), nameof(GastoGrandeFmt), nameof(GastoDetalhe),
