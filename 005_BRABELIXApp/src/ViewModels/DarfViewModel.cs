@@ -452,14 +452,14 @@ public sealed class DarfViewModel : ViewModelBase
     {
         var linhas = LinhasNaTela().ToList();
         // Totals come from the lines currently shown, so filters and the year choice change them.
-        ARecolher = NumerosDasTelasLote391.ARecolher(linhas, _hoje);
+        ARecolher = NumerosDasTelas.ARecolher(linhas, _hoje);
 
         // Os Anos vêm em ordem decrescente depois do «Todos os anos».
         string? escolhido = AnoEscolhido != TodosOsAnos ? AnoEscolhido : Anos.Skip(1).FirstOrDefault();
         // NumberStyles.None rejects signs and spaces; a non-numeric competência prefix leaves the
         // chart without a year.
         AnoDoGrafico = int.TryParse(escolhido, NumberStyles.None, CultureInfo.InvariantCulture, out var anoGraf) ? anoGraf : null;
-        MesesDoGrafico = AnoDoGrafico is { } anoG ? NumerosDasTelasLote391.MesesDoAno(linhas, anoG) : Array.Empty<MesDoImposto>();
+        MesesDoGrafico = AnoDoGrafico is { } anoG ? NumerosDasTelas.MesesDoAno(linhas, anoG) : Array.Empty<MesDoImposto>();
 
         var meses = MesesDoGrafico;
         if (AnoDoGrafico is not { } ano || meses.Count == 0)
@@ -468,7 +468,7 @@ public sealed class DarfViewModel : ViewModelBase
         }
         else
         {
-            var (pago, aRecolher) = NumerosDasTelasLote391.TotaisDoAno(meses);
+            var (pago, aRecolher) = NumerosDasTelas.TotaisDoAno(meses);
             var pequenos = MesesSoAbaixoDoMinimo(linhas, ano);
             // Base drawing size; the window redraws with its own size through the callback below.
             const double l0 = 720.0, a0 = 220.0;

@@ -1518,7 +1518,7 @@ public sealed class MetasViewModel : ViewModelBase
 
     private void AtualizarLote391()
     {
-        TotalDasMetas = BRABELIX.App.Services.NumerosDasTelasLote391.Metas(
+        TotalDasMetas = BRABELIX.App.Services.NumerosDasTelas.Metas(
             Metas.Select(m => (m.Meta, m.Progresso, m.Alvo.Vigente)));
         foreach (var p in new[] { nameof(TotalDasMetas), nameof(TemTotalDasMetas), nameof(GuardadoGrandeFmt), nameof(GuardadoDetalhe) })
             OnPropertyChanged(p);

@@ -788,7 +788,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
     /// </summary>
     public string TotalGastoGrandeFmt => !TemNumerosDoPeriodo ? "—"
         : EsconderValores ? Oculto
-        : NumerosDasTelasLote391.TotalGasto(Gastos.Select(g => g.G)).ToString("C2", Br);
+        : NumerosDasTelas.TotalGasto(Gastos.Select(g => g.G)).ToString("C2", Br);
 
     public string TotalGastoDetalhe => !TemNumerosDoPeriodo ? ""
         : "em " + Plural.De(Gastos.Count, "categoria", "categorias")

@@ -8,7 +8,7 @@ namespace BRABELIX.App.Services;
 /// Os números grandes das telas (o cartão do topo): o que os DARFs têm a pagar, o imposto de cada mês
 /// do ano, o total guardado nas metas e o total gasto no período. Só somas sobre o que a tela já tem.
 /// </summary>
-public static class NumerosDasTelasLote391
+public static class NumerosDasTelas
 {
     private static bool AReceber(DarfNaTela d) => d.Status is "a_recolher" or "pago_parcial" && d.Diferenca > 0;
 
