@@ -1053,18 +1053,18 @@ public sealed class RelatoriosViewModel : ViewModelBase
             // The outflows are the groups, with the open group replaced by its categories.
             var saidas = RelatorioGerencialService.SaidasComGrupoAberto(f, GrupoAberto);
             var esconder = EsconderValores;
-            var coresEntradas = GraficosOnda2B.CoresDoLado(f.Entradas);
-            var coresSaidas = GraficosOnda2B.CoresDoLado(saidas);
+            var coresEntradas = GraficosDoFluxo.CoresDoLado(f.Entradas);
+            var coresSaidas = GraficosDoFluxo.CoresDoLado(saidas);
             // Colours are assigned by position, so legend item i and band i of the drawing match.
             for (int i = 0; i < f.Entradas.Count; i++)
                 LegendaEntradas.Add(new NoDoFluxoVM(f.Entradas[i], coresEntradas[i], f.Total, esconder, false));
             for (int i = 0; i < saidas.Count; i++)
                 LegendaSaidas.Add(new NoDoFluxoVM(saidas[i], coresSaidas[i], f.Total, esconder, false));
             GraficoSankey.Mostrar(
-                GraficosOnda2B.Sankey(f.Entradas, saidas, f.Total, esconder, 960),
-                GraficosOnda2B.DescreverSankey(f, saidas, esconder),
-                GraficosOnda2B.TabelaDoSankey(f, saidas),
-                (largura, _) => GraficosOnda2B.Sankey(f.Entradas, saidas, f.Total, esconder, largura));
+                GraficosDoFluxo.Sankey(f.Entradas, saidas, f.Total, esconder, 960),
+                GraficosDoFluxo.DescreverSankey(f, saidas, esconder),
+                GraficosDoFluxo.TabelaDoSankey(f, saidas),
+                (largura, _) => GraficosDoFluxo.Sankey(f.Entradas, saidas, f.Total, esconder, largura));
         }
         foreach (var p in new[] { nameof(TemSankey), nameof(SankeySemCategoriaFmt), nameof(TemSankeySemCategoria),
             nameof(SankeySobraFmt), nameof(SankeySaldoInicialFmt) })
@@ -1508,10 +1508,10 @@ public sealed class RelatoriosViewModel : ViewModelBase
         if (e is not null && series.Count > 0)
         {
             GraficoEvolucao.Mostrar(
-                GraficosOnda2B.Linhas(e.Competencias, series, 720, 280),
-                GraficosOnda2B.DescreverLinhas(e.Competencias, series),
-                GraficosOnda2B.TabelaDasLinhas(e.Competencias, series),
-                (largura, altura) => GraficosOnda2B.Linhas(e.Competencias, series, largura, altura));
+                GraficosDoFluxo.Linhas(e.Competencias, series, 720, 280),
+                GraficosDoFluxo.DescreverLinhas(e.Competencias, series),
+                GraficosDoFluxo.TabelaDasLinhas(e.Competencias, series),
+                (largura, altura) => GraficosDoFluxo.Linhas(e.Competencias, series, largura, altura));
             CabecalhoDaEvolucao = series.Select(s => s.Nome).ToList();
             for (int i = 0; i < e.Competencias.Count; i++)
             {

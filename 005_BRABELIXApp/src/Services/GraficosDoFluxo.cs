@@ -5,10 +5,10 @@ using BRABELIX.Data.Services;
 namespace BRABELIX.App.Services;
 
 /// <summary>
-/// A matemática de fazer desenho da Onda 2B: o diagrama de fluxo (Sankey) e os gráficos de linhas por
+/// A matemática de fazer desenho: o diagrama de fluxo (Sankey) e os gráficos de linhas por
 /// categoria. São funções puras que devolvem formas e textos para tela e relatório.
 /// </summary>
-public static class GraficosOnda2B
+public static class GraficosDoFluxo
 {
     public const string CorDoTotal = "#64748B";
     public const string CorResgate = "#0284C7";
