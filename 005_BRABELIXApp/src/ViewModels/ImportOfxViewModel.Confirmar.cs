@@ -363,7 +363,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
 
     public static bool EhAporteOuResgate(string codigo) => codigo is "V2-11-05-03" or "V2-11-05-04";
 
-    private void IniciarLote361()
+    private void LigarContaEPrevia()
     {
         // These four properties depend on the account choice and the preview, so they are
         // refreshed whenever any of those inputs changes.

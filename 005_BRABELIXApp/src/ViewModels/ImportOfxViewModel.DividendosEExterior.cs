@@ -18,7 +18,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
 {
     /// <summary>A partir de 400, o ecrã diz a batata quente da conta errada
     /// (MESMO CONTRA-ESPELHO do <c>Recusa</c> abaixo, em forma de pre-voo).</summary>
-    private void IniciarLote400()
+    private void LigarEmpresaDaConta()
     {
         PropertyChanged += (_, e) =>
         {
@@ -302,7 +302,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
     /// <summary>Troca de conta APOS escolher os dividendos (o TRANCAMENTO ja cuida
     /// de conta que perde o papo): as opcoes seguem a conta em tela e a moeda do
     /// pais dela vira o sugerido (a escolha, se houve, fica).</summary>
-    private void IniciarLote401()
+    private void LigarExteriorDaConta()
     {
         PropertyChanged += (_, e) =>
         {
@@ -320,7 +320,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
             foreach (ItemOfxVM vm in e.NewItems)
             {
                 vm.ExteriorDisponivel = ExteriorDisponivelNaBase;
-                // ??= keeps a value that IniciarLote400 already set. The two handlers both run for
+                // ??= keeps a value that LigarEmpresaDaConta already set. The two handlers both run for
                 // new items, in whatever order they were subscribed.
                 vm.ContaDoExterior ??= ContaDeDestinoEhDoExterior;
                 vm.CriarAplicacaoDoExteriorCommand ??= new RelayCommand(() => CriarAplicacaoDaLinha(vm));

@@ -138,7 +138,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
 
     private static string HojeDoProcesso() => PerfilDoProcesso.Relogio().Agora.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    private void IniciarOnda4D()
+    private void LigarOpcoesDeEmprestimo()
 
     {
 

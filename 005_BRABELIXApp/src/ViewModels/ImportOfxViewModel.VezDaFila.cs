@@ -74,7 +74,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
     public bool MostraEscolherAPasta => TemSeletor && Previa is null;
 
     /// <summary>Liga a fila às mudanças do VM e dos itens da prévia.</summary>
-    private void IniciarLote383()
+    private void LigarFila()
     {
         PropertyChanged += (_, e) =>
         {

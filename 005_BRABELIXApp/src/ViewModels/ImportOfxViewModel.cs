@@ -109,14 +109,14 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         _import = new ImportService(conn);
         _mapa = new MapeamentoImportRepository(conn);
         _regras = new RegraDeCategoriaRepository(conn);
-        // The accounts are loaded before the batch setups run, and the order of these calls is
+        // The accounts are loaded before the setups below run, and the order of these calls is
         // kept as written.
         CarregarContasDoApp();
-        IniciarLote361();
-        IniciarLote383();
-        IniciarLote400();
-        IniciarOnda4D();
-        IniciarLote401();
+        LigarContaEPrevia();
+        LigarFila();
+        LigarEmpresaDaConta();
+        LigarOpcoesDeEmprestimo();
+        LigarExteriorDaConta();
     }
 
     private AsyncRelayCommand? _cmdOutraPasta;
