@@ -16,7 +16,7 @@ namespace BRABELIX.App.ViewModels;
 
 public sealed partial class ImportOfxViewModel : ViewModelBase
 {
-    /// <summary>A partir de 400, o ecrã diz a batata quente da conta errada
+    /// <summary>O ecrã diz a batata quente da conta errada
     /// (MESMO CONTRA-ESPELHO do <c>Recusa</c> abaixo, em forma de pre-voo).</summary>
     private void LigarEmpresaDaConta()
     {

@@ -22,7 +22,7 @@ namespace BRABELIX.App.ViewModels;
 /// </summary>
 public sealed partial class ImportOfxViewModel : ViewModelBase
 {
-    // ── a fila de arquivos (lote 3.8.3) ──────────────────────────────────────
+    // ── a fila de arquivos ───────────────────────────────────────────────────
 
     /// <summary>A linha da fila que está na vez.</summary>
     public ArquivoDaFila? Vez => LinhasDaFila.FirstOrDefault(l => l.EhAVez);
