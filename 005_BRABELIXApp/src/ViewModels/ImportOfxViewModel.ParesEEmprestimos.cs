@@ -356,7 +356,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
 
     public sealed record ImportacaoCerta(string Rota, string Tela, string Frase);
 
-    private sealed record FotoDaPrevia383(
+    private sealed record FotoDaPrevia(
 
         List<(string, long)> Linhas,
 

@@ -222,7 +222,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         && (c.Tratamento is "dedutivel_integral" or "dedutivel_limitado" || _categoriasDaFicha.Contains(c.Id));
 
     /// <summary>Tira a foto do que a prévia diz antes de importar: para quem, divisões, regras e proventos.</summary>
-    private FotoDaPrevia383 FotoDoQueALinhaDiz()
+    private FotoDaPrevia FotoDoQueALinhaDiz()
     {
         List<(string Ide, long Pessoa)> linhas = Itens
             .Where(i => i.Incluir && i.MostraParaQuem && i.ParaQuemId is long)
@@ -253,7 +253,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
                 marcadas.Select(p => (sinal * Math.Abs(DinheiroDigitado.Ler(p.Valor, true).Valor), p.PessoaId)).ToList()));
         }
 
-        return new FotoDaPrevia383(
+        return new FotoDaPrevia(
             linhas,
             Itens.Where(i => i.Incluir && i.EnsinaRegra && !i.VaiUnir && !i.VaiTransferir && !i.VaiPagarFatura
                              && i.Item.CategoriaId is long && i.Chave.Length > 0)
@@ -276,7 +276,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
     /// <param name="conta">conta do arquivo</param>
     /// <param name="gravados">os lançados no arquivo; sem nenhum, nada se grava</param>
     /// <returns>quantos lançamentos receberam o «para quem»</returns>
-    private int GravarOQueALinhaDiz(FotoDaPrevia383 foto, long conta, int gravados)
+    private int GravarOQueALinhaDiz(FotoDaPrevia foto, long conta, int gravados)
     {
         // Zero or a negative number saved means nothing is written. In that case UltimosProventos
         // and UltimasDivisoes keep their previous values.
