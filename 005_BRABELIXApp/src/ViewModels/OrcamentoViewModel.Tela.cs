@@ -217,7 +217,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
     public void Recarregar()
     {
         // This has to stay first. It can replace _visao, and everything below reads the view.
-        AtualizarLote475();
+        AtualizarPessoas();
         Linhas.Clear();
         Painel = _svc.Painel(Ano, Mes, _visao);
         // The "whose" column is shown only when people exist and the view is not exactly one
@@ -265,9 +265,9 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
                  })
             OnPropertyChanged(n);
         // These three read Painel, so they run after it has been reloaded.
-        AtualizarLote391();
-        AtualizarLote396();
-        AtualizarOnda2B();
+        AtualizarUsoPorCategoria();
+        AtualizarMontar();
+        AtualizarDestino();
     }
 
     public void DefinirOrcado(long categoriaId, decimal valor)
@@ -345,7 +345,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
         ? p.Sobra > 0 ? "pos" : p.Sobra < 0 ? "neg" : null
         : null;
 
-    private void AtualizarLote391()
+    private void AtualizarUsoPorCategoria()
     {
         // Only rows with a ceiling and Disponivel below zero enter the chart. The amount passes as
         // -Disponivel so the chart gets a positive value. Ties in percentage are sorted by name,
@@ -475,7 +475,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
         ? "Este mês ainda não tem orçamento: o BRABELIX pode propor um pelo que você gastou nos últimos meses, e você confirma."
         : "O BRABELIX propõe um teto por categoria pelo que você gastou nos últimos meses, e você confirma.";
 
-    private void AtualizarLote396()
+    private void AtualizarMontar()
     {
         _base12 = LerBase(12);
         foreach (var n in new[]
@@ -1099,7 +1099,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
 
     public bool TemMensagemDoDono => _mensagemDoDono.Length > 0;
 
-    private void AtualizarLote475()
+    private void AtualizarPessoas()
     {
         _pessoas = LerPessoas();
         // The same applies here: if the query fails, there are simply no ceilings without a person
@@ -1259,7 +1259,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
     private (bool Ok, long? Dono, string Recusa) DonoDoGesto(LinhaOrcamentoVM linha) => _visao.DonoDoGesto(linha.L.Donos);
 
     // Falta dar destino: a receita do mês menos os tetos, os aportes e o que as metas pedem.
-    private static string Reais2B(decimal v) => v.ToString("C2", Br);
+    private static string ReaisComSimbolo(decimal v) => v.ToString("C2", Br);
 
     public BRABELIX.Data.Services.DestinoDoMes Destino { get; private set; }
 
@@ -1269,7 +1269,7 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
     public bool TemDestino => Destino is { TemAlgo: true } && _visao.EhFamilia;
 
     public string FaltaDarDestinoFmt => Destino is { TemAlgo: true } d
-        ? d.Falta > 0 ? "+" + Reais2B(d.Falta) : d.Falta < 0 ? "−" + Reais2B(-d.Falta) : Reais2B(0m)
+        ? d.Falta > 0 ? "+" + ReaisComSimbolo(d.Falta) : d.Falta < 0 ? "−" + ReaisComSimbolo(-d.Falta) : ReaisComSimbolo(0m)
         : "—";
 
     public string FaltaDarDestinoRotulo => "FALTA DAR DESTINO";
@@ -1287,19 +1287,19 @@ public sealed class OrcamentoViewModel : ViewModelBase, IHospedadaNoMes
         get
         {
             if (Destino is not { TemAlgo: true } d) return "";
-            return $"Receita do mês {Reais2B(d.Receita)} ({Reais2B(d.Recebido)} já entraram"
-                + (d.AReceber > 0 ? " e " + Reais2B(d.AReceber) + " estão a receber na Agenda" : "")
+            return $"Receita do mês {ReaisComSimbolo(d.Receita)} ({ReaisComSimbolo(d.Recebido)} já entraram"
+                + (d.AReceber > 0 ? " e " + ReaisComSimbolo(d.AReceber) + " estão a receber na Agenda" : "")
                 + ")"
-                + $" menos os tetos {Reais2B(d.Tetos)} ({Plural.De(d.CategoriasComTeto, "categoria", "categorias")})"
-                + ", os aportes da Agenda " + Reais2B(d.Aportes)
-                + $" e o que as metas pedem por mês {Reais2B(d.Metas)} ({Plural.De(d.MetasNaConta, "meta com prazo", "metas com prazo")}): "
+                + $" menos os tetos {ReaisComSimbolo(d.Tetos)} ({Plural.De(d.CategoriasComTeto, "categoria", "categorias")})"
+                + ", os aportes da Agenda " + ReaisComSimbolo(d.Aportes)
+                + $" e o que as metas pedem por mês {ReaisComSimbolo(d.Metas)} ({Plural.De(d.MetasNaConta, "meta com prazo", "metas com prazo")}): "
                 + (d.TudoTemDestino ? "tudo tem destino, cada real da receita do mês tem para onde ir."
-                    : d.Falta > 0 ? "falta dar destino a " + Reais2B(d.Falta) + "."
-                    : "o plano passa da renda em " + Reais2B(-d.Falta) + ".");
+                    : d.Falta > 0 ? "falta dar destino a " + ReaisComSimbolo(d.Falta) + "."
+                    : "o plano passa da renda em " + ReaisComSimbolo(-d.Falta) + ".");
         }
     }
 
-    private void AtualizarOnda2B()
+    private void AtualizarDestino()
     {
         try
         {
