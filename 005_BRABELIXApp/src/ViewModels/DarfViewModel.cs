@@ -206,7 +206,7 @@ public sealed class DarfViewModel : ViewModelBase
         // Notification is done after the list is rebuilt so that totals and messages read the new
         // lines.
         NotificarBaixa();
-        AtualizarLote391();
+        AtualizarTotais();
     }
 
     /// <summary>O foco vindo de outra tela: a lista mostra só o mês (e a pessoa) pedidos.</summary>
@@ -448,7 +448,7 @@ public sealed class DarfViewModel : ViewModelBase
     }
 
     /// <summary>Recalcula os totais e redesenha o gráfico do ano a partir da lista atual.</summary>
-    private void AtualizarLote391()
+    private void AtualizarTotais()
     {
         var linhas = LinhasNaTela().ToList();
         // Totals come from the lines currently shown, so filters and the year choice change them.

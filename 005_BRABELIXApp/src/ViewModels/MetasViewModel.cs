@@ -1464,7 +1464,7 @@ public sealed class MetasViewModel : ViewModelBase
                 "número dela passa do alvo. Para ela mostrar só o que é dela, crie de novo com «Separa um valor para esta meta», aloque as aplicações e encerre esta.";
         OnPropertyChanged(nameof(AvisoDeMetasQueMedem));
         OnPropertyChanged(nameof(TemAvisoDeMetasQueMedem));
-        AtualizarLote391();
+        AtualizarTotalDasMetas();
     }
 
     private (string Cobertura, ReservaSugerida? Aviso) ReservaNoCartao(ReservaDeEmergenciaService reservas, Dictionary<string, ReservaSugerida?> mediaPorModo,
@@ -1507,7 +1507,7 @@ public sealed class MetasViewModel : ViewModelBase
         foreach (var n in new[] { nameof(PerguntandoDeOndeSai), nameof(PerguntaDoResgate) }) OnPropertyChanged(n);
     }
 
-    #region Lote 391
+    #region Total das metas
     public BRABELIX.App.Services.TotalDasMetas? TotalDasMetas { get; private set; }
     public bool TemTotalDasMetas => TotalDasMetas is { Quantas: > 0 };
     public string GuardadoGrandeFmt => TotalDasMetas is { Quantas: > 0 } t ? t.Guardado.ToString("C2", Br) : "—";
@@ -1516,7 +1516,7 @@ public sealed class MetasViewModel : ViewModelBase
           " · " + Plural.De(d.Quantas, "meta", "metas")
         : "";
 
-    private void AtualizarLote391()
+    private void AtualizarTotalDasMetas()
     {
         TotalDasMetas = BRABELIX.App.Services.NumerosDasTelas.Metas(
             Metas.Select(m => (m.Meta, m.Progresso, m.Alvo.Vigente)));

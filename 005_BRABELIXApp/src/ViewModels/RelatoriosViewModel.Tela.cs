@@ -53,7 +53,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
                 OnPropertyChanged(p);
             // The grid and evolution tabs load their data only when opened, not on every
             // Recarregar.
-            AoAbrirAba2B();
+            AoTrocarDeAba();
         }
     }
 
@@ -775,7 +775,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
             nameof(TemRessalvas), nameof(RessalvasResumoFmt), nameof(DasEmpresasFmt), nameof(TemDasEmpresas), nameof(PodeExportar),
             nameof(CausaSemValorFmt), nameof(TemCausaSemValor) })
             OnPropertyChanged(p);
-        NotificarLote391();
+        NotificarNumerosDoPeriodo();
     }
 
     private const string Oculto = "oculto";
@@ -850,7 +850,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
         ? "Relatórios gerenciais da empresa: sem DRE nem balanço contábil."
         : "Relatórios de pessoa física: sem DRE nem balanço contábil.";
 
-    private void NotificarLote391()
+    private void NotificarNumerosDoPeriodo()
     {
         foreach (var p in new[] { nameof(TemNumerosDoPeriodo), nameof(TotalGastoGrandeFmt), nameof(TotalGastoDetalhe),
             nameof(ResultadoGrandeFmt), nameof(ResultadoDetalhe), nameof(ResultadoClasse) })
@@ -920,7 +920,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
     public const string AbaEvolucao = "evolucao";
     public bool AbaGradeAtiva => _aba == AbaGrade;
     public bool AbaEvolucaoAtiva => _aba == AbaEvolucao;
-    private void AoAbrirAba2B()
+    private void AoTrocarDeAba()
     {
         OnPropertyChanged(nameof(AbaGradeAtiva));
         OnPropertyChanged(nameof(AbaEvolucaoAtiva));
@@ -983,7 +983,7 @@ public sealed class RelatoriosViewModel : ViewModelBase
             if (SetProperty(ref _esconderValores, value))
             {
                 MostrarSankey();
-                NotificarLote391();   // o cartão do gasto no modo discreto
+                NotificarNumerosDoPeriodo();   // o cartão do gasto no modo discreto
             }
         }
     }
