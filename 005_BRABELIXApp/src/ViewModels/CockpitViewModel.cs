@@ -731,7 +731,7 @@ public sealed class CockpitViewModel : ViewModelBase
         // stays selected.
         if (Empresas.Count == 0) AbaEmpresas = false;
         RecarregarEmpresasDoPainel(empresas);
-        RecarregarLote399(painel);
+        RecarregarControleDoMes(painel);
         OnPropertyChanged(nameof(RelatoriosDasEmpresasNoInicio));
         foreach (var p in new[] { nameof(MesTitulo), nameof(MesEntradasFmt), nameof(MesSaidasFmt), nameof(MesResultadoFmt),
             nameof(MesNegativo), nameof(MesPositivo), nameof(InvestidoFmt), nameof(SemMetas), nameof(MetasResumoFmt),
@@ -899,12 +899,12 @@ public sealed class CockpitViewModel : ViewModelBase
 
     // ══════════ O CONTROLE DO MÊS, O COMPARATIVO E O NOVO LANÇAMENTO
     private static readonly CultureInfo BrEmpresas = new("pt-BR");
-    private static string Moeda399(decimal v) => v.ToString("C2", BrEmpresas);
+    private static string MoedaDoMes(decimal v) => v.ToString("C2", BrEmpresas);
 
     private ControleDoMes? _controle;
     private ComparativoDoMes? _comparativo;
 
-    private void RecarregarLote399(PainelDoCockpit painel)
+    private void RecarregarControleDoMes(PainelDoCockpit painel)
     {
         try { _controle = new ControleDoMesService(_conn).DoMes(HojeIso()); }
         catch (SqliteException) { _controle = null; }
@@ -934,10 +934,10 @@ public sealed class CockpitViewModel : ViewModelBase
     public double RendaGastaFracao => _controle?.PercentualDaRenda is { } pct ? (double)Math.Min(100m, pct) / 100d : 0d;
     public bool RendaPassou => _controle is { PassouDaRenda: true };
     public string RendaGastaLinha => _controle is { TemRenda: true } c
-        ? Moeda399(c.Despesa) + " de despesa para " + Moeda399(c.Renda) + " de renda, até hoje" + (c.PassouDaRenda ? ": passou da renda." : ".")
+        ? MoedaDoMes(c.Despesa) + " de despesa para " + MoedaDoMes(c.Renda) + " de renda, até hoje" + (c.PassouDaRenda ? ": passou da renda." : ".")
         : "Sem renda lançada neste mês até hoje: não há parte da renda para medir.";
     public string RendaGastaForaFmt => _controle is { TemRenda: true } c && c.ForaDoControle > 0
-        ? "Fora: imposto e o que não se orça, " + Moeda399(c.ForaDoControle) + "."
+        ? "Fora: imposto e o que não se orça, " + MoedaDoMes(c.ForaDoControle) + "."
         : "";
     public bool TemRendaGastaFora => RendaGastaForaFmt.Length > 0;
     public string RendaGastaNome => _controle is { TemRenda: true }
@@ -959,11 +959,11 @@ public sealed class CockpitViewModel : ViewModelBase
     /// </summary>
     public double InicioSemMarca => FracaoFixas + FracaoVariaveis;
     public bool TemSemMarca => _controle is { } c && c.SemMarca > 0;
-    public string FixasValorTxt => _controle?.Partes is { } p ? $"Fixas {Moeda399(_controle.Fixas)} ({p.Item1}%)" : "";
-    public string VariaveisValorTxt => _controle?.Partes is { } p ? $"Variáveis {Moeda399(_controle.Variaveis)} ({p.Item2}%)" : "";
-    public string SemMarcaValorTxt => _controle?.Partes is { } p ? $"Sem marca {Moeda399(_controle.SemMarca)} ({p.Item3}%)" : "";
+    public string FixasValorTxt => _controle?.Partes is { } p ? $"Fixas {MoedaDoMes(_controle.Fixas)} ({p.Item1}%)" : "";
+    public string VariaveisValorTxt => _controle?.Partes is { } p ? $"Variáveis {MoedaDoMes(_controle.Variaveis)} ({p.Item2}%)" : "";
+    public string SemMarcaValorTxt => _controle?.Partes is { } p ? $"Sem marca {MoedaDoMes(_controle.SemMarca)} ({p.Item3}%)" : "";
     public string FixasLinha => _controle is { TemDespesa: true } c
-        ? "Fixas " + Moeda399(c.Fixas) + " · variáveis " + Moeda399(c.Variaveis) + (c.SemMarca > 0 ? " · sem marca " + Moeda399(c.SemMarca) : "")
+        ? "Fixas " + MoedaDoMes(c.Fixas) + " · variáveis " + MoedaDoMes(c.Variaveis) + (c.SemMarca > 0 ? " · sem marca " + MoedaDoMes(c.SemMarca) : "")
         : "Nenhuma despesa lançada neste mês até hoje.";
     public string FixasNome => _controle?.Partes is { } p
         ? $"Fixas e variáveis: {p.Item1}% fixas, {p.Item2}% variáveis" + (p.Item3 > 0 || TemSemMarca ? $", {p.Item3}% sem marca" : "") + ". " + FixasLinha
@@ -991,7 +991,7 @@ public sealed class CockpitViewModel : ViewModelBase
     }
 
     public string ComparativoLinha => _comparativo is { } a
-        ? $"com {a.Grupo}: {Moeda399(a.Atual)} {Janela(a.DeAtual, a.AteAtual)} contra {Moeda399(a.Anterior)} {Janela(a.DeAnterior, a.AteAnterior)}"
+        ? $"com {a.Grupo}: {MoedaDoMes(a.Atual)} {Janela(a.DeAtual, a.AteAtual)} contra {MoedaDoMes(a.Anterior)} {Janela(a.DeAnterior, a.AteAnterior)}"
         : "";
     public string ComparativoNome
     {
@@ -1001,7 +1001,7 @@ public sealed class CockpitViewModel : ViewModelBase
             var frase = a.Percentual != 0
                 ? $"Gastou {a.Percentual.ToString("0", BrEmpresas)}% a {(a.Menos ? "menos" : "mais")} com {a.Grupo} que no mês passado"
                 : "Gastou quase o mesmo com " + a.Grupo + " que no mês passado";
-            return frase + $", nos mesmos dias: {Moeda399(a.Atual)} {Janela(a.DeAtual, a.AteAtual)} contra {Moeda399(a.Anterior)} {Janela(a.DeAnterior, a.AteAnterior)}.";
+            return frase + $", nos mesmos dias: {MoedaDoMes(a.Atual)} {Janela(a.DeAtual, a.AteAtual)} contra {MoedaDoMes(a.Anterior)} {Janela(a.DeAnterior, a.AteAnterior)}.";
         }
     }
 
