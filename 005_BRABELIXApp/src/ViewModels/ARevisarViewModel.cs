@@ -76,7 +76,7 @@ public sealed class ARevisarViewModel : ViewModelBase
     private bool? _dividendoNoLoteDisponivel;
     private bool? _jcpNoLoteDisponivel;
     private DividendoDoLancamento.EmpresaOpcao? _empresaDoLote;
-    private readonly Func<string, string?>? _navegarDoLote407;
+    private readonly Func<string, string?>? _navegar;
     private HashSet<long>? _comOperacaoDeCripto;
 
     private List<ItemARevisarVM> _todos = new();
@@ -92,7 +92,7 @@ public sealed class ARevisarViewModel : ViewModelBase
         _conn = conn;
         _repo = new ARevisarRepository(conn);
         _regras = new RegraDeCategoriaRepository(conn);
-        _navegarDoLote407 = navegar;
+        _navegar = navegar;
         ATratar = new ATratarViewModel(conn, navegar, hojeIso);
         ATratar.PropertyChanged += AoMudarATratar;
 
@@ -445,7 +445,7 @@ public sealed class ARevisarViewModel : ViewModelBase
 
         // The cached pairs and the crypto set must be refreshed before the rows are built, because
         // each row asks them during construction.
-        EsquecerLote407();
+        EsquecerParesECripto();
         _todos = _repo.Pendentes()
             .Select(l => new ItemARevisarVM(l, this, _categorias) { EmprestimoCadastrado = comEmprestimo.Contains(l.Id) })
             .ToList();
@@ -1030,7 +1030,7 @@ public sealed class ARevisarViewModel : ViewModelBase
     // ---- Operação de cripto que ficou faltando e par que se anula ------
 
     /// <summary>Esquece as sugestões de par e relê quais lançamentos já têm operação de cripto.</summary>
-    private void EsquecerLote407()
+    private void EsquecerParesECripto()
     {
         _parSugerido.Clear();
         try
@@ -1050,7 +1050,7 @@ public sealed class ARevisarViewModel : ViewModelBase
             || CorretagemDaCripto.EhCorretagemDeCripto(descricao))
             return false;
         // This covers a row asking before the first Recarregar has filled the set.
-        if (_comOperacaoDeCripto is null) EsquecerLote407();
+        if (_comOperacaoDeCripto is null) EsquecerParesECripto();
         return !_comOperacaoDeCripto!.Contains(lancamentoId);
     }
 
@@ -1073,13 +1073,13 @@ public sealed class ARevisarViewModel : ViewModelBase
         _cmdRegistrarCripto ??= new CommunityToolkit.Mvvm.Input.RelayCommand<ItemARevisarVM>(item =>
         {
             if (item is null || !item.PodeRegistrarOperacaoDeCripto) return;
-            if (_navegarDoLote407 is null)
+            if (_navegar is null)
             {
                 Voz = "Esta tela não tem navegador: abra Investimentos › Criptos e registre a operação.";
                 return;
             }
             // A non-null return from the navigator is an error message and is shown as it is.
-            var resultado = _navegarDoLote407(PseudoRota.CriptoDaLinha(item.Id));
+            var resultado = _navegar(PseudoRota.CriptoDaLinha(item.Id));
             Voz = resultado is null
                 ? $"Registrar a operação de «{item.Descricao}»: Investimentos › Criptos abriu com a data, o ativo e o valor da linha. Digite a quantidade e a custódia."
                 : resultado;
