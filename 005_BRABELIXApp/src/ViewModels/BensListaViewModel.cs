@@ -1026,7 +1026,7 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
     public bool PerguntaControladaNoExterior =>
         NoExteriorComCodigo && _codigoDaReceita.Grupo == "03";
 
-    private void AvisarCamposDoLote474b()
+    private void AvisarPerguntasDoCodigo()
     {
         foreach (var p in new[] { nameof(PerguntaAplicacaoNoExterior), nameof(PerguntaControladaNoExterior),
                                   nameof(PedeControlada), nameof(PedeJcp),
@@ -1039,7 +1039,7 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
     /// não precisam ser feitas) e a data do JCP precisa ser válida — nada meio
     /// gravado.
     /// </summary>
-    private string RecusaDoLote474b()
+    private string RecusaDasPerguntasDoCodigo()
     {
         // Refuses before anything is written, so a per-code item never goes in without this
         // answer.
@@ -1060,7 +1060,7 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
     /// controlada com o regime) ou, no 99.07, a ação, a data e o JCP a receber.
     /// Devolve o trecho que descreve o que foi gravado.
     /// </summary>
-    private string GravarOQueOLote474bPede(long itemId, decimal valorDoAno)
+    private string GravarRespostasDoCodigo(long itemId, decimal valorDoAno)
     {
         var repo = new BemPorCodigoRepository(_conn);
         // "bem" is recorded only for an explicit NO. A YES never reaches this point, because a YES
@@ -1309,7 +1309,7 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
                                   nameof(DicaDaDiscriminacao), nameof(PedeDocumento), nameof(RotuloDoDocumento),
                                   nameof(DicaDoDocumento), nameof(PaisFixo) })
             OnPropertyChanged(p);
-        AvisarCamposDoLote474b();
+        AvisarPerguntasDoCodigo();
     }
 
     /// <summary>Grava o código e o país no bem recém-criado, quando o código é
@@ -1461,7 +1461,7 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
             }
             string documento = null;
             // Checked before the document, so an unanswered question stops the save first.
-            var recusa = RecusaDoLote474b();
+            var recusa = RecusaDasPerguntasDoCodigo();
             if (recusa != null) { ResultadoBem = recusa; return; }
             if (PedeDocumento)
             {
@@ -1515,7 +1515,7 @@ public sealed class BensListaViewModel : ViewModelBase, IOfereceSelecao
                 bens.DefinirSituacao(item.Id, ano - 1, anteriorValido);
             // A situação do ano é sempre gravada; vazia vale zero.
             bens.DefinirSituacao(item.Id, ano, atual ?? 0m);
-            var extra = GravarOQueOLote474bPede(item.Id, atual ?? 0m);
+            var extra = GravarRespostasDoCodigo(item.Id, atual ?? 0m);
             ResultadoBem = $"«{discriminacao}» entrou no código {grupo.GrupoECodigo} ({grupo.Nome})"
                 + (PessoaDoBem is { } pc ? ", de " + pc.Nome : "")
                 + $": {(anterior ?? 0m).ToString("N2", BrPc)} em 31/12/{ano - 1} e {(atual ?? 0m).ToString("N2", BrPc)} em 31/12/{ano}. "
