@@ -129,49 +129,49 @@ namespace BRABELIX.Contracts
         ResultadoPrevidencia Apurar(CenarioPrevidencia c);
     }
 
-    // === M07 === (motor inédito; Bloco D)
+    // === M07 === (motor inédito)
     public interface IMotorCripto
     {
         ResultadoCripto Apurar(CenarioCripto c);
     }
 
-    // === M08 === (motor inédito; Bloco D)
+    // === M08 === (motor inédito)
     public interface IMotorCarne
     {
         ResultadoCarne Apurar(CenarioCarne c);
     }
 
-    // === M09 === (motor inédito; Bloco D)
+    // === M09 === (motor inédito)
     public interface IMotorDividendoPJ
     {
         ResultadoDividendoPJ Apurar(CenarioDividendoPJ c);
     }
 
-    // === M10 === (motor inédito; Bloco D)
+    // === M10 === (motor inédito)
     public interface IMotorTransferencia
     {
         ResultadoTransferencia Apurar(CenarioTransferencia c);
     }
 
-    // === M11 === (motor inédito; Bloco D)
+    // === M11 === (motor inédito)
     public interface IMotorReprocessamento
     {
         ResultadoReprocessamento Apurar(CenarioReprocessamento c);
     }
 
-    // === M12 === (motor inédito; Bloco D)
+    // === M12 === (motor inédito)
     public interface IMotorCadeiaPatrimonial
     {
         ResultadoCadeiaPatrimonial Apurar(CenarioCadeiaPatrimonial c);
     }
 
-    // === M13 === (motor inédito; Bloco D)
+    // === M13 === (motor inédito)
     public interface IMotorDarf
     {
         ResultadoDarf Apurar(CenarioDarf c);
     }
 
-    // === M14 === (motor inédito; Bloco D)
+    // === M14 === (motor inédito)
     public interface IMotorInfra
     {
         /// <summary>
