@@ -18,7 +18,7 @@ public static class ExteriorNaCarteira
     /// <param name="dataCotacao">
     /// A data em que a cotação é procurada, o fim do desenho quando há um.
     /// Omitida, é o próprio corte. O desenho pede esta data para que as duas
-    /// telas contem a mesma posição (issue #87); os relatórios do exterior a
+    /// telas contem a mesma posição; os relatórios do exterior a
     /// omitem, porque gravam o que valia até o corte, não o que vale hoje.
     /// </param>
     public static IReadOnlyList<LinhaExteriorCarteira> Linhas(
@@ -57,7 +57,7 @@ public static class ExteriorNaCarteira
             // instead of failing the whole list.
             decimal quantidade;
             // Os mesmos movimentos, dados em dólar: é o que diz quanto um
-            // fundo de BDRs se moveu, tirada a parte do câmbio (issue #88).
+            // fundo de BDRs se moveu, tirada a parte do câmbio.
             decimal? custoMoeda = null;
             string? falta = null;
             decimal? custo;
@@ -86,8 +86,8 @@ public static class ExteriorNaCarteira
                 {
                     // Cada dólar aplicado soma os reais em que caiu, e o saque
                     // tira os reais de um dólar que não existe mais: o custo em
-                    // dólar é o que sobra, sem mudar uma casa na hora da venda
-                    // (issue #88). É a mesma conta, parcela por parcela.
+                    // dólar é o que sobra, sem mudar uma casa na hora da venda.
+                    // É a mesma conta, parcela por parcela.
                     var emMoeda = eventos.PorAplicacao(app.Id)
                         .Where(e => e.Tipo is "aporte" or "alienacao"
                                     && string.CompareOrdinal(e.Data, corteIso) <= 0)
@@ -126,7 +126,7 @@ public static class ExteriorNaCarteira
             if (quantidade <= 0m && falta is null) continue;
 
             // 2. A cotação do papel: um preço NO DIA do corte, não o mais
-            //    recente do banco (issue #76). Se o corte é 2024 e a cotação
+            //    recente do banco. Se o corte é 2024 e a cotação
             //    de 2024 ainda não foi puxada, falta fica preenchido. Nunca se
             //    cobre o buraco com o preço de um ano à frente.
             var papel = posicao.CotacaoAte(ChaveDeCotacao.Eua(ticker),
@@ -176,7 +176,7 @@ public static class ExteriorNaCarteira
     /// "O patrimônio é um só; o dinheiro não sabe de onde veio."
     /// </summary>
     /// <remarks>
-    /// Portada do consolidado do Python (issue #39): o que não fecha sai em
+    /// Portada do consolidado do Python: o que não fecha sai em
     /// branco, não disfarçado.
     /// </remarks>
     public static (decimal Custo, decimal? Mercado, decimal? Resultado) Consolidado(
@@ -211,7 +211,7 @@ public static class ExteriorNaCarteira
         if (b3 is { Parcial: true })
             faltas.Add(Plural.De(b3.SemCotacao, "ativo da B3", "ativos da B3") + " sem cotação");
         // O que fica em branco não entra na soma, então titular o total com
-        // ele omitido é o mesmo erro do consolidado de antes da issue #39.
+        // ele omitido é o mesmo erro do consolidado antigo.
         if (ext.Linhas > 0 && ext.SemValor > 0)
             faltas.Add(Plural.De(ext.SemValor, "ativo do exterior", "ativos do exterior")
                        + " sem cotação ou sem PTAX");
@@ -240,7 +240,7 @@ public static class ExteriorNaCarteira
 /// <summary>O total de uma tela do exterior.</summary>
 /// <remarks>
 /// O custo, o mercado e o resultado somam em reais; quando todas as linhas
-/// estão na mesma moeda, o mercado e o resultado vêm também nela (issue #88).
+/// estão na mesma moeda, o mercado e o resultado vêm também nela.
 /// </remarks>
 /// <param name="SemCusto">Ativos com valor de mercado mas sem custo calculado (compra ainda não registrada).</param>
 /// <param name="ResultadoMoeda">Resultado na moeda das linhas, quando todas estão na mesma moeda.</param>

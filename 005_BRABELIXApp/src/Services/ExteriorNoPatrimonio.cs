@@ -9,7 +9,7 @@ using Microsoft.Data.Sqlite;
 namespace BRABELIX.App.Services;
 
 /// <summary>
-/// A asa do exterior na foto da carteira (issue #72): o papel estrangeiro que
+/// A asa do exterior na foto da carteira: o papel estrangeiro que
 /// era mostra de outra casa entra na conta como qualquer outra asa.
 /// </summary>
 /// <remarks>
@@ -49,7 +49,7 @@ public static class ExteriorNoPatrimonio
         SqliteConnection conn, string corteIso, string dataCotacao)
     {
         // Os eventos moram na aplicação, não na linha da posição: o dono da
-        // aplicação é quem assina cada posição (decisão 2 na issue #72).
+        // aplicação é quem assina cada posição.
         var dono = new AplicacaoExteriorRepository(conn).Listar()
             .ToDictionary(a => a.Id, a => a.PessoaId);
         // As regras do custo e da cotação moram em um lugar só, nas Linhas da
