@@ -12,7 +12,7 @@ using Microsoft.Data.Sqlite;
 namespace BRABELIX.App.ViewModels;
 
 /// <summary>Apuração do ganho de capital nas vendas de bens — IRPF guiado (PRD § 5.7).
-/// POR BEM (erro #65): a ficha oficial calcula um bem de cada vez, e o módulo antes
+/// POR BEM: a ficha oficial calcula um bem de cada vez, e o módulo antes
 /// somava todos os vendidos no mês e emitia UM DARF — o responsável pagaria tributo
 /// alheio. O relógio segue na <b>competência</b> do ganho (PRD § 5.12): a saída do bem
 /// e o DARF de ganho de capital vencem em D+30 (Lei 13.259/2016); o mês é o do
@@ -33,10 +33,10 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     /// («as respostas DESTE bem» — bem 03) ou da só escolhida na lista de antes.</summary>
     public string OrigemDasRespostasTxt { get; private set; } = "";
 
-    /// <summary>O valor reinvestido da gravada, formatado — mostra ao reabrir e regravar sem perder (erro #65, bem 03).</summary>
+    /// <summary>O valor reinvestido da gravada, formatado — mostra ao reabrir e regravar sem perder.</summary>
     public string ValorReinvestidoTxt { get; set; } = "";
 
-    // M21-B: bens vendidos no ano com motivo_saida fora de venda/doação mercado —
+    // Bens vendidos no ano com motivo_saida fora de venda/doação mercado —
     // fora da apuração absoluta de ganho de capital (IN SRF 599/2005).
     public IReadOnlyList<Bem> ForaDoGcap { get; private set; } = Array.Empty<Bem>();
 
@@ -98,7 +98,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     /// <summary>Entrada pelo relator de Imóveis (§ 5.12): "Apurar o ganho da venda" de
     /// uma alienação calcula o <b>bem de verdade</b> — vinda só com o cenário não dá
     /// para saber qual bem é, e chutar "o único" foi o defeito 4.7.
-    /// Guardas de leitura, fora de transação. #82: o pedido sai de
+    /// Guardas de leitura, fora de transação. O pedido sai de
     /// <see cref="RotaComCompetencia"/> uniforme em todas as telas.</summary>
     public ApuracaoGcapViewModel AbrirSobre(ItemSelecionado sobre)
     {
@@ -124,7 +124,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     }
     private BemVendidoVM? _selecionado;
 
-    /// <summary>As respostas SEPARADAS do cálculo (erro #88-B, defeito 8). Ligar/desligar
+    /// <summary>As respostas SEPARADAS do cálculo. Ligar/desligar
     /// uma pergunta recalcula o <b>ENUM S05</b> na hora e NOTIFICA tudo o que o visível
     /// depende (avisos, rótulo, origem) — sem recalcular <see cref="Atual"/> (o
     /// relatório continua pedindo «Apurar»).</summary>
@@ -295,13 +295,13 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
 
     public bool TemApuracao => Atual is not null;
 
-    // M21-B guard 3: sem imposto a pagar não há DARF — mas o GERAR DARF ficava
+    // Sem imposto a pagar não há DARF — mas o GERAR DARF ficava
     // visível e FALHAVA no clique («Não há imposto a pagar»). O botão some nesse
     // caso e o porquê aparece na tela — a venda ainda pode ser gravada
-    // (erro #65: a apuração é POR BEM, base de Bens e Direitos em qualquer ano).
+    // (a apuração é POR BEM, base de Bens e Direitos em qualquer ano).
     public bool TemImpostoAPagar => Atual is { Imposto: > 0 };
 
-    /// <summary>Why there is no DARF to generate — empty when there is an imposto to pay (M21-B guard 3).</summary>
+    /// <summary>Why there is no DARF to generate — empty when there is an imposto to pay.</summary>
     public string MotivoSemDarf => Atual is { Imposto: <= 0 }
         ? "Sem imposto a pagar nesta venda: não há DARF a preparar. «Gravar apuração» guarda o resultado."
         : "";
@@ -368,7 +368,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     public string ImpostoFmt => Atual is null ? "—" : Atual.Imposto.ToString("N2", Br);
     public string SituacaoTxt => Atual is null ? "" : Atual.Isento ? "isento" : "tributável";
 
-    // As regras VIVEM em FichaDeApuracao.cs (M21-B): cartão e lista compartilham —
+    // As regras VIVEM em FichaDeApuracao.cs: cartão e lista compartilham —
     // «DARF: R$ 0,00» e sem «Recolher DARF» para quem não deve.
     private bool DevidoNoMes => Atual is { Imposto: > 0 } a && !FichaDeApuracao.AbaixoDoMinimo(a.Imposto);
 
@@ -390,7 +390,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
             // exit month, and an exit date shorter than ten characters, or unreadable, shows none.
             if (DevidoNoMes && darf?.Status is "pago" or "pago_parcial")
                 return FichaDeApuracao.PagoEm(darf, Atual!.Imposto);
-            // Destino DO BEM (erro #65): D+30/pagamento tardio leem a venda.
+            // Destino DO BEM: D+30/pagamento tardio leem a venda.
             if (!DevidoNoMes || Atual!.Bem.DataSaida is not { Length: >= 10 } ds
                 || !DateTime.TryParse(ds, CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out var saida)) return "";
@@ -438,7 +438,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     public string ResultadoGravar { get => _resultadoGravar; set => SetProperty(ref _resultadoGravar, value); }
     public bool TemResultadoGravar => ResultadoGravar.Length > 0;
 
-    /// <summary>A competência do ganho da venda escolhida (pós-erro #65): o ano e o mês em que o bem SAIU — o DARF de ganho de capital vence em D+30 (PRD § 5.12). Sem data de saída não há competência a usar.</summary>
+    /// <summary>A competência do ganho da venda escolhida: o ano e o mês em que o bem SAIU — o DARF de ganho de capital vence em D+30 (PRD § 5.12). Sem data de saída não há competência a usar.</summary>
     private (int ano, int mes, string iso) CompetenciaDaVenda()
     {
         // This throws when nothing is calculated, and DateTime.Parse throws when the exit date is
@@ -458,7 +458,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         });
     private CommunityToolkit.Mvvm.Input.RelayCommand? _cmdGravarCommand;
 
-    /// <summary>DARF de ganho de capital gerado POR BEM, na competência da saída. O botão some sem imposto a pagar (M21-B guard 3).</summary>
+    /// <summary>DARF de ganho de capital gerado POR BEM, na competência da saída. O botão some sem imposto a pagar.</summary>
     public CommunityToolkit.Mvvm.Input.RelayCommand GerarDarfCommand => _cmdGerarDarfCommand ??= ComandoDeUmClique.Criar(() =>
         {
             // A blocked action shows its reason in the result area and does nothing else.
@@ -476,7 +476,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         });
     private CommunityToolkit.Mvvm.Input.RelayCommand? _cmdGerarDarfCommand;
 
-    /// <summary>O navegador do host para ir a Impostos › DARFs com o elo da competência (#57 — o rótulo calava o ACESSO DIRETO; nº 11.1H/11.1J). Nulo nos testes e em telas avulsas.</summary>
+    /// <summary>O navegador do host para ir a Impostos › DARFs com o elo da competência (o rótulo calava o ACESSO DIRETO). Nulo nos testes e em telas avulsas.</summary>
     public Func<string, string?>? Navegar { get; set; }
 
     /// <summary>O DARF preparado pelo clique que o lote abaixo consome.</summary>
@@ -507,12 +507,12 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         });
     private CommunityToolkit.Mvvm.Input.RelayCommand? _cmdGravarEPrepararDarf;
 
-    /// <summary>Lote já preenchido com este DARF (§ 5.6/§ 5.9): abre a tela na aba «Pagar e conciliar» pronta. O navegador do host bifurca no Enter, no clique e no «Abrir em nova janela» — um pedido que troca o assunto da que ESTÁ aberta bifurca (#95); o estouro paga na VM já pronta, §5.5 #1 (#99).</summary>
+    /// <summary>Lote já preenchido com este DARF (§ 5.6/§ 5.9): abre a tela na aba «Pagar e conciliar» pronta. O navegador do host bifurca no Enter, no clique e no «Abrir em nova janela» — um pedido que troca o assunto da que ESTÁ aberta bifurca; o estouro paga na VM já pronta, §5.5 #1.</summary>
     public CommunityToolkit.Mvvm.Input.RelayCommand PagarEsteDarfCommand => _cmdPagarEsteDarf ??= new(() =>
         {
             // There is nothing to pay until a DARF has been prepared on this screen.
             if (DarfParaPagar is not { } d) return;
-            // O pedido TRAZ a competência do DARF (#57). O honesto é o CONJUNTO: tela aberta, assunto amarrado (#93), estouro pago na VM já pronta (#99) — o elo caía invisível nesse caminho.
+            // O pedido TRAZ a competência do DARF. O honesto é o CONJUNTO: tela aberta, assunto amarrado, estouro pago na VM já pronta — o elo caía invisível nesse caminho.
             var aviso = Navegar is null ? "Esta tela não tem navegador." : Navegar(RotaComCompetencia.DoDarf(d));
             if (aviso is not null) { ResultadoGravar = "A tela de DARFs não abriu: " + aviso; OnPropertyChanged(nameof(ResultadoGravar)); OnPropertyChanged(nameof(TemResultadoGravar)); }
         });
@@ -524,7 +524,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
     private string FraseDaGravada(Apuracao a) => $"Apuração de «{Atual?.Bem.Descricao}» ({a.CompetenciaMes:D2}/{a.CompetenciaAno}) GRAVADA — por bem, como manda a ficha.";
 
     /// <summary>O DARF da PRÓPRIA venda (§ 5.12/Lei 13.259/2016).
-    /// <b>Um DARF por BEM</b> (erro #65): a chave é o bem — uma venda de R$ 3.000
+    /// <b>Um DARF por BEM</b>: a chave é o bem — uma venda de R$ 3.000
     /// que o mês somou a uma de R$ 40.000 levava o imposto da outra na guia; e
     /// duas vendas imunes por não passarem de R$ 35.000 somadas emitiam DARF de R$ 0,00.
     /// Recibo da gravada: o DARF nasce no CONTRIBUINTE da gravada e é achado pelo bem e
@@ -546,7 +546,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         return GravadaDoBem(Atual.Bem);
     }
 
-    /// <summary>Casamento de leitura do clique — erro #68: o asset pode ter mudado de saída/operação (ainda não gravado) e a gravada velha não casa por <c>bem_id</c>+<c>CompetenciaMes</c> (os dois escolhidos no save); o anterior varria só o ano da saída e pulava a gravada velha do mês anterior. Agora casa por <c>bem_id</c> em 3 anos.</summary>
+    /// <summary>Casamento de leitura do clique: o asset pode ter mudado de saída/operação (ainda não gravado) e a gravada velha não casa por <c>bem_id</c>+<c>CompetenciaMes</c> (os dois escolhidos no save); o anterior varria só o ano da saída e pulava a gravada velha do mês anterior. Agora casa por <c>bem_id</c> em 3 anos.</summary>
     private Apuracao? GravadaDoBem(Bem bem)
     {
         // The lookup needs a year-first exit date, at least four digits long. Without one there is
@@ -578,7 +578,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         catch (Exception) { return null; }
     }
 
-    /// <summary>O que difere entre a gravada e o cálculo de agora (erro #65 piora a
+    /// <summary>O que difere entre a gravada e o cálculo de agora (a apuração por bem piora a
     /// seco: «Gravar» caía no existe-e-não-faz-nada e o relatório ficava MENTINDO).
     /// A coluna é <c>ganho_capital.computado_json</c> — não <c>bem.computado_json</c>
     /// (nº 9.9M do cenário).</summary>
@@ -682,7 +682,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         });
     private CommunityToolkit.Mvvm.Input.RelayCommand? _cmdApagarGravadaCommand;
 
-    /// <summary>Grava ESTE bem no ganho_capital da competência da venda (ano + mês) — a competência segue a venda. **POR BEM** (erro #65): uma gravada do MESMO bem bloqueia; uma do mês de OUTRO bem não impede a gravação. Uma linha do desenho ANTIGO (por mês, sem bem) no mesmo mês bloqueia.</summary>
+    /// <summary>Grava ESTE bem no ganho_capital da competência da venda (ano + mês) — a competência segue a venda. **POR BEM**: uma gravada do MESMO bem bloqueia; uma do mês de OUTRO bem não impede a gravação. Uma linha do desenho ANTIGO (por mês, sem bem) no mesmo mês bloqueia.</summary>
     public Apuracao Gravar()
     {
         ExigirEscrita();
@@ -693,7 +693,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         var doMes = _apuracoes.DoAno(ano).Where(x => x.Motor == "gcap" && x.CompetenciaMes == mes).ToList();
         if (doMes.Any(x => x.BemId == venda.Bem.Id))
             throw new InvalidOperationException($"A venda de «{venda.Bem.Descricao}» já está GRAVADA ({mes:D2}/{ano}) — nada foi duplicado.");
-        // Erro #65: linha legada do desenho por MÊS (sem bem) no mesmo mês faz gravar recuar —
+        // Linha legada do desenho por MÊS (sem bem) no mesmo mês faz gravar recuar —
         // gravar por bem em cima dela daria o retrato em dobro. Uma decisão humana separa.
         if (doMes.Any(x => x.BemId is null))
             throw new InvalidOperationException($"Há uma apuração de ganho de capital de {mes:D2}/{ano} gravada pelo desenho ANTIGO (por mês, " +
@@ -701,7 +701,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         // A new calculation is stamped with the asset's current owner, not PessoaDaVenda, since no
         // saved calculation of this asset exists in this month.
         return _apuracoes.Criar("gcap", ano, mes, ApuracaoGcapService.ComputadoJson(venda, RespostasDaApurada()),
-            declaracaoId: null, bemId: venda.Bem.Id, pessoaId: venda.Bem.PessoaId); // o DESTINO do bem (M21-B); erro #66
+            declaracaoId: null, bemId: venda.Bem.Id, pessoaId: venda.Bem.PessoaId); // o DESTINO do bem
     }
 
     /// <summary>As respostas que o cálculo usou. A cartela manda; se as respostas
@@ -718,7 +718,7 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
             : PerguntasDaIsencaoGcap.RespostasDe(calculadaPelaCartela);
     }
 
-    /// <summary>O DARF de ganho de capital de ESTE bem, na competência da venda. **POR BEM** (erro #65): uma pessoa com duas vendas no mês tem DOIS DARFs — a unicidade (ano,mes,pessoa,bem) do GeradorDeDarf os separa, e preparar de novo reconcilia o do bem em vez de criar um segundo.</summary>
+    /// <summary>O DARF de ganho de capital de ESTE bem, na competência da venda. **POR BEM**: uma pessoa com duas vendas no mês tem DOIS DARFs — a unicidade (ano,mes,pessoa,bem) do GeradorDeDarf os separa, e preparar de novo reconcilia o do bem em vez de criar um segundo.</summary>
     public Darf GerarDarf()
     {
         ExigirEscrita();
@@ -726,6 +726,6 @@ public sealed class ApuracaoGcapViewModel : ViewModelBase
         var (ano, mes, _) = CompetenciaDaVenda();
         // Base e imposto = os do cálculo; o contribuinte é o da venda.
         return _gerador.Gerar(M13Codigo.gcap_4600, ano, mes, venda.Imposto, PessoaDaVenda(venda.Bem), venda.Imposto, 0m,
-            venda.Bem.Id); // o DARF de um clique amarra no bem; erro #65 (mem. nº 6.32.7)
+            venda.Bem.Id); // o DARF de um clique amarra no bem
     }
 }
