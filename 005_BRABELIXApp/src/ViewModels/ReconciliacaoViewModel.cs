@@ -20,7 +20,7 @@ namespace BRABELIX.App.ViewModels;
 ///   — a diferença cai a cada marcada e fica em ZERO quando o extrato está
 ///     todo coberto;
 ///   — lançamento em aberto que o extrato NÃO mostra é ACERTO LANÇADO — nunca
-///     apagado (ADR 0016).
+///     apagado.
 /// </summary>
 public sealed partial class ReconciliacaoViewModel : ViewModelBase
 {
@@ -82,7 +82,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
             AoComecarInclusao = () => { if (ContaEscolhida is { } c) _editores.IncluirPelaTela(c.Id); },
         };
 
-        // O MESMO fluxo da TelaConta (B-65): a conferência é recarregada
+        // O MESMO fluxo da TelaConta: a conferência é recarregada
         // quando um detalhe termina.
         _editores = new EditoresPorConta(
             conn,
@@ -107,7 +107,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
     /// <summary>O tronco do extrato, com o botão por linha no lugar fácil.</summary>
     public TroncoDoExtratoVM Tronco { get; }
 
-    /// <summary>O tronco conta os detalhes abertos na guarda (ADR 0014).</summary>
+    /// <summary>O tronco conta os detalhes abertos na guarda.</summary>
     protected override IEnumerable<ViewModelBase> FilhosDaGuarda => new ViewModelBase[] { Tronco };
 
     private readonly EditoresPorConta _editores;
@@ -142,7 +142,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
     /// <summary>
     /// "Marcar como vistos no extrato": grava como conciliada cada linha
     /// marcada e confere DE VOLTA — a diferença desenhada antes da escrita era
-    /// a promessa, e a leitura depois é a prova (B-54).
+    /// a promessa, e a leitura depois é a prova.
     /// </summary>
     public RelayCommand MarcarCommand { get; }
 
@@ -162,7 +162,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
 
     /// <summary>
     /// O saldo que a INSTITUIÇÃO informou para ESTA conta, quando
-    /// sincronizado (ADR 0018). Não inventa nada: a conta conectada pelo
+    /// sincronizado. Não inventa nada: a conta conectada pelo
     /// Pluggy informa o saldo na API dela, e ele chega com data.
     /// </summary>
     private SaldoInformadoPelaInstituicao? SaldoDaInstituicao =>
@@ -172,7 +172,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
     public bool TemSaldoDaInstituicao => SaldoDaInstituicao is not null;
 
     /// <summary>
-    /// O saldo informado, na linguagem da tela (B-99): quanto, quando e com
+    /// O saldo informado, na linguagem da tela: quanto, quando e com
     /// que fonte — o valor sai na moeda da conta aberta.
     /// </summary>
     public string SaldoDaInstituicaoTxt
@@ -219,8 +219,8 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
     ///
     /// Esta tela já MOSTRAVA a moeda ("Saldo do extrato, em USD"), mas o
     /// SaldoDoAppFmt, a Diferença, as linhas da conferência e as dos problemas
-    /// de dados saíam todos em R$ (B-86): cada número afirmado sozinho em uma
-    /// tela que não prova somas. A mesma causa do B-83, na própria casa.
+    /// de dados saíam todos em R$: cada número afirmado sozinho em uma
+    /// tela que não prova somas.
     /// </summary>
     private string Fmt(decimal v) => DinheiroDaConta.NaMoeda(v, ContaEscolhida?.Moeda);
 
@@ -247,11 +247,11 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
     private bool DiferencaZerada => Falta is { } d && Math.Abs(d) < 0.005m;
 
     // O botão não sai de cena quando fica impedido: some do lugar e deixa
-    // um buraco visível no rodapé (B-36). Habilitado-e-desenhado, como o
+    // um buraco visível no rodapé. Habilitado-e-desenhado, como o
     // Conferir/Marcar aqui (src/BRABELIX.App/AGENTS.md, «um comando».)
     public bool PodeConcluir => PodeEscreverAgora && DiferencaZerada;
 
-    /// <summary>Sem só o porquê (B-36/caso 3): o usuário vê a FALTA — quanto ele
+    /// <summary>Sem só o porquê: o usuário vê a FALTA — quanto ele
     /// ainda precisa marcar para a diferença chegar a zero.</summary>
     public string RotuloDoConcluir =>
         DiferencaZerada || Falta is not { } d
@@ -276,7 +276,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
         {
             try
             {
-                ExigirEscrita(); // o botão andou para cá (ADR 0020)
+                ExigirEscrita(); // o botão andou para cá
                 if (_c is not null && _c.SaldoInformado is not null)
                     new PreferenciaRepository(_conn).Definir(ChaveDaUltima,
                         _c.Ate + "|" + _c.SaldoInformado.Value.ToString(CultureInfo.InvariantCulture));
@@ -301,7 +301,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
         : "Registrar a diferença como acerto: " + Fmt(d) + " em " + DataDoDominio.ParaTela(_c.Ate);
 
     /// <summary>
-    /// O acerto NOMEIA o motivo de não estar liberado (ADR 0020).
+    /// O acerto NOMEIA o motivo de não estar liberado.
     /// </summary>
     public string MotivoDoAcertar
     {
@@ -335,7 +335,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
 
         try
         {
-            ExigirEscrita(); // o botão andou para cá (ADR 0020)
+            ExigirEscrita(); // o botão andou para cá
             var depois = new ConciliacaoDoOpenFinance(_conn).AcertarComAprovacao(
                 conta.Id, informado, _c.Ate, LeituraDoSaldoDoCartao.NaoInformada);
             // The screen is reloaded after the adjustment so that Diferença reflects the newly
@@ -349,7 +349,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
     }
 
     // ---------------------------------------------------------------------
-    // O estado da tela da conta sai com ela (B-17): antes, as marcações e a
+    // O estado da tela da conta sai com ela: antes, as marcações e a
     // confirmação da conferência ficavam no ambiente em nomes por tela
     // ("conferencia.vistas"). Trocar de conta e voltar para a mesma trazia as
     // marcações da outra — decisão sobre dinheiro na chave errada.
@@ -423,7 +423,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
     }
 
     /// <summary>O leigo tem de VER o que acabou de acontecer — incluindo o que
-    /// NÃO ligou (B-35/B-37). Acento já neste texto (B-42).</summary>
+    /// NÃO ligou. Acento já neste texto.</summary>
     public string OQueFoiConferido
     {
         get
@@ -449,7 +449,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
         }
     }
 
-    /// <summary>Torta FORA do saldo vira erro visível (ADR 0015, B-22).</summary>
+    /// <summary>Torta FORA do saldo vira erro visível.</summary>
     public string AvisoDasTortas
     {
         get
@@ -468,7 +468,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
 
     public bool TemConferencia => _c is not null;
 
-    /// <summary>Autoguardado (B-17): a data de referência e o saldo do extrato
+    /// <summary>Autoguardado: a data de referência e o saldo do extrato
     /// digitado voltam quando a tela da conta é reaberta.</summary>
     protected override void PersistirFormulario()
     {
@@ -543,7 +543,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
         try
         {
             // Sem esta guarda, o botão grava o que a própria tela avisa que
-            // não pode gravar (ADR 0020).
+            // não pode gravar.
             ExigirEscrita();
             var ids = Abertas.Where(a => a.Vista).Select(a => a.Id).ToList();
             // The write permission is demanded before checking whether anything is ticked, so a
@@ -573,7 +573,7 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
             catch (SqliteException) { }
             OnPropertyChanged(nameof(UltimaConferenciaTxt));
             // N marcadas [mas] reler falhou — avisa na mesma tela em vez de só zerar
-            // o painel (B-20). A mensagem guarda o que passou.
+            // o painel. A mensagem guarda o que passou.
             var madeConc = Plural.De(n, "linha marcada", "linhas marcadas") + " como vistas no extrato. "
                          + "Isto NÃO quer dizer que elas estão corretas — quer dizer que você as encontrou lá.";
             Resultado = Resultado is null
@@ -584,12 +584,12 @@ public sealed partial class ReconciliacaoViewModel : ViewModelBase
         catch (Exception e) { Resultado = e.Message.Split(" (Parameter", StringSplitOptions.None)[0]; }
     }
 
-    // --- Ação nas abertas: visto no extrato (B-47 [W3]) ----------
+    // --- Ação nas abertas: visto no extrato ----------------------
 
     private static readonly CultureInfo Br = new("pt-BR");
 
     /// <summary>
-    /// O "Visto no extrato" do TRONCO marca/desmarca a linha (B-54). A
+    /// O "Visto no extrato" do TRONCO marca/desmarca a linha. A
     /// marcação guarda todas as linhas abertas marcadas na MESMA preferência
     /// (ChaveDasMarcas); por isso o alternar é sobre o que está na tela, e
     /// todo alternar regrava a preferência inteira.
