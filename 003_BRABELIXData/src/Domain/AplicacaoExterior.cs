@@ -2,7 +2,7 @@ namespace BRABELIX.Data.Domain;
 
 /// <summary>
 /// Instrumentos/veículos estrangeiros passíveis de estarem no estoque do formulário oficial do ano
-/// BENS E DIREITOS (fecho B-10 §11 / E-7b §9-11). Fora do espelho derivado ⇒ fora do conjunto auditado por
+/// BENS E DIREITOS. Fora do espelho derivado ⇒ fora do conjunto auditado por
 /// CNPJ faltante; a própria linha do estoque é o aviso. Tabela MUTÁVEL local: fora de
 /// <c>EspelhoBase::ApagarDerivados</c> e do extrator/rebuild/gatilhos.
 /// </summary>

@@ -84,7 +84,7 @@ public sealed class FuturoRepository : RepositorioBase
 
     /// <summary>
     /// Garante o contrato; se já existe e o multiplicador mudou, atualiza
-    /// (B-002: o efetivo governa). Devolve o contrato e se o multiplicador
+    /// (o efetivo governa). Devolve o contrato e se o multiplicador
     /// divergiu do informado na operação.
     /// </summary>
     public (FuturoContrato Contrato, bool MultiplicadorDivergente) GarantirContrato(FuturoContrato c, SqliteTransaction? tx = null) =>

@@ -77,7 +77,7 @@ public sealed class OperacaoRepository : RepositorioBase
     /// conta sem pessoa). É o que o refresh registra no provenance do ativo (viva 3,
     /// o elo que falta no agregado do ativo entre um Estado Global que muda e a
     /// posição que ele produziu). Uma contagem: a escala é fixa no número de
-    /// operações sem dono, não no extrato (P#5). Com a leitura em regime
+    /// operações sem dono, não no extrato. Com a leitura em regime
     /// de cadeia, vê a cadeia do snapshot, não o lance de um boxe em andamento.
     /// <para>
     /// Quando o <c>refresh</c> a chama para a foto sem rateio, a cadeia aí é a
@@ -153,8 +153,8 @@ public sealed class ProventoRepository : RepositorioBase
     });
 
     /// <summary>Atualiza os campos editáveis de um provento. Reclassificar
-    /// (Rendimento ↔ Provento) muda <c>classificacao</c>; o <c>tipo</c> (jan/2026,
-    /// P#11) segue a classificação e é regravado junto, para que nunca absorvam o IR.</summary>
+    /// (Rendimento ↔ Provento) muda <c>classificacao</c>; o <c>tipo</c> (jan/2026)
+    /// segue a classificação e é regravado junto, para que nunca absorvam o IR.</summary>
     public void Atualizar(Provento p) => Timing.Run("Provento.Atualizar",
         () => Conn.Execute("UPDATE provento SET tipo=@Tipo, data=@Data, valor_bruto=@ValorBruto, irrf_informado=@IrrfInformado, classificacao=@Classificacao WHERE id=@Id",
             new { p.Tipo, p.Data, p.ValorBruto, p.IrrfInformado, p.Classificacao, p.Id }));

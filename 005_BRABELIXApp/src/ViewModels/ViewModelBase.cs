@@ -97,7 +97,7 @@ public abstract class ViewModelBase : ObservableObject
 public sealed class EscritaBloqueadaException(string mensagem) : InvalidOperationException(mensagem);
 
 /// <summary>
-/// O formulário que uma tela guarda ao sair e recebe ao voltar (B-17). Fica na memória do processo,
+/// O formulário que uma tela guarda ao sair e recebe ao voltar. Fica na memória do processo,
 /// um por tipo de tela.
 /// </summary>
 public sealed class ArmazemDeFormulario(string tela)
