@@ -4,7 +4,7 @@ using BRABELIX.Data.Domain;
 
 namespace BRABELIX.Data.Repositories;
 
-/// <summary>Persistência de snapshots de apuração por motores (ADR-0003/0012).</summary>
+/// <summary>Persistência de snapshots de apuração por motores.</summary>
 public sealed class ApuracaoRepository : RepositorioBase
 {
     public ApuracaoRepository(Microsoft.Data.Sqlite.SqliteConnection conn,
@@ -16,9 +16,9 @@ public sealed class ApuracaoRepository : RepositorioBase
         "declarado_em AS DeclaradoEm, criado_em AS CriadoEm, declaracao_id AS DeclaracaoId, pessoa_id AS PessoaId, bem_id AS BemId";
 
     /// <summary>Snapshot novo começa sem declarado_* — a casca decide
-    /// quando promover computado→declarado (ADR-0012 §2.1).
+    /// quando promover computado→declarado.
     /// <paramref name="bemId"/> é coluna de terreno do motor de imóveis
-    /// (ADR-0061) — omissão preserva a chamada de IRPF.</summary>
+    /// — omissão preserva a chamada de IRPF.</summary>
     public Apuracao Criar(string motor, int ano, int? mes, string computadoJson, long? declaracaoId, long? pessoaId, long? bemId = null)
         => Timing.Run("Apuracao.Criar", () =>
         {
@@ -50,7 +50,7 @@ public sealed class ApuracaoRepository : RepositorioBase
             "FROM apuracao WHERE id=@id", new { id }));
 
     /// <summary>Vincula (ou desvincula, com <c>null</c>) a apuração a uma
-    /// declaração (ADR-0055): a âncora passa da chave <c>(motor, ano)</c>
+    /// declaração: a âncora passa da chave <c>(motor, ano)</c>
     /// para o id da declaração.</summary>
     public void LigarADeclaracao(long apuracaoId, long? declaracaoId) => Timing.Run("Apuracao.LigarADeclaracao",
         () => Conn.Execute("UPDATE apuracao SET declaracao_id=@declaracaoId WHERE id=@apuracaoId",
@@ -76,19 +76,19 @@ public sealed class ApuracaoRepository : RepositorioBase
             new { ano }).AsList());
 
     /// <summary>Atualiza o computado (recompute ao corrigir o lançamento que
-    /// alimenta a apuração, ADR-0040) — nunca toca em declarado_* (imutável,
+    /// alimenta a apuração) — nunca toca em declarado_* (imutável,
     /// §28.1); aqui só persiste o novo computado.</summary>
     public void Recompute(long id, string novoComputadoJson) => Timing.Run("Apuracao.Recompute", () =>
         Conn.Execute("UPDATE apuracao SET computado_json=@novoComputadoJson, computado_em=@agora WHERE id=@id",
             new { id, novoComputadoJson, agora = Agora() }));
 
     /// <summary>Vincula (ou desvincula, com <c>null</c>) a pessoa originada —
-    /// prestador do recibo (motor #6, ADR-0069). Coluna aditiva, segue ADR-0055
-    /// e o padrão de declaracao_id — nunca muda os valores do computado.</summary>
+    /// prestador do recibo (motor #6). Coluna aditiva, segue
+    /// o padrão de declaracao_id — nunca muda os valores do computado.</summary>
     public int DefinirPessoa(long id, long? pessoaId) => Timing.Run("Apuracao.DefinirPessoa",
         () => Conn.Execute("UPDATE apuracao SET pessoa_id=@pessoaId WHERE id=@id", new { id, pessoaId }));
 
-    /// <summary>Estorno (correção dos lançamentos, ADR-0040): apaga a
+    /// <summary>Estorno (correção dos lançamentos): apaga a
     /// apuração enquanto ela não foi declarada — com <c>declarado_json</c>
     /// preenchido (§28.1) nada é apagado. Devolve as linhas removidas:
     /// 0 = nada apagável (ou inexistente).</summary>
@@ -117,7 +117,7 @@ public sealed class ApuracaoRepository : RepositorioBase
 
     /// <summary>
     /// Sempre lança <see cref="DeclaradoImutavelException"/> — mantida por
-    /// compatibilidade de API (ADR-0042 §8.3): o declarado não é
+    /// compatibilidade de API: o declarado não é
     /// sobrescrito.
     /// </summary>
     public void AtualizarDeclarado(long id, string json) => Timing.Run("Apuracao.AtualizarDeclarado", () =>

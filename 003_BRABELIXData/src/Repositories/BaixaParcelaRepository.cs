@@ -4,7 +4,7 @@ using Dapper;
 namespace BRABELIX.Data.Repositories;
 
 /// <summary>
-/// Baixa atômica de uma parcela de financiamento paga (ADR-0032/0037):
+/// Baixa atômica de uma parcela de financiamento paga:
 /// marca a parcela como paga e — quando aplicável — grava os componentes
 /// (amortização/juros) no custo do bem, tudo numa única transação. É a
 /// operação que o repositório genérico de domínio (<see cref="ParcelaRepository"/>)
@@ -16,8 +16,8 @@ public sealed class BaixaParcelaRepository : RepositorioBase
         Infra.TimedExecutor? timing = null) : base(conn, timing) { }
 
     /// <summary>Baixa a parcela paga. Havendo bem, grava no custo dele um
-    /// componente (amortização/juros) para cada valor diferente de zero
-    /// (ADR-0036/0037). <paramref name="txExterna"/> permite
+    /// componente (amortização/juros) para cada valor diferente de zero.
+    /// <paramref name="txExterna"/> permite
     /// compor a baixa ao sincronizar (o contrato inteiro vai numa transação só).</summary>
     public void Baixar(long parcelaId, long? bemId, long? contratoId, long? lancamentoId,
         string dataPagamento, IReadOnlyList<(string Tipo, decimal Valor)> componentes,

@@ -4,7 +4,7 @@ using BRABELIX.Data.Domain;
 
 namespace BRABELIX.Data.Repositories;
 
-/// <summary>CRUD do cadastro do contrato de um financiamento (ADR-0029).</summary>
+/// <summary>CRUD do cadastro do contrato de um financiamento.</summary>
 public sealed class ContratoFinanciamentoRepository : RepositorioBase
 {
     public ContratoFinanciamentoRepository(Microsoft.Data.Sqlite.SqliteConnection conn,
@@ -75,7 +75,7 @@ public sealed class ContratoFinanciamentoRepository : RepositorioBase
             $"SELECT {Cols} FROM contrato_financiamento ORDER BY id").AsList());
 
     /// <summary>
-    /// Marca o contrato como encerrado (inativo + histórico). ADR-0036:
+    /// Marca o contrato como encerrado (inativo + histórico):
     /// registra quando encerrou e o desconto de antecipação, preservados
     /// por <c>COALESCE</c> quando não informados (extratos antigos não
     /// fornecem).
@@ -88,25 +88,25 @@ public sealed class ContratoFinanciamentoRepository : RepositorioBase
             new { id, encerradoEm, desconto }, transaction: tx));
 
     /// <summary>Vincula (ou desvincula, com <c>null</c>) o credor do contrato
-    /// (ADR-0048: classificação por participação).</summary>
+    /// (classificação por participação).</summary>
     public int DefinirPessoa(long id, long? pessoaId) => Timing.Run("ContratoFinanciamento.DefinirPessoa",
         () => Conn.Execute("UPDATE contrato_financiamento SET pessoa_id=@pessoaId WHERE id=@id", new { id, pessoaId }));
 
     /// <summary>Declara (ou retira) a garantia de "o próprio bem" no contrato
-    /// (ADR-0062) — fato do contrato, não da classificação.</summary>
+    /// — fato do contrato, não da classificação.</summary>
     public void DefinirGarantiaProprioBem(long id, bool garantia) => Timing.Run("ContratoFinanciamento.DefinirGarantiaProprioBem",
         () => Conn.Execute("UPDATE contrato_financiamento SET garantia_proprio_bem=@g WHERE id=@id",
             new { id, g = garantia ? 1 : 0 }));
 
     /// <summary>Informa o saldo devedor que a instituição declarou, com a data
     /// de referência (<c>dataIso</c>, ISO). <c>saldo = null</c>
-    /// apaga o informado (ADR-0063, aditivo).</summary>
+    /// apaga o informado (aditivo).</summary>
     public void DefinirSaldoInformado(long id, decimal? saldo, string dataIso) => Timing.Run("ContratoFinanciamento.DefinirSaldoInformado",
         () => Conn.Execute(
             "UPDATE contrato_financiamento SET saldo_informado=@saldo, saldo_informado_em=@dataIso WHERE id=@id",
             new { id, saldo, dataIso }));
 
-    /// <summary>Trecho de correção monetária manual (ADR-0064, aditivo):
+    /// <summary>Trecho de correção monetária manual (aditivo):
     /// índice (IPCA/TR) e data-alvo (ISO). <c>indice = null</c> limpa.</summary>
     public void DefinirCorrecao(long id, string? indice, string? ateIso) => Timing.Run("ContratoFinanciamento.DefinirCorrecao",
         () => Conn.Execute(

@@ -5,7 +5,7 @@ using BRABELIX.Data.Domain;
 namespace BRABELIX.Data.Repositories;
 
 /// <summary>
-/// Parcelas do plano de um financiamento (ADR-0029). Só o repositório grava
+/// Parcelas do plano de um financiamento. Só o repositório grava
 /// <c>Amortizacao</c>/<c>Juros</c>; o domínio nunca faz dinheiro (FIB).
 /// </summary>
 public sealed class ParcelaRepository : RepositorioBase
@@ -22,7 +22,7 @@ public sealed class ParcelaRepository : RepositorioBase
         """;
 
     /// <summary>Atualiza o valor (e a decomposição) de uma parcela no
-    /// recálculo de competência (ADR-0036) — só parcelas não pagas passam
+    /// recálculo de competência — só parcelas não pagas passam
     /// por aqui (ver UpsertParcelasComputadas).</summary>
     public void AtualizarRecalculo(long id, decimal valor, decimal amortizacao, decimal juros,
         Microsoft.Data.Sqlite.SqliteTransaction? tx = null) => Timing.Run("Parcela.AtualizarRecalculo",

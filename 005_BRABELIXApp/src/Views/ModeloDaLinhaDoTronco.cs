@@ -5,7 +5,7 @@ using BRABELIX.App.ViewModels;
 namespace BRABELIX.App.Views;
 
 /// <summary>
-/// ADR-0024 §8: escolhe entre um visual e outro a cada linha, conforme tem célula (caixa) ou não (extrato).
+/// Escolhe entre um visual e outro a cada linha, conforme tem célula (caixa) ou não (extrato).
 /// É um data template seletor por <see cref="IDataTemplate.Match"/>: sabe dos dois modelos e só aponta — não decide regra.
 /// </summary>
 public sealed class ModeloDaLinhaDoTronco : IDataTemplate
