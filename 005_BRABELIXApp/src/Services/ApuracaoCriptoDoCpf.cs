@@ -8,6 +8,6 @@ namespace BRABELIX.App.Services;
 public sealed record ApuracaoCriptoDoCpf(
     long? PessoaId, string Nome, string CpfTxt, ApuracaoCripto Apuracao)
 {
-    /// <summary>F7-Onda 2D: indicador de pessoa sem dono de cadastro.</summary>
+    /// <summary>Indicador de pessoa sem dono de cadastro.</summary>
     public bool SemDono => PessoaId is null;
 }

@@ -45,8 +45,8 @@ public static class AvisosDaInstituicao
 
     /// <summary>
     /// Havendo aviso de limite do mês no fim da conexão — o freio jamais marca a credencial como iniciada, e sem
-    /// emenda o comando voltaria a tentar na falha seguinte: a vitrine ensinaria o leigo a apagar para zerar
-    /// (era o caso do aviso #103, pré-v0.35.5). Sem codigo algum: falso.
+    /// emenda o comando voltaria a tentar na falha seguinte: a vitrine ensinaria o leigo a apagar para zerar.
+    /// Sem codigo algum: falso.
     /// </summary>
     public static bool TemLimiteDoMes(IReadOnlyList<string>? codigos)
         => codigos is not null && codigos.Any(c => !string.IsNullOrWhiteSpace(c) && EhLimiteDoMes(c));

@@ -286,7 +286,7 @@ public sealed class PainelDoCockpit
             var provisionados = new PrevistoRepository(_conn).Listar()
                 .Where(p => !p.Baixado && DataCalendario.EhValida(p.Data)
                             && string.CompareOrdinal(p.Data, _hojeIso) < 0).Count();
-            // Achado #5: a fatura de um cartão que venceu, já fechado e sem baixa aparece no
+            // A fatura de um cartão que venceu, já fechado e sem baixa aparece no
             // modelo do Controle (FaturasNaProjecao → Faturas) — e não a ver aqui deixava a
             // página e o cockpit a contar coisas diferentes: "1 vencido" contra "2 em atraso".
             var faturas = FaturasNaProjecao(null).Count(f =>
