@@ -43,7 +43,7 @@ public sealed class PapelDoEspelhoService
                     : "As fichas abaixo saem do que você lançou, e não de uma declaração que você tenha aberto no BRABELIX. Os valores são os INTEIROS, SEM fração por declarante.")));
         }
 
-        // v1.55.6 - PASSO 24: o consolidado DA CASA NÃO pode ser impresso como se fosse o
+        // O consolidado DA CASA NÃO pode ser impresso como se fosse o
         // espelho de uma declaração.
         if (e.Escopo?.EhDaCasa == true && !e.SemDeclaracao)
             secoes.Insert(0, new SecaoDoPapel("Aviso", [
@@ -98,7 +98,7 @@ public sealed class PapelDoEspelhoService
             if (f.Parcial)
                 legendas.Add($"ATENÇÃO: {f.SemValor} item(ns) desta ficha estão SEM VALOR conhecido — o " +
                              "total acima é PARCIAL, e transcrevê-lo como se fosse o total da sua declaração seria declarar a menos.");
-            // v1.53.9 - PASSO 3: a legenda que vai no recibo o usuario assina.
+            // A legenda que vai no recibo o usuario assina.
             if (!string.IsNullOrWhiteSpace(f.Ressalva))
                 legendas.Add(Limpar(f.Ressalva));
 

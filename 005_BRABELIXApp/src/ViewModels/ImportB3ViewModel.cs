@@ -11,7 +11,7 @@ using Microsoft.Data.Sqlite;
 namespace BRABELIX.App.ViewModels;
 
 /// <summary>
-/// Importar a B3 (Passo 18): a pessoa pega a planilha na área do
+/// Importar a B3: a pessoa pega a planilha na área do
 /// investidor, o app mostra o que vai entrar e o que fica de fora e
 /// grava numa transação só.
 /// <para>
