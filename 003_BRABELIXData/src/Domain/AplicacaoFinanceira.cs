@@ -3,7 +3,7 @@ using BRABELIX.Vocabulario;
 namespace BRABELIX.Data.Domain;
 
 /// <summary>
-/// Aplicação financeira — M17. Fase 1 (v20, ADR §D14/HD15/AD11): a tabela é a
+/// Aplicação financeira — M17: a tabela é a
 /// verdade; o Vocabulario (Classes/Tipos, snapshot v3) dá o texto humano.
 /// Registro puro, sem lógica de cálculo (B17 fora do MVP).
 /// </summary>
@@ -86,7 +86,7 @@ public sealed record AplicacaoFinanceira(
 }
 
 /// <summary>
-/// Evento de aplicação financeira — M17. Fase 1 (v20, ADR §D14/HD15/AD11): a
+/// Evento de aplicação financeira — M17: a
 /// tabela é a verdade; o Vocabulario (TiposEvento, snapshot v3) dá o texto humano.
 /// </summary>
 /// <param name="Id">Id do evento (0 antes de persistir).</param>

@@ -50,7 +50,7 @@ public sealed class RegraDeCategoriaRepository : RepositorioBase
     /// <summary>Número colado no fim de uma sigla: PICPAY4556, RECARGAPAY2018.</summary>
     private static readonly Regex LetrasComNumeroNoFim = new(@"^([A-Z]{2,})\d+$", RegexOptions.Compiled);
 
-    /// <summary>Chave canônica da regra (AJUSTES Onda 6 §1.3, Projeto 16 Fase 2): normaliza Unicode, caixa,
+    /// <summary>Chave canônica da regra: normaliza Unicode, caixa,
     /// pontuação e número colado à sigla ANTES de procurar ou gravar a regra. Palavra vazia que sobra
     /// ("DE", "DA", "DO", "PARC", "PARCELA") é descartada, assim como palavras curtas ou com dígitos.</summary>
     public static string Normalizar(string? descricao)
@@ -448,7 +448,7 @@ public sealed class RegraDeCategoriaRepository : RepositorioBase
             "SELECT conta_id FROM lancamento WHERE id=@id", new { id }));
     }
 
-    /// <summary>SetarCategoria em lote (Fase 13 ELO 04): a regra aprendida atualiza as linhas imediatamente.
+    /// <summary>SetarCategoria em lote: a regra aprendida atualiza as linhas imediatamente.
     ///   Filtra por <c>categoria_id IS NULL</c> e fora de transferência — a regra não sobrescreve quem já
     ///   tem categoria.</summary>
     public int Aplicar(IEnumerable<long> ids, long categoriaId) => Timing.Run("RegraDeCategoria.Aplicar", () => Conn.Execute(

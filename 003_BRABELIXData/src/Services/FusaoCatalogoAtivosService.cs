@@ -5,7 +5,7 @@ using BRABELIX.Data.Domain;
 using BRABELIX.Vocabulario;
 using Microsoft.Data.Sqlite;
 
-/// <summary>FUSÃO NO CENTRO 7, passo 2:<c>/catalogo/ativos</c>.</summary>
+/// <summary>FUSÃO NO CENTRO: <c>/catalogo/ativos</c>.</summary>
 /// <remarks>
 /// <para>Última da leva B (ativo/índice/notícia): as três carimbam
 /// <c>catalogo_sincronizacao</c>. Pouso ESCALAR como o da IPCA atual — o <c>catalogo_ativo</c>

@@ -21,7 +21,7 @@ public sealed record PessoaNaCasa(Pessoa Pessoa, long? UnidadeId, string? Unidad
 /// <param name="Rotulo">Rótulo para o rodapé da janela ("Titular: …" — vocabulário oficial).</param>
 /// <param name="Unidades">
 /// Quantas unidades declaratórias (titulares) a casa tem *em casa* — o app tem multi-titular
-/// desde a Fase 2 (cap. 7 do modelo v2: todas vêm na ficha; cada uma declara).
+/// (todas vêm na ficha; cada uma declara).
 /// </param>
 /// <remarks>
 /// As listas ("Onde aparece", "Em conflito", "Firmezas em disputa") ainda não filtram por

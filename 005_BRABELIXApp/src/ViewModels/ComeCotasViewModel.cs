@@ -62,7 +62,7 @@ public sealed class ComeCotasViewModel : ViewModelBase
         });
     }
 
-    // ----- Buscar cotas / confronto (Fase 2) -------------------------------
+    // ----- Buscar cotas / confronto ----------------------------------------
 
     public bool BuscandoCotas
     {
@@ -167,7 +167,7 @@ public sealed class ComeCotasViewModel : ViewModelBase
     }
     public bool TemSemCota => SemCotaTxt.Length > 0;
 
-    /// <summary>Resultado do motor do evento (cenário à mão, Fase 1).</summary>
+    /// <summary>Resultado do motor do evento (cenário à mão).</summary>
     public ResultadoComeCotas? Atual
     {
         get; private set;
@@ -337,7 +337,7 @@ public sealed class ComeCotasViewModel : ViewModelBase
               "O come-cotas é dos fundos: CDB, LCI, LCA e Tesouro não o têm.")
         : "Escolha o semestre e apure.";
 
-    // ----- Cenário à mão (Fase 1: motor do evento) -------------------------
+    // ----- Cenário à mão (motor do evento) ---------------------------------
 
     /// <summary>Rode o motor do evento com um cenário montado à mão.</summary>
     public void Apurar(CenarioComeCotas cenario)
@@ -364,7 +364,7 @@ public sealed class ComeCotasViewModel : ViewModelBase
     }
 }
 
-// ----- Exterior: custo pela PTAX de venda de cada aporte (Fase 8) -----
+// ----- Exterior: custo pela PTAX de venda de cada aporte --------------
 
 /// <summary>Linha da tabela de custos: de que ativo a posição em moeda estrangeira
 /// veio e o que ela custou em reais pelo método legal.</summary>
