@@ -13,7 +13,6 @@ public sealed class InfraMotor : IMotorInfra
     public ResultadoInfra Apurar(CenarioInfra c)
     {
         bool downgradeBloqueado = c.VersaoSchema == M14VersaoSchema.futura_downgrade;
-        bool atomico = true;
-        return new ResultadoInfra(true, atomico, downgradeBloqueado);
+        return new ResultadoInfra(true, true, downgradeBloqueado);
     }
 }

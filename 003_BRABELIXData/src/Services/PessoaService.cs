@@ -21,7 +21,7 @@ public sealed record PessoaNaCasa(Pessoa Pessoa, long? UnidadeId, string? Unidad
 /// <param name="Rotulo">Rótulo para o rodapé da janela ("Titular: …" — vocabulário oficial).</param>
 /// <param name="Unidades">
 /// Quantas unidades declaratórias (titulares) a casa tem *em casa* — o app tem multi-titular
-/// desde a Fase 2 (cap. 7 do modelo v2: todas vêm na ficha; cada uma declara).
+/// (todas vêm na ficha; cada uma declara).
 /// </param>
 /// <remarks>
 /// As listas ("Onde aparece", "Em conflito", "Firmezas em disputa") ainda não filtram por
@@ -107,7 +107,7 @@ public sealed class PessoaService
         var declarando = pessoas.Where(p => p.TemUnidade).ToList();
         // People exist but none owns an active unit. Unidades is 0, so Ambiguo stays false.
         if (declarando.Count == 0)
-            return new("Titular: — (" + Vocabulario.Plural.De((long)pessoas.Count, "pessoa", "pessoas") + ", ninguém em «Quem declara»)", 0);
+            return new("Titular: — (" + Vocabulario.Plural.De(pessoas.Count, "pessoa", "pessoas") + ", ninguém em «Quem declara»)", 0);
         // Unidades counts declaring people, one unit each as picked above, not units in the table.
         // Any count above 1 makes Ambiguo true.
         return declarando.Count == 1

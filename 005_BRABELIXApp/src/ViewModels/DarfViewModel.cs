@@ -206,7 +206,7 @@ public sealed class DarfViewModel : ViewModelBase
         // Notification is done after the list is rebuilt so that totals and messages read the new
         // lines.
         NotificarBaixa();
-        AtualizarLote391();
+        AtualizarTotais();
     }
 
     /// <summary>O foco vindo de outra tela: a lista mostra só o mês (e a pessoa) pedidos.</summary>
@@ -448,18 +448,18 @@ public sealed class DarfViewModel : ViewModelBase
     }
 
     /// <summary>Recalcula os totais e redesenha o gráfico do ano a partir da lista atual.</summary>
-    private void AtualizarLote391()
+    private void AtualizarTotais()
     {
         var linhas = LinhasNaTela().ToList();
         // Totals come from the lines currently shown, so filters and the year choice change them.
-        ARecolher = NumerosDasTelasLote391.ARecolher(linhas, _hoje);
+        ARecolher = NumerosDasTelas.ARecolher(linhas, _hoje);
 
         // Os Anos vêm em ordem decrescente depois do «Todos os anos».
         string? escolhido = AnoEscolhido != TodosOsAnos ? AnoEscolhido : Anos.Skip(1).FirstOrDefault();
         // NumberStyles.None rejects signs and spaces; a non-numeric competência prefix leaves the
         // chart without a year.
         AnoDoGrafico = int.TryParse(escolhido, NumberStyles.None, CultureInfo.InvariantCulture, out var anoGraf) ? anoGraf : null;
-        MesesDoGrafico = AnoDoGrafico is { } anoG ? NumerosDasTelasLote391.MesesDoAno(linhas, anoG) : Array.Empty<MesDoImposto>();
+        MesesDoGrafico = AnoDoGrafico is { } anoG ? NumerosDasTelas.MesesDoAno(linhas, anoG) : Array.Empty<MesDoImposto>();
 
         var meses = MesesDoGrafico;
         if (AnoDoGrafico is not { } ano || meses.Count == 0)
@@ -468,19 +468,19 @@ public sealed class DarfViewModel : ViewModelBase
         }
         else
         {
-            var (pago, aRecolher) = NumerosDasTelasLote391.TotaisDoAno(meses);
+            var (pago, aRecolher) = NumerosDasTelas.TotaisDoAno(meses);
             var pequenos = MesesSoAbaixoDoMinimo(linhas, ano);
             // Base drawing size; the window redraws with its own size through the callback below.
             const double l0 = 720.0, a0 = 220.0;
-            var desenho = GraficosLote391.BarrasDoAno(ano, meses, l0, a0, pequenos);
+            var desenho = GraficosDeUsoEImposto.BarrasDoAno(ano, meses, l0, a0, pequenos);
             // A year whose months produce no bars is shown as empty rather than as a blank frame.
             if (desenho.Tracos.Count == 0)
                 GraficoDoAno.Esvaziar();
             else
                 GraficoDoAno.Mostrar(desenho,
-                    GraficosLote391.DescreverBarrasDoAno(ano, meses, pago, aRecolher, pequenos),
-                    GraficosLote391.TabelaDoAno(ano, meses),
-                    (l, a) => GraficosLote391.BarrasDoAno(ano, meses, l, a, pequenos));
+                    GraficosDeUsoEImposto.DescreverBarrasDoAno(ano, meses, pago, aRecolher, pequenos),
+                    GraficosDeUsoEImposto.TabelaDoAno(ano, meses),
+                    (l, a) => GraficosDeUsoEImposto.BarrasDoAno(ano, meses, l, a, pequenos));
         }
 
         foreach (var n in new[] { nameof(ARecolher), nameof(TemNumerosDosDarfs), nameof(ARecolherGrandeFmt),

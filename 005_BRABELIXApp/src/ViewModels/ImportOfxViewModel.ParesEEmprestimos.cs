@@ -138,7 +138,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
 
     private static string HojeDoProcesso() => PerfilDoProcesso.Relogio().Agora.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    private void IniciarOnda4D()
+    private void LigarOpcoesDeEmprestimo()
 
     {
 
@@ -356,7 +356,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
 
     public sealed record ImportacaoCerta(string Rota, string Tela, string Frase);
 
-    private sealed record FotoDaPrevia383(
+    private sealed record FotoDaPrevia(
 
         List<(string, long)> Linhas,
 

@@ -1383,7 +1383,7 @@ public sealed class MetasViewModel : ViewModelBase
                 // Medida goal tracks the whole portfolio. If two of them got it, the same money
                 // would count twice. The others are shown with zero progress and listed in the
                 // warning built below.
-                if ((long?)m.Id != primeira)
+                if (m.Id != primeira)
                 {
                     duplicadas.Add(m.Nome);
                     Metas.Add(new MetaLinha(m, 0m, _correcao.Alvo(m, _hojeIso), 0m));
@@ -1464,7 +1464,7 @@ public sealed class MetasViewModel : ViewModelBase
                 "número dela passa do alvo. Para ela mostrar só o que é dela, crie de novo com «Separa um valor para esta meta», aloque as aplicações e encerre esta.";
         OnPropertyChanged(nameof(AvisoDeMetasQueMedem));
         OnPropertyChanged(nameof(TemAvisoDeMetasQueMedem));
-        AtualizarLote391();
+        AtualizarTotalDasMetas();
     }
 
     private (string Cobertura, ReservaSugerida? Aviso) ReservaNoCartao(ReservaDeEmergenciaService reservas, Dictionary<string, ReservaSugerida?> mediaPorModo,
@@ -1507,23 +1507,18 @@ public sealed class MetasViewModel : ViewModelBase
         foreach (var n in new[] { nameof(PerguntandoDeOndeSai), nameof(PerguntaDoResgate) }) OnPropertyChanged(n);
     }
 
-    #region Lote 391
+    #region Total das metas
     public BRABELIX.App.Services.TotalDasMetas? TotalDasMetas { get; private set; }
     public bool TemTotalDasMetas => TotalDasMetas is { Quantas: > 0 };
-    public string GuardadoGrandeFmt => TotalDasMetas is { Quantas: > 0 } t ? t.Guardado.ToString("C2", BrL391) : "—";
+    public string GuardadoGrandeFmt => TotalDasMetas is { Quantas: > 0 } t ? t.Guardado.ToString("C2", Br) : "—";
     public string GuardadoDetalhe => TotalDasMetas is { Quantas: > 0 } d
-        ? "de " + d.Alvo.ToString("C2", BrL391) + (d.Fracao is { } f ? " · " + f.ToString("P0", BrL391) + " do alvo" : "") +
+        ? "de " + d.Alvo.ToString("C2", Br) + (d.Fracao is { } f ? " · " + f.ToString("P0", Br) + " do alvo" : "") +
           " · " + Plural.De(d.Quantas, "meta", "metas")
         : "";
 
-    /// <summary>
-    /// This is a second pt-BR culture kept for this region. It formats in the same way as Br.
-    /// </summary>
-    private static readonly System.Globalization.CultureInfo BrL391 = new("pt-BR");
-
-    private void AtualizarLote391()
+    private void AtualizarTotalDasMetas()
     {
-        TotalDasMetas = BRABELIX.App.Services.NumerosDasTelasLote391.Metas(
+        TotalDasMetas = BRABELIX.App.Services.NumerosDasTelas.Metas(
             Metas.Select(m => (m.Meta, m.Progresso, m.Alvo.Vigente)));
         foreach (var p in new[] { nameof(TotalDasMetas), nameof(TemTotalDasMetas), nameof(GuardadoGrandeFmt), nameof(GuardadoDetalhe) })
             OnPropertyChanged(p);
