@@ -51,8 +51,8 @@ public sealed partial class ItemOfxVM : ObservableObject
         PropertyChanged += (_, e) =>
         {
             AoMudarAlgo(e.PropertyName);
-            AoMudarAlgo380(e.PropertyName);
-            AoMudarAlgo383(e.PropertyName);
+            AoMudarAlgoDaPergunta(e.PropertyName);
+            AoMudarAlgoDoProventoOuDestino(e.PropertyName);
         };
     }
 
@@ -122,7 +122,7 @@ public sealed partial class ItemOfxVM : ObservableObject
         ReconhecerComoTransferencia();
         RotuloTransferencia = rotulo;
         ContaDaPerna = contaOposta;
-        // Setting Unir can switch EhModoTransferencia, and AoMudarAlgo380 then refreshes the
+        // Setting Unir can switch EhModoTransferencia, and AoMudarAlgoDaPergunta then refreshes the
         // category and the expense question.
         Unir = unir;   // por omissão, o par certo se junta sozinho; «deixar avulso» é a saída
         OnPropertyChanged(nameof(ParCandidatoId));
@@ -932,7 +932,7 @@ public sealed partial class ItemOfxVM : ObservableObject
             OnPropertyChanged(p);
     }
 
-    private void AoMudarAlgo380(string? propriedade)
+    private void AoMudarAlgoDaPergunta(string? propriedade)
     {
         if (propriedade is nameof(EhPagamentoDeFatura) or nameof(EhDaMesmaPessoa) or nameof(EhCandidatoTransferencia) or nameof(Unir))
         {
@@ -1183,7 +1183,7 @@ public sealed partial class ItemOfxVM : ObservableObject
         }
     }
 
-    private void AoMudarAlgo383(string? propriedade)
+    private void AoMudarAlgoDoProventoOuDestino(string? propriedade)
     {
         // An empty or null name means every property changed (as in Renotificar), so all the
         // derived flags are refreshed as well.
