@@ -39,7 +39,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
                 // Casa uma vez so: nao sente maquina a cada recalculo dos outros.
                 vm.DividendoDisponivel = _dividendoDisponivel;
                 vm.JcpDisponivel = _jcpDisponivel;
-                // "E uma conta do exterior?" e's vezes (397): o cliente comeca por
+                // "E uma conta do exterior?" e's vezes: o cliente comeca por
                 // UMA multimoeda de despesas e a gente depois descobre que ela e'
                 // o credito. Avalia sempre — a UMA regra e' a do aviso e a da janela.
                 vm.ContaDoExterior = ContaDeDestinoEhDoExterior;
@@ -140,8 +140,8 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         return foto;
     }
 
-    /// <summary>A regra que associa DUAS empresas (Monde x CSHG) mora no motor
-    /// (397): a escolha e' do Tesouro — assim como a conta a la' e' "Guardado no
+    /// <summary>A regra que associa DUAS empresas (Monde x CSHG) mora no motor:
+    /// a escolha e' do Tesouro — assim como a conta a la' e' "Guardado no
     /// fundo" — e chega AQUI pariada (<c>Data.Services.RegraDeCategoria</c>). So'
     /// as linhas que estao ja' com a conta da regra levam a empresa (a conta e' do
     /// cliente), e sem cadastro errado e so' uma providencia: <c>DividendoPJ</c>
