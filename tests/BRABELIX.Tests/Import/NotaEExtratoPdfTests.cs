@@ -109,4 +109,55 @@ public class NotaEExtratoPdfTests
         Assert.Equal(1500m, doc.LedgerBal);
         Assert.Empty(doc.Erros);
     }
+
+    // Extrato de previdência do BTG: o cabeçalho que o reconhece, a tabela do certificado (se
+    // houver) e as movimentações de cada fundo, lido pelo mesmo caminho do arquivo importado.
+    private static B3Previa LerPrevidencia((double X, double Y, string Texto)[] certificado, params (double X, double Y, string Texto)[] movimentos)
+    {
+        using var b = new BaseTemporaria();
+        return new B3ImportService(b.Conn).Analisar("previdencia.pdf", Arquivos.Pdf([
+            (40, 800, "Extrato de Previdência"), (300, 800, "BTG Pactual Vida"),
+            .. certificado,
+            (40, 600, "MOVIMENTAÇÕES NO PERÍODO"),
+            .. movimentos,
+        ]));
+    }
+
+    [Fact]
+    public void Extrato_de_previdencia_do_btg_com_dois_fundos_soma_os_saldos_e_fecha()
+    {
+        var previa = LerPrevidencia([],
+            (40, 580, "Fundo de Investimento"), (200, 580, "FUNDO A"),
+            (40, 565, "01/01/2025"), (110, 565, "Saldo Bruto Inicial"), (470, 565, "1.000,00"),
+            (40, 550, "10/01/2025"), (110, 550, "Contribuição"), (470, 550, "100,00"),
+            (40, 535, "Rendimento"), (470, 535, "10,00"),
+            (40, 520, "31/01/2025"), (110, 520, "Saldo Bruto Final"), (470, 520, "1.110,00"),
+            (40, 490, "Fundo de Investimento"), (200, 490, "FUNDO B"),
+            (40, 475, "01/01/2025"), (110, 475, "Saldo Bruto Inicial"), (470, 475, "2.000,00"),
+            (40, 460, "10/01/2025"), (110, 460, "Contribuição"), (470, 460, "200,00"),
+            (40, 445, "Rendimento"), (470, 445, "20,00"),
+            (40, 430, "31/01/2025"), (110, 430, "Saldo Bruto Final"), (470, 430, "2.220,00"));
+
+        Assert.Empty(previa.Erros);
+        Assert.Equal([1110m, 2220m], previa.Itens.Where(i => i.Linha.Destino == DestinoB3.PosicaoAplicacao).Select(i => i.Linha.Valor!.Value).Order());
+    }
+
+    [Fact]
+    public void Extrato_de_previdencia_do_btg_com_um_fundo_da_a_posicao_pelo_saldo_liquido_do_certificado()
+    {
+        var previa = LerPrevidencia([
+                (40, 700, "Certificado"), (110, 700, "Saldo Bruto"), (180, 700, "Base IR"), (250, 700, "Saldo com IR"),
+                (320, 700, "Alíquota"), (390, 700, "Valor Líquido"), (470, 700, "Valor IR"),
+                (40, 685, "123456"), (110, 685, "1.110,00"), (180, 685, "110,00"), (250, 685, "1.110,00"),
+                (320, 685, "15,00"), (390, 685, "1.093,50"), (470, 685, "16,50"),
+            ],
+            (40, 580, "Fundo de Investimento"), (200, 580, "FUNDO A"),
+            (40, 565, "01/01/2025"), (110, 565, "Saldo Bruto Inicial"), (470, 565, "1.000,00"),
+            (40, 550, "10/01/2025"), (110, 550, "Contribuição"), (470, 550, "100,00"),
+            (40, 535, "Rendimento"), (470, 535, "10,00"),
+            (40, 520, "31/01/2025"), (110, 520, "Saldo Bruto Final"), (470, 520, "1.110,00"));
+
+        var posicao = Assert.Single(previa.Itens, i => i.Linha.Destino == DestinoB3.PosicaoAplicacao).Linha;
+        Assert.Equal((1093.50m, 1110m), (posicao.Valor, posicao.ValorBruto));
+    }
 }
