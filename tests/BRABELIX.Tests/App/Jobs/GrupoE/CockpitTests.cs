@@ -1,6 +1,9 @@
 using Avalonia.Headless.XUnit;
 using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
+using BRABELIX.Data.Domain;
+using BRABELIX.Data.Repositories;
+using BRABELIX.Data.Services;
 using BRABELIX.Nuvem.Stub;
 using Dapper;
 using Xunit;
@@ -76,5 +79,23 @@ public class CockpitTests
             Assert.NotNull(inicio.ProjecaoNoInicio);
         }
         finally { vm.MostraMetas = true; vm.MostraProjecao = false; }
+    }
+
+    [AvaloniaFact]
+    public void Fronteira_deixa_a_conta_no_exterior_da_empresa_fora_do_exterior_da_pessoa()
+    {
+        var b = new BaseDoTeste();
+        var hoje = DateTime.Today.ToString("yyyy-MM-dd");
+        b.Lancar(1, 1000m, "salário");
+        var empresa = new PessoaRepository(b.Conn).Inserir(Pessoa.NovaJuridica("Empresa Ltda")).Id;
+        var fora = new ContaRepository(b.Conn).Inserir(Conta.Nova("Conta fora", "exterior"), empresa).Id;
+        new LancamentoRepository(b.Conn).Inserir(Lancamento.Novo(fora, hoje, 500m));
+
+        var svc = new PatrimonioService(b.Conn);
+        var fr = svc.Fronteira(svc.Consolidar(hoje, hoje), hoje, hoje);
+
+        Assert.Equal(0m, fr.Exterior);
+        Assert.Equal(1000m, fr.BrasilPorEvidencia);
+        Assert.Equal(0m, fr.SemPaisRegistrado);
     }
 }
