@@ -33,10 +33,10 @@ public sealed partial class AjusteAnualService
     }
 
     /// <summary>
-    /// An empty or null text reads as zero; any other text must parse in invariant culture or an
-    /// exception is thrown.
+    /// An empty or null text reads as zero; any other text must parse in invariant culture, exponent
+    /// notation included (a REAL sum's tiny residue), or an exception is thrown.
     /// </summary>
-    private static decimal D(string? t) => string.IsNullOrEmpty(t) ? 0m : decimal.Parse(t, Inv);
+    private static decimal D(string? t) => string.IsNullOrEmpty(t) ? 0m : decimal.Parse(t, NumberStyles.Number | NumberStyles.AllowExponent, Inv);
     private decimal Soma(string sql, object p) => D(_conn.ExecuteScalar<string>(sql, p));
     private string Lente(string col) => BRABELIX.Data.Domain.DataCalendario.SqlLente(col);
 
@@ -48,7 +48,7 @@ public sealed partial class AjusteAnualService
         // amount, so it is the pre-withholding figure. The sum is taken as a floating-point REAL, cast
         // to TEXT and parsed with invariant culture, accepting exponent notation for tiny residues.
         Dictionary<long, decimal> bruto = _conn.Query<(long?, string)>($"""SELECT (SELECT cx.pessoa_id FROM conta cx WHERE cx.id = l.conta_id) AS Dono, CAST(COALESCE(SUM(CAST(l.valor AS REAL) + COALESCE(CAST(l.ir_retido AS REAL),0) + COALESCE(CAST(l.inss_retido AS REAL),0)),0) AS TEXT) AS Valor {trib} GROUP BY (SELECT cx.pessoa_id FROM conta cx WHERE cx.id = l.conta_id)""",
-                new { a, col = "tributavel_tabela" }).ToDictionary(x => x.Item1 ?? -1, x => string.IsNullOrEmpty(x.Item2) ? 0m : decimal.Parse(x.Item2, NumberStyles.Float, Inv));
+                new { a, col = "tributavel_tabela" }).ToDictionary(x => x.Item1 ?? -1, x => D(x.Item2));
         Dictionary<long, (long, string, string?)> pessoas = _conn.Query<(long, string, string?)>("SELECT id AS Id, nome AS Nome, cpf AS Cpf FROM pessoa WHERE id IN @ids", new { ids = escopo.Pessoas.ToArray() }).ToDictionary(x => x.Item1);
         decimal BrutoP(long p) => bruto.TryGetValue(p, out var v) ? v : 0m;
         decimal Carne(long? p) => carnes.Where(x => x.PessoaId == p).Sum(x =>
