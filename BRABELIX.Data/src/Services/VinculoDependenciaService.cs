@@ -171,21 +171,13 @@ SELECT id AS Id, dependente_id AS DependenteId, titular_id AS TitularId,
         // the eve is never before the start, so Encerrar's date guard accepts it.
         string termino = DateTime.Parse(desde, CultureInfo.InvariantCulture).AddDays(-1)
             .ToString("yyyy-MM-dd");
-        _conn.Execute("SAVEPOINT marca_fiscal;");
-        try
+        return BRABELIX.Data.Infra.Atomico.Executar(_conn, "marca_fiscal", () =>
         {
             Encerrar(v.Id, termino, motivo);
             // The new period keeps the same dependent and holder. Abrir runs its holder checks again,
             // dated desde.
-            long novoId = Abrir(v.DependenteId, v.TitularId, desde, null, motivo, fiscal);
-            _conn.Execute("RELEASE marca_fiscal;");
-            return novoId;
-        }
-        catch
-        {
-            _conn.Execute("ROLLBACK TO marca_fiscal; RELEASE marca_fiscal;");
-            throw;
-        }
+            return Abrir(v.DependenteId, v.TitularId, desde, null, motivo, fiscal);
+        });
     }
 
     /// <summary>
@@ -249,8 +241,7 @@ SELECT id AS Id, dependente_id AS DependenteId, titular_id AS TitularId,
         // For example, with ano 2023, the old period ends 2022-12-31. The new holder gets
         // 2023-01-01 to 2023-12-31. The old holder resumes open-ended from 2024-01-01, always with
         // the fiscal mark.
-        _conn.Execute("SAVEPOINT troca_no_ano;");
-        try
+        BRABELIX.Data.Infra.Atomico.Executar(_conn, "troca_no_ano", () =>
         {
             Encerrar(antes.Id, $"{ano - 1:D4}-12-31",
                 $"dependente de outro titular em {ano} (a declaração do ano)");
@@ -258,13 +249,7 @@ SELECT id AS Id, dependente_id AS DependenteId, titular_id AS TitularId,
             // The resumed period reuses the old reason when there is one.
             Abrir(dependenteId, antes.TitularId, $"{ano + 1:D4}-01-01", null,
                 antes.Motivo ?? "volta ao titular de antes", fiscal: true);
-            _conn.Execute("RELEASE troca_no_ano;");
-        }
-        catch
-        {
-            _conn.Execute("ROLLBACK TO troca_no_ano; RELEASE troca_no_ano;");
-            throw;
-        }
+        });
 
         return new TrocaNoAno(antes.TitularId, null);
     }
@@ -311,21 +296,14 @@ SELECT id AS Id, dependente_id AS DependenteId, titular_id AS TitularId,
             ? atual.VigenteDe
             : $"{ano - 1:D4}-12-31";
 
-        _conn.Execute("SAVEPOINT tirar_do_ano;");
-        try
+        BRABELIX.Data.Infra.Atomico.Executar(_conn, "tirar_do_ano", () =>
         {
             Encerrar(atual.Id, fimNovo, $"fora da declaração de {ano}");
             // The same holder covers again from the next Jan 1, marked fiscal whatever the old mark
             // was.
             Abrir(dependenteId, titularId, $"{ano + 1:D4}-01-01", null,
                 atual.Motivo ?? "volta depois do ano fora da declaração", fiscal: true);
-            _conn.Execute("RELEASE tirar_do_ano;");
-        }
-        catch
-        {
-            _conn.Execute("ROLLBACK TO tirar_do_ano; RELEASE tirar_do_ano;");
-            throw;
-        }
+        });
 
         mudou = true;
         return null;
