@@ -58,7 +58,7 @@ public static class BtgNotaAluguelPdf
             for (int i = 0; i < ls.Count; i++)
             {
                 string? lado = Par(ls[i], "Lado");
-                if (lado is null) continue;
+                if (lado is null || i == iCab) continue; // o cabeçalho também traz «Lado», seguido do título «Papel»
                 var bloco = ls.Skip(i).Take(8).ToList();
                 bool ilegivel = false;
                 string acao = Rotulo(RotuloDaAcao, bloco) ?? "", contrato = Rotulo("Contrato:", bloco) ?? "";

@@ -160,4 +160,32 @@ public class NotaEExtratoPdfTests
         var posicao = Assert.Single(previa.Itens, i => i.Linha.Destino == DestinoB3.PosicaoAplicacao).Linha;
         Assert.Equal((1093.50m, 1110m), (posicao.Valor, posicao.ValorBruto));
     }
+
+    // Nota de empréstimo do BTG: o cabeçalho dos contratos, um contrato doador com IRRF retido e o
+    // resumo financeiro que o confere.
+    private static byte[] NotaDeAluguel() => Arquivos.Pdf([
+        (40, 800, "NOTA DE EMPRÉSTIMO"), (300, 800, "BTG Pactual"),
+        (40, 770, "Lado"), (90, 770, "Papel"), (150, 770, "Contrato"), (250, 770, "Data de Liquidação"), (400, 770, "Número da Nota"),
+        (250, 755, "20/01/2025"), (400, 755, "123456"),
+        (40, 720, "Lado"), (90, 720, "Doador"), (200, 720, "Papel:"), (260, 720, "PETR4"), (350, 720, "Contrato:"), (420, 720, "C1"),
+        (40, 705, "Abertura:"), (110, 705, "02/01/2025"), (200, 705, "Vencimento:"), (280, 705, "20/01/2025"), (380, 705, "Taxa:"), (430, 705, "1,50%"),
+        (40, 690, "Qtd. Original:"), (120, 690, "100"), (200, 690, "Qtd. Atual:"), (280, 690, "0"), (350, 690, "Qtd. Liquidação"), (450, 690, "100"),
+        (40, 675, "Remuneração:"), (120, 675, "100,00"), (200, 675, "Emolumentos:"), (290, 675, "0,00"), (350, 675, "I.R.R.F:"), (420, 675, "15,00"),
+        (40, 660, "Corret. Execução:"), (140, 660, "5,00"), (200, 660, "Corret. Clearing:"), (300, 660, "1,00"), (350, 660, "Valor Líquido"), (440, 660, "79,00"),
+        (40, 600, "Resumo financeiro"),
+        (40, 585, "Valor Bruto"), (150, 585, "100,00"), (250, 585, "Emolumentos"), (350, 585, "0,00"),
+        (40, 570, "I.R.R.F"), (150, 570, "15,00"), (250, 570, "Execução"), (350, 570, "5,00"),
+        (40, 555, "Clearing"), (150, 555, "1,00"), (250, 555, "Valor líquido"), (350, 555, "79,00"),
+    ]);
+
+    [Fact]
+    public void Nota_de_aluguel_do_btg_nao_toma_o_cabecalho_dos_contratos_por_contrato()
+    {
+        var erros = new List<string>();
+        var (contratos, _) = BtgNotaAluguelPdf.LerContratos(PdfTextoExtractor.Linhas(NotaDeAluguel()), erros);
+
+        var c = Assert.Single(contratos);
+        Assert.Equal(("doador", "PETR4", 100m, 15m, 79m), (c.Lado, c.Ticker, c.Quantidade, c.Irrf, c.Liquido));
+        Assert.DoesNotContain(erros, e => e.Contains("ilegível"));
+    }
 }
