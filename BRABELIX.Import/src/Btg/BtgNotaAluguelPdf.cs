@@ -87,7 +87,7 @@ public static class BtgNotaAluguelPdf
             int iRes = ls.FindIndex(l => l.Colunas.Any(c => c.Texto.Trim() == "Resumo financeiro"));
             if (iRes < 0) continue;
             decimal F(string rotulo) => ls.Skip(iRes).Select(l => Par(l, rotulo)).Where(v => v is not null).Select(ValorDoPdf.Ler).FirstOrDefault() ?? 0m;
-            var resumo = new ResumoDaNota(numero, F("Valor Bruto"), F("Emolumentos"), F(""), F("Execução"), F("Clearing"), F("Valor líquido"));
+            var resumo = new ResumoDaNota(numero, F("Valor Bruto"), F("Emolumentos"), F("I.R.R.F"), F("Execução"), F("Clearing"), F("Valor líquido"));
             notas.Add(resumo);
             var doNota = contratos.Where(c => c.Nota == numero && c.Pagina == pagina.Key).ToList();
             bool soma = ValorDoPdf.Fecha(doNota.Sum(c => c.Remuneracao), resumo.Bruto)

@@ -188,4 +188,15 @@ public class NotaEExtratoPdfTests
         Assert.Equal(("doador", "PETR4", 100m, 15m, 79m), (c.Lado, c.Ticker, c.Quantidade, c.Irrf, c.Liquido));
         Assert.DoesNotContain(erros, e => e.Contains("ilegível"));
     }
+
+    [Fact]
+    public void Nota_de_aluguel_do_btg_le_o_irrf_do_resumo_financeiro_e_fecha()
+    {
+        var erros = new List<string>();
+        var (_, notas) = BtgNotaAluguelPdf.LerContratos(PdfTextoExtractor.Linhas(NotaDeAluguel()), erros);
+
+        var resumo = Assert.Single(notas);
+        Assert.Equal((100m, 15m, 79m), (resumo.Bruto, resumo.Irrf, resumo.Liquido));
+        Assert.Empty(erros);
+    }
 }
