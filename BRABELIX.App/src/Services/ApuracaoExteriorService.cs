@@ -105,8 +105,11 @@ public sealed class ApuracaoExteriorService
     public IReadOnlyList<(long Aplicacao, DeducaoExterior Detalhe)> DeducoesDoAno(
         int ano, long? pessoaId = null)
     {
-        // Must use the same ItensDoAno call as ApurarAno so the deductions line up one to one with
-        // the items the engine received.
+        // A year with declared results is computed from them alone (ApurarAno): no account of the
+        // ledger is an item there, so none gets a deduction. Otherwise this is the same ItensDoAno
+        // call as ApurarAno, so the deductions line up one to one with the items the engine received.
+        if (ResultadosDeclarados(ano, pessoaId).Count > 0)
+            return Array.Empty<(long, DeducaoExterior)>();
         var (itens, ids, _) = ItensDoAno(ano, pessoaId);
         if (itens.Count == 0)
             return Array.Empty<(long, DeducaoExterior)>();

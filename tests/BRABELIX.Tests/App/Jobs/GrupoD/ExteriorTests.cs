@@ -69,4 +69,26 @@ public class ExteriorTests
         var total = ExteriorNaCarteira.Total([cotada, semCotacao]);
         Assert.Equal((200m, 1), (total.ResultadoMoeda, total.SemValor));   // 10 × 120 − 1.000
     }
+
+    [AvaloniaFact]
+    public void Ano_com_resultado_declarado_nao_da_deducao_por_conta_que_o_imposto_do_ano_nao_usou()
+    {
+        var b = new BaseDoTeste();
+        var app = b.Conn.ExecuteScalar<long>(
+            "INSERT INTO aplicacao_exterior(nome,moeda,criado_em) VALUES('Corretora US','USD','2025-01-01T00:00:00'); SELECT last_insert_rowid();");
+        b.Conn.Execute("""
+            INSERT INTO evento_exterior(aplicacao_exterior_id,tipo,data,valor_moeda,cotacao_informada,valor_brl,imposto_reembolsavel,criado_em)
+            VALUES(@app,'rendimento','2025-06-10','200','5.0000','1000',NULL,'2025-06-10T00:00:00'),
+                  (@app,'imposto_pago','2025-06-10','20','5.0000','100',0,'2025-06-10T00:00:00')
+            """, new { app });
+        b.Conn.Execute("INSERT INTO exterior_resultado_declarado(ano,rendimento_ou_perda,imposto_pago,criado_em) VALUES(2025,'200','0','2026-04-01T00:00:00')");
+        var servico = new ApuracaoExteriorService(b.Conn);
+
+        var ano = servico.ApurarAno(2025, 0m);
+        var deducoes = servico.DeducoesDoAno(2025);
+
+        // The year's tax came from the declared 200 with no tax paid: no account deducts the ledger's 100.
+        Assert.Equal((200m, 0m), (ano.Resultado.GanhoBrl, ano.Resultado.Credito));
+        Assert.Equal(ano.Resultado.Credito, deducoes.Sum(d => d.Detalhe.Deduzivel));
+    }
 }
