@@ -105,6 +105,9 @@ public sealed class ClienteQueGuardaTudo(
     public Task<RespostaOf> ConectarAsync(string jwt, string installId, string consentimentoVersao, string consentimentoHash, CancellationToken ct = default)
         => real.ConectarAsync(jwt, installId, consentimentoVersao, consentimentoHash, ct);
 
+    public Task<RespostaOf> ConectarNaInstituicaoAsync(string jwt, string installId, string consentimentoVersao, string consentimentoHash, long? conectorId, CancellationToken ct = default)
+        => real.ConectarNaInstituicaoAsync(jwt, installId, consentimentoVersao, consentimentoHash, conectorId, ct);
+
     /// <summary>
     /// Passes straight through: no copy is kept.
     /// </summary>

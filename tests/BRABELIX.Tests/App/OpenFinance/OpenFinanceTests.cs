@@ -228,4 +228,19 @@ public sealed class OpenFinanceTests : IAsyncLifetime
 
         Assert.Equal(["m-b"], vm.Movimentos.Select(m => m.Linha.Id));
     });
+
+    [Fact]
+    public async Task O_cliente_que_guarda_conecta_na_instituicao_escolhida()
+    {
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(Instituicao)!, "banco-zeta.json"), new JsonObject
+        {
+            ["conexao"] = new JsonObject { ["conector_id"] = 9, ["conector"] = "Banco Zeta", ["status"] = "UPDATED", ["execucao"] = "SUCCESS" },
+        }.ToJsonString());
+
+        IClienteDeOpenFinance cliente = new ClienteQueGuardaTudo(Cliente(), _conn);
+        var r = await cliente.ConectarNaInstituicaoAsync("", _cfg.Atual.InstallId, "2", "hash", 9);
+
+        Assert.True(r.Ok, r.Razao);
+        Assert.Equal("banco-zeta", Assert.Single(_nuvem.OpenFinance.ConexoesDe(_cfg.Atual.InstallId)).Instituicao);
+    }
 }
