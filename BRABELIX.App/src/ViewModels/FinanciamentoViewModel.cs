@@ -386,12 +386,13 @@ public sealed class FinanciamentoViewModel : ViewModelBase
                 _excluirEmprestimoPendente = id; _quitarEmprestimoPendente = null; _amortizarPendente = null;
                 _registrarPendente = null; _ligarPendente = null;
                 // Both counts come from the same list of installments. Any paid installment blocks
-                // deletion at the question step, and the pending id stays set while the message
-                // explains the alternatives.
+                // deletion at the question step, and the pending id is dropped, so pressing again
+                // asks again instead of deleting.
                 var parcelas = new ParcelaRepository(_conn).DoContrato(id).Count;
                 var pagas = new ParcelaRepository(_conn).DoContrato(id).Count(p => p.Pago);
                 if (pagas > 0)
                 {
+                    _excluirEmprestimoPendente = null;
                     Resultado = $"«{c.Descricao}» tem {Plural.De(pagas, "parcela paga", "parcelas pagas")} no extrato e não pode ser excluído assim: desfaça o pagamento em «Ver as parcelas», nesta linha, ou use «Quitar / encerrar». Nada foi excluído.";
                     return;
                 }

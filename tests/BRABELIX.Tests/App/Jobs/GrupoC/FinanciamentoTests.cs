@@ -86,4 +86,29 @@ public class FinanciamentoTests
         Assert.Equal(-12120m, b.Saldo(conta));
         janela.Close();
     }
+
+    [AvaloniaFact]
+    public void Excluir_de_novo_um_contrato_com_parcela_paga_recusa_de_novo_e_nao_exclui()
+    {
+        var b = new BaseDoTeste();
+        b.Conta("Corrente", "corrente");
+        var vm = b.Abrir<FinanciamentoViewModel>("tela.financiamento");
+        vm.PrincipalTxt = "12.000,00"; vm.TaxaMensalTxt = "1,00"; vm.PrazoTxt = "12";
+        vm.SistemaEscolhido = "SAC";
+        vm.GerarCommand.Execute(null);
+        vm.EmpDescricao = "Empréstimo pessoal"; vm.EmpDataInicio = "10/01/2027";
+        vm.ContaPagadoraEscolhida = 0;
+        vm.ContratarCommand.Execute(null);
+        var id = Assert.Single(vm.Emprestimos).Id;
+        // The first instalment marked as paid without a statement entry.
+        Dapper.SqlMapper.Execute(b.Conn,
+            "UPDATE parcela SET pago=1, data_pagamento='2027-02-10' WHERE contrato_id=@id AND numero=1", new { id });
+
+        vm.ExcluirEmprestimoCommand.Execute(id);
+        Assert.Contains("não pode ser excluído assim", vm.Resultado);
+        vm.ExcluirEmprestimoCommand.Execute(id);
+        Assert.Contains("não pode ser excluído assim", vm.Resultado);
+        Assert.Equal(1L, Dapper.SqlMapper.ExecuteScalar<long>(b.Conn,
+            "SELECT count(*) FROM contrato_financiamento WHERE id=@id", new { id }));
+    }
 }
