@@ -31,7 +31,7 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         var cartoesAtivos = CartoesAtivos();
         // Cards with no person come first, then the destination's person's cards; cards of other
         // people are left out, and when no person is set, only cards without a person remain.
-        var cartoes = cartoesAtivos.Where(c => c.Pessoa is null).Concat(cartoesAtivos.Where(c => c.Pessoa == pessoa)).ToList();
+        var cartoes = cartoesAtivos.Where(c => c.Pessoa is null).Concat(cartoesAtivos.Where(c => c.Pessoa is not null && c.Pessoa == pessoa)).ToList();
         foreach (var vm in Itens)
         {
             // Assigned once per row and kept across repeated marking, so the button binding is not

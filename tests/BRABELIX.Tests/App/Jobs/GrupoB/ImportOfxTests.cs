@@ -109,4 +109,21 @@ public class ImportOfxTests
         Assert.Contains("não é legível", vm.ErroLeitura);
         Assert.Equal(0m, b.Saldo(conta));
     }
+
+    [AvaloniaFact]
+    public void Sem_pessoa_no_destino_o_unico_cartao_sem_pessoa_aparece_uma_vez_e_fica_fixado()
+    {
+        var b = new BaseDoTeste();
+        var conta = b.Conta("Corrente", numero: "12345-6");
+        var cartao = new ContaRepository(b.Conn).Inserir(Conta.Nova("Itaú Cartão", "cartao", "BRL", "Itaú") with { DiaFechamento = 3, DiaVencimento = 10 }).Id;
+        var ofx = Ofx.Replace("<MEMO>CONTA DE LUZ", "<MEMO>PAGAMENTO FATURA ITAU");
+        var vm = b.Abrir<ImportOfxViewModel>("tela.import-ofx");
+        vm.CaminhoArquivo = b.Arquivo("marco.ofx", Encoding.Latin1.GetBytes(ofx));
+        vm.AnalisarCommand.Execute(null);
+        vm.ContaEscolhida = vm.ContasDoApp.Single(c => c.Id == conta);
+        var linha = vm.Itens.Single(i => i.Item.Transacao.Memo == "PAGAMENTO FATURA ITAU");
+
+        Assert.Equal([0L, cartao], linha.CartoesPossiveis.Select(c => c.Id));
+        Assert.Equal(cartao, linha.CartaoQueRecebe?.Id);
+    }
 }
