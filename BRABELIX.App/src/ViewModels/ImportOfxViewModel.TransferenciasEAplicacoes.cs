@@ -269,9 +269,12 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
                     new { a = grupo.Key.AplicacaoId, c = conta, p = grupo.Key.Declarada ? "declarada" : "operacional" });
                 foreach (var x in grupo)
                 {
+                    // Each line links by the row it became in this origin, not by the origin.
+                    var item = _conn.ExecuteScalar<long>(
+                        "SELECT id FROM lancamento WHERE origem_id=@origemId AND id_externo=@chave", new { origemId, chave = x.Chave });
                     _conn.Execute(@"INSERT OR IGNORE INTO lancamento_aplicacao
                         (importacao_item_id, aplicacao_id, tipo_movimento) VALUES (@o, @a, @t)",
-                        new { o = origemId, a = x.AplicacaoId, t = x.Tipo });
+                        new { o = item, a = x.AplicacaoId, t = x.Tipo });
                     // Só linha de previdência (PGBL/VGBL): tem carência, e o valor de hoje
                     // vem do cálculo (onDemand), não é digitado. Renda fixa, crédito
                     // digital, o que vier ligado em conta de investimento, continuam de fora.

@@ -126,4 +126,33 @@ public class ImportOfxTests
         Assert.Equal([0L, cartao], linha.CartoesPossiveis.Select(c => c.Id));
         Assert.Equal(cartao, linha.CartaoQueRecebe?.Id);
     }
+
+    [AvaloniaFact]
+    public void Duas_linhas_ligadas_a_mesma_aplicacao_ficam_cada_uma_ligada_pela_sua_linha()
+    {
+        var b = new BaseDoTeste();
+        var conta = new ContaRepository(b.Conn).Inserir(Conta.Nova("Corrente", "corrente", "BRL", "Itaú") with { Numero = "12345-6" }).Id;
+        var aplicacao = Dapper.SqlMapper.ExecuteScalar<long>(b.Conn,
+            "INSERT INTO aplicacao_financeira(classe, tipo, nome, data_aplicacao, valor_aplicado, conta_id, criado_em) " +
+            "VALUES ('rf', 'cdb', 'CDB Itaú', '2026-01-02', '1000', @conta, '2026-01-02T00:00:00') RETURNING id", new { conta });
+        var ofx = Ofx.Replace("<MEMO>CONTA DE LUZ", "<MEMO>APLICACAO CDB").Replace("<MEMO>PADARIA CENTRAL", "<MEMO>APLICACAO CDB DI");
+        var vm = b.Abrir<ImportOfxViewModel>("tela.import-ofx");
+        vm.CaminhoArquivo = b.Arquivo("marco.ofx", Encoding.Latin1.GetBytes(ofx));
+        vm.AnalisarCommand.Execute(null);
+        vm.ContaEscolhida = vm.ContasDoApp.Single(c => c.Id == conta);
+        foreach (var linha in vm.Itens.Where(i => i.Item.Transacao.Memo.StartsWith("APLICACAO CDB")))
+        {
+            linha.Categoria = linha.Opcoes.Single(o => o.Codigo == "V2-11-05-03");
+            linha.AplicacaoEscolhida = linha.OpcoesDeAplicacao.Single(o => o.Id == aplicacao);
+        }
+        Assert.Equal(2, vm.LinhasComAplicacao);
+        vm.ConfirmarCommand.Execute(null);
+
+        var linhas = Dapper.SqlMapper.Query<long>(b.Conn,
+            "SELECT id FROM lancamento WHERE conta_id=@conta AND descricao LIKE 'APLICACAO CDB%' ORDER BY id", new { conta });
+        var ligadas = Dapper.SqlMapper.Query<long>(b.Conn,
+            "SELECT importacao_item_id FROM lancamento_aplicacao WHERE aplicacao_id=@aplicacao ORDER BY importacao_item_id", new { aplicacao });
+        Assert.Equal(2, linhas.Count());
+        Assert.Equal(linhas, ligadas);
+    }
 }
