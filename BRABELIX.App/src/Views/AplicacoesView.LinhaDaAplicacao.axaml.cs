@@ -17,13 +17,12 @@ namespace BRABELIX.App.Views;
 public partial class AplicacoesView : UserControl
 {
     /// <summary>
-    /// Row template built in code rather than markup. The second argument turns on container
-    /// recycling, so a control tree built here can be reused for another AplicacaoLinhaVM. Any state
-    /// held only by the controls, such as the «Detalhes» toggle, can therefore carry over between
-    /// rows.
+    /// Row template built in code rather than markup. The second argument leaves container
+    /// recycling off: state held only by the controls, such as the «Detalhes» toggle, would carry
+    /// over to another AplicacaoLinhaVM in a reused tree, so each row gets a tree of its own.
     /// </summary>
     public static FuncDataTemplate<AplicacaoLinhaVM> ModeloDaLinha { get; } =
-        new((_, escopo) => CriarLinha(escopo), true);
+        new((_, escopo) => CriarLinha(escopo), false);
 
     /// <summary>
     /// Binds to the DataContext of the nearest ancestor UserControl, which is the screen's view
@@ -443,8 +442,8 @@ public partial class AplicacoesView : UserControl
         });
 
         // Visibility is bound straight to the «Detalhes» toggle through Source, so opening details
-        // is pure view state that never reaches the row or the view model. Because of recycling,
-        // that state can stay with the control and show up on a different row.
+        // is pure view state that never reaches the row or the view model. The template does not
+        // recycle, so that state stays with this row's controls.
         var bloco = Cartao(new Binding("IsChecked") { Source = detalhes }, "apl-linha-bloco", new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("150,*"),

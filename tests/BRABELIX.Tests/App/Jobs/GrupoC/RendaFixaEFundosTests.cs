@@ -1,6 +1,12 @@
 using System.Text.Json;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BRABELIX.App.ViewModels;
+using BRABELIX.App.Views;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Nuvem.Stub;
@@ -76,5 +82,30 @@ public class RendaFixaEFundosTests
         // 1.000 shares × (10,60 − 10,30) = 300,00 of income in the semester; 15% for a long-term fund.
         var fundo = Assert.Single(cc.Fundos);
         Assert.Equal(("300,00", "45,00"), (fundo.RendimentoFmt, fundo.ImpostoFmt));
+    }
+
+    [AvaloniaFact]
+    public void Detalhes_abertos_numa_aplicacao_nao_ficam_abertos_quando_o_modelo_da_linha_mostra_outra()
+    {
+        var b = new BaseDoTeste();
+        var vm = b.Abrir<AplicacoesViewModel>("tela.aplicacoes");
+        Cadastrar(vm, "rf", "CDB Banco Azul 2028", "10.000,00", "01/07/2026");
+        Cadastrar(vm, "rf", "CDB Banco Verde 2029", "5.000,00", "01/07/2026");
+        // One presenter of the row template, as a list hands it one investment and then another.
+        var linha = new ContentControl { ContentTemplate = AplicacoesView.ModeloDaLinha, Content = Linha(vm, "CDB Banco Azul 2028") };
+        var janela = new Window { Width = 1400, Height = 900, Content = linha };
+        janela.Show();
+        T Na<T>(string id) where T : Control
+        {
+            Dispatcher.UIThread.RunJobs();
+            janela.UpdateLayout();
+            return janela.GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == id);
+        }
+
+        Na<ToggleButton>("apl-linha-detalhes").IsChecked = true;
+        Assert.True(Na<Border>("apl-linha-bloco").IsVisible);
+        linha.Content = Linha(vm, "CDB Banco Verde 2029");
+        Assert.Equal("CDB Banco Verde 2029", ((AplicacaoLinhaVM)Na<Border>("apl-linha-bloco").DataContext!).Nome);
+        Assert.False(Na<Border>("apl-linha-bloco").IsVisible);
     }
 }
