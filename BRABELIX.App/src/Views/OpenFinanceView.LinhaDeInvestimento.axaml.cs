@@ -238,7 +238,9 @@ namespace BRABELIX.App.Views
 
             var caixinha = new ComboBox { PlaceholderText = "fora de caixinha", MinWidth = 180 };
             caixinha.Bind(ComboBox.ItemsSourceProperty, new Binding("Caixinhas"));
-            caixinha.Bind(ComboBox.SelectedItemProperty, new Binding("Caixinha"));
+            // SelectedValue, not SelectedItem: a name typed below that is not in the list leaves
+            // the picker empty, where SelectedItem would fall to null and write it back.
+            caixinha.Bind(ComboBox.SelectedValueProperty, new Binding("Caixinha"));
             AutomationProperties.SetAutomationId(caixinha, "of-investimento-caixinha");
             AutomationProperties.SetName(caixinha, "Caixinha em que a aplicação nova vai morar");
 

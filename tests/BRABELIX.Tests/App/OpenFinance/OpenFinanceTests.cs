@@ -1,7 +1,15 @@
 using System.Collections.Concurrent;
+using System.Reflection;
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BRABELIX.App.Services;
 using BRABELIX.App.ViewModels;
+using BRABELIX.App.Views;
 using BRABELIX.Data.Migration;
 using BRABELIX.Data.Provider;
 using BRABELIX.Nuvem.Stub;
@@ -228,4 +236,33 @@ public sealed class OpenFinanceTests : IAsyncLifetime
 
         Assert.Equal(["m-b"], vm.Movimentos.Select(m => m.Linha.Id));
     });
+
+    [AvaloniaFact]
+    public void O_nome_da_caixinha_nova_digitado_depois_de_escolher_uma_caixinha_fica()
+    {
+        var conexao = new ConexaoOfVM(new ItemOf("item-1", "Banco Teste", null, null, "UPDATED", "SUCCESS", null, true,
+            null, null, null, null, 7, null, null, null, null));
+        var inv = new InvestimentoOfVM("inv-a", "CDB A", "FIXED_INCOME", null, 1000m, null, null, null, JsonDocument.Parse("{}").RootElement);
+        var encontrado = new InvestimentoEncontradoVM(new LinhaDoPainelVM(conexao, "inv:inv-a", "CDB A", investimento: inv), inv,
+            _ => new MontagemDoInvestimento([], null, "", "", "", "", [], null), ["Reserva", "Viagem"], "BRL");
+        // The investment row as the screen builds it, on the investment found.
+        var linha = (Control)typeof(OpenFinanceView).GetMethod("CriarLinhaDeInvestimento", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, null)!;
+        linha.DataContext = encontrado;
+        var janela = new Window { Width = 1400, Height = 900, Content = linha };
+        janela.Show();
+        T Na<T>(string id) where T : Control
+        {
+            Dispatcher.UIThread.RunJobs();
+            janela.UpdateLayout();
+            return janela.GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == id);
+        }
+
+        Na<ComboBox>("of-investimento-caixinha").SelectedItem = "Viagem";
+        Assert.Equal("Viagem", Na<TextBox>("of-investimento-caixinha-nome").Text);
+        Na<TextBox>("of-investimento-caixinha-nome").Text = "Casa nova";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("Casa nova", "Casa nova"), (encontrado.Caixinha, Na<TextBox>("of-investimento-caixinha-nome").Text));
+        Assert.Null(Na<ComboBox>("of-investimento-caixinha").SelectedItem);
+    }
 }
