@@ -67,8 +67,8 @@ public sealed partial class ImportOfxViewModel : ViewModelBase
         foreach (var item in paresParaAdotar)
             item.Item.CategoriaId = null;
 
-        var pagamentos = Itens.Where(i => !i.Item.Duplicado && i.CartaoQueRecebe is not null).ToList();
-        var pagamentosSoltos = Itens.Count(i => !i.Item.Duplicado && i.CartaoQueRecebe is not null);
+        var pagamentos = Itens.Where(i => !i.Item.Duplicado && i.CartaoQueRecebe is { Id: > 0 }).ToList();
+        var pagamentosSoltos = Itens.Count(i => !i.Item.Duplicado && i.CartaoQueRecebe is { Id: 0 });
         // The same clearing applies to new transfers and bill payments, for the same reasons as
         // above.
         foreach (var item in Itens.Where(i => !i.Item.Duplicado

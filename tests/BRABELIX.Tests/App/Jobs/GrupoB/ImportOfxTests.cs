@@ -125,6 +125,25 @@ public class ImportOfxTests
 
         Assert.Equal([0L, cartao], linha.CartoesPossiveis.Select(c => c.Id));
         Assert.Equal(cartao, linha.CartaoQueRecebe?.Id);
+        vm.ConfirmarCommand.Execute(null);
+        Assert.Equal((1, 0), (vm.UltimosPagamentosNoCartao, vm.UltimosPagamentosSoltos));
+    }
+
+    [AvaloniaFact]
+    public void Pagamento_de_fatura_sem_cartao_entra_solto_sem_aviso_de_falha()
+    {
+        var b = new BaseDoTeste();
+        var conta = b.Conta("Corrente", numero: "12345-6");
+        var ofx = Ofx.Replace("<MEMO>CONTA DE LUZ", "<MEMO>PAGAMENTO FATURA ITAU");
+        var vm = b.Abrir<ImportOfxViewModel>("tela.import-ofx");
+        vm.CaminhoArquivo = b.Arquivo("marco.ofx", Encoding.Latin1.GetBytes(ofx));
+        vm.AnalisarCommand.Execute(null);
+        vm.ContaEscolhida = vm.ContasDoApp.Single(c => c.Id == conta);
+        Assert.Equal(0L, vm.Itens.Single(i => i.Item.Transacao.Memo == "PAGAMENTO FATURA ITAU").CartaoQueRecebe?.Id);
+        vm.ConfirmarCommand.Execute(null);
+
+        Assert.Equal((0, 1), (vm.UltimosPagamentosNoCartao, vm.UltimosPagamentosSoltos));
+        Assert.DoesNotContain(vm.UltimoRelatorio.Motivos, a => a.Contains("NÃO registrado"));
     }
 
     [AvaloniaFact]
