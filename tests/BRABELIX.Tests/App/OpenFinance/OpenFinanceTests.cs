@@ -15,6 +15,7 @@ using BRABELIX.Data.Provider;
 using BRABELIX.Nuvem.Stub;
 using Dapper;
 using Microsoft.Data.Sqlite;
+using BRABELIX.Tests.App.Views;
 using Xunit;
 
 namespace BRABELIX.Tests.App.OpenFinance;
@@ -266,12 +267,7 @@ public sealed class OpenFinanceTests : IAsyncLifetime
         linha.DataContext = encontrado;
         var janela = new Window { Width = 1400, Height = 900, Content = linha };
         janela.Show();
-        T Na<T>(string id) where T : Control
-        {
-            Dispatcher.UIThread.RunJobs();
-            janela.UpdateLayout();
-            return janela.GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == id);
-        }
+        T Na<T>(string id) where T : Control => janela.Controle<T>(id);
 
         Na<ComboBox>("of-investimento-caixinha").SelectedItem = "Viagem";
         Assert.Equal("Viagem", Na<TextBox>("of-investimento-caixinha-nome").Text);

@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BRABELIX.App;
 using BRABELIX.App.ViewModels;
+using BRABELIX.Tests.App.Views;
 using Xunit;
 using BRABELIX.Tests.App.Jobs.GrupoB;
 
@@ -47,12 +48,7 @@ public class FinanciamentoTests
         // The row's form, as the screen builds and binds it: the gesture, the fields, the confirmation.
         var janela = new Window { Width = 1400, Height = 900, Content = new ViewLocator().Build(vm), DataContext = vm };
         janela.Show();
-        T Na<T>(string id) where T : Control
-        {
-            Dispatcher.UIThread.RunJobs();
-            janela.UpdateLayout();
-            return janela.GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == id);
-        }
+        T Na<T>(string id) where T : Control => janela.Controle<T>(id);
         void Clicar(string id) { var botao = Na<Button>(id); botao.Command!.Execute(botao.CommandParameter); }
 
         Clicar("emp-registrar");

@@ -10,6 +10,7 @@ using BRABELIX.App.Views;
 using BRABELIX.Data.Domain;
 using BRABELIX.Data.Repositories;
 using BRABELIX.Nuvem.Stub;
+using BRABELIX.Tests.App.Views;
 using Xunit;
 using BRABELIX.Tests.App.Jobs.GrupoB;
 
@@ -95,12 +96,7 @@ public class RendaFixaEFundosTests
         var linha = new ContentControl { ContentTemplate = AplicacoesView.ModeloDaLinha, Content = Linha(vm, "CDB Banco Azul 2028") };
         var janela = new Window { Width = 1400, Height = 900, Content = linha };
         janela.Show();
-        T Na<T>(string id) where T : Control
-        {
-            Dispatcher.UIThread.RunJobs();
-            janela.UpdateLayout();
-            return janela.GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == id);
-        }
+        T Na<T>(string id) where T : Control => janela.Controle<T>(id);
 
         Na<ToggleButton>("apl-linha-detalhes").IsChecked = true;
         Assert.True(Na<Border>("apl-linha-bloco").IsVisible);
