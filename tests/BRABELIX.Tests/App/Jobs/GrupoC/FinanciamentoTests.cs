@@ -1,8 +1,5 @@
-using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using BRABELIX.App;
 using BRABELIX.App.ViewModels;
 using BRABELIX.Tests.App.Views;

@@ -1,10 +1,7 @@
 using System.Text.Json;
-using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using BRABELIX.App.ViewModels;
 using BRABELIX.App.Views;
 using BRABELIX.Data.Domain;
